@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: Attack (skeleton).
+public class Attack : UnityEngine.MonoBehaviour
+{
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: Chat (skeleton).
+public class Chat : UnityEngine.MonoBehaviour
+{
+}

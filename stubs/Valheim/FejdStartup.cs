@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: FejdStartup (skeleton).
+public class FejdStartup : UnityEngine.MonoBehaviour
+{
+}

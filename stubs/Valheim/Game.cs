@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: Game (skeleton).
+public class Game : UnityEngine.MonoBehaviour
+{
+}

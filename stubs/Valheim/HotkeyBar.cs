@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: HotkeyBar (skeleton).
+public class HotkeyBar : UnityEngine.MonoBehaviour
+{
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: Hud (skeleton).
+public class Hud : UnityEngine.MonoBehaviour
+{
+}

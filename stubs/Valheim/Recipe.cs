@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: Recipe (skeleton).
+public class Recipe : UnityEngine.ScriptableObject
+{
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: SE_Stats (skeleton).
+public class SE_Stats : StatusEffect
+{
+}

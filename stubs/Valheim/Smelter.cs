@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: Smelter (skeleton).
+public class Smelter : UnityEngine.MonoBehaviour
+{
+}

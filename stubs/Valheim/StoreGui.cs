@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: StoreGui (skeleton).
+public class StoreGui : UnityEngine.MonoBehaviour
+{
+}

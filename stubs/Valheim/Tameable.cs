@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: Tameable (skeleton).
+public class Tameable : UnityEngine.MonoBehaviour
+{
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: TeleportWorld (skeleton).
+public class TeleportWorld : UnityEngine.MonoBehaviour
+{
+}

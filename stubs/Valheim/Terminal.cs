@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: Terminal (skeleton).
+public class Terminal : UnityEngine.MonoBehaviour
+{
+}

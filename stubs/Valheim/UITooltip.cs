@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: UITooltip (skeleton).
+public class UITooltip : UnityEngine.MonoBehaviour
+{
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: VisEquipment (skeleton).
+public class VisEquipment : UnityEngine.MonoBehaviour
+{
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: WaterVolume (skeleton).
+public class WaterVolume : UnityEngine.MonoBehaviour
+{
+}

@@ -1,0 +1,4 @@
+// Stand-in for the game's own assemblies: ZNetView (skeleton).
+public class ZNetView : UnityEngine.MonoBehaviour
+{
+}
