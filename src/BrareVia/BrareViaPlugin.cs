@@ -1137,6 +1137,17 @@ namespace BrareVia
             catch (Exception e) { Log.LogError("ArcheryPlus startup was isolated; the rest of Eternal will continue: " + e); }
             try { Eternal.ExtraQuality.ExtraQualityFeature.Init(_harmony, Logger, Config); }
             catch (Exception e) { Log.LogError("ExtraQuality startup was isolated; the rest of Eternal will continue: " + e); }
+            // Breathing and diving: its settings, its loose assets (optional), its console command,
+            // its effects, then the [HarmonyPatch] classes of the assembly (its own and FireplaceFuel).
+            try
+            {
+                Eternal.ConfigManager.Bind(Config);
+                Eternal.AssetLoader.Init(Path.GetDirectoryName(typeof(BrareViaPlugin).Assembly.Location));
+                Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new Eternal.Commands.GiveHelmetCommand());
+                gameObject.AddComponent<Eternal.EffectsManager>();
+                _harmony.PatchAll(typeof(BrareViaPlugin).Assembly);
+            }
+            catch (Exception e) { Log.LogError("Breathing and diving startup was isolated; the rest of Eternal will continue: " + e); }
 
             // All declared Generate overloads get the same prefix at priority 800. Harmony runs
             // higher priorities first, so it precedes prefixes at the default 400. Each overload

@@ -36,8 +36,8 @@ internal static class CaveDungeonDevCommands
             var init = AccessTools.Method(typeof(Terminal), "InitTerminal");
             if (init != null)
             {
-                // Register runs as a prefix on InitTerminal, so the commands are added again each
-                // time the game rebuilds its command table. GetMethod without binding flags finds
+                // Register runs as a postfix on InitTerminal, so the commands are added again each
+                // time after the game rebuilds its command table. GetMethod without binding flags finds
                 // only public methods, so Register must stay public.
                 var pre = new HarmonyMethod(typeof(CaveDungeonDevCommands).GetMethod(nameof(Register)));
                 new Harmony("Eternal.CaveDevCmds").SafePatch(init, null, pre, null);

@@ -86,7 +86,7 @@ namespace BrareVia
         }
 
         /// <summary>The stones - key, name, colour.</summary>
-        internal static readonly (string key, string name, string colour)[] Stones = {
+        internal static readonly (string Key, string Name, string Colour)[] Stones = {
             ("eternal_stonesense",    "Stone sense (helmet)", "#7fd0ff"),
             ("eternal_ravenstone",    "Raven Stone",           "#7fd0ff"),
             ("eternal_thrudrstone",   "Thrúðr Stone",          "#b07fff"),
@@ -109,17 +109,17 @@ namespace BrareVia
                     continue;
                 foreach (var s in Stones)
                 {
-                    if (!d.TryGetValue(s.key, out string stamp) || string.IsNullOrEmpty(stamp))
+                    if (!d.TryGetValue(s.Key, out string stamp) || string.IsNullOrEmpty(stamp))
                         continue;
                     string mine = null;
-                    p.m_customData?.TryGetValue(s.key, out mine);
+                    p.m_customData?.TryGetValue(s.Key, out mine);
                     // A stamp that equals the player's own key is bound; mine stays null without
                     // player data, and since stamp is never empty here, that never matches.
                     if (stamp == mine)
                         continue; // bound to you - not foreign
                     // The bound flag is true when the player holds a key of their own for this
                     // stone, even though it differs from this item's stamp.
-                    list.Add((it, s.key, s.name, s.colour, !string.IsNullOrEmpty(mine)));
+                    list.Add((it, s.Key, s.Name, s.Colour, !string.IsNullOrEmpty(mine)));
                 }
             }
             return list;

@@ -26,8 +26,8 @@ namespace BrareVia
             {
                 if (!EternalSkillTree.Active || __instance == null || __instance is Player || __instance.IsTamed()) return;
                 // A nemesis that recently escaped grants no experience.
-                if (BrareVia.EternalNemesisSystem.NemesisFeature.Manager != null &&
-                    BrareVia.EternalNemesisSystem.NemesisFeature.Manager.WasRecentlyEscaped(__instance)) return;
+                if (EternalNemesisSystem.NemesisFeature.Manager != null &&
+                    EternalNemesisSystem.NemesisFeature.Manager.WasRecentlyEscaped(__instance)) return;
                 var local = Player.m_localPlayer;
                 if (local == null) return;
                 var nv = __instance.GetComponent<ZNetView>();

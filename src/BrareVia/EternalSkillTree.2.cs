@@ -110,7 +110,7 @@ namespace BrareVia
                 harmony.Patch(m, prefix: new HarmonyMethod(typeof(EternalSkillTree), "StaggerPrefix"));
             if (staggerMethods.Length == 0)
                 BrareViaPlugin.Log.LogWarning("EternalSkillTree: Character.Stagger was not found; Unstoppable is inactive.");
-            DamageHook.Register(harmony, 3, Changes);
+            DamageHook.Register(harmony, 3, GetDamagePostfix);
 
             foreach (MethodInfo tip in AccessTools.GetDeclaredMethods(typeof(ItemDrop.ItemData)))
             {

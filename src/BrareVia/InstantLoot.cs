@@ -49,12 +49,12 @@ namespace BrareVia
             if (_spawnLoot == null) { BrareViaPlugin.Log.LogWarning("InstantLoot: Ragdoll.SpawnLoot not found; loot drops as usual."); return; }
             // the loot is spawned right after the body's Start
             var start = AccessTools.Method(typeof(Ragdoll), "Start");
-            if (start != null) h.SafePatch(start, postfixHarmony: new HarmonyMethod(typeof(InstantLoot), nameof(StartPostfix)));
+            if (start != null) h.SafePatch(start, postfix: new HarmonyMethod(typeof(InstantLoot), nameof(StartPostfix)));
             // the game's own spawn for a body dropped here is canceled; our own call goes through
-            h.SafePatch(_spawnLoot, prefixHarmony: new HarmonyMethod(typeof(InstantLoot), nameof(SpawnLootPrefix)));
+            h.SafePatch(_spawnLoot, prefix: new HarmonyMethod(typeof(InstantLoot), nameof(SpawnLootPrefix)));
             // the body's smoke goes when DeathPoof is off
             var destroy = AccessTools.Method(typeof(Ragdoll), "DestroyNow");
-            if (destroy != null) h.SafePatch(destroy, prefixHarmony: new HarmonyMethod(typeof(InstantLoot), nameof(DestroyPrefix)));
+            if (destroy != null) h.SafePatch(destroy, prefix: new HarmonyMethod(typeof(InstantLoot), nameof(DestroyPrefix)));
         }
 
         private static void StartPostfix(Ragdoll __instance)

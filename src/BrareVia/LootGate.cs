@@ -194,7 +194,7 @@ namespace BrareVia
             if (BrareViaPlugin.LootScaling != null && !BrareViaPlugin.LootScaling.Value) { return chosen; }
             // The chance is the per-power rate times loot power, clamped to 0..1. For example,
             // 0.05 × 4 = 0.2 gives a 20% chance of one step up.
-            float chance = Mathf.Clamp01(BrareViaPlugin.LootBiomeStepPerPower.Value * Difficulty.LootPower());
+            float chance = Mathf.Clamp01(BrareViaPlugin.LootBiomeStepPerPower.Value * Difficulty.LootPower(null));
             if (chance <= 0f || UnityEngine.Random.value >= chance) { return chosen; }
             List<Heightmap.Biome> prog = Progression(out int frontier);
             int i = prog.IndexOf(chosen);

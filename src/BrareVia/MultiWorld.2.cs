@@ -113,7 +113,7 @@ namespace BrareVia
     {
       ServerInfo.Status st = ServerInfo.Get(w);
       // No status yet is shown the same as still checking.
-      if (st == null || st.State == ServerInfo.State.Unchecked) return "  <size=12><color=#9aa3b5>checking...</color></size>";
+      if (st == null || st.State == ServerInfo.State.Checking) return "  <size=12><color=#9aa3b5>checking...</color></size>";
       if (st.State == ServerInfo.State.Match) return "  <size=13><color=#5fd07a>\u2713 mods match</color></size>";
       if (st.State == ServerInfo.State.Missing) return "  <size=12><color=#ff7b6b>needs " + st.Missing.Count + " mod" + (st.Missing.Count == 1 ? "" : "s") + "</color></size>";
       return "  <size=12><color=#8a8a8a>? mods unknown</color></size>";

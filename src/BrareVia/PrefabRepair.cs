@@ -45,7 +45,7 @@ namespace BrareVia
                     ParameterInfo[] pa = m.GetParameters();
                     if (pa.Length >= 1 && pa[0].ParameterType == typeof(ItemDrop.ItemData))
                     {
-                        h.SafePatch(m, prefixHarmony: new HarmonyMethod(typeof(PrefabRepair), nameof(DropPre)));
+                        h.SafePatch(m, prefix: new HarmonyMethod(typeof(PrefabRepair), nameof(DropPre)));
                         break; // one prefix is enough
                     }
                 }
@@ -53,11 +53,11 @@ namespace BrareVia
                 // from, so changing one changed the other; the copy gets its own dictionary as soon as it is made
                 MethodInfo cloneM = AccessTools.Method(typeof(ItemDrop.ItemData), "Clone", Type.EmptyTypes);
                 if (cloneM != null)
-                    h.SafePatch(cloneM, postfixHarmony: new HarmonyMethod(typeof(PrefabRepair), nameof(ClonePost)));
+                    h.SafePatch(cloneM, postfix: new HarmonyMethod(typeof(PrefabRepair), nameof(ClonePost)));
                 // the inventory's items are repaired before it saves
                 var saveM = AccessTools.Method(typeof(Inventory), "Save", new[] { typeof(ZPackage) });
                 if (saveM != null)
-                    h.SafePatch(saveM, prefixHarmony: new HarmonyMethod(typeof(PrefabRepair), nameof(SavePre)));
+                    h.SafePatch(saveM, prefix: new HarmonyMethod(typeof(PrefabRepair), nameof(SavePre)));
             }
             catch (Exception e) { BrareViaPlugin.Log.LogDebug("PrefabRepair: " + e.Message); }
         }

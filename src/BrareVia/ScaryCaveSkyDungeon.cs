@@ -1384,7 +1384,7 @@ namespace BrareVia
                         // A hall roamer must not be bulky, must not be tall for the hall, must fit
                         // by size, and must fit a room at least 12 m wide and at most 8 m high.
                         // _none only collects FitsRoom's cap count.
-                        if (_pick == null || CaveLife.BulkOf(_pn) != CaveBulk.None ||
+                        if (_pick == null || CaveLife.BulkOf(_pn) != CaveLife.Bulk.Normal ||
                             CaveLife.IsTall(_pn, _hh) ||
                             !CaveLife.FitsBySize(_pick, _hs, _hh) ||
                             !CaveLife.FitsRoom(_pn, Mathf.Max(_hs, 12f), Mathf.Min(_hh, 8f), ref _none))

@@ -62,10 +62,10 @@ namespace BrareVia
             try
             {
                 var dmg = AccessTools.Method(typeof(Character), "Damage", new[] { typeof(HitData) });
-                if (dmg != null) h.SafePatch(dmg, prefixHarmony: new HarmonyMethod(typeof(ShadowProbe), nameof(DamagePre)));
+                if (dmg != null) h.SafePatch(dmg, prefix: new HarmonyMethod(typeof(ShadowProbe), nameof(DamagePre)));
                 var rpc = AccessTools.Method(typeof(Character), "RPC_Damage");
-                if (rpc != null) h.SafePatch(rpc, prefixHarmony: new HarmonyMethod(typeof(ShadowProbe), nameof(RpcPre)),
-                    postfixHarmony: new HarmonyMethod(typeof(ShadowProbe), nameof(RpcPost)));
+                if (rpc != null) h.SafePatch(rpc, prefix: new HarmonyMethod(typeof(ShadowProbe), nameof(RpcPre)),
+                    postfix: new HarmonyMethod(typeof(ShadowProbe), nameof(RpcPost)));
             }
             catch (Exception e) { BrareViaPlugin.Log.LogDebug("ShadowProbe: " + e.Message); }
         }

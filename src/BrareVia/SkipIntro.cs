@@ -40,7 +40,7 @@ namespace BrareVia
                 var awake = AccessTools.Method(cm, "Awake");
                 // Awake runs before the manager is used, so the startup intro flag is cleared in
                 // time.
-                if (awake != null) h.SafePatch(awake, postfixHarmony: new HarmonyMethod(typeof(SkipIntro), nameof(ApplySetting)));
+                if (awake != null) h.SafePatch(awake, postfix: new HarmonyMethod(typeof(SkipIntro), nameof(ApplySetting)));
                 // the Play overload that takes a cinematic type and returns bool
                 var play = System.Linq.Enumerable.FirstOrDefault(cm.GetMethods(System.Reflection.BindingFlags.Instance |
                     System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public |
@@ -49,7 +49,7 @@ namespace BrareVia
                          m.GetParameters()[0].ParameterType.IsEnum);
                 // Only the first method that matches is patched; the first parameter must be an
                 // enum and the second may be any type.
-                if (play != null) h.SafePatch(play, prefixHarmony: new HarmonyMethod(typeof(SkipIntro), nameof(PlayPrefix)));
+                if (play != null) h.SafePatch(play, prefix: new HarmonyMethod(typeof(SkipIntro), nameof(PlayPrefix)));
             }
 
             if (startup != null)
@@ -58,7 +58,7 @@ namespace BrareVia
                 _mainMenu = AccessTools.Field(startup, "m_mainMenu");
                 // the method that starts the cinematic from the start screen
                 var play = AccessTools.Method(startup, "PlayIntroCinematic");
-                if (play != null) h.SafePatch(play, prefixHarmony: new HarmonyMethod(typeof(SkipIntro), nameof(IntroPrefix)));
+                if (play != null) h.SafePatch(play, prefix: new HarmonyMethod(typeof(SkipIntro), nameof(IntroPrefix)));
             }
             // Read as a static field; GetValue(null) is used for it below.
             _startedOnce = AccessTools.Field(typeof(Game), "m_hasStartedOnce");

@@ -879,7 +879,7 @@ namespace BrareVia
         }
 
         // The Sacrificial Stones (the StartTemple location) at the world's spawn.
-        private static bool FindSpawn(out Vector3 at)
+        internal static bool FindSpawn(out Vector3 at)
         {
             at = Vector3.zero;
             ZoneSystem zs = ZoneSystem.instance;

@@ -1246,7 +1246,7 @@ namespace BrareVia
             _inst.SetStatus("Taking...");
             // The list is refiltered and a refresh is scheduled only when the batch was accepted;
             // otherwise the window stays as it was.
-            if (!Vault.TakeMany(wanted)) return;
+            if (!Vault.TakeMany(wanted, null)) return;
             _inst.Filter();
             Changed();
         }

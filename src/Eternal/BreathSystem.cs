@@ -274,7 +274,7 @@ namespace Eternal
             // The helmet has its own air line, so nothing drains while it is worn.
             if (Submerged && !HelmetWorn)
             {
-                SwimEffort effort = Still ? SwimEffort.Still : (Sprinting ? SwimEffort.Sprinting : SwimEffort.Swimming);
+                SwimEffort effort = Still ? SwimEffort.Idle : (Sprinting ? SwimEffort.Sprint : SwimEffort.Normal);
                 drain = BreathMath.DrainPerSecond(ConfigManager.Breath, DepthAboveEyes, effort,
                     player.GetSkillFactor(Skills.SkillType.Swim));
             }

@@ -1,4 +1,269 @@
-// Stand-in for the game's own assemblies: Character (skeleton).
-public class Character : UnityEngine.MonoBehaviour
+// Stand-in for the game's own assemblies: Character, every living creature and the player. Holds its state in fields;
+// no movement, combat or animation rule of the game is rebuilt.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Character : MonoBehaviour
 {
+    public enum Faction
+    {
+        Players,
+        AnimalsVeg,
+        ForestMonsters,
+        Undead,
+        Demon,
+        MountainMonsters,
+        SeaMonsters,
+        PlainsMonsters,
+        Boss,
+        MistlandsMonsters,
+        Dverger
+    }
+
+    private static readonly List<Character> s_characters = new List<Character>();
+
+    public string m_name = "";
+    public string m_group = "";
+    public Faction m_faction = Faction.AnimalsVeg;
+    public bool m_boss;
+    public string m_defeatSetGlobalKey = "";
+    public float m_health = 10f;
+    public HitData.DamageModifiers m_damageModifiers;
+    public EffectList m_deathEffects = new EffectList();
+    public Transform m_eye;
+    public Transform m_head;
+
+    public float m_speed = 10f;
+    public float m_walkSpeed = 5f;
+    public float m_runSpeed = 10f;
+    public float m_turnSpeed = 300f;
+    public float m_runTurnSpeed = 300f;
+    public float m_flyTurnSpeed = 12f;
+    public float m_flySlowSpeed = 5f;
+    public float m_flyFastSpeed = 12f;
+    public float m_swimSpeed = 2f;
+    public float m_swimDepth = 2f;
+    public float m_acceleration = 1f;
+    public float m_jumpForce = 10f;
+
+    public ZNetView m_nview;
+    public SEMan m_seman;
+    public ZSyncAnimation m_zanim;
+    public Animator m_animator;
+    public Rigidbody m_body;
+    public BaseAI m_baseAI;
+    public HitData m_lastHit;
+    public Vector3 m_moveDir;
+    public Vector3 m_currentVel;
+    public Quaternion m_lookYaw = Quaternion.identity;
+    public float m_lookPitch;
+    public bool m_run;
+    public bool m_groundContact;
+    public float m_lastGroundTouch;
+    public float m_maxAirAltitude = -10000f;
+    public float m_waterLevel = -10000f;
+    public int m_level = 1;
+    public bool m_tamed;
+    public bool m_dead;
+    public float m_radius = 0.5f;
+    public bool m_flying;
+
+    private float m_currentHealth = -1f;
+    private float m_maxHealth = -1f;
+
+    public virtual void Awake()
+    {
+        s_characters.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        m_zanim = GetComponent<ZSyncAnimation>();
+        m_body = GetComponent<Rigidbody>();
+        m_animator = GetComponentInChildren<Animator>();
+        m_baseAI = GetComponent<BaseAI>();
+        m_seman = new SEMan(this, m_nview);
+        if (m_eye == null) m_eye = transform;
+        if (m_head == null) m_head = transform;
+    }
+
+    public virtual void Start()
+    {
+        if (m_maxHealth < 0f) SetMaxHealth(m_health);
+        if (m_currentHealth < 0f) m_currentHealth = GetMaxHealth();
+    }
+
+    public virtual void OnDestroy()
+    {
+        s_characters.Remove(this);
+    }
+
+    public virtual void Update()
+    {
+        m_seman.Update(Time.deltaTime);
+    }
+
+    public virtual void FixedUpdate()
+    {
+        float dt = Time.fixedDeltaTime;
+        if (InWater()) UpdateSwimming(dt);
+        UpdateEyeRotation();
+    }
+
+    public virtual void UpdateSwimming(float dt)
+    {
+        m_currentVel = m_moveDir * m_swimSpeed;
+    }
+
+    public virtual void UpdateDebugFly(float dt)
+    {
+        m_currentVel = m_moveDir * (m_run ? m_flyFastSpeed : m_flySlowSpeed);
+    }
+
+    public virtual void UpdateEyeRotation()
+    {
+        m_eye.rotation = m_lookYaw * Quaternion.Euler(m_lookPitch, 0f, 0f);
+    }
+
+    public static List<Character> GetAllCharacters()
+    {
+        return s_characters;
+    }
+
+    public virtual bool IsPlayer() { return false; }
+    public virtual bool IsBoss() { return m_boss; }
+    public virtual bool IsDead() { return m_dead; }
+    public Faction GetFaction() { return m_faction; }
+    public BaseAI GetBaseAI() { return m_baseAI; }
+    public SEMan GetSEMan() { return m_seman; }
+    public ZDOID GetZDOID() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None; }
+    public bool IsOwner() { return m_nview != null && m_nview.IsValid() && m_nview.IsOwner(); }
+    public virtual bool InAttack() { return false; }
+    public bool InWater() { return m_waterLevel > transform.position.y; }
+    public bool IsSwimming() { return InWater() && m_waterLevel - transform.position.y > m_swimDepth; }
+    public bool IsOnGround() { return m_groundContact; }
+    public bool IsRunning() { return m_run; }
+    public Vector3 GetVelocity() { return m_currentVel; }
+    public Vector3 GetLookDir() { return m_eye.rotation * Vector3.forward; }
+    public Vector3 GetEyePoint() { return m_eye.position; }
+    public Vector3 GetCenterPoint() { return transform.position + Vector3.up; }
+
+    public void SetLookDir(Vector3 dir)
+    {
+        m_lookYaw = Quaternion.LookRotation(new Vector3(dir.x, 0f, dir.z));
+        m_lookPitch = -System.MathF.Asin(Mathf.Clamp(dir.normalized.y, -1f, 1f)) * Mathf.Rad2Deg;
+    }
+
+    public int GetLevel() { return m_level; }
+    public float GetRadius() { return m_radius; }
+    public long GetOwner() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L; }
+
+    public virtual void SetLevel(int level)
+    {
+        m_level = level;
+    }
+
+    public bool IsTamed() { return m_tamed; }
+
+    public void SetTamed(bool tamed)
+    {
+        m_tamed = tamed;
+    }
+
+    public float GetHealth() { return m_currentHealth; }
+
+    public virtual void SetHealth(float health)
+    {
+        m_currentHealth = Mathf.Min(health, GetMaxHealth());
+    }
+
+    public float GetMaxHealth() { return m_maxHealth; }
+
+    public void SetMaxHealth(float health)
+    {
+        m_maxHealth = health;
+    }
+
+    public float GetHealthPercentage()
+    {
+        return m_maxHealth > 0f ? m_currentHealth / m_maxHealth : 0f;
+    }
+
+    public void Heal(float hp, bool showText = true)
+    {
+        SetHealth(m_currentHealth + hp);
+    }
+
+    public virtual float GetMaxEitr() { return 0f; }
+    public virtual float GetStealthFactor() { return 1f; }
+    public float GetNoiseRange() { return 0f; }
+
+    public HitData.DamageModifier GetDamageModifier(HitData.DamageType type)
+    {
+        switch (type)
+        {
+            case HitData.DamageType.Blunt: return m_damageModifiers.m_blunt;
+            case HitData.DamageType.Slash: return m_damageModifiers.m_slash;
+            case HitData.DamageType.Pierce: return m_damageModifiers.m_pierce;
+            case HitData.DamageType.Chop: return m_damageModifiers.m_chop;
+            case HitData.DamageType.Pickaxe: return m_damageModifiers.m_pickaxe;
+            case HitData.DamageType.Fire: return m_damageModifiers.m_fire;
+            case HitData.DamageType.Frost: return m_damageModifiers.m_frost;
+            case HitData.DamageType.Lightning: return m_damageModifiers.m_lightning;
+            case HitData.DamageType.Poison: return m_damageModifiers.m_poison;
+            case HitData.DamageType.Spirit: return m_damageModifiers.m_spirit;
+            default: return HitData.DamageModifier.Normal;
+        }
+    }
+
+    public virtual void Damage(HitData hit)
+    {
+        RPC_Damage(ZDOMan.GetSessionID(), hit);
+    }
+
+    public void RPC_Damage(long sender, HitData hit)
+    {
+        if (IsDead()) return;
+        m_lastHit = hit;
+        ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+    }
+
+    public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod)
+    {
+        SetHealth(m_currentHealth - hit.GetTotalDamage());
+        OnDamaged(hit);
+        if (m_currentHealth <= 0f && !m_dead)
+        {
+            m_dead = true;
+            OnDeath();
+        }
+    }
+
+    public virtual void OnDamaged(HitData hit)
+    {
+        m_lastHit = hit;
+    }
+
+    // A creature drops its loot and is gone; a player stays to be spawned again.
+    public virtual void OnDeath()
+    {
+        m_dead = true;
+        m_deathEffects.Create(transform.position, transform.rotation);
+        CharacterDrop drop = GetComponent<CharacterDrop>();
+        if (drop != null) drop.OnDeath();
+        if (IsPlayer()) return;
+        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
+
+    public void Stagger(Vector3 forceDirection)
+    {
+        m_currentVel = forceDirection;
+    }
+
+    // Only the local player's messages reach the screen.
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool important = false)
+    {
+        if (this == Player.m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+
+    public virtual string GetHoverText() { return Localization.instance.Localize(m_name); }
+    public virtual string GetHoverName() { return Localization.instance.Localize(m_name); }
 }

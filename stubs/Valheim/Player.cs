@@ -1,4 +1,356 @@
-// Stand-in for the game's own assemblies: Player (skeleton).
+// Stand-in for the game's own assemblies: Player, the player character: stamina, eitr, foods, known things, placement and
+// the custom data saved with the character. The first player made on this machine is the local one.
+using System.Collections.Generic;
+using UnityEngine;
+
 public class Player : Humanoid
 {
+    public class Food
+    {
+        public string m_name = "";
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+        public float m_health;
+        public float m_stamina;
+        public float m_eitr;
+    }
+
+    public static Player m_localPlayer;
+
+    private static readonly List<Player> s_players = new List<Player>();
+
+    public float m_maxCarryWeight = 300f;
+    public float m_staminaRegen = 5f;
+    public float m_staminaRegenTimeMultiplier = 1f;
+    public float m_staminaRegenDelay = 1f;
+    public float m_runStaminaDrain = 10f;
+    public float m_dodgeStaminaUsage = 10f;
+    public float m_eiterRegen = 5f;
+    public float m_eitrRegen = 5f;
+    public float m_maxPlaceDistance = 5f;
+    public EffectList m_drownEffects = new EffectList();
+    public EffectList m_waterEffects = new EffectList();
+    public ParticleSystem m_breathParticles;
+    public GameObject m_placementGhost;
+    public GameObject m_visual;
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+    public long m_playerID;
+    public string m_playerName = "";
+    public float m_stamina = 50f;
+    public float m_maxStamina = 50f;
+    public float m_eitr;
+    public float m_maxEitr;
+    public float m_staminaRegenTimer;
+    public float m_foodRegen;
+    public bool m_debugFly;
+    public bool m_teleporting;
+    public float m_teleportTimer;
+    public bool m_placeMode;
+    public bool m_inDodge;
+    public bool m_crouchToggled;
+    public bool m_attached;
+    public bool m_intro;
+    public Vector3 m_lookDir = Vector3.forward;
+    public GameObject m_hovering;
+    public Character m_hoveringCreature;
+    public Ship m_standingOnShip;
+    public CraftingStation m_currentStation;
+    public readonly List<Food> m_foods = new List<Food>();
+    public readonly HashSet<string> m_trophies = new HashSet<string>();
+    public readonly List<string> m_knownRecipes = new List<string>();
+    public readonly List<string> m_knownMaterial = new List<string>();
+    public readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
+    public readonly List<Heightmap.Biome> m_knownBiome = new List<Heightmap.Biome>();
+    public readonly List<string> m_uniques = new List<string>();
+    public readonly HashSet<string> m_shownTutorials = new HashSet<string>();
+
+    public override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+        m_faction = Faction.Players;
+        if (GetComponent<Skills>() == null) gameObject.AddComponent<Skills>();
+        if (m_localPlayer == null)
+        {
+            m_localPlayer = this;
+            PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
+            if (profile != null)
+            {
+                m_playerID = profile.GetPlayerID();
+                m_playerName = profile.GetName();
+            }
+        }
+        m_inventory.m_onChanged = OnInventoryChanged;
+    }
+
+    public override void OnDestroy()
+    {
+        base.OnDestroy();
+        s_players.Remove(this);
+        if (m_localPlayer == this) m_localPlayer = null;
+    }
+
+    public override void Update()
+    {
+        base.Update();
+        if (this == m_localPlayer && TakeInput()) UpdatePlacement(false, Time.deltaTime);
+        UpdateStats(Time.deltaTime);
+    }
+
+    public override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        if (m_debugFly) UpdateDebugFly(Time.fixedDeltaTime);
+    }
+
+    public void LateUpdate()
+    {
+        if (m_eye != null) m_eye.rotation = Quaternion.LookRotation(m_lookDir);
+    }
+
+    public static List<Player> GetAllPlayers() { return s_players; }
+
+    public static Player GetClosestPlayer(Vector3 point, float maxRange)
+    {
+        Player closest = null;
+        float best = maxRange;
+        foreach (Player player in s_players)
+        {
+            float distance = Vector3.Distance(player.transform.position, point);
+            if (distance < best)
+            {
+                best = distance;
+                closest = player;
+            }
+        }
+        return closest;
+    }
+
+    public override bool IsPlayer() { return true; }
+    public long GetPlayerID() { return m_playerID; }
+    public string GetPlayerName() { return m_playerName; }
+    public Skills GetSkills() { return GetComponent<Skills>(); }
+    public float GetSkillFactor(Skills.SkillType skill) { return GetSkills() != null ? GetSkills().GetSkillFactor(skill) : 0f; }
+    public float GetSkillLevel(Skills.SkillType skill) { return GetSkills() != null ? GetSkills().GetSkillLevel(skill) : 0f; }
+
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+        if (GetSkills() != null) GetSkills().RaiseSkill(skill, value);
+    }
+
+    public List<Food> GetFoods() { return m_foods; }
+    public GameObject GetHoverObject() { return m_hovering; }
+    public Character GetHoverCreature() { return m_hoveringCreature; }
+    public Ship GetStandingOnShip() { return m_standingOnShip; }
+    public CraftingStation GetCurrentCraftingStation() { return m_currentStation; }
+    public bool InPlaceMode() { return m_placeMode; }
+    public bool IsTeleporting() { return m_teleporting; }
+    public bool InDodge() { return m_inDodge; }
+    public bool IsSneaking() { return m_crouchToggled; }
+    public bool IsAttached() { return m_attached; }
+    public bool InIntro() { return m_intro; }
+    public bool IsDebugFlying() { return m_debugFly; }
+    public bool InInterior() { return transform.position.y > 3000f; }
+    public bool HaveSeenTutorial(string name) { return m_shownTutorials.Contains(name); }
+    public List<string> GetTrophies() { return new List<string>(m_trophies); }
+
+    public float GetStamina() { return m_stamina; }
+    public float GetMaxStamina() { return m_maxStamina; }
+    public bool HaveStamina(float amount = 0f) { return m_stamina > amount; }
+
+    public void SetMaxStamina(float stamina, bool flashBar)
+    {
+        m_maxStamina = stamina;
+        m_stamina = Mathf.Min(m_stamina, m_maxStamina);
+    }
+
+    public void UseStamina(float v)
+    {
+        m_stamina = Mathf.Max(0f, m_stamina - v);
+        m_staminaRegenTimer = m_staminaRegenDelay;
+    }
+
+    public void AddStamina(float v)
+    {
+        m_stamina = Mathf.Min(m_maxStamina, m_stamina + v);
+    }
+
+    public float GetEitr() { return m_eitr; }
+    public override float GetMaxEitr() { return m_maxEitr; }
+
+    public void SetMaxEitr(float eitr, bool flashBar)
+    {
+        m_maxEitr = eitr;
+        m_eitr = Mathf.Min(m_eitr, m_maxEitr);
+    }
+
+    public void UseEitr(float v)
+    {
+        m_eitr = Mathf.Max(0f, m_eitr - v);
+    }
+
+    public void AddEitr(float v)
+    {
+        m_eitr = Mathf.Min(m_maxEitr, m_eitr + v);
+    }
+
+    // Stamina comes back after the regen delay, as fast as m_staminaRegen says.
+    public void UpdateStats(float dt)
+    {
+        m_staminaRegenTimer -= dt;
+        if (m_staminaRegenTimer <= 0f) AddStamina(m_staminaRegen * dt);
+    }
+
+    public float GetMaxCarryWeight() { return m_maxCarryWeight; }
+    public bool IsEncumbered() { return m_inventory.GetTotalWeight() > GetMaxCarryWeight(); }
+
+    public float GetBodyArmor()
+    {
+        float armor = 0f;
+        foreach (ItemDrop.ItemData item in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem })
+        {
+            if (item != null) armor += item.GetArmor();
+        }
+        return armor;
+    }
+
+    public override float GetStealthFactor() { return IsSneaking() ? 0.5f : 1f; }
+
+    public void OnInventoryChanged()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+        {
+            if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Trophy) m_trophies.Add(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
+            if (!m_knownMaterial.Contains(item.m_shared.m_name)) m_knownMaterial.Add(item.m_shared.m_name);
+        }
+    }
+
+    public bool TakeInput()
+    {
+        return !m_intro && !m_teleporting;
+    }
+
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
+    {
+        m_moveDir = movedir;
+        m_run = run;
+        m_blocking = blockHold;
+        if (crouch) m_crouchToggled = !m_crouchToggled;
+        if (attack) StartAttack(null, false);
+        if (secondaryAttack) StartAttack(null, true);
+        if (dodge) Dodge(movedir);
+    }
+
+    public void SetMouseLook(Vector2 mouseLook)
+    {
+        m_lookYaw *= Quaternion.Euler(0f, mouseLook.x, 0f);
+        m_lookPitch = Mathf.Clamp(m_lookPitch - mouseLook.y, -89f, 89f);
+        m_lookDir = m_lookYaw * Quaternion.Euler(m_lookPitch, 0f, 0f) * Vector3.forward;
+    }
+
+    public void Dodge(Vector3 dodgeDir)
+    {
+        if (!HaveStamina(m_dodgeStaminaUsage)) return;
+        UseStamina(m_dodgeStaminaUsage);
+        m_zanim.SetTrigger("dodge");
+    }
+
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (IsTeleporting()) return false;
+        transform.position = pos;
+        transform.rotation = rot;
+        return true;
+    }
+
+    public void UpdatePlacement(bool takeInput, float dt)
+    {
+        if (!m_placeMode && m_placementGhost != null) m_placementGhost.SetActive(false);
+    }
+
+    public bool PlacePiece(Piece piece)
+    {
+        if (piece == null) return false;
+        Vector3 position = transform.position + m_lookDir * m_maxPlaceDistance;
+        Instantiate(piece.gameObject, position, Quaternion.LookRotation(new Vector3(m_lookDir.x, 0f, m_lookDir.z)));
+        return true;
+    }
+
+    public bool HaveRequirements(Piece piece, Player.RequirementMode mode)
+    {
+        return piece != null;
+    }
+
+    public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel)
+    {
+        return piece != null;
+    }
+
+    public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false)
+    {
+        return item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable;
+    }
+
+    public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, out int amount, out int extraAmount)
+    {
+        amount = 0;
+        extraAmount = 0;
+        return null;
+    }
+
+    public override void OnDeath()
+    {
+        base.OnDeath();
+        CreateTombStone();
+    }
+
+    // The inventory stays with the body; no tombstone object is made.
+    public void CreateTombStone()
+    {
+        UnequipAllItems();
+    }
+
+    public void OnSpawned(bool spawnValkyrie)
+    {
+        m_dead = false;
+        SetHealth(GetMaxHealth());
+        m_stamina = m_maxStamina;
+    }
+
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(GetMaxHealth());
+        pkg.Write(GetHealth());
+        pkg.Write(m_maxStamina);
+        m_inventory.Save(pkg);
+        pkg.Write(m_customData.Count);
+        foreach (KeyValuePair<string, string> pair in m_customData)
+        {
+            pkg.Write(pair.Key);
+            pkg.Write(pair.Value);
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        SetMaxHealth(pkg.ReadSingle());
+        SetHealth(pkg.ReadSingle());
+        m_maxStamina = pkg.ReadSingle();
+        m_inventory.Load(pkg);
+        m_customData.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            string key = pkg.ReadString();
+            m_customData[key] = pkg.ReadString();
+        }
+    }
+
+    public enum RequirementMode
+    {
+        CanBuild,
+        IsKnown,
+        CanAlmostBuild
+    }
 }

@@ -1,4 +1,24 @@
-// Stand-in for the game's own assemblies: Trader (skeleton).
-public class Trader : UnityEngine.MonoBehaviour
+// Stand-in for the game's own assemblies: Trader, a trader and the items it sells.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Trader : MonoBehaviour
 {
+    public class TradeItem
+    {
+        public ItemDrop m_prefab;
+        public int m_stack = 1;
+        public int m_price = 100;
+        public string m_requiredGlobalKey = "";
+    }
+
+    public string m_name = "";
+
+    public List<TradeItem> m_items = new List<TradeItem>();
+
+    // Every item is offered: global keys are world state the stand-in does not check.
+    public List<TradeItem> GetAvailableItems()
+    {
+        return new List<TradeItem>(m_items);
+    }
 }

@@ -1,4 +1,93 @@
-// Stand-in for the game's own assemblies: ZNetScene (skeleton).
-public class ZNetScene : UnityEngine.MonoBehaviour
+// Stand-in for the game's own assemblies: ZNetScene, the prefabs the world can spawn (by name and by name hash) and the
+// networked objects alive in the scene.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZNetScene : MonoBehaviour
 {
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new List<GameObject>();
+
+    private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    public virtual void Awake()
+    {
+        instance = this;
+        foreach (GameObject prefab in m_prefabs) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public virtual void Update()
+    {
+        CreateObjects();
+        RemoveObjects();
+    }
+
+    // Objects come and go only as callers make and destroy them.
+    public void CreateObjects()
+    {
+    }
+
+    public void RemoveObjects()
+    {
+        foreach (ZDO zdo in new List<ZDO>(m_instances.Keys))
+        {
+            if (m_instances[zdo] == null) m_instances.Remove(zdo);
+        }
+    }
+
+    public GameObject GetPrefab(string name)
+    {
+        return GetPrefab(name.GetStableHashCode());
+    }
+
+    public GameObject GetPrefab(int hash)
+    {
+        GameObject prefab;
+        return m_namedPrefabs.TryGetValue(hash, out prefab) ? prefab : null;
+    }
+
+    public GameObject SpawnObject(Vector3 pos, Quaternion rot, GameObject prefab)
+    {
+        return Instantiate(prefab, pos, rot);
+    }
+
+    public ZNetView FindInstance(ZDO zdo)
+    {
+        ZNetView view;
+        return zdo != null && m_instances.TryGetValue(zdo, out view) ? view : null;
+    }
+
+    internal void AddInstance(ZDO zdo, ZNetView nview)
+    {
+        m_instances[zdo] = nview;
+    }
+
+    internal void RemoveInstance(ZDO zdo)
+    {
+        m_instances.Remove(zdo);
+    }
+
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        if (view != null && view.IsValid())
+        {
+            ZDO zdo = view.GetZDO();
+            m_instances.Remove(zdo);
+            if (ZDOMan.instance != null) ZDOMan.instance.DestroyZDO(zdo);
+        }
+        Object.Destroy(go);
+    }
+
+    public bool IsAreaReady(Vector3 point)
+    {
+        return true;
+    }
 }

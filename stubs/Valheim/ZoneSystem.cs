@@ -1,4 +1,128 @@
-// Stand-in for the game's own assemblies: ZoneSystem (skeleton).
-public class ZoneSystem : UnityEngine.MonoBehaviour
+// Stand-in for the game's own assemblies: ZoneSystem, the world's zones, the locations placed in them and the global keys.
+// Nothing is generated: it keeps the locations and keys it is given.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZoneSystem : MonoBehaviour
 {
+    public enum SpawnMode
+    {
+        Full,
+        Client,
+        Ghost
+    }
+
+    public class ZoneLocation
+    {
+        public string m_prefabName = "";
+        public GameObject m_prefab;
+    }
+
+    public struct LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed;
+    }
+
+    public static ZoneSystem instance;
+
+    public float m_zoneSize = 64f;
+    public float m_waterLevel = 30f;
+    public List<ZoneLocation> m_locations = new List<ZoneLocation>();
+
+    private HashSet<string> m_globalKeys = new HashSet<string>();
+    private Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
+    private readonly HashSet<Vector2i> m_loadedZones = new HashSet<Vector2i>();
+
+    public virtual void Awake()
+    {
+        instance = this;
+    }
+
+    public virtual void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public virtual void Update()
+    {
+        CreateLocalZones(ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero);
+    }
+
+    public bool CreateLocalZones(Vector3 refPoint)
+    {
+        Vector2i zone = GetZone(refPoint);
+        if (IsZoneLoaded(zone)) return false;
+        return SpawnZone(zone, SpawnMode.Full, out GameObject root);
+    }
+
+    // A zone counts as there once asked for; no terrain or vegetation is made.
+    public bool SpawnZone(Vector2i zoneID, SpawnMode mode, out GameObject root)
+    {
+        root = null;
+        return m_loadedZones.Add(zoneID);
+    }
+
+    public bool IsZoneLoaded(Vector2i zoneID)
+    {
+        return m_loadedZones.Contains(zoneID);
+    }
+
+    public static Vector2i GetZone(Vector3 point)
+    {
+        float size = instance != null ? instance.m_zoneSize : 64f;
+        return new Vector2i(Mathf.FloorToInt((point.x + size / 2f) / size), Mathf.FloorToInt((point.z + size / 2f) / size));
+    }
+
+    public float GetGroundHeight(Vector3 p)
+    {
+        float height;
+        if (Heightmap.GetHeight(p, out height)) return height;
+        return WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+    }
+
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
+    {
+        height = GetGroundHeight(p);
+        return true;
+    }
+
+    public ZoneLocation GetLocation(string name)
+    {
+        return m_locations.Find(location => location.m_prefabName == name);
+    }
+
+    public void SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedGhostObjects)
+    {
+        if (location.m_prefab != null) Instantiate(location.m_prefab, pos, rot);
+        m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = true };
+    }
+
+    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
+    {
+        closest = default(LocationInstance);
+        float best = float.MaxValue;
+        foreach (LocationInstance location in m_locationInstances.Values)
+        {
+            float distance = Vector3.Distance(location.m_position, point);
+            if (location.m_location.m_prefabName != name || distance >= best) continue;
+            best = distance;
+            closest = location;
+        }
+        return best < float.MaxValue;
+    }
+
+    public void GetLocationIcons(Dictionary<Vector3, string> icons)
+    {
+        foreach (LocationInstance location in m_locationInstances.Values)
+        {
+            if (location.m_placed) icons[location.m_position] = location.m_location.m_prefabName;
+        }
+    }
+
+    public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name); }
+    public List<string> GetGlobalKeys() { return new List<string>(m_globalKeys); }
+    public void SetGlobalKey(string name) { m_globalKeys.Add(name); }
+    public void RemoveGlobalKey(string name) { m_globalKeys.Remove(name); }
 }

@@ -67,4 +67,52 @@ namespace Eternal.Patches
             EternalHelmet.SyncInventory(__instance);
         }
     }
+
+    /// <summary>
+    /// Drives the breath system from the local player's stat update.
+    /// </summary>
+    [HarmonyPatch(typeof(Player), nameof(Player.UpdateStats))]
+    internal static class PlayerUpdateStatsPatch
+    {
+        private static void Prefix(Player __instance)
+        {
+            if (__instance == Player.m_localPlayer) BreathSystem.BeforeStats(__instance);
+        }
+
+        private static void Postfix(Player __instance, float dt)
+        {
+            if (__instance == Player.m_localPlayer) BreathSystem.AfterStats(__instance, dt);
+        }
+    }
+
+    /// <summary>
+    /// Fast swimming and the dive steering around the local player's swim update.
+    /// </summary>
+    [HarmonyPatch(typeof(Character), nameof(Character.UpdateSwimming))]
+    internal static class CharacterUpdateSwimmingPatch
+    {
+        private static void Prefix(Character __instance)
+        {
+            if (__instance == Player.m_localPlayer) DiveController.BeforeSwimming(Player.m_localPlayer);
+        }
+
+        private static void Postfix(Character __instance)
+        {
+            if (__instance != Player.m_localPlayer) return;
+            DiveController.RestoreSwimSpeed(Player.m_localPlayer);
+            DiveController.AfterSwimming(Player.m_localPlayer);
+        }
+    }
+
+    /// <summary>
+    /// Thickens the fog once the game has set it for the frame, while the camera is underwater.
+    /// </summary>
+    [HarmonyPatch(typeof(EnvMan), "Update")]
+    internal static class EnvManUpdatePatch
+    {
+        private static void Postfix()
+        {
+            EffectsManager.ApplyUnderwaterFog();
+        }
+    }
 }

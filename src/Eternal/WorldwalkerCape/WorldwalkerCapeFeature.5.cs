@@ -37,8 +37,8 @@ namespace Eternal.WorldwalkerCape
 
     var capeMesh  = LoadOrBuildMesh("worldwalker_cape.obj", "Eternal_WorldwalkerCape_Mesh", ref _cachedCapeMesh);
     var capeMat   = GetOrCreateCapeMaterial(baseCape);
-    var bodyMesh  = LoadOrBuildMesh("worldwalker_cape.obj", "Eternal_WorldwalkerCape_Body", ref _cachedBodyMesh, drop: "Hood");
-    var hoodMesh  = LoadOrBuildMesh("worldwalker_cape.obj", "Eternal_WorldwalkerCape_Hood", ref _cachedHoodMesh, keep: "Hood");
+    var bodyMesh  = LoadOrBuildMesh("worldwalker_cape.obj", "Eternal_WorldwalkerCape_Body", ref _cachedBodyMesh, excludeGroup: "Hood");
+    var hoodMesh  = LoadOrBuildMesh("worldwalker_cape.obj", "Eternal_WorldwalkerCape_Hood", ref _cachedHoodMesh, onlyGroup: "Hood");
     var furMesh   = LoadOrBuildMesh("worldwalker_wolf_fur_mantle.obj", "Eternal_WorldwalkerWolfFur_Mesh", ref _cachedFurMesh);
     var furMat    = GetOrCreateWolfFurMaterial(baseCape);
     var icon      = GetOrCreateIcon();

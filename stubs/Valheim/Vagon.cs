@@ -1,0 +1,6 @@
+// Stand-in for the game's own assemblies: Vagon, a cart that can be pulled.
+using UnityEngine;
+
+public class Vagon : MonoBehaviour
+{
+}
