@@ -18,7 +18,7 @@ namespace BrareVia
     public class BrareViaPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Also used as the Harmony id, so UnpatchSelf in OnDestroy removes exactly the patches
+        /// Also used as the Harmony id, so UnpatchAll(Id) in OnDestroy removes exactly the patches
         /// registered in Awake.
         /// </summary>
         public const string Guid = "Eternal";
@@ -1061,7 +1061,7 @@ namespace BrareVia
             }
 
             // One Harmony instance, whose id is the plugin GUID, holds every patch below, so
-            // UnpatchSelf removes them together.
+            // UnpatchAll(Id) removes them together.
             _harmony = new Harmony(Guid);
             VaultCraft.Apply(_harmony);
             VaultUI.ApplyPatches(_harmony);
@@ -1515,7 +1515,7 @@ namespace BrareVia
         }
 
         /// <summary>
-        /// UnpatchSelf removes only patches made under this plugin's Harmony id. The ?. covers an
+        /// UnpatchAll(Id) removes only patches made under this plugin's Harmony id. The ?. covers an
         /// Awake that stopped before the Harmony instance was created.
         /// </summary>
         private void OnDestroy()
@@ -1524,7 +1524,7 @@ namespace BrareVia
             try { EternalNemesisSystem.NemesisFeature.Shutdown(); } catch { }
             ServerPurse.Flush();
             GlobalChat.Shutdown();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

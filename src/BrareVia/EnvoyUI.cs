@@ -84,7 +84,7 @@ namespace BrareVia
 
                 _head = FactionUI.T(pr, "", 22, TextAnchor.UpperLeft, new Color(0.88f, 0.94f, 1f), new Vector2(18f, -12f), new Vector2(560f, 60f));
 
-                Button close;
+                Text close;
                 FactionUI.B(pr, "Close", new Vector2(680f, -14f), new Vector2(84f, 30f), delegate { Close(); }, out close);
 
                 for (int i = 0; i < 3; i++)
@@ -112,13 +112,13 @@ namespace BrareVia
                     _rows.Add(r);
                 }
 
-                Button gu;
+                Text gu;
                 FactionUI.B(pr, "Give up quest", new Vector2(18f, -386f), new Vector2(140f, 28f), delegate
                 {
                     Player p = Player.m_localPlayer;
                     if (p != null && _side != null) Say(FactionQuests.Abandon(p, _side));
                 }, out gu);
-                Button ench;
+                Text ench;
                 FactionUI.B(pr, "Enchant Angelic", new Vector2(170f, -386f), new Vector2(160f, 28f), delegate { EnchantPage(); }, out ench);
                 _status = FactionUI.T(pr, "", 15, TextAnchor.MiddleLeft, new Color(0.78f, 0.9f, 1f), new Vector2(18f, -420f), new Vector2(740f, 40f));
             }

@@ -36,23 +36,23 @@ namespace BrareVia
         public static void Init(ConfigFile cfg)
         {
             Cost = new FixedText("Coins:3000,Thunderstone:30");
-            Gate = cfg.Bind("Thor", "NornStoneGate", "defeated_fader", global::EternalLocalization.ConfigText(
+            Gate = cfg.Bind("Thor", "NornStoneGate", "defeated_fader", EternalLocalization.ConfigText(
                 "Angelic gear drops with the Norn Stone (a death turned back) only once these world keys are set. World key(s) of the boss(es) that must be beaten first (comma = all of them): defeated_eikthyr, defeated_gdking (the Elder), defeated_bonemass, defeated_dragon (Moder), defeated_goblinking (Yagluth), defeated_queen, defeated_fader. Empty = from the start."));
-            Back = cfg.Bind("Thor", "TimeLoopBack", 10f, new ConfigDescription(global::EternalLocalization.ConfigText(
+            Back = cfg.Bind("Thor", "TimeLoopBack", 10f, new ConfigDescription(EternalLocalization.ConfigText(
                 "How many seconds back time loops (where you stand, your health and stamina)."), new AcceptableValueRange<float>(3f, 30f)));
-            Cooldown = cfg.Bind("Thor", "TimeLoopCooldown", 600f, new ConfigDescription(global::EternalLocalization.ConfigText(
+            Cooldown = cfg.Bind("Thor", "TimeLoopCooldown", 600f, new ConfigDescription(EternalLocalization.ConfigText(
                 "Seconds the Norn Stone rests after it has saved you."), new AcceptableValueRange<float>(0f, 7200f)));
-            MinHealth = cfg.Bind("Thor", "TimeLoopMinHealth", 50f, new ConfigDescription(global::EternalLocalization.ConfigText(
+            MinHealth = cfg.Bind("Thor", "TimeLoopMinHealth", 50f, new ConfigDescription(EternalLocalization.ConfigText(
                 "You come back with at least this percent of your health, even if you had less then."), new AcceptableValueRange<float>(1f, 100f)));
-            Guard = cfg.Bind("Thor", "TimeLoopGuard", 4f, new ConfigDescription(global::EternalLocalization.ConfigText(
+            Guard = cfg.Bind("Thor", "TimeLoopGuard", 4f, new ConfigDescription(EternalLocalization.ConfigText(
                 "Seconds you cannot be hurt after time loops."), new AcceptableValueRange<float>(0f, 15f)));
-            Push = cfg.Bind("Thor", "TimeLoopPush", 300f, new ConfigDescription(global::EternalLocalization.ConfigText(
+            Push = cfg.Bind("Thor", "TimeLoopPush", 300f, new ConfigDescription(EternalLocalization.ConfigText(
                 "How hard the creatures round you are thrown back when time loops. 0 = not at all."), new AcceptableValueRange<float>(0f, 2000f)));
-            OncePerDungeon = cfg.Bind("Thor", "TimeLoopOncePerDungeon", true, global::EternalLocalization.ConfigText(
+            OncePerDungeon = cfg.Bind("Thor", "TimeLoopOncePerDungeon", true, EternalLocalization.ConfigText(
                 "In an Endless Dungeon the Norn Stone saves you once per run (it is ready again after you have left the dungeon and its cooldown is over)."));
-            InDungeons = cfg.Bind("Thor", "TimeLoopInDungeons", true, global::EternalLocalization.ConfigText(
+            InDungeons = cfg.Bind("Thor", "TimeLoopInDungeons", true, EternalLocalization.ConfigText(
                 "The Norn Stone works in the BrareVia."));
-            AtStones = cfg.Bind("Thor", "TimeLoopAtStones", true, global::EternalLocalization.ConfigText(
+            AtStones = cfg.Bind("Thor", "TimeLoopAtStones", true, EternalLocalization.ConfigText(
                 "The Norn Stone works near awakened Corrupted Stones of Sveigðir."));
         }
 
@@ -109,7 +109,7 @@ namespace BrareVia
 
         internal static string PriceText() => StoneSense.PriceTextOf(Cost.Value);
 
-        private static ItemDrop.ItemData Slot(Player p) => p.Field<ItemDrop.ItemData>("m_utilityItem");
+        private static ItemDrop.ItemData Slot(Player p) => Fast.Field<ItemDrop.ItemData>(p, "m_utilityItem");
 
         /// <summary>Enchant the gear in the belt / utility slot (called by the gateway's action).</summary>
         internal static void Enchant()

@@ -46,10 +46,11 @@ namespace BrareVia
             return AccessTools.TypeByName(fullName);
         }
 
-        internal static MethodInfo Method(Type type, string name, Type[] args = null)
+        internal static MethodInfo Method(Type type, string name, params Type[] args)
         {
             if (!Supported || type == null) return null;
-            return AccessTools.Method(type, name, args);
+            // No types given looks the method up by name alone.
+            return AccessTools.Method(type, name, args != null && args.Length == 0 ? null : args);
         }
 
         internal static MethodInfo Method(string typeAndMethod)

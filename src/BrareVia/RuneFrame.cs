@@ -64,8 +64,8 @@ namespace BrareVia
             float band = _band;
             float inset = _inset;
             // Lines first, beneath the runes that cross them.
-            VikingStyle.Lines(_root, inset, C(new Color(0.35f, 0.62f, 1f, 0.55f), 0.75f));
-            VikingStyle.Lines(_root, inset + band + 8f, C(new Color(0.35f, 0.62f, 1f, 0.35f), 0.5f));
+            VikingStyle.Lines(_root, inset, C(new Color(0.35f, 0.62f, 1f, 0.55f), 0.75f), 1f, null);
+            VikingStyle.Lines(_root, inset + band + 8f, C(new Color(0.35f, 0.62f, 1f, 0.35f), 0.5f), 1f, null);
 
             // Distance from the edge to the rune band's centre: defaults give 8 + 4 + 10 = 22 px.
             float mid = inset + 4f + band * 0.5f;

@@ -432,7 +432,7 @@ namespace BrareVia
         internal static void Apply(Harmony h)
         {
             var m = AccessTools.Method(typeof(Player), "Update");
-            if (m != null) h.Patch(m, null, new HarmonyMethod(typeof(SpawnWatch), nameof(Postfix)), null, null, null);
+            if (m != null) h.Patch(m, null, new HarmonyMethod(typeof(SpawnWatch), nameof(Postfix)), null, null);
         }
 
         private static void Postfix(Player __instance)

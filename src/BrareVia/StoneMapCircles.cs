@@ -117,8 +117,8 @@ namespace BrareVia
                 HashSet<string> seen = new HashSet<string>();
                 foreach (var spot in CorruptedStones.Spots())
                 {
-                    string key = spot.Key;
-                    Vector3 pos = spot.Pos;
+                    string key = spot.key;
+                    Vector3 pos = spot.pos;
                     float dist = new Vector2(pos.x - playerPos.x, pos.z - playerPos.z).magnitude;
                     // A limit of zero or less keeps every spot. The distance is measured on the
                     // ground plane, with height ignored.
@@ -201,7 +201,7 @@ namespace BrareVia
                 foreach (string key in _biomes.Keys.Where(k => !seen.Contains(k)).ToList()) _biomes.Remove(key);
                 foreach (string key in _state.Keys.Where(k => !seen.Contains(k)).ToList()) _state.Remove(key);
                 // and stone marks of spots no longer loaded
-                HashSet<string> now = new HashSet<string>(CorruptedStones.Spots().Select(x => x.Key));
+                HashSet<string> now = new HashSet<string>(CorruptedStones.Spots().Select(x => x.key));
                 foreach (string key in _icons.Keys.Where(k => !seen.Contains(k)).ToList())
                 {
                     if (_icons[key] != null) mm.RemovePin(_icons[key]);

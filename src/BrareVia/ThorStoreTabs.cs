@@ -1125,7 +1125,7 @@ namespace BrareVia
             return null;
         }
 
-        internal static void SetText(Transform t, string text, Color? color)
+        internal static void SetText(Transform t, string text, Color? color = null)
         {
             if (t == null) return;
             foreach (Component c in t.GetComponents<Component>())

@@ -35,6 +35,7 @@ namespace UnityEngine
         public Component[] GetComponentsInChildren(Type type, bool includeInactive) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
+        public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
 
 
         internal void DestroyComponent()
@@ -123,14 +124,6 @@ namespace UnityEngine
                 return null;
             }
             return EngineLoop.StartCoroutine(this, routine);
-        }
-
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            object result = EngineLoop.SendMessage(this, methodName, value == null ? null : new[] { value });
-            return result is IEnumerator e ? StartCoroutine(e) : null;
         }
 
         // ---- Invoke ----

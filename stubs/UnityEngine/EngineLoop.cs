@@ -115,12 +115,12 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Calls the named message on target if it has one; returns its result. Exceptions are logged.</summary>
-        internal static object SendMessage(MonoBehaviour target, string name, object[] args = null)
+        /// <summary>Calls the named parameterless message on target if it has one; returns its result. Exceptions are logged.</summary>
+        internal static object SendMessage(MonoBehaviour target, string name)
         {
             MethodInfo m = FindMethod(target.GetType(), name);
-            if (m == null || (args == null && m.GetParameters().Length > 0)) return null;
-            return Call(target, m, args);
+            if (m == null || m.GetParameters().Length > 0) return null;
+            return Call(target, m);
         }
 
         internal static bool TrySendMessage(MonoBehaviour target, string name, object value)

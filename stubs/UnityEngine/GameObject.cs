@@ -218,6 +218,17 @@ namespace UnityEngine
             return default;
         }
 
+        public Component GetComponentInParent(Type type)
+        {
+            for (Transform t = m_transform; t != null; t = t.parent)
+            {
+                if (!t.gameObject.activeInHierarchy) continue;
+                Component found = t.gameObject.GetComponent(type);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
         // ---- messages ----
 
         public void SendMessage(string methodName, object value, SendMessageOptions options)

@@ -30,9 +30,12 @@ namespace UnityEngine
 
         private void Register()
         {
-            m_instanceId = ++s_nextId;
-            m_destroyed = false;
-            s_live.Add(this);
+            lock (s_live)
+            {
+                m_instanceId = ++s_nextId;
+                m_destroyed = false;
+                s_live.Add(this);
+            }
         }
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
@@ -83,11 +86,14 @@ namespace UnityEngine
         {
             if (m_destroyed) return;
             m_destroyed = true;
-            s_deadInList++;
-            if (s_deadInList > 256 && s_deadInList > s_live.Count / 2)
+            lock (s_live)
             {
-                s_live.RemoveAll(o => o.m_destroyed);
-                s_deadInList = 0;
+                s_deadInList++;
+                if (s_deadInList > 256 && s_deadInList > s_live.Count / 2)
+                {
+                    s_live.RemoveAll(o => o.m_destroyed);
+                    s_deadInList = 0;
+                }
             }
         }
 
@@ -102,7 +108,9 @@ namespace UnityEngine
         internal static List<T> LiveOf<T>(Type type, bool includeInactive) where T : class
         {
             var result = new List<T>();
-            foreach (Object o in s_live.ToArray())
+            Object[] all;
+            lock (s_live) all = s_live.ToArray();
+            foreach (Object o in all)
             {
                 if (o.m_destroyed || !type.IsInstanceOfType(o)) continue;
                 if (!includeInactive)

@@ -282,6 +282,16 @@ public class Player : Humanoid
         return piece != null;
     }
 
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    {
+        foreach (Piece.Requirement requirement in requirements)
+        {
+            if (requirement.m_resItem == null) continue;
+            int amount = requirement.GetAmount(qualityLevel) * multiplier;
+            if (amount > 0) m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, amount, itemQuality);
+        }
+    }
+
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel)
     {
         return piece != null;

@@ -18,6 +18,11 @@ public class WorldGenerator
 
     public Heightmap.Biome GetBiome(Vector3 point)
     {
+        return GetBiome(point.x, point.z);
+    }
+
+    public Heightmap.Biome GetBiome(float wx, float wy)
+    {
         return m_biome;
     }
 

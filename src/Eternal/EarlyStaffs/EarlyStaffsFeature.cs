@@ -103,19 +103,19 @@ namespace Eternal.EarlyStaffs
                 MethodInfo m = AccessTools.Method(typeof(ZNetScene), "Awake");
                 if (m != null)
                 {
-                    harmony.Patch(m, null, new HarmonyMethod(typeof(EarlyStaffsFeature), nameof(OnZNetSceneAwake)), null, null, null);
+                    harmony.Patch(m, null, new HarmonyMethod(typeof(EarlyStaffsFeature), nameof(OnZNetSceneAwake)), null, null);
                 }
                 MethodInfo m2 = AccessTools.Method(typeof(ObjectDB), "Awake");
                 if (m2 != null)
                 {
-                    harmony.Patch(m2, null, new HarmonyMethod(typeof(EarlyStaffsFeature), nameof(OnObjectDBAwake)), null, null, null);
+                    harmony.Patch(m2, null, new HarmonyMethod(typeof(EarlyStaffsFeature), nameof(OnObjectDBAwake)), null, null);
                 }
                 MethodInfo m3 = AccessTools.Method(typeof(ObjectDB), "CopyOtherDB");
                 if (m3 != null)
                 {
                     // The same postfix runs after CopyOtherDB, so the copied database also gets
                     // the staves and recipes.
-                    harmony.Patch(m3, null, new HarmonyMethod(typeof(EarlyStaffsFeature), nameof(OnObjectDBAwake)), null, null, null);
+                    harmony.Patch(m3, null, new HarmonyMethod(typeof(EarlyStaffsFeature), nameof(OnObjectDBAwake)), null, null);
                 }
             }
             catch (Exception e)

@@ -472,7 +472,7 @@ namespace Eternal.WorldwalkerCape
                 // ground hood. The hood is measured in its own space, so its scale does not affect
                 // its size.
                 bool capeOk = TryGetMeshBounds(clone.transform, clone.transform, r => !UnderAttachOrDropHood(r.transform, clone.transform), out cape);
-                Bounds tiny;
+                Bounds tiny = default(Bounds);
                 bool capeHoodOk = capeOk && TryGetMeshBounds(dropHood.transform, dropHood.transform, r => true, out tiny);
                 // On failure the hood stays at the clone's origin with scale 1.
                 if (!capeOk || !capeHoodOk)

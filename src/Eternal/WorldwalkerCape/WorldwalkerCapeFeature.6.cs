@@ -27,7 +27,7 @@ namespace Eternal.WorldwalkerCape
             foreach (GameObject g in instances)
             {
                 if (g == null) continue;
-                WidenSkinned(g, relative, keepBase: true);
+                WidenSkinned(g, relative, onlyMarked: true);
                 // An unbound setting counts as on.
                 if (_faceOpening == null || _faceOpening.Value) CutFaceOpening(g);
                 BuildOpenHood(g);
@@ -397,7 +397,7 @@ namespace Eternal.WorldwalkerCape
                 if (WearsOurCape(__instance))
                 {
                     _nextPackScan.Remove(__instance.GetInstanceID());
-                    NudgeBackItems(__instance, shown: true);
+                    NudgeBackItems(__instance, apply: true);
                 }
             }
             catch (Exception e)
@@ -444,7 +444,7 @@ namespace Eternal.WorldwalkerCape
                 int key = __instance.GetInstanceID();
                 // The Count checks skip the restore calls when nothing is tracked for any player.
                 if (!ourCape) { _shoulderSeen.Remove(key); if (_clipped.Count > 0) RestoreHelmetClip(key); if (_hiddenHelmet.Count > 0) RestoreHelmet(key); if (_nudgedBack.Count > 0) NudgeBackItems(__instance, false); return; }
-                NudgeBackItems(__instance, shown: true);
+                NudgeBackItems(__instance, apply: true);
                 // Face style needs variant 2 or above.
                 bool faceStyle = HelmetFaceStyle && variant >= 2;
                 // Hide only the helmet's visual while the cape is worn; with the face style the

@@ -51,46 +51,25 @@ namespace UnityEngine.UI
         [SerializeField] private Color m_Color = new Color(1f, 1f, 1f, 1f);
         [SerializeField] private bool m_RaycastTarget = true;
 
-        public static Material defaultGraphicMaterial => s_DefaultUI ?? (s_DefaultUI = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" });
 
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
+        public virtual Material defaultMaterial => s_DefaultUI ?? (s_DefaultUI = new Material(Shader.Find("UI/Default")) { name = "Default UI Material" });
         public virtual Material material { get => m_Material != null ? m_Material : defaultMaterial; set => m_Material = value; }
         public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
-        public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
 
-        // The nearest canvas at or above this graphic.
-        public Canvas canvas
-        {
-            get
-            {
-                for (Transform t = transform; t != null; t = t.parent)
-                {
-                    Canvas c = t.GetComponent<Canvas>();
-                    if (c != null) return c;
-                }
-                return null;
-            }
-        }
-
-        // No fading happens: the tint is applied at once.
+        // No fading happens: the tint is applied at once to the canvas renderer.
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
         {
-            CanvasRenderer cr = canvasRenderer;
+            CanvasRenderer cr = GetComponent<CanvasRenderer>();
             if (cr == null) return;
             Color c = cr.GetColor();
             cr.SetColor(useAlpha ? targetColor : new Color(targetColor.r, targetColor.g, targetColor.b, c.a));
         }
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        [SerializeField] private bool m_Maskable = true;
-
-        public bool maskable { get => m_Maskable; set => m_Maskable = value; }
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
@@ -100,16 +79,13 @@ namespace UnityEngine.UI
         [SerializeField] private Type m_Type;
         [SerializeField] private bool m_PreserveAspect;
         [SerializeField] private bool m_FillCenter = true;
-        [SerializeField] private float m_FillAmount = 1f;
         [SerializeField] private float m_PixelsPerUnitMultiplier = 1f;
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
         public Type type { get => m_Type; set => m_Type = value; }
         public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
         public bool fillCenter { get => m_FillCenter; set => m_FillCenter = value; }
-        public float fillAmount { get => m_FillAmount; set => m_FillAmount = Math.Clamp(value, 0f, 1f); }
         public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Math.Max(0.01f, value); }
-        public float pixelsPerUnit => (m_Sprite != null ? m_Sprite.pixelsPerUnit : 100f) / 100f * m_PixelsPerUnitMultiplier;
 
         public override Texture mainTexture => m_Sprite != null ? m_Sprite.texture : null;
     }
