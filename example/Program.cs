@@ -3,10 +3,13 @@
 // game does once a world loads, makes the game's singletons and a local player, and runs frames. Each line read from
 // standard input is typed into the game: a line starting with '/' into the chat, any other into
 // the console. It ends at end of input, destroying the plug-in so its OnDestroy runs.
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BrareVia;
 using UnityEngine;
+using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace Example
 {
@@ -57,20 +60,28 @@ namespace Example
         /// <summary>The game's part: a single-player server world with its singletons and a local player.</summary>
         static void MakeGame()
         {
+            // The game's prefabs are templates: they sit under an inactive object, so none of them wakes up.
+            var templates = new GameObject("_Prefabs");
+            templates.SetActive(false);
+            Object.DontDestroyOnLoad(templates);
+            var prefabs = new Dictionary<string, GameObject>();
+            foreach (var (name, type, stack) in Items) prefabs[name] = Item(templates, name, type, stack);
+            foreach (var (name, kinds) in WorldObjects) prefabs[name] = WorldObject(templates, name, kinds);
+            foreach (string name in Creatures) prefabs[name] = Creature(templates, name);
+            prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
+            prefabs["RaspberryBush"].GetComponent<Pickable>().m_itemPrefab = prefabs["Raspberries"];
+
+            // As in a loaded scene, the lists are filled before the singletons wake up.
             var game = new GameObject("_GameMain");
+            game.SetActive(false);
             game.AddComponent<ZNet>();
             var db = game.AddComponent<ObjectDB>();
-            foreach (string name in new[] { "Coins", "Wood", "Stone", "Resin", "Flint", "TrophyDeer", "SwordBronze", "HelmetBronze", "Amber", "Ruby" })
-                db.m_items.Add(Item(name));
-            db.UpdateRegisters();
-            var scene = game.AddComponent<ZNetScene>();
-            scene.m_prefabs.AddRange(db.m_items);
-            foreach (string name in new[] { "Greyling", "Skeleton", "Troll", "Draugr" })
-                scene.m_prefabs.Add(Creature(name));
-            scene.Awake();
+            db.m_items.AddRange(prefabs.Values.Where(p => p.GetComponent<ItemDrop>() != null));
+            game.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs.Values);
             game.AddComponent<Game>();
             game.AddComponent<ZoneSystem>();
             game.AddComponent<EnvMan>();
+            game.SetActive(true);
             new GameObject("Minimap").AddComponent<Minimap>();
             new GameObject("Hud").AddComponent<Hud>();
             new GameObject("InventoryGui").AddComponent<InventoryGui>();
@@ -83,20 +94,61 @@ namespace Example
             player.GetComponent<Player>().GetInventory().AddItem(db.GetItemPrefab("Coins"), 50);
         }
 
-        static GameObject Item(string name)
+        // The game's items the mod's jobs look up or copy: name, kind, stack size.
+        static readonly (string, ItemType, int)[] Items =
+        {
+            ("Coins", ItemType.Material, 999), ("Wood", ItemType.Material, 50), ("Stone", ItemType.Material, 50),
+            ("Resin", ItemType.Material, 50), ("Flint", ItemType.Material, 50), ("Amber", ItemType.Material, 20),
+            ("Ruby", ItemType.Material, 20), ("Raspberries", ItemType.Consumable, 50), ("TrophyDeer", ItemType.Trophy, 20),
+            ("SwordBronze", ItemType.OneHandedWeapon, 1), ("HelmetBronze", ItemType.Helmet, 1), ("CapeLinen", ItemType.Shoulder, 1),
+            ("StaffSkeleton", ItemType.TwoHandedWeapon, 1), ("StaffFireball", ItemType.TwoHandedWeapon, 1),
+            ("Hammer", ItemType.Tool, 1), ("Cultivator", ItemType.Tool, 1),
+        };
+
+        // The game's pieces and wild things the mod's jobs copy, with the components that make each what it is.
+        static readonly (string, System.Type[])[] WorldObjects =
+        {
+            ("portal_wood", new[] { typeof(Piece), typeof(WearNTear), typeof(TeleportWorld) }),
+            ("guard_stone", new[] { typeof(Piece), typeof(WearNTear), typeof(PrivateArea) }),
+            ("Beech_Sapling", new[] { typeof(Piece), typeof(Plant) }),
+            ("Beech1", new[] { typeof(TreeBase) }),
+            ("Birch1_aut", new[] { typeof(TreeBase) }),
+            ("RaspberryBush", new[] { typeof(Pickable) }),
+        };
+
+        static readonly string[] Creatures = { "Greyling", "Skeleton", "Troll", "Draugr" };
+
+        static GameObject Template(GameObject templates, string name)
         {
             var go = new GameObject(name);
-            var drop = go.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-            drop.m_itemData.m_shared.m_maxStackSize = name == "Coins" ? 999 : 50;
-            drop.m_itemData.m_dropPrefab = go;
+            go.transform.SetParent(templates.transform, false);
+            go.AddComponent<ZNetView>();
             return go;
         }
 
-        static GameObject Creature(string name)
+        static GameObject Item(GameObject templates, string name, ItemType type, int stack)
         {
-            var go = new GameObject(name);
-            go.AddComponent<ZNetView>();
+            GameObject go = Template(templates, name);
+            var drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = type;
+            drop.m_itemData.m_shared.m_maxStackSize = stack;
+            drop.m_itemData.m_dropPrefab = go;
+            // a tool carries the table of what it builds
+            if (type == ItemType.Tool) drop.m_itemData.m_shared.m_buildPieces = go.AddComponent<PieceTable>();
+            return go;
+        }
+
+        static GameObject WorldObject(GameObject templates, string name, System.Type[] kinds)
+        {
+            GameObject go = Template(templates, name);
+            foreach (System.Type kind in kinds) go.AddComponent(kind);
+            return go;
+        }
+
+        static GameObject Creature(GameObject templates, string name)
+        {
+            GameObject go = Template(templates, name);
             go.AddComponent<Humanoid>().m_name = "$enemy_" + name.ToLowerInvariant();
             return go;
         }

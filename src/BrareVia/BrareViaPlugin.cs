@@ -1146,6 +1146,7 @@ namespace BrareVia
                 Jotunn.Managers.CommandManager.Instance.AddConsoleCommand(new Eternal.Commands.GiveHelmetCommand());
                 gameObject.AddComponent<Eternal.EffectsManager>();
                 _harmony.PatchAll(typeof(BrareViaPlugin).Assembly);
+                Eternal.Log.Info("Breath", "breathing and diving started: settings bound, patches applied, eternal_give registered.");
             }
             catch (Exception e) { Log.LogError("Breathing and diving startup was isolated; the rest of Eternal will continue: " + e); }
 

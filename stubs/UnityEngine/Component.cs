@@ -19,8 +19,6 @@ namespace UnityEngine
             set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; }
         }
 
-
-
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public Component GetComponent(string type) => gameObject.GetComponent(type);
@@ -36,7 +34,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
-
 
         internal void DestroyComponent()
         {
@@ -77,8 +74,6 @@ namespace UnityEngine
         internal bool m_live;       // OnEnable has run and OnDisable has not since
         internal bool m_started;
         internal bool m_destroyMessagesRun;
-
-
 
         // Awake once the object is active, then OnEnable/OnDisable as the enabled-and-active state changes.
         internal void RefreshLive()

@@ -46,6 +46,7 @@ namespace UnityEngine
             RunCoroutines();
             RunMessage(list, "LateUpdate");
             LowLevel.PlayerLoop.RunPhase(typeof(PlayerLoop.PreLateUpdate));
+            Canvas.SendWillRenderCanvases();
             // OnGUI runs for the layout pass, then for the repaint pass; GUI coordinates have y downward
             var guiMouse = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
             Event.current = new Event { type = EventType.Layout, mousePosition = guiMouse };

@@ -167,7 +167,7 @@ namespace UnityEngine
             GameObject clone = GameObject.CloneHierarchy(sourceGo, map);
             clone.name = sourceGo.name + "(Clone)";
             foreach (KeyValuePair<Object, Object> pair in map)
-                if (pair.Value is Component target && !(target is Transform)) CopyFields((Component)pair.Key, target, map);
+                if (pair.Value is Component target && !(target is Transform)) CopyFields(pair.Key, target, map);
 
             Transform t = clone.transform;
             if (parent != null) t.SetParent(parent, worldPositionStays);
@@ -183,20 +183,42 @@ namespace UnityEngine
         private static readonly Dictionary<Type, List<FieldInfo>> s_copyFields = new Dictionary<Type, List<FieldInfo>>();
 
         // Copies the fields the engine would save with an object (public or [SerializeField], not [NonSerialized]; every field of the
-        // engine's own components); references to objects inside the copied hierarchy point at their copies, and an event gets a
-        // fresh instance with no runtime listeners.
-        private static void CopyFields(Component source, Component target, Dictionary<Object, Object> map)
+        // engine's own components); references to objects inside the copied hierarchy point at their copies, an event gets a
+        // fresh instance with no runtime listeners, and a [Serializable] class the engine saves inline is copied, not shared.
+        private static void CopyFields(object source, object target, Dictionary<Object, Object> map, int depth = 0)
         {
             foreach (FieldInfo f in CopyableFields(source.GetType()))
+                f.SetValue(target, CopyValue(f.GetValue(source), map, depth));
+        }
+
+        private static object CopyValue(object value, Dictionary<Object, Object> map, int depth)
+        {
+            if (value == null) return null;
+            if (value is Object o) return map.TryGetValue(o, out Object mapped) ? mapped : o;
+            Type type = value.GetType();
+            if (value is Array arr)
             {
-                object value = f.GetValue(source);
-                if (value is Object o && map.TryGetValue(o, out Object mapped)) value = mapped;
-                else if (value is Array arr) value = arr.Clone();
-                else if (value != null && IsEvent(value.GetType())) value = Activator.CreateInstance(value.GetType(), true);
-                else if (value is IList list && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>))
-                    value = Activator.CreateInstance(value.GetType(), list);
-                f.SetValue(target, value);
+                var copy = (Array)arr.Clone();
+                if (!type.GetElementType().IsValueType)
+                    for (int i = 0; i < copy.Length; i++) copy.SetValue(CopyValue(arr.GetValue(i), map, depth), i);
+                return copy;
             }
+            if (IsEvent(type)) return Activator.CreateInstance(type, true);
+            if (value is IList list && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var copy = (IList)Activator.CreateInstance(type);
+                foreach (object item in list) copy.Add(CopyValue(item, map, depth));
+                return copy;
+            }
+            // the engine saves such classes inline down to a depth of 10
+            if (depth < 10 && type.IsClass && type != typeof(string) && type.IsDefined(typeof(SerializableAttribute), false))
+            {
+                object copy = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null
+                    ? Activator.CreateInstance(type, true) : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+                CopyFields(value, copy, map, depth + 1);
+                return copy;
+            }
+            return value;
         }
 
         private static bool IsEvent(Type type)

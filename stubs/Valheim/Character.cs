@@ -229,11 +229,8 @@ public class Character : MonoBehaviour
     {
         SetHealth(m_currentHealth - hit.GetTotalDamage());
         OnDamaged(hit);
-        if (m_currentHealth <= 0f && !m_dead)
-        {
-            m_dead = true;
-            OnDeath();
-        }
+        // OnDeath marks the death itself, so a patch that skips it leaves the character alive
+        if (m_currentHealth <= 0f && !m_dead) OnDeath();
     }
 
     public virtual void OnDamaged(HitData hit)

@@ -6,6 +6,7 @@ using UnityEngine;
 
 public class ItemDrop : MonoBehaviour
 {
+    [Serializable]
     public class ItemData
     {
         public enum ItemType

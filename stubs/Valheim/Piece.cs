@@ -13,6 +13,7 @@ public class Piece : MonoBehaviour
         Furniture
     }
 
+    [System.Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
