@@ -90,6 +90,7 @@ namespace Example
             new GameObject("GameCamera").AddComponent<GameCamera>();
             var player = new GameObject("Player");
             player.transform.position = new Vector3(10f, 30f, 10f);
+            player.AddComponent<ZNetView>();
             player.AddComponent<Player>();
             player.GetComponent<Player>().GetInventory().AddItem(db.GetItemPrefab("Coins"), 50);
         }
@@ -103,6 +104,9 @@ namespace Example
             ("SwordBronze", ItemType.OneHandedWeapon, 1), ("HelmetBronze", ItemType.Helmet, 1), ("CapeLinen", ItemType.Shoulder, 1),
             ("StaffSkeleton", ItemType.TwoHandedWeapon, 1), ("StaffFireball", ItemType.TwoHandedWeapon, 1),
             ("Hammer", ItemType.Tool, 1), ("Cultivator", ItemType.Tool, 1),
+            ("BoneFragments", ItemType.Material, 50), ("AncientSeed", ItemType.Material, 50), ("GreydwarfEye", ItemType.Material, 50),
+            ("LoxPelt", ItemType.Material, 50), ("BlackMetal", ItemType.Material, 30), ("Carapace", ItemType.Material, 50),
+            ("Sap", ItemType.Material, 50),
         };
 
         // The game's pieces and wild things the mod's jobs copy, with the components that make each what it is.
@@ -114,9 +118,10 @@ namespace Example
             ("Beech1", new[] { typeof(TreeBase) }),
             ("Birch1_aut", new[] { typeof(TreeBase) }),
             ("RaspberryBush", new[] { typeof(Pickable) }),
+            ("sign", new[] { typeof(Piece), typeof(Sign) }),
         };
 
-        static readonly string[] Creatures = { "Greyling", "Skeleton", "Troll", "Draugr" };
+        static readonly string[] Creatures = { "Greyling", "Skeleton", "Troll", "Draugr", "Boar" };
 
         static GameObject Template(GameObject templates, string name)
         {

@@ -340,9 +340,9 @@ namespace BrareVia
                 string tier;
                 string rarity = data != null && data.TryGetValue("eternal_angelic_rarity_tier", out tier) ? tier : null;
 
-                // Only these three tier strings are valid. A missing key gives null, which is
-                // reported.
-                if (rarity != "ascendant" && rarity != "exalted" && rarity != "mythic")
+                // Valid are the three tiers AngelicRarity stores and the two legacy names it still
+                // reads. A missing key gives null, which is reported.
+                if (rarity != "ordinary" && rarity != "rare" && rarity != "legendary" && rarity != "exalted" && rarity != "mythic")
                     problems.Add("missing or invalid rarity tier");
 
                 // The item type enum is compared by its name. An item with no shared data gives ""
@@ -695,7 +695,7 @@ namespace BrareVia
                 // Maps a stone name to its group key. The key text must match the dictionary
                 // exactly, including the trailing space on the Valkyrie key. Any name other than
                 // the first six falls into the Loki group.
-                string key = stone == "Stone Sense" ? "Stone Sense (helmet)" : stone == "Raven Stone" ? "Raven Stone (cape)" : stone == "Thrudr Stone" ? "Thrudr Stone (weapon/bow)" : stone == "Bifrost Stone" ? "Bifrost Stone (greaves)" : stone == "Valkyrie Stone" ? "Valkyrie Stone (chest) " : stone == "Norn Stone" ? "Norn Stone (utility/belt)" : "Loki Stone (shield)";
+                string key = stone == "Stone sense (helmet)" ? "Stone Sense (helmet)" : stone == "Raven Stone" ? "Raven Stone (cape)" : stone == "Thrúðr Stone" ? "Thrudr Stone (weapon/bow)" : stone == "Bifröst Stone" ? "Bifrost Stone (greaves)" : stone == "Valkyrie Stone" ? "Valkyrie Stone (chest) " : stone == "Norn Stone" ? "Norn Stone (utility/belt)" : "Loki Stone (shield)";
                 groups[key].Add((item.m_shared.m_name ?? prefab.name) + " [" + prefab.name + "]");
             }
 

@@ -60,7 +60,7 @@ namespace BrareVia
             _weAllocated = true;
             try
             {
-                Console.Title = "Eternal / BepInEx Log";
+                System.Console.Title = "Eternal / BepInEx Log";
             } catch { }
             // The guard keeps a single listener, so entries are never written twice after repeated
             // open and close cycles.
@@ -117,7 +117,7 @@ namespace BrareVia
                 try
                 {
                     // Write errors are swallowed so a failing console never interrupts the logger.
-                    Console.WriteLine(e.ToString());
+                    System.Console.WriteLine(e.ToString());
                 } catch { }
             }
 

@@ -181,7 +181,7 @@ namespace BrareVia
                 foreach (var kv in fought)
                 {
                     var pkg = new ZPackage(); pkg.Write(kv.Key); pkg.Write(key);
-                    if (kv.Value == Me) { OnGrant(Me, pkg); } else { ZRoutedRpc.instance?.InvokeRoutedRPC(kv.Value, RpcGrant, pkg); }
+                    if (kv.Value == Me) { pkg.SetPos(0); OnGrant(Me, pkg); } else { ZRoutedRpc.instance?.InvokeRoutedRPC(kv.Value, RpcGrant, pkg); }
                 }
                 BrareViaPlugin.Log.LogInfo("BiomeLock: '" + key + "' given to " + fought.Count + " player(s) who fought the boss.");
             }
@@ -291,7 +291,7 @@ namespace BrareVia
             long to = ZNet.instance != null && ZNet.instance.IsServer() ? Me : (peers != null && peers.Count > 0 ? peers[0].m_uid : 0);
             if (to == 0) { reply("Not in a world."); return; }
             var pkg = new ZPackage(); pkg.Write(a[1].ToLowerInvariant()); pkg.Write(a[2]); pkg.Write(key);
-            if (to == Me) { OnAdmin(Me, pkg); } else { ZRoutedRpc.instance?.InvokeRoutedRPC(to, RpcAdmin, pkg); }
+            if (to == Me) { pkg.SetPos(0); OnAdmin(Me, pkg); } else { ZRoutedRpc.instance?.InvokeRoutedRPC(to, RpcAdmin, pkg); }
         }
 
         static void Reply(long to, string msg)
@@ -350,7 +350,7 @@ namespace BrareVia
             }
             if (targets.Count == 0) { AddPending(who, op, key); Reply(sender, who + " is not online: they get it when they next join this world."); return; }
             var set = new ZPackage(); set.Write(op); set.Write(key);
-            if (targets[0].uid == Me) { OnSet(Me, set); } else { ZRoutedRpc.instance?.InvokeRoutedRPC(targets[0].uid, RpcSet, set); }
+            if (targets[0].uid == Me) { set.SetPos(0); OnSet(Me, set); } else { ZRoutedRpc.instance?.InvokeRoutedRPC(targets[0].uid, RpcSet, set); }
             BrareViaPlugin.Log.LogInfo("BiomeLock: admin " + (sender == Me ? "host" : sender.ToString()) + " " + op + " '" + key + "' for " + targets[0].name + ".");
             Reply(sender, (op == "give" ? "Gave" : "Took") + " " + (key == "all" ? "all boss keys" : StoneSense.BossName(key)) + " " + (op == "give" ? "to" : "from") + " " + targets[0].name + ".");
         }

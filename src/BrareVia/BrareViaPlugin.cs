@@ -462,7 +462,6 @@ namespace BrareVia
             RenameSection("ChestSizes", "Window");
             RenameSection("AutoEquip", "Window");
             RenameSection("Compass", "Window");
-            RenameSection("EternalSkillTree", "SkillTree");
             RenameSection("PovSupport", "SkillTree");
             RenameSection("PathOfValheiman", "SkillTree");
             RenameSection("Stones", "Thor");
@@ -590,14 +589,17 @@ namespace BrareVia
             // existing.
             _hadConfigFile = File.Exists(Config.ConfigFilePath);
             // These renames run before any Bind of the target keys and before
-            // OrganizeConfigByFeature. Keys renamed inside [Stones] here then move to [Thor] under
-            // their new names.
+            // OrganizeConfigByFeature. Keys renamed inside [Stones] here are then bound there by
+            // CorruptedStones.
             RenameSection("DrepaTotems", "Stones");
             RenameKey("EarlyStaffs", "SummoningStaffRecipe", "SkullSummonerRecipe");
             RenameKey("Stones", "TotemDrops", "StoneDrops");
             RenameKey("Stones", "PovRollsTotem", "PovRollsStone");
             // Each tuple is (old key, new key) inside [Thor].
             foreach (ValueTuple<string, string> setting in DivineStones.Settings) RenameKey("Thor", setting.Item1, setting.Item2);
+            // CorruptedStones binds [Stones] before OrganizeConfigByFeature, so only the keys it
+            // does not claim move on to [Thor]. The SettingsRevision steps below read its values.
+            CorruptedStones.Init(Config);
             OrganizeConfigByFeature();
 
             // Layouts come from a shared seed, so this must be the same on host and clients.
@@ -673,9 +675,6 @@ namespace BrareVia
             PovModifiers = Config.Bind("Bosses", "PovModifiers", true, "Also give elite brutes Path of Valheiman rarity and modifiers, but only while its Addon difficulty / creature rarity is on.");
             PovEliteRarity = Config.Bind("Bosses", "PovEliteRarity", "Rare", OneOf("Path of Valheiman rarity for elites when PovRarityByPower is off.", "Magic", "Rare", "Unique", "Legendary"));
             PovRarityByPower = Config.Bind("Bosses", "PovRarityByPower", true, "Pick the rarity from the entering player's power: Magic when weak, Rare mid, Unique when strong.");
-            // These bind their own settings at this point because the SettingsRevision steps below
-            // read CorruptedStones values.
-            CorruptedStones.Init(Config);
             CorruptedSeal.Init(Config);
             MountainCaves.Init(Config);
             CaveSettings.Init(Config);

@@ -187,7 +187,7 @@ namespace BepInEx.Configuration
         {
             object parsed;
             if (ConfigText.TryRead(value, SettingType, out parsed)) BoxedValue = parsed;
-            else Console.Out.WriteLine("[Warning:    Config] " + ConfigFile.ConfigFilePath + ": [" + Definition.Section + "] " + Definition.Key + " = '" + value + "' is not a " + SettingType.Name + "; it stays " + GetSerializedValue() + ".");
+            else System.Console.Out.WriteLine("[Warning:    Config] " + ConfigFile.ConfigFilePath + ": [" + Definition.Section + "] " + Definition.Key + " = '" + value + "' is not a " + SettingType.Name + "; it stays " + GetSerializedValue() + ".");
         }
 
         /// <summary>Sets the value read from the file at Bind, without raising SettingChanged; false when the text does not read.</summary>
@@ -279,6 +279,8 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly BepInPlugin _owner;
         private bool _reloading;
+        /// <summary>Section of the last setting in the file as last written or read, so Append knows whether it needs a header.</summary>
+        private string _tailSection;
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
@@ -344,7 +346,8 @@ namespace BepInEx.Configuration
         /// <summary>
         /// Returns the entry of this key: the one already bound (of the same type), else a new one holding the file's
         /// value (brought into the accepted values) or the default. The file is saved when it did not hold that value
-        /// yet and SaveOnConfigSet is on.
+        /// yet and SaveOnConfigSet is on; a key new to the file is added at its end, so binding many new keys does not
+        /// rewrite the whole file each time (the next Save puts it in order).
         /// </summary>
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -367,7 +370,11 @@ namespace BepInEx.Configuration
                 OrphanedEntries.Remove(configDefinition);
                 changed = !entry.LoadSerializedValue(text) || entry.GetSerializedValue() != text;
             }
-            if (changed && SaveOnConfigSet) Save();
+            if (changed && SaveOnConfigSet)
+            {
+                if (text == null && File.Exists(ConfigFilePath)) Append(entry);
+                else Save();
+            }
             return entry;
         }
 
@@ -416,10 +423,36 @@ namespace BepInEx.Configuration
                     text.Append(row.Key).Append(" = ").AppendLine(entry != null ? entry.GetSerializedValue() : (string)row.Value);
                     text.AppendLine();
                 }
+                _tailSection = section.Key;
             }
             string dir = Path.GetDirectoryName(ConfigFilePath);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
+        }
+
+        /// <summary>Adds one setting at the end of the file, under a new [Section] line unless the file already ends in its section.</summary>
+        private void Append(ConfigEntryBase entry)
+        {
+            var text = new StringBuilder();
+            using (var file = new FileStream(ConfigFilePath, FileMode.Open, FileAccess.Read))
+            {
+                // A file edited by hand may lack its last line break.
+                if (file.Length > 0)
+                {
+                    file.Seek(-1, SeekOrigin.End);
+                    if (file.ReadByte() != '\n') text.AppendLine();
+                }
+            }
+            if (entry.Definition.Section != _tailSection)
+            {
+                text.Append('[').Append(entry.Definition.Section).AppendLine("]");
+                text.AppendLine();
+            }
+            entry.WriteDescription(text);
+            text.Append(entry.Definition.Key).Append(" = ").AppendLine(entry.GetSerializedValue());
+            text.AppendLine();
+            File.AppendAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
+            _tailSection = entry.Definition.Section;
         }
 
         private static SortedDictionary<string, object> Row(SortedDictionary<string, SortedDictionary<string, object>> rows, ConfigDefinition definition)
@@ -442,6 +475,7 @@ namespace BepInEx.Configuration
                 if (line.StartsWith("[", StringComparison.Ordinal) && line.EndsWith("]", StringComparison.Ordinal))
                 {
                     section = line.Substring(1, line.Length - 2).Trim();
+                    _tailSection = section;
                     continue;
                 }
                 int eq = line.IndexOf('=');

@@ -85,7 +85,7 @@ namespace BepInEx.Logging
         {
             public void LogEvent(object sender, LogEventArgs eventArgs)
             {
-                Console.Out.WriteLine(eventArgs.ToString());
+                System.Console.Out.WriteLine(eventArgs.ToString());
             }
 
             public void Dispose()

@@ -128,8 +128,8 @@ namespace UnityEngine
     {
         private static void Write(string level, object message)
         {
-            Console.Out.WriteLine(level + message);
-            Console.Out.Flush();
+            System.Console.Out.WriteLine(level + message);
+            System.Console.Out.Flush();
         }
 
         public static void Log(object message) => Write("", message);
