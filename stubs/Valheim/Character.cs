@@ -246,8 +246,9 @@ public class Character : MonoBehaviour
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.OnDeath();
         if (IsPlayer()) return;
-        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
-        else Destroy(gameObject);
+        // like the engine's Destroy, the creature goes at the end of the frame: OnDeath's patches still see it
+        if (m_nview != null && m_nview.IsValid() && ZDOMan.instance != null) ZDOMan.instance.DestroyZDO(m_nview.GetZDO());
+        EngineLoop.ScheduleDestroy(gameObject, Time.time);
     }
 
     public void Stagger(Vector3 forceDirection)

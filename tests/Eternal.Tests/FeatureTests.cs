@@ -1,0 +1,189 @@
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    /// <summary>What these tests do as the player or the game: a setting, a creature.</summary>
+    internal static class Game4
+    {
+        /// <summary>The plug-in's own setting (section, key), as the settings file holds it.</summary>
+        internal static BepInEx.Configuration.ConfigEntry<T> Setting<T>(string section, string key)
+            => (BepInEx.Configuration.ConfigEntry<T>)Raw(section, key);
+
+        internal static BepInEx.Configuration.ConfigEntryBase Raw(string section, string key)
+        {
+            Mod.Start();
+            var plugin = (BrareVia.BrareViaPlugin)Object.FindFirstObjectByType(typeof(BrareVia.BrareViaPlugin));
+            return plugin.Config[new BepInEx.Configuration.ConfigDefinition(section, key)];
+        }
+
+        /// <summary>A creature of this prefab name, standing at pos, with these drops.</summary>
+        internal static CharacterDrop Creature(string name, Vector3 pos, params string[] drops)
+        {
+            Mod.Start();
+            var go = new GameObject(name);
+            go.transform.position = pos;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Humanoid>().m_name = "$enemy_" + name.ToLowerInvariant();
+            var cd = go.AddComponent<CharacterDrop>();
+            foreach (string d in drops)
+                cd.m_drops.Add(new CharacterDrop.Drop { m_prefab = ZNetScene.instance.GetPrefab(d), m_amountMin = 1, m_amountMax = 1 });
+            return cd;
+        }
+    }
+
+    // The src/Eternal features the plug-in starts: worldwalker cape, early staffs, archery plus,
+    // extra quality, fireplace fuel, breathing and diving (eternal_give).
+    public class FeatureTests
+    {
+        private static GameObject s_templates;
+
+        /// <summary>A game item prefab as the game's database holds it, added once.</summary>
+        internal static GameObject GameItem(string name, ItemDrop.ItemData.ItemType type, int maxQuality = 1, Skills.SkillType skill = Skills.SkillType.None)
+        {
+            Mod.Start();
+            ObjectDB db = ObjectDB.instance;
+            GameObject go = db.GetItemPrefab(name);
+            if (go != null) return go;
+            if (s_templates == null) { s_templates = new GameObject("_T4Prefabs"); s_templates.SetActive(false); }
+            go = new GameObject(name);
+            go.transform.SetParent(s_templates.transform, false);
+            go.AddComponent<ZNetView>();
+            var drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = type;
+            drop.m_itemData.m_shared.m_maxQuality = maxQuality;
+            drop.m_itemData.m_shared.m_skillType = skill;
+            drop.m_itemData.m_dropPrefab = go;
+            db.m_items.Add(go);
+            db.UpdateRegisters();
+            if (!ZNetScene.instance.m_prefabs.Contains(go)) ZNetScene.instance.m_prefabs.Add(go);
+            Traverse.Create(ZNetScene.instance).Field("m_namedPrefabs").GetValue<System.Collections.Generic.Dictionary<int, GameObject>>()[name.GetStableHashCode()] = go;
+            return go;
+        }
+
+        /// <summary>The game loading its item database again, so every ObjectDB.Awake hook runs.</summary>
+        internal static void LoadGameItems()
+        {
+            GameItem("CapeLinen", ItemDrop.ItemData.ItemType.Shoulder, 4);
+            GameItem("HelmetBronze", ItemDrop.ItemData.ItemType.Helmet, 1);
+            GameItem("ShieldT4", ItemDrop.ItemData.ItemType.Shield, 3);
+            GameItem("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 4, Skills.SkillType.ElementalMagic);
+            GameItem("StaffSkeleton", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, Skills.SkillType.BloodMagic);
+            Mod.Printed(() => { ZNetScene.instance.Awake(); ObjectDB.instance.Awake(); });
+        }
+
+        [Fact]
+        public void GameDatabaseGetsCapeStaffsHelmetAndRaisedQuality()
+        {
+            LoadGameItems();
+            ObjectDB db = ObjectDB.instance;
+            Assert.NotNull(db.GetItemPrefab("Eternal_WorldwalkerCape"));
+            Assert.NotNull(db.GetItemPrefab("Eternal_StaffFire"));
+            Assert.NotNull(db.GetItemPrefab("Eternal_SkullSummoner"));
+            Assert.NotNull(db.GetItemPrefab("HelmetEternal"));
+            // Extra quality: gear with a vanilla top above 1 goes to MaxQuality (10); its station level past the top stays at min + top - 1.
+            GameObject shield = db.GetItemPrefab("ShieldT4");
+            Assert.Equal(10, shield.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxQuality);
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = shield.GetComponent<ItemDrop>();
+            recipe.m_minStationLevel = 2;
+            Assert.Equal(3, recipe.GetRequiredStationLevel(2));
+            Assert.Equal(4, recipe.GetRequiredStationLevel(8));
+            // An item with no upgrades is left at 1.
+            Assert.Equal(1, db.GetItemPrefab("StaffSkeleton").GetComponent<ItemDrop>().m_itemData.m_shared.m_maxQuality);
+        }
+
+        [Fact]
+        public void EternalGiveAddsHelmetClampsQualityAndRejectsBadArgument()
+        {
+            LoadGameItems();
+            Inventory inv = Player.m_localPlayer.GetInventory();
+            int before = inv.CountItems("Eternal helmet");
+            string said = Mod.Typed("eternal_give 99");
+            Assert.Contains("quality 4", said);
+            Assert.Equal(before + 1, inv.CountItems("Eternal helmet"));
+            Assert.Contains("Usage: eternal_give", Mod.Typed("eternal_give abc"));
+            Assert.Equal(before + 1, inv.CountItems("Eternal helmet"));
+        }
+
+        [Fact]
+        public void ShiftUseTakesOneFuelBackOutOfAFireplace()
+        {
+            Mod.Start();
+            GameObject wood = ObjectDB.instance.GetItemPrefab("Wood");
+            var go = new GameObject("fire_pit");
+            go.AddComponent<ZNetView>();
+            var fire = go.AddComponent<Fireplace>();
+            fire.m_fuelItem = wood.GetComponent<ItemDrop>();
+            ZNetView nview = go.GetComponent<ZNetView>();
+            nview.GetZDO().Set(ZDOVars.s_fuel, 2.5f);
+            Player player = Player.m_localPlayer;
+            Inventory inv = player.GetInventory();
+            int woodBefore = inv.CountItems("$item_wood");
+
+            Assert.Contains("Shift+E", fire.GetHoverText());
+            Assert.False(fire.Interact(player, false, false));   // plain use stays the game's
+            Assert.Equal(2.5f, nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f), 3);
+            Assert.True(fire.Interact(player, false, true));
+            Assert.Equal(1.5f, nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f), 3);
+            Assert.Equal(woodBefore + 1, inv.CountItems("$item_wood"));
+            Assert.True(fire.Interact(player, false, true));
+            // Less than one unit left: nothing to take, no hover line.
+            Assert.False(fire.Interact(player, false, true));
+            Assert.Equal(0.5f, nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f), 3);
+            Assert.Equal(woodBefore + 2, inv.CountItems("$item_wood"));
+            Assert.DoesNotContain("Shift+E", fire.GetHoverText());
+            inv.RemoveItem("$item_wood", 2);
+            Object.Destroy(go);
+        }
+
+        [Fact]
+        public void OwnBowArrowsFlyFlatterAndFaster()
+        {
+            Mod.Start();
+            var bow = new ItemDrop.ItemData();
+            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            var arrow = new GameObject("arrow").AddComponent<Projectile>();
+            arrow.m_gravity = 10f;
+            arrow.Setup(Player.m_localPlayer, new Vector3(0f, 0f, 10f), 0f, new HitData(), bow, null);
+            Assert.Equal(6f, arrow.m_gravity, 3);
+            Assert.Equal(11.5f, Traverse.Create(arrow).Field("m_vel").GetValue<Vector3>().z, 3);
+            // Someone else's arrow is left alone.
+            var other = new GameObject("arrow2").AddComponent<Projectile>();
+            other.m_gravity = 10f;
+            other.Setup(null, new Vector3(0f, 0f, 10f), 0f, new HitData(), bow, null);
+            Assert.Equal(10f, other.m_gravity, 3);
+            Object.Destroy(arrow.gameObject);
+            Object.Destroy(other.gameObject);
+        }
+
+        [Fact]
+        public void HeldBreathRunsOutAndDrownsButTheHelmetBreathes()
+        {
+            Mod.Start();
+            Player player = Player.m_localPlayer;
+            player.SetMaxHealth(10000f);
+            player.SetHealth(10000f);
+            try
+            {
+                player.m_waterLevel = player.transform.position.y + 5f;
+                for (int i = 0; i < 60; i++) player.UpdateStats(1f);
+                Assert.Equal(10000f, player.GetHealth());   // a minute of air is still left
+                for (int i = 0; i < 100; i++) player.UpdateStats(1f);
+                float drowned = player.GetHealth();
+                Assert.True(drowned < 10000f);
+                // Surfacing stops the damage.
+                player.m_waterLevel = -10000f;
+                for (int i = 0; i < 10; i++) player.UpdateStats(1f);
+                Assert.Equal(drowned, player.GetHealth());
+            }
+            finally
+            {
+                player.m_waterLevel = -10000f;
+                player.UpdateStats(1f);
+            }
+        }
+    }
+}

@@ -1,0 +1,142 @@
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    // Window and HUD features: stack sizes, chest sizes, craft from chests, chest peek, timers.
+    public class HudTests
+    {
+        private static int Stack(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
+
+        private static Container Chest(string prefab, Vector3 pos, int width = 3, int height = 2)
+        {
+            Mod.Start();
+            // As the game places a prefab: its sizes are set before it wakes up.
+            var go = new GameObject(prefab);
+            go.SetActive(false);
+            go.transform.position = pos;
+            go.AddComponent<ZNetView>();
+            var c = go.AddComponent<Container>();
+            c.m_width = width; c.m_height = height;
+            go.SetActive(true);
+            return c;
+        }
+
+        [Fact]
+        public void StacksFollowMultiplierOverridesCapAndExclusions()
+        {
+            Mod.Start();
+            var over = Game4.Setting<string>("Window", "Overrides");
+            var cap = Game4.Setting<int>("Window", "MaxStack");
+            var skip = Game4.Setting<string>("Window", "Excluded");
+            Assert.Equal(100, Stack("Wood"));      // 50 at x2
+            Assert.Equal(20000, Stack("Coins"));
+            try
+            {
+                over.Value = "Wood:500, Stone:0, Flint";
+                cap.Value = 300;
+                skip.Value = "Resin";
+                Example.Program.Run(2);
+                Assert.Equal(300, Stack("Wood"));   // override, then the cap
+                Assert.Equal(100, Stack("Stone"));  // a size below 1 is ignored
+                Assert.Equal(50, Stack("Resin"));   // excluded: the game's size
+                Assert.Equal(1, Stack("SwordBronze"));
+            }
+            finally
+            {
+                over.Value = ""; cap.Value = 9999; skip.Value = "";
+                Example.Program.Run(2);
+            }
+            Assert.Equal(100, Stack("Wood"));
+            Assert.Equal(100, Stack("Resin"));
+        }
+
+        [Fact]
+        public void ChestsOpenAtTheirConfiguredSize()
+        {
+            var custom = Game4.Setting<string>("Window", "Custom");
+            try
+            {
+                custom.Value = "modchest_t4=20x50, badchest_t4=8x4x2";
+                Container wood = Chest("piece_chest_wood", new Vector3(900f, 0f, 900f), 5, 2);
+                Assert.Equal((8, 3), (wood.m_width, wood.m_height));
+                Container big = Chest("piece_chest_wood", new Vector3(900f, 0f, 900f), 10, 6);
+                Assert.Equal((10, 6), (big.m_width, big.m_height));   // never smaller than the game's
+                Container mod = Chest("modchest_t4", new Vector3(900f, 0f, 900f));
+                Assert.Equal((12, 30), (mod.m_width, mod.m_height));  // clamped
+                Container bad = Chest("badchest_t4", new Vector3(900f, 0f, 900f));
+                Assert.Equal((3, 2), (bad.m_width, bad.m_height));
+                foreach (Container c in new[] { wood, big, mod, bad }) Object.Destroy(c.gameObject);
+            }
+            finally { custom.Value = ""; }
+        }
+
+        [Fact]
+        public void CraftingTakesWhatIsMissingFromChestsInRange()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Container near = Chest("piece_chest_wood", me.transform.position + new Vector3(3f, 0f, 0f));
+            Container far = Chest("piece_chest_wood", me.transform.position + new Vector3(60f, 0f, 0f));
+            GameObject flint = ObjectDB.instance.GetItemPrefab("Flint");
+            near.GetInventory().AddItem(flint, 5);
+            far.GetInventory().AddItem(flint, 5);
+            Inventory bag = me.GetInventory();
+            bag.AddItem(flint, 2);
+            Example.Program.Run(40);
+            try
+            {
+                var req = new Piece.Requirement { m_resItem = flint.GetComponent<ItemDrop>(), m_amount = 6 };
+                me.ConsumeResources(new[] { req }, 1);
+                Assert.Equal(0, bag.CountItems("$item_flint"));
+                Assert.Equal(1, near.GetInventory().CountItems("$item_flint"));
+                Assert.Equal(5, far.GetInventory().CountItems("$item_flint"));
+            }
+            finally
+            {
+                bag.RemoveItem("$item_flint", bag.CountItems("$item_flint"));
+                Object.Destroy(near.gameObject);
+                Object.Destroy(far.gameObject);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
+        public void LookingAtAChestListsWhatIsInside()
+        {
+            var mode = Game4.Raw("ChestPeek", "Mode");
+            string old = mode.GetSerializedValue();
+            Container chest = Chest("piece_chest_wood", new Vector3(700f, 0f, 700f));
+            try
+            {
+                mode.SetSerializedValue("Text");
+                Assert.DoesNotContain("Flint", chest.GetHoverText(), System.StringComparison.OrdinalIgnoreCase);
+                chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Flint"), 7);
+                Example.Program.Run(20);   // what it holds is read again a moment later
+                string hover = chest.GetHoverText();
+                Assert.Contains("flint", hover, System.StringComparison.OrdinalIgnoreCase);
+                Assert.Contains("7", hover);
+            }
+            finally { mode.SetSerializedValue(old); Object.Destroy(chest.gameObject); }
+        }
+
+        [Fact]
+        public void FireHoverTellsHowLongTheFuelLasts()
+        {
+            Mod.Start();
+            var go = new GameObject("fire_pit");
+            go.AddComponent<ZNetView>();
+            var fire = go.AddComponent<Fireplace>();
+            fire.m_secPerFuel = 5000f;
+            try
+            {
+                Assert.Contains("Out of fuel", fire.GetHoverText());
+                go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 3f);
+                Assert.Contains("Fuel lasts 4h 10m", fire.GetHoverText());
+                fire.m_infiniteFuel = true;
+                Assert.Contains("Burns forever", fire.GetHoverText());
+            }
+            finally { Object.Destroy(go); }
+        }
+    }
+}

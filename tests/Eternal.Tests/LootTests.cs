@@ -1,0 +1,100 @@
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    // Loot: the category filter, coin drops, world boss loot and instant loot, through the game's
+    // CharacterDrop.GenerateDropList and Ragdoll.
+    public class LootTests
+    {
+        private static int Amount(List<KeyValuePair<GameObject, int>> drops, string prefab)
+            => drops.Where(d => d.Key != null && d.Key.name == prefab).Sum(d => d.Value);
+
+        [Fact]
+        public void WorldBossDropsItsConfiguredLootAndSkipsBadEntries()
+        {
+            var loot = Game4.Setting<string>("Bosses", "Loot");
+            var coinChance = Game4.Setting<float>("Loot", "CreatureCoinChance");
+            string oldLoot = loot.Value; float oldChance = coinChance.Value;
+            try
+            {
+                loot.Value = "Coins:4, Stone:2-2@100, Wood:1@never, Resin:5-2, NoSuchItem:1";
+                coinChance.Value = 0f;
+                CharacterDrop boss = Game4.Creature("Eikthyr", new Vector3(0f, 30f, 0f));
+                List<KeyValuePair<GameObject, int>> drops = null;
+                string log = Mod.Printed(() => drops = boss.GenerateDropList());
+                Assert.Equal(4, Amount(drops, "Coins"));
+                Assert.Equal(2, Amount(drops, "Stone"));
+                Assert.Equal(0, Amount(drops, "Wood"));      // a chance that does not parse never drops
+                Assert.Equal(5, Amount(drops, "Resin"));     // max below min is raised to min
+                Assert.Contains("NoSuchItem", log);
+                // An ordinary creature gets none of it.
+                var plain = Game4.Creature("Greyling", new Vector3(0f, 30f, 0f)).GenerateDropList();
+                Assert.Equal(0, Amount(plain, "Coins") + Amount(plain, "Stone"));
+                Object.Destroy(boss.gameObject);
+            }
+            finally { loot.Value = oldLoot; coinChance.Value = oldChance; }
+        }
+
+        [Fact]
+        public void CreaturesDropCoinsButAnimalsDoNot()
+        {
+            var chance = Game4.Setting<float>("Loot", "CreatureCoinChance");
+            var min = Game4.Setting<int>("Loot", "CreatureCoinMin");
+            var max = Game4.Setting<int>("Loot", "CreatureCoinMax");
+            float oldChance = chance.Value; int oldMin = min.Value, oldMax = max.Value;
+            try
+            {
+                chance.Value = 100f; min.Value = 3; max.Value = 1;
+                Assert.Equal(3, Amount(Game4.Creature("Greyling", Vector3.zero, "Wood").GenerateDropList(), "Coins"));
+                Assert.Equal(0, Amount(Game4.Creature("Deer", Vector3.zero, "Wood").GenerateDropList(), "Coins"));
+                Assert.Equal(0, Amount(Game4.Creature("Fish1", Vector3.zero).GenerateDropList(), "Coins"));
+                chance.Value = 0f;
+                Assert.Equal(0, Amount(Game4.Creature("Greyling", Vector3.zero).GenerateDropList(), "Coins"));
+            }
+            finally { chance.Value = oldChance; min.Value = oldMin; max.Value = oldMax; }
+        }
+
+        [Fact]
+        public void CategoryFilterRemovesSwitchedOffKinds()
+        {
+            FeatureTests.GameItem("TrophyGreydwarf", ItemDrop.ItemData.ItemType.Trophy);
+            var trophies = Game4.Setting<bool>("Loot", "Trophies");
+            var coinChance = Game4.Setting<float>("Loot", "CreatureCoinChance");
+            float oldChance = coinChance.Value;
+            try
+            {
+                coinChance.Value = 0f;
+                CharacterDrop c = Game4.Creature("Greyling", Vector3.zero, "TrophyGreydwarf", "Wood");
+                Assert.Equal(1, Amount(c.GenerateDropList(), "TrophyGreydwarf"));
+                trophies.Value = false;
+                var drops = c.GenerateDropList();
+                Assert.Equal(0, Amount(drops, "TrophyGreydwarf"));
+                Assert.Equal(1, Amount(drops, "Wood"));
+            }
+            finally { trophies.Value = true; coinChance.Value = oldChance; }
+        }
+
+        [Fact]
+        public void BodyDropsLootAtOnceAndNotAgainWhenItFades()
+        {
+            Mod.Start();
+            var go = new GameObject("Greyling_ragdoll");
+            go.transform.position = new Vector3(500f, 30f, 500f);
+            go.AddComponent<ZNetView>();
+            var body = go.AddComponent<Ragdoll>();
+            GameObject resin = ZNetScene.instance.GetPrefab("Resin");
+            Traverse.Create(body).Field("m_drops").GetValue<List<KeyValuePair<GameObject, int>>>()
+                .Add(new KeyValuePair<GameObject, int>(resin, 2));
+            int Dropped() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+                .Count(d => d.name.StartsWith("Resin") && d.transform.position == new Vector3(500f, 30f, 500f));
+            Example.Program.Run(1);
+            Assert.Equal(2, Dropped());
+            body.DestroyNow();
+            Assert.Equal(2, Dropped());
+        }
+    }
+}
