@@ -159,7 +159,9 @@ namespace BrareVia
                     Character c = all[i];
                     if (c == null || c.IsPlayer() || c.IsTamed()) continue;
                     Vector3 p = c.transform.position;
-                    if ((p - here).sqrMagnitude > 250f * 250f) continue;
+                    // Horizontal distance, so the sky layer above the player is in reach.
+                    float dx = p.x - here.x, dz = p.z - here.z;
+                    if (dx * dx + dz * dz > 250f * 250f) continue;
 
                     if (p.y >= 1000f)
                     {

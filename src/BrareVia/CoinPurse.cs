@@ -257,24 +257,24 @@ namespace BrareVia
         {
             var lines = new List<string>();
             bool povHere = PovPurseOpen;
-            lines.Add(string.Format("Eternal's pouch (coins): [Purse] Mode = {0} -> {1}.",
+            lines.Add(string.Format("Eternal's pouch (coins): [Vault] Mode = {0} -> {1}.",
                 Mode.Value, PurseOn ? "ON for this character" : "OFF for this character"));
             if (!PurseOn && Mode.Value == AutoMode.Off)
-                lines.Add("  It holds no coins because [Purse] Mode = Off.");
+                lines.Add("  It holds no coins because [Vault] Mode = Off.");
             else if (!PurseOn && povHere)
                 lines.Add("  It steps aside because this character has Path of Valheiman's Magic Purse"
                     + " (that holds the coins). The pouch keeps the coins it already had.");
             if (PurseOn && povHere)
-                lines.Add("  Warning: [Purse] Mode = On with the Magic Purse: the pouch and the Magic Purse"
+                lines.Add("  Warning: [Vault] Mode = On with the Magic Purse: the pouch and the Magic Purse"
                     + " both take coins.");
             lines.Add(string.Format("  Balance: {0:N0} coins, kept {1}.",
                 Balance, ServerKept ? "by this server" : "on this PC"));
             lines.Add("  Shows: " + (ThunderPouch.DockToTree ? "beside the skill tree window (K)"
                 : ThunderPouch.DockBottom ? "under the inventory" : "beside the inventory")
-                + " ([ThunderPouch] Dock)"
+                + " ([Vault] Dock)"
                 + (ThunderPouch.AtTraders != null && ThunderPouch.AtTraders.Value
                     ? ", and beside traders and Thor." : "."));
-            lines.Add("  Traders use it: " + (Traders.Value ? "yes" : "no ([Purse] TradersUsePurse = false)")
+            lines.Add("  Traders use it: " + (Traders.Value ? "yes" : "no ([Vault] TradersUsePurse = false)")
                 + "; pickups go in: " + (AutoDeposit.Value && TakesCoins ? "yes" : "no") + ".");
             return lines;
         }

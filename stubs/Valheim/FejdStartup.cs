@@ -1,5 +1,6 @@
 // Stand-in for the game's own assemblies: FejdStartup, the start screen (main menu, character select, loading).
 using UnityEngine;
+using UnityEngine.UI;
 
 public class FejdStartup : MonoBehaviour
 {
@@ -10,6 +11,9 @@ public class FejdStartup : MonoBehaviour
     public GameObject m_characterSelectScreen;
 
     public GameObject m_loading;
+
+    // The join-by-address box of the start screen.
+    public InputField m_joinIPAddress;
 
     private void Awake()
     {
@@ -32,6 +36,15 @@ public class FejdStartup : MonoBehaviour
         {
             new GameObject("_ObjectDB").AddComponent<ObjectDB>();
         }
+    }
+
+    // Joins the server typed in the join-by-address box: there is no network here, so the start screen only shows its
+    // loading screen while the game would connect.
+    public void OnJoinIPConnect()
+    {
+        if (m_joinIPAddress == null || string.IsNullOrEmpty(m_joinIPAddress.text)) return;
+        if (m_mainMenu != null) m_mainMenu.SetActive(false);
+        if (m_loading != null) m_loading.SetActive(true);
     }
 
     private void PlayIntroCinematic()

@@ -28,6 +28,8 @@ public class ZNet : MonoBehaviour
 
     public bool m_openServer;
     public bool m_dedicated;
+    // False makes this machine a client of the world (a test plays one); a client's server is its first peer.
+    public bool m_isServer = true;
     public string m_worldName = "World";
     public long m_worldUID;
     public double m_netTime;
@@ -79,7 +81,7 @@ public class ZNet : MonoBehaviour
     public static long GetUID() { return s_uid; }
     public static ConnectionStatus GetConnectionStatus() { return s_connectionStatus; }
 
-    public bool IsServer() { return true; }
+    public bool IsServer() { return m_isServer; }
     public bool IsDedicated() { return m_dedicated; }
     public List<ZNetPeer> GetPeers() { return m_peers; }
     public int GetPeerConnections() { return m_peers.Count; }
