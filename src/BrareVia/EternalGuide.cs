@@ -638,6 +638,8 @@ namespace BrareVia
 
             GameObject go = new GameObject("EternalGuidePanel",
                 typeof(RectTransform), typeof(Image));
+            // Built hidden, so the click that builds the guide is the one that opens it.
+            go.SetActive(false);
             go.transform.SetParent(window, false);
             _panel = (RectTransform)go.transform;
             // The panel is centred in the tree window at a fixed size. It does not follow the

@@ -1,0 +1,321 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    // Angelic items: marking (stone, tier, affixes), the audit, tiers, glow on a dropped item, the upgrade gate.
+    public class AngelicTests
+    {
+        static ItemDrop.ItemData Spawned(string prefab)
+        {
+            string said = Mod.Typed("eternal_angelic spawn " + prefab);
+            Assert.Contains("Spawned Angelic", said);
+            return Player.m_localPlayer.GetInventory().GetAllItems().Last(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+        }
+
+        [Fact]
+        public void SpawnedSwordCarriesStoneTierAndAffixAndPassesTheAudit()
+        {
+            ItemDrop.ItemData sword = Spawned("SwordBronze");
+            try
+            {
+                Assert.Equal("1", sword.m_customData["eternal_angelic_item"]);
+                Assert.Equal("ANGELIC_INTRINSIC", sword.m_customData["eternal_thrudrstone"]);
+                Assert.Contains(sword.m_customData["eternal_angelic_rarity_tier"], new[] { "ordinary", "rare", "legendary" });
+                Assert.Equal("celestial_might", sword.m_customData["eternal_angelic_affix_id"]);
+                string audit = Mod.Typed("eternal_angelic audititems");
+                Assert.Contains("Audit result: 1 passed, 0 need review", audit);
+            }
+            finally { Player.m_localPlayer.GetInventory().RemoveItem(sword); }
+        }
+
+        [Fact]
+        public void CelestialMightRaisesTheWeaponsDamageByItsPercent()
+        {
+            ItemDrop.ItemData sword = Spawned("SwordBronze");
+            float slash = sword.m_shared.m_damages.m_slash;
+            sword.m_shared.m_damages.m_slash = 40f;
+            try
+            {
+                // the same sword with one roll of 0 %, then 10 % (without its stone, whose powers other tests may have woken)
+                sword.m_customData.Remove("eternal_thrudrstone");
+                foreach (string slot in new[] { "_2", "_3", "_4" }) sword.m_customData.Remove("eternal_angelic_affix_id" + slot);
+                sword.m_customData["eternal_angelic_affix_value"] = "0.0";
+                float without = sword.GetDamage().m_slash;
+                sword.m_customData["eternal_angelic_affix_value"] = "10.0";
+                object family = Enum.Parse(Inside.Type("BrareVia.AngelicAffixFamily"), "WeaponDamage");
+                float synergy = (float)Inside.Call("BrareVia.AngelicSkillSynergy", "Multiplier", sword, family);
+                Assert.Equal(1f + 0.1f * synergy, sword.GetDamage().m_slash / without, 3);
+                using (Inside.Setting("Angelic", "WeaponAffixesEnabled", false))
+                    Assert.Equal(without, sword.GetDamage().m_slash, 3);
+            }
+            finally
+            {
+                sword.m_shared.m_damages.m_slash = slash;
+                Player.m_localPlayer.GetInventory().RemoveItem(sword);
+            }
+        }
+
+        [Fact]
+        public void CommandRefusesWhatItCannotMark()
+        {
+            Mod.Start();
+            Assert.Contains("No supported equipment exactly matched 'Wood'", Mod.Typed("eternal_angelic spawn Wood"));
+            Assert.Contains("Usage: eternal_angelic mark", Mod.Typed("eternal_angelic mark"));
+            Assert.Contains("No inventory item matched 'nothinglikeit'", Mod.Typed("eternal_angelic mark nothinglikeit"));
+            Assert.Contains("cannot be marked Angelic", Mod.Typed("eternal_angelic mark coins"));
+            Assert.Contains("Unknown action", Mod.Typed("eternal_angelic juggle"));
+            Assert.Equal(0, Player.m_localPlayer.GetInventory().GetAllItems().Count(i => i.m_customData.ContainsKey("eternal_angelic_item")));
+        }
+
+        [Fact]
+        public void TierChancesDecideTheRollAndTheAffixPower()
+        {
+            Mod.Start();
+            using (Inside.Setting("Angelic", "MythicChancePercent", 100f))
+            {
+                var item = Inside.Item("SwordBronze");
+                Inside.Call("BrareVia.AngelicRarity", "Roll", item);
+                Assert.Equal("legendary", Inside.Call("BrareVia.AngelicRarity", "GetTier", item));
+                Assert.Equal(1.5f, (float)Inside.Call("BrareVia.AngelicRarity", "Multiplier", item));
+                // a stored tier is never rolled again
+                using (Inside.Setting("Angelic", "MythicChancePercent", 0f))
+                using (Inside.Setting("Angelic", "ExaltedChancePercent", 0f))
+                    Inside.Call("BrareVia.AngelicRarity", "Roll", item);
+                Assert.Equal("legendary", Inside.Call("BrareVia.AngelicRarity", "GetTier", item));
+            }
+            using (Inside.Setting("Angelic", "MythicChancePercent", 0f))
+            using (Inside.Setting("Angelic", "ExaltedChancePercent", 0f))
+            {
+                var plain = Inside.Item("SwordBronze");
+                Inside.Call("BrareVia.AngelicRarity", "Roll", plain);
+                Assert.Equal("ordinary", Inside.Call("BrareVia.AngelicRarity", "GetTier", plain));
+                Assert.Equal(1f, (float)Inside.Call("BrareVia.AngelicRarity", "Multiplier", plain));
+                // legacy names read as today's tiers; an unknown one as ordinary
+                Inside.Call("BrareVia.AngelicRarity", "ForceTier", plain, "Exalted");
+                Assert.Equal("rare", Inside.Call("BrareVia.AngelicRarity", "GetTier", plain));
+                Inside.Call("BrareVia.AngelicRarity", "ForceTier", plain, "shiny");
+                Assert.Equal("ordinary", Inside.Call("BrareVia.AngelicRarity", "GetTier", plain));
+            }
+        }
+
+        [Fact]
+        public void DroppedAngelicItemGlowsInItsTierColour()
+        {
+            Mod.Start();
+            Assert.Contains("Dropped Angelic", Mod.Typed("eternal_angelic drop HelmetBronze"));
+            ItemDrop drop = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+                .Last(d => d.m_itemData.m_customData.ContainsKey("eternal_angelic_item"));
+            try
+            {
+                Example.Program.Run(240);
+                Transform glow = drop.transform.Find("Eternal_Angelic_ItemGlow");
+                Assert.NotNull(glow);
+                Color expected = (Color)Inside.Call("BrareVia.AngelicGlow", "RarityColor", drop.m_itemData);
+                Assert.Equal(expected, glow.GetComponent<Light>().color);
+            }
+            finally { UnityEngine.Object.Destroy(drop.gameObject); }
+        }
+
+        [Fact]
+        public void RefiningAnAngelicItemCannotTakeItOutOfTheInventory()
+        {
+            Mod.Start();
+            var gui = InventoryGui.instance;
+            const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+            FieldInfo upgrade = typeof(InventoryGui).GetField("m_craftUpgradeItem", Own);
+            ItemDrop.ItemData sword = Spawned("SwordBronze");
+            Inventory bag = Player.m_localPlayer.GetInventory();
+            try
+            {
+                // the game's crafting step with the Angelic sword as the item being refined
+                upgrade.SetValue(gui, sword);
+                typeof(InventoryGui).GetMethod("DoCrafting", Own).Invoke(gui, new object[] { Player.m_localPlayer });
+                Assert.False(bag.RemoveItem(sword));
+                Assert.Contains(sword, bag.GetAllItems());
+                // a plain item is removed as usual
+                ItemDrop.ItemData plain = bag.AddItem(ObjectDB.instance.GetItemPrefab("SwordBronze"), 1);
+                Assert.True(bag.RemoveItem(plain));
+            }
+            finally
+            {
+                // the guard lapses after four seconds
+                Example.Program.Run(300);
+                Assert.True(bag.RemoveItem(sword));
+            }
+        }
+    }
+
+    public class AngelicForgeTests
+    {
+        [Fact]
+        public void ForgeRaisesTheAffixForOneBlessingOnlyAfterTheQueenFell()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Inventory bag = me.GetInventory();
+            Assert.Contains("Spawned Angelic", Mod.Typed("eternal_angelic spawn SwordBronze"));
+            ItemDrop.ItemData sword = bag.GetAllItems().Last(i => i.m_customData.ContainsKey("eternal_angelic_item"));
+            string before = sword.m_customData["eternal_angelic_affix_value"];
+            string Upgrade() => Mod.Printed(() => Inside.Call("BrareVia.AngelicForge", "Upgrade", me, sword, global::Console.instance));
+            GameObject blessing = Inside.WorldItem("Upgrader7Weapon");
+            bool queenFell = ZoneSystem.instance.GetGlobalKey("defeated_queen");
+            ZoneSystem.instance.RemoveGlobalKey("defeated_queen");
+            try
+            {
+                Assert.Contains("only be changed after the Queen has fallen", Upgrade());
+                ZoneSystem.instance.SetGlobalKey("defeated_queen");
+                Assert.Contains("requires 1 Ashlands Bloodgold Battle Blessing. No item was changed", Upgrade());
+                Assert.Equal(before, sword.m_customData["eternal_angelic_affix_value"]);
+
+                bag.AddItem(blessing, 1);
+                using (Inside.Setting("Angelic Upgrade", "ModifierFailChancePercent", 0f))
+                    Assert.Contains("Forge success", Upgrade());
+                float raised = float.Parse(before, System.Globalization.CultureInfo.InvariantCulture) + 1f;
+                Assert.Equal(System.Math.Min(30f, raised).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture), sword.m_customData["eternal_angelic_affix_value"]);
+                Assert.Equal("1", sword.m_customData["eternal_angelic_forge_upgrade_count"]);
+                Assert.Equal(0, bag.CountItems(blessing.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+
+                // at the cap nothing is spent
+                sword.m_customData["eternal_angelic_affix_value"] = "30.0";
+                bag.AddItem(blessing, 1);
+                Assert.Contains("already at its cap", Upgrade());
+                Assert.Equal(1, bag.CountItems(blessing.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+            }
+            finally
+            {
+                if (!queenFell) ZoneSystem.instance.RemoveGlobalKey("defeated_queen");
+                bag.RemoveItem(blessing.GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 9);
+                bag.RemoveItem(sword);
+            }
+        }
+    }
+
+    public class AngelicDropTests
+    {
+        [Fact]
+        public void CreatureDyingInABiomeDropsThatBiomesAngelicGearWhoseStoneIsOpen()
+        {
+            Mod.Start();
+            // the game's items carry their icons, and a loaded world answers with its biome
+            foreach (string name in new[] { "SwordBronze", "HelmetBronze" })
+            {
+                var shared = ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared;
+                if (shared.m_icons.Length == 0) shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
+            }
+            ((System.Collections.IDictionary)Inside.Get("BrareVia.AngelicDrops", "CandidateCache")).Clear();
+            FieldInfo world = typeof(WorldGenerator).GetField("m_instance", BindingFlags.NonPublic | BindingFlags.Static);
+            object before = world.GetValue(null);
+            var generator = new WorldGenerator { m_biome = Heightmap.Biome.BlackForest };
+            Vector3 at = Player.m_localPlayer.transform.position + new Vector3(25f, 0f, 0f);
+            ItemDrop Killed(float percent)
+            {
+                // a boss key no world holds keeps the swords' stone shut
+                using (Inside.Setting("Thor", "ThrudrStoneGate", "defeated_none_yet"))
+                using (Inside.Setting("Angelic", "BiomeCreatureDropChancePercent", percent))
+                {
+                    GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Draugr"), at, Quaternion.identity);
+                    go.AddComponent<CharacterDrop>();
+                    Example.Program.Run(1);
+                    var hit = new HitData();
+                    hit.m_damage.m_blunt = 1e6f;
+                    go.GetComponent<Character>().Damage(hit);
+                    Example.Program.Run(1);
+                    return UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
+                        .FirstOrDefault(d => (d.transform.position - at).magnitude < 3f && d.m_itemData.m_customData.ContainsKey("eternal_angelic_item"));
+                }
+            }
+            try
+            {
+                Assert.Null(Killed(0f));
+                ItemDrop drop = Killed(100f);
+                Assert.NotNull(drop);
+                // Black Forest gear, and only the helmet: swords wait for Thrudr's boss
+                Assert.Equal("HelmetBronze", drop.m_itemData.m_dropPrefab.name);
+                Assert.Equal("ANGELIC_INTRINSIC", drop.m_itemData.m_customData["eternal_stonesense"]);
+                Assert.Equal(1, drop.m_itemData.m_stack);
+                UnityEngine.Object.Destroy(drop.gameObject);
+            }
+            finally { world.SetValue(null, before); Example.Program.Run(1); }
+        }
+    }
+
+    /// <summary>Reaches the mod's internal rules and settings (the mod grants tests no access of its own).</summary>
+    internal static class Inside
+    {
+        static readonly Assembly Eternal = typeof(BrareVia.BrareViaPlugin).Assembly;
+        const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
+        public static Type Type(string name) => Eternal.GetType(name, true);
+
+        public static object Call(string type, string method, params object[] args)
+        {
+            MethodInfo m = Type(type).GetMethods(All).Single(x => x.Name == method && x.GetParameters().Length == args.Length);
+            try { return m.Invoke(null, args); }
+            catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        public static object Get(string type, string member)
+        {
+            Type t = Type(type);
+            FieldInfo f = t.GetField(member, All);
+            return f != null ? f.GetValue(null) : t.GetProperty(member, All).GetValue(null);
+        }
+
+        public static ConfigFile Config
+        {
+            get { Mod.Start(); return ((BrareVia.BrareViaPlugin)Get("BrareVia.BrareViaPlugin", "Instance")).Config; }
+        }
+
+        /// <summary>Sets a bound setting until the returned scope ends.</summary>
+        public static IDisposable Setting(string section, string key, object value)
+        {
+            ConfigEntryBase entry = Config[new ConfigDefinition(section, key)];
+            object old = entry.BoxedValue;
+            entry.BoxedValue = value;
+            return new Undo(() => entry.BoxedValue = old);
+        }
+
+        /// <summary>A fresh copy of a game item, as the game makes one.</summary>
+        public static ItemDrop.ItemData Item(string prefab)
+        {
+            GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+            ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = go;
+            return item;
+        }
+
+        /// <summary>A game item the mod names, made and registered as the game's own when the example's world lacks it.</summary>
+        public static GameObject WorldItem(string name)
+        {
+            GameObject go = ZNetScene.instance.GetPrefab(name);
+            if (go != null) return go;
+            GameObject templates = GameObject.Find("_Prefabs");
+            go = new GameObject(name);
+            if (templates != null) go.transform.SetParent(templates.transform, false);
+            go.AddComponent<ZNetView>();
+            var drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_maxStackSize = 50;
+            drop.m_itemData.m_dropPrefab = go;
+            ObjectDB.instance.m_items.Add(go);
+            ObjectDB.instance.UpdateRegisters();
+            ZNetScene.instance.m_prefabs.Add(go);
+            var named = (System.Collections.Generic.Dictionary<int, GameObject>)typeof(ZNetScene)
+                .GetField("m_namedPrefabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZNetScene.instance);
+            named[name.GetStableHashCode()] = go;
+            return go;
+        }
+
+        sealed class Undo : IDisposable
+        {
+            readonly Action _undo;
+            public Undo(Action undo) { _undo = undo; }
+            public void Dispose() => _undo();
+        }
+    }
+}

@@ -1,0 +1,288 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    // Endless and cave dungeons: the portal piece and its cost, the generator's sizing, the test cave commands,
+    // the cave's own faction, a death in a cave and the respawn at its entrance, the rift ladder.
+    public class DungeonTests
+    {
+        /// <summary>The local player alive and past any short guard against damage an earlier test left (the Norn Stone's).</summary>
+        internal static Player Mortal()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            if (me.IsDead()) me.OnSpawned(false);
+            Example.Program.Run(300);
+            return me;
+        }
+
+        /// <summary>Builds a sky cave with the console command, runs the test, then clears it and brings the player back.</summary>
+        internal static void InCave(int seed, Action<int> test) => InCave(seed, (rooms, home) => test(rooms));
+
+        internal static void InCave(int seed, Action<int, Vector3> test)
+        {
+            Player me = Mortal();
+            Vector3 home = me.transform.position;
+            try
+            {
+                string said = Mod.Typed("cavespawn " + seed);
+                Match m = Regex.Match(said, @"Spawned cave dungeon: (\d+) rooms, seed " + seed);
+                Assert.True(m.Success, said);
+                test(int.Parse(m.Groups[1].Value), home);
+            }
+            finally
+            {
+                if (me.IsDead()) me.OnSpawned(false);
+                me.TeleportTo(home, Quaternion.identity, true);
+                Mod.Typed("caveclear");
+            }
+        }
+
+        [Fact]
+        public void CaveCommandsBuildTheSameCaveForASeedReportItAndClearIt()
+        {
+            int first = 0;
+            InCave(42, rooms =>
+            {
+                first = rooms;
+                Assert.True(rooms > 1);
+                Assert.True(Player.m_localPlayer.transform.position.y >= 1000f);
+                Assert.True((bool)Inside.Call("BrareVia.ScaryCaveSkyDungeon", "IsInCave", Player.m_localPlayer.transform.position));
+                Assert.Contains("Seed 42 | Rooms: " + rooms, Mod.Typed("caveinfo"));
+            });
+            Assert.Contains("No active test cave dungeons", Mod.Typed("caveinfo"));
+            InCave(42, rooms => Assert.Equal(first, rooms));
+        }
+
+        [Fact]
+        public void DeathInACaveEndsTheRunAndRespawnsTheGameAtTheEntrance()
+        {
+            InCave(7, (rooms, home) =>
+            {
+                Player me = Player.m_localPlayer;
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 1e6f;
+                string said = Mod.Printed(() => me.Damage(hit));
+                Assert.True(me.IsDead());
+                Assert.Contains("Died in a cave: you will respawn where you went in", said);
+                // the game, respawning the dead player, asks for the spawn point each frame
+                Game.instance.m_respawnAfterDeath = true;
+                Vector3 point = Vector3.zero;
+                bool found = false;
+                for (int i = 0; i < 200 && !found; i++)
+                {
+                    Example.Program.Run(1);
+                    found = Game.instance.FindSpawnPoint(out point, out bool _, 1f / 60f);
+                }
+                Game.instance.m_respawnAfterDeath = false;
+                Assert.True(found);
+                Assert.True(Vector3.Distance(point, home) < 1f, point + " " + home);
+            });
+        }
+
+        [Fact]
+        public void CreaturesInACaveJoinTheDungeonFactionAndSpareEachOther()
+        {
+            InCave(9, rooms =>
+            {
+                Vector3 at = Player.m_localPlayer.transform.position + new Vector3(1f, 0f, 1f);
+                Character Made(Vector3 p) => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), p, Quaternion.identity).GetComponent<Character>();
+                Character a = Made(at), b = Made(at + Vector3.right);
+                Example.Program.Run(2);
+                try
+                {
+                    Assert.Equal(Character.Faction.Demon, a.m_faction);
+                    Assert.Equal("EternalDungeon", a.m_group);
+                    float health = b.GetHealth();
+                    var hit = new HitData();
+                    hit.m_damage.m_slash = 1f;
+                    hit.SetAttacker(a);
+                    b.Damage(hit);
+                    Assert.Equal(health, b.GetHealth());
+                }
+                finally { UnityEngine.Object.Destroy(a.gameObject); UnityEngine.Object.Destroy(b.gameObject); }
+            });
+        }
+
+        [Fact]
+        public void EndlessGeneratorIsSizedToTheSettingsWithinTheCapOfTheGamesOwnSize()
+        {
+            Mod.Start();
+            using (Inside.Setting("Dungeon", "MostPercentOfVanilla", 150))
+            {
+                DungeonGenerator Generator(bool endless)
+                {
+                    var go = new GameObject("TestDungeon");
+                    go.AddComponent<ZNetView>().GetZDO().Set("ed_endless", endless);
+                    var g = go.AddComponent<DungeonGenerator>();
+                    g.m_minRooms = 3; g.m_maxRooms = 20; g.m_zoneSize = new Vector3(64f, 64f, 64f);
+                    g.Generate(ZoneSystem.SpawnMode.Full);
+                    return g;
+                }
+                DungeonGenerator endlessOne = Generator(true), plain = Generator(false);
+                Assert.Equal(3, endlessOne.m_minRooms);
+                Assert.Equal(30, endlessOne.m_maxRooms);
+                Assert.Equal(new Vector3(96f, 96f, 96f), endlessOne.m_zoneSize);
+                Assert.Equal(20, plain.m_maxRooms);
+                Assert.Equal(new Vector3(64f, 64f, 64f), plain.m_zoneSize);
+                UnityEngine.Object.Destroy(endlessOne.gameObject);
+                UnityEngine.Object.Destroy(plain.gameObject);
+            }
+        }
+
+        [Fact]
+        public void PortalPieceIsRegisteredAtItsConfiguredCostAndABadCostKeepsTheOldOne()
+        {
+            Mod.Start();
+            GameObject portal = ZNetScene.instance.GetPrefab("stonerift");
+            Assert.NotNull(portal);
+            string Cost() => string.Join(",", portal.GetComponent<Piece>().m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
+            Assert.Equal("Wood:30,Stone:20,Flint:10,Resin:10", Cost());
+            using (Inside.Setting("Portals", "Cost", "Wood:3,,Stone"))
+            {
+                Inside.Call("BrareVia.EndlessPortal", "RefreshCost");
+                Assert.Equal("Wood:3,Stone:1", Cost());
+                using (Inside.Setting("Portals", "Cost", "Wood:3,Unobtainium:2"))
+                {
+                    Inside.Call("BrareVia.EndlessPortal", "RefreshCost");
+                    Assert.Equal("Wood:3,Stone:1", Cost());
+                }
+            }
+            Inside.Call("BrareVia.EndlessPortal", "RefreshCost");
+            Assert.Equal("Wood:30,Stone:20,Flint:10,Resin:10", Cost());
+        }
+
+        [Fact]
+        public void DeathInAnEndlessDungeonFailsItAndWipesWhatItHeld()
+        {
+            Player me = Mortal();
+            Vector3 home = me.transform.position, site = new Vector3(6000f, 2000f, 6000f);
+            Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
+            var chest = new GameObject("piece_chest_wood");
+            chest.transform.position = site + new Vector3(8f, 0f, 8f);
+            ZDO saved = chest.AddComponent<ZNetView>().GetZDO();
+            try
+            {
+                Assert.True((bool)Inside.Call("BrareVia.EndlessReset", "IsAtSite", site + Vector3.up, 10f));
+                me.TeleportTo(site + Vector3.up * 2f, Quaternion.identity, true);
+                var blow = new HitData();
+                blow.m_damage.m_blunt = 1e6f;
+                me.Damage(blow);
+                Assert.True(me.IsDead());
+                Assert.False((bool)Inside.Call("BrareVia.EndlessReset", "IsAtSite", site + Vector3.up, 10f));
+                Assert.DoesNotContain(((System.Collections.Generic.List<string>)Inside.Call("BrareVia.EndlessReset", "KeysPublic")), k => k.StartsWith("endlessdungeon_") && k.EndsWith("_6000_6000"));
+                Assert.Null(ZDOMan.instance.GetZDO(saved.m_uid));
+            }
+            finally
+            {
+                if (me.IsDead()) me.OnSpawned(false);
+                me.TeleportTo(home, Quaternion.identity, true);
+                UnityEngine.Object.Destroy(chest);
+            }
+        }
+
+        [Fact]
+        public void LeavingAnEndlessDungeonWithoutItsDoorFailsIt()
+        {
+            Player me = Mortal();
+            Vector3 home = me.transform.position, site = new Vector3(-6000f, 2000f, -6000f);
+            // a run that follows a death within a minute is not failed again on the way out: wait that minute out
+            float since = Time.time - (float)Inside.Get("BrareVia.DungeonFail", "_lastDeathAt");
+            if (since < 61f) Example.Program.Run(Mathf.CeilToInt((61f - since) * 60f));
+            Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
+            try
+            {
+                me.TeleportTo(site + Vector3.up * 2f, Quaternion.identity, true);
+                Example.Program.Run(30);
+                me.TeleportTo(home, Quaternion.identity, true);
+                string said = Mod.Printed(() => Example.Program.Run(240));
+                Assert.Contains("Left the endless dungeon without its exit door", said);
+                Assert.False((bool)Inside.Call("BrareVia.EndlessReset", "IsAtSite", site + Vector3.up, 10f));
+            }
+            finally { me.TeleportTo(home, Quaternion.identity, true); }
+        }
+
+        [Fact]
+        public void TimedDungeonTakesOverItsSpawnersRespawnAndOtherDungeonsKeepTheGames()
+        {
+            Mod.Start();
+            CreatureSpawner Spawner(Vector3 at)
+            {
+                var go = new GameObject("Spawner_Draugr");
+                go.transform.position = at;
+                go.AddComponent<ZNetView>();
+                return go.AddComponent<CreatureSpawner>();
+            }
+            Vector3 troll = new Vector3(8000f, 2000f, 8000f), crypt = new Vector3(-8000f, 2000f, 8000f);
+            foreach (Vector3 site in new[] { troll, crypt })
+                Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
+            Inside.Call("BrareVia.DungeonTheme", "Remember", troll, "TrollCave02", null);
+            Inside.Call("BrareVia.DungeonTheme", "Remember", crypt, "Crypt3", null);
+            CreatureSpawner inTroll = Spawner(troll + new Vector3(10f, 0f, 0f)), inCrypt = Spawner(crypt + new Vector3(10f, 0f, 0f));
+            try
+            {
+                Assert.Equal(1000000f, inTroll.m_respawnTimeMinuts);
+                Assert.Equal(20f, inCrypt.m_respawnTimeMinuts);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(inTroll.gameObject);
+                UnityEngine.Object.Destroy(inCrypt.gameObject);
+                foreach (Vector3 site in new[] { troll, crypt }) Inside.Call("BrareVia.EndlessReset", "FailSite", site, "test over");
+            }
+        }
+
+        [Fact]
+        public void BossPoolIsReadPerBiomeFromTheSetting()
+        {
+            Mod.Start();
+            using (Inside.Setting("Bosses", "ElitePools", "BlackForest:Troll,Greydwarf_Elite; swamp : Abomination;Broken;Swamp:Draugr"))
+            {
+                Assert.Equal("Troll,Greydwarf_Elite", Inside.Call("BrareVia.EndlessBosses", "PoolFor", "blackforest"));
+                Assert.Equal(" Abomination", Inside.Call("BrareVia.EndlessBosses", "PoolFor", "Swamp"));
+                Assert.Equal("", Inside.Call("BrareVia.EndlessBosses", "PoolFor", "Mistlands"));
+                Assert.Equal("", Inside.Call("BrareVia.EndlessBosses", "PoolFor", ""));
+            }
+        }
+
+        [Fact]
+        public void RiftLadderClimbsOnlyOnAClearedRunAndKeepsTheLastFiveRates()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            me.m_customData.Remove("eternal_tcave_rates");
+            me.m_customData["eternal_tcave_level"] = "14";
+            try
+            {
+                Inside.Call("BrareVia.TimedCave", "Begin", me);
+                Assert.Equal(15, (int)Inside.Get("BrareVia.TimedCave", "Level"));
+                Inside.Call("BrareVia.TimedCave", "Finish", 15, false, false, 2, 1f);   // too few kills
+                Inside.Call("BrareVia.TimedCave", "Finish", 15, true, false, 9, 1f);    // died
+                Inside.Call("BrareVia.TimedCave", "Finish", 15, false, true, 9, 1f);    // time ran out
+                Assert.Equal("14", me.m_customData["eternal_tcave_level"]);
+                Inside.Call("BrareVia.TimedCave", "Finish", 15, false, false, 3, 2f);
+                Assert.Equal("15", me.m_customData["eternal_tcave_level"]);
+                Inside.Call("BrareVia.TimedCave", "Finish", 3, false, false, 3, 3f);   // an easier level never lowers it
+                Assert.Equal("15", me.m_customData["eternal_tcave_level"]);
+                Assert.Equal("1.00;1.00;1.00;2.00;3.00", me.m_customData["eternal_tcave_rates"]);
+                Assert.Equal(1.08f, (float)Inside.Call("BrareVia.TimedCave", "PowerMultiplier"), 3);
+                // never under two minutes however short the settings
+                using (Inside.Setting("Cave", "MinMinutes", 1f))
+                using (Inside.Setting("Cave", "MaxMinutes", 1f))
+                    Assert.Equal(120f, (float)Inside.Call("BrareVia.TimedCave", "LimitSeconds", 1, 1.5f));
+            }
+            finally
+            {
+                const System.Reflection.BindingFlags Own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+                Inside.Type("BrareVia.TimedCave").GetField("Pending", Own).SetValue(null, false);
+                Inside.Type("BrareVia.TimedCave").GetField("_cachedFor", Own).SetValue(null, null);
+                me.m_customData.Remove("eternal_tcave_level");
+                me.m_customData.Remove("eternal_tcave_rates");
+            }
+        }
+    }
+}

@@ -1,0 +1,374 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    // What the player owns: the coin pouch (on this PC or kept by the server), its pockets, the vault over
+    // their chests, the travel stash, and the Players market (local or shared), kept in sealed files.
+    public class EconomyTests
+    {
+        static readonly Type Purse = AccessTools.TypeByName("BrareVia.CoinPurse");
+        static readonly Type Pouch = AccessTools.TypeByName("BrareVia.ThunderPouch");
+        static readonly Type Stash = AccessTools.TypeByName("BrareVia.TravelStash");
+        static readonly Type Market = AccessTools.TypeByName("BrareVia.PlayerMarket");
+
+        static string Dir { get { return Path.Combine(BepInEx.Paths.ConfigPath, "Eternal"); } }
+        static Player Me { get { Mod.Start(); return Player.m_localPlayer; } }
+        static int Balance { get { return Traverse.Create(Purse).Property("Balance").GetValue<int>(); } }
+        static int Bag(string name) { return Me.GetInventory().CountItems(name); }
+
+        /// <summary>A stack of an item lying on the ground, as a creature or chest drops it.</summary>
+        static GameObject Dropped(string prefab, int stack)
+        {
+            GameObject template = ObjectDB.instance.GetItemPrefab(prefab);
+            var go = new GameObject(prefab);
+            var drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData = template.GetComponent<ItemDrop>().m_itemData.Clone();
+            drop.m_itemData.m_stack = stack;
+            drop.m_itemData.m_dropPrefab = template;
+            return go;
+        }
+
+        [Fact]
+        public void PickedUpCoinsGoIntoTheSealedPouchAndTradersSeeThem()
+        {
+            int before = Balance, bag = Bag("$item_coins");
+            Assert.True(Me.Pickup(Dropped("Coins", 25)));
+            Assert.Equal(before + 25, Balance);
+            Assert.Equal(bag, Bag("$item_coins"));
+            string[] file = File.ReadAllLines(Path.Combine(Dir, "Eternal_purse.txt"));
+            Assert.Contains("coins=" + Balance, file);
+            Assert.Contains(file, l => l.StartsWith("seal=") && l.Length == 37);
+            // A trader counts the pouch with the coins carried.
+            var store = new GameObject("Store").AddComponent<StoreGui>();
+            try
+            {
+                store.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
+                Assert.Equal(bag + Balance, Traverse.Create(store).Method("GetPlayerCoins").GetValue<int>());
+            }
+            finally { UnityEngine.Object.Destroy(store.gameObject); }
+            // The console command reports the balance the pouch holds.
+            Assert.Contains("Balance: " + Balance.ToString("N0") + " coins, kept on this PC", Mod.Typed("eternal_pouch"));
+        }
+
+        [Fact]
+        public void PouchWithdrawAndDepositKeepTheSumAndStopAtWhatIsThere()
+        {
+            Me.Pickup(Dropped("Coins", 40));
+            int balance = Balance, bag = Bag("$item_coins");
+            Assert.Equal(30, Traverse.Create(Purse).Method("Withdraw", Me, 30).GetValue<int>());
+            Assert.Equal(balance - 30, Balance);
+            Assert.Equal(bag + 30, Bag("$item_coins"));
+            // Depositing more than the bag holds deposits the bag.
+            int inBag = Bag("$item_coins");
+            Assert.Equal(inBag, Traverse.Create(Purse).Method("DepositBag", Me, int.MaxValue).GetValue<int>());
+            Assert.Equal(0, Bag("$item_coins"));
+            Assert.Equal(balance - 30 + inBag, Balance);
+            // Taking more than the balance pays only the balance; nothing for zero or less.
+            Assert.Equal(0, Traverse.Create(Purse).Method("TakeFromBalance", -5).GetValue<int>());
+            int all = Balance;
+            Assert.Equal(all, Traverse.Create(Purse).Method("TakeFromBalance", all + 100).GetValue<int>());
+            Assert.Equal(0, Balance);
+            // Put the coins back in the bag for the other tests.
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), inBag);
+        }
+
+        [Fact]
+        public void SealRefusesAHandEditAnOlderCopyAndAFileWithoutItsValue()
+        {
+            Me.Pickup(Dropped("Coins", 10));
+            string path = Path.Combine(Dir, "Eternal_purse.txt"), refused = path + ".refused";
+            string older = File.ReadAllText(path);
+            Me.Pickup(Dropped("Coins", 5));
+            int balance = Balance;
+            Func<int> reread = () => { Traverse.Create(Purse).Field("_loaded").SetValue(false); return Balance; };
+
+            // The sealed file reads back as it was written.
+            Assert.Equal(balance, reread());
+            // Changed by hand: refused and set aside, the pouch reads empty.
+            string good = File.ReadAllText(path);
+            File.WriteAllText(path, good.Replace("coins=" + balance, "coins=" + (balance + 1000)));
+            Assert.Equal(0, reread());
+            Assert.False(File.Exists(path));
+            Assert.Contains("coins=" + (balance + 1000), File.ReadAllText(refused));
+            // An older sealed copy put back in place: refused as well.
+            File.WriteAllText(path, older);
+            Assert.Equal(0, reread());
+            Assert.Equal(older, File.ReadAllText(refused));
+            // No value line: refused. No file at all: nothing, and no error.
+            File.WriteAllText(path, "# nothing here\n");
+            Assert.Equal(0, reread());
+            Assert.Equal(0, reread());
+            // The newest sealed copy is taken again.
+            File.WriteAllText(path, good);
+            Assert.Equal(balance, reread());
+        }
+
+        [Fact]
+        public void ThunderstonePickedUpGoesToItsPocketAndComesBack()
+        {
+            Give.Item("Thunderstone");
+            object pocket = Traverse.Create(Pouch).Method("OfPrefab", "Thunderstone").GetValue();
+            var pk = Traverse.Create(pocket);
+            int count = pk.Property("Count").GetValue<int>();
+            Assert.True(Me.Pickup(Dropped("Thunderstone", 7)));
+            Assert.Equal(0, Bag("$item_thunderstone"));
+            Assert.Equal(count + 7, pk.Property("Count").GetValue<int>());
+            // Written, sealed, once its save delay is over (or at once when it is spent).
+            Assert.Equal(3, Traverse.Create(Pouch).Method("Withdraw", Me, 3).GetValue<int>());
+            Assert.Equal(3, Bag("$item_thunderstone"));
+            string file = File.ReadAllText(Path.Combine(Dir, "Eternal_thunderstone.txt"));
+            Assert.Contains("stones=" + (count + 4), file);
+            // A full pocket takes no more: what is left stays in the bag.
+            var cap = Traverse.Create(Pouch).Field("Capacity").GetValue<BepInEx.Configuration.ConfigEntry<int>>();
+            int old = cap.Value;
+            try
+            {
+                cap.Value = count + 4;
+                Assert.True(Me.Pickup(Dropped("Thunderstone", 2)));
+                Assert.Equal(5, Bag("$item_thunderstone"));
+                Assert.Equal(count + 4, pk.Property("Count").GetValue<int>());
+                // Paying takes from the pocket, never more than it holds.
+                Assert.Equal(count + 4, Traverse.Create(Pouch).Method("Pay", 100000).GetValue<int>());
+                Assert.Equal(0, pk.Property("Count").GetValue<int>());
+            }
+            finally { cap.Value = old; Me.GetInventory().RemoveItem("$item_thunderstone", 5); }
+        }
+
+        [Fact]
+        public void TravelStashStoresAndGivesBackAndKeepsAnUnreadableFile()
+        {
+            Mod.Start();
+            var stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.Clone();
+            stone.m_stack = 20;
+            stone.m_dropPrefab = ObjectDB.instance.GetItemPrefab("Stone");
+            int bag = Bag("$item_stone");
+            Traverse.Create(Stash).Method("Put", new List<ItemDrop.ItemData> { stone }).GetValue();
+            string file = Path.Combine(Dir, "Eternal_travel_stash.dat");
+            Assert.True(File.Exists(file));
+            Assert.Contains("done", File.ReadAllText(Path.Combine(Dir, "Eternal_travel_stash_journal.txt")));
+            // Read back from its file in a new session.
+            Traverse.Create(Stash).Field("_inv").SetValue(null);
+            var entries = Traverse.Create(Stash).Method("Entries").GetValue<IList>();
+            object entry = entries.Cast<object>().First(e => Traverse.Create(e).Field("Item").GetValue<ItemDrop.ItemData>().m_shared.m_name == "$item_stone");
+            int stored = Traverse.Create(entry).Field("Item").GetValue<ItemDrop.ItemData>().m_stack;
+            Assert.True(stored >= 20);
+            // Taking more than the stack takes the stack.
+            Traverse.Create(Stash).Method("Take", entry, 1000).GetValue();
+            Assert.Equal(bag + stored, Bag("$item_stone"));
+            Me.GetInventory().RemoveItem("$item_stone", stored);
+            // A file that cannot be read is left as it is and never overwritten.
+            File.WriteAllText(file, "not a stash");
+            Traverse.Create(Stash).Field("_inv").SetValue(null);
+            try
+            {
+                Assert.Empty(Traverse.Create(Stash).Method("Entries").GetValue<IList>());
+                var wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData.Clone();
+                wood.m_stack = 5;
+                Traverse.Create(Stash).Method("Put", new List<ItemDrop.ItemData> { wood }).GetValue();
+                Assert.Equal("not a stash", File.ReadAllText(file));
+            }
+            finally
+            {
+                File.Delete(file);
+                Traverse.Create(Stash).Field("_inv").SetValue(null);
+                Traverse.Create(Stash).Field("_readFailed").SetValue(false);
+            }
+        }
+
+        [Fact]
+        public void PlayersMarketPricesMergesAndRefusesAnEditedStock()
+        {
+            Mod.Start();
+            var on = Traverse.Create(Market).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
+            bool was = on.Value;
+            on.Value = true;
+            string path = Path.Combine(Dir, "Eternal_playermarket.txt");
+            try
+            {
+                Func<string, object> row = key => Traverse.Create(Market).Method("Snapshot").GetValue<IList>().Cast<object>()
+                    .FirstOrDefault(l => Traverse.Create(l).Property("Key").GetValue<string>() == key);
+                Func<object, string> shown = l => l == null ? "none" : Traverse.Create(l).Field("Stack").GetValue<int>() + "@" + Traverse.Create(l).Field("Each").GetValue<int>();
+                // Thor paid 20 for 2: each sells for 10 x 1.5 = 15.
+                Traverse.Create(Market).Method("Deposit", "SwordBronze", 2, 0, "", 2, 20).GetValue();
+                Assert.Equal("2@15", shown(row("SwordBronze|2|0|0")));
+                // The same piece again joins its row at the rounded-up average; another quality is another row.
+                Traverse.Create(Market).Method("Deposit", "SwordBronze", 2, 0, "", 1, 30).GetValue();
+                Assert.Equal("3@25", shown(row("SwordBronze|2|0|0")));
+                Traverse.Create(Market).Method("Deposit", "SwordBronze", 3, 0, "", 1, 2).GetValue();
+                Assert.Equal("1@3", shown(row("SwordBronze|3|0|0")));
+                // Bad names and counts are not taken.
+                Traverse.Create(Market).Method("Deposit", "Sword|Bronze", 1, 0, "", 1, 10).GetValue();
+                Traverse.Create(Market).Method("Deposit", "Wood", 1, 0, "", 0, 10).GetValue();
+                Assert.Null(row("Wood|1|0|0"));
+                // A buyer takes at most the stock; an emptied row is gone.
+                object[] args = { "SwordBronze|3|0|0", 5, 0 };
+                Assert.Equal(1, AccessTools.Method(Market, "Take").Invoke(null, args));
+                Assert.Equal(3, args[2]);
+                Assert.Null(row("SwordBronze|3|0|0"));
+                // Read back from the sealed file; a price edited by hand empties the stock.
+                Traverse.Create(Market).Field("_loaded").SetValue(false);
+                Assert.Equal("3@25", shown(row("SwordBronze|2|0|0")));
+                File.WriteAllText(path, File.ReadAllText(path).Replace("|3|25|", "|3|1|"));
+                Traverse.Create(Market).Field("_loaded").SetValue(false);
+                Assert.Null(row("SwordBronze|2|0|0"));
+                Assert.True(File.Exists(path + ".refused"));
+            }
+            finally
+            {
+                on.Value = was;
+                if (File.Exists(path)) File.Delete(path);
+                Traverse.Create(Market).Field("_loaded").SetValue(false);
+            }
+        }
+
+        [Fact]
+        public void TheVaultListsWhatYourChestsHoldAndTakesFromThem()
+        {
+            Player me = Me;
+            // A wooden chest as the game has it, and one the player built, holding wood.
+            GameObject prefab = ZNetScene.instance.GetPrefab("piece_chest_wood");
+            if (prefab == null)
+            {
+                var templates = new GameObject("_Chests");
+                templates.SetActive(false);
+                prefab = new GameObject("piece_chest_wood");
+                prefab.transform.SetParent(templates.transform, false);
+                prefab.AddComponent<ZNetView>();
+                prefab.AddComponent<Piece>().m_name = "$piece_chestwood";
+                var box = prefab.AddComponent<Container>();
+                box.m_width = 5; box.m_height = 2;
+                ZNetScene.instance.m_prefabs.Add(prefab);
+                Traverse.Create(ZNetScene.instance).Field("m_namedPrefabs").GetValue<Dictionary<int, GameObject>>()["piece_chest_wood".GetStableHashCode()] = prefab;
+                // As in a scene that had the chest from the start: the vault has not yet judged that kind of object.
+                Traverse.Create(AccessTools.TypeByName("BrareVia.Vault")).Field("_kinds").GetValue<IDictionary>().Clear();
+            }
+            GameObject chest = UnityEngine.Object.Instantiate(prefab, me.transform.position + Vector3.right * 5f, Quaternion.identity);
+            chest.GetComponent<ZNetView>().GetZDO().Set("creator", me.GetPlayerID());
+            chest.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
+            Type vault = AccessTools.TypeByName("BrareVia.Vault");
+            try
+            {
+                // The server finds the new chest at its next look over the world (every four minutes, a few frames long).
+                var index = Traverse.Create(vault);
+                for (int i = 0; i < 600 && index.Field("_indexing").GetValue<bool>(); i++) Example.Program.Run(1);
+                index.Field("_indexAt").SetValue(-999f);
+                for (int i = 0; i < 600 && index.Field("_indexAt").GetValue<float>() < 0f; i++) Example.Program.Run(1);
+                Traverse.Create(vault).Method("RequestList").GetValue();
+                Example.Program.Run(30);
+                Assert.Equal(30, Traverse.Create(vault).Method("Count", "$item_wood").GetValue<int>());
+                object entry = Traverse.Create(vault).Field("Cache").GetValue<IList>().Cast<object>()
+                    .First(e => Traverse.Create(e).Field("Item").GetValue<ItemDrop.ItemData>().m_shared.m_name == "$item_wood");
+                int bag = Bag("$item_wood");
+                Traverse.Create(vault).Method("RequestTake", entry, 12).GetValue();
+                Example.Program.Run(30);
+                Assert.Equal(bag + 12, Bag("$item_wood"));
+                Assert.Equal(18, chest.GetComponent<Container>().GetInventory().CountItems("$item_wood"));
+                // Someone else's chest is not in your vault.
+                chest.GetComponent<ZNetView>().GetZDO().Set("creator", me.GetPlayerID() + 1);
+                Traverse.Create(vault).Method("RequestList").GetValue();
+                Example.Program.Run(30);
+                Assert.Equal(0, Traverse.Create(vault).Method("Count", "$item_wood").GetValue<int>());
+                me.GetInventory().RemoveItem("$item_wood", 12);
+            }
+            finally { UnityEngine.Object.Destroy(chest); Example.Program.Run(1); }
+        }
+
+        sealed class Socket : ISocket { public string GetHostName() { return "steam_76561"; } }
+
+        [Fact]
+        public void TheServerKeepsEachPlayersPurseSealedAndPaysNoMoreThanItHolds()
+        {
+            Mod.Start();
+            Type server = AccessTools.TypeByName("BrareVia.ServerPurse");
+            var rpcs = Traverse.Create(ZRoutedRpc.instance).Field("m_functions").GetValue<Dictionary<int, Action<long, object[]>>>();
+            var peer = new ZNetPeer(new Socket(), 777L);
+            ZNet.instance.GetPeers().Add(peer);
+            Action<string, int> from = (rpc, n) =>
+            {
+                var pkg = new ZPackage();
+                pkg.Write(1);
+                pkg.Write(n);
+                rpcs[rpc.GetStableHashCode()](777L, new object[] { new ZPackage(pkg.GetArray()) });
+            };
+            Func<long> held = () =>
+            {
+                var d = Traverse.Create(server).Property("Held").GetValue<Dictionary<string, long>>();
+                return d.TryGetValue("steam_76561", out long v) ? v : 0L;
+            };
+            string path = Path.Combine(Dir, "Eternal_server_purses.txt");
+            try
+            {
+                long start = held();
+                from("Eternal_PurseAdd", 500);
+                Assert.Equal(start + 500, held());
+                // Nothing for a move out of range; a take of more than is held gives what is held.
+                from("Eternal_PurseAdd", -5);
+                from("Eternal_PurseAdd", 20_000_000);
+                Assert.Equal(start + 500, held());
+                from("Eternal_PurseTake", (int)(start + 800));
+                Assert.Equal(0L, held());
+                from("Eternal_PurseAdd", 250);
+                Traverse.Create(server).Method("Flush").GetValue();
+                Assert.Contains(File.ReadAllLines(path), l => l.StartsWith("steam_76561|250|"));
+                // Read back; a line changed by hand counts as nothing.
+                Traverse.Create(server).Field("_held").SetValue(null);
+                Assert.Equal(250L, held());
+                File.WriteAllText(path, File.ReadAllText(path).Replace("steam_76561|250|", "steam_76561|9999|"));
+                Traverse.Create(server).Field("_held").SetValue(null);
+                Assert.Equal(0L, held());
+            }
+            finally
+            {
+                ZNet.instance.GetPeers().Remove(peer);
+                if (File.Exists(path)) File.Delete(path);
+                Traverse.Create(server).Field("_held").SetValue(null);
+            }
+        }
+
+        [Fact]
+        public void SharedMarketNeedsADiscordWebhookAndKeepsALotLocallyWhenItCannotPost()
+        {
+            Mod.Start();
+            Type shared = AccessTools.TypeByName("BrareVia.SharedMarket");
+            var players = Traverse.Create(Market).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
+            var on = Traverse.Create(shared).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
+            var hook = Traverse.Create(shared).Field("Webhook").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
+            string path = Path.Combine(Dir, "Eternal_playermarket.txt");
+            Traverse.Create(Market).Field("_loaded").SetValue(false);
+            if (File.Exists(path)) File.Delete(path);
+            players.Value = true;
+            on.Value = true;
+            try
+            {
+                // Not a Discord webhook: off, and a sale goes to the local stock at once.
+                hook.Value = "https://example.com/hook";
+                Assert.False(Traverse.Create(shared).Property("Active").GetValue<bool>());
+                Assert.False(Traverse.Create(shared).Method("TryDeposit", "Wood", 1, 0, "", 3, 4).GetValue<bool>());
+                // A webhook, but no answer from Discord: the lot is queued, then kept in the local stock.
+                hook.Value = "https://discord.com/api/webhooks/123456789012345678/abcdefghijklmnopqrstuvwxyz";
+                Assert.True(Traverse.Create(shared).Property("Active").GetValue<bool>());
+                Assert.True(Traverse.Create(shared).Method("TryDeposit", "Flint", 1, 0, "", 3, 4).GetValue<bool>());
+                Example.Program.Run(600);
+                var stock = Traverse.Create(Market).Method("Snapshot").GetValue<IList>().Cast<object>()
+                    .Select(l => Traverse.Create(l).Property("Key").GetValue<string>()).ToList();
+                Assert.Contains("Flint|1|0|0", stock);
+                Assert.Empty(Traverse.Create(shared).Method("Lots").GetValue<IList>());
+            }
+            finally
+            {
+                hook.Value = "";
+                on.Value = false;
+                players.Value = false;
+                if (File.Exists(path)) File.Delete(path);
+                Traverse.Create(Market).Field("_loaded").SetValue(false);
+            }
+        }
+    }
+}

@@ -1,0 +1,360 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace Eternal.Tests
+{
+    // The map and loot features: the Corrupted Stones' map circles, the compass, the biome lock,
+    // the loot gate, coins and blessings in loot chests, and normal drop amounts for starred creatures.
+    public class MapMoreTests
+    {
+        private static Type T(string name) => AccessTools.TypeByName("BrareVia." + name);
+        private static List<Minimap.PinData> Pins() => Traverse.Create(Minimap.instance).Field("m_pins").GetValue<List<Minimap.PinData>>();
+        private static int Amount(List<KeyValuePair<GameObject, int>> drops, string prefab)
+            => drops.Where(d => d.Key != null && d.Key.name == prefab).Sum(d => d.Value);
+
+        [Fact]
+        public void StoneCircleShowsWhenNearShrinksAsYouCloseInAndMarksTheStone()
+        {
+            var helmet = Game4.Setting<bool>("Stones", "MapNeedsHelmet");
+            Player me = Player.m_localPlayer;
+            Vector3 start = me.transform.position;
+            Vector3 stone = new Vector3(4000f, 0f, 4000f);
+            const string key = "dtspot_4000_4000";
+            Minimap.PinData Circle() => Pins().SingleOrDefault(p => p.m_type == Minimap.PinType.EventArea && p.m_pos == stone);
+            void StandAt(float dist) { me.transform.position = new Vector3(4000f, 30f, 4000f + dist); Example.Program.Run(40); }
+            try
+            {
+                helmet.Value = false;
+                ZoneSystem.instance.SetGlobalKey(key);
+                Traverse.Create(T("CorruptedStones")).Method("SpotsChanged").GetValue();
+                StandAt(1000f);
+                Assert.Null(Circle());                  // farther than radius 300 + reveal 500
+                StandAt(700f);
+                Assert.Equal(600f, Circle().m_worldSize);
+                Assert.DoesNotContain(Pins(), p => p.m_type == Minimap.PinType.Icon3 && p.m_pos == stone);
+                StandAt(150f);                          // half way in: the shrink starts from here
+                Assert.Equal(600f, Circle().m_worldSize);
+                StandAt(75f);
+                Assert.Equal(300f, Circle().m_worldSize, 1);
+                StandAt(10f);                           // never below the smallest radius (20)
+                Assert.Equal(40f, Circle().m_worldSize, 1);
+                Assert.Contains(Pins(), p => p.m_type == Minimap.PinType.Icon3 && p.m_pos == stone);
+                // Without the enchanted helmet nothing of the stone shows.
+                helmet.Value = true;
+                Example.Program.Run(40);
+                Assert.Null(Circle());
+                Assert.DoesNotContain(Pins(), p => p.m_type == Minimap.PinType.Icon3 && p.m_pos == stone);
+            }
+            finally
+            {
+                helmet.Value = true;
+                ZoneSystem.instance.RemoveGlobalKey(key);
+                Traverse.Create(T("CorruptedStones")).Method("SpotsChanged").GetValue();
+                me.transform.position = start;
+                Example.Program.Run(40);
+            }
+        }
+
+        [Fact]
+        public void RuneRingsSpellTheirWordsInTheStonesBiomeColour()
+        {
+            var helmet = Game4.Setting<bool>("Stones", "MapNeedsHelmet");
+            var style = Game4.Setting<string>("Stones", "MapCircleStyle");
+            var word = Game4.Setting<string>("Stones", "MapRuneWord");
+            var inner = Game4.Setting<bool>("Stones", "MapInnerRing");
+            string oldWord = word.Value;
+            Player me = Player.m_localPlayer;
+            Vector3 start = me.transform.position;
+            Vector3 stone = new Vector3(-4200f, 0f, 4200f);
+            const string key = "dtspot_-4200_4200";
+            bool hadWorld = WorldGenerator.instance != null;
+            if (!hadWorld) new WorldGenerator();
+            Heightmap.Biome oldBiome = WorldGenerator.instance.m_biome;
+            var icon = new GameObject("T6PinIcon", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+            int Runes(string ring) { Transform t = icon.transform.Find(ring); return t == null ? 0 : t.GetComponentsInChildren<Image>(true).Length; }
+            try
+            {
+                helmet.Value = false;
+                style.Value = "Runes";
+                WorldGenerator.instance.m_biome = Heightmap.Biome.Swamp;
+                ZoneSystem.instance.SetGlobalKey(key);
+                Traverse.Create(T("CorruptedStones")).Method("SpotsChanged").GetValue();
+                me.transform.position = new Vector3(-4200f, 30f, 4600f);
+                Example.Program.Run(40);
+                // The map draws the pin's picture; the rings hang under it.
+                Pins().Single(p => p.m_type == Minimap.PinType.EventArea && p.m_pos == stone).m_iconElement = icon;
+                Example.Program.Run(2);
+                Assert.Equal(24, Runes("EDRuneOuter"));    // SVEIGDIR three times
+                Assert.Equal(12, Runes("EDRuneInner"));    // ODIN three times
+                ColorUtility.TryParseHtmlString("#A070C8", out Color swamp);
+                Color c = icon.transform.Find("EDRuneOuter").GetComponentInChildren<Image>().color;
+                Assert.Equal((swamp.r, swamp.g, swamp.b), (c.r, c.g, c.b));
+                word.Value = "Ab cde";                     // five runes, five times
+                Example.Program.Run(2);
+                Assert.Equal(25, Runes("EDRuneOuter"));
+                word.Value = "pqx 42";                     // no rune at all: SVEIGDIR
+                inner.Value = false;
+                Example.Program.Run(2);
+                Assert.Equal(24, Runes("EDRuneOuter"));
+                Assert.Equal(0, Runes("EDRuneInner"));
+                style.Value = "Stones";                    // the stone's own mark instead
+                Example.Program.Run(2);
+                Assert.Equal(0, Runes("EDRuneOuter"));
+                Assert.NotNull(icon.transform.Find("EDStoneCircle"));
+            }
+            finally
+            {
+                helmet.Value = true; style.Value = "Stones"; word.Value = oldWord; inner.Value = true;
+                WorldGenerator.instance.m_biome = oldBiome;
+                if (!hadWorld) Traverse.Create(typeof(WorldGenerator)).Field("m_instance").SetValue(null);
+                ZoneSystem.instance.RemoveGlobalKey(key);
+                Traverse.Create(T("CorruptedStones")).Method("SpotsChanged").GetValue();
+                me.transform.position = start;
+                Example.Program.Run(40);
+                Object.Destroy(icon.gameObject);
+            }
+        }
+
+        [Fact]
+        public void CompassShowsAPinAheadWithItsDistanceAndHidesOnTheLargeMap()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Minimap mm = Minimap.instance;
+            Example.Program.Run(2);
+            Vector3 fwd = GameCamera.instance.transform.forward;
+            fwd.y = 0f; fwd.Normalize();
+            Sprite icon = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f), 100f);
+            Minimap.PinData Pin(Vector3 at) { var p = mm.AddPin(at, Minimap.PinType.Icon0, "T6Compass", false, false); p.m_icon = icon; return p; }
+            Pin(me.transform.position + fwd * 250f);
+            Pin(me.transform.position + fwd * 5000f);   // past IconRange (1000)
+            Pin(me.transform.position - fwd * 300f);    // behind: outside the 180 degrees shown
+            GameObject root = GameObject.Find("EDCompass");
+            try
+            {
+                Example.Program.Run(2);
+                Assert.NotNull(root);
+                Assert.Equal(1f, root.GetComponent<CanvasGroup>().alpha);
+                Assert.Contains(root.GetComponentsInChildren<Text>(true), t => t.text == "250 m");
+                Assert.Single(root.GetComponentsInChildren<Image>(false), i => i.name == "Pin" && i.sprite == icon);
+                // The N mark sits where north lies from the way the camera faces.
+                float north = -Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
+                Text n = root.GetComponentsInChildren<Text>(true).Single(t => t.text == "N");
+                Assert.Equal(Mathf.Abs(north) <= 90f, n.gameObject.activeSelf);
+                if (n.gameObject.activeSelf) Assert.Equal(north / 90f * 350f, n.rectTransform.anchoredPosition.x, 1);
+                // IconRange 0: any distance; from 1000 m on the distance is in km.
+                var range = Game4.Setting<float>("Window", "IconRange");
+                range.Value = 0f;
+                Pins().RemoveAll(p => p.m_name == "T6Compass" && (p.m_pos - me.transform.position).magnitude < 1000f);
+                Example.Program.Run(2);
+                range.Value = 1000f;
+                Assert.Contains(root.GetComponentsInChildren<Text>(true), t => t.text == 5.0f.ToString("0.0") + " km");
+                mm.SetMapMode(Minimap.MapMode.Large);
+                Example.Program.Run(2);
+                Assert.Equal(0f, root.GetComponent<CanvasGroup>().alpha);
+            }
+            finally
+            {
+                Game4.Setting<float>("Window", "IconRange").Value = 1000f;
+                mm.SetMapMode(Minimap.MapMode.Small);
+                Pins().RemoveAll(p => p.m_name == "T6Compass");
+                Example.Program.Run(2);
+            }
+        }
+
+        [Fact]
+        public void BiomeLockGivesABossKeyToWhoFoughtItAndNotToTheWorld()
+        {
+            var on = Game4.Setting<bool>("Difficulty", "Enabled");
+            bool was = on.Value;
+            const string key = "defeated_t6boss";
+            Player me = Player.m_localPlayer;
+            me.m_customData.TryGetValue("eternal_private_keys", out string keysBefore);
+            CharacterDrop boss = Game4.Creature("T6Boss", me.transform.position + new Vector3(5f, 0f, 0f));
+            var body = boss.GetComponent<Humanoid>();
+            body.m_defeatSetGlobalKey = key;
+            body.SetMaxHealth(10f);
+            body.SetHealth(10f);
+            try
+            {
+                on.Value = true;
+                ZoneSystem.instance.SetGlobalKey(key);          // the world gets no boss key
+                Assert.DoesNotContain(key, ZoneSystem.instance.GetGlobalKeys());
+                Assert.False(ZoneSystem.instance.GetGlobalKey(key));
+                // A boss the player never hit gives the player nothing.
+                var other = Game4.Creature("T6Boss", me.transform.position + new Vector3(-5f, 0f, 0f)).GetComponent<Humanoid>();
+                other.m_defeatSetGlobalKey = key;
+                other.SetMaxHealth(10f);
+                other.SetHealth(10f);
+                var stranger = new HitData();
+                stranger.m_damage.m_damage = 50f;
+                other.Damage(stranger);
+                Assert.True(other.IsDead());
+                Assert.False(ZoneSystem.instance.GetGlobalKey(key));
+                var hit = new HitData();
+                hit.m_damage.m_damage = 50f;
+                hit.SetAttacker(me);
+                body.Damage(hit);
+                Assert.True(body.IsDead());
+                Assert.True(ZoneSystem.instance.GetGlobalKey(key));  // asked as this player
+                Assert.DoesNotContain(key, ZoneSystem.instance.GetGlobalKeys());
+                Assert.Contains(key, me.m_customData["eternal_private_keys"]);
+                // With the lock off the world's own answer counts again.
+                on.Value = false;
+                Assert.False(ZoneSystem.instance.GetGlobalKey(key));
+            }
+            finally
+            {
+                on.Value = was;
+                ZoneSystem.instance.RemoveGlobalKey(key);
+                Traverse.Create(T("BiomeLock")).Field("Mine").GetValue<HashSet<string>>().Remove(key);
+                if (keysBefore == null) me.m_customData.Remove("eternal_private_keys"); else me.m_customData["eternal_private_keys"] = keysBefore;
+                Example.Program.Run(2);
+            }
+        }
+
+        [Fact]
+        public void GearPastTheNextBiomeIsLeftOutOfDropsUntilTheBossBeforeItFalls()
+        {
+            // A sword made of Plains metal: tier 4 of the default chain, while nothing is defeated the window is 0..1.
+            GameObject sword = FeatureTests.GameItem("T6SwordBlackMetal", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = sword.GetComponent<ItemDrop>();
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("BlackMetal").GetComponent<ItemDrop>(), m_amount = 2 } };
+            ObjectDB.instance.m_recipes.Add(recipe);
+            var tiers = Traverse.Create(T("CorruptedLoot")).Field("_itemTier");
+            tiers.SetValue(null);
+            var coins = Game4.Setting<float>("Loot", "CreatureCoinChance");
+            float oldCoins = coins.Value;
+            var keys = ZoneSystem.instance.GetGlobalKeys();
+            foreach (string k in keys) ZoneSystem.instance.RemoveGlobalKey(k);
+            try
+            {
+                coins.Value = 0f;
+                CharacterDrop c = Game4.Creature("Greyling", new Vector3(600f, 30f, 600f), "T6SwordBlackMetal", "BlackMetal");
+                var drops = c.GenerateDropList();
+                Assert.Equal(0, Amount(drops, "T6SwordBlackMetal"));
+                Assert.Equal(1, Amount(drops, "BlackMetal"));   // materials always pass
+                ZoneSystem.instance.SetGlobalKey("defeated_dragon");   // Mountain done: window 3..4
+                Assert.Equal(1, Amount(c.GenerateDropList(), "T6SwordBlackMetal"));
+                Object.Destroy(c.gameObject);
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_dragon");
+                foreach (string k in keys) ZoneSystem.instance.SetGlobalKey(k);
+                ObjectDB.instance.m_recipes.Remove(recipe);
+                tiers.SetValue(null);
+                coins.Value = oldCoins;
+            }
+        }
+
+        [Fact]
+        public void LootChestsGetCoinsOnceAndBlessingsOnlyFromTheMountainOnAfterBonemass()
+        {
+            Game4.Setting<bool>("Loot", "CoinDropsEnabled");
+            var chance = Game4.Setting<float>("Loot", "ChestCoinChance");
+            var min = Game4.Setting<int>("Loot", "ChestCoinMin");
+            var max = Game4.Setting<int>("Loot", "ChestCoinMax");
+            var battle = Game4.Setting<float>("Loot", "BattleBlessingChestChance");
+            var guard = Game4.Setting<float>("Loot", "ProtectionBlessingChestChance");
+            var unlock = Game4.Setting<string>("Loot", "BlessingUnlockKey");
+            float oldChance = chance.Value, oldBattle = battle.Value, oldGuard = guard.Value;
+            int oldMin = min.Value, oldMax = max.Value;
+            FeatureTests.GameItem("Upgrader7Weapon", ItemDrop.ItemData.ItemType.Material);
+            FeatureTests.GameItem("Upgrader7Armor", ItemDrop.ItemData.ItemType.Material);
+            Mod.Printed(() => ZNetScene.instance.Awake());
+            Assert.Equal("Bloodgold Battle Blessing", ObjectDB.instance.GetItemPrefab("Upgrader7Weapon").GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            bool hadWorld = WorldGenerator.instance != null;
+            if (!hadWorld) new WorldGenerator();
+            Heightmap.Biome oldBiome = WorldGenerator.instance.m_biome;
+            bool hadKey = ZoneSystem.instance.GetGlobalKey("defeated_bonemass");
+            var made = new List<GameObject>();
+            Inventory Chest()
+            {
+                var go = new GameObject("TreasureChest_t6");
+                go.transform.position = new Vector3(800f, 30f, 800f);
+                go.AddComponent<ZNetView>();
+                made.Add(go);
+                return go.AddComponent<Container>().GetInventory();
+            }
+            int Count(Inventory inv, string name) => inv.CountItems(name);
+            try
+            {
+                chance.Value = 100f; min.Value = 7; max.Value = 3;
+                battle.Value = 100f; guard.Value = 100f;
+                WorldGenerator.instance.m_biome = Heightmap.Biome.Mountain;
+                ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass");
+                Inventory first = Chest();
+                Assert.Equal(7, Count(first, "$item_coins"));     // max below min gives min
+                Assert.Equal(0, Count(first, "Bloodgold Battle Blessing"));
+                // Filled again, a chest that holds coins gets no more.
+                AccessTools.Method(typeof(Container), "AddDefaultItems").Invoke(made[0].GetComponent<Container>(), null);
+                Assert.Equal(7, Count(first, "$item_coins"));
+                ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
+                Inventory blessed = Chest();
+                Assert.Equal(1, Count(blessed, "Bloodgold Battle Blessing"));
+                Assert.Equal(1, Count(blessed, "Bloodgold Protection Blessing"));
+                WorldGenerator.instance.m_biome = Heightmap.Biome.BlackForest;
+                Assert.Equal(0, Count(Chest(), "Bloodgold Battle Blessing"));
+                // No unlock key: no boss needed.
+                WorldGenerator.instance.m_biome = Heightmap.Biome.Plains;
+                ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass");
+                unlock.Value = " ";
+                Assert.Equal(1, Count(Chest(), "Bloodgold Battle Blessing"));
+                chance.Value = 0f;
+                Assert.Equal(0, Count(Chest(), "$item_coins"));
+            }
+            finally
+            {
+                chance.Value = oldChance; min.Value = oldMin; max.Value = oldMax;
+                battle.Value = oldBattle; guard.Value = oldGuard; unlock.Value = "defeated_bonemass";
+                WorldGenerator.instance.m_biome = oldBiome;
+                if (!hadWorld) Traverse.Create(typeof(WorldGenerator)).Field("m_instance").SetValue(null);
+                if (!hadKey) ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass");
+                foreach (GameObject go in made) Object.Destroy(go);
+                Example.Program.Run(1);
+            }
+        }
+
+        private static int s_levelSeen;
+        private static void SeeLevel(CharacterDrop __instance) { s_levelSeen = __instance.GetComponent<Character>().GetLevel(); }
+
+        [Fact]
+        public void AStarredCreatureDropsAsAnOrdinaryOneAndKeepsItsStars()
+        {
+            var normal = Game4.Setting<bool>("Loot", "NormalAmounts");
+            CharacterDrop c = Game4.Creature("Greyling", new Vector3(620f, 30f, 620f), "Wood");
+            Character body = c.GetComponent<Character>();
+            body.SetLevel(3);
+            var watch = new Harmony("t6.normal-drops");
+            watch.Patch(AccessTools.Method(typeof(CharacterDrop), "GenerateDropList"), postfix: new HarmonyMethod(typeof(MapMoreTests), nameof(SeeLevel)));
+            try
+            {
+                c.GenerateDropList();
+                Assert.Equal(1, s_levelSeen);     // the list is built as for an ordinary one
+                Assert.Equal(3, body.GetLevel());
+                normal.Value = false;
+                c.GenerateDropList();
+                Assert.Equal(3, s_levelSeen);
+                // A creature without stars is left as it is.
+                normal.Value = true;
+                body.SetLevel(1);
+                c.GenerateDropList();
+                Assert.Equal(1, body.GetLevel());
+            }
+            finally
+            {
+                watch.UnpatchAll("t6.normal-drops");
+                normal.Value = true;
+                Object.Destroy(c.gameObject);
+            }
+        }
+    }
+}

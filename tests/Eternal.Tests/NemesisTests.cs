@@ -1,0 +1,160 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    // Nemesis (src/EternalNemesisSystem): promotion, the hits and deaths it records through Character.OnDamaged and
+    // Character.OnDeath, the escape from a killing blow, its save file and its signature abilities.
+    public class NemesisTests
+    {
+        const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        static object Manager => Inside.Get("EternalNemesisSystem.NemesisFeature", "Manager");
+
+        static object F(object o, string name) => o.GetType().GetField(name, All).GetValue(o);
+
+        static void SetF(object o, string name, object value) => o.GetType().GetField(name, All).SetValue(o, value);
+
+        /// <summary>A creature of the world a few metres in front of the player, made a Nemesis by the console command.</summary>
+        internal static Character Promoted()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            if (me.IsDead()) me.OnSpawned(false);
+            // away from home, so the Nemesis and its map pin stay clear of other tests
+            s_home = me.transform.position;
+            me.TeleportTo(new Vector3(600f, 30f, 600f), Quaternion.identity, true);
+            // the command takes the nearest creature within 40 m
+            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), me.transform.position + new Vector3(0.5f, 0f, 0f), Quaternion.identity);
+            Example.Program.Run(2);
+            Character ch = go.GetComponent<Character>();
+            ch.m_faction = Character.Faction.ForestMonsters;   // as the game's Greyling: animals are never Nemeses
+            using (Inside.Setting("Nemesis - Generation", "MaxActiveNemeses", 1000))
+                Assert.Contains("is now a Nemesis", Mod.Typed("eternal_angelic nemesis"));
+            return ch;
+        }
+
+        static IEnumerable Records() => (IEnumerable)F(Manager.GetType().GetMethod("GetCurrentWorld", All).Invoke(Manager, null), "Nemeses");
+
+        static object Record(Character ch)
+        {
+            string name = (string)Manager.GetType().GetMethod("NameOf", All).Invoke(Manager, new object[] { ch });
+            Assert.NotNull(name);
+            return Records().Cast<object>().Last(r => (string)F(r, "Name") == name);
+        }
+
+        static string SaveText()
+        {
+            // the current world's file is the one just written
+            string file = Directory.GetFiles(Mod.Root, "*.json", SearchOption.AllDirectories).Where(f => f.Contains("Nemesis"))
+                .OrderByDescending(File.GetLastWriteTimeUtc).First();
+            return File.ReadAllText(file);
+        }
+
+        static HitData Blunt(float amount, Character from)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_blunt = amount;
+            hit.SetAttacker(from);
+            return hit;
+        }
+
+        static Vector3 s_home;
+
+        /// <summary>Takes the test's Nemesis out of the world and its records, and the player home.</summary>
+        static void Gone(Character ch)
+        {
+            if (ch != null)
+            {
+                foreach (object r in Records().Cast<object>().Where(r => (bool)F(r, "IsAlive") && (string)F(r, "Prefab") == "Greyling").ToList())
+                    ((IList)Records()).Remove(r);
+                UnityEngine.Object.Destroy(ch.gameObject);
+            }
+            Player.m_localPlayer.TeleportTo(s_home, Quaternion.identity, true);
+            Example.Program.Run(2);
+        }
+
+        [Fact]
+        public void PromotedCreatureRemembersWhoHitItAndHowAndIsSaved()
+        {
+            using var calm = Inside.Setting("Nemesis - Combat", "EnableSignatureAttacks", false);
+            Character ch = Promoted();
+            try
+            {
+                object record = Record(ch);
+                Assert.True((bool)F(record, "IsAlive"));
+                ch.Damage(Blunt(1f, Player.m_localPlayer));
+                Assert.Equal(Player.m_localPlayer.GetPlayerName(), F(record, "LastAttackerPlayerName"));
+                Assert.Equal(1, F(record, "MeleePressure"));
+                var fire = new HitData();
+                fire.m_damage.m_fire = 1f;
+                ch.Damage(fire);
+                Assert.Equal(1, F(record, "MagicPressure"));
+                Assert.Contains((string)F(record, "Id"), SaveText());
+            }
+            finally { Gone(ch); }
+        }
+
+        [Fact]
+        public void KillingBlowIsEscapedUntilTheEscapesRunOutThenTheDeathIsRecorded()
+        {
+            using (Inside.Setting("Nemesis - Combat", "EnableSignatureAttacks", false))
+            using (Inside.Setting("Nemesis - Survival", "EscapeChance", 1f))
+            using (Inside.Setting("Nemesis - Survival", "MaxEscapesPerNemesis", 1))
+            {
+                Character ch = Promoted();
+                try
+                {
+                    object record = Record(ch);
+                    int level = (int)F(record, "Level");
+                    float max = ch.GetMaxHealth();
+                    ch.Damage(Blunt(max * 10f, Player.m_localPlayer));
+                    Assert.False(ch.IsDead());
+                    // a fifth of its health kept, then raised with the levels it gained
+                    Assert.Equal(0.2f, ch.GetHealth() / ch.GetMaxHealth(), 2);
+                    Assert.True(ch.GetMaxHealth() > max);
+                    Assert.Equal(1, F(record, "Escapes"));
+                    Assert.Equal(level + 2, F(record, "Level"));
+                    Assert.True((bool)F(record, "RevengeActive"));
+
+                    Example.Program.Run(200);
+                    ch.Damage(Blunt(ch.GetMaxHealth() * 10f, Player.m_localPlayer));
+                    Assert.False((bool)F(record, "IsAlive"));
+                    Assert.Equal(1, F(record, "TimesDefeated"));
+                    Assert.Contains("\"TimesDefeated\": 1", SaveText());
+                }
+                finally { Gone(ch); }
+            }
+        }
+
+        [Fact]
+        public void SignatureStrikeHitsThePlayerInReachThenWaitsForItsCooldown()
+        {
+            using var weak = Inside.Setting("Nemesis - Combat", "SignatureAbilityBaseDamage", 2f);
+            using var flat = Inside.Setting("Nemesis - Combat", "SignatureAbilityDamagePerLevel", 0f);
+            Player me = DungeonTests.Mortal();
+            Character ch = Promoted();
+            try
+            {
+                object record = Record(ch);
+                SetF(record, "SignatureAbility", "SunderingStrike");
+                SetF(record, "ElementalAffinity", "None");
+                SetF(record, "LastSignatureAbilityUtcTicks", 0L);
+                int uses = (int)F(record, "SignatureAbilityUses");
+                me.SetHealth(me.GetMaxHealth());
+                float before = me.GetHealth();
+                Example.Program.Run(120);
+                Assert.Equal(uses + 1, F(record, "SignatureAbilityUses"));
+                Assert.True(me.GetHealth() < before);
+                Example.Program.Run(60);
+                Assert.Equal(uses + 1, F(record, "SignatureAbilityUses"));
+            }
+            finally { me.SetHealth(me.GetMaxHealth()); Gone(ch); }
+        }
+    }
+}

@@ -1,0 +1,209 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    // What the plug-in does at an endless dungeon site up in the sky: only the dungeon's own creatures
+    // (dungeon rules), room spawners make them (endless spawns), no pieces that do not belong, no
+    // ground changes (endless terrain), no world spawns below while someone is inside (outside spawn guard).
+    public class SiteRulesTests
+    {
+        static readonly Vector3 Site = new Vector3(30000f, 0f, 30000f);
+
+        static Vector3 Up(float dx) => new Vector3(Site.x + dx, 2000f, Site.z);
+
+        static object Call(string type, string method, params object[] args) => AccessTools.Method(Rest.Type(type), method).Invoke(null, args);
+
+        /// <summary>A Troll Cave dungeon site, as entering one records it, for the length of the test.</summary>
+        static void AtTrollCave(Action test)
+        {
+            Mod.Start();
+            int day = (int)Call("EndlessReset", "Today");
+            Call("EndlessReset", "Register", Site, day);
+            Call("DungeonTheme", "Remember", Site, "TrollCave", null);
+            var made = new List<GameObject>();
+            try { test(); }
+            finally
+            {
+                Traverse.Create(Rest.Type("EndlessReset")).Field("Pending").GetValue<List<Vector2>>().RemoveAll(p => (p - new Vector2(Site.x, Site.z)).magnitude < 5f);
+                Call("EndlessReset", "ClearKeyPublic", "endlessdungeon_" + day + "_30000_30000");
+                Call("DungeonTheme", "Forget", Site);
+                Traverse.Create(Rest.Type("EndlessReset")).Field("_siteCacheAt").SetValue(-99f);
+            }
+        }
+
+        static T Made<T>(string name, Vector3 pos) where T : Component
+        {
+            var go = new GameObject(name);
+            go.transform.position = pos;
+            go.AddComponent<ZNetView>();
+            return go.AddComponent<T>();
+        }
+
+        static void Gone(params Component[] all)
+        {
+            foreach (Component c in all) if (c != null) UnityEngine.Object.Destroy(c.gameObject);
+            Rest.Run(1);
+        }
+
+        [Fact]
+        public void OnlyTheDungeonsOwnCreaturesStayAndPilesMakeOnlyThem()
+        {
+            AtTrollCave(() =>
+            {
+                Character boar = Rest.Spawn("Boar", Up(3f)), troll = Rest.Spawn("Troll", Up(-3f)), tame = Rest.Spawn("Boar", Up(6f));
+                Character below = Rest.Spawn("Boar", Player.m_localPlayer.transform.position + new Vector3(4f, 0f, 0f));
+                tame.SetTamed(true);
+                var pile = Made<SpawnArea>("BonePileSpawner", Up(0f));
+                foreach (string p in new[] { "Boar", "Troll", "Greyling" })
+                    pile.m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = ZNetScene.instance.GetPrefab(p) });
+                try
+                {
+                    Rest.Run(45);   // judged half a second after they appear
+                    Assert.True(boar == null);
+                    Assert.False(troll == null);
+                    Assert.False(tame == null);
+                    Assert.False(below == null);
+                    AccessTools.Method(typeof(SpawnArea), "SpawnOne").Invoke(pile, null);
+                    Assert.Equal(new[] { "Troll" }, pile.m_prefabs.Select(d => d.m_prefab.name));
+                    // A pile with none of them gets one of the dungeon's own.
+                    var other = Made<SpawnArea>("BonePileSpawner", Up(9f));
+                    other.m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = ZNetScene.instance.GetPrefab("Boar") });
+                    AccessTools.Method(typeof(SpawnArea), "SpawnOne").Invoke(other, null);
+                    Assert.Equal("Troll", other.m_prefabs.Single().m_prefab.name);
+                    Gone(other);
+                }
+                finally
+                {
+                    Gone(boar, troll, tame, below, pile);
+                    foreach (Character c in Character.GetAllCharacters().ToArray())
+                        if (c != null && c.transform.position.y > 1000f && Vector2.Distance(new Vector2(c.transform.position.x, c.transform.position.z), new Vector2(Site.x, Site.z)) < 50f)
+                            UnityEngine.Object.Destroy(c.gameObject);
+                    Rest.Run(1);
+                }
+            });
+        }
+
+        [Fact]
+        public void RoomSpawnersMakeTheDungeonsCreaturesAndBrokenShadowsBecomeSkeletons()
+        {
+            AtTrollCave(() =>
+            {
+                var inside = Made<CreatureSpawner>("Spawner_Boar", Up(2f));
+                var outside = Made<CreatureSpawner>("Spawner_Boar", Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 30f));
+                var shadow = Made<CreatureSpawner>("Spawner_Shadow", Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 40f));
+                var shadowPrefab = new GameObject("ShadowPerson");
+                shadowPrefab.SetActive(false);
+                inside.m_creaturePrefab = outside.m_creaturePrefab = ZNetScene.instance.GetPrefab("Boar");
+                shadow.m_creaturePrefab = shadowPrefab;
+                var spawned = new List<ZNetView>();
+                Func<CreatureSpawner, ZNetView> spawn = s => { var v = (ZNetView)AccessTools.Method(typeof(CreatureSpawner), "Spawn").Invoke(s, null); spawned.Add(v); return v; };
+                try
+                {
+                    Assert.Equal("Troll", Utils.GetPrefabName(spawn(inside).gameObject));
+                    Assert.Equal("Troll", inside.m_creaturePrefab.name);
+                    Assert.Equal("Boar", Utils.GetPrefabName(spawn(outside).gameObject));
+                    Assert.Equal("Skeleton", Utils.GetPrefabName(spawn(shadow).gameObject));
+                    // Gear-based spawns off: the room keeps its own creature.
+                    inside.m_creaturePrefab = ZNetScene.instance.GetPrefab("Boar");
+                    using (Rest.Setting("Difficulty", "GearBasedSpawns", false))
+                        Assert.Equal("Boar", Utils.GetPrefabName(spawn(inside).gameObject));
+                }
+                finally
+                {
+                    Gone(spawned.Where(v => v != null).Cast<Component>().Concat(new Component[] { inside, outside, shadow }).ToArray());
+                    UnityEngine.Object.Destroy(shadowPrefab);
+                }
+            });
+        }
+
+        [Fact]
+        public void InsideNoPortalsOrStationsAreBuiltTheGroundStaysAndTheWorldBelowSpawnsNothing()
+        {
+            Player me = Player.m_localPlayer;
+            Vector3 home = me != null ? me.transform.position : Vector3.zero;
+            AtTrollCave(() =>
+            {
+                me = Player.m_localPlayer;
+                home = me.transform.position;
+                var templates = new GameObject("_T5Pieces");
+                templates.SetActive(false);
+                var station = new GameObject("piece_workbench");
+                station.transform.SetParent(templates.transform, false);
+                station.AddComponent<CraftingStation>();
+                Piece stationPiece = station.AddComponent<Piece>();
+                Piece portal = ZNetScene.instance.GetPrefab("portal_wood").GetComponent<Piece>();
+                var world = new GameObject("_ZoneSpawner").AddComponent<SpawnSystem>();
+                var ground = new List<TerrainModifier>();
+                Func<Vector3, bool> levelled = pos =>
+                {
+                    var go = new GameObject("leveller");
+                    go.SetActive(false);
+                    go.transform.position = pos;
+                    var tm = go.AddComponent<TerrainModifier>();
+                    tm.m_level = true;
+                    go.SetActive(true);
+                    ground.Add(tm);
+                    return Traverse.Create(tm).Field("m_applied").GetValue<bool>();
+                };
+                try
+                {
+                    // Outside the ground is levelled and a station is built.
+                    Assert.True(levelled(home));
+                    Assert.True(me.PlacePiece(stationPiece));
+                    me.transform.position = Up(0f);
+                    Assert.False(levelled(Up(5f)));
+                    Assert.False(me.PlacePiece(portal));
+                    Assert.False(me.PlacePiece(stationPiece));
+                    using (Rest.Setting("Difficulty", "NoCraftingInside", false))
+                    {
+                        Assert.True(me.PlacePiece(stationPiece));
+                        Assert.False(me.PlacePiece(portal));
+                    }
+                    // World spawning waits while someone is inside, and for 15 s after.
+                    using (Rest.Setting("Difficulty", "BlockOutsideSpawns", true))
+                    {
+                        world.m_spawnLists.Add(null);
+                        Rest.Run(5);
+                        Assert.Single(world.m_spawnLists);
+                        me.transform.position = home;
+                        Rest.Run(600);
+                        Assert.Single(world.m_spawnLists);
+                        Rest.Run(360);
+                        Assert.Empty(world.m_spawnLists);
+                    }
+                }
+                finally
+                {
+                    me.transform.position = home;
+                    foreach (Piece p in UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None))
+                        if (p != null && p.name.StartsWith("piece_workbench(Clone)")) UnityEngine.Object.Destroy(p.gameObject);
+                    Gone(ground.Cast<Component>().Append(world).ToArray());
+                    UnityEngine.Object.Destroy(templates);
+                }
+            });
+        }
+            [Fact]
+        public void CreaturesInTheDungeonShowTheirLevelAndModifiersByTheirName()
+        {
+            AtTrollCave(() =>
+            {
+                Character troll = Rest.Spawn("Troll", Player.m_localPlayer.transform.position + new Vector3(5f, 0f, 0f));
+                try
+                {
+                    troll.SetLevel(3);
+                    troll.GetComponent<ZNetView>().GetZDO().Set("ed_mods", "Juggernaut,Swift");
+                    string name = troll.GetHoverName();
+                    troll.transform.position = Up(4f);
+                    Assert.Equal(name + " Lv 3 [Juggernaut, Swift]", troll.GetHoverName());
+                    using (Rest.Setting("Dungeon", "ShowLevelInName", false)) Assert.Equal(name, troll.GetHoverName());
+                }
+                finally { Gone(troll); }
+            });
+        }
+    }
+}

@@ -1,0 +1,190 @@
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    // The Eternal skill tree: points, the window on its key, kill experience, an owned node's active ability, the perk report.
+    public class SkillTreeTests
+    {
+        static int Points() => int.Parse(Player.m_localPlayer.m_customData["eternal_skilltree_points"]);
+
+        static float Exp() => Player.m_localPlayer.m_customData.TryGetValue("eternal_exp", out string raw)
+            ? float.Parse(raw, CultureInfo.InvariantCulture) : 0f;
+
+        internal static Character Creature(Vector3 at, int level = 1)
+        {
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), at, Quaternion.identity);
+            Example.Program.Run(2);
+            Character ch = go.GetComponent<Character>();
+            ch.m_faction = Character.Faction.ForestMonsters;
+            ch.SetLevel(level);
+            return ch;
+        }
+
+        static HitData Slash(float amount)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_slash = amount;
+            hit.SetAttacker(Player.m_localPlayer);
+            return hit;
+        }
+
+        [Fact]
+        public void PointsCommandAddsToTheSavedBalanceAndRefusesBadAmounts()
+        {
+            Mod.Start();
+            Mod.Typed("eternal_points 1");
+            int before = Points();
+            string said = Mod.Typed("eternal_points 7");
+            Assert.Equal(before + 7, Points());
+            Assert.Contains("POINTS balance: " + (before + 7), said);
+            Assert.Contains("Usage: eternal_points", Mod.Typed("eternal_points lots"));
+            Assert.Contains("Usage: eternal_points", Mod.Typed("eternal_points 0"));
+            Assert.Contains("Usage: eternal_points", Mod.Typed("eternal_points 100001"));
+            Assert.Equal(before + 7, Points());
+        }
+
+        [Fact]
+        public void TreeKeyOpensAndClosesTheWindow()
+        {
+            Mod.Start();
+            Assert.False((bool)Inside.Get("BrareVia.EternalSkillTree", "IsOpen"));
+            Press(KeyCode.K);
+            Assert.True((bool)Inside.Get("BrareVia.EternalSkillTree", "IsOpen"));
+            Press(KeyCode.K);
+            Assert.False((bool)Inside.Get("BrareVia.EternalSkillTree", "IsOpen"));
+        }
+
+        [Fact]
+        public void GuideOpensFromTheTreesInfoButtonShowsATopicPerButtonAndClosesWithTheTree()
+        {
+            Mod.Start();
+            Press(KeyCode.K);
+            try
+            {
+                Transform window = ((RectTransform)Inside.Get("BrareVia.EternalSkillTree", "WindowRect")).transform;
+                window.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == "EternalGuideInfo").onClick.Invoke();
+                Assert.True((bool)Inside.Get("BrareVia.EternalGuide", "IsOpen"));
+                var heading = (UnityEngine.UI.Text)Inside.Get("BrareVia.EternalGuide", "_heading");
+                Assert.Equal("Welcome", heading.text);
+                Transform list = window.GetComponentsInChildren<Transform>().First(t => t.name == "ListContent");
+                list.GetComponentsInChildren<UnityEngine.UI.Button>()
+                    .First(b => b.GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.text == "Skill tree")).onClick.Invoke();
+                Assert.Equal("Skill tree", heading.text);
+            }
+            finally { Press(KeyCode.K); }
+            Assert.False((bool)Inside.Get("BrareVia.EternalGuide", "IsOpen"));
+        }
+
+        internal static void Press(KeyCode key)
+        {
+            Input.SetKey(key, true);
+            Example.Program.Run(2);
+            Input.SetKey(key, false);
+            Example.Program.Run(2);
+        }
+
+        [Fact]
+        public void ClickingTheCoreOpensTheFirstArchetypeFreeThenANodeCostsItsPoints()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            var saved = new System.Collections.Generic.Dictionary<string, string>(me.m_customData);
+            // a character with no node yet
+            foreach (string key in new[] { "nodes", "free", "starts", "grand" }) me.m_customData.Remove("eternal_skilltree_" + key);
+            Press(KeyCode.K);
+            try
+            {
+                Transform window = ((RectTransform)Inside.Get("BrareVia.EternalSkillTree", "WindowRect")).transform;
+                void Click(string node)
+                {
+                    window.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == "Node " + node).onClick.Invoke();
+                    Example.Program.Run(1);
+                    window.GetComponentsInChildren<UnityEngine.UI.Button>()
+                        .First(b => b.GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.text == "ACCEPT")).onClick.Invoke();
+                    Example.Program.Run(1);
+                }
+                string Nodes() => me.m_customData.TryGetValue("eternal_skilltree_nodes", out string n) ? n : "";
+                Assert.Equal("", Nodes());
+                int points = Points();
+                Click("0");
+                string opened = Nodes();
+                Assert.Matches(@"^\d_0,\d_p$", opened);
+                Assert.Equal(points, Points());
+                Mod.Typed("eternal_points 5");
+                Click("b00");
+                Assert.Contains(opened[0] + "_b00", Nodes());
+                Assert.True(Points() < points + 5);
+            }
+            finally
+            {
+                Press(KeyCode.K);
+                me.m_customData.Clear();
+                foreach (var kv in saved) me.m_customData[kv.Key] = kv.Value;
+            }
+        }
+
+        [Fact]
+        public void KillingBlowGivesExperienceByHealthAndLevelButOthersKillsGiveNone()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Character mine = Creature(me.transform.position + new Vector3(4f, 0f, 0f), level: 3);
+            float max = mine.GetMaxHealth();
+            float before = Exp();
+            mine.Damage(Slash(max * 100f));
+            // max health x 1 per health x (1 + 0.25 per level above 1) x the world's factor (1 + 1 per boss beaten)
+            float gained = max * 1.5f * (float)Inside.Call("BrareVia.EternalSkillTree", "WorldExpFactor");
+            Assert.Equal(before + gained, Exp(), 1);
+
+            Character theirs = Creature(me.transform.position + new Vector3(4f, 0f, 0f));
+            var hit = new HitData();
+            hit.m_damage.m_slash = theirs.GetMaxHealth() * 100f;
+            theirs.Damage(hit);
+            Assert.Equal(before + gained, Exp(), 1);
+            Example.Program.Run(2);
+        }
+
+        [Fact]
+        public void CleavingStrikesNodeSpreadsAMeleeHitToEnemiesNearTheTarget()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            string nodes = me.m_customData.TryGetValue("eternal_skilltree_nodes", out string n) ? n : null;
+            ItemDrop.ItemData sword = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordBronze"), 1);
+            me.EquipItem(sword);
+            Vector3 at = me.transform.position + new Vector3(5f, 0f, 0f);
+            Character target = Creature(at), near = Creature(at + new Vector3(2f, 0f, 0f)), far = Creature(at + new Vector3(9f, 0f, 0f));
+            try
+            {
+                float nearBefore = near.GetHealth();
+                target.Damage(Slash(1f));
+                Assert.Equal(nearBefore, near.GetHealth());
+
+                me.m_customData["eternal_skilltree_nodes"] = "2_b30";
+                target.Damage(Slash(1f));
+                Assert.True(near.GetHealth() < nearBefore);
+                Assert.Equal(far.GetMaxHealth(), far.GetHealth());
+            }
+            finally
+            {
+                if (nodes == null) me.m_customData.Remove("eternal_skilltree_nodes"); else me.m_customData["eternal_skilltree_nodes"] = nodes;
+                me.UnequipItem(sword);
+                me.GetInventory().RemoveItem(sword);
+                foreach (Character c in new[] { target, near, far }) if (c != null) Object.Destroy(c.gameObject);
+                Example.Program.Run(2);
+            }
+        }
+
+        [Fact]
+        public void PerkReportShowsTheGameMaximumsItComputes()
+        {
+            Mod.Start();
+            string said = Mod.Typed("eternal_perks");
+            Assert.Contains("Max health " + Player.m_localPlayer.GetMaxHealth().ToString("0"), said);
+            Assert.Contains("Skill tree nodes you own:", said);
+        }
+    }
+}

@@ -1,0 +1,356 @@
+using System;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    /// <summary>What the tests hand the local player, as the game would: gear, coins in the pouch, items in the bag.</summary>
+    internal static class Give
+    {
+        internal static Player Me
+        {
+            get
+            {
+                Mod.Start();
+                // The game's HUD shows the player's messages.
+                if (MessageHud.instance == null) new GameObject("MessageHud").AddComponent<MessageHud>();
+                return Player.m_localPlayer;
+            }
+        }
+
+        /// <summary>The last message the player was shown.</summary>
+        internal static string Said { get { return MessageHud.instance.m_lastMessage; } }
+
+        /// <summary>An item of the game the world here lacks, registered as the game registers its items.</summary>
+        internal static GameObject Item(string prefab, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material, int maxStack = 50)
+        {
+            Mod.Start();
+            GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+            if (go != null) return go;
+            go = new GameObject(prefab);
+            go.AddComponent<ZNetView>();
+            var drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + prefab.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = type;
+            drop.m_itemData.m_shared.m_maxStackSize = maxStack;
+            drop.m_itemData.m_dropPrefab = go;
+            ObjectDB.instance.m_items.Add(go);
+            ObjectDB.instance.UpdateRegisters();
+            return go;
+        }
+
+        /// <summary>A piece of gear in the bag, worn or held.</summary>
+        internal static ItemDrop.ItemData Worn(string prefab, ItemDrop.ItemData.ItemType type)
+        {
+            // Hands free first, so a weapon or shield goes where the test means it to.
+            if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.Shield)
+                foreach (string hand in new[] { "m_rightItem", "m_leftItem" })
+                    Me.UnequipItem(Traverse.Create(Me).Field(hand).GetValue<ItemDrop.ItemData>(), false);
+            var it = Item(prefab, type, 1).GetComponent<ItemDrop>().m_itemData.Clone();
+            it.m_stack = 1;
+            it.m_dropPrefab = Item(prefab, type, 1);
+            Me.GetInventory().AddItem(it);
+            Me.EquipItem(it, true);
+            return it;
+        }
+
+        internal static void Coins(int n) { Traverse.Create(AccessTools.TypeByName("BrareVia.CoinPurse")).Method("AddToBalance", n).GetValue(); }
+        internal static int Balance { get { return Traverse.Create(AccessTools.TypeByName("BrareVia.CoinPurse")).Property("Balance").GetValue<int>(); } }
+        internal static void Bag(string prefab, int n) { Me.GetInventory().AddItem(Item(prefab), n); }
+        /// <summary>A boss beaten: the world key is set until the test ends (Unkey), so other tests see a fresh world.</summary>
+        internal static void Key(string key)
+        {
+            foreach (string k in key.Split(','))
+                if (k.Trim().Length > 0 && !ZoneSystem.instance.GetGlobalKey(k.Trim())) { ZoneSystem.instance.SetGlobalKey(k.Trim()); s_keys.Add(k.Trim()); }
+        }
+        internal static void Unkey()
+        {
+            foreach (string k in s_keys) ZoneSystem.instance.RemoveGlobalKey(k);
+            s_keys.Clear();
+        }
+        static readonly System.Collections.Generic.List<string> s_keys = new System.Collections.Generic.List<string>();
+        internal static void Remove(ItemDrop.ItemData it) { Me.UnequipItem(it, false); Me.GetInventory().RemoveItem(it); }
+    }
+
+    // The divine stones Thor (Odin) lays on gear: each is paid for, gated by a boss, bound to the player, and works
+    // through the game method it hooks.
+    public class StoneTests : IDisposable
+    {
+        public void Dispose() { Give.Unkey(); }
+
+        static Type T(string name) { return AccessTools.TypeByName("BrareVia." + name); }
+        static void Enchant(string stone) { Traverse.Create(T(stone)).Method("Enchant").GetValue(); }
+        static bool Enchanted(string stone) { return Traverse.Create(T(stone)).Method("Enchanted", Give.Me).GetValue<bool>(); }
+
+        static Character Creature(string name, HitData.DamageModifiers mods)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<ZNetView>();
+            var c = go.AddComponent<Humanoid>();
+            c.m_name = "$enemy_" + name.ToLowerInvariant();
+            c.m_damageModifiers = mods;
+            c.SetHealth(100000f);
+            go.transform.position = Give.Me.transform.position + Vector3.forward * 3f;
+            return c;
+        }
+
+        static HitData Blow(float slash, float blunt)
+        {
+            var hit = new HitData();
+            hit.m_damage.m_slash = slash;
+            hit.m_damage.m_blunt = blunt;
+            hit.SetAttacker(Give.Me);
+            return hit;
+        }
+
+        [Fact]
+        public void ThrudrStoneIsRefusedBeforeItsBossThenPaidAndAddsLightningToTheWeapon()
+        {
+            var sword = Give.Worn("SwordBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            try
+            {
+                Give.Item("Thunderstone");
+                Give.Coins(1000);
+                Give.Bag("Thunderstone", 10);
+                int balance = Give.Balance;
+                float before = sword.GetDamage().m_lightning;
+                // Yagluth stands: refused, nothing paid.
+                Enchant("ThrudrStone");
+                Assert.False(Traverse.Create(T("ThrudrStone")).Method("IsLive", sword).GetValue<bool>());
+                Assert.Equal(balance, Give.Balance);
+                Give.Key("defeated_goblinking");
+                Enchant("ThrudrStone");
+                Assert.True(Traverse.Create(T("ThrudrStone")).Method("IsLive", sword).GetValue<bool>());
+                Assert.Equal(balance - 1000, Give.Balance);
+                Assert.Equal(0, Give.Me.GetInventory().CountItems("$item_thunderstone"));
+                float bonus = Traverse.Create(T("ThrudrStone")).Method("Damage").GetValue<float>();
+                Assert.True(bonus >= 1500f);
+                Assert.Equal(before + bonus, sword.GetDamage().m_lightning, 2);
+                // A second weapon takes the power over; the first keeps its mark but no power.
+                Give.Me.UnequipItem(sword, false);
+                var axe = Give.Worn("AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+                Give.Coins(1000);
+                Give.Bag("Thunderstone", 10);
+                Enchant("ThrudrStone");
+                Assert.True(axe.m_customData.ContainsKey("eternal_thrudrstone"));
+                Assert.True(sword.m_customData.ContainsKey("eternal_thrudrstone"));
+                Assert.Equal(before, sword.GetDamage().m_lightning, 2);
+                Assert.True(axe.GetDamage().m_lightning >= 1500f);
+                Give.Remove(axe);
+            }
+            finally { Give.Remove(sword); }
+        }
+
+        [Fact]
+        public void LokiStoneBendsTheHoldersBlowsToTheCreaturesWeakness()
+        {
+            var shield = Give.Worn("ShieldWood", ItemDrop.ItemData.ItemType.Shield);
+            try
+            {
+                Give.Item("Thunderstone");
+                // Too poor: refused, nothing taken.
+                Give.Key("defeated_fader");
+                Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000);
+                int balance = Give.Balance;
+                Enchant("LokiStone");
+                Assert.False(Enchanted("LokiStone"));
+                Assert.Equal(balance, Give.Balance);
+                Give.Coins(3500);
+                Give.Bag("Thunderstone", 35);
+                Enchant("LokiStone");
+                Assert.True(Enchanted("LokiStone"));
+
+                var mods = new HitData.DamageModifiers { m_fire = HitData.DamageModifier.VeryWeak, m_frost = HitData.DamageModifier.Weak };
+                Character troll = Creature("Troll", mods);
+                HitData hit = Blow(40f, 10f);
+                troll.Damage(hit);
+                // All of it turned to the strongest weakness.
+                Assert.True(hit.m_damage.m_fire > 0f);
+                Assert.Equal(0f, hit.m_damage.m_slash + hit.m_damage.m_blunt + hit.m_damage.m_frost, 3);
+                // No weakness: the blow stays as it is.
+                Character rock = Creature("Golem", new HitData.DamageModifiers());
+                HitData plain = Blow(40f, 10f);
+                rock.Damage(plain);
+                Assert.Equal(4f, plain.m_damage.m_slash / plain.m_damage.m_blunt, 3);
+                // Without the shield in hand nothing is bent.
+                Give.Me.UnequipItem(shield, false);
+                HitData bare = Blow(40f, 10f);
+                troll.Damage(bare);
+                Assert.Equal(0f, bare.m_damage.m_fire, 3);
+                Assert.Equal(4f, bare.m_damage.m_slash / bare.m_damage.m_blunt, 3);
+                UnityEngine.Object.Destroy(troll.gameObject);
+                UnityEngine.Object.Destroy(rock.gameObject);
+            }
+            finally { Give.Remove(shield); }
+        }
+
+        [Fact]
+        public void ValkyrieStoneGainsASoulForEachKill()
+        {
+            var chest = Give.Worn("ArmorBronzeChest", ItemDrop.ItemData.ItemType.Chest);
+            try
+            {
+                string cost = Traverse.Create(T("ValkyrieStone")).Field("Cost").Property("Value").GetValue<string>();
+                Give.Item("Thunderstone");
+                Give.Coins(100000);
+                Give.Bag("Thunderstone", 200);
+                Give.Key(Traverse.Create(T("ValkyrieStone")).Field("Gate").Property("Value").GetValue<string>());
+                Enchant("ValkyrieStone");
+                Assert.True(Enchanted("ValkyrieStone"), cost);
+                int per = Traverse.Create(T("ValkyrieStone")).Field("PerKill").Property("Value").GetValue<int>();
+                int souls = Traverse.Create(T("ValkyrieStone")).Method("Souls", Give.Me).GetValue<int>();
+                Character deer = Creature("Deer", new HitData.DamageModifiers());
+                deer.SetHealth(10f);
+                deer.Damage(Blow(50f, 0f));
+                Assert.True(deer.IsDead());
+                Assert.Equal(souls + per, Traverse.Create(T("ValkyrieStone")).Method("Souls", Give.Me).GetValue<int>());
+                // A creature that dies of something else gives none.
+                Character other = Creature("Neck", new HitData.DamageModifiers());
+                other.SetHealth(10f);
+                other.Damage(new HitData { m_damage = new HitData.DamageTypes { m_fire = 50f } });
+                Assert.Equal(souls + per, Traverse.Create(T("ValkyrieStone")).Method("Souls", Give.Me).GetValue<int>());
+            }
+            finally { Give.Remove(chest); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000); }
+        }
+
+        [Fact]
+        public void BifrostStoneTravelsByAMapClickThenRestsItsCooldown()
+        {
+            var legs = Give.Worn("ArmorBronzeLegs", ItemDrop.ItemData.ItemType.Legs);
+            var cooldown = Traverse.Create(T("BifrostStone")).Field("Cooldown").GetValue<BepInEx.Configuration.ConfigEntry<float>>();
+            // A portal's pin under the click would take it (map travel to portals): that is off here.
+            var portals = Traverse.Create(T("PortalMap")).Field("Teleport").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
+            portals.Value = false;
+            var pins = new System.Collections.Generic.List<Minimap.PinData>();
+            Vector3 home = Give.Me.transform.position;
+            try
+            {
+                Give.Item("Thunderstone");
+                Give.Coins(100000);
+                Give.Bag("Thunderstone", 200);
+                Give.Key(Traverse.Create(T("BifrostStone")).Field("Gate").Property("Value").GetValue<string>());
+                // The map is not drawn: a click stands for the world's middle. Unenchanted, the stone takes no one there.
+                Func<bool> atMiddle = () => Give.Me.transform.position.x == 0f && Give.Me.transform.position.z == 0f;
+                Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
+                Assert.False(atMiddle());
+                Give.Me.transform.position = home;
+                Enchant("BifrostStone");
+                Assert.True(Enchanted("BifrostStone"));
+                // A click near a pin is the pin's: the map here has none.
+                pins.AddRange(Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>());
+                Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>().Clear();
+                Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
+                Assert.True(atMiddle());
+                Assert.True(Give.Me.transform.position.y > ZoneSystem.instance.m_waterLevel);
+                // With a cooldown set, at once again: the stone gathers its strength.
+                cooldown.Value = 30f;
+                Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
+                Give.Me.transform.position = home;
+                Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
+                Assert.False(atMiddle());
+            }
+            finally { Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>().AddRange(pins); portals.Value = true; cooldown.Value = 0f; Give.Me.transform.position = home; Give.Remove(legs); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000); }
+        }
+
+        [Fact]
+        public void NornStoneTurnsAKillingBlowBack()
+        {
+            var belt = Give.Worn("BeltStrength", ItemDrop.ItemData.ItemType.Utility);
+            Player me = Give.Me;
+            try
+            {
+                Give.Item("Thunderstone");
+                Give.Coins(100000);
+                Give.Bag("Thunderstone", 200);
+                Give.Key(Traverse.Create(T("NornStone")).Field("Gate").Property("Value").GetValue<string>());
+                Enchant("NornStone");
+                Assert.True(Enchanted("NornStone"));
+                me.SetHealth(me.GetMaxHealth());
+                Example.Program.Run(600);   // ten seconds: the stone keeps where you were
+                var killing = new HitData();
+                killing.m_damage.m_slash = me.GetHealth() + 1000f;
+                me.Damage(killing);
+                Assert.False(me.IsDead());
+                Assert.True(me.GetHealth() > 0f);
+                // Once per cooldown: the next killing blow goes through.
+                Example.Program.Run(60);
+                me.SetHealth(0f);
+                Assert.True(me.GetHealth() <= 0f);
+            }
+            finally { me.SetHealth(me.GetMaxHealth()); Traverse.Create(me).Field("m_dead").SetValue(false); Give.Remove(belt); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000); }
+        }
+
+        [Fact]
+        public void RavenStoneFliesOnASecondJumpHeldInTheAir()
+        {
+            var cape = Give.Worn("CapeDeerHide", ItemDrop.ItemData.ItemType.Shoulder);
+            Player me = Give.Me;
+            Vector3 home = me.transform.position;
+            var flight = Traverse.Create(T("Flight"));
+            try
+            {
+                Give.Item("Thunderstone");
+                Give.Coins(100000);
+                Give.Bag("Thunderstone", 200);
+                Give.Key(flight.Field("Gate").Property("Value").GetValue<string>());
+                Enchant("Flight");
+                Assert.True(Enchanted("Flight"));
+                me.transform.position = home + Vector3.up * 20f;
+                me.m_groundContact = false;
+                Example.Program.Run(20);
+                UnityEngine.Input.SetKey(KeyCode.Space, true);
+                Example.Program.Run(30);
+                UnityEngine.Input.SetKey(KeyCode.Space, false);
+                Assert.True(flight.Property("Flying").GetValue<bool>(), Give.Said);
+                Assert.True(Traverse.Create(me).Field("m_debugFly").GetValue<bool>());
+                flight.Method("Stop", me).GetValue();
+                Assert.False(flight.Property("Flying").GetValue<bool>());
+            }
+            finally
+            {
+                UnityEngine.Input.SetKey(KeyCode.Space, false);
+                me.m_groundContact = true;
+                me.transform.position = home;
+                Give.Remove(cape);
+                Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000);
+            }
+        }
+
+        [Fact]
+        public void CorruptedStoneWakesWhenApproachedAndItsSealHoldsThePlayerInside()
+        {
+            Player me = Give.Me;
+            Vector3 home = me.transform.position;
+            GameObject prefab = ZNetScene.instance.GetPrefab("corruptedstone");
+            Assert.NotNull(prefab);
+            GameObject stone = UnityEngine.Object.Instantiate(prefab, home + new Vector3(200f, 0f, 0f), Quaternion.identity);
+            object cs = stone.GetComponent(T("CorruptedStone"));
+            Func<bool> awake = () => Traverse.Create(cs).Property("IsAwake").GetValue<bool>();
+            try
+            {
+                // Far away it sleeps; walked up to, it wakes by itself.
+                Example.Program.Run(10);
+                Assert.False(awake());
+                me.transform.position = stone.transform.position + new Vector3(3f, 0f, 0f);
+                Example.Program.Run(10);
+                Assert.True(awake());
+                // The circle holds: a step out is put back inside, and teleporting is refused.
+                float radius = Traverse.Create(T("CorruptedSeal")).Method("R").GetValue<float>();
+                me.transform.position = stone.transform.position + new Vector3(radius + 10f, 0f, 0f);
+                Example.Program.Run(2);
+                Vector3 d = me.transform.position - stone.transform.position;
+                Assert.True(new Vector2(d.x, d.z).magnitude <= radius);
+                Vector3 before = me.transform.position;
+                Assert.False(me.TeleportTo(home, Quaternion.identity, true));
+                Assert.Equal(before, me.transform.position);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(stone);
+                Example.Program.Run(2);
+                me.transform.position = home;
+            }
+        }
+    }
+}

@@ -1,0 +1,236 @@
+using System;
+using System.Collections;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Eternal.Tests
+{
+    // Thor: his body and talk window, his market (selling to him), the currencies he takes, his quests and Thor as a boss.
+    public class ThorTests : IDisposable
+    {
+        public void Dispose() { ZoneSystem.instance.RemoveGlobalKey("eternal_thor_defeated"); }
+
+        static Type T(string name) { return AccessTools.TypeByName("BrareVia." + name); }
+
+        /// <summary>The game's player body, which Thor's body is copied from, as the scene holds it.</summary>
+        static void PlayerPrefab()
+        {
+            Mod.Start();
+            if (ZNetScene.instance.GetPrefab("Player") != null) return;
+            var templates = new GameObject("_PlayerPrefab");
+            templates.SetActive(false);
+            var go = new GameObject("Player");
+            go.transform.SetParent(templates.transform, false);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<VisEquipment>();
+            go.AddComponent<Player>();
+            ZNetScene.instance.m_prefabs.Add(go);
+            Traverse.Create(ZNetScene.instance).Field("m_namedPrefabs").GetValue<System.Collections.Generic.Dictionary<int, GameObject>>()["Player".GetStableHashCode()] = go;
+        }
+
+        static Component Thor(Vector3 at)
+        {
+            PlayerPrefab();
+            var body = Traverse.Create(T("ThorBody")).Method("Make", at, true).GetValue<Component>();
+            Assert.NotNull(body);
+            return body;
+        }
+
+        static StoreGui Store()
+        {
+            if (StoreGui.instance == null) new GameObject("Store").AddComponent<StoreGui>();
+            return StoreGui.instance;
+        }
+
+        [Fact]
+        public void TalkOpensOnUseAndClosesWithEscapeOrWhenYouWalkAway()
+        {
+            Player me = Give.Me;
+            Vector3 home = me.transform.position;
+            Component thor = Thor(home + Vector3.forward * 2f);
+            var talk = Traverse.Create(T("ThorTalk"));
+            try
+            {
+                Assert.False(Traverse.Create(thor).Method("Interact", (Humanoid)me, true, false).GetValue<bool>());   // a held Use
+                Assert.True(Traverse.Create(thor).Method("Interact", (Humanoid)me, false, false).GetValue<bool>());
+                Assert.True(talk.Property("IsOpen").GetValue<bool>());
+                UnityEngine.Input.SetKey(KeyCode.Escape, true);
+                Example.Program.Run(2);
+                UnityEngine.Input.SetKey(KeyCode.Escape, false);
+                Assert.False(talk.Property("IsOpen").GetValue<bool>());
+                Traverse.Create(thor).Method("Interact", (Humanoid)me, false, false).GetValue();
+                Assert.True(talk.Property("IsOpen").GetValue<bool>());
+                me.transform.position = home + Vector3.back * 20f;
+                Example.Program.Run(2);
+                Assert.False(talk.Property("IsOpen").GetValue<bool>());
+                // His market opens the game's store window on his own trader.
+                me.transform.position = home;
+                Store();
+                Traverse.Create(T("ThorMarket")).Method("OpenAtThor", thor).GetValue();
+                Assert.True(StoreGui.IsVisible());
+                Assert.True(Traverse.Create(T("ThorMarket")).Method("IsThor", Traverse.Create(T("ThorMarket")).Field("ThorTrader").GetValue()).GetValue<bool>());
+                StoreGui.instance.Hide();
+            }
+            finally
+            {
+                me.transform.position = home;
+                UnityEngine.Object.Destroy(thor.gameObject);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
+        public void SellingToThorPaysIntoThePouchAndRefusesWhatHeWillNotBuy()
+        {
+            Player me = Give.Me;
+            Component thor = Thor(me.transform.position + Vector3.forward * 2f);
+            try
+            {
+                Store();
+                Traverse.Create(T("ThorMarket")).Method("OpenAtThor", thor).GetValue();
+                var trader = Traverse.Create(T("ThorMarket")).Field("ThorTrader").GetValue<Trader>();
+                Func<ItemDrop.ItemData, int, int> sell = (it, n) => Traverse.Create(T("ThorMarket")).Method("Sell", trader, it, n).GetValue<int>();
+
+                // A valuable sells at its value, piece by piece, into the pouch.
+                GameObject necklace = Give.Item("SilverNecklace");
+                necklace.GetComponent<ItemDrop>().m_itemData.m_shared.m_value = 30;
+                ItemDrop.ItemData pieces = me.GetInventory().AddItem(necklace, 3);
+                int balance = Give.Balance;
+                Assert.Equal(60, sell(pieces, 2));
+                Assert.Equal(balance + 60, Give.Balance);
+                Assert.Equal(1, me.GetInventory().CountItems("$item_silvernecklace"));
+                // Nothing for a thing without worth; nothing for what you wear.
+                ItemDrop.ItemData pebble = me.GetInventory().AddItem(Give.Item("Pebble"), 5);
+                Assert.Equal(0, sell(pebble, 5));
+                Assert.Equal(5, me.GetInventory().CountItems("$item_pebble"));
+                ItemDrop.ItemData worn = Give.Worn("SilverNecklace", ItemDrop.ItemData.ItemType.Utility);
+                me.EquipItem(worn, true);
+                Assert.Equal(0, sell(worn, 1));
+                Give.Remove(worn);
+                me.GetInventory().RemoveItem("$item_pebble", 5);
+                me.GetInventory().RemoveItem("$item_silvernecklace", 10);
+            }
+            finally { if (StoreGui.instance != null) StoreGui.instance.Hide(); UnityEngine.Object.Destroy(thor.gameObject); Example.Program.Run(1); }
+        }
+
+        [Fact]
+        public void ACurrencyIsWorthItsPriceWithTheMarkupAndChargesRoundUp()
+        {
+            Mod.Start();
+            Give.Item("Thunderstone");
+            var cur = Traverse.Create(T("ThorCurrency"));
+            // Nobody sells Thunderstone here: a 50-coin guess plus the 300% markup.
+            Assert.Equal(200f, cur.Method("Worth", "Thunderstone", false).GetValue<float>());
+            // A fixed worth in the list is taken as it is, below a coin too.
+            Give.Item("PT_AzuriteDust");
+            Assert.Equal(0.5f, cur.Method("Worth", "PT_AzuriteDust", true).GetValue<float>());
+            // Paying in Thunderstone: 250 coins cost 2, never a shortcut; coins alone cost as they are.
+            cur.Property("Index").SetValue(1);
+            try
+            {
+                Assert.Equal("Thunderstone", cur.Property("Picked").GetValue<string>());
+                Assert.Equal(2, cur.Method("Convert", 250).GetValue<int>());
+                object[] split = { 450, 0, 0 };
+                AccessTools.Method(T("ThorCurrency"), "Split").Invoke(null, split);
+                Assert.Equal(2, split[1]);
+                Assert.Equal(50, split[2]);
+            }
+            finally { cur.Property("Index").SetValue(0); }
+            Assert.Equal(250, cur.Method("Convert", 250).GetValue<int>());
+        }
+
+        [Fact]
+        public void ATrophyQuestIsTurnedInOnceForItsRewardAndFavour()
+        {
+            Player me = Give.Me;
+            var q = Traverse.Create(T("ThorQuests"));
+            me.m_customData["ed_thor_quests"] = "trophy|TrophyDeer|3|0|50|-1|Deer|0";
+            me.m_customData.Remove("ed_thor_favor");
+            me.GetInventory().RemoveItem("$item_trophydeer", 100);
+            IList list = q.Method("Current").GetValue<IList>();
+            Assert.Equal("TrophyDeer", Traverse.Create(list[0]).Field("Target").GetValue<string>());
+            // Not yet: nothing taken, nothing paid.
+            int balance = Give.Balance;
+            me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("TrophyDeer"), 2);
+            q.Method("TurnIn", 0).GetValue();
+            Assert.Equal(balance, Give.Balance);
+            Assert.Equal(2, me.GetInventory().CountItems("$item_trophydeer"));
+            // Brought: the trophies go, the reward comes, favour +1, and only once.
+            me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("TrophyDeer"), 2);
+            q.Method("TurnIn", 0).GetValue();
+            Assert.Equal(balance + 50, Give.Balance);
+            Assert.Equal(1, me.GetInventory().CountItems("$item_trophydeer"));
+            Assert.Equal(1, q.Property("Favor").GetValue<int>());
+            q.Method("TurnIn", 0).GetValue();
+            Assert.Equal(balance + 50, Give.Balance);
+            // A hand-broken entry is dropped, not read.
+            me.m_customData["ed_thor_quests"] = "trophy|TrophyDeer|3";
+            Assert.DoesNotContain(q.Method("Load").GetValue<IList>().Cast<object>(), x => Traverse.Create(x).Field("Target").GetValue<string>() == "TrophyDeer");
+            me.GetInventory().RemoveItem("$item_trophydeer", 100);
+        }
+
+        [Fact]
+        public void ThorAsABossIsStrongerAndHisFallIsRemembered()
+        {
+            Mod.Start();
+            var go = new GameObject("Fader");
+            go.AddComponent<ZNetView>();
+            var c = go.AddComponent<Humanoid>();
+            c.SetMaxHealth(1000f);
+            Traverse.Create(T("ThorBoss")).Method("Prepare", go).GetValue();
+            Assert.Equal("Thor, the Thunder-God", c.m_name);
+            Assert.Equal(3000f, c.GetMaxHealth(), 1);
+            Assert.Equal(6, c.GetLevel());
+            Assert.False(Traverse.Create(T("ThorBoss")).Method("Defeated").GetValue<bool>());
+            // Another creature's death is not his.
+            var other = new GameObject("Troll");
+            other.AddComponent<ZNetView>();
+            var t = other.AddComponent<Humanoid>();
+            t.SetHealth(1f);
+            t.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 10f } });
+            Assert.False(Traverse.Create(T("ThorBoss")).Method("Defeated").GetValue<bool>());
+            c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 100000f } });
+            Assert.True(Traverse.Create(T("ThorBoss")).Method("Defeated").GetValue<bool>());
+        }
+
+        [Fact]
+        public void TheSellTabListsWhatHePaysForFromTheBagGroupedAndKeepsTheHotbarOut()
+        {
+            Player me = Give.Me;
+            var tabs = Traverse.Create(T("ThorStoreTabs"));
+            GameObject necklace = Give.Item("SilverNecklace");
+            necklace.GetComponent<ItemDrop>().m_itemData.m_shared.m_value = 30;
+            Func<int, int, ItemDrop.ItemData> at = (x, y) =>
+            {
+                var it = necklace.GetComponent<ItemDrop>().m_itemData.Clone();
+                it.m_stack = 2; it.m_dropPrefab = necklace; it.m_gridPos = new Vector2i(x, y);
+                me.GetInventory().GetAllItems().Add(it);
+                return it;
+            };
+            ItemDrop.ItemData hot = at(7, 0), a = at(6, 2), b = at(7, 3);
+            ItemDrop.ItemData pebble = me.GetInventory().AddItem(Give.Item("Pebble"), 4);
+            pebble.m_gridPos = new Vector2i(5, 3);
+            try
+            {
+                tabs.Field("Source").SetValue(0);
+                var rows = tabs.Method("Sellable").GetValue<System.Collections.Generic.List<ItemDrop.ItemData>>();
+                // The two piles in the bag make one row; the hotbar's pile and the worthless pebbles are not offered.
+                Assert.Single(rows, r => r.m_shared.m_name == "$item_silvernecklace");
+                Assert.DoesNotContain(rows, r => ReferenceEquals(r, hot) || r.m_shared.m_name == "$item_pebble");
+                // How many a click sells: all, half, ten, one; shift always one.
+                foreach (var (mode, total, shift, want) in new[] { (0, 7, false, 7), (1, 7, false, 3), (1, 1, false, 1), (2, 4, false, 4), (2, 40, false, 10), (3, 9, false, 1), (0, 9, true, 1) })
+                {
+                    tabs.Field("AmountMode").SetValue(mode);
+                    Assert.Equal(want, tabs.Method("AmountFor", total, shift).GetValue<int>());
+                }
+            }
+            finally
+            {
+                tabs.Field("AmountMode").SetValue(0);
+                foreach (var it in new[] { hot, a, b, pebble }) me.GetInventory().GetAllItems().Remove(it);
+            }
+        }
+    }
+}
