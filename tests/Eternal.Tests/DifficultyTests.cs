@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -41,6 +42,19 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
+            // The power holds still while the creature is scaled and checked: no big hit of an earlier test
+            // counts (it does for two minutes) and the vitality starts settled instead of drifting to the health.
+            const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
+            FieldInfo hitAt = Inside.Type("BrareVia.CombatStats").GetField("_bestHitAt", Static), vit = Inside.Type("BrareVia.Difficulty").GetField("_vit", Static);
+            object hitAtBefore = hitAt.GetValue(null), vitBefore = vit.GetValue(null);
+            hitAt.SetValue(null, -999f);
+            vit.SetValue(null, -1f);
+            try { ScaledOnce(me); }
+            finally { hitAt.SetValue(null, hitAtBefore); vit.SetValue(null, vitBefore); }
+        }
+
+        static void ScaledOnce(Player me)
+        {
             using (Plain(true))
             {
                 Inside.Call("BrareVia.Difficulty", "Invalidate");

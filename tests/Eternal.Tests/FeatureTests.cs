@@ -162,8 +162,9 @@ namespace Eternal.Tests
         [Fact]
         public void HeldBreathRunsOutAndDrownsButTheHelmetBreathes()
         {
-            Mod.Start();
-            Player player = Player.m_localPlayer;
+            // Alive and five seconds on, so no guard an earlier test set off (the Norn stone's after a turned-back blow) wards off damage.
+            Player player = DungeonTests.Mortal();
+            float maxBefore = player.GetMaxHealth(), healthBefore = player.GetHealth();
             player.SetMaxHealth(10000f);
             player.SetHealth(10000f);
             try
@@ -183,6 +184,8 @@ namespace Eternal.Tests
             {
                 player.m_waterLevel = -10000f;
                 player.UpdateStats(1f);
+                player.SetMaxHealth(maxBefore);
+                player.SetHealth(healthBefore);
             }
         }
     }

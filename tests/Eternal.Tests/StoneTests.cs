@@ -278,7 +278,12 @@ namespace Eternal.Tests
                 me.SetHealth(0f);
                 Assert.True(me.GetHealth() <= 0f);
             }
-            finally { me.SetHealth(me.GetMaxHealth()); Traverse.Create(me).Field("m_dead").SetValue(false); Give.Remove(belt); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000); }
+            finally
+            {
+                me.SetHealth(me.GetMaxHealth()); Traverse.Create(me).Field("m_dead").SetValue(false); Give.Remove(belt); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000);
+                // The turned-back blow left the player unhurtable for the stone's guard (TimeLoopGuard, 4 s): it runs out here, not in the next test.
+                Example.Program.Run(300);
+            }
         }
 
         [Fact]
