@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using Xunit;
+using Xunit.Abstractions;
 
-// The engine stand-in is one static world, so test classes run one after another.
+// The engine stand-in is one static world, so test classes run one after another, always in
+// the same order.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("Eternal.Tests.ByName", "Eternal.Tests")]
 
 namespace Eternal.Tests
 {
@@ -42,6 +47,15 @@ namespace Eternal.Tests
             try { action(); }
             finally { System.Console.SetOut(old); }
             return capture.ToString();
+        }
+    }
+
+    /// <summary>Orders the test classes by name, so every run meets the same shared state.</summary>
+    public sealed class ByName : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+        {
+            return testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
         }
     }
 }
