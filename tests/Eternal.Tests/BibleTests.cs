@@ -105,31 +105,53 @@ namespace Eternal.Tests
             CloseWithEscape();
         }
 
+        static string[] Ids(IEnumerable entries) { return entries.Cast<object>().Select(e => Traverse.Create(e).Field("Id").GetValue<string>()).ToArray(); }
+
         [Fact]
-        public void StrongsSearchFindsEntriesByWordIdNumberAndVerse()
+        public void StrongsConcordanceFindsWordsNumbersTransliterationsAndVerseNumbers()
         {
-            Mod.Start();
-            object c = Activator.CreateInstance(Strongs, true);
-            Func<string, char, string[]> search = (q, f) =>
-                ((IEnumerable)Traverse.Create(c).Method("Search", q, f).GetValue()).Cast<object>()
-                    .Select(e => Traverse.Create(e).Field("Id").GetValue<string>()).ToArray();
-            Assert.Equal("G25", search("love", 'A')[0]);
-            Assert.Equal(new[] { "H430" }, search("h0430", 'A'));
-            Assert.Equal(new[] { "H430" }, search("430", 'A'));
+            OpenWithBook();
+            object con = Traverse.Create(Reader).Field("Concordance").GetValue();
+            Traverse results = Traverse.Create(con).Field("_results");
+            Func<string, string> selected = field => Traverse.Create(Traverse.Create(con).Field("_selected").GetValue()).Field(field).GetValue<string>();
+            // As the reader's "Search Scripture & Strong's" button, then a frame for the popup.
+            Func<string, string[]> show = q =>
+            {
+                Call("SearchScripture", q);
+                Traverse.Create(con).Method("ShowResults", q).GetValue();
+                Example.Program.Run(1);
+                Assert.True(Traverse.Create(con).Field("_popupOpen").GetValue<bool>());
+                return Ids(results.GetValue<IList>());
+            };
+            string[] grace = show("grace");
+            Assert.Equal("G5485", grace[0]);   // whole word in the gloss, the most common first
+            Assert.Contains("H2580", grace);
+            Assert.StartsWith("grace (106x), Grace (23x), favour (6x)", selected("Renderings"));
+            Assert.Equal(new[] { "G5485" }, show("g05485"));
+            Assert.Contains("grace(", selected("Gloss"));
+            Assert.Equal("H2580", show("chên")[0]);
+            Assert.StartsWith("grace (37x)", selected("Renderings"));
+            // "Verse Words": John 1:17's numbers in order, each once.
+            Call("GoToReference", "John 1:17");
+            Example.Program.Run(1);
+            Traverse.Create(con).Method("ShowVerseWords").GetValue();
+            Example.Program.Run(1);
+            Assert.Equal(new[] { "G3754", "G3551", "G1325", "G1223", "G3475", "G5485", "G2532", "G225", "G1096", "G2424", "G5547" }, Ids(results.GetValue<IList>()));
+            // An ID query is one entry or none; a bare number is that number in both languages; a filter keeps one.
+            Func<string, char, string[]> search = (q, f) => Ids((IEnumerable)Traverse.Create(con).Method("Search", q, f).GetValue());
+            Assert.Equal(new[] { "H430", "G430" }, search("430", 'A'));
             Assert.Empty(search("H9999", 'A'));
-            Assert.Equal(new[] { "H7225" }, search("beginning", 'H').Take(1));
-            Assert.Equal(new[] { "G746" }, search("beginning", 'G'));
+            Assert.Equal(new[] { "G430" }, search("430", 'G'));
             Assert.Empty(search("zzzqqq", 'A'));
             // The dictionary's gloss follows ":--".
             object h430 = Traverse.Create(Strongs).Field("ById").GetValue<IDictionary>()["H430"];
             Assert.StartsWith("angels, X exceeding", Traverse.Create(h430).Field("Gloss").GetValue<string>());
-            // The words tagged in Genesis 1:1, in order, each once.
-            Traverse.Create(c).Method("SetCurrentVerse", 1, 1, 1, "Genesis 1:1", "In the beginning God created").GetValue();
-            Traverse.Create(c).Method("ShowVerseWords").GetValue();
-            Traverse.Create(c).Method("ApplyPending").GetValue();
-            var found = Traverse.Create(c).Field("_results").GetValue<IList>().Cast<object>()
-                .Select(e => Traverse.Create(e).Field("Id").GetValue<string>()).ToArray();
-            Assert.Equal(new[] { "H7225", "H430", "H1254", "H853", "H8064", "H776" }, found);
+            // The first Escape closes only the popup.
+            UnityEngine.Input.SetKey(UnityEngine.KeyCode.Escape, true);
+            Example.Program.Run(2);
+            UnityEngine.Input.SetKey(UnityEngine.KeyCode.Escape, false);
+            Assert.False(Traverse.Create(con).Field("_popupOpen").GetValue<bool>());
+            CloseWithEscape();
         }
     }
 }
