@@ -10,7 +10,7 @@ namespace BrareVia
     // The boss comes back as your Arch Nemesis. A boss you kill (at its altar or as
     // the Arch Nemesis) is queued to be reborn near you, where it hunts you, with
     // more health each rebirth. Killing its echo does not count.
-    //   * Rebirths are taken in turn, never closer than [Factions] DelayDays apart:
+    //   * Rebirths are taken in turn, never closer than [Factions] ArchDelayDays apart:
     //     a boss you kill goes to the back of the line.
     //   * After [Factions] KillsToEnd kills it ends and is not queued again.
     //   * The first time a character is in a world, every boss that world already
@@ -104,12 +104,12 @@ namespace BrareVia
 
         internal static void Init(ConfigFile cfg)
         {
-            Enabled = cfg.Bind("Factions", "Enabled", true,
+            Enabled = cfg.Bind("Factions", "ArchEnabled", true,
                 EternalLocalization.ConfigText("A boss you kill, or its echo, is reborn as an Arch Nemesis that hunts you where you are, stronger each time. It never stops, even after you are king."));
             TrophyDays = cfg.Bind("Factions", "TrophyDays", 10,
                 new ConfigDescription(EternalLocalization.ConfigText("In-game days you have to kill a reborn boss. If you do not, it takes its trophy off its stone in the Start Temple (you hang a new one after killing it). 0 = it never takes the trophy."),
                     new AcceptableValueRange<int>(0, 1000)));
-            DelayDays = cfg.Bind("Factions", "DelayDays", 90,
+            DelayDays = cfg.Bind("Factions", "ArchDelayDays", 90,
                 new ConfigDescription(EternalLocalization.ConfigText("In-game days between one boss's rebirth and the next. Rebirths are taken in turn, never closer than this: a boss you kill goes to the back of the line (so no two arrive together), and the first world boss comes again after the last one has had its turn."),
                     new AcceptableValueRange<int>(0, 1000)));
             KillsToEnd = cfg.Bind("Factions", "KillsToEnd", 5,
@@ -212,7 +212,7 @@ namespace BrareVia
             TrophyLoad(p);
             string world = ""; try { world = ZNet.instance.GetWorldName(); } catch { }
             bool seeded = p.m_customData != null && p.m_customData.ContainsKey(SeedKey + world);
-            l.Add("Arch Nemesis: " + (Enabled != null && Enabled.Value ? "on" : "OFF ([Factions] Enabled)")
+            l.Add("Arch Nemesis: " + (Enabled != null && Enabled.Value ? "on" : "OFF ([Factions] ArchEnabled)")
                 + "; world '" + world + "'; lining-up for this character " + (seeded ? "already done" : "not done yet")
                 + "; " + (p.InInterior() ? "you are indoors (nothing spawns)" : "you are outdoors") + ".");
 

@@ -67,7 +67,7 @@ namespace BrareVia
 
         public static void Apply(Harmony h)
         {
-            Enabled = BrareViaPlugin.Instance.Config.Bind("Window", "Enabled", true, "Your gear goes back on by itself: what you were wearing and holding is equipped again once it is back in your inventory and usable (taken back from your tombstone after a death, or repaired after it broke), while its slot is empty. What you take off yourself stays off. Your own setting.");
+            Enabled = BrareViaPlugin.Instance.Config.Bind("Window", "AutoEquipEnabled", true, "Your gear goes back on by itself: what you were wearing and holding is equipped again once it is back in your inventory and usable (taken back from your tombstone after a death, or repaired after it broke), while its slot is empty. What you take off yourself stays off. Your own setting.");
 
             var equip = AccessTools.Method(typeof(Humanoid), "EquipItem");
             if (equip != null) h.SafePatch(equip, null, new HarmonyMethod(typeof(AutoEquip), nameof(EquipPostfix)), null, null);

@@ -68,7 +68,7 @@ namespace BrareVia
             _cfg = cfg;
             ProtectFriends = cfg.Bind("Factions", "ProtectFriends", true,
                 EternalLocalization.ConfigText("(not compiled, untested) Automatic hits from your passive skills (Path of Valheiman's) do not hurt creatures that are at peace with you. Your own swings and shots still do, and break the peace."));
-            Enabled = cfg.Bind("Factions", "Enabled", true, EternalLocalization.ConfigText("Standing with the creatures of each biome: an offering brings peace, killing them breaks it, a pledge to one side of a pair opens the higher ranks."));
+            Enabled = cfg.Bind("Factions", "FactionsEnabled", true, EternalLocalization.ConfigText("Standing with the creatures of each biome: an offering brings peace, killing them breaks it, a pledge to one side of a pair opens the higher ranks."));
             MaxPledges = cfg.Bind("Factions", "MaxPledges", 1, new ConfigDescription(EternalLocalization.ConfigText("How many sides a character can be pledged to at once (one per pair of rival sides). 1 = only one pledge, which is also your only court when you become king. Changing a pledge within a pair is always allowed. A character that already holds more keeps them."), new AcceptableValueRange<int>(1, 20)));
             Key = cfg.Bind("Factions", "WindowKey", KeyCode.J, EternalLocalization.ConfigText("Opens the Factions window."));
             PledgeCooldownDays = cfg.Bind("Factions", "PledgeCooldownDays", 5, new ConfigDescription(EternalLocalization.ConfigText("In-game days after a pledge before you can switch sides (switching costs triple the offering)."),

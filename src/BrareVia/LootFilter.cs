@@ -37,7 +37,7 @@ namespace BrareVia
         {
             // The default only applies when the key is first written, so an existing config keeps
             // its saved value whether or not PoV is installed.
-            Enabled = cfg.Bind("Loot", "Enabled", !PovBridge.Present,
+            Enabled = cfg.Bind("Loot", "LootFilterEnabled", !PovBridge.Present,
                 new ConfigDescription("DEFAULT: OFF when Path of Valheiman is installed; ON without PoV (for a new config). Filters vanilla creature drops and vanilla chest contents by the category switches below. It does not replace PoV's Loot and Drops settings. With PoV installed, leave OFF to avoid two category filters competing; PoV controls its own categories and drop sources. The separate Eternal two-biome progression limit is independent and remains active even while this category filter is OFF. Existing saved values are preserved."));
 
             Weapons   = cfg.Bind("Loot", "Weapons",   true, EternalLocalization.ConfigText("DEFAULT ON. Allow weapons (swords, axes, bows, hammers, ...) from vanilla drops/chests when Eternal category filtering is enabled."));

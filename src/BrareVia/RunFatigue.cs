@@ -30,7 +30,7 @@ namespace BrareVia
 
         internal static void Init(ConfigFile cfg)
         {
-            Enabled = cfg.Bind("Difficulty", "Enabled", true,
+            Enabled = cfg.Bind("Difficulty", "RunFatigueEnabled", true,
                 EternalLocalization.ConfigText("The further you run without stopping, the more stamina running costs."));
             Meters = cfg.Bind("Difficulty", "MetersToFullFatigue", 400f, new ConfigDescription(EternalLocalization.ConfigText("Distance run without a pause at which the extra cost reaches its limit."),
                 new AcceptableValueRange<float>(50f, 5000f)));

@@ -92,7 +92,7 @@ namespace BrareVia
         public static void Apply()
         {
             var cfg = BrareViaPlugin.Instance.Config;
-            Mode = cfg.Bind("Window", "Mode", AutoMode.Auto,
+            Mode = cfg.Bind("Window", "StackSizesMode", AutoMode.Auto,
                 EternalLocalization.ConfigText("Bigger item stacks. Auto: on, unless another stack-size mod is installed (it does the same job)."));
             Multiplier = cfg.Bind("Window", "Multiplier", 2f,
                 EternalLocalization.ConfigText("Multiplies the game's stack size of every item that already stacks (wood 50 -> 100 at 2)."));

@@ -305,7 +305,7 @@ namespace BrareVia
         public static void Apply(Harmony h)
         {
             ConfigFile cfg = BrareViaPlugin.Instance.Config;
-            Enabled = cfg.Bind("Vault", "Enabled", true, EternalLocalization.ConfigText("The pouch: its window (coins, rune points E, Thunderstone, dust) and its pockets for Thunderstone and azurite dust, shared by all your characters in every world. Off: no pouch window and no stones or dust in it (coins: [Purse] Mode)."));
+            Enabled = cfg.Bind("Vault", "ThunderPouchEnabled", true, EternalLocalization.ConfigText("The pouch: its window (coins, rune points E, Thunderstone, dust) and its pockets for Thunderstone and azurite dust, shared by all your characters in every world. Off: no pouch window and no stones or dust in it (coins: [Purse] Mode)."));
             Capacity = cfg.Bind("Vault", "Capacity", 500, new ConfigDescription(EternalLocalization.ConfigText("Most Thunderstone the pouch holds."), new AcceptableValueRange<int>(1, 100000)));
             PocketCapacity = cfg.Bind("Vault", "PocketCapacity", 10000, new ConfigDescription(EternalLocalization.ConfigText("Most of each other pocket item (each azurite dust) the pouch holds."), new AcceptableValueRange<int>(1, 1000000)));
             PocketItems = cfg.Bind("Vault", "PocketItems", "PT_AzuriteDust, PT_DivineAzuriteDust, PT_CorruptedAzuriteDust", EternalLocalization.ConfigText("Items (prefab names, comma separated) the pouch keeps a pocket for, besides Thunderstone. Items not in the game (no Path of Valheiman) are skipped."));

@@ -150,7 +150,7 @@ namespace Eternal.Tests
             };
             try
             {
-                // Its own switch (bound as [Difficulty] Enabled, the key the biome lock binds as well).
+                // Its own switch, [Difficulty] RunFatigueEnabled.
                 ConfigEntry<bool> on = Rest.Get<ConfigEntry<bool>>("RunFatigue", "Enabled");
                 bool was = on.Value;
                 on.Value = true;

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
 using BrareVia;
@@ -75,6 +77,52 @@ namespace Eternal.Tests
             Assert.Equal(rooms.ToString(), InFile(File.ReadAllText(config.ConfigFilePath), "Dungeon", "MinRooms"));
         }
 
+        // Keys two features bound as one after their old sections merged: the first to bind keeps the key, each
+        // other feature has its own (owner = the type and field the feature reads).
+        public static IEnumerable<object[]> SharedKeys()
+        {
+            yield return new object[] { "Difficulty", "Enabled", new[] { ("BiomeLock.Enabled", "Enabled", "false", "true"), ("RunFatigue.Enabled", "RunFatigueEnabled", "true", "false") } };
+            yield return new object[] { "Loot", "Enabled", new[] { ("BrareViaPlugin.LootGateEnabled", "Enabled", "true", "false"), ("BrareViaPlugin.LootProgressionEnabled", "LootProgressionEnabled", "true", "false"),
+                ("BrareViaPlugin.LootScaling", "LootScalingEnabled", "true", "false"), ("LootFilter.Enabled", "LootFilterEnabled", "true", "false") } };
+            yield return new object[] { "Window", "Enabled", new[] { ("Compass.Enabled", "Enabled", "true", "false"), ("AutoEquip.Enabled", "AutoEquipEnabled", "true", "false") } };
+            yield return new object[] { "Window", "Mode", new[] { ("ChestSizes.Mode", "Mode", "Auto", "Off"), ("StackSizes.Mode", "StackSizesMode", "Auto", "On") } };
+            yield return new object[] { "Factions", "Enabled", new[] { ("EchoBosses.Enabled", "Enabled", "true", "false"), ("Factions.Enabled", "FactionsEnabled", "true", "false"), ("ArchNemesis.Enabled", "ArchEnabled", "true", "false") } };
+            yield return new object[] { "Factions", "DelayDays", new[] { ("EchoBosses.DelayDays", "DelayDays", "100", "5"), ("ArchNemesis.DelayDays", "ArchDelayDays", "90", "6") } };
+            yield return new object[] { "Vault", "Enabled", new[] { ("Vault.Enabled", "Enabled", "true", "false"), ("ThunderPouch.Enabled", "ThunderPouchEnabled", "true", "false") } };
+            yield return new object[] { "Cave", "Enabled", new[] { ("MountainCaves.Enabled", "Enabled", "true", "false"), ("BrareViaPlugin.CaveTimer", "CaveTimerEnabled", "true", "false") } };
+        }
+
+        static object As(ConfigEntryBase entry, string value)
+        {
+            return entry.SettingType.IsEnum ? Enum.Parse(entry.SettingType, value) : Convert.ChangeType(value, entry.SettingType, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        [Theory]
+        [MemberData(nameof(SharedKeys))]
+        public void FeaturesOnceSharingAKeyEachHoldTheirOwnDefaultAndSwitch(string section, string shared, (string owner, string key, string byDefault, string other)[] switches)
+        {
+            string text = File.ReadAllText(Config().ConfigFilePath);
+            ConfigEntryBase[] entries = switches.Select(s => Traverse.Create(AccessTools.TypeByName("BrareVia." + s.owner.Split('.')[0])).Field(s.owner.Split('.')[1]).GetValue<ConfigEntryBase>()).ToArray();
+            Assert.Equal(shared, switches[0].key);
+            for (int i = 0; i < switches.Length; i++)
+            {
+                Assert.Equal(new ConfigDefinition(section, switches[i].key), entries[i].Definition);
+                Assert.Equal(As(entries[i], switches[i].byDefault), entries[i].DefaultValue);
+                Assert.Equal(switches[i].byDefault, InFile(text, section, switches[i].key), ignoreCase: true);
+            }
+            for (int i = 0; i < switches.Length; i++)
+            {
+                object[] before = entries.Select(e => e.BoxedValue).ToArray();
+                entries[i].BoxedValue = As(entries[i], switches[i].other);
+                try
+                {
+                    for (int j = 0; j < switches.Length; j++)
+                        Assert.Equal(j == i ? As(entries[i], switches[i].other) : before[j], entries[j].BoxedValue);
+                }
+                finally { entries[i].BoxedValue = before[i]; }
+            }
+        }
+
         [Fact]
         public void AFileChangedOutsideTheGameIsReloadedOnTheNextFrames()
         {
@@ -108,7 +156,17 @@ namespace Eternal.Tests
             Directory.CreateDirectory(configDir);
             string old = Path.Combine(configDir, "com.example.brarevia.cfg");
             // Its revision is past every one-time update of old defaults, so the values stay as they are.
-            File.WriteAllText(old, "[Spawns]\nSettingsRevision = 999\n\n[Dungeons]\nMinRooms = 33\nMaxRooms = 77\n\n[Dungeon]\nMaxRooms = 90\n\n[Purse]\nMode = Off\n\n[Sites]\nMinRooms = 5\n");
+            // Keys that now have their own name, each set away from its default: (old section, key, value, section, new key).
+            var moved = new[] { ("BiomeLock", "Enabled", "true", "Difficulty", "Enabled"), ("RunFatigue", "Enabled", "false", "Difficulty", "RunFatigueEnabled"),
+                ("LootFilter", "Enabled", "false", "Loot", "LootFilterEnabled"), ("LootScaling", "Enabled", "false", "Loot", "LootScalingEnabled"),
+                ("LootGate", "Enabled", "false", "Loot", "Enabled"), ("LootProgression", "Enabled", "false", "Loot", "LootProgressionEnabled"),
+                ("StackSizes", "Mode", "Off", "Window", "StackSizesMode"), ("ChestSizes", "Mode", "On", "Window", "Mode"),
+                ("AutoEquip", "Enabled", "false", "Window", "AutoEquipEnabled"), ("Compass", "Enabled", "false", "Window", "Enabled"),
+                ("CaveTimer", "Enabled", "false", "Cave", "CaveTimerEnabled"), ("MountainCaves", "Enabled", "false", "Cave", "Enabled"),
+                ("ThunderPouch", "Enabled", "false", "Vault", "ThunderPouchEnabled"),
+                ("Echoes", "DelayDays", "3", "Factions", "DelayDays"), ("ArchNemesis", "DelayDays", "7", "Factions", "ArchDelayDays"), ("ArchNemesis", "Enabled", "false", "Factions", "ArchEnabled") };
+            File.WriteAllText(old, "[Spawns]\nSettingsRevision = 999\n\n[Dungeons]\nMinRooms = 33\nMaxRooms = 77\n\n[Dungeon]\nMaxRooms = 90\n\n[Purse]\nMode = Off\n\n[Sites]\nMinRooms = 5\n"
+                + string.Concat(moved.Select(m => "\n[" + m.Item1 + "]\n" + m.Item2 + " = " + m.Item3 + "\n")));
             string example = typeof(Example.Program).Assembly.Location;
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
@@ -132,6 +190,7 @@ namespace Eternal.Tests
             Assert.Equal("33", InFile(text, "Dungeon", "MinRooms"));
             Assert.Equal("90", InFile(text, "Dungeon", "MaxRooms"));
             Assert.Equal("Off", InFile(text, "Vault", "Mode"));
+            foreach (var m in moved) Assert.Equal(m.Item1 + " " + m.Item2 + " = " + m.Item3, m.Item1 + " " + m.Item2 + " = " + InFile(text, m.Item4, m.Item5));
             Assert.Equal("999", InFile(File.ReadAllText(Path.Combine(configDir, "Eternal", "eternal_state.cfg")), "Difficulty", "SettingsRevision"));
             Assert.DoesNotMatch(@"(?m)^\[Dungeons\]\r?$", text);
             Assert.DoesNotMatch(@"(?m)^\[Sites\]\r?$", text);
