@@ -582,12 +582,12 @@ namespace BrareVia
             Instance = this;
             Log = Logger;
             CarryOldConfig();
-            EternalLocalization.Initialize(Config);
-            BibleReaderUI.Init(Config);
-            BibleItem.Init(Config);
             // Checked after the old config may have been carried over, so a copied file counts as
             // existing.
             _hadConfigFile = File.Exists(Config.ConfigFilePath);
+            EternalLocalization.Initialize(Config);
+            BibleReaderUI.Init(Config);
+            BibleItem.Init(Config);
             // These renames run before any Bind of the target keys and before
             // OrganizeConfigByFeature. Keys renamed inside [Stones] here are then bound there by
             // CorruptedStones.

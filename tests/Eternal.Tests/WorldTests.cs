@@ -36,6 +36,34 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void ANewSettingsFileGetsYourOwnSettingsBackFromTheBackup()
+        {
+            // A start of its own, in another process and folder, where only the backup is left.
+            string dir = Path.Combine(Path.GetTempPath(), "eternal-yours-" + System.Guid.NewGuid().ToString("N"));
+            string configDir = Path.Combine(dir, "run", "BepInEx", "config", "Eternal");
+            Directory.CreateDirectory(configDir);
+            File.WriteAllText(Path.Combine(configDir, "Eternal.yours.cfg"), "Performance.NearbyScanKey=F10\n");
+            var start = new System.Diagnostics.ProcessStartInfo(System.Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                WorkingDirectory = dir,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            start.ArgumentList.Add(typeof(Example.Program).Assembly.Location);
+            string log;
+            using (var run = System.Diagnostics.Process.Start(start))
+            {
+                run.StandardInput.Close();
+                log = run.StandardOutput.ReadToEnd();
+                Assert.True(run.WaitForExit(120000), "the example did not end");
+            }
+            Assert.Contains("Eternal.cfg was new, so 1 of your own setting(s) were put back", log);
+            Assert.Contains("NearbyScanKey = F10", File.ReadAllText(Path.Combine(configDir, "Eternal.cfg")));
+            try { Directory.Delete(dir, true); } catch { }
+        }
+
+        [Fact]
         public void ZoomCameraGoesFartherThanTheGameAndSnapsToFirstPerson()
         {
             Mod.Start();
