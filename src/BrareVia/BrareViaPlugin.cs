@@ -252,8 +252,8 @@ namespace BrareVia
         private float _cfgCheckAt;
         /// <summary>
         /// _cfgStamp is the last write time seen, and default(DateTime) means not read yet.
-        /// _cfgSelfWrite marks that a setting changed in game, so the next file change is the
-        /// game's own save. _cfgReloading keeps this plugin's own Reload from setting that mark.
+        /// _cfgSelfWrite marks that a setting changed and saved in game, so the next file change is
+        /// the game's own save. _cfgReloading keeps this plugin's own Reload from setting that mark.
         /// </summary>
         private DateTime _cfgStamp;
         private bool _cfgHooked;
@@ -1255,14 +1255,14 @@ namespace BrareVia
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
                 DateTime stamp = File.GetLastWriteTimeUtc(path);
                 // The handler is attached once, on the first pass that finds the file. Any
-                // SettingChanged outside this plugin's own Reload marks the next file change as a
-                // save made by the game.
+                // SettingChanged that is saved (SaveOnConfigSet on) outside this plugin's own
+                // Reload marks the next file change as a save made by the game.
                 if (!_cfgHooked)
                 {
                     _cfgHooked = true;
                     Config.SettingChanged += (sender, args) =>
                     {
-                        if (!_cfgReloading) _cfgSelfWrite = true;
+                        if (!_cfgReloading && Config.SaveOnConfigSet) _cfgSelfWrite = true;
                     };
                 }
                 // The first stamp is only recorded; nothing is reloaded at start-up.

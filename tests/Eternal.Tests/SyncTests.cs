@@ -192,6 +192,7 @@ namespace Eternal.Tests
                 Assert.Equal("HOSTWORD", word.Value);
                 Assert.Contains("is set by the host while you are connected", log);
                 Assert.Contains("behaviour may differ", Mod.Printed(() => ZRoutedRpc.instance.InvokeRoutedRPC(server.m_uid, "ED_Config", Settings("9.9"))));
+                Example.Program.Run(150);   // the undone edit is written back to your file and seen
                 // Leaving the server: your own values come back.
                 string[] files = Directory.GetFiles(Mod.Root, "*", SearchOption.AllDirectories);
                 ZNet.instance = null;
@@ -201,6 +202,14 @@ namespace Eternal.Tests
                 foreach (string made in Directory.GetFiles(Mod.Root, "*default-world*", SearchOption.AllDirectories).Except(files)) File.Delete(made);
                 Assert.Contains("back to your own Eternal settings", log);
                 Assert.Equal(mine, word.Value);
+                // Your next edit of the file is loaded: the host's values never reached the file, so
+                // their changes are not taken for a save of the plug-in's own.
+                Example.Program.Run(150);
+                DateTime stamp = File.GetLastWriteTimeUtc(path);
+                File.WriteAllText(path, File.ReadAllText(path).Replace("MapRuneWord = " + mine, "MapRuneWord = EDITED"));
+                File.SetLastWriteTimeUtc(path, stamp.AddSeconds(2));
+                Example.Program.Run(150);
+                Assert.Equal("EDITED", word.Value);
             }
             finally
             {
