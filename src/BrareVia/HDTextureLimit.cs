@@ -88,8 +88,9 @@ internal static class HDTextureLimit
 
     // Prefix on TextureReplacer.LoadBundleTexture: a power-of-two texture bigger than TexturesMax whose stored bytes are exactly
     // its whole mip chain is read here, the mips above the limit are left out, a DXT5 texture is built from the rest and put into
-    // the replacer's m_Textures, and the original is skipped. Anything else is left to the original.
-    private static bool LoadPrefix(object __instance, object item, object stream, ref int texturesLoaded, object[] __args)
+    // the replacer's m_Textures, and the original is skipped. Anything else is left to the original. The fourth argument comes as
+    // __3, not in __args, since Harmony writes __args back over the by-ref count after the prefix.
+    private static bool LoadPrefix(object __instance, object item, object stream, ref int texturesLoaded, object __3)
     {
         try
         {
@@ -98,7 +99,7 @@ internal static class HDTextureLimit
             if (max <= 0 || item == null || stream == null) return true;
             // Only calls whose fourth argument is 1 are handled; any other value goes to the
             // original.
-            if (Convert.ToInt32(__args[3]) != 1) return true;
+            if (Convert.ToInt32(__3) != 1) return true;
 
             Type it = item.GetType();
             // The members are found once, from the first item, stream and replacer seen, and

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -48,7 +50,7 @@ namespace Eternal.Tests
 
     // The rest the plug-in starts: spawn grace, hunger, run fatigue, regeneration by power, skill
     // strength and smart skills, day length, auto equip, fast teleport, plant anything, echo bosses,
-    // the cave leak guard, the optimizer (with live objects) and the frame governor, the skill tree
+    // the cave leak guard, the optimizer (with live objects), the frame governor and the HD texture limit, the skill tree
     // freeze, weapon styles, shield combat, archer homing, frameless portals and the portal switch,
     // clearing the ground, loot away from the hotbar, spawn health, login fill, Stone Sense.
     public class RestTests
@@ -471,6 +473,20 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void HdTextureOverTheLimitLoadsSmallerAndIsCounted()
+        {
+            Mod.Start();
+            var replacer = new NS_HDValheimTextures.TextureReplacer();
+            // 1024 across, stored as its whole DXT mip chain down to 1x1 (16 bytes a 4x4 block)
+            var item = new NS_HDValheimTextures.TextureReplacer.Item { Name = "big", Width = 1024, Height = 1024, Length = 1398128 };
+            int loaded = 0;
+            using (Rest.Setting("Performance", "HDTexturesMaxSize", 512))
+                replacer.LoadBundleTexture(item, new NS_HDValheimTextures.TextureReplacer.Bundle(), ref loaded, 1);
+            Assert.Equal(512, replacer.m_Textures["big"].width);
+            Assert.Equal(1, loaded);
+        }
+
+        [Fact]
         public void OpenSkillTreeFreezesCreaturesNearbyAndSparesThePlayer()
         {
             Player me = Me;
@@ -818,6 +834,29 @@ namespace Eternal.Tests
                 me.SetHealth(health);
                 Rest.Run(70);
             }
+        }
+    }
+}
+
+namespace NS_HDValheimTextures
+{
+    // Stand-in for the HD texture pack's texture loader, which HDTextureLimit finds by name and patches: it loads a
+    // bundle's texture at its full size and counts it.
+    public class TextureReplacer
+    {
+        public class Item { public string Name { get; set; } public int Width { get; set; } public int Height { get; set; } public bool Linear { get; set; } public long Offset { get; set; } public long Length { get; set; } }
+
+        public class Bundle { public byte[] ReadBytes(long offset, int count) => new byte[count]; }
+
+        public Dictionary<string, Texture2D> m_Textures = new Dictionary<string, Texture2D>();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void LoadBundleTexture(Item item, Bundle stream, ref int texturesLoaded, int pass)
+        {
+            var t = new Texture2D(item.Width, item.Height, TextureFormat.DXT5, true, !item.Linear) { name = item.Name };
+            t.LoadRawTextureData(stream.ReadBytes(item.Offset, (int)item.Length));
+            m_Textures[item.Name] = t;
+            texturesLoaded++;
         }
     }
 }
