@@ -42,7 +42,8 @@ namespace BrareVia
             found += Hook(h, "ModifyHealthRegen", nameof(HealthPostfix));
             found += Hook(h, "ModifyStaminaRegen", nameof(StaminaPostfix));
             found += Hook(h, "ModifyEitrRegen", nameof(EitrPostfix));
-            bool topUp = (AccessTools.Method(typeof(Player), "Update") ?? AccessTools.Method(typeof(Character), "Update")) != null;
+            MethodInfo topUp = AccessTools.Method(typeof(Player), "Update") ?? AccessTools.Method(typeof(Character), "Update");
+            if (topUp != null) h.SafePatch(topUp, postfix: new HarmonyMethod(typeof(PowerRegen), nameof(HealthTopUpPostfix)));
             BrareViaPlugin.Log.LogInfo($"PowerRegen: {found} of 3 regen hooks found (health, stamina, eitr).");
         }
 

@@ -198,6 +198,21 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void MissingHealthIsToppedUpByTwoASecond()
+        {
+            Player me = Me;
+            if (me.IsDead()) me.OnSpawned(false);
+            float was = me.m_health;
+            try
+            {
+                me.m_health = me.GetMaxHealth() - 10f;
+                Rest.Run(60);   // a second of the player's Update
+                Assert.Equal(me.GetMaxHealth() - 8f, me.m_health, 1);
+            }
+            finally { me.m_health = was; }
+        }
+
+        [Fact]
         public void SkillsGiveTheirFullEffectSoonerAndLaggingSkillsLearnFaster()
         {
             Player me = Me;
