@@ -165,6 +165,8 @@ namespace BrareVia
             float contentTop = pad + 34f;
 
             var pgo = new GameObject("EternalSettingsPanel", typeof(RectTransform), typeof(Image));
+            // Built hidden, so the click that builds the panel is the one that opens it.
+            pgo.SetActive(false);
             pgo.transform.SetParent(window, false);
             _panel = (RectTransform)pgo.transform;
             _panel.pivot = _panel.anchorMin = _panel.anchorMax = new Vector2(0.5f, 0.5f);

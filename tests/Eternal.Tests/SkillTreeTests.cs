@@ -5,7 +5,8 @@ using Xunit;
 
 namespace Eternal.Tests
 {
-    // The Eternal skill tree: points, the window on its key, kill experience, an owned node's active ability, the perk report.
+    // The Eternal skill tree: points, the window on its key, its settings gear and class mist, kill experience, an owned
+    // node's active ability, the perk report.
     public class SkillTreeTests
     {
         static int Points() => int.Parse(Player.m_localPlayer.m_customData["eternal_skilltree_points"]);
@@ -76,6 +77,24 @@ namespace Eternal.Tests
             }
             finally { Press(KeyCode.K); }
             Assert.False((bool)Inside.Get("BrareVia.EternalGuide", "IsOpen"));
+        }
+
+        [Fact]
+        public void SettingsGearOpensThePanelOnTheFirstClickAndClosesItOnTheNext()
+        {
+            Mod.Start();
+            Press(KeyCode.K);
+            try
+            {
+                Transform window = ((RectTransform)Inside.Get("BrareVia.EternalSkillTree", "WindowRect")).transform;
+                UnityEngine.UI.Button gear = window.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == "EternalSettingsGear");
+                gear.onClick.Invoke();
+                GameObject panel = window.GetComponentsInChildren<Transform>(true).First(t => t.name == "EternalSettingsPanel").gameObject;
+                Assert.True(panel.activeSelf);
+                gear.onClick.Invoke();
+                Assert.False(panel.activeSelf);
+            }
+            finally { Press(KeyCode.K); }
         }
 
         internal static void Press(KeyCode key)
