@@ -179,6 +179,21 @@ internal static class TreeClouds
     }
     internal static void Add(Transform layer, int cls, Vector2 centre, float radius)
     {
+        var go = new GameObject("ClassCloud" + cls, typeof(RectTransform), typeof(Image));
+        go.transform.SetParent(layer, false);
+        var img = go.GetComponent<Image>();
+        img.sprite = Puff();
+        Color c = ClassColour[cls];
+        img.color = new Color(c.r, c.g, c.b, Strength.Value);
+        // The mist never takes a click from the nodes over it.
+        img.raycastTarget = false;
+        var rt = (RectTransform)go.transform;
+        rt.anchoredPosition = centre;
+        rt.sizeDelta = new Vector2(radius * 2f, radius * 2f);
+        if (!Drifting.Value) return;
+        // Each class drifts a tenth of its radius, out of step with the others, and every other one turns the other way.
+        var d = go.AddComponent<Drift>();
+        d.Home = centre; d.Reach = radius * 0.1f; d.Phase = cls * 2.1f; d.Spin = cls % 2 == 0 ? 1.5f : -1.5f;
     }
     internal sealed class Drift : MonoBehaviour
     {

@@ -97,6 +97,37 @@ namespace Eternal.Tests
             finally { Press(KeyCode.K); }
         }
 
+        [Fact]
+        public void EachClassLiesUnderItsOwnMistThatDriftsWhenAsked()
+        {
+            Mod.Start();
+            using (Inside.Setting("SkillTree", "ClassCloudsDrift", true))
+            {
+                Press(KeyCode.K);
+                try
+                {
+                    // the tree's own full rebuild, which reads the mist's settings
+                    Component tree = (Component)Object.FindFirstObjectByType(Inside.Type("BrareVia.EternalSkillTree"));
+                    tree.GetType().GetMethod("FullRebuild", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(tree, null);
+                    Example.Program.Run(1);
+                    Transform window = ((RectTransform)Inside.Get("BrareVia.EternalSkillTree", "WindowRect")).transform;
+                    var clouds = window.GetComponentsInChildren<UnityEngine.UI.Image>().Where(i => i.name.StartsWith("ClassCloud")).ToList();
+                    Assert.Equal(3, clouds.Count);
+                    var colours = (Color[])Inside.Get("BrareVia.TreeClouds", "ClassColour");
+                    float strength = Game4.Setting<float>("SkillTree", "ClassCloudStrength").Value;
+                    for (int cls = 0; cls < 3; cls++)
+                    {
+                        UnityEngine.UI.Image cloud = clouds.Single(i => i.name == "ClassCloud" + cls);
+                        Assert.Equal(new Color(colours[cls].r, colours[cls].g, colours[cls].b, strength), cloud.color);
+                        Assert.NotNull(cloud.sprite);
+                        Assert.False(cloud.raycastTarget);
+                        Assert.NotNull(cloud.GetComponent(Inside.Type("BrareVia.TreeClouds+Drift")));
+                    }
+                }
+                finally { Press(KeyCode.K); }
+            }
+        }
+
         internal static void Press(KeyCode key)
         {
             Input.SetKey(key, true);
