@@ -48,7 +48,8 @@ namespace EternalNemesisSystem
                     __result = NemesisManager.WithNemesisSuffix(__result);
                     return;
                 }
-                __result = networked;
+                // An Arch Nemesis keeps the prefix ArchNemesis.HoverPost put before the creature name.
+                __result = __result != null && __result.StartsWith("Arch Nemesis ", StringComparison.Ordinal) ? "Arch Nemesis " + networked : networked;
             }
             catch { }
         }

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace Eternal.Tests
 {
-    // Nemesis (src/EternalNemesisSystem): promotion, the hits and deaths it records through Character.OnDamaged and
-    // Character.OnDeath, the escape from a killing blow, its save file and its signature abilities.
+    // Nemesis (src/EternalNemesisSystem): promotion, its name (and an Arch Nemesis's), the hits and deaths it records
+    // through Character.OnDamaged and Character.OnDeath, the escape from a killing blow, its save file and its signature abilities.
     public class NemesisTests
     {
         const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
@@ -96,6 +96,23 @@ namespace Eternal.Tests
                 ch.Damage(fire);
                 Assert.Equal(1, F(record, "MagicPressure"));
                 Assert.Contains((string)F(record, "Id"), SaveText());
+            }
+            finally { Gone(ch); }
+        }
+
+        [Fact]
+        public void ANemesisShowsItsOwnNameAndAnArchNemesisKeepsItsTitle()
+        {
+            using var calm = Inside.Setting("Nemesis - Combat", "EnableSignatureAttacks", false);
+            Character ch = Promoted();
+            try
+            {
+                string name = ch.GetHoverName();
+                Assert.Equal((string)F(Record(ch), "Name"), name);
+                // marked as ArchNemesis.Spawn marks a reborn boss
+                ch.m_defeatSetGlobalKey = "defeated_eikthyr";
+                ch.GetComponent<ZNetView>().GetZDO().Set("ed_arch", true);
+                Assert.Equal("Arch Nemesis " + name, ch.GetHoverName());
             }
             finally { Gone(ch); }
         }
