@@ -5,7 +5,8 @@ using Xunit;
 
 namespace Eternal.Tests
 {
-    // The Eternal skill tree: points, the window on its key, kill experience, an owned node's active ability, the perk report.
+    // The Eternal skill tree: points, the window on its key, its settings gear and class mist, kill experience, an owned
+    // node's active ability, the perk report.
     public class SkillTreeTests
     {
         static int Points() => int.Parse(Player.m_localPlayer.m_customData["eternal_skilltree_points"]);
@@ -76,6 +77,55 @@ namespace Eternal.Tests
             }
             finally { Press(KeyCode.K); }
             Assert.False((bool)Inside.Get("BrareVia.EternalGuide", "IsOpen"));
+        }
+
+        [Fact]
+        public void SettingsGearOpensThePanelOnTheFirstClickAndClosesItOnTheNext()
+        {
+            Mod.Start();
+            Press(KeyCode.K);
+            try
+            {
+                Transform window = ((RectTransform)Inside.Get("BrareVia.EternalSkillTree", "WindowRect")).transform;
+                UnityEngine.UI.Button gear = window.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == "EternalSettingsGear");
+                gear.onClick.Invoke();
+                GameObject panel = window.GetComponentsInChildren<Transform>(true).First(t => t.name == "EternalSettingsPanel").gameObject;
+                Assert.True(panel.activeSelf);
+                gear.onClick.Invoke();
+                Assert.False(panel.activeSelf);
+            }
+            finally { Press(KeyCode.K); }
+        }
+
+        [Fact]
+        public void EachClassLiesUnderItsOwnMistThatDriftsWhenAsked()
+        {
+            Mod.Start();
+            using (Inside.Setting("SkillTree", "ClassCloudsDrift", true))
+            {
+                Press(KeyCode.K);
+                try
+                {
+                    // the tree's own full rebuild, which reads the mist's settings
+                    Component tree = (Component)Object.FindFirstObjectByType(Inside.Type("BrareVia.EternalSkillTree"));
+                    tree.GetType().GetMethod("FullRebuild", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(tree, null);
+                    Example.Program.Run(1);
+                    Transform window = ((RectTransform)Inside.Get("BrareVia.EternalSkillTree", "WindowRect")).transform;
+                    var clouds = window.GetComponentsInChildren<UnityEngine.UI.Image>().Where(i => i.name.StartsWith("ClassCloud")).ToList();
+                    Assert.Equal(3, clouds.Count);
+                    var colours = (Color[])Inside.Get("BrareVia.TreeClouds", "ClassColour");
+                    float strength = Game4.Setting<float>("SkillTree", "ClassCloudStrength").Value;
+                    for (int cls = 0; cls < 3; cls++)
+                    {
+                        UnityEngine.UI.Image cloud = clouds.Single(i => i.name == "ClassCloud" + cls);
+                        Assert.Equal(new Color(colours[cls].r, colours[cls].g, colours[cls].b, strength), cloud.color);
+                        Assert.NotNull(cloud.sprite);
+                        Assert.False(cloud.raycastTarget);
+                        Assert.NotNull(cloud.GetComponent(Inside.Type("BrareVia.TreeClouds+Drift")));
+                    }
+                }
+                finally { Press(KeyCode.K); }
+            }
         }
 
         internal static void Press(KeyCode key)
