@@ -1,6 +1,9 @@
-// Plain stand-in for Steamworks.NET (Steam's API) as the mod's files use it: no network and no Steam account.
-// Calls succeed locally, no lobby is ever found or joined, and a call result is delivered at once, empty.
+// Plain stand-in for Steamworks.NET (Steam's API) as the mod's files use it: no network. Steam is up with this player (the
+// machine's user) as the signed-in account. Lobbies, their data, members and chat are kept in memory in this process, so only
+// this player is ever in them. Calls and callbacks are queued and delivered by SteamAPI.RunCallbacks.
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace Steamworks
 {
@@ -31,7 +34,8 @@ namespace Steamworks
 
     public enum EChatRoomEnterResponse
     {
-        k_EChatRoomEnterResponseSuccess = 1
+        k_EChatRoomEnterResponseSuccess = 1,
+        k_EChatRoomEnterResponseDoesntExist
     }
 
     /// <summary>A Steam account or lobby id; Nil (0) is no id.</summary>
@@ -118,12 +122,44 @@ namespace Steamworks
         public uint m_iChatID;
     }
 
-    /// <summary>Answers one asynchronous call. Set delivers the result at once: empty (default T), without an I/O failure.</summary>
+    /// <summary>Runs the queued calls and delivers their results and the callbacks, in order; what they queue waits for the next run.</summary>
+    public static class SteamAPI
+    {
+        private static ulong s_lastCall;
+        private static List<Action> s_due = new List<Action>();
+        internal static readonly Dictionary<ulong, Action<object>> s_waiting = new Dictionary<ulong, Action<object>>();
+
+        internal static SteamAPICall_t Call(Func<object> work)
+        {
+            ulong call = ++s_lastCall;
+            Post(() =>
+            {
+                object result = work();
+                if (s_waiting.Remove(call, out Action<object> done)) done(result);
+            });
+            return new SteamAPICall_t(call);
+        }
+
+        internal static void Post(Action a)
+        {
+            s_due.Add(a);
+        }
+
+        public static void RunCallbacks()
+        {
+            List<Action> due = s_due;
+            s_due = new List<Action>();
+            foreach (Action a in due) a();
+        }
+    }
+
+    /// <summary>Answers one asynchronous call when SteamAPI.RunCallbacks runs it; a new Set replaces the call waited for.</summary>
     public sealed class CallResult<T> where T : struct
     {
         public delegate void APIDispatchDelegate(T param, bool bIOFailure);
 
         private readonly APIDispatchDelegate _func;
+        private ulong _call;
 
         private CallResult(APIDispatchDelegate func)
         {
@@ -137,15 +173,17 @@ namespace Steamworks
 
         public void Set(SteamAPICall_t hAPICall)
         {
-            if (_func != null) _func(default(T), false);
+            ulong call = _call = hAPICall.m_SteamAPICall;
+            SteamAPI.s_waiting[call] = r => { if (_call == call && _func != null) _func((T)r, false); };
         }
     }
 
-    /// <summary>Listens for a Steam event. With no network no event arrives, so the function is never called.</summary>
+    /// <summary>Listens for a Steam event: every callback of its type made so far gets each event SteamAPI.RunCallbacks delivers.</summary>
     public sealed class Callback<T> where T : struct
     {
         public delegate void DispatchDelegate(T param);
 
+        private static readonly List<Callback<T>> s_all = new List<Callback<T>>();
         private readonly DispatchDelegate _func;
 
         private Callback(DispatchDelegate func)
@@ -155,100 +193,180 @@ namespace Steamworks
 
         public static Callback<T> Create(DispatchDelegate func)
         {
-            return new Callback<T>(func);
+            var c = new Callback<T>(func);
+            s_all.Add(c);
+            return c;
+        }
+
+        internal static void Post(T param)
+        {
+            SteamAPI.Post(() => { foreach (Callback<T> c in s_all.ToArray()) c._func(param); });
         }
     }
 
-    /// <summary>Lobbies: with no network no lobby exists, so lists are empty and lobbies have no members or messages.</summary>
+    /// <summary>Lobbies kept in this process: a list request sees the joinable ones its filters match; the members are this player alone.</summary>
     public static class SteamMatchmaking
     {
-        private static ulong _lastCall;
-
-        private static SteamAPICall_t NextCall()
+        private sealed class Lobby
         {
-            return new SteamAPICall_t(++_lastCall);
+            public int Max;
+            public bool Joinable = true;
+            public readonly List<CSteamID> Members = new List<CSteamID>();
+            public readonly Dictionary<string, string> Data = new Dictionary<string, string>();
+            public readonly List<byte[]> Chat = new List<byte[]>();
+        }
+
+        private static readonly SortedDictionary<ulong, Lobby> s_lobbies = new SortedDictionary<ulong, Lobby>();
+        private static ulong s_lastLobby;
+        private static readonly Dictionary<string, string> s_filters = new Dictionary<string, string>();
+        private static int s_slots, s_count = int.MaxValue;
+        private static List<CSteamID> s_found = new List<CSteamID>();
+
+        private static CSteamID Me => SteamUser.GetSteamID();
+
+        /// <summary>The lobby if this player is in it, else null.</summary>
+        private static Lobby Mine(CSteamID id)
+        {
+            return s_lobbies.TryGetValue(id.m_SteamID, out Lobby l) && l.Members.Contains(Me) ? l : null;
         }
 
         public static void AddRequestLobbyListStringFilter(string pchKeyToMatch, string pchValueToMatch, ELobbyComparison eComparisonType)
         {
+            s_filters[pchKeyToMatch] = pchValueToMatch;
         }
 
+        /// <summary>Every lobby is in this process, so every distance takes them all.</summary>
         public static void AddRequestLobbyListDistanceFilter(ELobbyDistanceFilter eLobbyDistanceFilter)
         {
         }
 
         public static void AddRequestLobbyListFilterSlotsAvailable(int nSlotsAvailable)
         {
+            s_slots = nSlotsAvailable;
         }
 
         public static void AddRequestLobbyListResultCountFilter(int cMaxResults)
         {
+            s_count = cMaxResults;
         }
 
+        /// <summary>Takes the filters added since the last request; the matching lobbies are read by GetLobbyByIndex once the result is delivered.</summary>
         public static SteamAPICall_t RequestLobbyList()
         {
-            return NextCall();
+            var filters = new Dictionary<string, string>(s_filters);
+            int slots = s_slots, count = s_count;
+            s_filters.Clear();
+            s_slots = 0;
+            s_count = int.MaxValue;
+            return SteamAPI.Call(() =>
+            {
+                s_found = s_lobbies.Where(kv => kv.Value.Joinable && kv.Value.Max - kv.Value.Members.Count >= slots
+                        && filters.All(f => kv.Value.Data.TryGetValue(f.Key, out string v) && v == f.Value))
+                    .Take(count).Select(kv => new CSteamID(kv.Key)).ToList();
+                return new LobbyMatchList_t { m_nLobbiesMatching = (uint)s_found.Count };
+            });
         }
 
         public static CSteamID GetLobbyByIndex(int iLobby)
         {
-            return CSteamID.Nil;
+            return iLobby >= 0 && iLobby < s_found.Count ? s_found[iLobby] : CSteamID.Nil;
         }
 
         public static SteamAPICall_t CreateLobby(ELobbyType eLobbyType, int cMaxMembers)
         {
-            return NextCall();
+            return SteamAPI.Call(() =>
+            {
+                var l = new Lobby { Max = cMaxMembers };
+                l.Members.Add(Me);
+                s_lobbies[++s_lastLobby] = l;
+                return new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = s_lastLobby };
+            });
         }
 
         public static SteamAPICall_t JoinLobby(CSteamID steamIDLobby)
         {
-            return NextCall();
+            return SteamAPI.Call(() =>
+            {
+                bool ok = s_lobbies.TryGetValue(steamIDLobby.m_SteamID, out Lobby l) && l.Joinable && (l.Members.Contains(Me) || l.Members.Count < l.Max);
+                if (ok && !l.Members.Contains(Me)) l.Members.Add(Me);
+                var response = ok ? EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess : EChatRoomEnterResponse.k_EChatRoomEnterResponseDoesntExist;
+                return new LobbyEnter_t { m_ulSteamIDLobby = steamIDLobby.m_SteamID, m_EChatRoomEnterResponse = (uint)response };
+            });
         }
 
+        /// <summary>A lobby its last member leaves is gone.</summary>
         public static void LeaveLobby(CSteamID steamIDLobby)
         {
+            Lobby l = Mine(steamIDLobby);
+            if (l == null) return;
+            l.Members.Remove(Me);
+            if (l.Members.Count == 0) s_lobbies.Remove(steamIDLobby.m_SteamID);
         }
 
         public static bool SetLobbyData(CSteamID steamIDLobby, string pchKey, string pchValue)
         {
+            Lobby l = Mine(steamIDLobby);
+            if (l == null) return false;
+            l.Data[pchKey] = pchValue;
             return true;
         }
 
         public static bool SetLobbyJoinable(CSteamID steamIDLobby, bool bLobbyJoinable)
         {
+            Lobby l = Mine(steamIDLobby);
+            if (l == null) return false;
+            l.Joinable = bLobbyJoinable;
             return true;
         }
 
         public static int GetNumLobbyMembers(CSteamID steamIDLobby)
         {
-            return 0;
+            Lobby l = Mine(steamIDLobby);
+            return l == null ? 0 : l.Members.Count;
         }
 
         public static CSteamID GetLobbyMemberByIndex(CSteamID steamIDLobby, int iMember)
         {
-            return CSteamID.Nil;
+            Lobby l = Mine(steamIDLobby);
+            return l != null && iMember >= 0 && iMember < l.Members.Count ? l.Members[iMember] : CSteamID.Nil;
         }
 
+        /// <summary>Keeps the message in the lobby and tells its members (all in this process) through LobbyChatMsg_t.</summary>
         public static bool SendLobbyChatMsg(CSteamID steamIDLobby, byte[] pvMsgBody, int cubMsgBody)
         {
+            Lobby l = Mine(steamIDLobby);
+            if (l == null || pvMsgBody == null || cubMsgBody < 0 || cubMsgBody > pvMsgBody.Length) return false;
+            l.Chat.Add(pvMsgBody.Take(cubMsgBody).ToArray());
+            Callback<LobbyChatMsg_t>.Post(new LobbyChatMsg_t
+            {
+                m_ulSteamIDLobby = steamIDLobby.m_SteamID, m_ulSteamIDUser = Me.m_SteamID,
+                m_eChatEntryType = (byte)EChatEntryType.k_EChatEntryTypeChatMsg, m_iChatID = (uint)(l.Chat.Count - 1)
+            });
             return true;
         }
 
-        /// <summary>No message is ever received, so every entry reads as empty (length 0).</summary>
+        /// <summary>Copies as much of the message as fits in pvData and returns that length; 0 for no such message. Every sender is this player.</summary>
         public static int GetLobbyChatEntry(CSteamID steamIDLobby, int iChatID, out CSteamID pSteamIDUser, byte[] pvData, int cubData, out EChatEntryType peChatEntryType)
         {
+            Lobby l = Mine(steamIDLobby);
             pSteamIDUser = CSteamID.Nil;
             peChatEntryType = default(EChatEntryType);
-            return 0;
+            if (l == null || iChatID < 0 || iChatID >= l.Chat.Count) return 0;
+            byte[] body = l.Chat[iChatID];
+            int n = Math.Min(body.Length, Math.Min(cubData, pvData.Length));
+            Array.Copy(body, pvData, n);
+            pSteamIDUser = Me;
+            peChatEntryType = EChatEntryType.k_EChatEntryTypeChatMsg;
+            return n;
         }
     }
 
     public static class SteamFriends
     {
-        /// <summary>No names are known without Steam: empty.</summary>
+        /// <summary>This player's account is named after the machine's user; no one else is known here: empty.</summary>
         public static string GetFriendPersonaName(CSteamID steamIDFriend)
         {
-            return "";
+            return steamIDFriend == SteamUser.GetSteamID() ? Environment.UserName : "";
         }
 
         public static bool RequestUserInformation(CSteamID steamIDUser, bool bRequireNameOnly)
@@ -259,10 +377,10 @@ namespace Steamworks
 
     public static class SteamUser
     {
-        /// <summary>No Steam account is signed in: Nil.</summary>
+        /// <summary>This player's account.</summary>
         public static CSteamID GetSteamID()
         {
-            return CSteamID.Nil;
+            return new CSteamID(76561190000000001);
         }
     }
 }

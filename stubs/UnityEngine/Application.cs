@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: Application, Screen (fixed 1920x1080), Random (seeded System.Random, the engine's ranges),
-// Resources (objects alive in memory; built-in resources are blank), SystemInfo (a machine with no graphics device), Profiling.Profiler.
+// Resources (objects alive in memory; built-in resources are blank), SystemInfo (a player's machine: its graphics device is the stand-in's, pictures kept in memory), Profiling.Profiler.
 using System;
 using System.Collections.Generic;
 
@@ -95,8 +95,8 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static int graphicsMemorySize => 0;
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
-        public static string graphicsDeviceName => "Null Device";
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.OpenGLCore;
+        public static string graphicsDeviceName => "Stand-in device";
         public static Rendering.CopyTextureSupport copyTextureSupport => Rendering.CopyTextureSupport.None;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         public static int processorCount => Environment.ProcessorCount;

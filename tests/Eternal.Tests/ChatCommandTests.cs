@@ -55,22 +55,24 @@ namespace Eternal.Tests
                 Assert.Contains("Unknown command: who", Mod.Typed("/who"));
 
                 enabled.Value = true;
-                // Without Steam the lobbies never connect, so the mod answers for them itself.
-                Assert.Contains("Not connected to the chat yet.", Mod.Typed("/who"));
+                // Until the Steam lobby is found, the mod answers for it itself.
                 Assert.Contains("Global chat is not connected yet.", Mod.Typed("/g hello world"));
-                Assert.DoesNotContain("hello world", chat.m_chatBuffer);
+                Assert.DoesNotContain("hello world", string.Join("\n", chat.m_chatBuffer));
 
+                // Connected: /who lists this player, and a /g line comes back from the lobby.
+                Assert.Contains("(you)", Mod.Typed("/who"));
+                Mod.Typed("/g hello world");
                 // /l sends to the game's own chat only.
                 Mod.Typed("/l local words");
                 Assert.Equal("local words", chat.m_chatBuffer.Last());
 
                 // The Global tab shows only the mod's lines, the Local tab only the game's.
                 Mod.Typed("/g");
-                Assert.Contains("Global chat is not connected yet.", chat.m_output.text);
+                Assert.Matches("\\[Global\\].*: hello world", chat.m_output.text);
                 Assert.DoesNotContain("local words", chat.m_output.text);
                 Mod.Typed("/l");
                 Assert.Contains("local words", chat.m_output.text);
-                Assert.DoesNotContain("Global chat is not connected yet.", chat.m_output.text);
+                Assert.DoesNotContain("hello world", chat.m_output.text);
 
                 // Groups are switched off in this version: "/group" and "/gc" are not taken as "/g" and stay the game's.
                 Assert.Contains("Unknown command: group", Mod.Typed("/group 7"));
