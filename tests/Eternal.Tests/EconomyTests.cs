@@ -333,13 +333,60 @@ namespace Eternal.Tests
         }
 
         [Fact]
-        public void SharedMarketNeedsADiscordWebhookAndKeepsALotLocallyWhenItCannotPost()
+        public void SharedMarketListsADepositedLotAndSellsItOnlyOnce()
         {
             Mod.Start();
             Type shared = AccessTools.TypeByName("BrareVia.SharedMarket");
             var players = Traverse.Create(Market).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
             var on = Traverse.Create(shared).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
             var hook = Traverse.Create(shared).Field("Webhook").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
+            var index = Traverse.Create(shared).Field("IndexId").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
+            string path = Path.Combine(Dir, "Eternal_playermarket.txt");
+            Traverse.Create(Market).Field("_loaded").SetValue(false);
+            if (File.Exists(path)) File.Delete(path);
+            players.Value = true;
+            on.Value = true;
+            hook.Value = "https://discord.com/api/webhooks/223456789012345678/abcdefghijklmnopqrstuvwxyz";
+            index.Value = "";
+            try
+            {
+                // Thor paid 12 for 3 flint: the first sale makes the market's index, and the lot is listed from the channel.
+                Traverse.Create(Market).Method("Deposit", "Flint", 1, 0, "", 3, 12).GetValue();
+                Example.Program.Run(300);
+                Assert.Matches("^[0-9]{15,25}$", index.Value);
+                object lot = Traverse.Create(Market).Method("Snapshot").GetValue<IList>().Cast<object>().Single();
+                Assert.NotNull(Traverse.Create(lot).Field("LotId").GetValue<string>());
+                Assert.Equal(3, Traverse.Create(lot).Field("Stack").GetValue<int>());
+                // The first buyer gets the lot; a second buy of the same lot is refused.
+                var got = new List<string>();
+                Action<int, string> done = (n, msg) => got.Add(n + " " + msg);
+                AccessTools.Method(shared, "Claim").Invoke(null, new object[] { lot, 3, done });
+                Example.Program.Run(300);
+                AccessTools.Method(shared, "Claim").Invoke(null, new object[] { lot, 3, done });
+                Example.Program.Run(300);
+                Assert.Equal(new[] { "3 ", "0 It was just sold." }, got);
+                Assert.Empty(Traverse.Create(Market).Method("Snapshot").GetValue<IList>());
+            }
+            finally
+            {
+                hook.Value = "";
+                index.Value = "";
+                on.Value = false;
+                players.Value = false;
+                if (File.Exists(path)) File.Delete(path);
+                Traverse.Create(Market).Field("_loaded").SetValue(false);
+            }
+        }
+
+        [Fact]
+        public void SharedMarketNeedsADiscordWebhookAndKeepsALotLocallyWhenItsIndexIsGone()
+        {
+            Mod.Start();
+            Type shared = AccessTools.TypeByName("BrareVia.SharedMarket");
+            var players = Traverse.Create(Market).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
+            var on = Traverse.Create(shared).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
+            var hook = Traverse.Create(shared).Field("Webhook").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
+            var index = Traverse.Create(shared).Field("IndexId").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
             string path = Path.Combine(Dir, "Eternal_playermarket.txt");
             Traverse.Create(Market).Field("_loaded").SetValue(false);
             if (File.Exists(path)) File.Delete(path);
@@ -351,8 +398,10 @@ namespace Eternal.Tests
                 hook.Value = "https://example.com/hook";
                 Assert.False(Traverse.Create(shared).Property("Active").GetValue<bool>());
                 Assert.False(Traverse.Create(shared).Method("TryDeposit", "Wood", 1, 0, "", 3, 4).GetValue<bool>());
-                // A webhook, but no answer from Discord: the lot is queued, then kept in the local stock.
+                // A webhook, but its SharedIndex is no message in the channel: the lot is queued, posted, taken back
+                // and kept in the local stock.
                 hook.Value = "https://discord.com/api/webhooks/123456789012345678/abcdefghijklmnopqrstuvwxyz";
+                index.Value = "123456789012345679";
                 Assert.True(Traverse.Create(shared).Property("Active").GetValue<bool>());
                 Assert.True(Traverse.Create(shared).Method("TryDeposit", "Flint", 1, 0, "", 3, 4).GetValue<bool>());
                 Example.Program.Run(600);
@@ -364,6 +413,7 @@ namespace Eternal.Tests
             finally
             {
                 hook.Value = "";
+                index.Value = "";
                 on.Value = false;
                 players.Value = false;
                 if (File.Exists(path)) File.Delete(path);
