@@ -553,7 +553,7 @@ namespace BrareVia
             var target = AccessTools.Method(typeof(Player), "OnSpawned");
             // Run when the player has spawned, with the client already authorised.
             if (target != null) h.Patch(target, postfix: new HarmonyMethod(typeof(DumpPatch), "Postfix"));
-            AccessTools.Method(typeof(Player), "Update");
+            h.Patch(AccessTools.Method(typeof(Player), "Update"), postfix: new HarmonyMethod(typeof(TotemLog), "Postfix"));
         }
         internal static class TotemLog
         {
