@@ -463,7 +463,7 @@ namespace BrareVia
         {
             // An entry with no plugin instance is treated the same as the add-on not being
             // installed.
-            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("sampleauthor.pathofvalheiman", out BepInEx.PluginInfo povInfo) || povInfo?.Instance == null)
+            if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(PovBridge.PovGuid, out BepInEx.PluginInfo povInfo) || povInfo?.Instance == null)
             {
                 context?.AddString("Path of Valheiman is not installed. Angelic intrinsic Eternal stones remain available.");
                 return;
