@@ -2,7 +2,8 @@
 // loader's folders at ./run, adds BrareViaPlugin to a GameObject as the loader does, then, as the
 // game does once a world loads, makes the game's singletons and a local player, and runs frames. Each line read from
 // standard input is typed into the game: a line starting with '/' into the chat, any other into
-// the console. It ends at end of input, destroying the plug-in so its OnDestroy runs.
+// the console. It ends at end of input, destroying the plug-in so its OnDestroy runs. With the argument `pov` the
+// stand-in for Path of Valheiman is loaded by name and added before BrareViaPlugin, as the loader does when both are installed.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -17,9 +18,9 @@ namespace Example
     {
         const float Frame = 1f / 60f;
 
-        public static void Main()
+        public static void Main(string[] args)
         {
-            GameObject loader = Start(Path.Combine(Directory.GetCurrentDirectory(), "run"));
+            GameObject loader = Start(Path.Combine(Directory.GetCurrentDirectory(), "run"), args.Contains("pov"));
             string line;
             while ((line = System.Console.ReadLine()) != null)
             {
@@ -32,11 +33,12 @@ namespace Example
         }
 
         /// <summary>The loader's part: folders under root, the game, then the plug-in and its first frames.</summary>
-        public static GameObject Start(string root)
+        public static GameObject Start(string root, bool pov = false)
         {
             Paths.SetRoot(root);
             var loader = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);
+            if (pov) loader.AddComponent(System.Reflection.Assembly.Load("PathOfValheiman").GetType("PathOfValheiman.PathOfValheimanPlugin"));
             loader.AddComponent<BrareViaPlugin>();
             Run(10);
             MakeGame();

@@ -1,0 +1,94 @@
+// Plain stand-in for the other mod Path of Valheiman: its plug-in, the settings Eternal reads by name, its routed
+// loot RPC PT_LootKill (counted and logged), the flags it sets on creature ZDOs, and a UGUI bar with its
+// "Skill tree" button. No rule of that mod is rebuilt.
+using System.Collections.Generic;
+using BepInEx;
+using BepInEx.Configuration;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace PathOfValheiman
+{
+    [BepInPlugin("treextr.pathofvalheiman", "Path of Valheiman", "6.0.16")]
+    public class PathOfValheimanPlugin : BaseUnityPlugin
+    {
+        public static PathOfValheimanPlugin Instance;
+        /// <summary>The PT_LootKill packages that arrived.</summary>
+        public static int LootKills;
+        public ConfigEntry<float> TreePower;
+        public ConfigEntry<string> Preset;
+        public ConfigEntry<bool> CreatureRarity, FreezeSkills;
+        private ZRoutedRpc _rpc;
+        private GameObject _bar;
+        private readonly HashSet<ZDO> _flagged = new HashSet<ZDO>();
+
+        private void Awake()
+        {
+            Instance = this;
+            TreePower = Config.Bind("Passive tree", "Tree power", 1f, "Strength of every tree node.");
+            Config.Bind("Passive tree", "Cost to refund a point", 10f, "Coins a refunded point costs.");
+            Config.Bind("Passive tree", "Free refunds", false, "Refunds cost nothing.");
+            Config.Bind("Passive tree", "Maximum level", 200, "Highest character level.");
+            FreezeSkills = Config.Bind("Passive tree", "Freeze vanilla skills", false, "Vanilla skills stop levelling.");
+            CreatureRarity = Config.Bind("Creatures", "Creature rarity", true, "Creatures can be Magic, Rare or Unique.");
+            Preset = Config.Bind("Enemy Difficulty", "Difficulty preset", "Normal", "Preset of the difficulty system.");
+            Config.Bind("Enemy Difficulty", "Difficulty system", true, "The difficulty system is on.");
+            Config.Bind("Enemy Difficulty", "Meadows health multiplier", 1f, "Enemy health in the Meadows.");
+            foreach (string biome in new[] { "Meadows", "BlackForest", "Swamp", "Mountain", "Plains", "Mistlands", "Ashlands", "DeepNorth" })
+            {
+                Config.Bind("Penetration", biome + " flat armor penetration", 0f, "Armour enemies of this biome ignore.");
+                Config.Bind("Penetration", biome + " resist penetration", 0f, "Resistance enemies of this biome ignore.");
+            }
+        }
+
+        private void Update()
+        {
+            if (ZRoutedRpc.instance != null && ZRoutedRpc.instance != _rpc)
+            {
+                _rpc = ZRoutedRpc.instance;
+                _rpc.Register<ZPackage>("PT_LootKill", RPC_LootKill);
+            }
+            // Every creature it knows carries its loot-event flag; a boss also its rolled flag and stars.
+            foreach (Character c in Character.GetAllCharacters())
+            {
+                ZDO zdo = c != null && !c.IsPlayer() && c.m_nview != null ? c.m_nview.GetZDO() : null;
+                if (zdo == null || !_flagged.Add(zdo)) continue;
+                zdo.Set("pt.loot.event", true);
+                if (!c.IsBoss()) continue;
+                zdo.Set("pt.boss.rolled", true);
+                zdo.Set("pt.boss.stars", Valheiman.Api.Creatures.Stars(c));
+            }
+            if (_bar == null && Player.m_localPlayer != null) _bar = MakeBar();
+        }
+
+        private void RPC_LootKill(long sender, ZPackage pkg)
+        {
+            string kind = pkg.ReadString(), seed = pkg.ReadString();
+            Vector3 at = pkg.ReadVector3();
+            int level = pkg.ReadInt(), stars = pkg.ReadInt();
+            string prefab = pkg.ReadString();
+            float mods = pkg.ReadSingle();
+            LootKills++;
+            Logger.LogInfo("PT_LootKill from " + sender + ": " + kind + " roll " + seed + " as '" + prefab + "' (lvl " + level + ", " + stars + "*, mods " + mods.ToString("0.##") + ").");
+            PassiveTree.Loot.LootDrops.Grant(kind, prefab, at, level);
+        }
+
+        // The character window's top bar: a button captioned "Skill tree" that opens and closes the tree.
+        private GameObject MakeBar()
+        {
+            var canvas = new GameObject("PoV_CharacterWindow", typeof(RectTransform));
+            canvas.AddComponent<Canvas>();
+            var bar = new GameObject("TopBar", typeof(RectTransform));
+            bar.transform.SetParent(canvas.transform, false);
+            bar.AddComponent<HorizontalLayoutGroup>();
+            var button = new GameObject("SkillTreeButton", typeof(RectTransform));
+            button.transform.SetParent(bar.transform, false);
+            button.AddComponent<Image>();
+            button.AddComponent<Button>().onClick.AddListener(() => Valheiman.Api.Progression.TreeOpen = !Valheiman.Api.Progression.TreeOpen);
+            var caption = new GameObject("Text", typeof(RectTransform));
+            caption.transform.SetParent(button.transform, false);
+            caption.AddComponent<Text>().text = "Skill tree";
+            return canvas;
+        }
+    }
+}
