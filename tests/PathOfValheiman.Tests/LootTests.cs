@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using PassiveTree.Loot;
+using UnityEngine;
+using Xunit;
+
+namespace PathOfValheiman.Tests
+{
+    // Eternal's extra Path of Valheiman loot: kills in an endless dungeon send boss rolls through PoV's routed RPC,
+    // which hands them to its loot grant; Thor's market values PoV gear by its rarity and affixes.
+    public class LootTests
+    {
+        static readonly Vector3 Site = new Vector3(31000f, 0f, 31000f);
+
+        [Fact]
+        public void BossKilledInAnEndlessDungeonSendsPovBossRollsThatArriveAndAreGranted()
+        {
+            Mod.Start();
+            int day = Mod.Eternal("EndlessReset").Method("Today").GetValue<int>();
+            Mod.Eternal("EndlessReset").Method("Register", Site, day).GetValue();
+            Mod.Eternal("EndlessReset").Field("_siteCacheAt").SetValue(-99f);
+            var dungeon = new GameObject("Dungeon");
+            dungeon.transform.position = new Vector3(Site.x, 2000f, Site.z);
+            dungeon.AddComponent<ZNetView>();
+            dungeon.AddComponent<DungeonGenerator>();
+            try
+            {
+                Character troll = Mod.Creature("Troll", dungeon.transform.position + new Vector3(3f, 0f, 0f));
+                troll.gameObject.AddComponent<CharacterDrop>();
+                troll.m_nview.GetZDO().Set("pt.boss", true);
+                Assert.True(troll.m_nview.GetZDO().GetBool("pt.loot.event"));
+                int kills = PathOfValheimanPlugin.LootKills, grants = LootDrops.Grants;
+                var hit = new HitData();
+                hit.m_damage.m_blunt = troll.GetMaxHealth() * 100f;
+                hit.SetAttacker(Player.m_localPlayer);
+                string log = Mod.Printed(() => { troll.Damage(hit); Example.Program.Run(2); });
+                // one base roll, times three for a boss
+                Assert.True(PathOfValheimanPlugin.LootKills - kills >= 3, log);
+                Assert.Equal(PathOfValheimanPlugin.LootKills - kills, LootDrops.Grants - grants);
+                Assert.Contains("boss roll endless:", log);
+            }
+            finally
+            {
+                Object.Destroy(dungeon);
+                Traverse.Create(typeof(BrareVia.BrareViaPlugin).Assembly.GetType("BrareVia.EndlessReset")).Field("Pending").GetValue<List<Vector2>>()
+                    .RemoveAll(p => (p - new Vector2(Site.x, Site.z)).magnitude < 5f);
+                Mod.Eternal("EndlessReset").Method("ClearKeyPublic", "endlessdungeon_" + day + "_31000_31000").GetValue();
+                Mod.Eternal("EndlessReset").Field("_siteCacheAt").SetValue(-99f);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
+        public void ThorPaysMoreForRarePovGearWithAffixes()
+        {
+            Mod.Start();
+            var sword = new ItemDrop.ItemData();
+            sword.m_shared.m_maxStackSize = 1;
+            float Offer() => Mod.Eternal("PovMarket").Method("GearOffer", sword, 100f).GetValue<float>();
+            Assert.Equal(100f, Offer());
+            sword.m_customData["pt.rarity"] = "2";
+            Assert.Equal(220f, Offer(), 2);
+            sword.m_customData["pt.affixes"] = "sharp";
+            Assert.Equal(275f, Offer(), 2);
+        }
+    }
+}
