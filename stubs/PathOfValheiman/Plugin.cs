@@ -30,7 +30,7 @@ namespace PathOfValheiman
             Config.Bind("Passive tree", "Free refunds", false, "Refunds cost nothing.");
             Config.Bind("Passive tree", "Maximum level", 200, "Highest character level.");
             FreezeSkills = Config.Bind("Passive tree", "Freeze vanilla skills", false, "Vanilla skills stop levelling.");
-            CreatureRarity = Config.Bind("Creatures", "Creature rarity", true, "Creatures can be Magic, Rare or Unique.");
+            CreatureRarity = Config.Bind("Creatures", "Creature rarity enabled", true, "Creatures can be Magic, Rare or Unique.");
             Preset = Config.Bind("Enemy Difficulty", "Difficulty preset", "Normal", "Preset of the difficulty system.");
             Config.Bind("Enemy Difficulty", "Difficulty system", true, "The difficulty system is on.");
             Config.Bind("Enemy Difficulty", "Meadows health multiplier", 1f, "Enemy health in the Meadows.");

@@ -4,8 +4,8 @@ using Xunit;
 
 namespace PathOfValheiman.Tests
 {
-    // What Eternal reads off Path of Valheiman's creatures: their modifiers (the Warpath lane, the totem log) and
-    // the rarity it asks PoV to give its elites.
+    // What Eternal reads off Path of Valheiman's creatures and world: their modifiers (the Warpath lane, the totem
+    // log), the rarity it asks PoV to give its elites, PoV's difficulty settings, and its Levitation under Thor's flight.
     public class CreatureTests
     {
         static float Taken(Character c)
@@ -69,6 +69,43 @@ namespace PathOfValheiman.Tests
                 Assert.Equal(PassiveTree.ItemRarity.Rare, Creatures.RarityOf(c));
             }
             finally { Object.Destroy(c.gameObject); Example.Program.Run(1); }
+        }
+    
+        [Fact]
+        public void PovDifficultySettingsEnterTheWorldFactorWhileItsCreatureRarityIsOn()
+        {
+            Mod.Start();
+            float Factor(out string info)
+            {
+                object[] args = { null };
+                float f = (float)Mod.Type("Difficulty").GetMethod("PovFactor", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args);
+                info = (string)args[0];
+                return f;
+            }
+            Assert.Equal(1.1f, Factor(out string info), 3);
+            Assert.StartsWith("preset [Enemy Difficulty] Difficulty preset = Normal; highest of 1 multipliers Meadows health multiplier = 1", info);
+            TreeTests.WithPov("Enemy Difficulty", "Meadows health multiplier", 1.5f, () => Assert.Equal(1.6f, Factor(out _), 3));
+            TreeTests.WithPov("Creatures", "Creature rarity enabled", false, () =>
+            {
+                Assert.Equal(1f, Factor(out string off));
+                Assert.Equal("addon difficulty off", off);
+            });
+        }
+
+        [Fact]
+        public void ThorsFlightTellsPovLevitationItsKeyIsNotHeldAndStopsIt()
+        {
+            Mod.Start();
+            PassiveTree.Levitate.Holding = true;
+            int stops = PassiveTree.Levitate.Stops, steps = PassiveTree.Levitate.Player_FixedUpdate_Levitate.Steps;
+            try
+            {
+                Assert.False(PassiveTree.Levitate.Held());
+                PassiveTree.Levitate.Player_FixedUpdate_Levitate.Postfix(Player.m_localPlayer);
+                Assert.Equal(steps, PassiveTree.Levitate.Player_FixedUpdate_Levitate.Steps);
+                Assert.True(PassiveTree.Levitate.Stops > stops);
+            }
+            finally { PassiveTree.Levitate.Holding = false; }
         }
     }
 }

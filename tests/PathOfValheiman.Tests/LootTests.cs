@@ -8,7 +8,8 @@ using Xunit;
 namespace PathOfValheiman.Tests
 {
     // Eternal's extra Path of Valheiman loot: kills in an endless dungeon send boss rolls through PoV's routed RPC,
-    // which hands them to its loot grant; Thor's market values PoV gear by its rarity and affixes.
+    // which hands them to its loot grant; Thor's market values PoV gear by its rarity and affixes, the item filters
+    // sort it by rarity, and PoV's merchants count Eternal's pouch unless PoV's Magic Purse holds the coins.
     public class LootTests
     {
         static readonly Vector3 Site = new Vector3(31000f, 0f, 31000f);
@@ -63,6 +64,36 @@ namespace PathOfValheiman.Tests
             Assert.Equal(220f, Offer(), 2);
             sword.m_customData["pt.affixes"] = "sharp";
             Assert.Equal(275f, Offer(), 2);
+        }
+    
+        [Fact]
+        public void RarityKindsPickPovItemsByTheirRarity()
+        {
+            Mod.Start();
+            var ring = new ItemDrop.ItemData();
+            ring.m_customData["pt.rarity"] = "2";
+            bool Is(string kind) => Mod.Eternal("ItemKinds").Method("Matches", ring, System.Array.IndexOf(Mod.Eternal("ItemKinds").Field("Kinds").GetValue<string[]>(), kind)).GetValue<bool>();
+            Assert.Equal(18, Mod.Eternal("ItemKinds").Property("Count").GetValue<int>());
+            Assert.True(Is("Rare"));
+            Assert.False(Is("Magic"));
+        }
+
+        [Fact]
+        public void PovMerchantsCountThePouchUnlessItsMagicPurseHoldsTheCoins()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Mod.Eternal("CoinPurse").Method("AddToBalance", 40).GetValue();
+            int bag = me.GetInventory().CountItems("$item_coins"), balance = Mod.Eternal("CoinPurse").Property("Balance").GetValue<int>();
+            Assert.Equal(bag + balance, PassiveTree.Encounters.Merchants.Coins(me));
+            Assert.True(Mod.Eternal("CoinPurse").Property("TakesCoins").GetValue<bool>());
+            me.m_customData["pt.purse"] = "1";
+            try
+            {
+                Example.Program.Run(70);
+                Assert.False(Mod.Eternal("CoinPurse").Property("TakesCoins").GetValue<bool>());
+            }
+            finally { me.m_customData.Remove("pt.purse"); Example.Program.Run(70); }
         }
     }
 }

@@ -16,7 +16,7 @@ namespace PathOfValheiman.Tests
         static ConfigEntryBase Pov(string section, string key) =>
             Chainloader.PluginInfos["treextr.pathofvalheiman"].Instance.Config[new ConfigDefinition(section, key)];
 
-        static void WithPov(string section, string key, object value, System.Action test)
+        internal static void WithPov(string section, string key, object value, System.Action test)
         {
             Mod.Start();
             ConfigEntryBase entry = Pov(section, key);
@@ -140,6 +140,26 @@ namespace PathOfValheiman.Tests
                 Example.Program.Run(2);
             }
             Assert.False(Mod.Eternal("EternalSkillTree").Property("IsOpen").GetValue<bool>());
+        }
+    
+        [Fact]
+        public void OpenPovTreeTakesRefundCoinsTheBagLacksFromThePouch()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Inventory bag = me.GetInventory();
+            bag.RemoveItem("$item_coins", bag.CountItems("$item_coins"));
+            Mod.Eternal("CoinPurse").Method("AddToBalance", 50).GetValue();
+            Button povTree = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "SkillTreeButton");
+            Example.Program.Run(70);
+            Assert.Equal(0, bag.CountItems("$item_coins"));
+            povTree.onClick.Invoke();
+            try
+            {
+                Example.Program.Run(70);
+                Assert.Equal(10, bag.CountItems("$item_coins"));
+            }
+            finally { povTree.onClick.Invoke(); }
         }
     }
 }
