@@ -9,7 +9,8 @@ namespace PathOfValheiman.Tests
 {
     // Eternal's extra Path of Valheiman loot: kills in an endless dungeon send boss rolls through PoV's routed RPC,
     // which hands them to its loot grant; Thor's market values PoV gear by its rarity and affixes, the item filters
-    // sort it by rarity, and PoV's merchants count Eternal's pouch unless PoV's Magic Purse holds the coins.
+    // sort it by rarity, PoV's merchants count Eternal's pouch unless PoV's Magic Purse holds the coins, and its
+    // runic anvil counts and takes dust from nearby chests.
     public class LootTests
     {
         static readonly Vector3 Site = new Vector3(31000f, 0f, 31000f);
@@ -94,6 +95,54 @@ namespace PathOfValheiman.Tests
                 Assert.False(Mod.Eternal("CoinPurse").Property("TakesCoins").GetValue<bool>());
             }
             finally { me.m_customData.Remove("pt.purse"); Example.Program.Run(70); }
+        }
+    
+        static Container Chest(string name, Vector3 pos)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.position = pos;
+            go.AddComponent<ZNetView>();
+            Container c = go.AddComponent<Container>();
+            go.SetActive(true);
+            return c;
+        }
+
+        [Fact]
+        public void PovAnvilCountsAndTakesDustFromNearbyChests()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            var templates = new GameObject("_PovPrefabs");
+            templates.SetActive(false);
+            var dust = new GameObject("PT_AzuriteDust");
+            dust.transform.SetParent(templates.transform, false);
+            dust.AddComponent<ZNetView>();
+            ItemDrop drop = dust.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_pt_azuritedust";
+            drop.m_itemData.m_shared.m_maxStackSize = 50;
+            drop.m_itemData.m_dropPrefab = dust;
+            ObjectDB.instance.m_items.Add(dust);
+            ObjectDB.instance.UpdateRegisters();
+            Container anvil = Chest("PT_RunicAnvil", me.transform.position + new Vector3(2f, 0f, 0f));
+            Container chest = Chest("piece_chest_wood", me.transform.position + new Vector3(4f, 0f, 0f));
+            chest.GetInventory().AddItem(dust, 7);
+            me.GetInventory().AddItem(dust, 2);
+            try
+            {
+                Example.Program.Run(40);
+                Assert.Equal(9, PassiveTree.RunicCraft.Anvil.NearDust(me, "PT_AzuriteDust"));
+                Assert.Equal(5, PassiveTree.RunicCraft.Anvil.TakeNearDust(me, "PT_AzuriteDust", 5));
+                Assert.Equal(0, me.GetInventory().CountItems("$item_pt_azuritedust"));
+                Assert.Equal(4, chest.GetInventory().CountItems("$item_pt_azuritedust"));
+            }
+            finally
+            {
+                me.GetInventory().RemoveItem("$item_pt_azuritedust", 99);
+                Object.Destroy(anvil.gameObject);
+                Object.Destroy(chest.gameObject);
+                Example.Program.Run(1);
+            }
         }
     }
 }

@@ -5,7 +5,7 @@ using Xunit;
 namespace PathOfValheiman.Tests
 {
     // The start with Path of Valheiman: the loader lists it before Eternal, Eternal binds its API and hooks its
-    // version's types, and `eternal_angelic povapi` reports what it found.
+    // version's types, and `eternal_angelic povapi` and `status` report what they found.
     public class StartTests
     {
         [Fact]
@@ -25,7 +25,7 @@ namespace PathOfValheiman.Tests
         }
 
         [Fact]
-        public void PovapiReportsTheApisItFound()
+        public void PovapiAndStatusReportWhatTheyFound()
         {
             string said = Mod.Typed("eternal_angelic povapi");
             Assert.Contains("PoV assembly: PathOfValheiman", said);
@@ -33,6 +33,9 @@ namespace PathOfValheiman.Tests
             Assert.Contains("PoV feature items.details: available", said);
             Assert.Contains("Attributes.Register(CustomAttribute): available", said);
             Assert.Contains("AffixCatalog.RollableOn(ItemData): available", said);
+            said = Mod.Typed("eternal_angelic status");
+            Assert.Contains("Path of Valheiman: detected (optional)", said);
+            Assert.Contains("Eternal creature API bridge: bound", said);
         }
     }
 }
