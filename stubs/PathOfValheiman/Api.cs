@@ -18,7 +18,7 @@ namespace Valheiman.Api
             "creatures", "trees", "ascendancies", "items.details", "affixes.catalog", "affixes.custom", "attributes", "progress", "skills.exempt",
         };
 
-        public static string Version => "6.0.16";
+        public static string Version => PathOfValheimanPlugin.Instance?.Info.Metadata.Version.ToString();
 
         public static bool Has(string feature) => Features.Contains(feature);
     }
