@@ -46,16 +46,6 @@ namespace PathOfValheiman.Tests
         /// <summary>The static members of one of Eternal's types, by name.</summary>
         public static Traverse Eternal(string type) => Traverse.Create(Type(type));
 
-        /// <summary>Sets one of Eternal's settings for the length of a test.</summary>
-        public static void With(string section, string key, object value, Action test)
-        {
-            Start();
-            var entry = BepInEx.Bootstrap.Chainloader.PluginInfos["Eternal"].Instance.Config[new BepInEx.Configuration.ConfigDefinition(section, key)];
-            object old = entry.BoxedValue;
-            entry.BoxedValue = value;
-            try { test(); } finally { entry.BoxedValue = old; }
-        }
-
         public static Character Creature(string prefab, Vector3 at)
         {
             Start();
