@@ -1,0 +1,148 @@
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using PassiveTree.Loot;
+using UnityEngine;
+using Xunit;
+
+namespace PathOfValheiman.Tests
+{
+    // Eternal's extra Path of Valheiman loot: kills in an endless dungeon send boss rolls through PoV's routed RPC,
+    // which hands them to its loot grant; Thor's market values PoV gear by its rarity and affixes, the item filters
+    // sort it by rarity, PoV's merchants count Eternal's pouch unless PoV's Magic Purse holds the coins, and its
+    // runic anvil counts and takes dust from nearby chests.
+    public class LootTests
+    {
+        static readonly Vector3 Site = new Vector3(31000f, 0f, 31000f);
+
+        [Fact]
+        public void BossKilledInAnEndlessDungeonSendsPovBossRollsThatArriveAndAreGranted()
+        {
+            Mod.Start();
+            int day = Mod.Eternal("EndlessReset").Method("Today").GetValue<int>();
+            Mod.Eternal("EndlessReset").Method("Register", Site, day).GetValue();
+            Mod.Eternal("EndlessReset").Field("_siteCacheAt").SetValue(-99f);
+            var dungeon = new GameObject("Dungeon");
+            dungeon.transform.position = new Vector3(Site.x, 2000f, Site.z);
+            dungeon.AddComponent<ZNetView>();
+            dungeon.AddComponent<DungeonGenerator>();
+            try
+            {
+                Character troll = Mod.Creature("Troll", dungeon.transform.position + new Vector3(3f, 0f, 0f));
+                troll.gameObject.AddComponent<CharacterDrop>();
+                troll.m_nview.GetZDO().Set("pt.boss", true);
+                Assert.True(troll.m_nview.GetZDO().GetBool("pt.loot.event"));
+                int kills = PathOfValheimanPlugin.LootKills, grants = LootDrops.Grants;
+                var hit = new HitData();
+                hit.m_damage.m_blunt = troll.GetMaxHealth() * 100f;
+                hit.SetAttacker(Player.m_localPlayer);
+                string log = Mod.Printed(() => { troll.Damage(hit); Example.Program.Run(2); });
+                // one base roll, times three for a boss
+                Assert.True(PathOfValheimanPlugin.LootKills - kills >= 3, log);
+                Assert.Equal(PathOfValheimanPlugin.LootKills - kills, LootDrops.Grants - grants);
+                Assert.Contains("boss roll endless:", log);
+            }
+            finally
+            {
+                Object.Destroy(dungeon);
+                Traverse.Create(typeof(BrareVia.BrareViaPlugin).Assembly.GetType("BrareVia.EndlessReset")).Field("Pending").GetValue<List<Vector2>>()
+                    .RemoveAll(p => (p - new Vector2(Site.x, Site.z)).magnitude < 5f);
+                Mod.Eternal("EndlessReset").Method("ClearKeyPublic", "endlessdungeon_" + day + "_31000_31000").GetValue();
+                Mod.Eternal("EndlessReset").Field("_siteCacheAt").SetValue(-99f);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
+        public void ThorPaysMoreForRarePovGearWithAffixes()
+        {
+            Mod.Start();
+            var sword = new ItemDrop.ItemData();
+            sword.m_shared.m_maxStackSize = 1;
+            float Offer() => Mod.Eternal("PovMarket").Method("GearOffer", sword, 100f).GetValue<float>();
+            Assert.Equal(100f, Offer());
+            sword.m_customData["pt.rarity"] = "2";
+            Assert.Equal(220f, Offer(), 2);
+            sword.m_customData["pt.affixes"] = "sharp";
+            Assert.Equal(275f, Offer(), 2);
+        }
+    
+        [Fact]
+        public void RarityKindsPickPovItemsByTheirRarity()
+        {
+            Mod.Start();
+            var ring = new ItemDrop.ItemData();
+            ring.m_customData["pt.rarity"] = "2";
+            bool Is(string kind) => Mod.Eternal("ItemKinds").Method("Matches", ring, System.Array.IndexOf(Mod.Eternal("ItemKinds").Field("Kinds").GetValue<string[]>(), kind)).GetValue<bool>();
+            Assert.Equal(18, Mod.Eternal("ItemKinds").Property("Count").GetValue<int>());
+            Assert.True(Is("Rare"));
+            Assert.False(Is("Magic"));
+        }
+
+        [Fact]
+        public void PovMerchantsCountThePouchUnlessItsMagicPurseHoldsTheCoins()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Mod.Eternal("CoinPurse").Method("AddToBalance", 40).GetValue();
+            int bag = me.GetInventory().CountItems("$item_coins"), balance = Mod.Eternal("CoinPurse").Property("Balance").GetValue<int>();
+            Assert.Equal(bag + balance, PassiveTree.Encounters.Merchants.Coins(me));
+            Assert.True(Mod.Eternal("CoinPurse").Property("TakesCoins").GetValue<bool>());
+            me.m_customData["pt.purse"] = "1";
+            try
+            {
+                Example.Program.Run(70);
+                Assert.False(Mod.Eternal("CoinPurse").Property("TakesCoins").GetValue<bool>());
+            }
+            finally { me.m_customData.Remove("pt.purse"); Example.Program.Run(70); }
+        }
+    
+        static Container Chest(string name, Vector3 pos)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.position = pos;
+            go.AddComponent<ZNetView>();
+            Container c = go.AddComponent<Container>();
+            go.SetActive(true);
+            return c;
+        }
+
+        [Fact]
+        public void PovAnvilCountsAndTakesDustFromNearbyChests()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            var templates = new GameObject("_PovPrefabs");
+            templates.SetActive(false);
+            var dust = new GameObject("PT_AzuriteDust");
+            dust.transform.SetParent(templates.transform, false);
+            dust.AddComponent<ZNetView>();
+            ItemDrop drop = dust.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_pt_azuritedust";
+            drop.m_itemData.m_shared.m_maxStackSize = 50;
+            drop.m_itemData.m_dropPrefab = dust;
+            ObjectDB.instance.m_items.Add(dust);
+            ObjectDB.instance.UpdateRegisters();
+            Container anvil = Chest("PT_RunicAnvil", me.transform.position + new Vector3(2f, 0f, 0f));
+            Container chest = Chest("piece_chest_wood", me.transform.position + new Vector3(4f, 0f, 0f));
+            chest.GetInventory().AddItem(dust, 7);
+            me.GetInventory().AddItem(dust, 2);
+            try
+            {
+                Example.Program.Run(40);
+                Assert.Equal(9, PassiveTree.RunicCraft.Anvil.NearDust(me, "PT_AzuriteDust"));
+                Assert.Equal(5, PassiveTree.RunicCraft.Anvil.TakeNearDust(me, "PT_AzuriteDust", 5));
+                Assert.Equal(0, me.GetInventory().CountItems("$item_pt_azuritedust"));
+                Assert.Equal(4, chest.GetInventory().CountItems("$item_pt_azuritedust"));
+            }
+            finally
+            {
+                me.GetInventory().RemoveItem("$item_pt_azuritedust", 99);
+                Object.Destroy(anvil.gameObject);
+                Object.Destroy(chest.gameObject);
+                Example.Program.Run(1);
+            }
+        }
+    }
+}
