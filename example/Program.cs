@@ -139,6 +139,7 @@ namespace Example
             drop.m_itemData.m_shared.m_itemType = type;
             drop.m_itemData.m_shared.m_maxStackSize = stack;
             drop.m_itemData.m_dropPrefab = go;
+            drop.m_itemData.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
             // a tool carries the table of what it builds
             if (type == ItemType.Tool) drop.m_itemData.m_shared.m_buildPieces = go.AddComponent<PieceTable>();
             return go;

@@ -201,12 +201,7 @@ namespace Eternal.Tests
         public void CreatureDyingInABiomeDropsThatBiomesAngelicGearWhoseStoneIsOpen()
         {
             Mod.Start();
-            // the game's items carry their icons, and a loaded world answers with its biome
-            foreach (string name in new[] { "SwordBronze", "HelmetBronze" })
-            {
-                var shared = ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared;
-                if (shared.m_icons.Length == 0) shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
-            }
+            // a loaded world answers with its biome
             ((System.Collections.IDictionary)Inside.Get("BrareVia.AngelicDrops", "CandidateCache")).Clear();
             FieldInfo world = typeof(WorldGenerator).GetField("m_instance", BindingFlags.NonPublic | BindingFlags.Static);
             object before = world.GetValue(null);
