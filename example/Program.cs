@@ -68,8 +68,11 @@ namespace Example
             foreach (var (name, type, stack) in Items) prefabs[name] = Item(templates, name, type, stack);
             foreach (var (name, kinds) in WorldObjects) prefabs[name] = WorldObject(templates, name, kinds);
             foreach (string name in Creatures) prefabs[name] = Creature(templates, name);
+            foreach (var (name, path, kind, shader, size) in Parts) Part(prefabs[name], path, kind, shader, size);
             prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
             prefabs["RaspberryBush"].GetComponent<Pickable>().m_itemPrefab = prefabs["Raspberries"];
+            prefabs["piece_workbench"].GetComponent<CraftingStation>().m_name = "$piece_workbench";
+            prefabs["Hammer"].GetComponent<PieceTable>().m_pieces.Add(prefabs["piece_workbench"]);
 
             // As in a loaded scene, the lists are filled before the singletons wake up.
             var game = new GameObject("_GameMain");
@@ -106,7 +109,9 @@ namespace Example
             ("Hammer", ItemType.Tool, 1), ("Cultivator", ItemType.Tool, 1),
             ("BoneFragments", ItemType.Material, 50), ("AncientSeed", ItemType.Material, 50), ("GreydwarfEye", ItemType.Material, 50),
             ("LoxPelt", ItemType.Material, 50), ("BlackMetal", ItemType.Material, 30), ("Carapace", ItemType.Material, 50),
-            ("Sap", ItemType.Material, 50),
+            ("Sap", ItemType.Material, 50), ("CapeFeather", ItemType.Shoulder, 1), ("HelmetMage_Ashlands", ItemType.Helmet, 1),
+            ("AxeFlint", ItemType.OneHandedWeapon, 1), ("KnifeFlint", ItemType.OneHandedWeapon, 1), ("Bow", ItemType.Bow, 1),
+            ("ShieldWood", ItemType.Shield, 1), ("HelmetLeather", ItemType.Helmet, 1), ("ArmorLeatherChest", ItemType.Chest, 1),
         };
 
         // The game's pieces and wild things the mod's jobs copy, with the components that make each what it is.
@@ -119,6 +124,16 @@ namespace Example
             ("Birch1_aut", new[] { typeof(TreeBase) }),
             ("RaspberryBush", new[] { typeof(Pickable) }),
             ("sign", new[] { typeof(Piece), typeof(Sign) }),
+            ("piece_workbench", new[] { typeof(Piece), typeof(WearNTear), typeof(CraftingStation) }),
+        };
+
+        // The parts of the game's models the jobs look for by name: prefab, path of the part, its renderer, shader and size.
+        static readonly (string, string, System.Type, string, Vector3)[] Parts =
+        {
+            ("CapeFeather", "model", typeof(MeshRenderer), "Custom/Creature", new Vector3(1f, 1.4f, 0.3f)),
+            ("CapeFeather", "attach_skin/cape", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(1f, 1.4f, 0.3f)),
+            ("HelmetMage_Ashlands", "model", typeof(MeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
+            ("HelmetMage_Ashlands", "attach_skin/hood", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
         };
 
         static readonly string[] Creatures = { "Greyling", "Skeleton", "Troll", "Draugr", "Boar" };
@@ -150,6 +165,22 @@ namespace Example
             GameObject go = Template(templates, name);
             foreach (System.Type kind in kinds) go.AddComponent(kind);
             return go;
+        }
+
+        static void Part(GameObject prefab, string path, System.Type kind, string shader, Vector3 size)
+        {
+            Transform at = prefab.transform;
+            foreach (string name in path.Split('/'))
+            {
+                Transform child = at.Find(name);
+                if (child == null) (child = new GameObject(name).transform).SetParent(at, false);
+                at = child;
+            }
+            at.gameObject.AddComponent(kind);
+            var mesh = new Mesh { name = at.name, bounds = new Bounds(new Vector3(0f, size.y / 2f, 0f), size) };
+            if (at.GetComponent<SkinnedMeshRenderer>() != null) at.GetComponent<SkinnedMeshRenderer>().sharedMesh = mesh;
+            else if (at.GetComponent<MeshRenderer>() != null) at.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+            at.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find(shader));
         }
 
         static GameObject Creature(GameObject templates, string name)

@@ -130,12 +130,7 @@ namespace Eternal.Tests
             {
                 me = Player.m_localPlayer;
                 home = me.transform.position;
-                var templates = new GameObject("_T5Pieces");
-                templates.SetActive(false);
-                var station = new GameObject("piece_workbench");
-                station.transform.SetParent(templates.transform, false);
-                station.AddComponent<CraftingStation>();
-                Piece stationPiece = station.AddComponent<Piece>();
+                Piece stationPiece = ZNetScene.instance.GetPrefab("piece_workbench").GetComponent<Piece>();
                 Piece portal = ZNetScene.instance.GetPrefab("portal_wood").GetComponent<Piece>();
                 var world = new GameObject("_ZoneSpawner").AddComponent<SpawnSystem>();
                 var ground = new List<TerrainModifier>();
@@ -183,7 +178,6 @@ namespace Eternal.Tests
                     foreach (Piece p in UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None))
                         if (p != null && p.name.StartsWith("piece_workbench(Clone)")) UnityEngine.Object.Destroy(p.gameObject);
                     Gone(ground.Cast<Component>().Append(world).ToArray());
-                    UnityEngine.Object.Destroy(templates);
                 }
             });
         }
