@@ -9,6 +9,7 @@ using System.Linq;
 using BepInEx;
 using BrareVia;
 using UnityEngine;
+using Faction = Character.Faction;
 using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace Example
@@ -67,7 +68,7 @@ namespace Example
             var prefabs = new Dictionary<string, GameObject>();
             foreach (var (name, type, stack) in Items) prefabs[name] = Item(templates, name, type, stack);
             foreach (var (name, kinds) in WorldObjects) prefabs[name] = WorldObject(templates, name, kinds);
-            foreach (string name in Creatures) prefabs[name] = Creature(templates, name);
+            foreach (var (name, mind, faction, health) in Creatures) prefabs[name] = Creature(templates, name, mind, faction, health);
             foreach (var (name, path, kind, shader, size) in Parts) Part(prefabs[name], path, kind, shader, size);
             prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
             prefabs["RaspberryBush"].GetComponent<Pickable>().m_itemPrefab = prefabs["Raspberries"];
@@ -136,7 +137,13 @@ namespace Example
             ("HelmetMage_Ashlands", "attach_skin/hood", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
         };
 
-        static readonly string[] Creatures = { "Greyling", "Skeleton", "Troll", "Draugr", "Boar" };
+        // The game's creatures: name, mind, faction, health.
+        static readonly (string, System.Type, Faction, float)[] Creatures =
+        {
+            ("Greyling", typeof(MonsterAI), Faction.ForestMonsters, 40f), ("Skeleton", typeof(MonsterAI), Faction.Undead, 40f),
+            ("Troll", typeof(MonsterAI), Faction.ForestMonsters, 600f), ("Draugr", typeof(MonsterAI), Faction.Undead, 100f),
+            ("Boar", typeof(AnimalAI), Faction.AnimalsVeg, 10f),
+        };
 
         static GameObject Template(GameObject templates, string name)
         {
@@ -183,10 +190,14 @@ namespace Example
             at.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find(shader));
         }
 
-        static GameObject Creature(GameObject templates, string name)
+        static GameObject Creature(GameObject templates, string name, System.Type mind, Faction faction, float health)
         {
             GameObject go = Template(templates, name);
-            go.AddComponent<Humanoid>().m_name = "$enemy_" + name.ToLowerInvariant();
+            var body = go.AddComponent<Humanoid>();
+            body.m_name = "$enemy_" + name.ToLowerInvariant();
+            body.m_faction = faction;
+            body.m_health = health;
+            go.AddComponent(mind);
             return go;
         }
     }

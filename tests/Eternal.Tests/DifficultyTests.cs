@@ -30,9 +30,7 @@ namespace Eternal.Tests
 
         static Character Wild(Vector3 at)
         {
-            GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Draugr"), at, Quaternion.identity);
-            go.AddComponent<MonsterAI>();
-            return go.GetComponent<Character>();
+            return UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Draugr"), at, Quaternion.identity).GetComponent<Character>();
         }
 
         static ZDO Zdo(Character ch) => ch.GetComponent<ZNetView>().GetZDO();

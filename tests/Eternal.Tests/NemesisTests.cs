@@ -33,7 +33,6 @@ namespace Eternal.Tests
             GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), me.transform.position + new Vector3(0.5f, 0f, 0f), Quaternion.identity);
             Example.Program.Run(2);
             Character ch = go.GetComponent<Character>();
-            ch.m_faction = Character.Faction.ForestMonsters;   // as the game's Greyling: animals are never Nemeses
             using (Inside.Setting("Nemesis - Generation", "MaxActiveNemeses", 1000))
                 Assert.Contains("is now a Nemesis", Mod.Typed("eternal_angelic nemesis"));
             return ch;

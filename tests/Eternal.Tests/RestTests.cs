@@ -474,12 +474,7 @@ namespace Eternal.Tests
         public void OpenSkillTreeFreezesCreaturesNearbyAndSparesThePlayer()
         {
             Player me = Me;
-            Func<float, MonsterAI> monster = d =>
-            {
-                GameObject go = Made("Greyling", me.transform.position + new Vector3(d, 0f, 0f), typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI));
-                go.SetActive(true);
-                return go.GetComponent<MonsterAI>();
-            };
+            Func<float, MonsterAI> monster = d => Rest.Spawn("Greyling", me.transform.position + new Vector3(d, 0f, 0f)).GetComponent<MonsterAI>();
             MonsterAI near = monster(10f), far = monster(100f);
             Func<float> hurt = () =>
             {

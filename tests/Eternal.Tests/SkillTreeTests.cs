@@ -18,7 +18,6 @@ namespace Eternal.Tests
             GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("Greyling"), at, Quaternion.identity);
             Example.Program.Run(2);
             Character ch = go.GetComponent<Character>();
-            ch.m_faction = Character.Faction.ForestMonsters;
             ch.SetLevel(level);
             return ch;
         }
