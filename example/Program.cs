@@ -87,7 +87,12 @@ namespace Example
             game.AddComponent<EnvMan>();
             game.SetActive(true);
             new GameObject("Minimap").AddComponent<Minimap>();
-            new GameObject("Hud").AddComponent<Hud>();
+            var hud = new GameObject("Hud").AddComponent<Hud>();
+            (hud.m_rootObject = new GameObject("hudroot", typeof(RectTransform))).transform.SetParent(hud.transform, false);
+            new GameObject("MessageHud").AddComponent<MessageHud>();
+            var menu = new GameObject("Menu").AddComponent<Menu>();
+            (menu.m_root = new GameObject("Menu")).transform.SetParent(menu.transform, false);
+            menu.m_root.SetActive(false);
             new GameObject("InventoryGui").AddComponent<InventoryGui>();
             new GameObject("Chat").AddComponent<Chat>();
             new GameObject("Console").AddComponent<global::Console>();

@@ -157,8 +157,6 @@ namespace Eternal.Tests
             var saved = Game4.Setting<string>("Window", "HudLayout");
             string old = saved.Value;
             Hud hud = Hud.instance;
-            bool madeRoot = hud.m_rootObject == null;
-            if (madeRoot) hud.m_rootObject = new GameObject("T6HudRoot", typeof(RectTransform));
             RectTransform part = Panel("T6Gauge", new Vector2(100f, 50f), new Vector2(200f, 40f), hud.m_rootObject.transform, false);
             void Press(KeyCode key) { Input.SetKey(key, true); Example.Program.Run(1); Input.SetKey(key, false); Example.Program.Run(1); }
             try
@@ -188,7 +186,6 @@ namespace Eternal.Tests
                 Input.SetMouseScrollDelta(Vector2.zero);
                 saved.Value = old;
                 Object.Destroy(part.gameObject);
-                if (madeRoot) { Object.Destroy(hud.m_rootObject); hud.m_rootObject = null; }
                 Example.Program.Run(2);
             }
         }

@@ -8,16 +8,7 @@ namespace Eternal.Tests
     /// <summary>What the tests hand the local player, as the game would: gear, coins in the pouch, items in the bag.</summary>
     internal static class Give
     {
-        internal static Player Me
-        {
-            get
-            {
-                Mod.Start();
-                // The game's HUD shows the player's messages.
-                if (MessageHud.instance == null) new GameObject("MessageHud").AddComponent<MessageHud>();
-                return Player.m_localPlayer;
-            }
-        }
+        internal static Player Me { get { Mod.Start(); return Player.m_localPlayer; } }
 
         /// <summary>The last message the player was shown.</summary>
         internal static string Said { get { return MessageHud.instance.m_lastMessage; } }
