@@ -100,6 +100,9 @@ namespace Example
             var player = new GameObject("Player");
             player.transform.position = new Vector3(10f, 30f, 10f);
             player.AddComponent<ZNetView>();
+            player.AddComponent<ZSyncAnimation>();
+            // no ground stands under the player here, so its body does not fall
+            player.AddComponent<Rigidbody>().useGravity = false;
             player.AddComponent<Player>();
             player.GetComponent<Player>().GetInventory().AddItem(db.GetItemPrefab("Coins"), 50);
         }
