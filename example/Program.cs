@@ -72,6 +72,9 @@ namespace Example
             foreach (var (name, path, kind, shader, size) in Parts) Part(prefabs[name], path, kind, shader, size);
             prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
             prefabs["RaspberryBush"].GetComponent<Pickable>().m_itemPrefab = prefabs["Raspberries"];
+            var portal = prefabs["portal_wood"].GetComponent<TeleportWorld>();
+            portal.m_model = portal.transform.Find("small_portal").GetComponent<Renderer>();
+            portal.m_target_found = portal.transform.Find("_target_found").gameObject;
             prefabs["piece_workbench"].GetComponent<CraftingStation>().m_name = "$piece_workbench";
             prefabs["Hammer"].GetComponent<PieceTable>().m_pieces.Add(prefabs["piece_workbench"]);
 
@@ -139,6 +142,9 @@ namespace Example
         // The parts of the game's models the jobs look for by name: prefab, path of the part, its renderer, shader and size.
         static readonly (string, string, System.Type, string, Vector3)[] Parts =
         {
+            ("portal_wood", "small_portal", typeof(MeshRenderer), "Custom/Piece", new Vector3(2.4f, 3.2f, 0.6f)),
+            ("portal_wood", "_target_found/blue flames", typeof(ParticleSystem), "Legacy Shaders/Particles/Alpha Blended", Vector3.one),
+            ("portal_wood", "_target_found/black_suck", typeof(ParticleSystem), "Legacy Shaders/Particles/Alpha Blended", Vector3.one),
             ("CapeFeather", "model", typeof(MeshRenderer), "Custom/Creature", new Vector3(1f, 1.4f, 0.3f)),
             ("CapeFeather", "attach_skin/cape", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(1f, 1.4f, 0.3f)),
             ("HelmetMage_Ashlands", "model", typeof(MeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
@@ -195,7 +201,7 @@ namespace Example
             var mesh = new Mesh { name = at.name, bounds = new Bounds(new Vector3(0f, size.y / 2f, 0f), size) };
             if (at.GetComponent<SkinnedMeshRenderer>() != null) at.GetComponent<SkinnedMeshRenderer>().sharedMesh = mesh;
             else if (at.GetComponent<MeshRenderer>() != null) at.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-            at.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find(shader));
+            at.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find(shader)) { name = at.name };
         }
 
         static GameObject Creature(GameObject templates, string name, System.Type mind, Faction faction, float health)
