@@ -122,6 +122,7 @@ namespace Example
             ("BoneFragments", ItemType.Material, 50), ("AncientSeed", ItemType.Material, 50), ("GreydwarfEye", ItemType.Material, 50),
             ("LoxPelt", ItemType.Material, 50), ("BlackMetal", ItemType.Material, 30), ("Carapace", ItemType.Material, 50),
             ("Sap", ItemType.Material, 50), ("CapeFeather", ItemType.Shoulder, 1), ("HelmetMage_Ashlands", ItemType.Helmet, 1),
+            ("HelmetMage", ItemType.Helmet, 1),
             ("AxeFlint", ItemType.OneHandedWeapon, 1), ("KnifeFlint", ItemType.OneHandedWeapon, 1), ("Bow", ItemType.Bow, 1),
             ("ShieldWood", ItemType.Shield, 1), ("HelmetLeather", ItemType.Helmet, 1), ("ArmorLeatherChest", ItemType.Chest, 1),
         };
@@ -134,6 +135,7 @@ namespace Example
             ("Beech_Sapling", new[] { typeof(Piece), typeof(Plant) }),
             ("Beech1", new[] { typeof(TreeBase) }),
             ("Birch1_aut", new[] { typeof(TreeBase) }),
+            ("Rock_3", new[] { typeof(Destructible) }),
             ("RaspberryBush", new[] { typeof(Pickable) }),
             ("sign", new[] { typeof(Piece), typeof(Sign) }),
             ("piece_workbench", new[] { typeof(Piece), typeof(WearNTear), typeof(CraftingStation) }),
@@ -149,6 +151,8 @@ namespace Example
             ("CapeFeather", "attach_skin/cape", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(1f, 1.4f, 0.3f)),
             ("HelmetMage_Ashlands", "model", typeof(MeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
             ("HelmetMage_Ashlands", "attach_skin/hood", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
+            ("HelmetMage", "attach_skin/hood", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
+            ("Rock_3", "rock", typeof(MeshRenderer), "Custom/Piece", new Vector3(6f, 4f, 6f)),
         };
 
         // The game's creatures: name, mind, faction, health.
