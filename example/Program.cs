@@ -121,10 +121,9 @@ namespace Example
             ("Hammer", ItemType.Tool, 1), ("Cultivator", ItemType.Tool, 1),
             ("BoneFragments", ItemType.Material, 50), ("AncientSeed", ItemType.Material, 50), ("GreydwarfEye", ItemType.Material, 50),
             ("LoxPelt", ItemType.Material, 50), ("BlackMetal", ItemType.Material, 30), ("Carapace", ItemType.Material, 50),
-            ("Sap", ItemType.Material, 50), ("CapeFeather", ItemType.Shoulder, 1), ("HelmetMage_Ashlands", ItemType.Helmet, 1),
-            ("HelmetMage", ItemType.Helmet, 1),
-            ("AxeFlint", ItemType.OneHandedWeapon, 1), ("KnifeFlint", ItemType.OneHandedWeapon, 1), ("Bow", ItemType.Bow, 1),
-            ("ShieldWood", ItemType.Shield, 1), ("HelmetLeather", ItemType.Helmet, 1), ("ArmorLeatherChest", ItemType.Chest, 1),
+            ("Sap", ItemType.Material, 50), ("CapeFeather", ItemType.Shoulder, 1), ("HelmetMage", ItemType.Helmet, 1),
+            ("HelmetMage_Ashlands", ItemType.Helmet, 1), ("AxeFlint", ItemType.OneHandedWeapon, 1), ("KnifeFlint", ItemType.OneHandedWeapon, 1),
+            ("Bow", ItemType.Bow, 1), ("ShieldWood", ItemType.Shield, 1), ("HelmetLeather", ItemType.Helmet, 1), ("ArmorLeatherChest", ItemType.Chest, 1),
         };
 
         // The game's pieces and wild things the mod's jobs copy, with the components that make each what it is.
@@ -192,6 +191,7 @@ namespace Example
             return go;
         }
 
+        // A part made along its path: its renderer with a mesh of the size and a material of the shader, both named as the part.
         static void Part(GameObject prefab, string path, System.Type kind, string shader, Vector3 size)
         {
             Transform at = prefab.transform;
