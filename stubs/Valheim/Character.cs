@@ -167,14 +167,15 @@ public class Character : MonoBehaviour
         m_tamed = tamed;
     }
 
-    public float GetHealth() { return m_currentHealth; }
+    // Before Start the character is whole: its health is its maximum, and that is m_health until set.
+    public float GetHealth() { return m_currentHealth < 0f ? GetMaxHealth() : m_currentHealth; }
 
     public virtual void SetHealth(float health)
     {
         m_currentHealth = Mathf.Min(health, GetMaxHealth());
     }
 
-    public float GetMaxHealth() { return m_maxHealth; }
+    public float GetMaxHealth() { return m_maxHealth < 0f ? m_health : m_maxHealth; }
 
     public void SetMaxHealth(float health)
     {
@@ -183,12 +184,12 @@ public class Character : MonoBehaviour
 
     public float GetHealthPercentage()
     {
-        return m_maxHealth > 0f ? m_currentHealth / m_maxHealth : 0f;
+        return GetMaxHealth() > 0f ? GetHealth() / GetMaxHealth() : 0f;
     }
 
     public void Heal(float hp, bool showText = true)
     {
-        SetHealth(m_currentHealth + hp);
+        SetHealth(GetHealth() + hp);
     }
 
     public virtual float GetMaxEitr() { return 0f; }
@@ -227,7 +228,7 @@ public class Character : MonoBehaviour
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod)
     {
-        SetHealth(m_currentHealth - hit.GetTotalDamage());
+        SetHealth(GetHealth() - hit.GetTotalDamage());
         OnDamaged(hit);
         // OnDeath marks the death itself, so a patch that skips it leaves the character alive
         if (m_currentHealth <= 0f && !m_dead) OnDeath();

@@ -23,14 +23,14 @@ public class CharacterDrop : MonoBehaviour
         m_character = GetComponent<Character>();
     }
 
-    // Each drop comes with its chance, in an amount between its minimum and maximum.
+    // Each drop comes with its chance, in an amount between its minimum and maximum, times the creature's level.
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
         List<KeyValuePair<GameObject, int>> list = new List<KeyValuePair<GameObject, int>>();
         foreach (Drop drop in m_drops)
         {
             if (drop.m_prefab == null || UnityEngine.Random.value > drop.m_chance) continue;
-            int amount = UnityEngine.Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
+            int amount = UnityEngine.Random.Range(drop.m_amountMin, drop.m_amountMax + 1) * (m_character != null ? Mathf.Max(1, m_character.GetLevel()) : 1);
             if (amount > 0) list.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
         }
         return list;

@@ -1,4 +1,5 @@
 // Stand-in for the game's own assemblies: Container, a chest and the inventory it holds.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Container : MonoBehaviour, Interactable
@@ -52,9 +53,28 @@ public class Container : MonoBehaviour, Interactable
         return m_inUse;
     }
 
-    // What the chest is filled with is a game rule; the stand-in's default list is kept and nothing is rolled.
+    // The default list is rolled: with its chance, between its least and most picks, each pick by weight (each entry
+    // once with m_oneOfEach), a stack between the entry's least and most.
     private void AddDefaultItems()
     {
+        DropTable table = m_defaultItems;
+        List<DropTable.DropData> left = new List<DropTable.DropData>(table.m_drops);
+        int picks = Random.value <= table.m_dropChance ? Random.Range(table.m_dropMin, table.m_dropMax + 1) : 0;
+        for (int i = 0; i < picks && left.Count > 0; i++)
+        {
+            float total = 0f;
+            foreach (DropTable.DropData data in left) total += data.m_weight;
+            float roll = Random.value * total;
+            int index = 0;
+            while (index < left.Count - 1 && roll > left[index].m_weight)
+            {
+                roll -= left[index].m_weight;
+                index++;
+            }
+            DropTable.DropData drop = left[index];
+            if (table.m_oneOfEach) left.RemoveAt(index);
+            if (drop.m_item != null) m_inventory.AddItem(drop.m_item, Mathf.Max(1, Random.Range(drop.m_stackMin, drop.m_stackMax + 1)));
+        }
         m_inventory.Changed();
     }
 

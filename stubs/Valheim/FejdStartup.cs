@@ -1,4 +1,5 @@
-// Stand-in for the game's own assemblies: FejdStartup, the start screen (main menu, character select, loading).
+// Stand-in for the game's own assemblies: FejdStartup, the start screen (main menu, character select, loading). On
+// the first start it plays the intro cinematic, and shows the main menu when there is none or it has ended.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -12,6 +13,8 @@ public class FejdStartup : MonoBehaviour
 
     public GameObject m_loading;
 
+    public Animator m_menuAnimator;
+
     // The join-by-address box of the start screen.
     public InputField m_joinIPAddress;
 
@@ -19,6 +22,42 @@ public class FejdStartup : MonoBehaviour
     {
         instance = this;
         SetupObjectDB();
+        if (m_mainMenu == null)
+        {
+            m_mainMenu = Part("MainMenu");
+            m_loading = Part("Loading");
+            m_joinIPAddress = Part("JoinIP").AddComponent<InputField>();
+            m_menuAnimator = gameObject.AddComponent<Animator>();
+        }
+        m_mainMenu.SetActive(false);
+        m_menuAnimator.SetBool("FirstStartup", CinematicsManager.s_instance != null && CinematicsManager.s_instance.m_introOnStartup);
+    }
+
+    private GameObject Part(string name)
+    {
+        GameObject part = new GameObject(name, typeof(RectTransform));
+        part.transform.SetParent(transform, false);
+        return part;
+    }
+
+    private void Start()
+    {
+        if (CinematicsManager.s_instance != null && CinematicsManager.s_instance.m_introOnStartup)
+        {
+            PlayIntroCinematic();
+        }
+        else
+        {
+            m_mainMenu.SetActive(true);
+        }
+    }
+
+    private void Update()
+    {
+        if (!m_mainMenu.activeSelf && !m_loading.activeSelf && (CinematicsManager.s_instance == null || !CinematicsManager.s_instance.IsPlaying()))
+        {
+            m_mainMenu.SetActive(true);
+        }
     }
 
     private void OnDestroy()
@@ -49,7 +88,7 @@ public class FejdStartup : MonoBehaviour
 
     private void PlayIntroCinematic()
     {
-        if (m_mainMenu != null)
+        if (CinematicsManager.s_instance == null || !CinematicsManager.s_instance.Play(CinematicsManager.CinematicType.Intro, gameObject))
         {
             m_mainMenu.SetActive(true);
         }

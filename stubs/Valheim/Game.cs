@@ -1,4 +1,5 @@
-// Stand-in for the game's own assemblies: Game, the running game session: the player's profile, pause, spawn point, log-out.
+// Stand-in for the game's own assemblies: Game, the running game session: the player's profile, pause, the respawn
+// after a death at the spawn point, log-out to the start screen.
 using UnityEngine;
 
 public class Game : MonoBehaviour
@@ -25,6 +26,23 @@ public class Game : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    // While the local player is dead the game asks for a spawn point each frame; once there is one the player stands
+    // there with the health of a new character (its own, before food), and is spawned.
+    public virtual void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || !player.IsDead()) return;
+        m_respawnAfterDeath = true;
+        Vector3 point;
+        bool usedLogoutPoint;
+        if (!FindSpawnPoint(out point, out usedLogoutPoint, Time.deltaTime)) return;
+        m_respawnAfterDeath = false;
+        player.m_dead = false;
+        player.SetHealth(player.m_health);
+        player.transform.position = point;
+        player.OnSpawned(false);
+    }
+
     public PlayerProfile GetPlayerProfile() { return m_playerProfile; }
 
     // The character is written with the profile; with no save folder here nothing reaches the disk.
@@ -40,10 +58,13 @@ public class Game : MonoBehaviour
         return true;
     }
 
+    // The world is left: the local player goes, and the start screen shows.
     public void Logout(bool save = true, bool changeToStartScene = true)
     {
         if (save) SavePlayerProfile(true, true);
         m_shuttingDown = true;
+        if (Player.m_localPlayer != null) Destroy(Player.m_localPlayer.gameObject);
+        if (changeToStartScene && FejdStartup.instance == null) new GameObject("FejdStartup").AddComponent<FejdStartup>();
     }
 
     public static bool IsPaused() { return m_paused; }

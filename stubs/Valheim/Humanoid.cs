@@ -29,11 +29,11 @@ public class Humanoid : Character
         m_visEquipment = GetComponent<VisEquipment>();
     }
 
-    // An attack lasts the frame it was started in.
+    // An attack lasts its duration.
     public override void Update()
     {
         base.Update();
-        m_currentAttack = null;
+        if (m_currentAttack != null && !m_currentAttack.Update(Time.deltaTime)) m_currentAttack = null;
     }
 
     public Inventory GetInventory() { return m_inventory; }

@@ -1,5 +1,6 @@
 // Stand-in for the game's own assemblies: InventoryGui, the inventory, container and crafting window. It keeps what
-// is open, dragged and selected; nothing is drawn and no craft is made.
+// is open, dragged and selected, shows its crafting panel (CRAFT and UPGRADE tabs) at a station, crafts the pressed
+// recipe and trashes the dragged item; nothing is drawn.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -65,6 +66,8 @@ public class InventoryGui : MonoBehaviour
 
     private float m_craftTimer = -1f;
 
+    public float m_craftDuration = 1f;
+
     private List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
 
     private RecipeDataPair m_selectedRecipe;
@@ -74,6 +77,24 @@ public class InventoryGui : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        if (m_craftingPanel == null)
+        {
+            m_craftingPanel = new GameObject("Crafting", typeof(RectTransform)).GetComponent<RectTransform>();
+            m_craftingPanel.SetParent(transform, false);
+            m_tabCraft = Tab("TabCraft", "CRAFT");
+            m_tabUpgrade = Tab("TabUpgrade", "UPGRADE");
+            m_craftingPanel.gameObject.SetActive(false);
+        }
+    }
+
+    private Button Tab(string name, string label)
+    {
+        GameObject tab = new GameObject(name, typeof(RectTransform));
+        tab.transform.SetParent(m_craftingPanel, false);
+        GameObject text = new GameObject("Text", typeof(RectTransform));
+        text.transform.SetParent(tab.transform, false);
+        text.AddComponent<Text>().text = label;
+        return tab.AddComponent<Button>();
     }
 
     private void OnDestroy()
@@ -98,10 +119,12 @@ public class InventoryGui : MonoBehaviour
     public void Hide()
     {
         m_visible = false;
+        m_craftingPanel.gameObject.SetActive(false);
         m_currentContainer = null;
         SetupDragItem(null, null, 1);
     }
 
+    // The crafting panel shows while the player uses a station; a pressed craft is made once its time is up.
     private void Update()
     {
         if (!m_visible)
@@ -111,6 +134,16 @@ public class InventoryGui : MonoBehaviour
         if (m_currentContainer == null)
         {
             m_containerGrid = null;
+        }
+        Player player = Player.m_localPlayer;
+        m_craftingPanel.gameObject.SetActive(player != null && player.GetCurrentCraftingStation() != null);
+        if (m_craftTimer >= 0f && player != null)
+        {
+            m_craftTimer += Time.deltaTime;
+            if (m_craftTimer >= m_craftDuration)
+            {
+                DoCrafting(player);
+            }
         }
     }
 
@@ -141,12 +174,43 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    // Crafting is a game rule and is not rebuilt: the pressed craft is ended.
+    // The dragged item is destroyed.
+    private void OnTrashPressed()
+    {
+        if (m_dragItem != null && m_dragInventory != null)
+        {
+            m_dragInventory.RemoveItem(m_dragItem);
+        }
+        SetupDragItem(null, null, 1);
+    }
+
+    // With the resources in the bag they are taken and the item is made, or the upgraded item goes up a quality.
     private void DoCrafting(Player player)
     {
+        Recipe recipe = m_craftRecipe;
+        ItemDrop.ItemData upgrade = m_craftUpgradeItem;
         m_craftTimer = -1f;
         m_craftRecipe = null;
         m_craftUpgradeItem = null;
+        if (recipe == null || recipe.m_item == null)
+        {
+            return;
+        }
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
+        if (!player.HaveRequirementItems(recipe, false, quality))
+        {
+            return;
+        }
+        player.ConsumeResources(recipe.m_resources, quality);
+        if (upgrade != null)
+        {
+            upgrade.m_quality = quality;
+            upgrade.m_durability = upgrade.GetMaxDurability();
+        }
+        else
+        {
+            player.GetInventory().AddItem(recipe.m_item.gameObject, recipe.m_amount);
+        }
     }
 
     private void UpdateRecipeList(List<Recipe> recipes)
@@ -167,8 +231,19 @@ public class InventoryGui : MonoBehaviour
         m_availableRecipes.Add(pair);
     }
 
+    // A requirement row shows what the bag holds against what is needed; false for a requirement with nothing needed.
     private bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality)
     {
-        return req != null && req.m_resItem != null;
+        int amount = req != null && req.m_resItem != null ? req.GetAmount(quality) : 0;
+        if (amount <= 0)
+        {
+            return false;
+        }
+        Text text = elementRoot != null ? elementRoot.GetComponentInChildren<Text>() : null;
+        if (text != null)
+        {
+            text.text = player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name) + "/" + amount;
+        }
+        return true;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's own assemblies: ItemDrop, an item lying in the world, and ItemData, one stack of an item
+// Stand-in for the game's own assemblies: ItemDrop, an item lying in the world until its time is up, and ItemData, one stack of an item
 // (stack, quality, durability, custom data, and the data all items of that kind share).
 using System;
 using System.Collections.Generic;
@@ -146,11 +146,16 @@ public class ItemDrop : MonoBehaviour
 
     public ItemData m_itemData = new ItemData();
 
+    public float m_despawnTime = 3600f;
+
+    public float m_spawnTime;
+
     private ZNetView m_nview;
 
     public virtual void Awake()
     {
         s_instances.Add(this);
+        m_spawnTime = Time.time;
         m_nview = GetComponent<ZNetView>();
         if (m_itemData.m_dropPrefab == null) m_itemData.m_dropPrefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
     }
@@ -158,6 +163,18 @@ public class ItemDrop : MonoBehaviour
     public virtual void OnDestroy()
     {
         s_instances.Remove(this);
+    }
+
+    public virtual void Update()
+    {
+        if (Time.time - m_spawnTime > m_despawnTime) TimedDestruction();
+    }
+
+    // A drop that has lain in the world past its time is destroyed.
+    public void TimedDestruction()
+    {
+        if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
     }
 
     // The item's stack, quality and custom data go to its networked object.

@@ -21,9 +21,16 @@ public class OfferingBowl : MonoBehaviour, Interactable
         return false;
     }
 
-    // Calling the boss is a game rule and is not rebuilt: an offering is not taken.
+    // The boss item, as many as the altar asks, is taken and the boss comes beside the altar.
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
-        return false;
+        if (m_bossItem == null || m_bossPrefab == null || item == null || item.m_shared.m_name != m_bossItem.m_itemData.m_shared.m_name
+            || user.GetInventory().CountItems(item.m_shared.m_name) < m_bossItems)
+        {
+            return false;
+        }
+        user.GetInventory().RemoveItem(item.m_shared.m_name, m_bossItems);
+        Object.Instantiate(m_bossPrefab, transform.position + transform.forward * 5f, transform.rotation);
+        return true;
     }
 }

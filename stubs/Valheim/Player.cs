@@ -95,6 +95,7 @@ public class Player : Humanoid
     {
         base.Update();
         if (this == m_localPlayer && TakeInput()) UpdatePlacement(false, Time.deltaTime);
+        UpdateFood();
         UpdateStats(Time.deltaTime);
     }
 
@@ -195,11 +196,26 @@ public class Player : Humanoid
         m_eitr = Mathf.Min(m_maxEitr, m_eitr + v);
     }
 
-    // Stamina comes back after the regen delay, as fast as m_staminaRegen says.
+    // The maximum health is the character's own plus what its foods give.
+    public void UpdateFood()
+    {
+        float health = m_health;
+        foreach (Food food in m_foods) health += food.m_health;
+        SetMaxHealth(health);
+    }
+
+    // Stamina comes back after the regen delay, eitr and health (m_foodRegen a tick of ten seconds) all the time; the
+    // status effects scale each.
     public void UpdateStats(float dt)
     {
+        float staminaMultiplier = 1f, eitrMultiplier = 1f, healthMultiplier = 1f;
+        m_seman.ModifyStaminaRegen(ref staminaMultiplier);
+        m_seman.ModifyEitrRegen(ref eitrMultiplier);
+        m_seman.ModifyHealthRegen(ref healthMultiplier);
         m_staminaRegenTimer -= dt;
-        if (m_staminaRegenTimer <= 0f) AddStamina(m_staminaRegen * dt);
+        if (m_staminaRegenTimer <= 0f) AddStamina(m_staminaRegen * staminaMultiplier * dt);
+        AddEitr(m_eitrRegen * eitrMultiplier * dt);
+        if (!m_dead && m_foodRegen > 0f) Heal(m_foodRegen / 10f * healthMultiplier * dt, false);
     }
 
     public float GetMaxCarryWeight() { return m_maxCarryWeight; }
@@ -277,9 +293,17 @@ public class Player : Humanoid
         return true;
     }
 
+    // CanBuild: the bag holds every resource; otherwise the player knows every resource.
     public bool HaveRequirements(Piece piece, Player.RequirementMode mode)
     {
-        return piece != null;
+        if (piece == null) return false;
+        foreach (Piece.Requirement requirement in piece.m_resources)
+        {
+            if (requirement.m_resItem == null) continue;
+            string name = requirement.m_resItem.m_itemData.m_shared.m_name;
+            if (mode == RequirementMode.CanBuild ? m_inventory.CountItems(name) < requirement.GetAmount(1) : !m_knownMaterial.Contains(name)) return false;
+        }
+        return true;
     }
 
     public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
@@ -292,20 +316,47 @@ public class Player : Humanoid
         }
     }
 
+    // The bag holds every resource of the recipe at this quality (any one of them for a one-ingredient recipe); to
+    // discover a recipe the player need only know its resources.
     public bool HaveRequirementItems(Recipe piece, bool discover, int qualityLevel)
     {
-        return piece != null;
+        if (piece == null) return false;
+        bool any = false;
+        foreach (Piece.Requirement requirement in piece.m_resources)
+        {
+            if (requirement.m_resItem == null) continue;
+            string name = requirement.m_resItem.m_itemData.m_shared.m_name;
+            bool have = discover ? m_knownMaterial.Contains(name) : m_inventory.CountItems(name) >= requirement.GetAmount(qualityLevel);
+            if (have) any = true;
+            else if (!piece.m_requireOnlyOneIngredient) return false;
+        }
+        return !piece.m_requireOnlyOneIngredient || any;
     }
 
+    // A consumable is refused while the effect it gives is still on.
     public bool CanConsumeItem(ItemDrop.ItemData item, bool checkWorldLevel = false)
     {
-        return item != null && item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable;
+        if (item == null || item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable) return false;
+        StatusEffect effect = item.m_shared.m_consumeStatusEffect;
+        return effect == null || m_seman.GetStatusEffect(effect.NameHash()) == null;
     }
 
+    // The first resource of the recipe the inventory holds enough of, and that amount.
     public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, out int amount, out int extraAmount)
     {
-        amount = 0;
         extraAmount = 0;
+        foreach (Piece.Requirement requirement in recipe.m_resources)
+        {
+            if (requirement.m_resItem == null) continue;
+            string name = requirement.m_resItem.m_itemData.m_shared.m_name;
+            amount = requirement.GetAmount(qualityLevel);
+            if (inventory.CountItems(name) < amount) continue;
+            foreach (ItemDrop.ItemData item in inventory.GetAllItems())
+            {
+                if (item.m_shared.m_name == name) return item;
+            }
+        }
+        amount = 0;
         return null;
     }
 
@@ -321,11 +372,9 @@ public class Player : Humanoid
         UnequipAllItems();
     }
 
+    // The character has just come into the world, made new by the game; its pools are left as they are.
     public void OnSpawned(bool spawnValkyrie)
     {
-        m_dead = false;
-        SetHealth(GetMaxHealth());
-        m_stamina = m_maxStamina;
     }
 
     public void Save(ZPackage pkg)

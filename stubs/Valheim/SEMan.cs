@@ -57,6 +57,14 @@ public class SEMan
         }
     }
 
+    public void ModifyHealthRegen(ref float regenMultiplier)
+    {
+        foreach (StatusEffect statusEffect in m_statusEffects)
+        {
+            if (statusEffect is SE_Stats stats) regenMultiplier *= stats.m_healthRegenMultiplier;
+        }
+    }
+
     public void ModifyStaminaRegen(ref float staminaMultiplier)
     {
         foreach (StatusEffect statusEffect in m_statusEffects)

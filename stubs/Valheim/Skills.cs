@@ -1,4 +1,4 @@
-// Stand-in for the game's own assemblies: Skills, a character's skill levels by type. Levels only rise when a caller raises them.
+// Stand-in for the game's own assemblies: Skills, a character's skill levels by type. Levels rise as use raises them.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -71,10 +71,22 @@ public class Skills : MonoBehaviour
         return Mathf.Clamp01(GetSkillLevel(skillType) / 100f);
     }
 
+    // A roll for what the skill gives this time: between half and all, surer the higher the skill.
+    public float GetRandomSkillFactor(SkillType skillType)
+    {
+        return UnityEngine.Random.Range(0.5f + 0.5f * GetSkillFactor(skillType), 1f);
+    }
+
+    // Use gathers in the accumulator; each level takes one more than the level before, up to 100.
     public void RaiseSkill(SkillType skillType, float factor = 1f)
     {
         if (skillType == SkillType.None) return;
         Skill skill = GetSkill(skillType);
         skill.m_accumulator += factor;
+        while (skill.m_level < 100f && skill.m_accumulator >= skill.m_level + 1f)
+        {
+            skill.m_accumulator -= skill.m_level + 1f;
+            skill.m_level += 1f;
+        }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's own assemblies: StoreGui, a trader's store window. It keeps the open trader, its list
-// rows and the selected item; no purchase or sale is made.
+// rows and the selected item; buying and selling move the coins and the item.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -121,15 +121,29 @@ public class StoreGui : MonoBehaviour
         }
     }
 
-    // Buying is a game rule and is not rebuilt: the selection is kept as it is.
+    // The selected item comes into the bag for its price in coins.
     public void BuySelectedItem()
     {
+        Player player = Player.m_localPlayer;
+        if (m_selectedItem != null && m_selectedItem.m_prefab != null && player != null && m_coinPrefab != null
+            && m_selectedItem.m_price <= GetPlayerCoins() && player.GetInventory().CanAddItem(m_selectedItem.m_prefab.gameObject, m_selectedItem.m_stack))
+        {
+            player.GetInventory().RemoveItem(m_coinPrefab.m_itemData.m_shared.m_name, m_selectedItem.m_price);
+            player.GetInventory().AddItem(m_selectedItem.m_prefab.gameObject, m_selectedItem.m_stack);
+        }
         UpdateBuyButton();
     }
 
-    // Selling is a game rule and is not rebuilt.
+    // The first item in the bag that has a value goes to the trader for that many coins a piece.
     private void SellItem()
     {
+        Player player = Player.m_localPlayer;
+        ItemDrop.ItemData item = player != null && m_coinPrefab != null ? player.GetInventory().GetAllItems().Find(i => i.m_shared.m_value > 0) : null;
+        if (item != null)
+        {
+            player.GetInventory().RemoveItem(item);
+            player.GetInventory().AddItem(m_coinPrefab.gameObject, item.m_shared.m_value * item.m_stack);
+        }
         UpdateBuyButton();
     }
 

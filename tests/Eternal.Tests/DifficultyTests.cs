@@ -160,7 +160,7 @@ namespace Eternal.Tests
                     Assert.Contains("Auto scale: you died", said);
                     Assert.Equal((start - 0.05f).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture), me.m_customData["eternal_autoscale"]);
                 }
-                finally { me.OnSpawned(false); }
+                finally { DungeonTests.Revive(me); }
 
                 // a kill of a creature of 100 health or more, with the player still healthy
                 Character ch = Wild(me.transform.position + new Vector3(30f, 0f, 0f));

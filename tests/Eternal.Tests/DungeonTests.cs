@@ -15,9 +15,18 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            if (me.IsDead()) me.OnSpawned(false);
+            Revive(me);
             Example.Program.Run(300);
             return me;
+        }
+
+        /// <summary>A dead player is respawned by the game (at its spawn point); it is brought back where it fell.</summary>
+        internal static void Revive(Player me)
+        {
+            Vector3 at = me.transform.position;
+            if (!me.IsDead()) return;
+            for (int i = 0; i < 1500 && me.IsDead(); i++) Example.Program.Run(1);
+            me.TeleportTo(at, Quaternion.identity, true);
         }
 
         /// <summary>Builds a sky cave with the console command, runs the test, then clears it and brings the player back.</summary>
@@ -36,7 +45,7 @@ namespace Eternal.Tests
             }
             finally
             {
-                if (me.IsDead()) me.OnSpawned(false);
+                Revive(me);
                 me.TeleportTo(home, Quaternion.identity, true);
                 Mod.Typed("caveclear");
             }
@@ -69,18 +78,11 @@ namespace Eternal.Tests
                 string said = Mod.Printed(() => me.Damage(hit));
                 Assert.True(me.IsDead());
                 Assert.Contains("Died in a cave: you will respawn where you went in", said);
-                // the game, respawning the dead player, asks for the spawn point each frame
-                Game.instance.m_respawnAfterDeath = true;
-                Vector3 point = Vector3.zero;
-                bool found = false;
-                for (int i = 0; i < 200 && !found; i++)
-                {
-                    Example.Program.Run(1);
-                    found = Game.instance.FindSpawnPoint(out point, out bool _, 1f / 60f);
-                }
-                Game.instance.m_respawnAfterDeath = false;
-                Assert.True(found);
-                Assert.True(Vector3.Distance(point, home) < 1f, point + " " + home);
+                // the game, respawning the dead player, asks for the spawn point each frame until it is ready
+                Assert.Contains("Respawning at your dungeon entrance.", Mod.Printed(() => { for (int i = 0; i < 1500 && me.IsDead(); i++) Example.Program.Run(1); }));
+                Assert.False(me.IsDead());
+                Assert.False(Game.instance.m_respawnAfterDeath);
+                Assert.True(Vector3.Distance(me.transform.position, home) < 1f, me.transform.position + " " + home);
             });
         }
 
@@ -179,7 +181,7 @@ namespace Eternal.Tests
             }
             finally
             {
-                if (me.IsDead()) me.OnSpawned(false);
+                Revive(me);
                 me.TeleportTo(home, Quaternion.identity, true);
                 UnityEngine.Object.Destroy(chest);
             }

@@ -25,7 +25,7 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            if (me.IsDead()) me.OnSpawned(false);
+            DungeonTests.Revive(me);
             // away from home, so the Nemesis and its map pin stay clear of other tests
             s_home = me.transform.position;
             me.TeleportTo(new Vector3(600f, 30f, 600f), Quaternion.identity, true);

@@ -736,9 +736,11 @@ namespace Eternal.Tests
         public void SpawningFillsTheEitrPoolOnceTheMaximumsSettle()
         {
             Player me = Me;
-            float max = me.m_maxEitr, eitr = me.m_eitr;
+            float max = me.m_maxEitr, eitr = me.m_eitr, regen = me.m_eitrRegen;
             try
             {
+                // no regen: only the fill raises the pool
+                me.m_eitrRegen = 0f;
                 me.m_maxEitr = 40f;
                 me.m_eitr = 0f;
                 me.OnSpawned(false);
@@ -754,7 +756,7 @@ namespace Eternal.Tests
                     Assert.Equal(0f, me.GetEitr());
                 }
             }
-            finally { me.m_maxEitr = max; me.m_eitr = eitr; }
+            finally { me.m_maxEitr = max; me.m_eitr = eitr; me.m_eitrRegen = regen; }
         }
             [Fact]
         public void HelmetWithOdinsStoneSenseSaysSoWhileItIsTheEnchantedOne()
@@ -786,7 +788,7 @@ namespace Eternal.Tests
             Player me = Me;
             me.m_customData.TryGetValue("eternal_skilltree_nodes", out string nodes);
             Character troll = Rest.Spawn("Troll", me.transform.position + new Vector3(10f, 0f, 0f));
-            float health = me.GetHealth(), max = me.GetMaxHealth();
+            float health = me.GetHealth(), own = me.m_health;
             Func<float> through = () =>
             {
                 var hit = new HitData();
@@ -799,6 +801,8 @@ namespace Eternal.Tests
             {
                 // The Mage's Spirit Tide node, Protection branch.
                 me.m_customData["eternal_skilltree_nodes"] = (string.IsNullOrEmpty(nodes) ? "" : nodes + ",") + "0_b52,0_b52a";
+                // the maximum health is the player's own (no food) each frame
+                me.m_health = 100000f;
                 me.SetMaxHealth(100000f);
                 me.SetHealth(100000f);
                 using (Rest.Setting("GuardianTotems", "Count", 3))
@@ -814,7 +818,8 @@ namespace Eternal.Tests
                 if (nodes != null) me.m_customData["eternal_skilltree_nodes"] = nodes;
                 else me.m_customData.Remove("eternal_skilltree_nodes");
                 UnityEngine.Object.Destroy(troll.gameObject);
-                me.SetMaxHealth(max);
+                me.m_health = own;
+                me.SetMaxHealth(own);
                 me.SetHealth(health);
                 Rest.Run(70);
             }

@@ -42,11 +42,24 @@ namespace Eternal.Tests
             row.transform.parent.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>().text.Contains("Forget")).onClick.Invoke();
         }
 
+        /// <summary>The world joined: the game makes the local player anew with the saved character.</summary>
+        private static Player Rejoined(ZPackage saved, Vector3 at)
+        {
+            var go = new GameObject("Player");
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            Player me = go.AddComponent<Player>();
+            me.Load(new ZPackage(saved.GetArray()));
+            return me;
+        }
+
         [Fact]
         public void WorldsWindowKeepsAWorldWithItsPasswordScrambledAndJoinsItFromTheStartScreen()
         {
             GameObject window = OpenWorlds();
             Player me = Player.m_localPlayer;
+            Vector3 home = me.transform.position;
+            ZPackage saved = null;
             GameObject fejd = null, dialog = null;
             try
             {
@@ -67,18 +80,16 @@ namespace Eternal.Tests
                 Assert.EndsWith("\t1", File.ReadAllLines(WorldsFile()).Single(l => l.StartsWith("T6 Hall\t")));
                 Forget(window, "A T6 Hut");
 
-                // Go: the character is saved, the world left, and the start screen joins the address and types the password.
+                // Go: the character is saved, the world left (the game's log-out takes the player and shows the start
+                // screen), and the start screen joins the address and types the password.
+                saved = new ZPackage();
+                me.Save(saved);
                 Button(window, "T6 Hall").onClick.Invoke();
                 Assert.Contains("Worlds: leaving for 'T6 Hall'", Mod.Printed(() => Button(window, ">Go<").onClick.Invoke()));
                 Assert.False((bool)Traverse.Create(T("MultiWorldUI")).Property("IsOpen").GetValue());
-                fejd = new GameObject("FejdStartup");
-                FejdStartup start = fejd.AddComponent<FejdStartup>();
-                start.m_mainMenu = new GameObject("MainMenu");
-                start.m_mainMenu.transform.SetParent(fejd.transform);
-                start.m_loading = new GameObject("Loading", typeof(RectTransform));
-                start.m_loading.transform.SetParent(fejd.transform);
-                start.m_loading.SetActive(false);
-                start.m_joinIPAddress = new GameObject("JoinIP", typeof(RectTransform), typeof(InputField)).GetComponent<InputField>();
+                Assert.Null(Player.m_localPlayer);
+                FejdStartup start = FejdStartup.instance;
+                fejd = start.gameObject;
                 dialog = new GameObject("PasswordDialog", typeof(RectTransform));
                 InputField pass = new GameObject("InputField", typeof(RectTransform), typeof(InputField)).GetComponent<InputField>();
                 pass.transform.SetParent(dialog.transform);
@@ -88,14 +99,13 @@ namespace Eternal.Tests
                 ok.GetComponentInChildren<Text>().text = "OK";
                 bool sent = false;
                 ok.onClick.AddListener(() => sent = true);
-                Player.m_localPlayer = null;               // the world is gone: the start screen shows
                 Example.Program.Run(160);
                 Assert.Equal("127.0.0.1:2456", start.m_joinIPAddress.text);
                 Assert.True(start.m_loading.activeSelf);
                 Example.Program.Run(70);
                 Assert.Equal("hunter2", pass.text);
                 Assert.True(sent);
-                Player.m_localPlayer = me;
+                me = Rejoined(saved, home);
                 Assert.Contains("Worlds: arrived.", Mod.Printed(() => Example.Program.Run(2)));
 
                 window = OpenWorlds();
@@ -104,7 +114,7 @@ namespace Eternal.Tests
             }
             finally
             {
-                Player.m_localPlayer = me;
+                if (Player.m_localPlayer == null && saved != null) Rejoined(saved, home);
                 if (fejd != null) Object.Destroy(fejd);
                 if (dialog != null) Object.Destroy(dialog);
                 Traverse.Create(T("MultiWorldUI")).Method("Hide").GetValue();
