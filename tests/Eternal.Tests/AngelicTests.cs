@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -148,6 +149,40 @@ namespace Eternal.Tests
                 Assert.True(bag.RemoveItem(sword));
             }
         }
+
+        [Fact]
+        public void AngelicGearOutlastsTheDespawnOfOldDropsAndTheTrash()
+        {
+            Player me = Player.m_localPlayer;
+            ItemDrop.ItemData sword = Spawned("SwordBronze"), plain = Inside.Item("SwordBronze");
+            me.GetInventory().AddItem(plain);
+            Vector3 at = me.transform.position + new Vector3(3f, 0f, 0f);
+            ItemDrop kept = ItemDrop.DropItem(sword, 1, at, Quaternion.identity), gone = ItemDrop.DropItem(plain, 1, at, Quaternion.identity);
+            void Trash(ItemDrop.ItemData item)
+            {
+                Traverse.Create(InventoryGui.instance).Method("SetupDragItem", new[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) }).GetValue(item, me.GetInventory(), 1);
+                Traverse.Create(InventoryGui.instance).Method("OnTrashPressed").GetValue();
+            }
+            try
+            {
+                // an hour on the ground: the plain drop is gone, the Angelic one stays
+                kept.m_spawnTime = gone.m_spawnTime = Time.time - 4000f;
+                Example.Program.Run(2);
+                Assert.True(kept != null);
+                Assert.True(gone == null);
+                Trash(sword);
+                Assert.Contains(sword, me.GetInventory().GetAllItems());
+                Trash(plain);
+                Assert.DoesNotContain(plain, me.GetInventory().GetAllItems());
+            }
+            finally
+            {
+                if (kept != null) UnityEngine.Object.Destroy(kept.gameObject);
+                me.GetInventory().RemoveItem(sword);
+                me.GetInventory().RemoveItem(plain);
+                Example.Program.Run(1);
+            }
+        }
     }
 
     public class AngelicForgeTests
@@ -191,6 +226,31 @@ namespace Eternal.Tests
                 if (!queenFell) ZoneSystem.instance.RemoveGlobalKey("defeated_queen");
                 bag.RemoveItem(blessing.GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 9);
                 bag.RemoveItem(sword);
+            }
+        }
+
+        [Fact]
+        public void AMountainForgeGetsAnAngelicTabBesideTheCraftingPanelsUpgradeTab()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            var forge = new GameObject("forge_mountain").AddComponent<CraftingStation>();
+            me.m_currentStation = forge;
+            InventoryGui.instance.Show(null);
+            try
+            {
+                Example.Program.Run(40);
+                Transform tab = InventoryGui.instance.m_craftingPanel.Find("Eternal_AngelicTab");
+                Assert.NotNull(tab);
+                Assert.True(tab.gameObject.activeInHierarchy);
+                Assert.Equal("ANGELIC", tab.GetComponentInChildren<UnityEngine.UI.Text>().text);
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                me.m_currentStation = null;
+                UnityEngine.Object.Destroy(forge.gameObject);
+                Example.Program.Run(1);
             }
         }
     }

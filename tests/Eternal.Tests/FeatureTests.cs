@@ -188,5 +188,38 @@ namespace Eternal.Tests
                 player.SetHealth(healthBefore);
             }
         }
+
+        [Fact]
+        public void CraftingCountsAndTakesWhatANearbyChestHolds()
+        {
+            Player me = Player.m_localPlayer;
+            var go = new GameObject("piece_chest_wood");
+            go.transform.position = me.transform.position + new Vector3(2f, 0f, 0f);
+            go.AddComponent<ZNetView>();
+            Container chest = go.AddComponent<Container>();
+            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Sap"), 10);
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>();
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Sap").GetComponent<ItemDrop>(), m_amount = 4 } };
+            int amber = me.GetInventory().CountItems("$item_amber"), sap = me.GetInventory().CountItems("$item_sap");
+            try
+            {
+                Example.Program.Run(40);
+                me.GetInventory().RemoveItem("$item_sap", sap);
+                Assert.True(me.HaveRequirementItems(recipe, false, 1));
+                Traverse.Create(InventoryGui.instance).Field("m_craftRecipe").SetValue(recipe);
+                Traverse.Create(InventoryGui.instance).Method("DoCrafting", me).GetValue();
+                Assert.Equal(amber + 1, me.GetInventory().CountItems("$item_amber"));
+                Assert.Equal(6, chest.GetInventory().CountItems("$item_sap"));
+                Assert.Equal(0, me.GetInventory().CountItems("$item_sap"));
+            }
+            finally
+            {
+                me.GetInventory().RemoveItem("$item_amber", me.GetInventory().CountItems("$item_amber") - amber);
+                if (sap > 0) me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Sap"), sap);
+                UnityEngine.Object.Destroy(go);
+                Example.Program.Run(1);
+            }
+        }
     }
 }
