@@ -9,6 +9,7 @@ using System.Linq;
 using BepInEx;
 using BrareVia;
 using UnityEngine;
+using Faction = Character.Faction;
 using ItemType = ItemDrop.ItemData.ItemType;
 
 namespace Example
@@ -67,9 +68,12 @@ namespace Example
             var prefabs = new Dictionary<string, GameObject>();
             foreach (var (name, type, stack) in Items) prefabs[name] = Item(templates, name, type, stack);
             foreach (var (name, kinds) in WorldObjects) prefabs[name] = WorldObject(templates, name, kinds);
-            foreach (string name in Creatures) prefabs[name] = Creature(templates, name);
+            foreach (var (name, mind, faction, health) in Creatures) prefabs[name] = Creature(templates, name, mind, faction, health);
+            foreach (var (name, path, kind, shader, size) in Parts) Part(prefabs[name], path, kind, shader, size);
             prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
             prefabs["RaspberryBush"].GetComponent<Pickable>().m_itemPrefab = prefabs["Raspberries"];
+            prefabs["piece_workbench"].GetComponent<CraftingStation>().m_name = "$piece_workbench";
+            prefabs["Hammer"].GetComponent<PieceTable>().m_pieces.Add(prefabs["piece_workbench"]);
 
             // As in a loaded scene, the lists are filled before the singletons wake up.
             var game = new GameObject("_GameMain");
@@ -83,7 +87,12 @@ namespace Example
             game.AddComponent<EnvMan>();
             game.SetActive(true);
             new GameObject("Minimap").AddComponent<Minimap>();
-            new GameObject("Hud").AddComponent<Hud>();
+            var hud = new GameObject("Hud").AddComponent<Hud>();
+            (hud.m_rootObject = new GameObject("hudroot", typeof(RectTransform))).transform.SetParent(hud.transform, false);
+            new GameObject("MessageHud").AddComponent<MessageHud>();
+            var menu = new GameObject("Menu").AddComponent<Menu>();
+            (menu.m_root = new GameObject("Menu")).transform.SetParent(menu.transform, false);
+            menu.m_root.SetActive(false);
             new GameObject("InventoryGui").AddComponent<InventoryGui>();
             new GameObject("Chat").AddComponent<Chat>();
             new GameObject("Console").AddComponent<global::Console>();
@@ -91,6 +100,9 @@ namespace Example
             var player = new GameObject("Player");
             player.transform.position = new Vector3(10f, 30f, 10f);
             player.AddComponent<ZNetView>();
+            player.AddComponent<ZSyncAnimation>();
+            // no ground stands under the player here, so its body does not fall
+            player.AddComponent<Rigidbody>().useGravity = false;
             player.AddComponent<Player>();
             player.GetComponent<Player>().GetInventory().AddItem(db.GetItemPrefab("Coins"), 50);
         }
@@ -106,7 +118,9 @@ namespace Example
             ("Hammer", ItemType.Tool, 1), ("Cultivator", ItemType.Tool, 1),
             ("BoneFragments", ItemType.Material, 50), ("AncientSeed", ItemType.Material, 50), ("GreydwarfEye", ItemType.Material, 50),
             ("LoxPelt", ItemType.Material, 50), ("BlackMetal", ItemType.Material, 30), ("Carapace", ItemType.Material, 50),
-            ("Sap", ItemType.Material, 50),
+            ("Sap", ItemType.Material, 50), ("CapeFeather", ItemType.Shoulder, 1), ("HelmetMage_Ashlands", ItemType.Helmet, 1),
+            ("AxeFlint", ItemType.OneHandedWeapon, 1), ("KnifeFlint", ItemType.OneHandedWeapon, 1), ("Bow", ItemType.Bow, 1),
+            ("ShieldWood", ItemType.Shield, 1), ("HelmetLeather", ItemType.Helmet, 1), ("ArmorLeatherChest", ItemType.Chest, 1),
         };
 
         // The game's pieces and wild things the mod's jobs copy, with the components that make each what it is.
@@ -119,9 +133,25 @@ namespace Example
             ("Birch1_aut", new[] { typeof(TreeBase) }),
             ("RaspberryBush", new[] { typeof(Pickable) }),
             ("sign", new[] { typeof(Piece), typeof(Sign) }),
+            ("piece_workbench", new[] { typeof(Piece), typeof(WearNTear), typeof(CraftingStation) }),
         };
 
-        static readonly string[] Creatures = { "Greyling", "Skeleton", "Troll", "Draugr", "Boar" };
+        // The parts of the game's models the jobs look for by name: prefab, path of the part, its renderer, shader and size.
+        static readonly (string, string, System.Type, string, Vector3)[] Parts =
+        {
+            ("CapeFeather", "model", typeof(MeshRenderer), "Custom/Creature", new Vector3(1f, 1.4f, 0.3f)),
+            ("CapeFeather", "attach_skin/cape", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(1f, 1.4f, 0.3f)),
+            ("HelmetMage_Ashlands", "model", typeof(MeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
+            ("HelmetMage_Ashlands", "attach_skin/hood", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
+        };
+
+        // The game's creatures: name, mind, faction, health.
+        static readonly (string, System.Type, Faction, float)[] Creatures =
+        {
+            ("Greyling", typeof(MonsterAI), Faction.ForestMonsters, 40f), ("Skeleton", typeof(MonsterAI), Faction.Undead, 40f),
+            ("Troll", typeof(MonsterAI), Faction.ForestMonsters, 600f), ("Draugr", typeof(MonsterAI), Faction.Undead, 100f),
+            ("Boar", typeof(AnimalAI), Faction.AnimalsVeg, 10f),
+        };
 
         static GameObject Template(GameObject templates, string name)
         {
@@ -139,6 +169,7 @@ namespace Example
             drop.m_itemData.m_shared.m_itemType = type;
             drop.m_itemData.m_shared.m_maxStackSize = stack;
             drop.m_itemData.m_dropPrefab = go;
+            drop.m_itemData.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
             // a tool carries the table of what it builds
             if (type == ItemType.Tool) drop.m_itemData.m_shared.m_buildPieces = go.AddComponent<PieceTable>();
             return go;
@@ -151,10 +182,30 @@ namespace Example
             return go;
         }
 
-        static GameObject Creature(GameObject templates, string name)
+        static void Part(GameObject prefab, string path, System.Type kind, string shader, Vector3 size)
+        {
+            Transform at = prefab.transform;
+            foreach (string name in path.Split('/'))
+            {
+                Transform child = at.Find(name);
+                if (child == null) (child = new GameObject(name).transform).SetParent(at, false);
+                at = child;
+            }
+            at.gameObject.AddComponent(kind);
+            var mesh = new Mesh { name = at.name, bounds = new Bounds(new Vector3(0f, size.y / 2f, 0f), size) };
+            if (at.GetComponent<SkinnedMeshRenderer>() != null) at.GetComponent<SkinnedMeshRenderer>().sharedMesh = mesh;
+            else if (at.GetComponent<MeshRenderer>() != null) at.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+            at.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find(shader));
+        }
+
+        static GameObject Creature(GameObject templates, string name, System.Type mind, Faction faction, float health)
         {
             GameObject go = Template(templates, name);
-            go.AddComponent<Humanoid>().m_name = "$enemy_" + name.ToLowerInvariant();
+            var body = go.AddComponent<Humanoid>();
+            body.m_name = "$enemy_" + name.ToLowerInvariant();
+            body.m_faction = faction;
+            body.m_health = health;
+            go.AddComponent(mind);
             return go;
         }
     }
