@@ -370,5 +370,41 @@ namespace Eternal.Tests
                 Traverse.Create(Market).Field("_loaded").SetValue(false);
             }
         }
+
+        [Fact]
+        public void ATradersSaleIsPaidFromThePouchAndWhatYouSellHimGoesIntoIt()
+        {
+            Mod.Start();
+            var store = new GameObject("Store").AddComponent<StoreGui>();
+            var trader = new GameObject("Haldor").AddComponent<Trader>();
+            store.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>(), m_price = 20 });
+            var ruby = ObjectDB.instance.GetItemPrefab("Ruby").GetComponent<ItemDrop>().m_itemData.m_shared;
+            Me.Pickup(Dropped("Coins", 50));
+            int balance = Balance, bag = Bag("$item_coins"), amber = Bag("$item_amber");
+            try
+            {
+                store.Show(trader);
+                Traverse.Create(store).Method("SelectItem", 0, false).GetValue();
+                store.BuySelectedItem();
+                Assert.Equal(amber + 1, Bag("$item_amber"));
+                Assert.Equal(balance - 20, Balance);
+                Assert.Equal(bag, Bag("$item_coins"));
+                // a ruby worth 15 sold: its coins go into the pouch, not the bag
+                ruby.m_value = 15;
+                Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Ruby"), 1);
+                Traverse.Create(store).Method("SellItem").GetValue();
+                Assert.Equal(balance - 5, Balance);
+                Assert.Equal(bag, Bag("$item_coins"));
+            }
+            finally
+            {
+                ruby.m_value = 0;
+                Me.GetInventory().RemoveItem("$item_amber", Bag("$item_amber") - amber);
+                store.Hide();
+                UnityEngine.Object.Destroy(store.gameObject);
+                UnityEngine.Object.Destroy(trader.gameObject);
+            }
+        }
     }
 }

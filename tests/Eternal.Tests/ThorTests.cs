@@ -232,5 +232,41 @@ namespace Eternal.Tests
                 foreach (var it in new[] { hot, a, b, pebble }) me.GetInventory().GetAllItems().Remove(it);
             }
         }
+
+        [Fact]
+        public void HisMarketSellsAGoodForItsPriceAndCountsTheLotSold()
+        {
+            Player me = Give.Me;
+            Component thor = Thor(me.transform.position + Vector3.forward * 2f);
+            var own = Traverse.Create(T("ThorMarket")).Field("OwnPrices").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
+            string prices = own.Value;
+            int amber = me.GetInventory().CountItems("$item_amber");
+            try
+            {
+                own.Value = "Amber:2:40";
+                Give.Coins(1000);
+                StoreGui store = Store();
+                store.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
+                Traverse.Create(T("ThorMarket")).Method("OpenAtThor", thor).GetValue();
+                var trader = Traverse.Create(T("ThorMarket")).Field("ThorTrader").GetValue<Trader>();
+                int index = trader.GetAvailableItems().FindIndex(i => i.m_prefab.name == "Amber");
+                Assert.True(index >= 0);
+                int price = trader.GetAvailableItems()[index].m_price;
+                int coins = Traverse.Create(store).Method("GetPlayerCoins").GetValue<int>();
+                Traverse.Create(store).Method("SelectItem", index, false).GetValue();
+                store.BuySelectedItem();
+                Assert.Equal(amber + 2, me.GetInventory().CountItems("$item_amber"));
+                Assert.Equal(coins - price, Traverse.Create(store).Method("GetPlayerCoins").GetValue<int>());
+                Assert.Equal(1, Traverse.Create(T("ThorMarket")).Method("Sold", trader).GetValue<System.Collections.Generic.Dictionary<string, int>>()["Amber"]);
+            }
+            finally
+            {
+                own.Value = prices;
+                me.GetInventory().RemoveItem("$item_amber", me.GetInventory().CountItems("$item_amber") - amber);
+                if (StoreGui.instance != null) StoreGui.instance.Hide();
+                UnityEngine.Object.Destroy(thor.gameObject);
+                Example.Program.Run(1);
+            }
+        }
     }
 }
