@@ -96,5 +96,76 @@ namespace Eternal.Tests
             body.DestroyNow();
             Assert.Equal(2, Dropped());
         }
+
+        [Fact]
+        public void AStarredCreatureDropsWhatAnOrdinaryOneDoesUnlessTheGamesMultiplierIsChosen()
+        {
+            var coinChance = Game4.Setting<float>("Loot", "CreatureCoinChance");
+            float oldChance = coinChance.Value;
+            CharacterDrop troll = Game4.Creature("Greyling", new Vector3(0f, 30f, 0f), "Wood");
+            try
+            {
+                coinChance.Value = 0f;
+                troll.GetComponent<Character>().m_level = 3;
+                Assert.Equal(1, Amount(troll.GenerateDropList(), "Wood"));
+                Assert.Equal(3, troll.GetComponent<Character>().GetLevel());
+                using (Inside.Setting("Loot", "NormalAmounts", false)) Assert.Equal(3, Amount(troll.GenerateDropList(), "Wood"));
+            }
+            finally { coinChance.Value = oldChance; Object.Destroy(troll.gameObject); }
+        }
+
+        [Fact]
+        public void AChestWhoseOwnLootHoldsCoinsGetsNoMoreAndAnEmptyOneGetsTheModsCoins()
+        {
+            Mod.Start();
+            var chance = Game4.Setting<float>("Loot", "ChestCoinChance");
+            var min = Game4.Setting<int>("Loot", "ChestCoinMin");
+            var max = Game4.Setting<int>("Loot", "ChestCoinMax");
+            float oldChance = chance.Value;
+            int oldMin = min.Value, oldMax = max.Value;
+            var made = new List<GameObject>();
+            Inventory Chest(int coins)
+            {
+                var go = new GameObject("TreasureChest_t16");
+                go.SetActive(false);
+                go.transform.position = new Vector3(900f, 30f, 900f);
+                go.AddComponent<ZNetView>();
+                var chest = go.AddComponent<Container>();
+                if (coins > 0) chest.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = ZNetScene.instance.GetPrefab("Coins"), m_stackMin = coins, m_stackMax = coins, m_weight = 1f });
+                go.SetActive(true);
+                made.Add(go);
+                return chest.GetInventory();
+            }
+            try
+            {
+                chance.Value = 100f; min.Value = 7; max.Value = 7;
+                Assert.Equal(5, Chest(5).CountItems("$item_coins"));
+                Assert.Equal(7, Chest(0).CountItems("$item_coins"));
+            }
+            finally
+            {
+                chance.Value = oldChance; min.Value = oldMin; max.Value = oldMax;
+                foreach (GameObject go in made) Object.Destroy(go);
+            }
+        }
+
+        [Fact]
+        public void AMeadIsDrunkAgainWhileItsEffectLastsButNotWithTheSettingOff()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            var effect = ScriptableObject.CreateInstance<StatusEffect>();
+            effect.name = "Potion_t16";
+            effect.m_ttl = 600f;
+            ItemDrop.ItemData mead = Inside.Item("Raspberries");
+            mead.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_mead_t16", m_itemType = ItemDrop.ItemData.ItemType.Consumable, m_consumeStatusEffect = effect };
+            StatusEffect on = me.GetSEMan().AddStatusEffect(effect);
+            try
+            {
+                Assert.True(me.CanConsumeItem(mead));
+                using (Inside.Setting("Loot", "UnlimitedPotions", false)) Assert.False(me.CanConsumeItem(mead));
+            }
+            finally { me.GetSEMan().GetStatusEffects().Remove(on); }
+        }
     }
 }

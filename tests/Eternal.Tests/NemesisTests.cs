@@ -155,5 +155,32 @@ namespace Eternal.Tests
             }
             finally { me.SetHealth(me.GetMaxHealth()); Gone(ch); }
         }
+
+        [Fact]
+        public void AnArchNemesisComesBackWithTheExtraHealthOfItsRebirths()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            string key = (string)Inside.Get("BrareVia.ArchNemesis", "CountKey") + "Troll";
+            me.m_customData.TryGetValue(key, out string had);
+            float growth = ((BepInEx.Configuration.ConfigEntry<float>)Inside.Get("BrareVia.ArchNemesis", "GrowthPerRebirth")).Value;
+            float health = ZNetScene.instance.GetPrefab("Troll").GetComponent<Character>().m_health;
+            Inside.Call("BrareVia.ArchNemesis", "Spawn", me, "Troll");
+            Character arch = (Character)Inside.Get("BrareVia.ArchNemesis", "_cur");
+            try
+            {
+                int rebirth = int.Parse(me.m_customData[key]);
+                Example.Program.Run(2);
+                Assert.True(growth > 0f);
+                Assert.True(arch.GetMaxHealth() >= health * (1f + growth * rebirth) - 0.01f, arch.GetMaxHealth() + " " + health);
+            }
+            finally
+            {
+                Inside.Type("BrareVia.ArchNemesis").GetField("_cur", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                if (had != null) me.m_customData[key] = had; else me.m_customData.Remove(key);
+                UnityEngine.Object.Destroy(arch.gameObject);
+                Example.Program.Run(2);
+            }
+        }
     }
 }

@@ -819,5 +819,44 @@ namespace Eternal.Tests
                 Rest.Run(70);
             }
         }
+
+        [Fact]
+        public void PowerSpeedsTheStaminaTheGameGivesBack()
+        {
+            Player me = Me;
+            float stamina = me.m_stamina;
+            Func<float> regen = () => { me.m_stamina = 0f; me.m_staminaRegenTimer = 0f; me.UpdateStats(0.1f); return me.m_stamina; };
+            try
+            {
+                using (Rest.Setting("Difficulty", "PowerScalingOn", false))
+                using (Rest.Setting("Difficulty", "FallbackPower", 1f))
+                {
+                    float plain;
+                    using (Rest.Setting("PowerRegen", "Enabled", false)) plain = regen();
+                    Assert.True(plain > 0f);
+                    Assert.Equal(plain * 1.5f, regen(), 4);
+                }
+            }
+            finally { me.m_stamina = stamina; }
+        }
+
+        [Fact]
+        public void AWeaponSkillRisesWithUseAndItsDamageRollGrowsAtTheTop()
+        {
+            Skills skills = Me.GetSkills();
+            skills.GetSkillLevel(Skills.SkillType.Swords);
+            Skills.Skill swords = skills.GetSkillList().First(s => s.m_info.m_skill == Skills.SkillType.Swords);
+            float level = swords.m_level, gathered = swords.m_accumulator;
+            try
+            {
+                swords.m_level = 99f;
+                swords.m_accumulator = 0f;
+                using (Rest.Setting("SmartSkills", "Enabled", false)) skills.RaiseSkill(Skills.SkillType.Swords, 100f);
+                Assert.Equal(100f, swords.m_level);
+                using (Rest.Setting("SkillStrength", "DamageAt100", 0.2f)) Assert.Equal(1.2f, skills.GetRandomSkillFactor(Skills.SkillType.Swords), 4);
+                using (Rest.Setting("SkillStrength", "DamageAt100", 0f)) Assert.Equal(1f, skills.GetRandomSkillFactor(Skills.SkillType.Swords), 4);
+            }
+            finally { swords.m_level = level; swords.m_accumulator = gathered; }
+        }
     }
 }

@@ -185,5 +185,47 @@ namespace Eternal.Tests
             Assert.Contains("Max health " + Player.m_localPlayer.GetMaxHealth().ToString("0"), said);
             Assert.Contains("Skill tree nodes you own:", said);
         }
+
+        [Fact]
+        public void AnAttackKeepsThePassivesAttackClockRunningWhileItLasts()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            ItemDrop.ItemData sword = Inside.Item("SwordBronze");
+            me.GetInventory().AddItem(sword);
+            ItemDrop.ItemData held = me.GetCurrentWeapon();
+            try
+            {
+                me.EquipItem(sword);
+                Assert.True(me.StartAttack(null, false));
+                Example.Program.Run(30);
+                Assert.True(me.InAttack());
+                Assert.True((float)Inside.Get("BrareVia.EternalActiveAbilities", "LastAttackAt") >= Time.time - 0.05f);
+            }
+            finally
+            {
+                Example.Program.Run(60);
+                me.UnequipItem(sword);
+                me.GetInventory().RemoveItem(sword);
+                if (held != null) me.EquipItem(held);
+            }
+        }
+
+        [Fact]
+        public void FoodRaisesTheGamesHealthBaseAndThePerkReportStillMatches()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            var meal = new Player.Food { m_name = "$item_t16_meal", m_health = 20f };
+            me.m_foods.Add(meal);
+            try
+            {
+                Example.Program.Run(2);
+                string said = Mod.Typed("eternal_perks");
+                Assert.Contains("HEALTH: game base " + (me.m_health + 20f).ToString("0.#", CultureInfo.InvariantCulture), said);
+                Assert.Contains("Matches.", said);
+            }
+            finally { me.m_foods.Remove(meal); Example.Program.Run(2); }
+        }
     }
 }
