@@ -286,5 +286,36 @@ namespace Eternal.Tests
                 me.m_customData.Remove("eternal_tcave_rates");
             }
         }
+
+        [Fact]
+        public void AnEndlessDungeonsSpawnerMakesItsCreatureAtThePowersLevel()
+        {
+            Player me = Mortal();
+            Vector3 home = me.transform.position, site = new Vector3(7000f, 2000f, -7000f);
+            Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
+            var go = new GameObject("Spawner_Draugr");
+            go.transform.position = site + new Vector3(10f, 0f, 0f);
+            go.AddComponent<ZNetView>();
+            var spawner = go.AddComponent<CreatureSpawner>();
+            spawner.m_creaturePrefab = ZNetScene.instance.GetPrefab("Draugr");
+            Character made = null;
+            try
+            {
+                me.TeleportTo(site + Vector3.up * 2f, Quaternion.identity, true);
+                using (Inside.Setting("Difficulty", "PowerScalingOn", false))
+                using (Inside.Setting("Difficulty", "FallbackPower", 3f))
+                    made = HarmonyLib.Traverse.Create(spawner).Method("Spawn").GetValue<ZNetView>().GetComponent<Character>();
+                Assert.True(spawner.m_minLevel > 1, spawner.m_minLevel + "-" + spawner.m_maxLevel);
+                Assert.InRange(made.GetLevel(), spawner.m_minLevel, spawner.m_maxLevel);
+            }
+            finally
+            {
+                me.TeleportTo(home, Quaternion.identity, true);
+                if (made != null) UnityEngine.Object.Destroy(made.gameObject);
+                UnityEngine.Object.Destroy(go);
+                Inside.Call("BrareVia.EndlessReset", "FailSite", site, "test over");
+                Example.Program.Run(1);
+            }
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -218,6 +219,44 @@ namespace Eternal.Tests
                 me.GetInventory().RemoveItem("$item_amber", me.GetInventory().CountItems("$item_amber") - amber);
                 if (sap > 0) me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Sap"), sap);
                 UnityEngine.Object.Destroy(go);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
+        public void TheStartScreenSkipsTheIntroCinematicAndShowsTheMenuAtOnce()
+        {
+            Mod.Start();
+            FieldInfo started = typeof(Game).GetField("m_hasStartedOnce", BindingFlags.NonPublic | BindingFlags.Static);
+            object was = started.GetValue(null);
+            var cinematics = new GameObject("CinematicsManager");
+            GameObject start = null;
+            try
+            {
+                started.SetValue(null, false);
+                CinematicsManager manager = cinematics.AddComponent<CinematicsManager>();
+                Assert.False(manager.m_introOnStartup);
+                start = new GameObject("FejdStartup");
+                FejdStartup fejd = start.AddComponent<FejdStartup>();
+                Example.Program.Run(1);
+                Assert.True(fejd.m_mainMenu.activeSelf);
+                Assert.False(fejd.m_menuAnimator.GetBool("FirstStartup"));
+                Assert.False(manager.IsPlaying());
+                // with the setting off, the intro plays first
+                using (Inside.Setting("General", "SkipIntro", false))
+                {
+                    fejd.m_mainMenu.SetActive(false);
+                    Traverse.Create(fejd).Method("PlayIntroCinematic").GetValue();
+                    Example.Program.Run(1);
+                    Assert.True(manager.IsPlaying());
+                    Assert.False(fejd.m_mainMenu.activeSelf);
+                }
+            }
+            finally
+            {
+                started.SetValue(null, was);
+                Object.Destroy(cinematics);
+                if (start != null) Object.Destroy(start);
                 Example.Program.Run(1);
             }
         }

@@ -728,21 +728,24 @@ namespace Eternal.Tests
         }
 
         [Fact]
-        public void SpawningFillsTheEitrPoolOnceTheMaximumsSettle()
+        public void SpawningFillsTheHealthAndEitrPoolsOnceTheMaximumsSettle()
         {
             Player me = Me;
             float max = me.m_maxEitr, eitr = me.m_eitr, regen = me.m_eitrRegen;
             try
             {
-                // no regen: only the fill raises the pool
+                // no regen: only the fill raises the pools
                 me.m_eitrRegen = 0f;
                 me.m_maxEitr = 40f;
                 me.m_eitr = 0f;
+                me.SetHealth(1f);
                 me.OnSpawned(false);
                 Rest.Run(30);
                 Assert.Equal(0f, me.GetEitr());   // the maximums may still change
+                Assert.Equal(1f, me.GetHealth());
                 Rest.Run(150);
                 Assert.Equal(40f, me.GetEitr());
+                Assert.Equal(me.GetMaxHealth(), me.GetHealth());
                 using (Rest.Setting("Difficulty", "FullStatsOnLogin", false))
                 {
                     me.m_eitr = 0f;
@@ -857,6 +860,62 @@ namespace Eternal.Tests
                 using (Rest.Setting("SkillStrength", "DamageAt100", 0f)) Assert.Equal(1f, skills.GetRandomSkillFactor(Skills.SkillType.Swords), 4);
             }
             finally { swords.m_level = level; swords.m_accumulator = gathered; }
+        }
+
+        [Fact]
+        public void OfferingAtTheAltarOfAReformingBossAsksAndRaisesItsEchoOnTheAnswer()
+        {
+            Player me = Me;
+            ZoneSystem zs = ZoneSystem.instance;
+            const string state = "eternal_echo_defeated_eikthyr";
+            // the boss's prefab, a template that does not wake
+            GameObject templates = new GameObject("t16_templates"), prefab = new GameObject("Eikthyr");
+            templates.SetActive(false);
+            prefab.transform.SetParent(templates.transform, false);
+            prefab.AddComponent<ZNetView>();
+            var eikthyr = prefab.AddComponent<Humanoid>();
+            eikthyr.m_name = "$enemy_eikthyr";
+            eikthyr.m_defeatSetGlobalKey = "defeated_eikthyr";
+            GameObject trophy = ObjectDB.instance.GetItemPrefab("TrophyDeer");
+            var altar = Made("offeraltar_deer", me.transform.position + new Vector3(5f, 0f, 0f), typeof(OfferingBowl)).GetComponent<OfferingBowl>();
+            altar.m_bossItem = trophy.GetComponent<ItemDrop>();
+            altar.m_bossItems = 2;
+            altar.m_bossPrefab = prefab;
+            int trophies = me.GetInventory().CountItems("$item_trophydeer");
+            ItemDrop.ItemData offered = me.GetInventory().AddItem(trophy, 2);
+            Character echo = null;
+            try
+            {
+                using (Rest.Setting("Factions", "DelayDays", 0))
+                {
+                    zs.RemoveGlobalKey("defeated_eikthyr");
+                    me.m_customData.Remove(state);
+                    Rest.Run(70);
+                    zs.SetGlobalKey("defeated_eikthyr");
+                    Rest.Run(70);
+                }
+                // The question comes first: nothing is taken yet.
+                Assert.False(altar.UseItem(me, offered));
+                Assert.Equal(trophies + 2, me.GetInventory().CountItems("$item_trophydeer"));
+                UnityEngine.Input.SetKey(KeyCode.Y, true);
+                Rest.Run(1);
+                UnityEngine.Input.SetKey(KeyCode.Y, false);
+                Rest.Run(70);
+                Assert.Equal(trophies, me.GetInventory().CountItems("$item_trophydeer"));
+                echo = Character.GetAllCharacters().FirstOrDefault(c => c.m_defeatSetGlobalKey == "defeated_eikthyr" && Vector3.Distance(c.transform.position, altar.transform.position) < 10f);
+                Assert.NotNull(echo);
+                Assert.Equal("Echo of Eikthyr", echo.GetHoverName());
+            }
+            finally
+            {
+                zs.RemoveGlobalKey("defeated_eikthyr");
+                me.m_customData.Remove(state);
+                if (echo != null) UnityEngine.Object.Destroy(echo.gameObject);
+                UnityEngine.Object.Destroy(altar.gameObject);
+                UnityEngine.Object.Destroy(templates);
+                me.GetInventory().RemoveItem("$item_trophydeer", me.GetInventory().CountItems("$item_trophydeer") - trophies);
+                Rest.Run(1);
+            }
         }
     }
 }
