@@ -229,7 +229,7 @@ namespace Eternal.Tests
         }
 
         [Fact]
-        public void TheVaultListsWhatYourChestsHoldAndTakesFromThem()
+        public void TheVaultListsWhatYourChestsHoldTakesFromThemAndCraftsWithThem()
         {
             Player me = Me;
             // A wooden chest as the game has it, and one the player built, holding wood.
@@ -270,12 +270,26 @@ namespace Eternal.Tests
                 Example.Program.Run(30);
                 Assert.Equal(bag + 12, Bag("$item_wood"));
                 Assert.Equal(18, chest.GetComponent<Container>().GetInventory().CountItems("$item_wood"));
+                // Crafting with five wood more than the bag holds: pressing Craft brings them from the far chest first.
+                chest.transform.position = me.transform.position + Vector3.right * 60f;
+                var recipe = ScriptableObject.CreateInstance<Recipe>();
+                recipe.m_item = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>();
+                recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = Bag("$item_wood") + 5 } };
+                int amber = Bag("$item_amber");
+                Example.Program.Run(40);
+                Assert.True(me.HaveRequirementItems(recipe, false, 1));
+                Traverse.Create(InventoryGui.instance).Field("m_craftRecipe").SetValue(recipe);
+                Traverse.Create(InventoryGui.instance).Method("DoCrafting", me).GetValue();
+                Example.Program.Run(60);
+                Assert.Equal(amber + 1, Bag("$item_amber"));
+                Assert.Equal(13, chest.GetComponent<Container>().GetInventory().CountItems("$item_wood"));
+                me.GetInventory().RemoveItem("$item_amber", 1);
+                me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), bag);
                 // Someone else's chest is not in your vault.
                 chest.GetComponent<ZNetView>().GetZDO().Set("creator", me.GetPlayerID() + 1);
                 Traverse.Create(vault).Method("RequestList").GetValue();
                 Example.Program.Run(30);
                 Assert.Equal(0, Traverse.Create(vault).Method("Count", "$item_wood").GetValue<int>());
-                me.GetInventory().RemoveItem("$item_wood", 12);
             }
             finally { UnityEngine.Object.Destroy(chest); Example.Program.Run(1); }
         }
