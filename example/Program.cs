@@ -72,6 +72,9 @@ namespace Example
             foreach (var (name, path, kind, shader, size) in Parts) Part(prefabs[name], path, kind, shader, size);
             prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
             prefabs["RaspberryBush"].GetComponent<Pickable>().m_itemPrefab = prefabs["Raspberries"];
+            var portal = prefabs["portal_wood"].GetComponent<TeleportWorld>();
+            portal.m_model = portal.transform.Find("small_portal").GetComponent<Renderer>();
+            portal.m_target_found = portal.transform.Find("_target_found").gameObject;
             prefabs["piece_workbench"].GetComponent<CraftingStation>().m_name = "$piece_workbench";
             prefabs["Hammer"].GetComponent<PieceTable>().m_pieces.Add(prefabs["piece_workbench"]);
 
@@ -118,9 +121,9 @@ namespace Example
             ("Hammer", ItemType.Tool, 1), ("Cultivator", ItemType.Tool, 1),
             ("BoneFragments", ItemType.Material, 50), ("AncientSeed", ItemType.Material, 50), ("GreydwarfEye", ItemType.Material, 50),
             ("LoxPelt", ItemType.Material, 50), ("BlackMetal", ItemType.Material, 30), ("Carapace", ItemType.Material, 50),
-            ("Sap", ItemType.Material, 50), ("CapeFeather", ItemType.Shoulder, 1), ("HelmetMage_Ashlands", ItemType.Helmet, 1),
-            ("AxeFlint", ItemType.OneHandedWeapon, 1), ("KnifeFlint", ItemType.OneHandedWeapon, 1), ("Bow", ItemType.Bow, 1),
-            ("ShieldWood", ItemType.Shield, 1), ("HelmetLeather", ItemType.Helmet, 1), ("ArmorLeatherChest", ItemType.Chest, 1),
+            ("Sap", ItemType.Material, 50), ("CapeFeather", ItemType.Shoulder, 1), ("HelmetMage", ItemType.Helmet, 1),
+            ("HelmetMage_Ashlands", ItemType.Helmet, 1), ("AxeFlint", ItemType.OneHandedWeapon, 1), ("KnifeFlint", ItemType.OneHandedWeapon, 1),
+            ("Bow", ItemType.Bow, 1), ("ShieldWood", ItemType.Shield, 1), ("HelmetLeather", ItemType.Helmet, 1), ("ArmorLeatherChest", ItemType.Chest, 1),
         };
 
         // The game's pieces and wild things the mod's jobs copy, with the components that make each what it is.
@@ -131,6 +134,7 @@ namespace Example
             ("Beech_Sapling", new[] { typeof(Piece), typeof(Plant) }),
             ("Beech1", new[] { typeof(TreeBase) }),
             ("Birch1_aut", new[] { typeof(TreeBase) }),
+            ("Rock_3", new[] { typeof(Destructible) }),
             ("RaspberryBush", new[] { typeof(Pickable) }),
             ("sign", new[] { typeof(Piece), typeof(Sign) }),
             ("piece_workbench", new[] { typeof(Piece), typeof(WearNTear), typeof(CraftingStation) }),
@@ -139,10 +143,15 @@ namespace Example
         // The parts of the game's models the jobs look for by name: prefab, path of the part, its renderer, shader and size.
         static readonly (string, string, System.Type, string, Vector3)[] Parts =
         {
+            ("portal_wood", "small_portal", typeof(MeshRenderer), "Custom/Piece", new Vector3(2.4f, 3.2f, 0.6f)),
+            ("portal_wood", "_target_found/blue flames", typeof(ParticleSystem), "Legacy Shaders/Particles/Alpha Blended", Vector3.one),
+            ("portal_wood", "_target_found/black_suck", typeof(ParticleSystem), "Legacy Shaders/Particles/Alpha Blended", Vector3.one),
             ("CapeFeather", "model", typeof(MeshRenderer), "Custom/Creature", new Vector3(1f, 1.4f, 0.3f)),
             ("CapeFeather", "attach_skin/cape", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(1f, 1.4f, 0.3f)),
             ("HelmetMage_Ashlands", "model", typeof(MeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
             ("HelmetMage_Ashlands", "attach_skin/hood", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
+            ("HelmetMage", "attach_skin/hood", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
+            ("Rock_3", "rock", typeof(MeshRenderer), "Custom/Piece", new Vector3(6f, 4f, 6f)),
         };
 
         // The game's creatures: name, mind, faction, health.
@@ -182,6 +191,7 @@ namespace Example
             return go;
         }
 
+        // A part made along its path: its renderer with a mesh of the size and a material of the shader, both named as the part.
         static void Part(GameObject prefab, string path, System.Type kind, string shader, Vector3 size)
         {
             Transform at = prefab.transform;
@@ -195,7 +205,7 @@ namespace Example
             var mesh = new Mesh { name = at.name, bounds = new Bounds(new Vector3(0f, size.y / 2f, 0f), size) };
             if (at.GetComponent<SkinnedMeshRenderer>() != null) at.GetComponent<SkinnedMeshRenderer>().sharedMesh = mesh;
             else if (at.GetComponent<MeshRenderer>() != null) at.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-            at.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find(shader));
+            at.GetComponent<Renderer>().sharedMaterial = new Material(Shader.Find(shader)) { name = at.name };
         }
 
         static GameObject Creature(GameObject templates, string name, System.Type mind, Faction faction, float health)
