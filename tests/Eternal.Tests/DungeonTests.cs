@@ -15,9 +15,18 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            if (me.IsDead()) me.OnSpawned(false);
+            Revive(me);
             Example.Program.Run(300);
             return me;
+        }
+
+        /// <summary>A dead player is respawned by the game (at its spawn point); it is brought back where it fell.</summary>
+        internal static void Revive(Player me)
+        {
+            Vector3 at = me.transform.position;
+            if (!me.IsDead()) return;
+            for (int i = 0; i < 1500 && me.IsDead(); i++) Example.Program.Run(1);
+            me.TeleportTo(at, Quaternion.identity, true);
         }
 
         /// <summary>Builds a sky cave with the console command, runs the test, then clears it and brings the player back.</summary>
@@ -36,7 +45,7 @@ namespace Eternal.Tests
             }
             finally
             {
-                if (me.IsDead()) me.OnSpawned(false);
+                Revive(me);
                 me.TeleportTo(home, Quaternion.identity, true);
                 Mod.Typed("caveclear");
             }
@@ -69,18 +78,11 @@ namespace Eternal.Tests
                 string said = Mod.Printed(() => me.Damage(hit));
                 Assert.True(me.IsDead());
                 Assert.Contains("Died in a cave: you will respawn where you went in", said);
-                // the game, respawning the dead player, asks for the spawn point each frame
-                Game.instance.m_respawnAfterDeath = true;
-                Vector3 point = Vector3.zero;
-                bool found = false;
-                for (int i = 0; i < 200 && !found; i++)
-                {
-                    Example.Program.Run(1);
-                    found = Game.instance.FindSpawnPoint(out point, out bool _, 1f / 60f);
-                }
-                Game.instance.m_respawnAfterDeath = false;
-                Assert.True(found);
-                Assert.True(Vector3.Distance(point, home) < 1f, point + " " + home);
+                // the game, respawning the dead player, asks for the spawn point each frame until it is ready
+                Assert.Contains("Respawning at your dungeon entrance.", Mod.Printed(() => { for (int i = 0; i < 1500 && me.IsDead(); i++) Example.Program.Run(1); }));
+                Assert.False(me.IsDead());
+                Assert.False(Game.instance.m_respawnAfterDeath);
+                Assert.True(Vector3.Distance(me.transform.position, home) < 1f, me.transform.position + " " + home);
             });
         }
 
@@ -179,7 +181,7 @@ namespace Eternal.Tests
             }
             finally
             {
-                if (me.IsDead()) me.OnSpawned(false);
+                Revive(me);
                 me.TeleportTo(home, Quaternion.identity, true);
                 UnityEngine.Object.Destroy(chest);
             }
@@ -282,6 +284,37 @@ namespace Eternal.Tests
                 Inside.Type("BrareVia.TimedCave").GetField("_cachedFor", Own).SetValue(null, null);
                 me.m_customData.Remove("eternal_tcave_level");
                 me.m_customData.Remove("eternal_tcave_rates");
+            }
+        }
+
+        [Fact]
+        public void AnEndlessDungeonsSpawnerMakesItsCreatureAtThePowersLevel()
+        {
+            Player me = Mortal();
+            Vector3 home = me.transform.position, site = new Vector3(7000f, 2000f, -7000f);
+            Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
+            var go = new GameObject("Spawner_Draugr");
+            go.transform.position = site + new Vector3(10f, 0f, 0f);
+            go.AddComponent<ZNetView>();
+            var spawner = go.AddComponent<CreatureSpawner>();
+            spawner.m_creaturePrefab = ZNetScene.instance.GetPrefab("Draugr");
+            Character made = null;
+            try
+            {
+                me.TeleportTo(site + Vector3.up * 2f, Quaternion.identity, true);
+                using (Inside.Setting("Difficulty", "PowerScalingOn", false))
+                using (Inside.Setting("Difficulty", "FallbackPower", 3f))
+                    made = HarmonyLib.Traverse.Create(spawner).Method("Spawn").GetValue<ZNetView>().GetComponent<Character>();
+                Assert.True(spawner.m_minLevel > 1, spawner.m_minLevel + "-" + spawner.m_maxLevel);
+                Assert.InRange(made.GetLevel(), spawner.m_minLevel, spawner.m_maxLevel);
+            }
+            finally
+            {
+                me.TeleportTo(home, Quaternion.identity, true);
+                if (made != null) UnityEngine.Object.Destroy(made.gameObject);
+                UnityEngine.Object.Destroy(go);
+                Inside.Call("BrareVia.EndlessReset", "FailSite", site, "test over");
+                Example.Program.Run(1);
             }
         }
     }

@@ -229,7 +229,7 @@ namespace Eternal.Tests
         }
 
         [Fact]
-        public void TheVaultListsWhatYourChestsHoldAndTakesFromThem()
+        public void TheVaultListsWhatYourChestsHoldTakesFromThemAndCraftsWithThem()
         {
             Player me = Me;
             // A wooden chest as the game has it, and one the player built, holding wood.
@@ -270,12 +270,26 @@ namespace Eternal.Tests
                 Example.Program.Run(30);
                 Assert.Equal(bag + 12, Bag("$item_wood"));
                 Assert.Equal(18, chest.GetComponent<Container>().GetInventory().CountItems("$item_wood"));
+                // Crafting with five wood more than the bag holds: pressing Craft brings them from the far chest first.
+                chest.transform.position = me.transform.position + Vector3.right * 60f;
+                var recipe = ScriptableObject.CreateInstance<Recipe>();
+                recipe.m_item = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>();
+                recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = Bag("$item_wood") + 5 } };
+                int amber = Bag("$item_amber");
+                Example.Program.Run(40);
+                Assert.True(me.HaveRequirementItems(recipe, false, 1));
+                Traverse.Create(InventoryGui.instance).Field("m_craftRecipe").SetValue(recipe);
+                Traverse.Create(InventoryGui.instance).Method("DoCrafting", me).GetValue();
+                Example.Program.Run(60);
+                Assert.Equal(amber + 1, Bag("$item_amber"));
+                Assert.Equal(13, chest.GetComponent<Container>().GetInventory().CountItems("$item_wood"));
+                me.GetInventory().RemoveItem("$item_amber", 1);
+                me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), bag);
                 // Someone else's chest is not in your vault.
                 chest.GetComponent<ZNetView>().GetZDO().Set("creator", me.GetPlayerID() + 1);
                 Traverse.Create(vault).Method("RequestList").GetValue();
                 Example.Program.Run(30);
                 Assert.Equal(0, Traverse.Create(vault).Method("Count", "$item_wood").GetValue<int>());
-                me.GetInventory().RemoveItem("$item_wood", 12);
             }
             finally { UnityEngine.Object.Destroy(chest); Example.Program.Run(1); }
         }
@@ -418,6 +432,42 @@ namespace Eternal.Tests
                 players.Value = false;
                 if (File.Exists(path)) File.Delete(path);
                 Traverse.Create(Market).Field("_loaded").SetValue(false);
+            }
+        }
+
+        [Fact]
+        public void ATradersSaleIsPaidFromThePouchAndWhatYouSellHimGoesIntoIt()
+        {
+            Mod.Start();
+            var store = new GameObject("Store").AddComponent<StoreGui>();
+            var trader = new GameObject("Haldor").AddComponent<Trader>();
+            store.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
+            trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>(), m_price = 20 });
+            var ruby = ObjectDB.instance.GetItemPrefab("Ruby").GetComponent<ItemDrop>().m_itemData.m_shared;
+            Me.Pickup(Dropped("Coins", 50));
+            int balance = Balance, bag = Bag("$item_coins"), amber = Bag("$item_amber");
+            try
+            {
+                store.Show(trader);
+                Traverse.Create(store).Method("SelectItem", 0, false).GetValue();
+                store.BuySelectedItem();
+                Assert.Equal(amber + 1, Bag("$item_amber"));
+                Assert.Equal(balance - 20, Balance);
+                Assert.Equal(bag, Bag("$item_coins"));
+                // a ruby worth 15 sold: its coins go into the pouch, not the bag
+                ruby.m_value = 15;
+                Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Ruby"), 1);
+                Traverse.Create(store).Method("SellItem").GetValue();
+                Assert.Equal(balance - 5, Balance);
+                Assert.Equal(bag, Bag("$item_coins"));
+            }
+            finally
+            {
+                ruby.m_value = 0;
+                Me.GetInventory().RemoveItem("$item_amber", Bag("$item_amber") - amber);
+                store.Hide();
+                UnityEngine.Object.Destroy(store.gameObject);
+                UnityEngine.Object.Destroy(trader.gameObject);
             }
         }
     }

@@ -759,19 +759,24 @@ namespace Eternal.Tests
         }
 
         [Fact]
-        public void SpawningFillsTheEitrPoolOnceTheMaximumsSettle()
+        public void SpawningFillsTheHealthAndEitrPoolsOnceTheMaximumsSettle()
         {
             Player me = Me;
-            float max = me.m_maxEitr, eitr = me.m_eitr;
+            float max = me.m_maxEitr, eitr = me.m_eitr, regen = me.m_eitrRegen;
             try
             {
+                // no regen: only the fill raises the pools
+                me.m_eitrRegen = 0f;
                 me.m_maxEitr = 40f;
                 me.m_eitr = 0f;
+                me.SetHealth(1f);
                 me.OnSpawned(false);
                 Rest.Run(30);
                 Assert.Equal(0f, me.GetEitr());   // the maximums may still change
+                Assert.Equal(1f, me.GetHealth());
                 Rest.Run(150);
                 Assert.Equal(40f, me.GetEitr());
+                Assert.Equal(me.GetMaxHealth(), me.GetHealth());
                 using (Rest.Setting("Difficulty", "FullStatsOnLogin", false))
                 {
                     me.m_eitr = 0f;
@@ -780,7 +785,7 @@ namespace Eternal.Tests
                     Assert.Equal(0f, me.GetEitr());
                 }
             }
-            finally { me.m_maxEitr = max; me.m_eitr = eitr; }
+            finally { me.m_maxEitr = max; me.m_eitr = eitr; me.m_eitrRegen = regen; }
         }
             [Fact]
         public void HelmetWithOdinsStoneSenseSaysSoWhileItIsTheEnchantedOne()
@@ -812,7 +817,7 @@ namespace Eternal.Tests
             Player me = Me;
             me.m_customData.TryGetValue("eternal_skilltree_nodes", out string nodes);
             Character troll = Rest.Spawn("Troll", me.transform.position + new Vector3(10f, 0f, 0f));
-            float health = me.GetHealth(), max = me.GetMaxHealth();
+            float health = me.GetHealth(), own = me.m_health;
             Func<float> through = () =>
             {
                 var hit = new HitData();
@@ -825,6 +830,8 @@ namespace Eternal.Tests
             {
                 // The Mage's Spirit Tide node, Protection branch.
                 me.m_customData["eternal_skilltree_nodes"] = (string.IsNullOrEmpty(nodes) ? "" : nodes + ",") + "0_b52,0_b52a";
+                // the maximum health is the player's own (no food) each frame
+                me.m_health = 100000f;
                 me.SetMaxHealth(100000f);
                 me.SetHealth(100000f);
                 using (Rest.Setting("GuardianTotems", "Count", 3))
@@ -840,9 +847,105 @@ namespace Eternal.Tests
                 if (nodes != null) me.m_customData["eternal_skilltree_nodes"] = nodes;
                 else me.m_customData.Remove("eternal_skilltree_nodes");
                 UnityEngine.Object.Destroy(troll.gameObject);
-                me.SetMaxHealth(max);
+                me.m_health = own;
+                me.SetMaxHealth(own);
                 me.SetHealth(health);
                 Rest.Run(70);
+            }
+        }
+
+        [Fact]
+        public void PowerSpeedsTheStaminaTheGameGivesBack()
+        {
+            Player me = Me;
+            float stamina = me.m_stamina;
+            Func<float> regen = () => { me.m_stamina = 0f; me.m_staminaRegenTimer = 0f; me.UpdateStats(0.1f); return me.m_stamina; };
+            try
+            {
+                using (Rest.Setting("Difficulty", "PowerScalingOn", false))
+                using (Rest.Setting("Difficulty", "FallbackPower", 1f))
+                {
+                    float plain;
+                    using (Rest.Setting("PowerRegen", "Enabled", false)) plain = regen();
+                    Assert.True(plain > 0f);
+                    Assert.Equal(plain * 1.5f, regen(), 4);
+                }
+            }
+            finally { me.m_stamina = stamina; }
+        }
+
+        [Fact]
+        public void AWeaponSkillRisesWithUseAndItsDamageRollGrowsAtTheTop()
+        {
+            Skills skills = Me.GetSkills();
+            skills.GetSkillLevel(Skills.SkillType.Swords);
+            Skills.Skill swords = skills.GetSkillList().First(s => s.m_info.m_skill == Skills.SkillType.Swords);
+            float level = swords.m_level, gathered = swords.m_accumulator;
+            try
+            {
+                swords.m_level = 99f;
+                swords.m_accumulator = 0f;
+                using (Rest.Setting("SmartSkills", "Enabled", false)) skills.RaiseSkill(Skills.SkillType.Swords, 100f);
+                Assert.Equal(100f, swords.m_level);
+                using (Rest.Setting("SkillStrength", "DamageAt100", 0.2f)) Assert.Equal(1.2f, skills.GetRandomSkillFactor(Skills.SkillType.Swords), 4);
+                using (Rest.Setting("SkillStrength", "DamageAt100", 0f)) Assert.Equal(1f, skills.GetRandomSkillFactor(Skills.SkillType.Swords), 4);
+            }
+            finally { swords.m_level = level; swords.m_accumulator = gathered; }
+        }
+
+        [Fact]
+        public void OfferingAtTheAltarOfAReformingBossAsksAndRaisesItsEchoOnTheAnswer()
+        {
+            Player me = Me;
+            ZoneSystem zs = ZoneSystem.instance;
+            const string state = "eternal_echo_defeated_eikthyr";
+            // the boss's prefab, a template that does not wake
+            GameObject templates = new GameObject("t16_templates"), prefab = new GameObject("Eikthyr");
+            templates.SetActive(false);
+            prefab.transform.SetParent(templates.transform, false);
+            prefab.AddComponent<ZNetView>();
+            var eikthyr = prefab.AddComponent<Humanoid>();
+            eikthyr.m_name = "$enemy_eikthyr";
+            eikthyr.m_defeatSetGlobalKey = "defeated_eikthyr";
+            GameObject trophy = ObjectDB.instance.GetItemPrefab("TrophyDeer");
+            var altar = Made("offeraltar_deer", me.transform.position + new Vector3(5f, 0f, 0f), typeof(OfferingBowl)).GetComponent<OfferingBowl>();
+            altar.m_bossItem = trophy.GetComponent<ItemDrop>();
+            altar.m_bossItems = 2;
+            altar.m_bossPrefab = prefab;
+            int trophies = me.GetInventory().CountItems("$item_trophydeer");
+            ItemDrop.ItemData offered = me.GetInventory().AddItem(trophy, 2);
+            Character echo = null;
+            try
+            {
+                using (Rest.Setting("Factions", "DelayDays", 0))
+                {
+                    zs.RemoveGlobalKey("defeated_eikthyr");
+                    me.m_customData.Remove(state);
+                    Rest.Run(70);
+                    zs.SetGlobalKey("defeated_eikthyr");
+                    Rest.Run(70);
+                }
+                // The question comes first: nothing is taken yet.
+                Assert.False(altar.UseItem(me, offered));
+                Assert.Equal(trophies + 2, me.GetInventory().CountItems("$item_trophydeer"));
+                UnityEngine.Input.SetKey(KeyCode.Y, true);
+                Rest.Run(1);
+                UnityEngine.Input.SetKey(KeyCode.Y, false);
+                Rest.Run(70);
+                Assert.Equal(trophies, me.GetInventory().CountItems("$item_trophydeer"));
+                echo = Character.GetAllCharacters().FirstOrDefault(c => c.m_defeatSetGlobalKey == "defeated_eikthyr" && Vector3.Distance(c.transform.position, altar.transform.position) < 10f);
+                Assert.NotNull(echo);
+                Assert.Equal("Echo of Eikthyr", echo.GetHoverName());
+            }
+            finally
+            {
+                zs.RemoveGlobalKey("defeated_eikthyr");
+                me.m_customData.Remove(state);
+                if (echo != null) UnityEngine.Object.Destroy(echo.gameObject);
+                UnityEngine.Object.Destroy(altar.gameObject);
+                UnityEngine.Object.Destroy(templates);
+                me.GetInventory().RemoveItem("$item_trophydeer", me.GetInventory().CountItems("$item_trophydeer") - trophies);
+                Rest.Run(1);
             }
         }
     }
