@@ -65,9 +65,13 @@ public class Player : Humanoid
     public readonly List<string> m_uniques = new List<string>();
     public readonly HashSet<string> m_shownTutorials = new HashSet<string>();
 
+    // The player's own health before food: m_health as the player wakes. The mod writes m_health itself later.
+    private float m_baseHealth;
+
     public override void Awake()
     {
         base.Awake();
+        m_baseHealth = m_health;
         s_players.Add(this);
         m_faction = Faction.Players;
         if (GetComponent<Skills>() == null) gameObject.AddComponent<Skills>();
@@ -196,10 +200,10 @@ public class Player : Humanoid
         m_eitr = Mathf.Min(m_maxEitr, m_eitr + v);
     }
 
-    // The maximum health is the character's own plus what its foods give.
+    // The maximum health is the player's own plus what its foods give.
     public void UpdateFood()
     {
-        float health = m_health;
+        float health = m_baseHealth;
         foreach (Food food in m_foods) health += food.m_health;
         SetMaxHealth(health);
     }

@@ -817,7 +817,8 @@ namespace Eternal.Tests
             Player me = Me;
             me.m_customData.TryGetValue("eternal_skilltree_nodes", out string nodes);
             Character troll = Rest.Spawn("Troll", me.transform.position + new Vector3(10f, 0f, 0f));
-            float health = me.GetHealth(), own = me.m_health;
+            float health = me.GetHealth();
+            var feast = new Player.Food { m_name = "$item_feast", m_health = 100000f };
             Func<float> through = () =>
             {
                 var hit = new HitData();
@@ -830,9 +831,8 @@ namespace Eternal.Tests
             {
                 // The Mage's Spirit Tide node, Protection branch.
                 me.m_customData["eternal_skilltree_nodes"] = (string.IsNullOrEmpty(nodes) ? "" : nodes + ",") + "0_b52,0_b52a";
-                // the maximum health is the player's own (no food) each frame
-                me.m_health = 100000f;
-                me.SetMaxHealth(100000f);
+                // the maximum health is the player's own plus its food each frame
+                me.m_foods.Add(feast);
                 me.SetHealth(100000f);
                 using (Rest.Setting("GuardianTotems", "Count", 3))
                 {
@@ -847,8 +847,8 @@ namespace Eternal.Tests
                 if (nodes != null) me.m_customData["eternal_skilltree_nodes"] = nodes;
                 else me.m_customData.Remove("eternal_skilltree_nodes");
                 UnityEngine.Object.Destroy(troll.gameObject);
-                me.m_health = own;
-                me.SetMaxHealth(own);
+                me.m_foods.Remove(feast);
+                Rest.Run(1);
                 me.SetHealth(health);
                 Rest.Run(70);
             }

@@ -266,13 +266,14 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
+            float own = me.GetMaxHealth();
             var meal = new Player.Food { m_name = "$item_t16_meal", m_health = 20f };
             me.m_foods.Add(meal);
             try
             {
                 Example.Program.Run(2);
                 string said = Mod.Typed("eternal_perks");
-                Assert.Contains("HEALTH: game base " + (me.m_health + 20f).ToString("0.#", CultureInfo.InvariantCulture), said);
+                Assert.Contains("HEALTH: game base " + (own + 20f).ToString("0.#", CultureInfo.InvariantCulture), said);
                 Assert.Contains("Matches.", said);
             }
             finally { me.m_foods.Remove(meal); Example.Program.Run(2); }
