@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's player loop: UnityEngine.EngineLoop.Step(dt) advances one frame (Time values, Start, FixedUpdate,
-// Update, Invoke timers, coroutines, LateUpdate, OnGUI, timed Destroy, and the PlayerLoop phases' delegates). Messages are found by reflection
+// a physics step, Update, Invoke timers, coroutines, LateUpdate, OnGUI, timed Destroy, and the PlayerLoop phases' delegates). Messages are found by reflection
 // and called through MethodInfo.Invoke, so Harmony patches on them apply. An exception in one message is logged and the frame goes on.
 using System;
 using System.Collections;
@@ -41,6 +41,7 @@ namespace UnityEngine
                 if (r is IEnumerator e && IsAlive(mb) && mb.gameObject.activeInHierarchy) mb.StartCoroutine(e);
             }
             RunMessage(list, "FixedUpdate");
+            Physics.Step(Time.fixedDeltaTime);
             RunMessage(list, "Update");
             RunInvokes();
             RunCoroutines();

@@ -103,6 +103,8 @@ public class Character : MonoBehaviour
     public virtual void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
+        // on the ground while something solid is just under the feet
+        m_groundContact = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f, -1, QueryTriggerInteraction.Ignore);
         if (InWater()) UpdateSwimming(dt);
         UpdateEyeRotation();
     }
