@@ -1,5 +1,5 @@
-// Stand-in for the game's own assemblies: DungeonGenerator, the generator of a dungeon's rooms. Its settings are kept;
-// no rooms are laid out.
+// Stand-in for the game's own assemblies: DungeonGenerator, the generator of a dungeon's rooms: its settings are kept,
+// and it lays copies of its location's room prefabs out in plain rows.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -41,9 +41,25 @@ public class DungeonGenerator : MonoBehaviour
         PlaceRooms(mode);
     }
 
-    // Laying out rooms is a game rule and is not rebuilt: the rooms already under the generator count as placed.
+    // Not the game's layout: copies of the room prefabs the location holds (inactive rooms outside the generator), between
+    // m_minRooms and m_maxRooms of them, side by side in rows from the generator's place within its zone; rooms already under
+    // the generator count as placed.
     private void PlaceRooms(ZoneSystem.SpawnMode mode)
     {
         m_placedRooms.AddRange(GetComponentsInChildren<Room>(true));
+        Transform holder = GetComponentInParent<Location>() != null ? GetComponentInParent<Location>().transform : transform.root;
+        List<Room> prefabs = new List<Room>(holder.GetComponentsInChildren<Room>(true));
+        prefabs.RemoveAll(room => room.gameObject.activeInHierarchy || room.transform.IsChildOf(transform));
+        if (prefabs.Count == 0) return;
+        int count = Random.Range(m_minRooms, m_maxRooms + 1);
+        Vector3Int size = prefabs[0].m_size;
+        int perRow = Mathf.Max(1, Mathf.FloorToInt(m_zoneSize.x * 0.5f / size.x));
+        for (int i = 0; i < count && i / perRow * size.z <= m_zoneSize.z * 0.5f; i++)
+        {
+            Room room = Instantiate(prefabs[i % prefabs.Count], transform);
+            room.transform.localPosition = new Vector3(i % perRow * size.x, 0f, i / perRow * size.z);
+            room.gameObject.SetActive(true);
+            m_placedRooms.Add(room);
+        }
     }
 }

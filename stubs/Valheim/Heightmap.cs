@@ -1,5 +1,5 @@
 // Stand-in for the game's own assemblies: Heightmap, one square of terrain and the biome names. Terrain is not built here;
-// a square holds its material and answers for the points it covers.
+// a square holds its material; the ground's height and biome are the world generator's.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -67,12 +67,13 @@ public class Heightmap : MonoBehaviour
         return WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.None;
     }
 
-    // The ground is where the heightmap's square lies.
+    // The ground is the world generator's height; without a world, where the heightmap's square lies.
     public static bool GetHeight(Vector3 worldPos, out float height)
     {
         Heightmap heightmap = FindHeightmap(worldPos);
-        height = heightmap != null ? heightmap.transform.position.y : 0f;
-        return heightmap != null;
+        WorldGenerator world = WorldGenerator.instance;
+        height = world != null ? world.GetHeight(worldPos.x, worldPos.z) : heightmap != null ? heightmap.transform.position.y : 0f;
+        return world != null || heightmap != null;
     }
 
     public TerrainComp GetAndCreateTerrainCompiler()

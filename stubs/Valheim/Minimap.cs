@@ -1,5 +1,5 @@
 // Stand-in for the game's own assemblies: Minimap, the small and large map and the pins on it. Pins are kept in a
-// list; the map itself is not drawn.
+// list, each with its type's sprite; the map is not drawn, but a point on the screen stands for the place it shows.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -56,13 +56,34 @@ public class Minimap : MonoBehaviour
 
     public float m_removeRadius = 128f;
 
+    // each pin type's icon
+    public List<SpriteData> m_icons = new List<SpriteData>();
+
+    public class SpriteData
+    {
+        public PinType m_name;
+        public Sprite m_icon;
+    }
+
     private MapMode m_mode;
+
+    // The world's middle of the large map; it follows the player until the large map opens. The map's height spans
+    // m_largeZoom of the world's width.
+    private Vector3 m_mapCenter;
+    private const float WorldSize = 20000f;
 
     private List<PinData> m_pins = new List<PinData>();
 
     private void Awake()
     {
         instance = this;
+        foreach (PinType type in System.Enum.GetValues(typeof(PinType)))
+        {
+            Texture2D blank = Texture2D.whiteTexture;
+            Sprite icon = Sprite.Create(blank, new Rect(0f, 0f, blank.width, blank.height), new Vector2(0.5f, 0.5f));
+            icon.name = "mapicon_" + type.ToString().ToLowerInvariant();
+            m_icons.Add(new SpriteData { m_name = type, m_icon = icon });
+        }
     }
 
     private void OnDestroy()
@@ -75,6 +96,7 @@ public class Minimap : MonoBehaviour
 
     private void Update()
     {
+        if (m_mode != MapMode.Large && Player.m_localPlayer != null) m_mapCenter = Player.m_localPlayer.transform.position;
         UpdatePins();
     }
 
@@ -105,6 +127,7 @@ public class Minimap : MonoBehaviour
         pin.m_save = save;
         pin.m_checked = isChecked;
         pin.m_ownerID = ownerID;
+        pin.m_icon = GetSprite(type);
         m_pins.Add(pin);
         return pin;
     }
@@ -114,10 +137,19 @@ public class Minimap : MonoBehaviour
         m_pins.Remove(pin);
     }
 
-    // The map is not drawn, so a point on the screen stands for no place in the world.
+    private Sprite GetSprite(PinType type)
+    {
+        SpriteData data = m_icons.Find(icon => icon.m_name == type);
+        return data != null ? data.m_icon : null;
+    }
+
+    // The screen's middle is the map's centre; a pixel away from it is that many pixels of the zoomed world.
     private Vector3 ScreenToWorldPoint(Vector3 mousePos)
     {
-        return Vector3.zero;
+        float metresPerPixel = m_largeZoom * WorldSize / Screen.height;
+        Vector3 world = m_mapCenter + new Vector3(mousePos.x - Screen.width / 2f, 0f, mousePos.y - Screen.height / 2f) * metresPerPixel;
+        world.y = 0f;
+        return world;
     }
 
     // A click on the large map picks the place under the mouse; nothing is done with it here.

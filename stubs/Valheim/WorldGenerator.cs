@@ -1,13 +1,18 @@
-// Stand-in for the game's own assemblies: WorldGenerator. No world is generated: it answers with the one biome and ground
-// height it holds.
+// Stand-in for the game's own assemblies: WorldGenerator, the loaded world's shape. A plain rule, not the game's: the biome
+// goes by rings of distance from the world's centre, and the land rolls gently above the water line.
 using UnityEngine;
 
 public class WorldGenerator
 {
     private static WorldGenerator m_instance;
 
-    public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
-    public float m_height = 30f;
+    // the rings from the centre outwards, each this wide
+    private static readonly Heightmap.Biome[] s_rings =
+    {
+        Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain,
+        Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth
+    };
+    public const float RingWidth = 1250f;
 
     public static WorldGenerator instance { get { return m_instance; } }
 
@@ -23,11 +28,13 @@ public class WorldGenerator
 
     public Heightmap.Biome GetBiome(float wx, float wy)
     {
-        return m_biome;
+        int ring = Mathf.FloorToInt(new Vector2(wx, wy).magnitude / RingWidth);
+        return s_rings[Mathf.Min(ring, s_rings.Length - 1)];
     }
 
+    // 32 to 48 m: always above the water line (30 m)
     public float GetHeight(float wx, float wy)
     {
-        return m_height;
+        return 40f + 8f * Mathf.Sin(wx * 0.01f) * Mathf.Sin(wy * 0.01f);
     }
 }

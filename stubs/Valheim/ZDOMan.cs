@@ -49,5 +49,13 @@ public class ZDOMan
     public void DestroyZDO(ZDO zdo)
     {
         m_objectsByID.Remove(zdo.m_uid);
+        ZNetView view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
+        // the object goes at the end of the frame, as the engine's Destroy does
+        if (view != null) EngineLoop.ScheduleDestroy(view.gameObject, Time.time);
+    }
+
+    internal List<ZDO> GetObjects()
+    {
+        return new List<ZDO>(m_objectsByID.Values);
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's own assemblies: ZNetScene, the prefabs the world can spawn (by name and by name hash) and the
-// networked objects alive in the scene.
+// networked objects alive in the scene, made from their ZDOs near the player.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -11,6 +11,8 @@ public class ZNetScene : MonoBehaviour
 
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+    private readonly HashSet<ZDO> m_hadInstance = new HashSet<ZDO>();
+    private const float CreateDistance = 128f;
 
     public virtual void Awake()
     {
@@ -29,9 +31,21 @@ public class ZNetScene : MonoBehaviour
         RemoveObjects();
     }
 
-    // Objects come and go only as callers make and destroy them.
+    // A ZDO near the player that never had an object here gets one, made from its prefab; objects go only as callers destroy them.
     public void CreateObjects()
     {
+        if (ZDOMan.instance == null) return;
+        Vector3 near = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position
+            : ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero;
+        foreach (ZDO zdo in ZDOMan.instance.GetObjects())
+        {
+            if (m_hadInstance.Contains(zdo) || Vector3.Distance(zdo.GetPosition(), near) > CreateDistance) continue;
+            GameObject prefab = GetPrefab(zdo.GetPrefab());
+            if (prefab == null) continue;
+            ZNetView.m_initZDO = zdo;
+            try { Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()); }
+            finally { ZNetView.m_initZDO = null; }
+        }
     }
 
     public void RemoveObjects()
@@ -67,6 +81,7 @@ public class ZNetScene : MonoBehaviour
     internal void AddInstance(ZDO zdo, ZNetView nview)
     {
         m_instances[zdo] = nview;
+        m_hadInstance.Add(zdo);
     }
 
     internal void RemoveInstance(ZDO zdo)

@@ -4,6 +4,7 @@ using UnityEngine;
 public class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
+    internal static ZDO m_initZDO;
 
     public bool m_persistent;
 
@@ -12,9 +13,15 @@ public class ZNetView : MonoBehaviour
     public virtual void Awake()
     {
         if (m_forceDisableInit || ZDOMan.instance == null) return;
-        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
-        m_zdo.m_persistent = m_persistent;
-        m_zdo.SetRotation(transform.rotation);
+        // an object the scene makes for a ZDO takes that ZDO
+        m_zdo = m_initZDO;
+        m_initZDO = null;
+        if (m_zdo == null)
+        {
+            m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
+            m_zdo.m_persistent = m_persistent;
+            m_zdo.SetRotation(transform.rotation);
+        }
         if (ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 

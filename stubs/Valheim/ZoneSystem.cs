@@ -1,5 +1,5 @@
 // Stand-in for the game's own assemblies: ZoneSystem, the world's zones, the locations placed in them and the global keys.
-// Nothing is generated: it keeps the locations and keys it is given.
+// No terrain is generated: it keeps the locations and keys it is given, and a spawned location builds its dungeons.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -95,7 +95,12 @@ public class ZoneSystem : MonoBehaviour
 
     public void SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedGhostObjects)
     {
-        if (location.m_prefab != null) Instantiate(location.m_prefab, pos, rot);
+        if (location.m_prefab != null)
+        {
+            // the game then builds the dungeons the location holds
+            GameObject placed = Instantiate(location.m_prefab, pos, rot);
+            foreach (DungeonGenerator generator in placed.GetComponentsInChildren<DungeonGenerator>()) generator.Generate(mode);
+        }
         m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = true };
     }
 
