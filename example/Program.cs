@@ -68,6 +68,8 @@ namespace Example
             foreach (var (name, type, stack) in Items) prefabs[name] = Item(templates, name, type, stack);
             foreach (var (name, kinds) in WorldObjects) prefabs[name] = WorldObject(templates, name, kinds);
             foreach (string name in Creatures) prefabs[name] = Creature(templates, name);
+            // the player's body, which Thor borrows at the start temple
+            prefabs["Player"] = WorldObject(templates, "Player", new[] { typeof(Player), typeof(VisEquipment), typeof(Rigidbody), typeof(CapsuleCollider) });
             prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
             prefabs["RaspberryBush"].GetComponent<Pickable>().m_itemPrefab = prefabs["Raspberries"];
 
@@ -88,10 +90,23 @@ namespace Example
             new GameObject("Chat").AddComponent<Chat>();
             new GameObject("Console").AddComponent<global::Console>();
             new GameObject("GameCamera").AddComponent<GameCamera>();
+            // The loaded world: its generator, the camera the player looks through, the start temple at the spawn, the dungeon locations.
+            new WorldGenerator();
+            GameCamera.instance.gameObject.AddComponent<Camera>();
+            GameCamera.instance.gameObject.tag = "MainCamera";
+            foreach (var (name, floor, generated) in Locations)
+                ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = name, m_prefab = Location(templates, name, floor, generated) });
+            ZoneSystem.instance.SpawnLocation(ZoneSystem.instance.GetLocation("StartTemple"), 0, new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f),
+                Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
             var player = new GameObject("Player");
-            player.transform.position = new Vector3(10f, 30f, 10f);
+            player.transform.position = new Vector3(10f, WorldGenerator.instance.GetHeight(0f, 0f), 10f);
             player.AddComponent<ZNetView>();
             player.AddComponent<Player>();
+            // the player's eyes are at head height
+            var eye = new GameObject("EyePos");
+            eye.transform.SetParent(player.transform, false);
+            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            player.GetComponent<Player>().m_eye = eye.transform;
             player.GetComponent<Player>().GetInventory().AddItem(db.GetItemPrefab("Coins"), 50);
         }
 
@@ -121,6 +136,15 @@ namespace Example
             ("sign", new[] { typeof(Piece), typeof(Sign) }),
         };
 
+        // The world's locations: name, the floor's size, whether a DungeonGenerator lays its rooms (else one fixed room).
+        // The start temple's floor holds the Sacrificial Stones; a dungeon's door leads 50 m up to its interior.
+        static readonly (string, Vector3, bool)[] Locations =
+        {
+            ("StartTemple", new Vector3(64f, 1f, 64f), false), ("Crypt4", new Vector3(8f, 0.2f, 8f), true), ("TrollCave02", new Vector3(24f, 0.2f, 24f), false),
+        };
+
+        static readonly string[] SacrificialStones = { "BossStone_Eikthyr", "BossStone_TheElder", "BossStone_Bonemass", "BossStone_DragonQueen", "BossStone_Yagluth", "BossStone_TheQueen", "BossStone_Fader" };
+
         static readonly string[] Creatures = { "Greyling", "Skeleton", "Troll", "Draugr", "Boar" };
 
         static GameObject Template(GameObject templates, string name)
@@ -148,6 +172,41 @@ namespace Example
         {
             GameObject go = Template(templates, name);
             foreach (System.Type kind in kinds) go.AddComponent(kind);
+            return go;
+        }
+
+        static GameObject Location(GameObject templates, string name, Vector3 floor, bool generated)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(templates.transform, false);
+            go.AddComponent<Location>();
+            GameObject Part(string part, Transform parent, Vector3 at)
+            {
+                var p = new GameObject(part);
+                p.transform.SetParent(parent, false);
+                p.transform.localPosition = at;
+                return p;
+            }
+            void Floor(GameObject on) { var box = on.AddComponent<BoxCollider>(); box.size = floor; box.center = new Vector3(0f, -floor.y / 2f, 0f); }
+            if (name == "StartTemple")
+            {
+                Floor(go);
+                for (int i = 0; i < SacrificialStones.Length; i++)
+                    Part(SacrificialStones[i], go.transform, Quaternion.Euler(0f, i * 360f / SacrificialStones.Length, 0f) * new Vector3(0f, 0f, 12f))
+                        .AddComponent<BoxCollider>().size = new Vector3(1.5f, 3f, 1f);
+                return go;
+            }
+            var door = Part("Entrance", go.transform, Vector3.zero).AddComponent<Teleport>();
+            GameObject interior = Part("Interior", go.transform, new Vector3(0f, 50f, 0f));
+            door.m_targetPoint = Part("Exit", interior.transform, Vector3.zero).AddComponent<Teleport>();
+            door.m_targetPoint.m_targetPoint = door;
+            if (!generated) { Floor(interior); return go; }
+            interior.AddComponent<ZNetView>();
+            interior.AddComponent<DungeonGenerator>();
+            GameObject rooms = Part("Rooms", go.transform, Vector3.zero);
+            rooms.SetActive(false);
+            Floor(Part("Room", rooms.transform, Vector3.zero));
+            rooms.transform.GetChild(0).gameObject.AddComponent<Room>();
             return go;
         }
 
