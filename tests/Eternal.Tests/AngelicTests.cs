@@ -208,10 +208,8 @@ namespace Eternal.Tests
                 if (shared.m_icons.Length == 0) shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
             }
             ((System.Collections.IDictionary)Inside.Get("BrareVia.AngelicDrops", "CandidateCache")).Clear();
-            FieldInfo world = typeof(WorldGenerator).GetField("m_instance", BindingFlags.NonPublic | BindingFlags.Static);
-            object before = world.GetValue(null);
-            var generator = new WorldGenerator { m_biome = Heightmap.Biome.BlackForest };
-            Vector3 at = Player.m_localPlayer.transform.position + new Vector3(25f, 0f, 0f);
+            // out in the Black Forest
+            Vector3 at = new Vector3(1800f, 40f, 0f);
             ItemDrop Killed(float percent)
             {
                 // a boss key no world holds keeps the swords' stone shut
@@ -240,7 +238,7 @@ namespace Eternal.Tests
                 Assert.Equal(1, drop.m_itemData.m_stack);
                 UnityEngine.Object.Destroy(drop.gameObject);
             }
-            finally { world.SetValue(null, before); Example.Program.Run(1); }
+            finally { Example.Program.Run(1); }
         }
     }
 

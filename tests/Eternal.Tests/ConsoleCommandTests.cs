@@ -174,9 +174,7 @@ namespace Eternal.Tests
         [Fact]
         public void ClearStraysRemovesOnlyNearCreaturesOutsideTheirBiome()
         {
-            bool hadWorld = WorldGenerator.instance != null;
-            if (!hadWorld) new WorldGenerator();
-            Elsewhere(new Vector3(-3000f, 30f, 3000f), () =>
+            Elsewhere(new Vector3(-600f, 40f, 600f), () =>
             {
                 Vector3 here = Me.transform.position;
                 GameObject troll = Place("Troll", here + new Vector3(5f, 0f, 0f));
@@ -197,7 +195,6 @@ namespace Eternal.Tests
                     Example.Program.Run(1);
                 }
             });
-            if (!hadWorld) Traverse.Create(typeof(WorldGenerator)).Field("m_instance").SetValue(null);
         }
 
         [Fact]

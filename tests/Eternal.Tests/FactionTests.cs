@@ -13,13 +13,15 @@ namespace Eternal.Tests
         static float Standing(object side) { return Traverse.Create(F).Method("Standing", side).GetValue<float>(); }
         static void Put(object side, float v) { Traverse.Create(F).Method("Put", Give.Me, side, v).GetValue(); }
 
-        /// <summary>The world's ground, all of one biome here.</summary>
+        /// <summary>The player walks out to the nearest place of the biome (east of the spawn), or back to the spawn in the Meadows.</summary>
         static void Biome(Heightmap.Biome b)
         {
-            Mod.Start();
-            if (WorldGenerator.instance == null) new WorldGenerator();
-            WorldGenerator.instance.m_biome = b;
+            if (s_home == null) s_home = Give.Me.transform.position;
+            float x = s_home.Value.x;
+            while (WorldGenerator.instance.GetBiome(x, s_home.Value.z) != b) x += 250f;
+            Give.Me.transform.position = b == Heightmap.Biome.Meadows ? s_home.Value : new Vector3(x, WorldGenerator.instance.GetHeight(x, s_home.Value.z), s_home.Value.z);
         }
+        static Vector3? s_home;
 
         static Character Creature(string prefab)
         {
@@ -39,6 +41,7 @@ namespace Eternal.Tests
             Put(clan, -5f);
             Biome(Heightmap.Biome.BlackForest);
             var altar = new GameObject("Altar").AddComponent<OfferingBowl>();
+            altar.transform.position = me.transform.position + Vector3.right * 2f;
             Character greydwarf = Creature("Greydwarf");
             try
             {

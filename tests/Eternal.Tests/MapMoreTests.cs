@@ -71,21 +71,18 @@ namespace Eternal.Tests
             string oldWord = word.Value;
             Player me = Player.m_localPlayer;
             Vector3 start = me.transform.position;
-            Vector3 stone = new Vector3(-4200f, 0f, 4200f);
-            const string key = "dtspot_-4200_4200";
-            bool hadWorld = WorldGenerator.instance != null;
-            if (!hadWorld) new WorldGenerator();
-            Heightmap.Biome oldBiome = WorldGenerator.instance.m_biome;
+            // a stone out in the Swamp
+            Vector3 stone = new Vector3(-2200f, 0f, 2200f);
+            const string key = "dtspot_-2200_2200";
             var icon = new GameObject("T6PinIcon", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
             int Runes(string ring) { Transform t = icon.transform.Find(ring); return t == null ? 0 : t.GetComponentsInChildren<Image>(true).Length; }
             try
             {
                 helmet.Value = false;
                 style.Value = "Runes";
-                WorldGenerator.instance.m_biome = Heightmap.Biome.Swamp;
                 ZoneSystem.instance.SetGlobalKey(key);
                 Traverse.Create(T("CorruptedStones")).Method("SpotsChanged").GetValue();
-                me.transform.position = new Vector3(-4200f, 30f, 4600f);
+                me.transform.position = new Vector3(-2200f, 40f, 2600f);
                 Example.Program.Run(40);
                 // The map draws the pin's picture; the rings hang under it.
                 Pins().Single(p => p.m_type == Minimap.PinType.EventArea && p.m_pos == stone).m_iconElement = icon;
@@ -111,8 +108,6 @@ namespace Eternal.Tests
             finally
             {
                 helmet.Value = true; style.Value = "Stones"; word.Value = oldWord; inner.Value = true;
-                WorldGenerator.instance.m_biome = oldBiome;
-                if (!hadWorld) Traverse.Create(typeof(WorldGenerator)).Field("m_instance").SetValue(null);
                 ZoneSystem.instance.RemoveGlobalKey(key);
                 Traverse.Create(T("CorruptedStones")).Method("SpotsChanged").GetValue();
                 me.transform.position = start;
@@ -271,15 +266,14 @@ namespace Eternal.Tests
             FeatureTests.GameItem("Upgrader7Armor", ItemDrop.ItemData.ItemType.Material);
             Mod.Printed(() => ZNetScene.instance.Awake());
             Assert.Equal("Bloodgold Battle Blessing", ObjectDB.instance.GetItemPrefab("Upgrader7Weapon").GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
-            bool hadWorld = WorldGenerator.instance != null;
-            if (!hadWorld) new WorldGenerator();
-            Heightmap.Biome oldBiome = WorldGenerator.instance.m_biome;
             bool hadKey = ZoneSystem.instance.GetGlobalKey("defeated_bonemass");
             var made = new List<GameObject>();
-            Inventory Chest()
+            // a chest out in the Mountains, the Black Forest or the Plains
+            Vector3 mountain = new Vector3(3000f, 40f, 3000f), forest = new Vector3(1500f, 40f, 0f), plains = new Vector3(4000f, 40f, 4000f);
+            Inventory Chest(Vector3 at)
             {
                 var go = new GameObject("TreasureChest_t6");
-                go.transform.position = new Vector3(800f, 30f, 800f);
+                go.transform.position = at;
                 go.AddComponent<ZNetView>();
                 made.Add(go);
                 return go.AddComponent<Container>().GetInventory();
@@ -289,34 +283,29 @@ namespace Eternal.Tests
             {
                 chance.Value = 100f; min.Value = 7; max.Value = 3;
                 battle.Value = 100f; guard.Value = 100f;
-                WorldGenerator.instance.m_biome = Heightmap.Biome.Mountain;
                 ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass");
-                Inventory first = Chest();
+                Inventory first = Chest(mountain);
                 Assert.Equal(7, Count(first, "$item_coins"));     // max below min gives min
                 Assert.Equal(0, Count(first, "Bloodgold Battle Blessing"));
                 // Filled again, a chest that holds coins gets no more.
                 AccessTools.Method(typeof(Container), "AddDefaultItems").Invoke(made[0].GetComponent<Container>(), null);
                 Assert.Equal(7, Count(first, "$item_coins"));
                 ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
-                Inventory blessed = Chest();
+                Inventory blessed = Chest(mountain);
                 Assert.Equal(1, Count(blessed, "Bloodgold Battle Blessing"));
                 Assert.Equal(1, Count(blessed, "Bloodgold Protection Blessing"));
-                WorldGenerator.instance.m_biome = Heightmap.Biome.BlackForest;
-                Assert.Equal(0, Count(Chest(), "Bloodgold Battle Blessing"));
+                Assert.Equal(0, Count(Chest(forest), "Bloodgold Battle Blessing"));
                 // No unlock key: no boss needed.
-                WorldGenerator.instance.m_biome = Heightmap.Biome.Plains;
                 ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass");
                 unlock.Value = " ";
-                Assert.Equal(1, Count(Chest(), "Bloodgold Battle Blessing"));
+                Assert.Equal(1, Count(Chest(plains), "Bloodgold Battle Blessing"));
                 chance.Value = 0f;
-                Assert.Equal(0, Count(Chest(), "$item_coins"));
+                Assert.Equal(0, Count(Chest(plains), "$item_coins"));
             }
             finally
             {
                 chance.Value = oldChance; min.Value = oldMin; max.Value = oldMax;
                 battle.Value = oldBattle; guard.Value = oldGuard; unlock.Value = "defeated_bonemass";
-                WorldGenerator.instance.m_biome = oldBiome;
-                if (!hadWorld) Traverse.Create(typeof(WorldGenerator)).Field("m_instance").SetValue(null);
                 if (!hadKey) ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass");
                 foreach (GameObject go in made) Object.Destroy(go);
                 Example.Program.Run(1);

@@ -230,10 +230,16 @@ namespace Eternal.Tests
                 Give.Coins(100000);
                 Give.Bag("Thunderstone", 200);
                 Give.Key(Traverse.Create(T("BifrostStone")).Field("Gate").Property("Value").GetValue<string>());
-                // The map is not drawn: a click stands for the world's middle. Unenchanted, the stone takes no one there.
-                Func<bool> atMiddle = () => Give.Me.transform.position.x == 0f && Give.Me.transform.position.z == 0f;
+                // A click on the open map 200 pixels right of and 100 above its middle, which is where the player stands;
+                // unenchanted, the stone takes no one there.
+                Example.Program.Run(1);
+                Minimap.instance.SetMapMode(Minimap.MapMode.Large);
+                UnityEngine.Input.SetMousePosition(new Vector3(Screen.width / 2f + 200f, Screen.height / 2f + 100f, 0f));
+                float perPixel = Minimap.instance.m_largeZoom * 20000f / Screen.height;
+                Func<bool> atClicked = () => Mathf.Abs(Give.Me.transform.position.x - (home.x + 200f * perPixel)) < 0.01f
+                    && Mathf.Abs(Give.Me.transform.position.z - (home.z + 100f * perPixel)) < 0.01f;
                 Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
-                Assert.False(atMiddle());
+                Assert.False(atClicked());
                 Give.Me.transform.position = home;
                 Enchant("BifrostStone");
                 Assert.True(Enchanted("BifrostStone"));
@@ -241,16 +247,16 @@ namespace Eternal.Tests
                 pins.AddRange(Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>());
                 Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>().Clear();
                 Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
-                Assert.True(atMiddle());
+                Assert.True(atClicked());
                 Assert.True(Give.Me.transform.position.y > ZoneSystem.instance.m_waterLevel);
                 // With a cooldown set, at once again: the stone gathers its strength.
                 cooldown.Value = 30f;
                 Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
                 Give.Me.transform.position = home;
                 Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
-                Assert.False(atMiddle());
+                Assert.False(atClicked());
             }
-            finally { Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>().AddRange(pins); portals.Value = true; cooldown.Value = 0f; Give.Me.transform.position = home; Give.Remove(legs); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000); }
+            finally { Minimap.instance.SetMapMode(Minimap.MapMode.Small); UnityEngine.Input.SetMousePosition(Vector3.zero); Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>().AddRange(pins); portals.Value = true; cooldown.Value = 0f; Give.Me.transform.position = home; Give.Remove(legs); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000); }
         }
 
         [Fact]
