@@ -109,6 +109,42 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void StoneOfSveigoirTouchedWithETakesThePlayerToADungeonFloor()
+        {
+            Player me = Mortal();
+            Vector3 home = me.transform.position;
+            // Thor raises his Stone of Sveigoir by the start temple a few seconds after he appears there.
+            Component stone = null;
+            for (int i = 0; i < 30 && stone == null; i++)
+            {
+                stone = (Component)UnityEngine.Object.FindObjectsByType(Inside.Type("BrareVia.EndlessPortalInteract"), FindObjectsSortMode.None).FirstOrDefault();
+                if (stone == null) Example.Program.Run(60);
+            }
+            Assert.NotNull(stone);
+            try
+            {
+                // The player walks up to its door, turns to face it and presses E.
+                Vector3 front = stone.transform.forward;
+                me.transform.position = stone.transform.position + front * 2.5f;
+                float yaw(Vector3 d) => Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
+                me.SetMouseLook(new Vector2(yaw(-front) - yaw(me.m_lookDir), 0f));
+                Example.Program.Run(2);
+                string said = Mod.Printed(() =>
+                {
+                    UnityEngine.Input.SetKey(KeyCode.E, true);
+                    Example.Program.Run(1);
+                    UnityEngine.Input.SetKey(KeyCode.E, false);
+                    for (int i = 0; i < 90 && me.transform.position.y < 1000f; i++) Example.Program.Run(60);
+                    Example.Program.Run(60);
+                });
+                Assert.Contains("Endless portal: standing inside the dungeon.", said);
+                Assert.True(me.transform.position.y >= 1000f, said);
+                Assert.True(Physics.Raycast(me.transform.position + Vector3.up * 0.5f, Vector3.down, 1f, -1, QueryTriggerInteraction.Ignore));
+            }
+            finally { me.TeleportTo(home, Quaternion.identity, true); Example.Program.Run(240); }
+        }
+
+        [Fact]
         public void EndlessGeneratorIsSizedToTheSettingsWithinTheCapOfTheGamesOwnSize()
         {
             Mod.Start();

@@ -125,9 +125,8 @@ namespace Eternal.Tests
             Example.Program.Run(2);
             Vector3 fwd = GameCamera.instance.transform.forward;
             fwd.y = 0f; fwd.Normalize();
-            Sprite icon = Sprite.Create(new Texture2D(4, 4, TextureFormat.RGBA32, false), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f), 100f);
-            Minimap.PinData Pin(Vector3 at) { var p = mm.AddPin(at, Minimap.PinType.Icon0, "T6Compass", false, false); p.m_icon = icon; return p; }
-            Pin(me.transform.position + fwd * 250f);
+            Minimap.PinData Pin(Vector3 at) => mm.AddPin(at, Minimap.PinType.Icon0, "T6Compass", false, false);
+            Sprite icon = Pin(me.transform.position + fwd * 250f).m_icon;
             Pin(me.transform.position + fwd * 5000f);   // past IconRange (1000)
             Pin(me.transform.position - fwd * 300f);    // behind: outside the 180 degrees shown
             GameObject root = GameObject.Find("EDCompass");

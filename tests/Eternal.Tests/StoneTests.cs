@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -326,6 +327,29 @@ namespace Eternal.Tests
                 Give.Remove(cape);
                 Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000);
             }
+        }
+
+        [Fact]
+        public void CorruptedStoneRisesInTheWorldWhenThePlayerComesNearItsSpot()
+        {
+            Player me = Give.Me;
+            Vector3 home = me.transform.position;
+            // The world claims its stones' spots a while after it loads.
+            var spots = Traverse.Create(T("CorruptedStones")).Method("Spots");
+            for (int i = 0; i < 60 && spots.GetValue<System.Collections.IList>().Count == 0; i++) Example.Program.Run(60);
+            var spot = (System.Runtime.CompilerServices.ITuple)spots.GetValue<System.Collections.IList>()[0];
+            Vector3 at = (Vector3)spot[1];
+            Func<bool> standing = () => UnityEngine.Object.FindObjectsByType(T("CorruptedStone"), FindObjectsSortMode.None)
+                .Any(o => new Vector2(((Component)o).transform.position.x - at.x, ((Component)o).transform.position.z - at.z).magnitude < 10f);
+            try
+            {
+                Assert.False(standing());
+                me.transform.position = new Vector3(at.x + 30f, WorldGenerator.instance.GetHeight(at.x + 30f, at.z), at.z);
+                // The stone rises and its object is made as the player comes near.
+                for (int i = 0; i < 45 && !standing(); i++) Example.Program.Run(60);
+                Assert.True(standing());
+            }
+            finally { me.transform.position = home; Example.Program.Run(2); }
         }
 
         [Fact]
