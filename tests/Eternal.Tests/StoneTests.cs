@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -221,10 +222,16 @@ namespace Eternal.Tests
                 Give.Coins(100000);
                 Give.Bag("Thunderstone", 200);
                 Give.Key(Traverse.Create(T("BifrostStone")).Field("Gate").Property("Value").GetValue<string>());
-                // The map is not drawn: a click stands for the world's middle. Unenchanted, the stone takes no one there.
-                Func<bool> atMiddle = () => Give.Me.transform.position.x == 0f && Give.Me.transform.position.z == 0f;
+                // A click on the open map 200 pixels right of and 100 above its middle, which is where the player stands;
+                // unenchanted, the stone takes no one there.
+                Example.Program.Run(1);
+                Minimap.instance.SetMapMode(Minimap.MapMode.Large);
+                UnityEngine.Input.SetMousePosition(new Vector3(Screen.width / 2f + 200f, Screen.height / 2f + 100f, 0f));
+                float perPixel = Minimap.instance.m_largeZoom * 20000f / Screen.height;
+                Func<bool> atClicked = () => Mathf.Abs(Give.Me.transform.position.x - (home.x + 200f * perPixel)) < 0.01f
+                    && Mathf.Abs(Give.Me.transform.position.z - (home.z + 100f * perPixel)) < 0.01f;
                 Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
-                Assert.False(atMiddle());
+                Assert.False(atClicked());
                 Give.Me.transform.position = home;
                 Enchant("BifrostStone");
                 Assert.True(Enchanted("BifrostStone"));
@@ -232,16 +239,16 @@ namespace Eternal.Tests
                 pins.AddRange(Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>());
                 Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>().Clear();
                 Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
-                Assert.True(atMiddle());
+                Assert.True(atClicked());
                 Assert.True(Give.Me.transform.position.y > ZoneSystem.instance.m_waterLevel);
                 // With a cooldown set, at once again: the stone gathers its strength.
                 cooldown.Value = 30f;
                 Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
                 Give.Me.transform.position = home;
                 Traverse.Create(Minimap.instance).Method("OnMapLeftClick").GetValue();
-                Assert.False(atMiddle());
+                Assert.False(atClicked());
             }
-            finally { Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>().AddRange(pins); portals.Value = true; cooldown.Value = 0f; Give.Me.transform.position = home; Give.Remove(legs); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000); }
+            finally { Minimap.instance.SetMapMode(Minimap.MapMode.Small); UnityEngine.Input.SetMousePosition(Vector3.zero); Traverse.Create(Minimap.instance).Field("m_pins").GetValue<System.Collections.Generic.List<Minimap.PinData>>().AddRange(pins); portals.Value = true; cooldown.Value = 0f; Give.Me.transform.position = home; Give.Remove(legs); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000); }
         }
 
         [Fact]
@@ -311,6 +318,29 @@ namespace Eternal.Tests
                 Give.Remove(cape);
                 Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000);
             }
+        }
+
+        [Fact]
+        public void CorruptedStoneRisesInTheWorldWhenThePlayerComesNearItsSpot()
+        {
+            Player me = Give.Me;
+            Vector3 home = me.transform.position;
+            // The world claims its stones' spots a while after it loads.
+            var spots = Traverse.Create(T("CorruptedStones")).Method("Spots");
+            for (int i = 0; i < 60 && spots.GetValue<System.Collections.IList>().Count == 0; i++) Example.Program.Run(60);
+            var spot = (System.Runtime.CompilerServices.ITuple)spots.GetValue<System.Collections.IList>()[0];
+            Vector3 at = (Vector3)spot[1];
+            Func<bool> standing = () => UnityEngine.Object.FindObjectsByType(T("CorruptedStone"), FindObjectsSortMode.None)
+                .Any(o => new Vector2(((Component)o).transform.position.x - at.x, ((Component)o).transform.position.z - at.z).magnitude < 10f);
+            try
+            {
+                Assert.False(standing());
+                me.transform.position = new Vector3(at.x + 30f, WorldGenerator.instance.GetHeight(at.x + 30f, at.z), at.z);
+                // The stone rises and its object is made as the player comes near.
+                for (int i = 0; i < 45 && !standing(); i++) Example.Program.Run(60);
+                Assert.True(standing());
+            }
+            finally { me.transform.position = home; Example.Program.Run(2); }
         }
 
         [Fact]
