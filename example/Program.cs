@@ -118,6 +118,8 @@ namespace Example
             player.AddComponent<ZSyncAnimation>();
             // bodies here do not land on the ground, so the player's body does not fall
             player.AddComponent<Rigidbody>().useGravity = false;
+            // the body the player walks into triggers with, from its feet to its head
+            player.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             player.AddComponent<Player>();
             // the player's eyes are at head height
             var eye = new GameObject("EyePos");
