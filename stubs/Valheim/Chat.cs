@@ -1,4 +1,4 @@
-// Stand-in for the game's own assemblies: Chat, the chat window (a Terminal). A sent line is added to the chat buffer;
+// Stand-in for the game's own assemblies: Chat, the chat window (a Terminal). A sent line is added to the chat buffer (a shout in capitals);
 // a line starting with "/" runs as a console command.
 using UnityEngine;
 
@@ -54,6 +54,7 @@ public class Chat : Terminal
 
     public void SendText(Talker.Type type, string text)
     {
+        if (type == Talker.Type.Shout) text = text.ToUpper();
         m_hideTimer = 0f;
         AddString(text);
     }

@@ -46,6 +46,7 @@ namespace Eternal.Tests
             ConfigEntry<bool> enabled = Setting<bool>("Enabled");
             ConfigEntry<string> muted = Setting<string>("Muted");
             ConfigEntry<string> room = Setting<string>("Room");
+            ConfigEntry<bool> shoutCaps = Setting<bool>("ShoutCaps");
             Chat chat = Chat.instance;
             string roomBefore = room.Value;
             try
@@ -63,8 +64,13 @@ namespace Eternal.Tests
                 Assert.Contains("(you)", Mod.Typed("/who"));
                 Mod.Typed("/g hello world");
                 // /l sends to the game's own chat only.
+                // It goes as a shout, in the letters typed unless shouts in capitals are asked for.
                 Mod.Typed("/l local words");
                 Assert.Equal("local words", chat.m_chatBuffer.Last());
+                shoutCaps.Value = true;
+                Mod.Typed("/l loud words");
+                Assert.Equal("LOUD WORDS", chat.m_chatBuffer.Last());
+                shoutCaps.Value = false;
 
                 // The Global tab shows only the mod's lines, the Local tab only the game's.
                 Mod.Typed("/g");
@@ -94,6 +100,7 @@ namespace Eternal.Tests
                 AccessTools.Method(GlobalChat, "SetTab").Invoke(null, new[] { Enum.ToObject(AccessTools.Inner(GlobalChat, "Tab"), 0) });
                 enabled.Value = false;
                 muted.Value = "";
+                shoutCaps.Value = false;
             }
         }
     }
