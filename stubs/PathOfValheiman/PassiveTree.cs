@@ -1,8 +1,10 @@
 // Plain stand-in for Path of Valheiman's own types (PassiveTree namespace) that Eternal reaches by name from version
-// 6.0.16: the tree's payment, creature and item rarity, loot grants, chests, the runic anvil and salvage, merchants
-// and Levitation. Each answers from plain state (settings, custom data, the bag, the scene) and counts or logs
-// what it is handed; the methods Eternal patches are kept out of line. No rule of that mod is rebuilt.
+// 6.0.16: the tree's payment, creature and item rarity, loot grants (which drop the items they hand out), chests, the
+// runic anvil and salvage, merchants and Levitation. Each answers from plain state (settings, custom data, the bag, the
+// scene) and counts or logs what it is handed; the methods Eternal patches are kept out of line. No rule of that mod is
+// rebuilt.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using PathOfValheiman;
@@ -143,15 +145,22 @@ namespace PassiveTree.Loot
         }
     }
 
-    /// <summary>Loot it hands out: each grant and chest fill is counted and logged.</summary>
+    /// <summary>Loot it hands out: each grant and chest fill is counted and logged; a grant drops its items at its spot.</summary>
     public static class LootDrops
     {
         public static int Grants, Chests;
+        /// <summary>The item prefabs a grant hands out, one of each (none until set).</summary>
+        public static readonly List<string> Items = new List<string>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Grant(string kind, string asPrefab, Vector3 at, int level)
         {
             Grants++;
+            foreach (string name in Items)
+            {
+                GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+                if (prefab != null) ItemDrop.DropItem(prefab.GetComponent<ItemDrop>().m_itemData, 1, at + Vector3.up, Quaternion.identity);
+            }
             Debug.Log("[Path of Valheiman] loot granted: " + kind + " as '" + asPrefab + "' (lvl " + level + ") at " + at + ".");
         }
 

@@ -8,7 +8,7 @@ using Xunit;
 namespace PathOfValheiman.Tests
 {
     // Eternal's extra Path of Valheiman loot: kills in an endless dungeon send boss rolls through PoV's routed RPC,
-    // which hands them to its loot grant; Thor's market values PoV gear by its rarity and affixes, the item filters
+    // which hands them to its loot grant, whose drops above the progression window the loot filter removes; Thor's market values PoV gear by its rarity and affixes, the item filters
     // sort it by rarity, PoV's merchants count Eternal's pouch unless PoV's Magic Purse holds the coins, and its
     // runic anvil counts and takes dust from nearby chests.
     public class LootTests
@@ -97,6 +97,53 @@ namespace PathOfValheiman.Tests
             finally { me.m_customData.Remove("pt.purse"); Example.Program.Run(70); }
         }
     
+        /// <summary>An item prefab as the game registers one: a template under an inactive object, known to ObjectDB.</summary>
+        static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
+        {
+            var templates = new GameObject("_PovPrefabs");
+            templates.SetActive(false);
+            var go = new GameObject(name);
+            go.transform.SetParent(templates.transform, false);
+            go.AddComponent<ZNetView>();
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = type;
+            drop.m_itemData.m_shared.m_maxStackSize = stack;
+            drop.m_itemData.m_dropPrefab = go;
+            ObjectDB.instance.m_items.Add(go);
+            ObjectDB.instance.UpdateRegisters();
+            return go;
+        }
+
+        [Fact]
+        public void PovGrantDropsAboveTheProgressionWindowAreRemovedAndOthersStay()
+        {
+            Mod.Start();
+            // a Plains sword, made of black metal, beyond the first two biomes; a bronze sword of no known tier
+            GameObject blackmetal = Item("SwordBlackmetal", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = blackmetal.GetComponent<ItemDrop>();
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("BlackMetal").GetComponent<ItemDrop>(), m_amount = 20 } };
+            ObjectDB.instance.m_recipes.Add(recipe);
+            LootDrops.Items.AddRange(new[] { "SwordBlackmetal", "SwordBronze" });
+            Vector3 stone = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 12f);
+            List<ItemDrop> Dropped() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => (d.transform.position - stone).magnitude < 3f).ToList();
+            try
+            {
+                // a Corrupted Stone defeated there sends its boss roll, which PoV grants
+                string log = Mod.Printed(() => { BrareVia.PovBridge.SendStoneRolls(stone, "Eikthyr", 10, 1f); Example.Program.Run(3); });
+                Assert.Contains("LootFilter: removed a dropped SwordBlackmetal", log);
+                Assert.Equal(new[] { "SwordBronze(Clone)" }, Dropped().Select(d => d.name).ToArray());
+            }
+            finally
+            {
+                LootDrops.Items.Clear();
+                ObjectDB.instance.m_recipes.Remove(recipe);
+                foreach (ItemDrop d in Dropped()) Object.Destroy(d.gameObject);
+                Example.Program.Run(1);
+            }
+        }
+
         static Container Chest(string name, Vector3 pos)
         {
             var go = new GameObject(name);
@@ -113,17 +160,7 @@ namespace PathOfValheiman.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            var templates = new GameObject("_PovPrefabs");
-            templates.SetActive(false);
-            var dust = new GameObject("PT_AzuriteDust");
-            dust.transform.SetParent(templates.transform, false);
-            dust.AddComponent<ZNetView>();
-            ItemDrop drop = dust.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = "$item_pt_azuritedust";
-            drop.m_itemData.m_shared.m_maxStackSize = 50;
-            drop.m_itemData.m_dropPrefab = dust;
-            ObjectDB.instance.m_items.Add(dust);
-            ObjectDB.instance.UpdateRegisters();
+            GameObject dust = Item("PT_AzuriteDust", ItemDrop.ItemData.ItemType.Material, 50);
             Container anvil = Chest("PT_RunicAnvil", me.transform.position + new Vector3(2f, 0f, 0f));
             Container chest = Chest("piece_chest_wood", me.transform.position + new Vector3(4f, 0f, 0f));
             chest.GetInventory().AddItem(dust, 7);
