@@ -1,6 +1,6 @@
 // Plain stand-in for the other mod Path of Valheiman: its plug-in, the settings Eternal reads by name, its routed
-// loot RPC PT_LootKill (counted and logged), the flags it sets on creature ZDOs, and a UGUI bar with its
-// "Skill tree" button. No rule of that mod is rebuilt.
+// loot RPC PT_LootKill (counted and logged), the flags it sets on creature ZDOs, a UGUI bar with its "Skill tree"
+// button, and its merchants' rebuild of a trader's window as it opens. No rule of that mod is rebuilt.
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
@@ -20,6 +20,7 @@ namespace PathOfValheiman
         public ConfigEntry<bool> CreatureRarity, FreezeSkills;
         private ZRoutedRpc _rpc;
         private GameObject _bar;
+        private bool _store;
         private readonly HashSet<ZDO> _flagged = new HashSet<ZDO>();
 
         private void Awake()
@@ -59,6 +60,9 @@ namespace PathOfValheiman
                 zdo.Set("pt.boss.stars", Valheiman.Api.Creatures.Stars(c));
             }
             if (_bar == null && Player.m_localPlayer != null) _bar = MakeBar();
+            // A trader's window that opens is rebuilt by its merchants' UI.
+            if (StoreGui.IsVisible() && !_store) PassiveTree.Encounters.MerchantsUi.Rebuild(StoreGui.instance);
+            _store = StoreGui.IsVisible();
         }
 
         private void RPC_LootKill(long sender, ZPackage pkg)

@@ -68,6 +68,35 @@ namespace PathOfValheiman.Tests
         }
     
         [Fact]
+        public void PovRebuildsAnotherTradersWindowAsItOpensButNotThors()
+        {
+            Mod.Start();
+            if (StoreGui.instance == null) new GameObject("Store").AddComponent<StoreGui>();
+            var thor = Mod.Eternal("ThorBody").Method("Make", Player.m_localPlayer.transform.position + Vector3.forward * 2f, true).GetValue<Component>();
+            var haldor = new GameObject("Haldor").AddComponent<Trader>();
+            int rebuilds = PassiveTree.Encounters.MerchantsUi.Rebuilds;
+            try
+            {
+                Mod.Eternal("ThorMarket").Method("OpenAtThor", thor).GetValue();
+                Example.Program.Run(2);
+                Assert.True(StoreGui.IsVisible());
+                Assert.Equal(rebuilds, PassiveTree.Encounters.MerchantsUi.Rebuilds);
+                StoreGui.instance.Hide();
+                Example.Program.Run(2);
+                StoreGui.instance.Show(haldor);
+                Example.Program.Run(2);
+                Assert.Equal(rebuilds + 1, PassiveTree.Encounters.MerchantsUi.Rebuilds);
+            }
+            finally
+            {
+                StoreGui.instance.Hide();
+                Object.Destroy(haldor.gameObject);
+                Object.Destroy(thor.gameObject);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
         public void RarityKindsPickPovItemsByTheirRarity()
         {
             Mod.Start();
