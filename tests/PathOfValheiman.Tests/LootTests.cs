@@ -3,6 +3,7 @@ using System.Linq;
 using HarmonyLib;
 using PassiveTree.Loot;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace PathOfValheiman.Tests
@@ -126,6 +127,31 @@ namespace PathOfValheiman.Tests
             finally { me.m_customData.Remove("pt.purse"); Example.Program.Run(70); }
         }
     
+        [Fact]
+        public void VaultStoreAllKeepsWhatSitsInAPovEquipmentCell()
+        {
+            Mod.Start();
+            Inventory bag = Player.m_localPlayer.GetInventory();
+            ItemDrop.ItemData sword = bag.AddItem(ObjectDB.instance.GetItemPrefab("SwordBronze"), 1);
+            sword.m_gridPos = new Vector2i(7, 3);
+            Valheiman.Api.Equipment.Cells.Add(new Valheiman.Api.Cell { Id = "weapon", Kind = "Weapon", Pos = sword.m_gridPos });
+            InventoryGui.instance.Show(null);
+            try
+            {
+                Example.Program.Run(10);
+                Button store = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "Btn_VaultStoreAll");
+                Assert.Contains("kept 1 worn in equipment slots", Mod.Printed(() => { store.onClick.Invoke(); Example.Program.Run(30); }));
+                Assert.Same(sword, bag.GetItemAt(7, 3));
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                Valheiman.Api.Equipment.Cells.Clear();
+                bag.RemoveItem(sword);
+                Example.Program.Run(1);
+            }
+        }
+
         /// <summary>An item prefab as the game registers one: a template under an inactive object, known to ObjectDB.</summary>
         static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
         {
