@@ -9,8 +9,10 @@ using Xunit;
 namespace PathOfValheiman.Tests
 {
     // Eternal's extra Path of Valheiman loot: kills in an endless dungeon send boss rolls through PoV's routed RPC,
-    // which hands them to its loot grant, whose drops above the progression window the loot filter removes; Thor's market values PoV gear by its rarity and affixes, the item filters
-    // sort it by rarity, PoV's merchants count Eternal's pouch unless PoV's Magic Purse holds the coins, and its
+    // which hands them to its loot grant, and the loot filter removes granted drops above the progression window;
+    // Thor's market values PoV gear by its rarity and affixes and keeps PoV's rebuild off his store window, the item
+    // filters sort it by rarity, PoV's merchants count Eternal's pouch unless PoV's Magic Purse holds the coins, Odin's
+    // prices are paid from that purse first, the vault's Store all keeps what sits in PoV's equipment cells, and its
     // runic anvil counts and takes dust from nearby chests.
     public class LootTests
     {
@@ -127,6 +129,39 @@ namespace PathOfValheiman.Tests
             finally { me.m_customData.Remove("pt.purse"); Example.Program.Run(70); }
         }
     
+        [Fact]
+        public void OdinsPriceIsPaidFromThePovPurseCellBeforeTheBag()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Inventory bag = me.GetInventory();
+            int had = bag.CountItems("$item_coins");
+            bag.RemoveItem("$item_coins", had);
+            GameObject coins = ObjectDB.instance.GetItemPrefab("Coins");
+            // a full stack loose in the bag, and thirty coins in the purse's cell
+            int full = coins.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
+            ItemDrop.ItemData loose = bag.AddItem(coins, full);
+            ItemDrop.ItemData purse = bag.AddItem(coins, 30);
+            purse.m_gridPos = new Vector2i(7, 3);
+            Valheiman.Api.Equipment.Cells.Add(new Valheiman.Api.Cell { Id = "purse", Kind = "Purse", Pos = purse.m_gridPos });
+            me.m_customData["pt.purse"] = "1";
+            try
+            {
+                Example.Program.Run(70);
+                Assert.True(Mod.Eternal("StoneSense").Method("TryPay", me, "Coins:20").GetValue<bool>());
+                Assert.Equal(10, purse.m_stack);
+                Assert.Equal(full, loose.m_stack);
+            }
+            finally
+            {
+                me.m_customData.Remove("pt.purse");
+                Valheiman.Api.Equipment.Cells.Clear();
+                bag.RemoveItem("$item_coins", bag.CountItems("$item_coins"));
+                if (had > 0) bag.AddItem(coins, had);
+                Example.Program.Run(70);
+            }
+        }
+
         [Fact]
         public void VaultStoreAllKeepsWhatSitsInAPovEquipmentCell()
         {
