@@ -3,13 +3,16 @@ using System.Linq;
 using HarmonyLib;
 using PassiveTree.Loot;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace PathOfValheiman.Tests
 {
     // Eternal's extra Path of Valheiman loot: kills in an endless dungeon send boss rolls through PoV's routed RPC,
-    // which hands them to its loot grant; Thor's market values PoV gear by its rarity and affixes, the item filters
-    // sort it by rarity, PoV's merchants count Eternal's pouch unless PoV's Magic Purse holds the coins, and its
+    // which hands them to its loot grant, and the loot filter removes granted drops above the progression window;
+    // Thor's market values PoV gear by its rarity and affixes and keeps PoV's rebuild off his store window, the item
+    // filters sort it by rarity, PoV's merchants count Eternal's pouch unless PoV's Magic Purse holds the coins, Odin's
+    // prices are paid from that purse first, the vault's Store all keeps what sits in PoV's equipment cells, and its
     // runic anvil counts and takes dust from nearby chests.
     public class LootTests
     {
@@ -68,6 +71,35 @@ namespace PathOfValheiman.Tests
         }
     
         [Fact]
+        public void PovRebuildsAnotherTradersWindowAsItOpensButNotThors()
+        {
+            Mod.Start();
+            if (StoreGui.instance == null) new GameObject("Store").AddComponent<StoreGui>();
+            var thor = Mod.Eternal("ThorBody").Method("Make", Player.m_localPlayer.transform.position + Vector3.forward * 2f, true).GetValue<Component>();
+            var haldor = new GameObject("Haldor").AddComponent<Trader>();
+            int rebuilds = PassiveTree.Encounters.MerchantsUi.Rebuilds;
+            try
+            {
+                Mod.Eternal("ThorMarket").Method("OpenAtThor", thor).GetValue();
+                Example.Program.Run(2);
+                Assert.True(StoreGui.IsVisible());
+                Assert.Equal(rebuilds, PassiveTree.Encounters.MerchantsUi.Rebuilds);
+                StoreGui.instance.Hide();
+                Example.Program.Run(2);
+                StoreGui.instance.Show(haldor);
+                Example.Program.Run(2);
+                Assert.Equal(rebuilds + 1, PassiveTree.Encounters.MerchantsUi.Rebuilds);
+            }
+            finally
+            {
+                StoreGui.instance.Hide();
+                Object.Destroy(haldor.gameObject);
+                Object.Destroy(thor.gameObject);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
         public void RarityKindsPickPovItemsByTheirRarity()
         {
             Mod.Start();
@@ -97,6 +129,111 @@ namespace PathOfValheiman.Tests
             finally { me.m_customData.Remove("pt.purse"); Example.Program.Run(70); }
         }
     
+        [Fact]
+        public void OdinsPriceIsPaidFromThePovPurseCellBeforeTheBag()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Inventory bag = me.GetInventory();
+            int had = bag.CountItems("$item_coins");
+            bag.RemoveItem("$item_coins", had);
+            GameObject coins = ObjectDB.instance.GetItemPrefab("Coins");
+            // a full stack loose in the bag, and thirty coins in the purse's cell
+            int full = coins.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
+            ItemDrop.ItemData loose = bag.AddItem(coins, full);
+            ItemDrop.ItemData purse = bag.AddItem(coins, 30);
+            purse.m_gridPos = new Vector2i(7, 3);
+            Valheiman.Api.Equipment.Cells.Add(new Valheiman.Api.Cell { Id = "purse", Kind = "Purse", Pos = purse.m_gridPos });
+            me.m_customData["pt.purse"] = "1";
+            try
+            {
+                Example.Program.Run(70);
+                Assert.True(Mod.Eternal("StoneSense").Method("TryPay", me, "Coins:20").GetValue<bool>());
+                Assert.Equal(10, purse.m_stack);
+                Assert.Equal(full, loose.m_stack);
+            }
+            finally
+            {
+                me.m_customData.Remove("pt.purse");
+                Valheiman.Api.Equipment.Cells.Clear();
+                bag.RemoveItem("$item_coins", bag.CountItems("$item_coins"));
+                if (had > 0) bag.AddItem(coins, had);
+                Example.Program.Run(70);
+            }
+        }
+
+        [Fact]
+        public void VaultStoreAllKeepsWhatSitsInAPovEquipmentCell()
+        {
+            Mod.Start();
+            Inventory bag = Player.m_localPlayer.GetInventory();
+            ItemDrop.ItemData sword = bag.AddItem(ObjectDB.instance.GetItemPrefab("SwordBronze"), 1);
+            sword.m_gridPos = new Vector2i(7, 3);
+            Valheiman.Api.Equipment.Cells.Add(new Valheiman.Api.Cell { Id = "weapon", Kind = "Weapon", Pos = sword.m_gridPos });
+            InventoryGui.instance.Show(null);
+            try
+            {
+                Example.Program.Run(10);
+                Button store = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "Btn_VaultStoreAll");
+                Assert.Contains("kept 1 worn in equipment slots", Mod.Printed(() => { store.onClick.Invoke(); Example.Program.Run(30); }));
+                Assert.Same(sword, bag.GetItemAt(7, 3));
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                Valheiman.Api.Equipment.Cells.Clear();
+                bag.RemoveItem(sword);
+                Example.Program.Run(1);
+            }
+        }
+
+        /// <summary>An item prefab as the game registers one: a template under an inactive object, known to ObjectDB.</summary>
+        static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
+        {
+            var templates = new GameObject("_PovPrefabs");
+            templates.SetActive(false);
+            var go = new GameObject(name);
+            go.transform.SetParent(templates.transform, false);
+            go.AddComponent<ZNetView>();
+            ItemDrop drop = go.AddComponent<ItemDrop>();
+            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            drop.m_itemData.m_shared.m_itemType = type;
+            drop.m_itemData.m_shared.m_maxStackSize = stack;
+            drop.m_itemData.m_dropPrefab = go;
+            ObjectDB.instance.m_items.Add(go);
+            ObjectDB.instance.UpdateRegisters();
+            return go;
+        }
+
+        [Fact]
+        public void PovGrantDropsAboveTheProgressionWindowAreRemovedAndOthersStay()
+        {
+            Mod.Start();
+            // a Plains sword, made of black metal, beyond the first two biomes; a bronze sword of no known tier
+            GameObject blackmetal = Item("SwordBlackmetal", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = blackmetal.GetComponent<ItemDrop>();
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("BlackMetal").GetComponent<ItemDrop>(), m_amount = 20 } };
+            ObjectDB.instance.m_recipes.Add(recipe);
+            LootDrops.Items.AddRange(new[] { "SwordBlackmetal", "SwordBronze" });
+            Vector3 stone = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 12f);
+            List<ItemDrop> Dropped() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => (d.transform.position - stone).magnitude < 3f).ToList();
+            try
+            {
+                // a Corrupted Stone defeated there sends its boss roll, which PoV grants
+                string log = Mod.Printed(() => { BrareVia.PovBridge.SendStoneRolls(stone, "Eikthyr", 10, 1f); Example.Program.Run(3); });
+                Assert.Contains("LootFilter: removed a dropped SwordBlackmetal", log);
+                Assert.Equal(new[] { "SwordBronze(Clone)" }, Dropped().Select(d => d.name).ToArray());
+            }
+            finally
+            {
+                LootDrops.Items.Clear();
+                ObjectDB.instance.m_recipes.Remove(recipe);
+                foreach (ItemDrop d in Dropped()) Object.Destroy(d.gameObject);
+                Example.Program.Run(1);
+            }
+        }
+
         static Container Chest(string name, Vector3 pos)
         {
             var go = new GameObject(name);
@@ -113,17 +250,7 @@ namespace PathOfValheiman.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            var templates = new GameObject("_PovPrefabs");
-            templates.SetActive(false);
-            var dust = new GameObject("PT_AzuriteDust");
-            dust.transform.SetParent(templates.transform, false);
-            dust.AddComponent<ZNetView>();
-            ItemDrop drop = dust.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = "$item_pt_azuritedust";
-            drop.m_itemData.m_shared.m_maxStackSize = 50;
-            drop.m_itemData.m_dropPrefab = dust;
-            ObjectDB.instance.m_items.Add(dust);
-            ObjectDB.instance.UpdateRegisters();
+            GameObject dust = Item("PT_AzuriteDust", ItemDrop.ItemData.ItemType.Material, 50);
             Container anvil = Chest("PT_RunicAnvil", me.transform.position + new Vector3(2f, 0f, 0f));
             Container chest = Chest("piece_chest_wood", me.transform.position + new Vector3(4f, 0f, 0f));
             chest.GetInventory().AddItem(dust, 7);
