@@ -101,6 +101,7 @@ namespace Example
             (menu.m_root = new GameObject("Menu")).transform.SetParent(menu.transform, false);
             menu.m_root.SetActive(false);
             new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            new GameObject("StoreGui").AddComponent<StoreGui>().m_coinPrefab = db.GetItemPrefab("Coins").GetComponent<ItemDrop>();
             new GameObject("Chat").AddComponent<Chat>();
             new GameObject("Console").AddComponent<global::Console>();
             new GameObject("GameCamera").AddComponent<GameCamera>();

@@ -1,5 +1,7 @@
-// Stand-in for the game's own assemblies: StoreGui, a trader's store window. It keeps the open trader, its list
-// rows and the selected item; buying and selling move the coins and the item.
+// Stand-in for the game's own assemblies: StoreGui, a trader's store window. It has its list root, its row template
+// (icon, name, coin icon, price, selection mark), Buy and Sell buttons and coin line; it keeps the open trader, fills a
+// row from the template for each item offered and keeps the selected one; buying and selling move the coins and the
+// item; nothing is drawn.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -35,10 +37,40 @@ public class StoreGui : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        if (m_rootPanel != null)
+        if (m_rootPanel == null)
         {
-            m_rootPanel.SetActive(false);
+            m_rootPanel = Part("Store", transform);
+            m_listRoot = (RectTransform)Part("ItemList", m_rootPanel.transform).transform;
+            m_listElement = Part("ItemElement", m_rootPanel.transform);
+            m_listElement.SetActive(false);
+            m_listElement.AddComponent<Button>();
+            m_listElement.AddComponent<UITooltip>();
+            Part("icon", m_listElement.transform).AddComponent<Image>();
+            Part("name", m_listElement.transform).AddComponent<Text>();
+            Part("coin icon", m_listElement.transform).AddComponent<Image>();
+            Part("price", m_listElement.transform).AddComponent<Text>();
+            Part("selected", m_listElement.transform).AddComponent<Image>();
+            m_buyButton = TextButton("BuyButton", "Buy");
+            m_buyButton.onClick.AddListener(BuySelectedItem);
+            m_sellButton = TextButton("SellButton", "Sell");
+            m_sellButton.onClick.AddListener(SellItem);
+            m_coinText = Part("coins", Part("Coins", m_rootPanel.transform).transform).AddComponent<Text>();
         }
+        m_rootPanel.SetActive(false);
+    }
+
+    private GameObject Part(string name, Transform parent)
+    {
+        GameObject part = new GameObject(name, typeof(RectTransform));
+        part.transform.SetParent(parent, false);
+        return part;
+    }
+
+    private Button TextButton(string name, string label)
+    {
+        GameObject button = Part(name, m_rootPanel.transform);
+        Part("Text", button.transform).AddComponent<Text>().text = label;
+        return button.AddComponent<Button>();
     }
 
     private void OnDestroy()
@@ -81,9 +113,10 @@ public class StoreGui : MonoBehaviour
             return;
         }
         UpdateBuyButton();
+        m_coinText.text = GetPlayerCoins().ToString();
     }
 
-    // One row per item the trader offers; rows are plain objects under the list root.
+    // One row per item the trader offers, made from the row template under the list root; a row's button selects it.
     private void FillList()
     {
         foreach (GameObject row in m_itemList)
@@ -95,13 +128,26 @@ public class StoreGui : MonoBehaviour
         {
             return;
         }
-        foreach (Trader.TradeItem item in m_trader.GetAvailableItems())
+        List<Trader.TradeItem> items = m_trader.GetAvailableItems();
+        m_listRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(m_itemlistBaseSize, items.Count * m_itemSpacing));
+        for (int i = 0; i < items.Count; i++)
         {
-            GameObject row = new GameObject(item.m_prefab != null ? item.m_prefab.name : "item");
-            if (m_listRoot != null)
+            Trader.TradeItem item = items[i];
+            GameObject row = Object.Instantiate(m_listElement, m_listRoot);
+            row.SetActive(true);
+            ((RectTransform)row.transform).anchoredPosition = new Vector2(0f, i * -m_itemSpacing);
+            string name = Localization.instance.Localize(item.m_prefab.m_itemData.m_shared.m_name);
+            row.transform.Find("icon").GetComponent<Image>().sprite = item.m_prefab.m_itemData.GetIcon();
+            row.transform.Find("name").GetComponent<Text>().text = item.m_stack > 1 ? name + " x" + item.m_stack : name;
+            row.transform.Find("price").GetComponent<Text>().text = item.m_price.ToString();
+            if (m_coinPrefab != null)
             {
-                row.transform.SetParent(m_listRoot, false);
+                row.transform.Find("coin icon").GetComponent<Image>().sprite = m_coinPrefab.m_itemData.GetIcon();
             }
+            row.GetComponent<UITooltip>().Set(item.m_prefab.m_itemData.m_shared.m_name, item.m_prefab.m_itemData.GetTooltip());
+            int index = i;
+            row.GetComponent<Button>().onClick.AddListener(() => SelectItem(index, false));
+            row.transform.Find("selected").gameObject.SetActive(item == m_selectedItem);
             m_itemList.Add(row);
         }
     }
@@ -110,6 +156,10 @@ public class StoreGui : MonoBehaviour
     {
         List<Trader.TradeItem> items = m_trader != null ? m_trader.GetAvailableItems() : new List<Trader.TradeItem>();
         m_selectedItem = index >= 0 && index < items.Count ? items[index] : null;
+        for (int i = 0; i < m_itemList.Count; i++)
+        {
+            m_itemList[i].transform.Find("selected").gameObject.SetActive(i == index && m_selectedItem != null);
+        }
         UpdateBuyButton();
     }
 
