@@ -46,13 +46,7 @@ namespace Eternal.Tests
             Assert.Contains("coins=" + Balance, file);
             Assert.Contains(file, l => l.StartsWith("seal=") && l.Length == 37);
             // A trader counts the pouch with the coins carried.
-            var store = new GameObject("Store").AddComponent<StoreGui>();
-            try
-            {
-                store.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
-                Assert.Equal(bag + Balance, Traverse.Create(store).Method("GetPlayerCoins").GetValue<int>());
-            }
-            finally { UnityEngine.Object.Destroy(store.gameObject); }
+            Assert.Equal(bag + Balance, Traverse.Create(StoreGui.instance).Method("GetPlayerCoins").GetValue<int>());
             // The console command reports the balance the pouch holds.
             Assert.Contains("Balance: " + Balance.ToString("N0") + " coins, kept on this PC", Mod.Typed("eternal_pouch"));
         }
@@ -356,6 +350,9 @@ namespace Eternal.Tests
             var hook = Traverse.Create(shared).Field("Webhook").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
             var index = Traverse.Create(shared).Field("IndexId").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
             string path = Path.Combine(Dir, "Eternal_playermarket.txt");
+            StoreGui store = StoreGui.instance;
+            Component thor = null;
+            int flint0 = Bag("$item_flint");
             Traverse.Create(Market).Field("_loaded").SetValue(false);
             if (File.Exists(path)) File.Delete(path);
             players.Value = true;
@@ -371,18 +368,35 @@ namespace Eternal.Tests
                 object lot = Traverse.Create(Market).Method("Snapshot").GetValue<IList>().Cast<object>().Single();
                 Assert.NotNull(Traverse.Create(lot).Field("LotId").GetValue<string>());
                 Assert.Equal(3, Traverse.Create(lot).Field("Stack").GetValue<int>());
-                // The first buyer gets the lot; a second buy of the same lot is refused.
+                // At Thor's window with the Public source, the lot is a row; picked and bought, it is the player's for its price.
+                thor = Traverse.Create(AccessTools.TypeByName("BrareVia.ThorBody")).Method("Make", Me.transform.position + Vector3.forward * 2f, true).GetValue<Component>();
+                Traverse.Create(AccessTools.TypeByName("BrareVia.ThorMarket")).Method("OpenAtThor", thor).GetValue();
+                Example.Program.Run(60);
+                var source = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>(FindObjectsSortMode.None)
+                    .Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>()?.text.StartsWith("Source:") == true);
+                for (int i = 0; i < 3; i++) source.onClick.Invoke();
+                GameObject row = Traverse.Create(store).Field("m_itemList").GetValue<List<GameObject>>().Single();
+                int price = int.Parse(row.transform.Find("price").GetComponent<UnityEngine.UI.Text>().text);
+                Give.Coins(price);
+                int coins = Bag("$item_coins") + Balance;
+                row.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                store.m_buyButton.onClick.Invoke();
+                Example.Program.Run(300);
+                Assert.Equal(flint0 + 3, Bag("$item_flint"));
+                Assert.Equal(coins - price, Bag("$item_coins") + Balance);
+                Assert.Empty(Traverse.Create(store).Field("m_itemList").GetValue<List<GameObject>>());
+                // Another player's buy of the same lot is refused.
                 var got = new List<string>();
-                Action<int, string> done = (n, msg) => got.Add(n + " " + msg);
-                AccessTools.Method(shared, "Claim").Invoke(null, new object[] { lot, 3, done });
+                AccessTools.Method(shared, "Claim").Invoke(null, new object[] { lot, 3, (Action<int, string>)((n, msg) => got.Add(n + " " + msg)) });
                 Example.Program.Run(300);
-                AccessTools.Method(shared, "Claim").Invoke(null, new object[] { lot, 3, done });
-                Example.Program.Run(300);
-                Assert.Equal(new[] { "3 ", "0 It was just sold." }, got);
+                Assert.Equal(new[] { "0 It was just sold." }, got);
                 Assert.Empty(Traverse.Create(Market).Method("Snapshot").GetValue<IList>());
             }
             finally
             {
+                store.Hide();
+                if (thor != null) UnityEngine.Object.Destroy(thor.gameObject);
+                Me.GetInventory().RemoveItem("$item_flint", Bag("$item_flint") - flint0);
                 hook.Value = "";
                 index.Value = "";
                 on.Value = false;
@@ -439,9 +453,8 @@ namespace Eternal.Tests
         public void ATradersSaleIsPaidFromThePouchAndWhatYouSellHimGoesIntoIt()
         {
             Mod.Start();
-            var store = new GameObject("Store").AddComponent<StoreGui>();
+            var store = StoreGui.instance;
             var trader = new GameObject("Haldor").AddComponent<Trader>();
-            store.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
             trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>(), m_price = 20 });
             var ruby = ObjectDB.instance.GetItemPrefab("Ruby").GetComponent<ItemDrop>().m_itemData.m_shared;
             Me.Pickup(Dropped("Coins", 50));
@@ -466,7 +479,6 @@ namespace Eternal.Tests
                 ruby.m_value = 0;
                 Me.GetInventory().RemoveItem("$item_amber", Bag("$item_amber") - amber);
                 store.Hide();
-                UnityEngine.Object.Destroy(store.gameObject);
                 UnityEngine.Object.Destroy(trader.gameObject);
             }
         }

@@ -38,12 +38,6 @@ namespace Eternal.Tests
             return body;
         }
 
-        static StoreGui Store()
-        {
-            if (StoreGui.instance == null) new GameObject("Store").AddComponent<StoreGui>();
-            return StoreGui.instance;
-        }
-
         [Fact]
         public void TalkOpensOnUseAndClosesWithEscapeOrWhenYouWalkAway()
         {
@@ -67,7 +61,6 @@ namespace Eternal.Tests
                 Assert.False(talk.Property("IsOpen").GetValue<bool>());
                 // His market opens the game's store window on his own trader.
                 me.transform.position = home;
-                Store();
                 Traverse.Create(T("ThorMarket")).Method("OpenAtThor", thor).GetValue();
                 Assert.True(StoreGui.IsVisible());
                 Assert.True(Traverse.Create(T("ThorMarket")).Method("IsThor", Traverse.Create(T("ThorMarket")).Field("ThorTrader").GetValue()).GetValue<bool>());
@@ -88,7 +81,6 @@ namespace Eternal.Tests
             Component thor = Thor(me.transform.position + Vector3.forward * 2f);
             try
             {
-                Store();
                 Traverse.Create(T("ThorMarket")).Method("OpenAtThor", thor).GetValue();
                 var trader = Traverse.Create(T("ThorMarket")).Field("ThorTrader").GetValue<Trader>();
                 Func<ItemDrop.ItemData, int, int> sell = (it, n) => Traverse.Create(T("ThorMarket")).Method("Sell", trader, it, n).GetValue<int>();
@@ -238,32 +230,37 @@ namespace Eternal.Tests
         {
             Player me = Give.Me;
             Component thor = Thor(me.transform.position + Vector3.forward * 2f);
-            var own = Traverse.Create(T("ThorMarket")).Field("OwnPrices").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
-            string prices = own.Value;
-            int amber = me.GetInventory().CountItems("$item_amber");
+            StoreGui store = StoreGui.instance;
+            int wood = me.GetInventory().CountItems("$item_wood");
+            Func<GameObject, string, string> text = (row, part) => row.transform.Find(part).GetComponent<UnityEngine.UI.Text>().text;
             try
             {
-                own.Value = "Amber:2:40";
                 Give.Coins(1000);
-                StoreGui store = Store();
-                store.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
-                Traverse.Create(T("ThorMarket")).Method("OpenAtThor", thor).GetValue();
+                // His Trade button opens the store window with a row for each of his goods.
+                Traverse.Create(thor).Method("Interact", (Humanoid)me, false, false).GetValue();
+                GameObject.Find("EternalThorTalk").GetComponentsInChildren<UnityEngine.UI.Button>()
+                    .First(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text.Contains("Trade")).onClick.Invoke();
+                Example.Program.Run(2);
                 var trader = Traverse.Create(T("ThorMarket")).Field("ThorTrader").GetValue<Trader>();
-                int index = trader.GetAvailableItems().FindIndex(i => i.m_prefab.name == "Amber");
-                Assert.True(index >= 0);
-                int price = trader.GetAvailableItems()[index].m_price;
+                Func<int> sold = () => Traverse.Create(T("ThorMarket")).Method("Sold", trader).GetValue<System.Collections.Generic.Dictionary<string, int>>().TryGetValue("Wood", out int n) ? n : 0;
+                int lots = sold();
+                GameObject row = Traverse.Create(store).Field("m_itemList").GetValue<System.Collections.Generic.List<GameObject>>()
+                    .Single(r => text(r, "name").StartsWith("$item_wood x"));
+                int lot = int.Parse(text(row, "name").Substring("$item_wood x".Length)), price = int.Parse(text(row, "price"));
                 int coins = Traverse.Create(store).Method("GetPlayerCoins").GetValue<int>();
-                Traverse.Create(store).Method("SelectItem", index, false).GetValue();
-                store.BuySelectedItem();
-                Assert.Equal(amber + 2, me.GetInventory().CountItems("$item_amber"));
+                // The row picked and Buy pressed: his lot for its price.
+                row.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Example.Program.Run(1);
+                Assert.True(store.m_buyButton.interactable);
+                store.m_buyButton.onClick.Invoke();
+                Assert.Equal(wood + lot, me.GetInventory().CountItems("$item_wood"));
                 Assert.Equal(coins - price, Traverse.Create(store).Method("GetPlayerCoins").GetValue<int>());
-                Assert.Equal(1, Traverse.Create(T("ThorMarket")).Method("Sold", trader).GetValue<System.Collections.Generic.Dictionary<string, int>>()["Amber"]);
+                Assert.Equal(lots + 1, sold());
             }
             finally
             {
-                own.Value = prices;
-                me.GetInventory().RemoveItem("$item_amber", me.GetInventory().CountItems("$item_amber") - amber);
-                if (StoreGui.instance != null) StoreGui.instance.Hide();
+                me.GetInventory().RemoveItem("$item_wood", me.GetInventory().CountItems("$item_wood") - wood);
+                store.Hide();
                 UnityEngine.Object.Destroy(thor.gameObject);
                 Example.Program.Run(1);
             }
