@@ -104,8 +104,13 @@ namespace Example
             new GameObject("Chat").AddComponent<Chat>();
             new GameObject("Console").AddComponent<global::Console>();
             new GameObject("GameCamera").AddComponent<GameCamera>();
-            // The loaded world: its generator, the camera the player looks through, the start temple at the spawn, the dungeon locations.
+            // The loaded world: its generator and terrain, the camera the player looks through, the start temple at the spawn, the dungeon locations.
             new WorldGenerator();
+            // the terrain square each zone loaded around the player has
+            var zone = new GameObject("_Zone") { layer = LayerMask.NameToLayer("terrain") };
+            zone.transform.SetParent(templates.transform, false);
+            zone.AddComponent<Heightmap>().m_width = 64;
+            ZoneSystem.instance.m_zonePrefab = zone;
             GameCamera.instance.gameObject.AddComponent<Camera>();
             GameCamera.instance.gameObject.tag = "MainCamera";
             foreach (var (name, floor, generated) in Locations)
@@ -188,6 +193,9 @@ namespace Example
             ("StartTemple", new Vector3(64f, 1f, 64f), false), ("Crypt4", new Vector3(8f, 0.2f, 8f), true), ("TrollCave02", new Vector3(24f, 0.2f, 24f), false),
         };
 
+        // A dungeon door's trigger box: the doorway, 2 m wide and 3 m high, from 1 to 2 m behind the door's point.
+        static readonly Vector3 DoorwayCenter = new Vector3(0f, 1.5f, -1.5f), DoorwaySize = new Vector3(2f, 3f, 1f);
+
         static readonly string[] SacrificialStones = { "BossStone_Eikthyr", "BossStone_TheElder", "BossStone_Bonemass", "BossStone_DragonQueen", "BossStone_Yagluth", "BossStone_TheQueen", "BossStone_Fader" };
 
         static GameObject Template(GameObject templates, string name)
@@ -258,9 +266,18 @@ namespace Example
                         .AddComponent<BoxCollider>().size = new Vector3(1.5f, 3f, 1f);
                 return go;
             }
-            var door = Part("Entrance", go.transform, Vector3.zero).AddComponent<Teleport>();
+            // each door's doorway is its trigger, just behind the point where one comes out of the other door
+            Teleport Door(string part, Transform parent)
+            {
+                var box = Part(part, parent, Vector3.zero).AddComponent<BoxCollider>();
+                box.isTrigger = true;
+                box.center = DoorwayCenter;
+                box.size = DoorwaySize;
+                return box.gameObject.AddComponent<Teleport>();
+            }
+            var door = Door("Entrance", go.transform);
             GameObject interior = Part("Interior", go.transform, new Vector3(0f, 50f, 0f));
-            door.m_targetPoint = Part("Exit", interior.transform, Vector3.zero).AddComponent<Teleport>();
+            door.m_targetPoint = Door("Exit", interior.transform);
             door.m_targetPoint.m_targetPoint = door;
             if (!generated) { Floor(interior); return go; }
             interior.AddComponent<ZNetView>();

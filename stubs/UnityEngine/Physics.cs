@@ -70,6 +70,23 @@ namespace UnityEngine
         }
 
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
+
+        // The shape as the queries see it: by default its box. A ray swept by a radius enters it at a distance; a point's nearest
+        // point of it; whether it meets a box.
+        internal virtual bool Enter(Vector3 origin, Vector3 dir, float radius, float maxDistance, out float distance, out Vector3 normal)
+        {
+            Bounds b = bounds;
+            b.Expand(Vector3.one * radius * 2f);
+            return Physics.Enter(b, origin, dir, maxDistance, out distance, out normal);
+        }
+
+        internal virtual Vector3 Nearest(Vector3 point)
+        {
+            Bounds b = bounds;
+            return Vector3.Max(b.min, Vector3.Min(point, b.max));
+        }
+
+        internal virtual bool Meets(Bounds box) => bounds.Intersects(box);
     }
 
     public class BoxCollider : Collider
@@ -157,7 +174,7 @@ namespace UnityEngine
         }
 
         // Where a ray enters a box (slab test); a ray that starts inside the box does not hit it.
-        private static bool Enter(Bounds b, Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal)
+        internal static bool Enter(Bounds b, Vector3 origin, Vector3 dir, float maxDistance, out float distance, out Vector3 normal)
         {
             distance = 0f;
             normal = Vector3.zero;
@@ -182,9 +199,7 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             foreach (Collider c in Candidates(layerMask, triggers))
             {
-                Bounds b = c.bounds;
-                b.Expand(Vector3.one * radius * 2f);
-                if (Enter(b, origin, dir, maxDistance, out float distance, out Vector3 normal))
+                if (c.Enter(origin, dir, radius, maxDistance, out float distance, out Vector3 normal))
                     hits.Add(new RaycastHit { collider = c, distance = distance, normal = normal, point = origin + dir * distance - normal * radius });
             }
             return hits;
@@ -248,11 +263,7 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             List<Collider> list = Candidates(layerMask, queryTriggerInteraction);
-            list.RemoveAll(c =>
-            {
-                Bounds b = c.bounds;
-                return (Vector3.Max(b.min, Vector3.Min(position, b.max)) - position).sqrMagnitude > radius * radius;
-            });
+            list.RemoveAll(c => (c.Nearest(position) - position).sqrMagnitude > radius * radius);
             return list.ToArray();
         }
 
@@ -266,7 +277,7 @@ namespace UnityEngine
                 box.Encapsulate(center + q * new Vector3((i & 1) != 0 ? halfExtents.x : -halfExtents.x,
                     (i & 2) != 0 ? halfExtents.y : -halfExtents.y, (i & 4) != 0 ? halfExtents.z : -halfExtents.z));
             List<Collider> list = Candidates(layerMask, queryTriggerInteraction);
-            list.RemoveAll(c => !c.bounds.Intersects(box));
+            list.RemoveAll(c => !c.Meets(box));
             return list.ToArray();
         }
 
@@ -289,11 +300,11 @@ namespace UnityEngine
                 Bounds ab = a.bounds;
                 foreach (Collider b in all)
                 {
-                    if (b == a || b.attachedRigidbody == body || touching.Contains((b, a)) || s_ignored.Contains((a, b)) || !ab.Intersects(b.bounds)) continue;
+                    if (b == a || b.attachedRigidbody == body || touching.Contains((b, a)) || s_ignored.Contains((a, b)) || !b.Meets(ab)) continue;
                     touching.Add((a, b));
                     if (s_touching.Contains((a, b)) || s_touching.Contains((b, a))) continue;
                     if (a.isTrigger || b.isTrigger) { Tell(a, "OnTriggerEnter", b); Tell(b, "OnTriggerEnter", a); continue; }
-                    Vector3 point = Vector3.Max(b.bounds.min, Vector3.Min(ab.center, b.bounds.max));
+                    Vector3 point = b.Nearest(ab.center);
                     Tell(a, "OnCollisionEnter", Contact(b, point));
                     Tell(b, "OnCollisionEnter", Contact(a, point));
                 }

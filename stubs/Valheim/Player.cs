@@ -98,6 +98,8 @@ public class Player : Humanoid
     public override void Update()
     {
         base.Update();
+        // the world loads around the living local player
+        if (this == m_localPlayer && !IsDead() && ZNet.instance != null) ZNet.instance.SetReferencePosition(transform.position);
         if (this == m_localPlayer && TakeInput()) UpdatePlacement(false, Time.deltaTime);
         UpdateFood();
         UpdateStats(Time.deltaTime);

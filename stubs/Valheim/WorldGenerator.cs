@@ -1,5 +1,6 @@
 // Stand-in for the game's own assemblies: WorldGenerator, the loaded world's shape. A plain rule, not the game's: the biome
-// goes by rings of distance from the world's centre, and the land rolls gently above the water line.
+// goes by rings of distance from the world's centre, and the land rolls gently above the water line; in the mountain ring it
+// rises in steep ridges.
 using UnityEngine;
 
 public class WorldGenerator
@@ -32,9 +33,12 @@ public class WorldGenerator
         return s_rings[Mathf.Min(ring, s_rings.Length - 1)];
     }
 
-    // 32 to 48 m: always above the water line (30 m)
+    // 32 to 48 m: always above the water line (30 m); in the mountain ring, ridges up to 60 m higher run north to south, highest
+    // in the ring's middle
     public float GetHeight(float wx, float wy)
     {
-        return 40f + 8f * Mathf.Sin(wx * 0.01f) * Mathf.Sin(wy * 0.01f);
+        float ring = new Vector2(wx, wy).magnitude / RingWidth - 3f;
+        float ridges = ring > 0f && ring < 1f ? 60f * Mathf.Sin(ring * Mathf.PI) * Mathf.Abs(Mathf.Sin(wx * 0.05f)) : 0f;
+        return 40f + 8f * Mathf.Sin(wx * 0.01f) * Mathf.Sin(wy * 0.01f) + ridges;
     }
 }

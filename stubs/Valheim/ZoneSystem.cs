@@ -1,5 +1,6 @@
 // Stand-in for the game's own assemblies: ZoneSystem, the world's zones, the locations placed in them and the global keys.
-// No terrain is generated: it keeps the locations and keys it is given, and a spawned location builds its dungeons.
+// A zone loaded around the player gets its terrain square (the zone prefab it is given); it keeps the locations and keys it is
+// given, and a spawned location builds its dungeons.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -29,6 +30,8 @@ public class ZoneSystem : MonoBehaviour
 
     public float m_zoneSize = 64f;
     public float m_waterLevel = 30f;
+    public int m_activeArea = 2;
+    public GameObject m_zonePrefab;
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
 
     private HashSet<string> m_globalKeys = new HashSet<string>();
@@ -53,14 +56,17 @@ public class ZoneSystem : MonoBehaviour
     public bool CreateLocalZones(Vector3 refPoint)
     {
         Vector2i zone = GetZone(refPoint);
-        if (IsZoneLoaded(zone)) return false;
-        return SpawnZone(zone, SpawnMode.Full, out GameObject root);
+        bool spawned = false;
+        for (int x = -m_activeArea; x <= m_activeArea; x++)
+            for (int y = -m_activeArea; y <= m_activeArea; y++)
+                if (!IsZoneLoaded(new Vector2i(zone.x + x, zone.y + y))) spawned |= SpawnZone(new Vector2i(zone.x + x, zone.y + y), SpawnMode.Full, out GameObject root);
+        return spawned;
     }
 
-    // A zone counts as there once asked for; no terrain or vegetation is made.
+    // A zone counts as there once asked for; its terrain square is made at its centre, no vegetation.
     public bool SpawnZone(Vector2i zoneID, SpawnMode mode, out GameObject root)
     {
-        root = null;
+        root = m_zonePrefab != null ? Instantiate(m_zonePrefab, new Vector3(zoneID.x * m_zoneSize, 0f, zoneID.y * m_zoneSize), Quaternion.identity) : null;
         return m_loadedZones.Add(zoneID);
     }
 

@@ -147,6 +147,42 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void DigKeyAtASteepHighMountainFaceDigsACaveEntrance()
+        {
+            Player me = Mortal();
+            Vector3 home = me.transform.position;
+            // a valley floor among the mountain ridges: the face rises steeply eastwards
+            me.transform.position = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 4375f), 4375f);
+            float yaw(Vector3 d) => Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
+            me.SetMouseLook(new Vector2(yaw(Vector3.right) - yaw(me.m_lookDir), 0f));
+            GameObject dug = null;
+            try
+            {
+                using (Rest.Setting("Cave", "DigKey", KeyCode.G))
+                {
+                    Example.Program.Run(2);
+                    string said = Mod.Printed(() =>
+                    {
+                        UnityEngine.Input.SetKey(KeyCode.G, true);
+                        Example.Program.Run(1);
+                        UnityEngine.Input.SetKey(KeyCode.G, false);
+                        Example.Program.Run(1);
+                    });
+                    Assert.Contains("Mountain cave entrance placed at", said);
+                    dug = UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None)
+                        .First(v => v.name.StartsWith("stonerift") && Vector3.Distance(v.transform.position, me.transform.position) < 4f).gameObject;
+                    Assert.True(dug.GetComponent<ZNetView>().GetZDO().GetBool("ed_cave", false));
+                }
+            }
+            finally
+            {
+                if (dug != null) ZNetScene.instance.Destroy(dug);
+                me.TeleportTo(home, Quaternion.identity, true);
+                Example.Program.Run(2);
+            }
+        }
+
+        [Fact]
         public void EndlessGeneratorIsSizedToTheSettingsWithinTheCapOfTheGamesOwnSize()
         {
             Mod.Start();

@@ -311,7 +311,8 @@ namespace Eternal.Tests
             Hud.instance.m_loadingScreen = group;
             try
             {
-                Example.Program.Run(60);
+                // half a second: with the zones around the player loaded it fills in about one
+                Example.Program.Run(30);
                 Transform bar = screen.Find("EDRuneBar");
                 Assert.NotNull(bar);
                 RectTransform fill = (RectTransform)bar.Find("Track/Fill");

@@ -321,6 +321,48 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void RavenStoneFlightEndsWhenThePlayerComesDownOnOpenGround()
+        {
+            var cape = Give.Worn("CapeDeerHide", ItemDrop.ItemData.ItemType.Shoulder);
+            Player me = Give.Me;
+            Vector3 home = me.transform.position;
+            var flight = Traverse.Create(T("Flight"));
+            try
+            {
+                Give.Item("Thunderstone");
+                Give.Coins(100000);
+                Give.Bag("Thunderstone", 200);
+                Give.Key(flight.Field("Gate").Property("Value").GetValue<string>());
+                Enchant("Flight");
+                // in the air over the open land, away from the start temple
+                me.transform.position = new Vector3(200f, WorldGenerator.instance.GetHeight(200f, 0f) + 15f, 0f);
+                me.m_groundContact = false;
+                Example.Program.Run(20);
+                UnityEngine.Input.SetKey(KeyCode.Space, true);
+                Example.Program.Run(30);
+                UnityEngine.Input.SetKey(KeyCode.Space, false);
+                Assert.True(flight.Property("Flying").GetValue<bool>(), Give.Said);
+                // Crouch held: the flight goes down until it touches the ground, and ends there.
+                UnityEngine.Input.SetKey(KeyCode.LeftControl, true);
+                for (int i = 0; i < 600 && flight.Property("Flying").GetValue<bool>(); i++) Example.Program.Run(1);
+                Assert.False(flight.Property("Flying").GetValue<bool>());
+                Assert.InRange(me.transform.position.y - WorldGenerator.instance.GetHeight(me.transform.position.x, me.transform.position.z), -0.5f, 0.5f);
+            }
+            finally
+            {
+                UnityEngine.Input.SetKey(KeyCode.LeftControl, false);
+                if (flight.Property("Flying").GetValue<bool>()) flight.Method("Stop", me).GetValue();
+                // the game's body stands on the ground once the flight ends; the example's does not fall
+                me.m_body.useGravity = false;
+                me.m_body.linearVelocity = Vector3.zero;
+                me.m_groundContact = true;
+                me.transform.position = home;
+                Give.Remove(cape);
+                Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000);
+            }
+        }
+
+        [Fact]
         public void CorruptedStoneRisesInTheWorldWhenThePlayerComesNearItsSpot()
         {
             Player me = Give.Me;
