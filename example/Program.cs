@@ -296,6 +296,8 @@ namespace Example
             body.m_name = "$enemy_" + name.ToLowerInvariant();
             body.m_faction = faction;
             body.m_health = health;
+            // the body a thrown thing meets, from its feet to its head
+            go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             go.AddComponent(mind);
             return go;
         }

@@ -1,6 +1,6 @@
 // Stand-in for the game's own assemblies: ZoneSystem, the world's zones, the locations placed in them and the global keys.
-// A zone loaded around the player gets its terrain square (the zone prefab it is given); it keeps the locations and keys it is
-// given, and a spawned location builds its dungeons.
+// A zone loaded around the player gets its terrain square (the zone prefab it is given) until the player leaves it well behind;
+// it keeps the locations and keys it is given, and a spawned location builds its dungeons.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -36,7 +36,7 @@ public class ZoneSystem : MonoBehaviour
 
     private HashSet<string> m_globalKeys = new HashSet<string>();
     private Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
-    private readonly HashSet<Vector2i> m_loadedZones = new HashSet<Vector2i>();
+    private readonly Dictionary<Vector2i, GameObject> m_loadedZones = new Dictionary<Vector2i, GameObject>();
 
     public virtual void Awake()
     {
@@ -60,19 +60,30 @@ public class ZoneSystem : MonoBehaviour
         for (int x = -m_activeArea; x <= m_activeArea; x++)
             for (int y = -m_activeArea; y <= m_activeArea; y++)
                 if (!IsZoneLoaded(new Vector2i(zone.x + x, zone.y + y))) spawned |= SpawnZone(new Vector2i(zone.x + x, zone.y + y), SpawnMode.Full, out GameObject root);
+        // zones left well behind are unloaded with their terrain
+        if (spawned)
+            foreach (Vector2i far in new List<Vector2i>(m_loadedZones.Keys))
+                if (Mathf.Abs(far.x - zone.x) > m_activeArea + 1 || Mathf.Abs(far.y - zone.y) > m_activeArea + 1)
+                {
+                    if (m_loadedZones[far] != null) Destroy(m_loadedZones[far]);
+                    m_loadedZones.Remove(far);
+                }
         return spawned;
     }
 
     // A zone counts as there once asked for; its terrain square is made at its centre, no vegetation.
     public bool SpawnZone(Vector2i zoneID, SpawnMode mode, out GameObject root)
     {
-        root = m_zonePrefab != null ? Instantiate(m_zonePrefab, new Vector3(zoneID.x * m_zoneSize, 0f, zoneID.y * m_zoneSize), Quaternion.identity) : null;
-        return m_loadedZones.Add(zoneID);
+        root = null;
+        if (IsZoneLoaded(zoneID)) return false;
+        if (m_zonePrefab != null) root = Instantiate(m_zonePrefab, new Vector3(zoneID.x * m_zoneSize, 0f, zoneID.y * m_zoneSize), Quaternion.identity);
+        m_loadedZones[zoneID] = root;
+        return true;
     }
 
     public bool IsZoneLoaded(Vector2i zoneID)
     {
-        return m_loadedZones.Contains(zoneID);
+        return m_loadedZones.ContainsKey(zoneID);
     }
 
     public static Vector2i GetZone(Vector3 point)

@@ -110,11 +110,9 @@ namespace Eternal.Tests
             });
         }
 
-        [Fact]
-        public void StoneOfSveigoirTouchedWithETakesThePlayerToADungeonFloor()
+        /// <summary>Thor's Stone of Sveigoir by the start temple, once he has raised it.</summary>
+        static Component Stone()
         {
-            Player me = Mortal();
-            Vector3 home = me.transform.position;
             // Thor raises his Stone of Sveigoir by the start temple a few seconds after he appears there.
             Component stone = null;
             for (int i = 0; i < 30 && stone == null; i++)
@@ -123,22 +121,36 @@ namespace Eternal.Tests
                 if (stone == null) Example.Program.Run(60);
             }
             Assert.NotNull(stone);
+            return stone;
+        }
+
+        /// <summary>The player walks up to the stone's door, turns to face it and presses E; what the trip logged.</summary>
+        static string TouchStone(Player me, Component stone)
+        {
+            Vector3 front = stone.transform.forward;
+            me.transform.position = stone.transform.position + front * 2.5f;
+            float yaw(Vector3 d) => Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
+            me.SetMouseLook(new Vector2(yaw(-front) - yaw(me.m_lookDir), 0f));
+            Example.Program.Run(2);
+            return Mod.Printed(() =>
+            {
+                UnityEngine.Input.SetKey(KeyCode.E, true);
+                Example.Program.Run(1);
+                UnityEngine.Input.SetKey(KeyCode.E, false);
+                for (int i = 0; i < 90 && me.transform.position.y < 1000f; i++) Example.Program.Run(60);
+                Example.Program.Run(60);
+            });
+        }
+
+        [Fact]
+        public void StoneOfSveigoirTouchedWithETakesThePlayerToADungeonFloor()
+        {
+            Player me = Mortal();
+            Vector3 home = me.transform.position;
+            Component stone = Stone();
             try
             {
-                // The player walks up to its door, turns to face it and presses E.
-                Vector3 front = stone.transform.forward;
-                me.transform.position = stone.transform.position + front * 2.5f;
-                float yaw(Vector3 d) => Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
-                me.SetMouseLook(new Vector2(yaw(-front) - yaw(me.m_lookDir), 0f));
-                Example.Program.Run(2);
-                string said = Mod.Printed(() =>
-                {
-                    UnityEngine.Input.SetKey(KeyCode.E, true);
-                    Example.Program.Run(1);
-                    UnityEngine.Input.SetKey(KeyCode.E, false);
-                    for (int i = 0; i < 90 && me.transform.position.y < 1000f; i++) Example.Program.Run(60);
-                    Example.Program.Run(60);
-                });
+                string said = TouchStone(me, stone);
                 Assert.Contains("Endless portal: standing inside the dungeon.", said);
                 Assert.True(me.transform.position.y >= 1000f, said);
                 Assert.True(Physics.Raycast(me.transform.position + Vector3.up * 0.5f, Vector3.down, 1f, -1, QueryTriggerInteraction.Ignore));
@@ -147,11 +159,36 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void WalkingIntoTheDoorwayInsideAnEndlessDungeonTakesThePlayerBackToTheStone()
+        {
+            Player me = Mortal();
+            Vector3 home = me.transform.position;
+            Component stone = Stone();
+            try
+            {
+                Assert.Contains("Endless portal: standing inside the dungeon.", TouchStone(me, stone));
+                // The doorway is behind where the player came in: they walk back into it.
+                me.m_body.linearVelocity = -me.transform.forward * 2f;
+                for (int i = 0; i < 120 && me.transform.position.y >= 1000f; i++) Example.Program.Run(1);
+                me.m_body.linearVelocity = Vector3.zero;
+                Assert.True(Vector3.Distance(me.transform.position, stone.transform.position) < 5f, me.transform.position + " " + stone.transform.position);
+            }
+            finally
+            {
+                me.m_body.linearVelocity = Vector3.zero;
+                me.TeleportTo(home, Quaternion.identity, true);
+                // the trip's last steps (its bosses) run on after the player is out: the stone takes no touch until they end
+                for (int i = 0; i < 60 && (bool)Inside.Call("BrareVia.EndlessPortal", "IsBusy"); i++) Example.Program.Run(60);
+            }
+        }
+
+        [Fact]
         public void DigKeyAtASteepHighMountainFaceDigsACaveEntrance()
         {
             Player me = Mortal();
             Vector3 home = me.transform.position;
             // a valley floor among the mountain ridges: the face rises steeply eastwards
+            Vector3 look = me.m_lookDir;
             me.transform.position = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 4375f), 4375f);
             float yaw(Vector3 d) => Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
             me.SetMouseLook(new Vector2(yaw(Vector3.right) - yaw(me.m_lookDir), 0f));
@@ -177,6 +214,7 @@ namespace Eternal.Tests
             finally
             {
                 if (dug != null) ZNetScene.instance.Destroy(dug);
+                me.SetMouseLook(new Vector2(yaw(look) - yaw(me.m_lookDir), 0f));
                 me.TeleportTo(home, Quaternion.identity, true);
                 Example.Program.Run(2);
             }

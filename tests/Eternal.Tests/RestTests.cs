@@ -855,6 +855,29 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void AssaultTotemsThrowRocksThatHitTheNearestEnemy()
+        {
+            Player me = Me;
+            me.m_customData.TryGetValue("eternal_skilltree_nodes", out string nodes);
+            Character troll = Rest.Spawn("Troll", me.transform.position + new Vector3(8f, 0f, 0f));
+            float health = troll.GetHealth();
+            try
+            {
+                // The Mage's Spirit Tide node, Assault branch.
+                me.m_customData["eternal_skilltree_nodes"] = (string.IsNullOrEmpty(nodes) ? "" : nodes + ",") + "0_b52,0_b52b";
+                for (int i = 0; i < 300 && troll.GetHealth() == health; i++) Rest.Run(1);
+                Assert.True(troll.GetHealth() < health);
+            }
+            finally
+            {
+                if (nodes != null) me.m_customData["eternal_skilltree_nodes"] = nodes;
+                else me.m_customData.Remove("eternal_skilltree_nodes");
+                UnityEngine.Object.Destroy(troll.gameObject);
+                Rest.Run(70);
+            }
+        }
+
+        [Fact]
         public void PowerSpeedsTheStaminaTheGameGivesBack()
         {
             Player me = Me;

@@ -313,6 +313,9 @@ namespace Eternal.Tests
             finally
             {
                 UnityEngine.Input.SetKey(KeyCode.Space, false);
+                // the flight's end gave the body its gravity back: the example's body does not fall
+                me.m_body.useGravity = false;
+                me.m_body.linearVelocity = Vector3.zero;
                 me.m_groundContact = true;
                 me.transform.position = home;
                 Give.Remove(cape);
@@ -335,7 +338,7 @@ namespace Eternal.Tests
                 Give.Key(flight.Field("Gate").Property("Value").GetValue<string>());
                 Enchant("Flight");
                 // in the air over the open land, away from the start temple
-                me.transform.position = new Vector3(200f, WorldGenerator.instance.GetHeight(200f, 0f) + 15f, 0f);
+                me.transform.position = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, -200f) + 15f, -200f);
                 me.m_groundContact = false;
                 Example.Program.Run(20);
                 UnityEngine.Input.SetKey(KeyCode.Space, true);
@@ -352,7 +355,7 @@ namespace Eternal.Tests
             {
                 UnityEngine.Input.SetKey(KeyCode.LeftControl, false);
                 if (flight.Property("Flying").GetValue<bool>()) flight.Method("Stop", me).GetValue();
-                // the game's body stands on the ground once the flight ends; the example's does not fall
+                // the game's body stands on the ground once the flight ends: the example's does not fall
                 me.m_body.useGravity = false;
                 me.m_body.linearVelocity = Vector3.zero;
                 me.m_groundContact = true;
@@ -415,7 +418,8 @@ namespace Eternal.Tests
             }
             finally
             {
-                UnityEngine.Object.Destroy(stone);
+                // the stone and its record, or the world makes it again when the player comes near
+                ZNetScene.instance.Destroy(stone);
                 Example.Program.Run(2);
                 me.transform.position = home;
             }
