@@ -1,7 +1,7 @@
-// Stand-in for the Unity engine: physics as plain geometry (a collider is its world-space bounding box; queries test the
-// enabled colliders in the scene; each fixed step moves non-kinematic Rigidbodies by their velocity and sends
-// OnTriggerEnter/OnCollisionEnter when two boxes first overlap; no other simulation), LayerMask (the engine's layer names
-// and the game's that the files ask for), Ray, RaycastHit, Collision.
+// Stand-in for the Unity engine: physics as plain geometry (a collider is its world-space bounding box, unless its kind has
+// a shape of its own, as the game's terrain has; queries test the enabled colliders in the scene; each fixed step moves
+// non-kinematic Rigidbodies by their velocity and sends OnTriggerEnter/OnCollisionEnter when two shapes first meet; no other
+// simulation), LayerMask (the engine's layer names and the game's that the files ask for), Ray, RaycastHit, Collision.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -56,16 +56,18 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-        // The box around the local shape's eight corners carried through the transform.
+        // The box around the local shape's eight corners carried through the transform: its centre carried, each half-size the
+        // sum of the local half-sizes along the turned and scaled axes.
         public Bounds bounds
         {
             get
             {
-                Bounds local = LocalBounds, world = new Bounds(transform.TransformPoint(local.min), Vector3.zero);
-                for (int i = 1; i < 8; i++)
-                    world.Encapsulate(transform.TransformPoint(new Vector3((i & 1) != 0 ? local.max.x : local.min.x,
-                        (i & 2) != 0 ? local.max.y : local.min.y, (i & 4) != 0 ? local.max.z : local.min.z)));
-                return world;
+                Bounds local = LocalBounds;
+                Matrix4x4 m = transform.localToWorldMatrix;
+                Vector3 e = local.extents, size = Vector3.zero;
+                for (int i = 0; i < 3; i++)
+                    size[i] = 2f * (Mathf.Abs(m[i, 0]) * e.x + Mathf.Abs(m[i, 1]) * e.y + Mathf.Abs(m[i, 2]) * e.z);
+                return new Bounds(m.MultiplyPoint3x4(local.center), size);
             }
         }
 
@@ -281,8 +283,8 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        // One fixed step: bodies move by their velocity (gravity added), then each pair of colliders whose boxes have just come to
-        // overlap, one of them on a Rigidbody, is told once: OnTriggerEnter if either is a trigger, else OnCollisionEnter.
+        // One fixed step: bodies move by their velocity (gravity added), then each pair of colliders whose shapes have just come to
+        // meet, one of them on a Rigidbody, is told once: OnTriggerEnter if either is a trigger, else OnCollisionEnter.
         internal static void Step(float dt)
         {
             foreach (Rigidbody body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))

@@ -84,7 +84,7 @@ public class Heightmap : MonoBehaviour
     internal class Ground : Collider
     {
         internal float m_half;
-        private Bounds m_local;
+        private Bounds m_local, m_world;
 
         private float Height(float x, float z)
         {
@@ -119,8 +119,9 @@ public class Heightmap : MonoBehaviour
         {
             distance = 0f;
             normal = Vector3.up;
-            // the stretch of the ray over the square
-            Bounds b = bounds;
+            // the stretch of the ray over the square (which stays where it is made)
+            if (m_world.size == Vector3.zero) m_world = bounds;
+            Bounds b = m_world;
             b.Expand(Vector3.one * radius * 2f);
             float from = 0f, to = maxDistance;
             for (int axis = 0; axis < 3; axis++)
