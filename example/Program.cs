@@ -122,7 +122,7 @@ namespace Example
             player.transform.position = new Vector3(10f, WorldGenerator.instance.GetHeight(0f, 0f), 10f);
             player.AddComponent<ZNetView>();
             player.AddComponent<ZSyncAnimation>();
-            // bodies here do not land on the ground, so the player's body does not fall
+            // the example holds the player where it is put: its body starts without gravity
             player.AddComponent<Rigidbody>().useGravity = false;
             // the body the player walks into triggers with, from its feet to its head
             player.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);

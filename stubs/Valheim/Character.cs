@@ -105,6 +105,14 @@ public class Character : MonoBehaviour
         float dt = Time.fixedDeltaTime;
         // on the ground while something solid is just under the feet
         m_groundContact = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f, -1, QueryTriggerInteraction.Ignore);
+        // a falling body stands on the ground it would pass this step
+        if (m_body != null && !m_body.isKinematic && m_body.linearVelocity.y < 0f
+            && Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, out RaycastHit ground, 0.1f - m_body.linearVelocity.y * dt, -1, QueryTriggerInteraction.Ignore))
+        {
+            m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, 0f, m_body.linearVelocity.z);
+            transform.position = new Vector3(transform.position.x, ground.point.y, transform.position.z);
+            m_groundContact = true;
+        }
         if (InWater()) UpdateSwimming(dt);
         UpdateEyeRotation();
     }

@@ -859,6 +859,9 @@ namespace Eternal.Tests
         {
             Player me = Me;
             me.m_customData.TryGetValue("eternal_skilltree_nodes", out string nodes);
+            // no other creature near, so the troll is the nearest enemy
+            foreach (Character near in Character.GetAllCharacters().ToArray())
+                if (!(near is Player) && Vector3.Distance(near.transform.position, me.transform.position) < 50f) UnityEngine.Object.Destroy(near.gameObject);
             Character troll = Rest.Spawn("Troll", me.transform.position + new Vector3(8f, 0f, 0f));
             float health = troll.GetHealth();
             try

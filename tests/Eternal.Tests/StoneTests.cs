@@ -349,13 +349,18 @@ namespace Eternal.Tests
                 UnityEngine.Input.SetKey(KeyCode.LeftControl, true);
                 for (int i = 0; i < 600 && flight.Property("Flying").GetValue<bool>(); i++) Example.Program.Run(1);
                 Assert.False(flight.Property("Flying").GetValue<bool>());
-                Assert.InRange(me.transform.position.y - WorldGenerator.instance.GetHeight(me.transform.position.x, me.transform.position.z), -0.5f, 0.5f);
+                Func<float> above = () => me.transform.position.y - WorldGenerator.instance.GetHeight(me.transform.position.x, me.transform.position.z);
+                Assert.InRange(above(), -0.5f, 0.5f);
+                // the body has its gravity back and stands on the ground
+                Example.Program.Run(60);
+                Assert.True(me.m_body.useGravity);
+                Assert.InRange(above(), -0.5f, 0.5f);
             }
             finally
             {
                 UnityEngine.Input.SetKey(KeyCode.LeftControl, false);
                 if (flight.Property("Flying").GetValue<bool>()) flight.Method("Stop", me).GetValue();
-                // the game's body stands on the ground once the flight ends: the example's does not fall
+                // the example's body starts without gravity
                 me.m_body.useGravity = false;
                 me.m_body.linearVelocity = Vector3.zero;
                 me.m_groundContact = true;
