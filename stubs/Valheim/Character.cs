@@ -103,11 +103,12 @@ public class Character : MonoBehaviour
     public virtual void FixedUpdate()
     {
         float dt = Time.fixedDeltaTime;
-        // on the ground while something solid is just under the feet
-        m_groundContact = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f, -1, QueryTriggerInteraction.Ignore);
+        // on the ground while something solid is just under the feet; a falling body looks as far as it would fall this step
+        float fall = m_body != null && !m_body.isKinematic && m_body.linearVelocity.y < 0f ? 0.1f - m_body.linearVelocity.y * dt : 0f;
+        bool below = Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, out RaycastHit ground, Mathf.Max(0.3f, fall), -1, QueryTriggerInteraction.Ignore);
+        m_groundContact = below && ground.distance <= 0.3f;
         // a falling body stands on the ground it would pass this step
-        if (m_body != null && !m_body.isKinematic && m_body.linearVelocity.y < 0f
-            && Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, out RaycastHit ground, 0.1f - m_body.linearVelocity.y * dt, -1, QueryTriggerInteraction.Ignore))
+        if (fall > 0f && below && ground.distance <= fall)
         {
             m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, 0f, m_body.linearVelocity.z);
             transform.position = new Vector3(transform.position.x, ground.point.y, transform.position.z);
