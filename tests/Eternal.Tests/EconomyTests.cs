@@ -17,11 +17,47 @@ namespace Eternal.Tests
         static readonly Type Pouch = AccessTools.TypeByName("BrareVia.ThunderPouch");
         static readonly Type Stash = AccessTools.TypeByName("BrareVia.TravelStash");
         static readonly Type Market = AccessTools.TypeByName("BrareVia.PlayerMarket");
+        static readonly Type Shared = AccessTools.TypeByName("BrareVia.SharedMarket");
 
         static string Dir { get { return Path.Combine(BepInEx.Paths.ConfigPath, "Eternal"); } }
         static Player Me { get { Mod.Start(); return Player.m_localPlayer; } }
         static int Balance { get { return Traverse.Create(Purse).Property("Balance").GetValue<int>(); } }
         static int Bag(string name) { return Me.GetInventory().CountItems(name); }
+
+        /// <summary>The Players market and its shared stock on, from no local market file; all off again when disposed.</summary>
+        sealed class SharedMarketOn : IDisposable
+        {
+            internal readonly BepInEx.Configuration.ConfigEntry<string> Hook, Index;
+            readonly BepInEx.Configuration.ConfigEntry<bool> _players, _on;
+            static string File => Path.Combine(Dir, "Eternal_playermarket.txt");
+
+            internal SharedMarketOn()
+            {
+                Mod.Start();
+                _players = Traverse.Create(Market).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
+                _on = Traverse.Create(Shared).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
+                Hook = Traverse.Create(Shared).Field("Webhook").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
+                Index = Traverse.Create(Shared).Field("IndexId").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
+                Reset();
+                _players.Value = true;
+                _on.Value = true;
+            }
+
+            void Reset()
+            {
+                Traverse.Create(Market).Field("_loaded").SetValue(false);
+                if (System.IO.File.Exists(File)) System.IO.File.Delete(File);
+            }
+
+            public void Dispose()
+            {
+                Hook.Value = "";
+                Index.Value = "";
+                _on.Value = false;
+                _players.Value = false;
+                Reset();
+            }
+        }
 
         /// <summary>A stack of an item lying on the ground, as a creature or chest drops it.</summary>
         static GameObject Dropped(string prefab, int stack)
@@ -343,20 +379,12 @@ namespace Eternal.Tests
         [Fact]
         public void SharedMarketListsADepositedLotAndSellsItOnlyOnce()
         {
-            Mod.Start();
-            Type shared = AccessTools.TypeByName("BrareVia.SharedMarket");
-            var players = Traverse.Create(Market).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
-            var on = Traverse.Create(shared).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
-            var hook = Traverse.Create(shared).Field("Webhook").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
-            var index = Traverse.Create(shared).Field("IndexId").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
-            string path = Path.Combine(Dir, "Eternal_playermarket.txt");
+            using var market = new SharedMarketOn();
+            var hook = market.Hook;
+            var index = market.Index;
             StoreGui store = StoreGui.instance;
             Component thor = null;
             int flint0 = Bag("$item_flint");
-            Traverse.Create(Market).Field("_loaded").SetValue(false);
-            if (File.Exists(path)) File.Delete(path);
-            players.Value = true;
-            on.Value = true;
             hook.Value = "https://discord.com/api/webhooks/223456789012345678/abcdefghijklmnopqrstuvwxyz";
             index.Value = "";
             try
@@ -387,7 +415,7 @@ namespace Eternal.Tests
                 Assert.Empty(Traverse.Create(store).Field("m_itemList").GetValue<List<GameObject>>());
                 // Another player's buy of the same lot is refused.
                 var got = new List<string>();
-                AccessTools.Method(shared, "Claim").Invoke(null, new object[] { lot, 3, (Action<int, string>)((n, msg) => got.Add(n + " " + msg)) });
+                AccessTools.Method(Shared, "Claim").Invoke(null, new object[] { lot, 3, (Action<int, string>)((n, msg) => got.Add(n + " " + msg)) });
                 Example.Program.Run(300);
                 Assert.Equal(new[] { "0 It was just sold." }, got);
                 Assert.Empty(Traverse.Create(Market).Method("Snapshot").GetValue<IList>());
@@ -397,56 +425,30 @@ namespace Eternal.Tests
                 store.Hide();
                 if (thor != null) UnityEngine.Object.Destroy(thor.gameObject);
                 Me.GetInventory().RemoveItem("$item_flint", Bag("$item_flint") - flint0);
-                hook.Value = "";
-                index.Value = "";
-                on.Value = false;
-                players.Value = false;
-                if (File.Exists(path)) File.Delete(path);
-                Traverse.Create(Market).Field("_loaded").SetValue(false);
             }
         }
 
         [Fact]
         public void SharedMarketNeedsADiscordWebhookAndKeepsALotLocallyWhenItsIndexIsGone()
         {
-            Mod.Start();
-            Type shared = AccessTools.TypeByName("BrareVia.SharedMarket");
-            var players = Traverse.Create(Market).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
-            var on = Traverse.Create(shared).Field("Enabled").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
-            var hook = Traverse.Create(shared).Field("Webhook").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
-            var index = Traverse.Create(shared).Field("IndexId").GetValue<BepInEx.Configuration.ConfigEntry<string>>();
-            string path = Path.Combine(Dir, "Eternal_playermarket.txt");
-            Traverse.Create(Market).Field("_loaded").SetValue(false);
-            if (File.Exists(path)) File.Delete(path);
-            players.Value = true;
-            on.Value = true;
-            try
-            {
-                // Not a Discord webhook: off, and a sale goes to the local stock at once.
-                hook.Value = "https://example.com/hook";
-                Assert.False(Traverse.Create(shared).Property("Active").GetValue<bool>());
-                Assert.False(Traverse.Create(shared).Method("TryDeposit", "Wood", 1, 0, "", 3, 4).GetValue<bool>());
-                // A webhook, but its SharedIndex is no message in the channel: the lot is queued, posted, taken back
-                // and kept in the local stock.
-                hook.Value = "https://discord.com/api/webhooks/123456789012345678/abcdefghijklmnopqrstuvwxyz";
-                index.Value = "123456789012345679";
-                Assert.True(Traverse.Create(shared).Property("Active").GetValue<bool>());
-                Assert.True(Traverse.Create(shared).Method("TryDeposit", "Flint", 1, 0, "", 3, 4).GetValue<bool>());
-                Example.Program.Run(600);
-                var stock = Traverse.Create(Market).Method("Snapshot").GetValue<IList>().Cast<object>()
-                    .Select(l => Traverse.Create(l).Property("Key").GetValue<string>()).ToList();
-                Assert.Contains("Flint|1|0|0", stock);
-                Assert.Empty(Traverse.Create(shared).Method("Lots").GetValue<IList>());
-            }
-            finally
-            {
-                hook.Value = "";
-                index.Value = "";
-                on.Value = false;
-                players.Value = false;
-                if (File.Exists(path)) File.Delete(path);
-                Traverse.Create(Market).Field("_loaded").SetValue(false);
-            }
+            using var market = new SharedMarketOn();
+            var hook = market.Hook;
+            var index = market.Index;
+            // Not a Discord webhook: off, and a sale goes to the local stock at once.
+            hook.Value = "https://example.com/hook";
+            Assert.False(Traverse.Create(Shared).Property("Active").GetValue<bool>());
+            Assert.False(Traverse.Create(Shared).Method("TryDeposit", "Wood", 1, 0, "", 3, 4).GetValue<bool>());
+            // A webhook, but its SharedIndex is no message in the channel: the lot is queued, posted, taken back
+            // and kept in the local stock.
+            hook.Value = "https://discord.com/api/webhooks/123456789012345678/abcdefghijklmnopqrstuvwxyz";
+            index.Value = "123456789012345679";
+            Assert.True(Traverse.Create(Shared).Property("Active").GetValue<bool>());
+            Assert.True(Traverse.Create(Shared).Method("TryDeposit", "Flint", 1, 0, "", 3, 4).GetValue<bool>());
+            Example.Program.Run(600);
+            var stock = Traverse.Create(Market).Method("Snapshot").GetValue<IList>().Cast<object>()
+                .Select(l => Traverse.Create(l).Property("Key").GetValue<string>()).ToList();
+            Assert.Contains("Flint|1|0|0", stock);
+            Assert.Empty(Traverse.Create(Shared).Method("Lots").GetValue<IList>());
         }
 
         [Fact]

@@ -284,43 +284,57 @@ namespace Eternal.Tests
             }
         }
 
+        // The Raven Stone enchanted, the player put in the air at a point, and a second jump held there: the flight starts.
+        static Traverse TakeOff(Vector3 at)
+        {
+            var flight = Traverse.Create(T("Flight"));
+            Give.Item("Thunderstone");
+            Give.Coins(100000);
+            Give.Bag("Thunderstone", 200);
+            Give.Key(flight.Field("Gate").Property("Value").GetValue<string>());
+            Enchant("Flight");
+            Assert.True(Enchanted("Flight"));
+            Give.Me.transform.position = at;
+            Give.Me.m_groundContact = false;
+            Example.Program.Run(20);
+            UnityEngine.Input.SetKey(KeyCode.Space, true);
+            Example.Program.Run(30);
+            UnityEngine.Input.SetKey(KeyCode.Space, false);
+            Assert.True(flight.Property("Flying").GetValue<bool>(), Give.Said);
+            return flight;
+        }
+
+        // Keys up, the flight over, the player back home standing still, the cape and the stones gone.
+        static void BackHome(Vector3 home, ItemDrop.ItemData cape)
+        {
+            Player me = Give.Me;
+            var flight = Traverse.Create(T("Flight"));
+            UnityEngine.Input.SetKey(KeyCode.Space, false);
+            UnityEngine.Input.SetKey(KeyCode.LeftControl, false);
+            if (flight.Property("Flying").GetValue<bool>()) flight.Method("Stop", me).GetValue();
+            // the flight's end gave the body its gravity back: the example's body starts without it
+            me.m_body.useGravity = false;
+            me.m_body.linearVelocity = Vector3.zero;
+            me.m_groundContact = true;
+            me.transform.position = home;
+            Give.Remove(cape);
+            me.GetInventory().RemoveItem("$item_thunderstone", 1000);
+        }
+
         [Fact]
         public void RavenStoneFliesOnASecondJumpHeldInTheAir()
         {
             var cape = Give.Worn("CapeDeerHide", ItemDrop.ItemData.ItemType.Shoulder);
             Player me = Give.Me;
             Vector3 home = me.transform.position;
-            var flight = Traverse.Create(T("Flight"));
             try
             {
-                Give.Item("Thunderstone");
-                Give.Coins(100000);
-                Give.Bag("Thunderstone", 200);
-                Give.Key(flight.Field("Gate").Property("Value").GetValue<string>());
-                Enchant("Flight");
-                Assert.True(Enchanted("Flight"));
-                me.transform.position = home + Vector3.up * 20f;
-                me.m_groundContact = false;
-                Example.Program.Run(20);
-                UnityEngine.Input.SetKey(KeyCode.Space, true);
-                Example.Program.Run(30);
-                UnityEngine.Input.SetKey(KeyCode.Space, false);
-                Assert.True(flight.Property("Flying").GetValue<bool>(), Give.Said);
+                var flight = TakeOff(home + Vector3.up * 20f);
                 Assert.True(Traverse.Create(me).Field("m_debugFly").GetValue<bool>());
                 flight.Method("Stop", me).GetValue();
                 Assert.False(flight.Property("Flying").GetValue<bool>());
             }
-            finally
-            {
-                UnityEngine.Input.SetKey(KeyCode.Space, false);
-                // the flight's end gave the body its gravity back: the example's body does not fall
-                me.m_body.useGravity = false;
-                me.m_body.linearVelocity = Vector3.zero;
-                me.m_groundContact = true;
-                me.transform.position = home;
-                Give.Remove(cape);
-                Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000);
-            }
+            finally { BackHome(home, cape); }
         }
 
         [Fact]
@@ -329,22 +343,10 @@ namespace Eternal.Tests
             var cape = Give.Worn("CapeDeerHide", ItemDrop.ItemData.ItemType.Shoulder);
             Player me = Give.Me;
             Vector3 home = me.transform.position;
-            var flight = Traverse.Create(T("Flight"));
             try
             {
-                Give.Item("Thunderstone");
-                Give.Coins(100000);
-                Give.Bag("Thunderstone", 200);
-                Give.Key(flight.Field("Gate").Property("Value").GetValue<string>());
-                Enchant("Flight");
                 // in the air over the open land, away from the start temple
-                me.transform.position = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, -200f) + 15f, -200f);
-                me.m_groundContact = false;
-                Example.Program.Run(20);
-                UnityEngine.Input.SetKey(KeyCode.Space, true);
-                Example.Program.Run(30);
-                UnityEngine.Input.SetKey(KeyCode.Space, false);
-                Assert.True(flight.Property("Flying").GetValue<bool>(), Give.Said);
+                var flight = TakeOff(new Vector3(0f, WorldGenerator.instance.GetHeight(0f, -200f) + 15f, -200f));
                 // Crouch held: the flight goes down until it touches the ground, and ends there.
                 UnityEngine.Input.SetKey(KeyCode.LeftControl, true);
                 for (int i = 0; i < 600 && flight.Property("Flying").GetValue<bool>(); i++) Example.Program.Run(1);
@@ -356,18 +358,7 @@ namespace Eternal.Tests
                 Assert.True(me.m_body.useGravity);
                 Assert.InRange(above(), -0.5f, 0.5f);
             }
-            finally
-            {
-                UnityEngine.Input.SetKey(KeyCode.LeftControl, false);
-                if (flight.Property("Flying").GetValue<bool>()) flight.Method("Stop", me).GetValue();
-                // the example's body starts without gravity
-                me.m_body.useGravity = false;
-                me.m_body.linearVelocity = Vector3.zero;
-                me.m_groundContact = true;
-                me.transform.position = home;
-                Give.Remove(cape);
-                Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000);
-            }
+            finally { BackHome(home, cape); }
         }
 
         [Fact]
