@@ -72,6 +72,12 @@ namespace Example
             foreach (var (name, kinds) in WorldObjects) prefabs[name] = WorldObject(templates, name, kinds);
             foreach (var (name, mind, faction, health) in Creatures) prefabs[name] = Creature(templates, name, mind, faction, health);
             foreach (var (name, path, kind, shader, size) in Parts) Part(prefabs[name], path, kind, shader, size);
+            foreach (var (name, key) in Bosses)
+            {
+                var boss = prefabs[name].GetComponent<Character>();
+                boss.m_boss = true;
+                boss.m_defeatSetGlobalKey = key;
+            }
             // the player's body, which Thor borrows at the start temple
             prefabs["Player"] = WorldObject(templates, "Player", new[] { typeof(Player), typeof(VisEquipment), typeof(Rigidbody), typeof(CapsuleCollider) });
             prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
@@ -149,6 +155,10 @@ namespace Example
             ("Sap", ItemType.Material, 50), ("CapeFeather", ItemType.Shoulder, 1), ("HelmetMage", ItemType.Helmet, 1),
             ("HelmetMage_Ashlands", ItemType.Helmet, 1), ("AxeFlint", ItemType.OneHandedWeapon, 1), ("KnifeFlint", ItemType.OneHandedWeapon, 1),
             ("Bow", ItemType.Bow, 1), ("ShieldWood", ItemType.Shield, 1), ("HelmetLeather", ItemType.Helmet, 1), ("ArmorLeatherChest", ItemType.Chest, 1),
+            ("Thunderstone", ItemType.Material, 50), ("Upgrader7Weapon", ItemType.Material, 10), ("Upgrader7Armor", ItemType.Material, 10),
+            ("TrophyEikthyr", ItemType.Trophy, 20), ("TrophyFader", ItemType.Trophy, 20), ("TrophyGreyling", ItemType.Trophy, 20),
+            ("HardAntler", ItemType.Material, 50), ("SwordBlackmetal", ItemType.OneHandedWeapon, 1), ("BeltStrength", ItemType.Utility, 1),
+            ("ArmorLeatherPants", ItemType.Legs, 1), ("MeadHealthMinor", ItemType.Consumable, 10), ("ArrowWood", ItemType.Ammo, 100),
         };
 
         // The game's pieces and wild things the mod's jobs copy, with the components that make each what it is.
@@ -184,8 +194,11 @@ namespace Example
         {
             ("Greyling", typeof(MonsterAI), Faction.ForestMonsters, 40f), ("Skeleton", typeof(MonsterAI), Faction.Undead, 40f),
             ("Troll", typeof(MonsterAI), Faction.ForestMonsters, 600f), ("Draugr", typeof(MonsterAI), Faction.Undead, 100f),
-            ("Boar", typeof(AnimalAI), Faction.AnimalsVeg, 10f),
+            ("Boar", typeof(AnimalAI), Faction.AnimalsVeg, 10f), ("Eikthyr", typeof(MonsterAI), Faction.Boss, 500f), ("Fader", typeof(MonsterAI), Faction.Boss, 12000f),
         };
+
+        // The bosses among the creatures, with the world key their death sets.
+        static readonly (string, string)[] Bosses = { ("Eikthyr", "defeated_eikthyr"), ("Fader", "defeated_fader") };
 
         // The world's locations: name, the floor's size, whether a DungeonGenerator lays its rooms (else one fixed room).
         // The start temple's floor holds the Sacrificial Stones; a dungeon's door leads 50 m up to its interior.
