@@ -3,7 +3,8 @@
 // game does once a world loads, makes the game's singletons and a local player, and runs frames. Each line read from
 // standard input is typed into the game: a line starting with '/' into the chat, any other into
 // the console. It ends at end of input, destroying the plug-in so its OnDestroy runs. With the argument `pov` the
-// stand-in for Path of Valheiman is loaded by name and added before BrareViaPlugin, as the loader does when both are installed.
+// stand-in for Path of Valheiman is loaded by name and added before BrareViaPlugin, as the loader does when both are installed;
+// the stand-ins for the two HD texture mods are always installed.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -40,6 +41,8 @@ namespace Example
             var loader = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);
             if (pov) loader.AddComponent(System.Reflection.Assembly.Load("PathOfValheiman").GetType("PathOfValheiman.PathOfValheimanPlugin"));
+            loader.AddComponent<NS_HDValheimTextures.HDValheimTexturesPlugin>();
+            loader.AddComponent<ValheimHDTerrain.Mod>();
             loader.AddComponent<BrareViaPlugin>();
             Run(10);
             MakeGame();

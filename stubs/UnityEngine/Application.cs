@@ -97,7 +97,7 @@ namespace UnityEngine
         public static int graphicsMemorySize => 0;
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.OpenGLCore;
         public static string graphicsDeviceName => "Stand-in device";
-        public static Rendering.CopyTextureSupport copyTextureSupport => Rendering.CopyTextureSupport.None;
+        public static Rendering.CopyTextureSupport copyTextureSupport => Rendering.CopyTextureSupport.Basic | Rendering.CopyTextureSupport.DifferentTypes;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         public static int processorCount => Environment.ProcessorCount;
         public static string processorType => Environment.ProcessorCount + " x " + System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -491,14 +490,28 @@ namespace Eternal.Tests
         public void HdTextureOverTheLimitLoadsSmallerAndIsCounted()
         {
             Mod.Start();
+            // the HD texture mod's bundle: a 1024 texture and a 256 one
             var replacer = new NS_HDValheimTextures.TextureReplacer();
-            // 1024 across, stored as its whole DXT mip chain down to 1x1 (16 bytes a 4x4 block)
-            var item = new NS_HDValheimTextures.TextureReplacer.Item { Name = "big", Width = 1024, Height = 1024, Length = 1398128 };
-            int loaded = 0;
+            int loaded;
             using (Rest.Setting("Performance", "HDTexturesMaxSize", 512))
-                replacer.LoadBundleTexture(item, new NS_HDValheimTextures.TextureReplacer.Bundle(), ref loaded, 1);
+                loaded = replacer.LoadBundle(new NS_HDValheimTextures.TextureReplacer.Bundle());
             Assert.Equal(512, replacer.m_Textures["big"].width);
-            Assert.Equal(1, loaded);
+            Assert.Equal(256, replacer.m_Textures["small"].width);
+            Assert.Equal(2, loaded);
+        }
+
+        [Fact]
+        public void HdTerrainArraysOverTheLimitAreReplacedBySmallerOnes()
+        {
+            Mod.Start();
+            Texture2DArray[] Arrays() => new[] { ValheimHDTerrain.Mod.DiffuseArray, ValheimHDTerrain.Mod.NormalArray, ValheimHDTerrain.Mod.DiffuseArrayLod, ValheimHDTerrain.Mod.NormalArrayLod };
+            // the next world load builds them
+            using (Rest.Setting("Performance", "HDTerrainMaxSize", 512)) ValheimHDTerrain.Mod.CreateTerrainArrays();
+            try
+            {
+                Assert.All(Arrays(), a => Assert.Equal((512, 512, 4, 10), (a.width, a.height, a.depth, a.mipmapCount)));
+            }
+            finally { ValheimHDTerrain.Mod.CreateTerrainArrays(); Rest.Run(1); }
         }
 
         [Fact]
@@ -973,29 +986,6 @@ namespace Eternal.Tests
                 me.GetInventory().RemoveItem("$item_trophydeer", me.GetInventory().CountItems("$item_trophydeer") - trophies);
                 Rest.Run(1);
             }
-        }
-    }
-}
-
-namespace NS_HDValheimTextures
-{
-    // Stand-in for the HD texture pack's texture loader, which HDTextureLimit finds by name and patches: it loads a
-    // bundle's texture at its full size and counts it.
-    public class TextureReplacer
-    {
-        public class Item { public string Name { get; set; } public int Width { get; set; } public int Height { get; set; } public bool Linear { get; set; } public long Offset { get; set; } public long Length { get; set; } }
-
-        public class Bundle { public byte[] ReadBytes(long offset, int count) => new byte[count]; }
-
-        public Dictionary<string, Texture2D> m_Textures = new Dictionary<string, Texture2D>();
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public void LoadBundleTexture(Item item, Bundle stream, ref int texturesLoaded, int pass)
-        {
-            var t = new Texture2D(item.Width, item.Height, TextureFormat.DXT5, true, !item.Linear) { name = item.Name };
-            t.LoadRawTextureData(stream.ReadBytes(item.Offset, (int)item.Length));
-            m_Textures[item.Name] = t;
-            texturesLoaded++;
         }
     }
 }

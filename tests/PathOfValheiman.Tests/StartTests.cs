@@ -12,7 +12,7 @@ namespace PathOfValheiman.Tests
         public void LoaderListsPovAndEternalBindsItsVerifiedVersion()
         {
             Mod.Start();
-            Assert.Equal(new[] { "treextr.pathofvalheiman", "Eternal" }, Chainloader.PluginInfos.Keys.ToArray());
+            Assert.Equal(new[] { "treextr.pathofvalheiman", "HDValheimTextures", "ValheimHDTerrain", "Eternal" }, Chainloader.PluginInfos.Keys.ToArray());
             Assert.Equal("6.0.16", Chainloader.PluginInfos["treextr.pathofvalheiman"].Metadata.Version.ToString());
             Assert.Contains("legacy extra-roll transport enabled for verified PoV 6.0.16", Mod.StartLog);
             Assert.Contains("Difficulty: using Path of Valheiman level + item rarity.", Mod.StartLog);

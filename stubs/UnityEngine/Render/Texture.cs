@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: textures (Texture, Texture2D, Texture2DArray, RenderTexture, Sprite, ImageConversion, Graphics)
-// and their enums. A texture keeps its size and its pixels as set; nothing is uploaded or drawn.
+// and their enums. A texture keeps its size and its pixels as set (an array keeps each element's mips); nothing is uploaded or drawn.
 using System;
 
 namespace UnityEngine
@@ -30,6 +30,9 @@ namespace UnityEngine
             if (pixels == null || pixels.Length != n) pixels = new Color32[n];
             return pixels;
         }
+
+        // One element's mip, as a copy reads or writes it: a plain texture keeps its top mip only.
+        internal virtual Color32[] Slice(int element, int mip) => element == 0 && mip == 0 ? Pixels() : null;
 
         internal static Color ToColor(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
@@ -195,8 +198,16 @@ namespace UnityEngine
         public TextureFormat format { get; private set; }
         public bool isDataSRGB { get; private set; }
         private readonly int _mips = 1;
+        private Color32[][] _slices;
 
         public override int mipmapCount => _mips;
+
+        internal override Color32[] Slice(int element, int mip)
+        {
+            if (element < 0 || element >= depth || mip < 0 || mip >= _mips) return null;
+            _slices ??= new Color32[depth * _mips][];
+            return _slices[element * _mips + mip] ??= new Color32[Math.Max(1, width >> mip) * Math.Max(1, height >> mip)];
+        }
 
         public Texture2DArray(int width, int height, int depth, TextureFormat textureFormat, bool mipChain, bool linear)
         {
@@ -263,10 +274,12 @@ namespace UnityEngine
                 }
         }
 
+        // Copies one element's mip onto another of the same size.
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
         {
-            if (src == null || dst == null || src.width != dst.width || src.height != dst.height || src is Texture2DArray) return;
-            Array.Copy(src.Pixels(), dst.Pixels(), dst.Pixels().Length);
+            if (src == null || dst == null || Math.Max(1, src.width >> srcMip) != Math.Max(1, dst.width >> dstMip) || Math.Max(1, src.height >> srcMip) != Math.Max(1, dst.height >> dstMip)) return;
+            Color32[] from = src.Slice(srcElement, srcMip), to = dst.Slice(dstElement, dstMip);
+            if (from != null && to != null) Array.Copy(from, to, to.Length);
         }
     }
 
