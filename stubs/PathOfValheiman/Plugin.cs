@@ -1,7 +1,10 @@
 // Plain stand-in for the other mod Path of Valheiman: its plug-in, the settings Eternal reads by name, its routed
-// loot RPC PT_LootKill (counted and logged), the flags it sets on creature ZDOs, a UGUI bar with its "Skill tree"
-// button, and its merchants' rebuild of a trader's window as it opens. No rule of that mod is rebuilt.
+// loot RPC PT_LootKill (counted and logged), the flags it sets on creature ZDOs, its three azurite dusts registered
+// with the game's ObjectDB and ZNetScene, a UGUI bar with its "Skill tree" button and its "Settings" button whose
+// click opens and closes a small popup of setting rows, and its merchants' rebuild of a trader's window as it opens.
+// No rule of that mod is rebuilt.
 using System.Collections.Generic;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -18,7 +21,10 @@ namespace PathOfValheiman
         public ConfigEntry<float> TreePower;
         public ConfigEntry<string> Preset;
         public ConfigEntry<bool> CreatureRarity, FreezeSkills;
+        /// <summary>Its items, materials that stack.</summary>
+        private static readonly string[] Dusts = { "PT_AzuriteDust", "PT_DivineAzuriteDust", "PT_CorruptedAzuriteDust" };
         private ZRoutedRpc _rpc;
+        private ObjectDB _db;
         private GameObject _bar;
         private bool _store;
         private readonly HashSet<ZDO> _flagged = new HashSet<ZDO>();
@@ -49,6 +55,11 @@ namespace PathOfValheiman
                 _rpc = ZRoutedRpc.instance;
                 _rpc.Register<ZPackage>("PT_LootKill", RPC_LootKill);
             }
+            if (ObjectDB.instance != null && ObjectDB.instance != _db && ZNetScene.instance != null)
+            {
+                _db = ObjectDB.instance;
+                RegisterItems();
+            }
             // Every creature it knows carries its loot-event flag; a boss also its rolled flag and stars.
             foreach (Character c in Character.GetAllCharacters())
             {
@@ -63,6 +74,31 @@ namespace PathOfValheiman
             // A trader's window that opens is rebuilt by its merchants' UI.
             if (StoreGui.IsVisible() && !_store) PassiveTree.Encounters.MerchantsUi.Rebuild(StoreGui.instance);
             _store = StoreGui.IsVisible();
+        }
+
+        // Its items as the game's: templates under an inactive object, known to ObjectDB and ZNetScene by name.
+        private void RegisterItems()
+        {
+            var templates = new GameObject("PT_Items");
+            templates.SetActive(false);
+            Object.DontDestroyOnLoad(templates);
+            var named = (Dictionary<int, GameObject>)typeof(ZNetScene).GetField("m_namedPrefabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZNetScene.instance);
+            foreach (string name in Dusts)
+            {
+                var go = new GameObject(name);
+                go.transform.SetParent(templates.transform, false);
+                go.AddComponent<ZNetView>();
+                ItemDrop drop = go.AddComponent<ItemDrop>();
+                drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+                drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+                drop.m_itemData.m_shared.m_maxStackSize = 999;
+                drop.m_itemData.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false) { name = name }, new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
+                drop.m_itemData.m_dropPrefab = go;
+                _db.m_items.Add(go);
+                ZNetScene.instance.m_prefabs.Add(go);
+                named[name.GetStableHashCode()] = go;
+            }
+            _db.UpdateRegisters();
         }
 
         private void RPC_LootKill(long sender, ZPackage pkg)
@@ -85,14 +121,28 @@ namespace PathOfValheiman
             var bar = new GameObject("TopBar", typeof(RectTransform));
             bar.transform.SetParent(canvas.transform, false);
             bar.AddComponent<HorizontalLayoutGroup>();
-            var button = new GameObject("SkillTreeButton", typeof(RectTransform));
-            button.transform.SetParent(bar.transform, false);
-            button.AddComponent<Image>();
-            button.AddComponent<Button>().onClick.AddListener(() => Valheiman.Api.Progression.TreeOpen = !Valheiman.Api.Progression.TreeOpen);
-            var caption = new GameObject("Text", typeof(RectTransform));
-            caption.transform.SetParent(button.transform, false);
-            caption.AddComponent<Text>().text = "Skill tree";
+            Button("SkillTreeButton", "Skill tree", bar.transform).onClick.AddListener(() => Valheiman.Api.Progression.TreeOpen = !Valheiman.Api.Progression.TreeOpen);
+            // the settings popup hangs under its button, closed until a click opens it
+            Button settings = Button("SettingsButton", "Settings", bar.transform);
+            var popup = new GameObject("SettingsPopup", typeof(RectTransform));
+            popup.transform.SetParent(settings.transform, false);
+            popup.AddComponent<Image>();
+            foreach (string row in new[] { "Tool slots", "Reset HUD cell positions", "Show the surroundings behind the character", "Move the camera to the item under the cursor" })
+                Button("Row", row, popup.transform);
+            popup.SetActive(false);
+            settings.onClick.AddListener(() => popup.SetActive(!popup.activeSelf));
             return canvas;
+        }
+
+        private static Button Button(string name, string caption, Transform parent)
+        {
+            var button = new GameObject(name, typeof(RectTransform));
+            button.transform.SetParent(parent, false);
+            button.AddComponent<Image>();
+            var text = new GameObject("Text", typeof(RectTransform));
+            text.transform.SetParent(button.transform, false);
+            text.AddComponent<Text>().text = caption;
+            return button.AddComponent<Button>();
         }
     }
 }

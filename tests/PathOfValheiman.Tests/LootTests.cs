@@ -12,8 +12,8 @@ namespace PathOfValheiman.Tests
     // which hands them to its loot grant, and the loot filter removes granted drops above the progression window;
     // Thor's market values PoV gear by its rarity and affixes and keeps PoV's rebuild off his store window, the item
     // filters sort it by rarity, PoV's merchants count Eternal's pouch unless PoV's Magic Purse holds the coins, Odin's
-    // prices are paid from that purse first, the vault's Store all keeps what sits in PoV's equipment cells, and its
-    // runic anvil counts and takes dust from nearby chests.
+    // prices are paid from that purse first, the vault's Store all keeps what sits in PoV's equipment cells and puts
+    // its dusts into the pouch's pockets, and its runic anvil counts and takes dust from nearby chests and the pouch.
     public class LootTests
     {
         static readonly Vector3 Site = new Vector3(31000f, 0f, 31000f);
@@ -250,7 +250,7 @@ namespace PathOfValheiman.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            GameObject dust = Item("PT_AzuriteDust", ItemDrop.ItemData.ItemType.Material, 50);
+            GameObject dust = ObjectDB.instance.GetItemPrefab("PT_AzuriteDust");
             Container anvil = Chest("PT_RunicAnvil", me.transform.position + new Vector3(2f, 0f, 0f));
             Container chest = Chest("piece_chest_wood", me.transform.position + new Vector3(4f, 0f, 0f));
             chest.GetInventory().AddItem(dust, 7);
@@ -268,6 +268,34 @@ namespace PathOfValheiman.Tests
                 me.GetInventory().RemoveItem("$item_pt_azuritedust", 99);
                 Object.Destroy(anvil.gameObject);
                 Object.Destroy(chest.gameObject);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
+        public void PovDustGoesIntoThePouchsPocketsAndTheAnvilFindsItThere()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            string[] dusts = { "PT_AzuriteDust", "PT_DivineAzuriteDust", "PT_CorruptedAzuriteDust" };
+            foreach (string dust in dusts) me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(dust), 3);
+            InventoryGui.instance.Show(null);
+            try
+            {
+                Example.Program.Run(10);
+                Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "Btn_VaultStoreAll").onClick.Invoke();
+                Example.Program.Run(30);
+                foreach (string dust in dusts)
+                {
+                    Assert.Equal(0, me.GetInventory().CountItems("$item_" + dust.ToLowerInvariant()));
+                    Assert.Equal(3, PassiveTree.RunicCraft.Anvil.NearDust(me, dust));
+                    Assert.Equal(3, PassiveTree.RunicCraft.Anvil.TakeNearDust(me, dust, 5));
+                }
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                foreach (string dust in dusts) me.GetInventory().RemoveItem("$item_" + dust.ToLowerInvariant(), 99);
                 Example.Program.Run(1);
             }
         }

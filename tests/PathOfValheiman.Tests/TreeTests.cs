@@ -9,8 +9,8 @@ using Xunit;
 namespace PathOfValheiman.Tests
 {
     // Eternal's skill tree beside Path of Valheiman's: PoV's tree power, maximum level and level, its tree
-    // paid from Eternal's purse, its taken nodes read for tooltips, the XP bar's and the sheet's PoV rows, and the
-    // ETERNAL button on PoV's bar.
+    // paid from Eternal's purse, its taken nodes read for tooltips, the XP bar's and the sheet's PoV rows, the
+    // ETERNAL button on PoV's bar, and the bar's settings popup brought in front of the inventory.
     public class TreeTests
     {
         static ConfigEntryBase Pov(string section, string key) =>
@@ -160,6 +160,31 @@ namespace PathOfValheiman.Tests
                 Assert.Equal(10, bag.CountItems("$item_coins"));
             }
             finally { povTree.onClick.Invoke(); }
+        }
+
+        [Fact]
+        public void PovSettingsPopupOpenedByAClickIsBroughtToTheFront()
+        {
+            Mod.Start();
+            Button settings = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Single(b => b.name == "SettingsButton");
+            InventoryGui.instance.Show(null);
+            try
+            {
+                // the player's click on the bar's Settings button
+                Input.SetKey(KeyCode.Mouse0, true);
+                settings.onClick.Invoke();
+                Example.Program.Run(30);
+                Canvas front = settings.transform.Find("SettingsPopup").GetComponent<Canvas>();
+                Assert.True(front.overrideSorting);
+                Assert.Equal(30, front.sortingOrder);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.Mouse0, false);
+                settings.onClick.Invoke();
+                InventoryGui.instance.Hide();
+                Example.Program.Run(1);
+            }
         }
     }
 }
