@@ -195,7 +195,7 @@ internal static class ModCompat
             if (md.GUID == "Eternal") continue;
             // Path of Valheiman is always allowed but never added to Found. On its own it neither
             // enables DeferBuiltIn nor makes Notify raise anything.
-            bool pom = md.GUID == "prirazo.pathofvalheiman";
+            bool pom = md.GUID == PovBridge.PovGuid;
             if (pom || allowed.Contains(md.GUID) || allowed.Contains(md.Name))
             {
                 // whitelist the allowed mod's assembly so its CreatureSpawned handler is honored

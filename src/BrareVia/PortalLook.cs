@@ -151,7 +151,8 @@ namespace BrareVia
                 Color c;
                 if (!ColorUtility.TryParseHtmlString(CurColour ?? "", out c)) c = new Color(0.56f, 0.82f, 1f);
                 float h, s, v; Color.RGBToHSV(c, out h, out s, out v);
-                Recolour(portal, h, s); // Copies() leaves anything already ice blue alone - a second run costs next to nothing
+                Restore(portal); // from the snapshot: a portal built from a recoloured prefab is already ice blue
+                Recolour(portal, h, s);
                 if (!_liveLogged) { _liveLogged = true; BrareViaPlugin.Log.LogInfo("Portals: a built portal's effects were recoloured again in the world (" + CurColour + ")."); }
             }
             catch (Exception e) { BrareViaPlugin.Log.LogWarning("Portals: live recolour failed: " + e.Message); }

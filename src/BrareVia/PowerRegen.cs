@@ -16,8 +16,6 @@ namespace BrareVia
         internal static ConfigEntry<float> StaminaPerPower;
         internal static ConfigEntry<float> EitrPerPower;
 
-        private static FieldInfo _healthField;   // read/written by the health top-up
-
         public static void Apply(Harmony h)
         {
             var cfg = BrareViaPlugin.Instance.Config;
@@ -38,7 +36,6 @@ namespace BrareVia
 
             // Probe the SEMan methods and skip cleanly when one is missing.
             int found = 0;
-            _healthField = AccessTools.Field(typeof(Character), "m_health");   // may be null: top-up is skipped then
             found += Hook(h, "ModifyHealthRegen", nameof(HealthPostfix));
             found += Hook(h, "ModifyStaminaRegen", nameof(StaminaPostfix));
             found += Hook(h, "ModifyEitrRegen", nameof(EitrPostfix));
@@ -99,15 +96,15 @@ namespace BrareVia
             try
             {
                 var p = __instance as Player;
-                if (p == null || p != Player.m_localPlayer || p.IsDead() || _healthField == null) return;
+                if (p == null || p != Player.m_localPlayer || p.IsDead()) return;
                 float cap = p.GetMaxHealth();
-                float cur = (float)_healthField.GetValue(p);
+                float cur = p.GetHealth();
                 float missing = cap - cur;
                 // Less than 0.5 missing counts as full.
                 if (missing < 0.5f) return;
                 // At most 2 health per second and never past max: at 60 fps about 0.033 per frame.
                 float give = Mathf.Min(missing, 2f * Time.deltaTime);
-                if (give > 0.01f) _healthField.SetValue(p, Mathf.Min(cur + give, cap));
+                if (give > 0.01f) p.SetHealth(Mathf.Min(cur + give, cap));
             }
             catch { }
         }

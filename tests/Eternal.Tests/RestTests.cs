@@ -202,14 +202,14 @@ namespace Eternal.Tests
         {
             Player me = Me;
             if (me.IsDead()) me.OnSpawned(false);
-            float was = me.m_health;
+            float was = me.GetHealth();
             try
             {
-                me.m_health = me.GetMaxHealth() - 10f;
+                me.SetHealth(me.GetMaxHealth() - 5f);
                 Rest.Run(60);   // a second of the player's Update
-                Assert.Equal(me.GetMaxHealth() - 8f, me.m_health, 1);
+                Assert.Equal(me.GetMaxHealth() - 3f, me.GetHealth(), 1);
             }
-            finally { me.m_health = was; }
+            finally { me.SetHealth(was); }
         }
 
         [Fact]
@@ -699,6 +699,19 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void BuiltPortalGlowsInItsPrefabsIceBlueNotShiftedAgain()
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab("portal_wood");
+            GameObject built = UnityEngine.Object.Instantiate(prefab, Me.transform.position + new Vector3(0f, 0f, 12f), Quaternion.identity);
+            try
+            {
+                Rest.Run(2);
+                Assert.Equal(prefab.GetComponent<TeleportWorld>().m_colorTargetfound, built.GetComponent<TeleportWorld>().m_colorTargetfound);
+            }
+            finally { UnityEngine.Object.Destroy(built); Rest.Run(1); }
+        }
+
+        [Fact]
         public void ClearingTheGroundRemovesOnlyTheLooseItemsThisPcOwns()
         {
             Player me = Me;
@@ -765,7 +778,7 @@ namespace Eternal.Tests
             float max = me.m_maxEitr, eitr = me.m_eitr, regen = me.m_eitrRegen;
             try
             {
-                // no regen: only the fill raises the pools
+                // no regen: only the fill raises the pools (and health's top-up, 2 a second)
                 me.m_eitrRegen = 0f;
                 me.m_maxEitr = 40f;
                 me.m_eitr = 0f;
@@ -773,7 +786,7 @@ namespace Eternal.Tests
                 me.OnSpawned(false);
                 Rest.Run(30);
                 Assert.Equal(0f, me.GetEitr());   // the maximums may still change
-                Assert.Equal(1f, me.GetHealth());
+                Assert.Equal(2f, me.GetHealth(), 1);
                 Rest.Run(150);
                 Assert.Equal(40f, me.GetEitr());
                 Assert.Equal(me.GetMaxHealth(), me.GetHealth());

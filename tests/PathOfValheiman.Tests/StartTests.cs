@@ -1,5 +1,6 @@
 using System.Linq;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using Xunit;
 
 namespace PathOfValheiman.Tests
@@ -22,6 +23,14 @@ namespace PathOfValheiman.Tests
             Assert.Contains("hooks: type PassiveTree.Levitate, step yes, held yes, stop yes.", Mod.StartLog);
             Assert.Contains("ThorStoreTabs: hooked PoV MerchantsUi.Refresh", Mod.StartLog);
             Assert.DoesNotContain("[Warning:   Eternal] Purse: Path of Valheiman", Mod.StartLog);
+        }
+
+        [Fact]
+        public void PovIsAlwaysAllowedTheCreatureDifficultyHandOff()
+        {
+            Mod.Start();
+            var pov = Chainloader.PluginInfos["treextr.pathofvalheiman"].Instance.GetType().Assembly;
+            Assert.True(Traverse.Create(typeof(BrareVia.BrareViaPlugin).Assembly.GetType("ModCompat")).Method("IsAllowedAssembly", pov).GetValue<bool>());
         }
 
         [Fact]
