@@ -94,8 +94,7 @@ namespace Example
             game.AddComponent<EnvMan>();
             game.SetActive(true);
             new GameObject("Minimap").AddComponent<Minimap>();
-            var hud = new GameObject("Hud").AddComponent<Hud>();
-            (hud.m_rootObject = new GameObject("hudroot", typeof(RectTransform))).transform.SetParent(hud.transform, false);
+            new GameObject("Hud").AddComponent<Hud>();
             new GameObject("MessageHud").AddComponent<MessageHud>();
             var menu = new GameObject("Menu").AddComponent<Menu>();
             (menu.m_root = new GameObject("Menu")).transform.SetParent(menu.transform, false);

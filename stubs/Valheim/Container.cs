@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Container : MonoBehaviour, Interactable
+public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public enum PrivacySetting
     {

@@ -1,4 +1,6 @@
-// Stand-in for the game's own assemblies: Hud, the in-game HUD: its root object, hover text and loading screen.
+// Stand-in for the game's own assemblies: Hud, the in-game HUD. Its canvas holds what its prefab holds and the mod reads:
+// the root object with the health panel, the hotkey bar and the hover text (set each frame from what the player looks
+// at), and the loading screen, shown while there is no local player or it is teleporting.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -19,6 +21,13 @@ public class Hud : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        Transform root = UiParts.Whole("hudroot", UiParts.Canvas(gameObject));
+        m_rootObject = root.gameObject;
+        UiParts.Part("HealthPanel", root, Vector2.zero, new Vector2(40f, 40f), new Vector2(160f, 160f), typeof(Image));
+        UiParts.Part("HotKeyBar", root, Vector2.up, new Vector2(40f, -40f), new Vector2(560f, 70f), typeof(HotkeyBar));
+        m_hoverName = UiParts.Part("HoverName", root, new Vector2(0.5f, 0.5f), new Vector2(0f, -80f), new Vector2(400f, 100f), typeof(Text)).GetComponent<Text>();
+        m_loadingScreen = UiParts.Whole("LoadingScreen", transform, typeof(CanvasGroup)).GetComponent<CanvasGroup>();
+        m_loadingScreen.alpha = 0f;
     }
 
     private void OnDestroy()
@@ -31,10 +40,12 @@ public class Hud : MonoBehaviour
 
     private void Update()
     {
-        if (m_rootObject != null)
-        {
-            m_rootObject.SetActive(!m_userHidden);
-        }
+        m_rootObject.SetActive(!m_userHidden);
+        Player player = Player.m_localPlayer;
+        m_loadingScreen.alpha = player == null || player.IsTeleporting() ? 1f : 0f;
+        GameObject hover = player != null ? player.GetHoverObject() : null;
+        Hoverable hoverable = hover != null ? hover.GetComponentInParent<Hoverable>() : null;
+        m_hoverName.text = hoverable != null ? hoverable.GetHoverText() : "";
     }
 
     public static bool IsPieceSelectionVisible()

@@ -1,6 +1,8 @@
-// Stand-in for the game's own assemblies: InventoryGrid, the grid of slots that shows an inventory.
+// Stand-in for the game's own assemblies: InventoryGrid, the grid of slots that shows an inventory: a slot object
+// for each cell under its root; nothing is drawn in them.
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class InventoryGrid : MonoBehaviour
 {
@@ -31,23 +33,42 @@ public class InventoryGrid : MonoBehaviour
         return m_inventory;
     }
 
-    // No slots are drawn: the grid keeps one element per cell of its inventory.
+    private void Awake()
+    {
+        m_gridRoot = UiParts.Part("Root", transform, Vector2.up, Vector2.zero, Vector2.zero);
+    }
+
+    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
+    {
+        m_inventory = inventory;
+        UpdateGui(player, dragItem);
+    }
+
+    // One slot element per cell of the inventory, in rows from the root's top left; made again when the inventory's size changes.
     private void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
-        m_elements.Clear();
-        if (m_inventory == null)
+        int width = m_inventory != null ? m_inventory.GetWidth() : 0;
+        int height = m_inventory != null ? m_inventory.GetHeight() : 0;
+        if (m_elements.Count == width * height && (width == 0 || m_elements[m_elements.Count - 1].m_pos == new Vector2i(width - 1, height - 1)))
         {
             return;
         }
-        for (int y = 0; y < m_inventory.GetHeight(); y++)
+        foreach (Element old in m_elements)
         {
-            for (int x = 0; x < m_inventory.GetWidth(); x++)
+            Destroy(old.m_go);
+        }
+        m_elements.Clear();
+        for (int y = 0; y < height; y++)
+        {
+            for (int x = 0; x < width; x++)
             {
                 Element element = new Element();
                 element.m_pos = new Vector2i(x, y);
+                element.m_go = UiParts.Part("Slot", m_gridRoot, Vector2.up, new Vector2(x, -y) * m_elementSpace, new Vector2(64f, 64f), typeof(Image)).gameObject;
                 m_elements.Add(element);
             }
         }
+        m_gridRoot.sizeDelta = new Vector2(width, height) * m_elementSpace;
     }
 
     private void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)

@@ -1,6 +1,6 @@
 // Stand-in for the game's own assemblies: InventoryGui, the inventory, container and crafting window. It keeps what
-// is open, dragged and selected, shows its crafting panel (CRAFT and UPGRADE tabs) at a station, crafts the pressed
-// recipe and trashes the dragged item; nothing is drawn.
+// is open, dragged and selected, shows the player's and the open chest's panels with their grids, redrawn each frame,
+// and its crafting panel (CRAFT and UPGRADE tabs) at a station, crafts the pressed recipe and trashes the dragged item.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -77,14 +77,23 @@ public class InventoryGui : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        if (m_craftingPanel == null)
-        {
-            m_craftingPanel = new GameObject("Crafting", typeof(RectTransform)).GetComponent<RectTransform>();
-            m_craftingPanel.SetParent(transform, false);
-            m_tabCraft = Tab("TabCraft", "CRAFT");
-            m_tabUpgrade = Tab("TabUpgrade", "UPGRADE");
-            m_craftingPanel.gameObject.SetActive(false);
-        }
+        m_inventoryRoot = UiParts.Whole("Inventory", UiParts.Canvas(gameObject));
+        m_player = UiParts.Part("Player", m_inventoryRoot, new Vector2(0.5f, 1f), new Vector2(0f, -80f), new Vector2(600f, 340f), typeof(Image));
+        m_playerGrid = Grid(m_player);
+        m_container = UiParts.Part("Container", m_inventoryRoot, new Vector2(0.5f, 1f), new Vector2(0f, -440f), new Vector2(600f, 340f), typeof(Image));
+        m_containerGrid = Grid(m_container);
+        m_inventoryRoot.gameObject.SetActive(false);
+        m_craftingPanel = new GameObject("Crafting", typeof(RectTransform)).GetComponent<RectTransform>();
+        m_craftingPanel.SetParent(transform, false);
+        m_tabCraft = Tab("TabCraft", "CRAFT");
+        m_tabUpgrade = Tab("TabUpgrade", "UPGRADE");
+        m_craftingPanel.gameObject.SetActive(false);
+    }
+
+    // A panel's grid: its rows hang from the panel's top left, under the title.
+    private static InventoryGrid Grid(RectTransform panel)
+    {
+        return UiParts.Part("Grid", panel, Vector2.up, new Vector2(20f, -40f), new Vector2(560f, 280f), typeof(InventoryGrid)).GetComponent<InventoryGrid>();
     }
 
     private Button Tab(string name, string label)
@@ -114,11 +123,14 @@ public class InventoryGui : MonoBehaviour
     {
         m_currentContainer = container;
         m_visible = true;
+        m_inventoryRoot.gameObject.SetActive(true);
+        m_container.gameObject.SetActive(container != null);
     }
 
     public void Hide()
     {
         m_visible = false;
+        m_inventoryRoot.gameObject.SetActive(false);
         m_craftingPanel.gameObject.SetActive(false);
         m_currentContainer = null;
         SetupDragItem(null, null, 1);
@@ -131,11 +143,16 @@ public class InventoryGui : MonoBehaviour
         {
             return;
         }
-        if (m_currentContainer == null)
-        {
-            m_containerGrid = null;
-        }
         Player player = Player.m_localPlayer;
+        m_container.gameObject.SetActive(m_currentContainer != null);
+        if (player != null)
+        {
+            m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
+        }
+        if (m_currentContainer != null)
+        {
+            m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), player, m_dragItem);
+        }
         m_craftingPanel.gameObject.SetActive(player != null && player.GetCurrentCraftingStation() != null);
         if (m_craftTimer >= 0f && player != null)
         {

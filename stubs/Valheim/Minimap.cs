@@ -1,5 +1,6 @@
 // Stand-in for the game's own assemblies: Minimap, the small and large map and the pins on it. Pins are kept in a
-// list, each with its type's sprite; the map is not drawn, but a point on the screen stands for the place it shows.
+// list, each with its type's sprite; the map is not drawn, but a point on the screen stands for the place it shows,
+// and on the open large map each pin there has its image.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -84,6 +85,8 @@ public class Minimap : MonoBehaviour
             icon.name = "mapicon_" + type.ToString().ToLowerInvariant();
             m_icons.Add(new SpriteData { m_name = type, m_icon = icon });
         }
+        m_largeRoot = UiParts.Whole("large", UiParts.Canvas(gameObject)).gameObject;
+        m_largeRoot.SetActive(false);
     }
 
     private void OnDestroy()
@@ -135,6 +138,17 @@ public class Minimap : MonoBehaviour
     public void RemovePin(PinData pin)
     {
         m_pins.Remove(pin);
+        DestroyPinMarker(pin);
+    }
+
+    private void DestroyPinMarker(PinData pin)
+    {
+        if (pin.m_uiElement != null)
+        {
+            Destroy(pin.m_uiElement.gameObject);
+        }
+        pin.m_uiElement = null;
+        pin.m_iconElement = null;
     }
 
     private Sprite GetSprite(PinType type)
@@ -163,9 +177,29 @@ public class Minimap : MonoBehaviour
         ScreenToWorldPoint(Input.mousePosition);
     }
 
+    // On the open large map each pin on the screen has its image centred on the point that shows its place; the others have none.
     private void UpdatePins()
     {
         m_pins.RemoveAll(pin => pin == null);
+        float pixelsPerMetre = Screen.height / (m_largeZoom * WorldSize);
+        foreach (PinData pin in m_pins)
+        {
+            Vector3 d = (pin.m_pos - m_mapCenter) * pixelsPerMetre;
+            Vector2 at = new Vector2(Screen.width / 2f + d.x, Screen.height / 2f + d.z);
+            if (m_mode != MapMode.Large || at.x < 0f || at.y < 0f || at.x > Screen.width || at.y > Screen.height)
+            {
+                DestroyPinMarker(pin);
+                continue;
+            }
+            if (pin.m_uiElement == null)
+            {
+                pin.m_uiElement = UiParts.Part("pin", m_largeRoot.transform, Vector2.zero, at, new Vector2(32f, 32f), typeof(Image));
+                pin.m_uiElement.pivot = new Vector2(0.5f, 0.5f);
+                pin.m_iconElement = pin.m_uiElement.GetComponent<Image>();
+            }
+            pin.m_uiElement.anchoredPosition = at;
+            pin.m_iconElement.sprite = pin.m_icon;
+        }
     }
 
     // Nothing is explored: the map keeps no fog.

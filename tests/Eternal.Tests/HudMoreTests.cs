@@ -14,17 +14,6 @@ namespace Eternal.Tests
     {
         private static Type T(string name) => AccessTools.TypeByName("BrareVia." + name);
 
-        private static RectTransform Panel(string name, Vector2 at, Vector2 size, Transform parent = null, bool image = true)
-        {
-            var go = image ? new GameObject(name, typeof(RectTransform), typeof(Image)) : new GameObject(name, typeof(RectTransform));
-            var rt = (RectTransform)go.transform;
-            if (parent != null) rt.SetParent(parent, false);
-            rt.sizeDelta = size;
-            rt.anchoredPosition = at;
-            if (image) go.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.8f);
-            return rt;
-        }
-
         private static void Corners(RectTransform rt, out float top, out float bottom, out float mid)
         {
             var c = new Vector3[4];
@@ -69,36 +58,32 @@ namespace Eternal.Tests
             var skin = Game4.Setting<string>("Window", "WindowSkin");
             var chests = Traverse.Create(T("InventoryLook")).Field("Chests").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
             string oldSkin = skin.Value;
-            gui.m_player = Panel("T6Player", Vector2.zero, new Vector2(600f, 300f));
-            gui.m_container = Panel("T6Container", Vector2.zero, new Vector2(600f, 300f));
-            gui.m_crafting = Panel("T6Crafting", Vector2.zero, new Vector2(600f, 300f));
             Color Of(RectTransform rt) => rt.GetComponent<Image>().color;
+            var chest = new GameObject("piece_chest_wood");
+            chest.AddComponent<ZNetView>();
             try
             {
                 skin.Value = "Plain";
-                gui.Show(null);
+                gui.Show(chest.AddComponent<Container>());
                 Example.Program.Run(40);
                 ColorUtility.TryParseHtmlString(Game4.Setting<string>("Window", "PanelColour").Value, out Color brown);
                 float opacity = Game4.Setting<float>("Window", "WindowOpacity").Value;
                 Assert.Equal(new Color(brown.r, brown.g, brown.b, opacity), Of(gui.m_container));
-                Assert.Equal(new Color(brown.r, brown.g, brown.b, opacity), Of(gui.m_crafting));
                 chests.Value = false;                              // the chest's own look comes back
                 Example.Program.Run(40);
-                Assert.Equal(new Color(1f, 1f, 1f, 0.8f), Of(gui.m_container));
+                Assert.Equal(Color.white, Of(gui.m_container));    // the stand-in's panels are plain white
                 skin.Value = "Game";                               // brown goes with it, and the game's panels fade
                 Assert.False(Traverse.Create(T("InventoryLook")).Field("Brown").GetValue<BepInEx.Configuration.ConfigEntry<bool>>().Value);
                 Example.Program.Run(40);
-                Assert.Equal(0.8f * opacity, Of(gui.m_player).a, 3);
+                Assert.Equal(opacity, Of(gui.m_player).a, 3);
             }
             finally
             {
                 skin.Value = oldSkin;
                 chests.Value = true;
                 gui.Hide();
+                Object.Destroy(chest);
                 Example.Program.Run(40);
-                foreach (RectTransform rt in new[] { gui.m_player, gui.m_container, gui.m_crafting }) Object.Destroy(rt.gameObject);
-                gui.m_player = gui.m_container = gui.m_crafting = null;
-                Example.Program.Run(1);
             }
         }
 
@@ -112,25 +97,26 @@ namespace Eternal.Tests
             var chest = new GameObject("piece_chest_wood");
             chest.AddComponent<ZNetView>();
             Container box = chest.AddComponent<Container>();
-            gui.m_container = Panel("T6ChestWindow", new Vector2(960f, 300f), new Vector2(600f, 300f));
             try
             {
                 snap.Value = false;
                 gui.Show(box);
                 Example.Program.Run(2);
+                Vector2 at = gui.m_container.anchoredPosition;
                 Text hint = gui.m_container.GetComponentsInChildren<Text>(true).Single(t => t.name == "EDChestHint");
                 Assert.Equal("Shift + drag to move", hint.text);   // [Vault] DragKey: Left Shift
                 Assert.True(hint.gameObject.activeSelf);
-                Input.SetMousePosition(new Vector3(900f, 300f, 0f));
+                Corners(gui.m_container, out float top, out _, out float mid);
+                Input.SetMousePosition(new Vector3(mid, top - 20f, 0f));
                 Input.SetKey(KeyCode.LeftShift, true);
                 Input.SetKey(KeyCode.Mouse0, true);
                 Example.Program.Run(1);
-                Input.SetMousePosition(new Vector3(1000f, 250f, 0f));
+                Input.SetMousePosition(new Vector3(mid + 100f, top - 70f, 0f));
                 Example.Program.Run(1);
                 Input.SetKey(KeyCode.Mouse0, false);
                 Example.Program.Run(2);
                 Assert.Equal(new Vector2(100f, -50f), offset.Value);
-                Assert.Equal(new Vector2(1060f, 250f), gui.m_container.anchoredPosition);
+                Assert.Equal(at + new Vector2(100f, -50f), gui.m_container.anchoredPosition);
                 // Under the inventory again: no dragging, and no hint.
                 snap.Value = true;
                 Example.Program.Run(2);
@@ -143,8 +129,70 @@ namespace Eternal.Tests
                 snap.Value = true;
                 offset.Value = Vector2.zero;
                 gui.Hide();
-                Object.Destroy(gui.m_container.gameObject);
-                gui.m_container = null;
+                Object.Destroy(chest);
+                Example.Program.Run(2);
+            }
+        }
+
+        [Fact]
+        public void SlotsOfTheInventoryAndHotbarGetFramesAndAnAngelicItemGlows()
+        {
+            Inventory bag = Give.Me.GetInventory();
+            InventoryGui gui = InventoryGui.instance;
+            Assert.Contains("Spawned Angelic", Mod.Typed("eternal_angelic spawn SwordBronze"));
+            ItemDrop.ItemData sword = bag.GetAllItems().Last(i => i.m_customData.ContainsKey("eternal_angelic_item"));
+            try
+            {
+                gui.Show(null);
+                string log = Mod.Printed(() => Example.Program.Run(40));
+                Assert.DoesNotContain(log.Split('\n'), l => l.StartsWith("[Warning") && l.Contains("Window fit"));
+                Transform slots = Traverse.Create(gui).Field("m_playerGrid").GetValue<InventoryGrid>().m_gridRoot;
+                Assert.Equal(bag.GetWidth() * bag.GetHeight(), slots.childCount);
+                foreach (Transform slot in slots.Cast<Transform>().Concat(Hud.instance.m_rootObject.transform.Find("HotKeyBar").Cast<Transform>()))
+                    Assert.NotNull(slot.Find("EDSlotFrame"));
+                Transform glow = slots.GetChild(sword.m_gridPos.y * bag.GetWidth() + sword.m_gridPos.x).Find("Eternal_Angelic_SlotGlow");
+                Assert.True(glow.gameObject.activeSelf);
+            }
+            finally
+            {
+                gui.Hide();
+                bag.RemoveItem(sword);
+                Example.Program.Run(2);
+            }
+        }
+
+        [Fact]
+        public void ATallChestShowsFiveRowsAndTheWheelScrollsItARow()
+        {
+            Mod.Start();
+            InventoryGui gui = InventoryGui.instance;
+            var chest = new GameObject("T6TallChest");
+            chest.SetActive(false);
+            chest.AddComponent<ZNetView>();
+            Container box = chest.AddComponent<Container>();
+            box.m_width = 8; box.m_height = 20;
+            chest.SetActive(true);
+            var grid = Traverse.Create(gui).Field("m_containerGrid").GetValue<InventoryGrid>();
+            try
+            {
+                gui.Show(box);
+                Example.Program.Run(20);
+                Corners((RectTransform)grid.transform, out float top, out float bottom, out float mid);
+                Assert.True(grid.GetComponent<RectMask2D>().enabled);
+                Assert.Equal(new Vector4(0f, 280f - 5 * 70f, 0f, 0f), grid.GetComponent<RectMask2D>().padding);
+                Assert.True(grid.transform.Find("EDScrollBar").gameObject.activeSelf);
+                Vector2 at = grid.m_gridRoot.anchoredPosition;
+                Input.SetMousePosition(new Vector3(mid, (top + bottom) * 0.5f, 0f));
+                Input.SetMouseScrollDelta(new Vector2(0f, -1f));
+                Example.Program.Run(1);
+                Input.SetMouseScrollDelta(Vector2.zero);
+                Example.Program.Run(1);
+                Assert.Equal(at + new Vector2(0f, 70f), grid.m_gridRoot.anchoredPosition);
+            }
+            finally
+            {
+                Input.SetMouseScrollDelta(Vector2.zero);
+                gui.Hide();
                 Object.Destroy(chest);
                 Example.Program.Run(2);
             }
@@ -157,13 +205,14 @@ namespace Eternal.Tests
             var saved = Game4.Setting<string>("Window", "HudLayout");
             string old = saved.Value;
             Hud hud = Hud.instance;
-            RectTransform part = Panel("T6Gauge", new Vector2(100f, 50f), new Vector2(200f, 40f), hud.m_rootObject.transform, false);
+            var part = (RectTransform)hud.m_rootObject.transform.Find("HealthPanel");
+            Vector2 at = part.anchoredPosition;
             void Press(KeyCode key) { Input.SetKey(key, true); Example.Program.Run(1); Input.SetKey(key, false); Example.Program.Run(1); }
             try
             {
-                saved.Value = "junk;=1,2,3,4;hud/T6Gauge=40,-20,0,9";   // the size is held to 0.3..4
-                for (int i = 0; i < 60 && part.anchoredPosition == new Vector2(100f, 50f); i++) Example.Program.Run(20);
-                Assert.Equal(new Vector2(140f, 30f), part.anchoredPosition);
+                saved.Value = "junk;=1,2,3,4;hud/HealthPanel=40,-20,0,9";   // the size is held to 0.3..4
+                for (int i = 0; i < 60 && part.anchoredPosition == at; i++) Example.Program.Run(20);
+                Assert.Equal(at + new Vector2(40f, -20f), part.anchoredPosition);
                 Assert.Equal(Vector3.one * 4f, part.localScale);
                 // Layout mode: the wheel over a part sizes it by a tenth (what was not a part is dropped), Delete puts it back; leaving saves.
                 Assert.Contains("HUD layout: on", Mod.Printed(() => Press(KeyCode.F8)));
@@ -172,20 +221,19 @@ namespace Eternal.Tests
                 Input.SetMouseScrollDelta(new Vector2(0f, -1f));
                 Example.Program.Run(1);
                 Input.SetMouseScrollDelta(Vector2.zero);
-                Assert.Equal("hud/T6Gauge=40,-20,0,3.9", saved.Value);
+                Assert.Equal("hud/HealthPanel=40,-20,0,3.9", saved.Value);
                 Press(KeyCode.Delete);
                 string log = Mod.Printed(() => Press(KeyCode.F8));
                 Assert.Contains("HUD layout: done, saved.", log);
                 Assert.Equal("", saved.Value);
                 Example.Program.Run(10);
-                Assert.Equal(new Vector2(100f, 50f), part.anchoredPosition);
+                Assert.Equal(at, part.anchoredPosition);
                 Assert.Equal(Vector3.one, part.localScale);
             }
             finally
             {
                 Input.SetMouseScrollDelta(Vector2.zero);
                 saved.Value = old;
-                Object.Destroy(part.gameObject);
                 Example.Program.Run(2);
             }
         }
@@ -196,8 +244,7 @@ namespace Eternal.Tests
             Mod.Start();
             var under = Game4.Setting<bool>("Window", "HotbarUnderCompass");
             var offset = Game4.Setting<Vector2>("Window", "HotbarOffset");
-            RectTransform bar = Panel("HotKeyBar", new Vector2(300f, 200f), new Vector2(600f, 70f), null, false);
-            bar.gameObject.AddComponent<HotkeyBar>();
+            var bar = (RectTransform)Hud.instance.m_rootObject.transform.Find("HotKeyBar");
             float CompassBottom() => Traverse.Create(T("Compass")).Method("BottomPx").GetValue<float>();
             try
             {
@@ -222,7 +269,7 @@ namespace Eternal.Tests
                 under.Value = false;
                 offset.Value = Vector2.zero;
                 Example.Program.Run(2);
-                Assert.Equal(new Vector2(300f, 200f), bar.anchoredPosition);
+                Assert.Equal(new Vector2(40f, -40f), bar.anchoredPosition);
             }
             finally
             {
@@ -230,7 +277,6 @@ namespace Eternal.Tests
                 Input.SetKey(KeyCode.LeftControl, false);
                 under.Value = true;
                 offset.Value = Vector2.zero;
-                Object.Destroy(bar.gameObject);
                 Example.Program.Run(2);
             }
         }
@@ -306,12 +352,12 @@ namespace Eternal.Tests
         {
             Mod.Start();
             var setting = Game4.Setting<bool>("Window", "RuneLoadingBar");
-            RectTransform screen = Panel("LoadingScreen", Vector2.zero, new Vector2(1920f, 1080f), null, false);
-            CanvasGroup group = screen.gameObject.AddComponent<CanvasGroup>();
-            Hud.instance.m_loadingScreen = group;
+            Player me = Player.m_localPlayer;
+            Transform screen = Hud.instance.m_loadingScreen.transform;
             try
             {
-                // half a second: with the zones around the player loaded it fills in about one
+                // a teleport shows the loading screen: half a second, with the zones around the player loaded it fills in about one
+                me.m_teleporting = true;
                 Example.Program.Run(30);
                 Transform bar = screen.Find("EDRuneBar");
                 Assert.NotNull(bar);
@@ -320,10 +366,10 @@ namespace Eternal.Tests
                 Assert.InRange(width, 1f, 640f);
                 Example.Program.Run(30);
                 Assert.True(fill.sizeDelta.x > width);
-                group.alpha = 0f;                       // hidden: it starts over
+                me.m_teleporting = false;               // hidden: it starts over
                 Example.Program.Run(2);
                 Assert.Equal(0f, fill.sizeDelta.x);
-                group.alpha = 1f;
+                me.m_teleporting = true;
                 setting.Value = false;
                 Example.Program.Run(2);
                 Assert.Equal(Vector3.zero, bar.localScale);
@@ -331,9 +377,8 @@ namespace Eternal.Tests
             }
             finally
             {
+                me.m_teleporting = false;
                 setting.Value = true;
-                Hud.instance.m_loadingScreen = null;
-                Object.Destroy(screen.gameObject);
                 Example.Program.Run(2);
             }
         }

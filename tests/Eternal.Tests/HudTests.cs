@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Eternal.Tests
@@ -107,17 +108,21 @@ namespace Eternal.Tests
             var mode = Game4.Raw("ChestPeek", "Mode");
             string old = mode.GetSerializedValue();
             Container chest = Chest("piece_chest_wood", new Vector3(700f, 0f, 700f));
+            Player me = Player.m_localPlayer;
+            Text hover = Hud.instance.m_hoverName;
             try
             {
                 mode.SetSerializedValue("Text");
-                Assert.DoesNotContain("Flint", chest.GetHoverText(), System.StringComparison.OrdinalIgnoreCase);
+                me.m_hovering = chest.gameObject;   // the player looks at the chest
+                Example.Program.Run(2);
+                Assert.StartsWith(chest.GetHoverName(), hover.text);
+                Assert.DoesNotContain("Flint", hover.text, System.StringComparison.OrdinalIgnoreCase);
                 chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Flint"), 7);
                 Example.Program.Run(20);   // what it holds is read again a moment later
-                string hover = chest.GetHoverText();
-                Assert.Contains("flint", hover, System.StringComparison.OrdinalIgnoreCase);
-                Assert.Contains("7", hover);
+                Assert.Contains("flint", hover.text, System.StringComparison.OrdinalIgnoreCase);
+                Assert.Contains("7", hover.text);
             }
-            finally { mode.SetSerializedValue(old); Object.Destroy(chest.gameObject); }
+            finally { me.m_hovering = null; mode.SetSerializedValue(old); Object.Destroy(chest.gameObject); }
         }
 
         [Fact]

@@ -74,7 +74,7 @@ namespace Eternal.Tests
             // a stone out in the Swamp
             Vector3 stone = new Vector3(-2200f, 0f, 2200f);
             const string key = "dtspot_-2200_2200";
-            var icon = new GameObject("T6PinIcon", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+            Image icon = null;
             int Runes(string ring) { Transform t = icon.transform.Find(ring); return t == null ? 0 : t.GetComponentsInChildren<Image>(true).Length; }
             try
             {
@@ -84,9 +84,10 @@ namespace Eternal.Tests
                 Traverse.Create(T("CorruptedStones")).Method("SpotsChanged").GetValue();
                 me.transform.position = new Vector3(-2200f, 40f, 2600f);
                 Example.Program.Run(40);
-                // The map draws the pin's picture; the rings hang under it.
-                Pins().Single(p => p.m_type == Minimap.PinType.EventArea && p.m_pos == stone).m_iconElement = icon;
+                // The large map draws the pin's picture; the rings hang under it.
+                Minimap.instance.SetMapMode(Minimap.MapMode.Large);
                 Example.Program.Run(2);
+                icon = Pins().Single(p => p.m_type == Minimap.PinType.EventArea && p.m_pos == stone).m_iconElement;
                 Assert.Equal(24, Runes("EDRuneOuter"));    // SVEIGDIR three times
                 Assert.Equal(12, Runes("EDRuneInner"));    // ODIN three times
                 ColorUtility.TryParseHtmlString("#A070C8", out Color swamp);
@@ -111,8 +112,8 @@ namespace Eternal.Tests
                 ZoneSystem.instance.RemoveGlobalKey(key);
                 Traverse.Create(T("CorruptedStones")).Method("SpotsChanged").GetValue();
                 me.transform.position = start;
+                Minimap.instance.SetMapMode(Minimap.MapMode.Small);
                 Example.Program.Run(40);
-                Object.Destroy(icon.gameObject);
             }
         }
 

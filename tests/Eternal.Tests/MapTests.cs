@@ -59,36 +59,35 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Minimap mm = Minimap.instance;
-            Minimap.PinData Pin(string name, Vector2 at)
-            {
-                Minimap.PinData p = mm.AddPin(new Vector3(at.x, 0f, at.y), Minimap.PinType.Icon0, name, true, false);
-                var el = new GameObject("pin", typeof(RectTransform)).GetComponent<RectTransform>();
-                el.sizeDelta = new Vector2(20f, 20f);
-                el.position = new Vector3(at.x, at.y, 0f);
-                p.m_uiElement = el;
-                return p;
-            }
-            Pin("Copper", new Vector2(200f, 200f));
-            Pin("copper", new Vector2(600f, 600f));
-            Pin("Tin", new Vector2(900f, 900f));
+            mm.SetMapMode(Minimap.MapMode.Large);
+            var toWorld = AccessTools.Method(typeof(Minimap), "ScreenToWorldPoint");
+            // a pin where the large map shows that point of the screen
+            Minimap.PinData Pin(string name, Vector2 at) => mm.AddPin((Vector3)toWorld.Invoke(mm, new object[] { (Vector3)at }), Minimap.PinType.Icon0, name, true, false);
             var click = AccessTools.Method(typeof(Minimap), "OnMapRightClick");
             try
             {
+                Pin("Copper", new Vector2(200f, 200f));
+                Pin("copper", new Vector2(600f, 600f));
+                Minimap.PinData[] tin = { Pin("Tin", new Vector2(900f, 900f)), Pin("Tin", new Vector2(900f, 900f)) };
+                Example.Program.Run(1);
+                // two icons on one spot are drawn apart, round it
+                Vector2 a = tin[0].m_uiElement.anchoredPosition, b = tin[1].m_uiElement.anchoredPosition;
+                Assert.True((a - b).magnitude > 30f);
+                Assert.True(((a + b) * 0.5f - new Vector2(900f, 900f)).magnitude < 1f);
                 Input.SetMousePosition(new Vector3(202f, 199f, 0f));
                 Input.SetKey(KeyCode.LeftShift, true);
                 click.Invoke(mm, null);
                 Assert.Equal(2, Pins().Count(p => p.m_name.ToLower() == "copper"));   // first click only asks
                 click.Invoke(mm, null);
                 Assert.Equal(0, Pins().Count(p => p.m_name.ToLower() == "copper"));
-                Assert.Equal(1, Pins().Count(p => p.m_name == "Tin"));
+                Assert.Equal(2, Pins().Count(p => p.m_name == "Tin"));
                 // Nothing under the mouse: nothing removed.
                 Input.SetMousePosition(new Vector3(10f, 10f, 0f));
                 click.Invoke(mm, null);
                 click.Invoke(mm, null);
-                Assert.Equal(1, Pins().Count(p => p.m_name == "Tin"));
+                Assert.Equal(2, Pins().Count(p => p.m_name == "Tin"));
                 Input.SetKey(KeyCode.LeftShift, false);
 
-                mm.SetMapMode(Minimap.MapMode.Large);
                 Input.SetKey(KeyCode.LeftControl, true);
                 Input.SetKey(KeyCode.Z, true);
                 Example.Program.Run(1);
@@ -105,7 +104,7 @@ namespace Eternal.Tests
                 Input.SetKey(KeyCode.LeftControl, false);
                 Input.SetKey(KeyCode.Z, false);
                 mm.SetMapMode(Minimap.MapMode.Small);
-                Pins().RemoveAll(p => p.m_name.ToLower() == "copper" || p.m_name == "Tin");
+                foreach (var p in Pins().Where(p => p.m_name.ToLower() == "copper" || p.m_name == "Tin").ToList()) mm.RemovePin(p);
                 Example.Program.Run(1);
             }
         }
