@@ -82,6 +82,13 @@ namespace Example
             prefabs["Player"] = WorldObject(templates, "Player", new[] { typeof(Player), typeof(VisEquipment), typeof(Rigidbody), typeof(CapsuleCollider) });
             prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
             prefabs["RaspberryBush"].GetComponent<Pickable>().m_itemPrefab = prefabs["Raspberries"];
+            // the bow's skill; what eating and drinking give: the berries a meal for ten minutes, the mead its effect
+            prefabs["Bow"].GetComponent<ItemDrop>().m_itemData.m_shared.m_skillType = Skills.SkillType.Bows;
+            var berries = prefabs["Raspberries"].GetComponent<ItemDrop>().m_itemData.m_shared;
+            (berries.m_food, berries.m_foodStamina, berries.m_foodBurnTime) = (10f, 20f, 600f);
+            var mead = ScriptableObject.CreateInstance<SE_Stats>();
+            (mead.name, mead.m_ttl) = ("Potion_health_minor", 120f);
+            prefabs["MeadHealthMinor"].GetComponent<ItemDrop>().m_itemData.m_shared.m_consumeStatusEffect = mead;
             var portal = prefabs["portal_wood"].GetComponent<TeleportWorld>();
             portal.m_model = portal.transform.Find("small_portal").GetComponent<Renderer>();
             portal.m_target_found = portal.transform.Find("_target_found").gameObject;
@@ -134,10 +141,7 @@ namespace Example
             player.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
             player.AddComponent<Player>();
             // the player's eyes are at head height
-            var eye = new GameObject("EyePos");
-            eye.transform.SetParent(player.transform, false);
-            eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
-            player.GetComponent<Player>().m_eye = eye.transform;
+            player.GetComponent<Player>().m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
             player.GetComponent<Player>().GetInventory().AddItem(db.GetItemPrefab("Coins"), 50);
         }
 

@@ -1,5 +1,6 @@
-// Stand-in for the game's own assemblies: Attack, one attack of a weapon (its cost, duration and projectile speed) and who makes it.
+// Stand-in for the game's own assemblies: Attack, one attack of a weapon (its cost, duration, a bow's draw and projectile speed) and who makes it.
 using System;
+using UnityEngine;
 
 [Serializable]
 public class Attack
@@ -11,14 +12,12 @@ public class Attack
 
     private Humanoid m_character;
     private ItemDrop.ItemData m_weapon;
-    private float m_drawPercentage;
     private float m_time;
 
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         m_character = character;
         m_weapon = weapon;
-        m_drawPercentage = 0f;
         m_time = 0f;
         return true;
     }
@@ -30,8 +29,9 @@ public class Attack
         return m_time < m_attackDuration;
     }
 
+    // A bow is drawn over the attack, full as the arrow goes.
     internal float GetDrawPercentage()
     {
-        return m_drawPercentage;
+        return Mathf.Clamp01(m_time / m_attackDuration);
     }
 }

@@ -68,7 +68,8 @@ public class Character : MonoBehaviour
     public float m_radius = 0.5f;
     public bool m_flying;
 
-    private float m_currentHealth = -1f;
+    // not a number until set: a dead character's health is below 0
+    private float m_currentHealth = float.NaN;
     private float m_maxHealth = -1f;
 
     public virtual void Awake()
@@ -80,14 +81,15 @@ public class Character : MonoBehaviour
         m_animator = GetComponentInChildren<Animator>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
-        if (m_eye == null) m_eye = transform;
+        // the eye turns on its own, so a look never turns the body
+        if (m_eye == null) (m_eye = new GameObject("EyePos").transform).SetParent(transform, false);
         if (m_head == null) m_head = transform;
     }
 
     public virtual void Start()
     {
         if (m_maxHealth < 0f) SetMaxHealth(m_health);
-        if (m_currentHealth < 0f) m_currentHealth = GetMaxHealth();
+        if (float.IsNaN(m_currentHealth)) m_currentHealth = GetMaxHealth();
     }
 
     public virtual void OnDestroy()
@@ -114,6 +116,7 @@ public class Character : MonoBehaviour
             transform.position = new Vector3(transform.position.x, ground.point.y, transform.position.z);
             m_groundContact = true;
         }
+        m_waterLevel = Floating.GetLiquidLevel(transform.position);
         if (InWater()) UpdateSwimming(dt);
         UpdateEyeRotation();
     }
@@ -179,7 +182,7 @@ public class Character : MonoBehaviour
     }
 
     // Before Start the character is whole: its health is its maximum, and that is m_health until set.
-    public float GetHealth() { return m_currentHealth < 0f ? GetMaxHealth() : m_currentHealth; }
+    public float GetHealth() { return float.IsNaN(m_currentHealth) ? GetMaxHealth() : m_currentHealth; }
 
     public virtual void SetHealth(float health)
     {

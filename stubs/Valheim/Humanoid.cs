@@ -135,13 +135,19 @@ public class Humanoid : Character
         if (left != null) EquipItem(left, true);
     }
 
-    // Using an item equips it, or takes it off when it is already worn.
+    // Using an item equips it, or takes it off when it is already worn; a consumable is eaten or drunk.
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (inventory == null) inventory = m_inventory;
         if (!inventory.ContainsItem(item)) return;
-        if (IsItemEquiped(item)) UnequipItem(item, true);
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) ConsumeItem(inventory, item);
+        else if (IsItemEquiped(item)) UnequipItem(item, true);
         else EquipItem(item, true);
+    }
+
+    // Only a player eats or drinks.
+    protected virtual void ConsumeItem(Inventory inventory, ItemDrop.ItemData item)
+    {
     }
 
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)

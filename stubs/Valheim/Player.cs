@@ -347,6 +347,21 @@ public class Player : Humanoid
         return effect == null || m_seman.GetStatusEffect(effect.NameHash()) == null;
     }
 
+    // What the player may take gives its meal (anew, if that food is still on) or its effect, and one goes from the stack.
+    protected override void ConsumeItem(Inventory inventory, ItemDrop.ItemData item)
+    {
+        if (!CanConsumeItem(item)) return;
+        ItemDrop.ItemData.SharedData shared = item.m_shared;
+        if (shared.m_food > 0f || shared.m_foodStamina > 0f || shared.m_foodEitr > 0f)
+        {
+            string name = item.m_dropPrefab != null ? item.m_dropPrefab.name : shared.m_name;
+            m_foods.RemoveAll(food => food.m_name == name);
+            m_foods.Add(new Food { m_name = name, m_item = item, m_time = shared.m_foodBurnTime, m_health = shared.m_food, m_stamina = shared.m_foodStamina, m_eitr = shared.m_foodEitr });
+        }
+        if (shared.m_consumeStatusEffect != null) m_seman.AddStatusEffect(shared.m_consumeStatusEffect, true);
+        inventory.RemoveOneItem(item);
+    }
+
     // The first resource of the recipe the inventory holds enough of, and that amount.
     public ItemDrop.ItemData GetFirstRequiredItem(Inventory inventory, Recipe recipe, int qualityLevel, out int amount, out int extraAmount)
     {

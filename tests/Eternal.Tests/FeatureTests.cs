@@ -161,29 +161,63 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void HoldingTheZoomKeyWhileDrawingABowZoomsTheCameraIn()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Camera cam = Camera.main;
+            float fov = cam.fieldOfView;
+            ItemDrop.ItemData bow = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Bow"), 1), held = me.GetCurrentWeapon();
+            try
+            {
+                me.EquipItem(bow);
+                Assert.True(me.StartAttack(null, false));
+                Input.SetKey(KeyCode.Mouse1, true);
+                Example.Program.Run(30);   // half a second into the draw
+                Assert.InRange(me.GetAttackDrawPercentage(), 0.3f, 0.99f);
+                Assert.Equal(fov / 2.5f, cam.fieldOfView, 2);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.Mouse1, false);
+                Example.Program.Run(60);
+                me.UnequipItem(bow);
+                me.GetInventory().RemoveItem(bow);
+                if (held != null) me.EquipItem(held);
+                cam.fieldOfView = fov;
+            }
+        }
+
+        [Fact]
         public void HeldBreathRunsOutAndDrownsButTheHelmetBreathes()
         {
             // Alive and five seconds on, so no guard an earlier test set off (the Norn stone's after a turned-back blow) wards off damage.
             Player player = DungeonTests.Mortal();
             float maxBefore = player.GetMaxHealth(), healthBefore = player.GetHealth();
-            player.SetMaxHealth(10000f);
-            player.SetHealth(10000f);
+            Vector3 home = player.transform.position;
             try
             {
-                player.m_waterLevel = player.transform.position.y + 5f;
+                // Five metres under the sea for a step of the world, with health to spare (a frame sets the maximum anew).
+                player.transform.position = new Vector3(home.x, ZoneSystem.instance.m_waterLevel - 5f, home.z);
+                Example.Program.Run(1);
+                player.SetMaxHealth(10000f);
+                player.SetHealth(10000f);
                 for (int i = 0; i < 60; i++) player.UpdateStats(1f);
                 Assert.Equal(10000f, player.GetHealth());   // a minute of air is still left
                 for (int i = 0; i < 100; i++) player.UpdateStats(1f);
-                float drowned = player.GetHealth();
-                Assert.True(drowned < 10000f);
+                Assert.True(player.GetHealth() < 10000f);
                 // Surfacing stops the damage.
-                player.m_waterLevel = -10000f;
+                player.transform.position = home;
+                Example.Program.Run(1);
+                player.SetMaxHealth(10000f);
+                float drowned = player.GetHealth();
                 for (int i = 0; i < 10; i++) player.UpdateStats(1f);
                 Assert.Equal(drowned, player.GetHealth());
             }
             finally
             {
-                player.m_waterLevel = -10000f;
+                player.transform.position = home;
+                Example.Program.Run(1);
                 player.UpdateStats(1f);
                 player.SetMaxHealth(maxBefore);
                 player.SetHealth(healthBefore);

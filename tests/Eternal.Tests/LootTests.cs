@@ -154,18 +154,17 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            var effect = ScriptableObject.CreateInstance<StatusEffect>();
-            effect.name = "Potion_t16";
-            effect.m_ttl = 600f;
-            ItemDrop.ItemData mead = Inside.Item("Raspberries");
-            mead.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_mead_t16", m_itemType = ItemDrop.ItemData.ItemType.Consumable, m_consumeStatusEffect = effect };
-            StatusEffect on = me.GetSEMan().AddStatusEffect(effect);
+            ItemDrop.ItemData mead = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MeadHealthMinor"), 4);
+            string effect = mead.m_shared.m_consumeStatusEffect.name;
             try
             {
-                Assert.True(me.CanConsumeItem(mead));
-                using (Inside.Setting("Loot", "UnlimitedPotions", false)) Assert.False(me.CanConsumeItem(mead));
+                for (int i = 0; i < 3; i++) me.UseItem(null, mead, false);
+                Assert.Equal(1, mead.m_stack);
+                Assert.Contains(me.GetSEMan().GetStatusEffects(), e => e.name == effect);
+                using (Inside.Setting("Loot", "UnlimitedPotions", false)) me.UseItem(null, mead, false);
+                Assert.Equal(1, mead.m_stack);
             }
-            finally { me.GetSEMan().GetStatusEffects().Remove(on); }
+            finally { me.GetSEMan().GetStatusEffects().RemoveAll(e => e.name == effect); me.GetInventory().RemoveItem(mead); }
         }
     }
 }

@@ -107,10 +107,9 @@ namespace Eternal.Tests
                     Assert.Equal(run * (1f - 0.1f * l), me.m_runSpeed, 3);
                     Assert.Equal(1f - 0.15f * l, (float)AccessTools.Method(Rest.Type("Hunger"), "DamageFactor").Invoke(null, null), 3);
                     // Fed, the meter goes down again.
-                    var meal = new Player.Food { m_name = "Raspberries", m_time = 600f };
-                    me.m_foods.Add(meal);
+                    Eat(me);
                     try { Rest.Run(60); }
-                    finally { me.m_foods.Remove(meal); }
+                    finally { me.m_foods.Clear(); }
                     Assert.True(level() < l);
                 }
                 // Switched off: the player's own stats come back.
@@ -120,16 +119,25 @@ namespace Eternal.Tests
             }
 
             // Long food: the catalog's food lasts the multiplier times as long, once.
-            var food = ObjectDB.instance.GetItemPrefab("Raspberries").GetComponent<ItemDrop>().m_itemData.m_shared;
-            food.m_foodBurnTime = 100f;
+            float burn = ObjectDB.instance.GetItemPrefab("Raspberries").GetComponent<ItemDrop>().m_itemData.m_shared.m_foodBurnTime;
             using (Rest.Setting("Hunger", "LongFood", true))
             using (Rest.Setting("Hunger", "FoodMultiplier", 6f))
             {
                 Mod.Printed(() => ObjectDB.instance.Awake());
-                Assert.Equal(600f, food.m_foodBurnTime);
                 Mod.Printed(() => ObjectDB.instance.Awake());
-                Assert.Equal(600f, food.m_foodBurnTime);
+                Assert.True(burn > 0f);
+                try { Assert.Equal(burn * 6f, Eat(me).m_time); }
+                finally { me.m_foods.Clear(); }
             }
+        }
+
+        // A raspberry from the bag eaten as the player uses it; the meal it gives.
+        static Player.Food Eat(Player me)
+        {
+            ItemDrop.ItemData berry = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Raspberries"), 1);
+            me.UseItem(null, berry, false);
+            Assert.False(me.GetInventory().ContainsItem(berry));
+            return Assert.Single(me.GetFoods());
         }
 
         [Fact]
@@ -625,6 +633,27 @@ namespace Eternal.Tests
                 }
             }
             finally { me.m_leftItem = left; me.m_blocking = false; }
+        }
+
+        [Fact]
+        public void AHitFromBehindHurtsMoreThanOneFromTheFront()
+        {
+            Player me = Me;
+            Character boar = Rest.Spawn("Boar", me.transform.position + new Vector3(3f, 0f, 0f));
+            // The boar turned toward the player or away, a step of the world, then the player's blow as it lands.
+            Func<Vector3, float> blow = facing =>
+            {
+                boar.transform.rotation = Quaternion.LookRotation(facing);
+                Rest.Run(1);
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 1f;
+                hit.SetAttacker(me);
+                boar.RPC_Damage(0L, hit);
+                boar.SetHealth(boar.GetMaxHealth());
+                return hit.m_damage.m_blunt;
+            };
+            try { Assert.Equal(blow(Vector3.left) * 1.25f, blow(Vector3.right), 3); }
+            finally { UnityEngine.Object.Destroy(boar.gameObject); }
         }
             [Fact]
         public void EnemyArrowsAndBoltsSteerTowardThePlayerButRocksAndOwnShotsFlyStraight()

@@ -262,6 +262,34 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void TheQuickDrawNodeDrawsABowFaster()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            string nodes = me.m_customData.TryGetValue("eternal_skilltree_nodes", out string n) ? n : null;
+            ItemDrop.ItemData bow = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Bow"), 1), held = me.GetCurrentWeapon();
+            try
+            {
+                me.m_customData["eternal_skilltree_nodes"] = "";
+                me.EquipItem(bow);
+                Assert.True(me.StartAttack(null, false));
+                Example.Program.Run(30);
+                float draw = me.GetAttackDrawPercentage();
+                Assert.True(draw > 0.3f);
+                me.m_customData["eternal_skilltree_nodes"] = "1_b03";
+                Assert.Equal(draw * 1.2f, me.GetAttackDrawPercentage(), 4);
+            }
+            finally
+            {
+                if (nodes == null) me.m_customData.Remove("eternal_skilltree_nodes"); else me.m_customData["eternal_skilltree_nodes"] = nodes;
+                Example.Program.Run(60);
+                me.UnequipItem(bow);
+                me.GetInventory().RemoveItem(bow);
+                if (held != null) me.EquipItem(held);
+            }
+        }
+
+        [Fact]
         public void FoodRaisesTheGamesHealthBaseAndThePerkReportStillMatches()
         {
             Mod.Start();

@@ -271,16 +271,15 @@ namespace Eternal.Tests
                 me.Damage(killing);
                 Assert.False(me.IsDead());
                 Assert.True(me.GetHealth() > 0f);
-                // Once per cooldown: the next killing blow goes through.
-                Example.Program.Run(60);
-                me.SetHealth(0f);
+                // Once per cooldown: the next killing blow, once the stone's guard (TimeLoopGuard, 4 s) is over, goes through.
+                Example.Program.Run(300);
+                me.Damage(killing);
+                Assert.True(me.IsDead());
                 Assert.True(me.GetHealth() <= 0f);
             }
             finally
             {
                 me.SetHealth(me.GetMaxHealth()); Traverse.Create(me).Field("m_dead").SetValue(false); Give.Remove(belt); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000);
-                // The turned-back blow left the player unhurtable for the stone's guard (TimeLoopGuard, 4 s): it runs out here, not in the next test.
-                Example.Program.Run(300);
             }
         }
 
