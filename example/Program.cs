@@ -100,11 +100,15 @@ namespace Example
             var menu = new GameObject("Menu").AddComponent<Menu>();
             (menu.m_root = new GameObject("Menu")).transform.SetParent(menu.transform, false);
             menu.m_root.SetActive(false);
-            new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            var inventory = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            // its skills window, shut until the player opens it
+            (inventory.m_skillsDialog = new GameObject("SkillsDialog", typeof(RectTransform)).AddComponent<SkillsDialog>()).transform.SetParent(inventory.transform, false);
+            inventory.m_skillsDialog.gameObject.SetActive(false);
             new GameObject("StoreGui").AddComponent<StoreGui>().m_coinPrefab = db.GetItemPrefab("Coins").GetComponent<ItemDrop>();
             new GameObject("Chat").AddComponent<Chat>();
             new GameObject("Console").AddComponent<global::Console>();
             new GameObject("GameCamera").AddComponent<GameCamera>();
+            new GameObject("CinematicsManager").AddComponent<CinematicsManager>();
             // The loaded world: its generator and terrain, the camera the player looks through, the start temple at the spawn, the dungeon locations.
             new WorldGenerator();
             // the terrain square each zone loaded around the player has

@@ -42,6 +42,8 @@ public class FejdStartup : MonoBehaviour
 
     private void Start()
     {
+        // the start screen is up: its loading screen goes until a join shows it
+        m_loading.SetActive(false);
         if (CinematicsManager.s_instance != null && CinematicsManager.s_instance.m_introOnStartup)
         {
             PlayIntroCinematic();

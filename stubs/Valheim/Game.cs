@@ -51,10 +51,15 @@ public class Game : MonoBehaviour
         if (Player.m_localPlayer != null) Player.m_localPlayer.Save(new ZPackage());
     }
 
+    // The profile's own spawn point (a bed), else the world's: the start temple, on the ground.
     public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
     {
         usedLogoutPoint = false;
-        point = m_playerProfile.HaveCustomSpawnPoint() ? m_playerProfile.GetCustomSpawnPoint() : Vector3.zero;
+        ZoneSystem.LocationInstance temple;
+        if (m_playerProfile.HaveCustomSpawnPoint()) point = m_playerProfile.GetCustomSpawnPoint();
+        else if (ZoneSystem.instance != null && ZoneSystem.instance.FindClosestLocation("StartTemple", Vector3.zero, out temple))
+            point = new Vector3(temple.m_position.x, ZoneSystem.instance.GetGroundHeight(temple.m_position), temple.m_position.z);
+        else point = Vector3.zero;
         return true;
     }
 

@@ -1,7 +1,7 @@
 // Stand-in for the game's own assemblies: StoreGui, a trader's store window. It has its list root, its row template
 // (icon, name, coin icon, price, selection mark), Buy and Sell buttons and coin line; it keeps the open trader, fills a
 // row from the template for each item offered and keeps the selected one; buying and selling move the coins and the
-// item; nothing is drawn.
+// item; nothing is drawn. The window stands in the middle of a canvas the size of the screen.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -39,7 +39,12 @@ public class StoreGui : MonoBehaviour
         instance = this;
         if (m_rootPanel == null)
         {
-            m_rootPanel = Part("Store", transform);
+            RectTransform canvas = (RectTransform)Part("Canvas", transform).transform;
+            canvas.gameObject.AddComponent<Canvas>();
+            canvas.sizeDelta = new Vector2(Screen.width, Screen.height);
+            canvas.anchoredPosition = canvas.sizeDelta / 2f;
+            m_rootPanel = Part("Store", canvas);
+            ((RectTransform)m_rootPanel.transform).sizeDelta = new Vector2(600f, 600f);
             m_listRoot = (RectTransform)Part("ItemList", m_rootPanel.transform).transform;
             m_listElement = Part("ItemElement", m_rootPanel.transform);
             m_listElement.SetActive(false);

@@ -1,6 +1,6 @@
 // Stand-in for the game's own assemblies: ZoneSystem, the world's zones, the locations placed in them and the global keys.
 // A zone loaded around the player gets its terrain square (the zone prefab it is given) until the player leaves it well behind;
-// it keeps the locations and keys it is given, and a spawned location builds its dungeons.
+// it keeps the locations and keys it is given, and a spawned location, networked at its root, builds its dungeons.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -114,8 +114,10 @@ public class ZoneSystem : MonoBehaviour
     {
         if (location.m_prefab != null)
         {
+            // the placed location is networked at its root, so destroying its ZDO takes it away with all it holds;
             // the game then builds the dungeons the location holds
             GameObject placed = Instantiate(location.m_prefab, pos, rot);
+            if (placed.GetComponent<ZNetView>() == null) placed.AddComponent<ZNetView>();
             foreach (DungeonGenerator generator in placed.GetComponentsInChildren<DungeonGenerator>()) generator.Generate(mode);
         }
         m_locationInstances[GetZone(pos)] = new LocationInstance { m_location = location, m_position = pos, m_placed = true };

@@ -167,11 +167,14 @@ namespace Eternal.Tests
             try
             {
                 Assert.Contains("Endless portal: standing inside the dungeon.", TouchStone(me, stone));
+                Teleport inner = UnityEngine.Object.FindObjectsByType<Teleport>(FindObjectsSortMode.None).OrderBy(t => Vector3.Distance(t.transform.position, me.transform.position)).First(), front = inner.m_targetPoint;
                 // The doorway is behind where the player came in: they walk back into it.
                 me.m_body.linearVelocity = -me.transform.forward * 2f;
                 for (int i = 0; i < 120 && me.transform.position.y >= 1000f; i++) Example.Program.Run(1);
                 me.m_body.linearVelocity = Vector3.zero;
                 Assert.True(Vector3.Distance(me.transform.position, stone.transform.position) < 5f, me.transform.position + " " + stone.transform.position);
+                // the run is over: the dungeon is gone, both its doors with it, so the next touch opens a new one
+                Assert.True(inner == null && front == null);
             }
             finally
             {
@@ -277,6 +280,9 @@ namespace Eternal.Tests
             var chest = new GameObject("piece_chest_wood");
             chest.transform.position = site + new Vector3(8f, 0f, 8f);
             ZDO saved = chest.AddComponent<ZNetView>().GetZDO();
+            // the player goes in without a Stone of Sveigoir: there is no entrance to come back to
+            me.m_customData.TryGetValue("ed_return", out string entrance);
+            me.m_customData.Remove("ed_return");
             try
             {
                 Assert.True((bool)Inside.Call("BrareVia.EndlessReset", "IsAtSite", site + Vector3.up, 10f));
@@ -288,12 +294,17 @@ namespace Eternal.Tests
                 Assert.False((bool)Inside.Call("BrareVia.EndlessReset", "IsAtSite", site + Vector3.up, 10f));
                 Assert.DoesNotContain(((System.Collections.Generic.List<string>)Inside.Call("BrareVia.EndlessReset", "KeysPublic")), k => k.StartsWith("endlessdungeon_") && k.EndsWith("_6000_6000"));
                 Assert.Null(ZDOMan.instance.GetZDO(saved.m_uid));
+                // so the game respawns the player at its spawn point: the start temple, on its floor
+                for (int i = 0; i < 60 && me.IsDead(); i++) Example.Program.Run(1);
+                ZoneSystem.instance.FindClosestLocation("StartTemple", me.transform.position, out ZoneSystem.LocationInstance temple);
+                Assert.True(Vector3.Distance(me.transform.position, temple.m_position) < 1f, me.transform.position + " " + temple.m_position);
             }
             finally
             {
                 Revive(me);
                 me.TeleportTo(home, Quaternion.identity, true);
                 UnityEngine.Object.Destroy(chest);
+                if (entrance != null) me.m_customData["ed_return"] = entrance;
             }
         }
 

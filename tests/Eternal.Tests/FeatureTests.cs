@@ -229,12 +229,11 @@ namespace Eternal.Tests
             Mod.Start();
             FieldInfo started = typeof(Game).GetField("m_hasStartedOnce", BindingFlags.NonPublic | BindingFlags.Static);
             object was = started.GetValue(null);
-            var cinematics = new GameObject("CinematicsManager");
+            CinematicsManager manager = CinematicsManager.s_instance;
             GameObject start = null;
             try
             {
                 started.SetValue(null, false);
-                CinematicsManager manager = cinematics.AddComponent<CinematicsManager>();
                 Assert.False(manager.m_introOnStartup);
                 start = new GameObject("FejdStartup");
                 FejdStartup fejd = start.AddComponent<FejdStartup>();
@@ -242,20 +241,23 @@ namespace Eternal.Tests
                 Assert.True(fejd.m_mainMenu.activeSelf);
                 Assert.False(fejd.m_menuAnimator.GetBool("FirstStartup"));
                 Assert.False(manager.IsPlaying());
-                // with the setting off, the intro plays first
+                // with the setting off, the intro plays first, and the menu shows once it has ended
                 using (Inside.Setting("General", "SkipIntro", false))
                 {
                     fejd.m_mainMenu.SetActive(false);
+                    manager.m_length = 0.5f;   // a short intro
                     Traverse.Create(fejd).Method("PlayIntroCinematic").GetValue();
                     Example.Program.Run(1);
                     Assert.True(manager.IsPlaying());
                     Assert.False(fejd.m_mainMenu.activeSelf);
+                    Example.Program.Run(30);
+                    Assert.True(fejd.m_mainMenu.activeSelf);
                 }
             }
             finally
             {
                 started.SetValue(null, was);
-                Object.Destroy(cinematics);
+                manager.m_length = 30f;
                 if (start != null) Object.Destroy(start);
                 Example.Program.Run(1);
             }

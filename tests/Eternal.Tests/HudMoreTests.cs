@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace Eternal.Tests
 {
-    // Window and HUD features: inventory rows, the inventory look, the chest window, the HUD layout,
+    // Window and HUD features: inventory rows, the inventory look, the chest window, the trader window, the HUD layout,
     // the hotbar place, the target bar, the experience bar and the loading bar.
     public class HudMoreTests
     {
@@ -146,6 +146,41 @@ namespace Eternal.Tests
                 Object.Destroy(gui.m_container.gameObject);
                 gui.m_container = null;
                 Object.Destroy(chest);
+                Example.Program.Run(2);
+            }
+        }
+
+        [Fact]
+        public void TraderWindowMovesWithShiftDragAndRemembersWhere()
+        {
+            Mod.Start();
+            StoreGui store = StoreGui.instance;
+            var offset = Game4.Setting<Vector2>("Vault", "WindowOffset");
+            var trader = new GameObject("Haldor").AddComponent<Trader>();
+            try
+            {
+                store.Show(trader);
+                Example.Program.Run(2);
+                RectTransform window = (RectTransform)store.m_rootPanel.transform;
+                Vector2 was = window.anchoredPosition;
+                Input.SetMousePosition(new Vector3(960f, 540f, 0f));
+                Input.SetKey(KeyCode.LeftShift, true);
+                Input.SetKey(KeyCode.Mouse0, true);
+                Example.Program.Run(1);
+                Input.SetMousePosition(new Vector3(1060f, 490f, 0f));
+                Example.Program.Run(1);
+                Input.SetKey(KeyCode.Mouse0, false);
+                Example.Program.Run(2);
+                Assert.Equal(new Vector2(100f, -50f), offset.Value);
+                Assert.Equal(was + new Vector2(100f, -50f), window.anchoredPosition);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.Mouse0, false);
+                Input.SetKey(KeyCode.LeftShift, false);
+                offset.Value = Vector2.zero;
+                store.Hide();
+                Object.Destroy(trader.gameObject);
                 Example.Program.Run(2);
             }
         }

@@ -254,6 +254,30 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void TheSkillsWindowTellsWhatEachSkillGivesNow()
+        {
+            Player me = Me;
+            Skills skills = me.GetSkills();
+            skills.GetSkillLevel(Skills.SkillType.Polearms);
+            Skills.Skill polearms = skills.GetSkillList().First(s => s.m_info.m_skill == Skills.SkillType.Polearms);
+            float level = polearms.m_level;
+            SkillsDialog dialog = InventoryGui.instance.m_skillsDialog;
+            try
+            {
+                polearms.m_level = 20f;
+                using (Rest.Setting("SkillStrength", "Mastery", 0.5f))
+                using (Rest.Setting("SkillStrength", "DamageAt100", 0.2f))
+                {
+                    dialog.Setup(me);
+                    string tip = dialog.GetComponentsInChildren<UITooltip>().Single(t => t.transform.Find("name").GetComponent<UnityEngine.UI.Text>().text == "$skill_polearms").m_text;
+                    Assert.Contains(string.Format("Stronger skills: {0:P0} of its full effect (the game: {1:P0}); full effect at level 67.", 0.3f, 0.2f), tip);
+                    Assert.Contains(string.Format("Hits {0:P0} harder (up to +{1:P0} at level 100).", 0.04f, 0.2f), tip);
+                }
+            }
+            finally { polearms.m_level = level; dialog.gameObject.SetActive(false); }
+        }
+
+        [Fact]
         public void LongDaysSetTheGameDayLengthAndGiveTheGamesBack()
         {
             Mod.Start();
@@ -278,6 +302,14 @@ namespace Eternal.Tests
             try
             {
                 me.EquipItem(helmet, true);
+                // Taken off with the body at a death: it goes back on once the game has respawned the player.
+                var blow = new HitData();
+                blow.m_damage.m_blunt = 1e6f;
+                me.Damage(blow);
+                Assert.Null(me.m_helmetItem);
+                DungeonTests.Revive(me);
+                Rest.Run(60);
+                Assert.Same(helmet, me.m_helmetItem);
                 // Taken off by the game (it broke, or the body was looted): it goes back on once usable.
                 helmet.m_shared.m_useDurability = true;
                 helmet.m_durability = 0f;

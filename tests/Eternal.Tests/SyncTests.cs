@@ -99,7 +99,11 @@ namespace Eternal.Tests
                 ok.GetComponentInChildren<Text>().text = "OK";
                 bool sent = false;
                 ok.onClick.AddListener(() => sent = true);
-                Example.Program.Run(160);
+                // the start screen is up with its menu, then shows its loading screen while it joins
+                Example.Program.Run(60);
+                Assert.True(start.m_mainMenu.activeSelf);
+                Assert.False(start.m_loading.activeSelf);
+                Example.Program.Run(100);
                 Assert.Equal("127.0.0.1:2456", start.m_joinIPAddress.text);
                 Assert.True(start.m_loading.activeSelf);
                 Example.Program.Run(70);
