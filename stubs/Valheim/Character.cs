@@ -257,6 +257,8 @@ public class Character : MonoBehaviour
         m_deathEffects.Create(transform.position, transform.rotation);
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.OnDeath();
+        // a boss's fall is the world's: its key is set
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         if (IsPlayer()) return;
         // like the engine's Destroy, the creature goes at the end of the frame: OnDeath's patches still see it
         if (m_nview != null && m_nview.IsValid() && ZDOMan.instance != null) ZDOMan.instance.DestroyZDO(m_nview.GetZDO());
