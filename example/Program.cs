@@ -72,12 +72,34 @@ namespace Example
             foreach (var (name, kinds) in WorldObjects) prefabs[name] = WorldObject(templates, name, kinds);
             foreach (var (name, mind, faction, health) in Creatures) prefabs[name] = Creature(templates, name, mind, faction, health);
             foreach (var (name, path, kind, shader, size) in Parts) Part(prefabs[name], path, kind, shader, size);
-            foreach (var (name, key) in Bosses)
+            foreach (var (name, key, drops) in Bosses)
             {
                 var boss = prefabs[name].GetComponent<Character>();
                 boss.m_boss = true;
                 boss.m_defeatSetGlobalKey = key;
+                var drop = boss.gameObject.AddComponent<CharacterDrop>();
+                foreach (string item in drops) drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = prefabs[item] });
             }
+            // what the jobs compute from: trade values, weapons' damage, worn gear's armour (a shield's block power), food
+            ItemDrop.ItemData.SharedData Shared(string name) => prefabs[name].GetComponent<ItemDrop>().m_itemData.m_shared;
+            foreach (var (name, value) in Values) Shared(name).m_value = value;
+            foreach (var (name, damage) in Damages) Shared(name).m_damages = damage;
+            foreach (var (name, armour) in Armour)
+                if (Shared(name).m_itemType == ItemType.Shield) Shared(name).m_blockPower = armour; else Shared(name).m_armor = armour;
+            var berries = Shared("Raspberries");
+            (berries.m_food, berries.m_foodStamina, berries.m_foodBurnTime) = (10f, 20f, 900f);
+            // the mead's effect, and the arrows the bow shoots
+            var healing = ScriptableObject.CreateInstance<SE_Stats>();
+            (healing.name, healing.m_name, healing.m_ttl) = ("Potion_health_minor", "$se_potion_healthminor", 120f);
+            Shared("MeadHealthMinor").m_consumeStatusEffect = healing;
+            Shared("ArrowWood").m_ammoType = Shared("Bow").m_ammoType = "$ammo_arrows";
+            // Eikthyr's altar takes two deer trophies; Haldor sells a few things
+            var altar = prefabs["offeraltar_deer"].GetComponent<OfferingBowl>();
+            (altar.m_bossItem, altar.m_bossItems, altar.m_bossPrefab) = (prefabs["TrophyDeer"].GetComponent<ItemDrop>(), 2, prefabs["Eikthyr"]);
+            var haldor = prefabs["Haldor"].GetComponent<Trader>();
+            haldor.m_name = "$npc_haldor";
+            foreach (var (name, stack, price) in HaldorSells)
+                haldor.m_items.Add(new Trader.TradeItem { m_prefab = prefabs[name].GetComponent<ItemDrop>(), m_stack = stack, m_price = price });
             // the player's body, which Thor borrows at the start temple
             prefabs["Player"] = WorldObject(templates, "Player", new[] { typeof(Player), typeof(VisEquipment), typeof(Rigidbody), typeof(CapsuleCollider) });
             prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
@@ -94,6 +116,7 @@ namespace Example
             game.AddComponent<ZNet>();
             var db = game.AddComponent<ObjectDB>();
             db.m_items.AddRange(prefabs.Values.Where(p => p.GetComponent<ItemDrop>() != null));
+            db.m_StatusEffects.Add(healing);
             game.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs.Values);
             game.AddComponent<Game>();
             game.AddComponent<ZoneSystem>();
@@ -124,6 +147,8 @@ namespace Example
                 ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = name, m_prefab = Location(templates, name, floor, generated) });
             ZoneSystem.instance.SpawnLocation(ZoneSystem.instance.GetLocation("StartTemple"), 0, new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f),
                 Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
+            // Eikthyr's altar, beside the start temple
+            Object.Instantiate(prefabs["offeraltar_deer"], new Vector3(-40f, WorldGenerator.instance.GetHeight(-40f, 0f), 0f), Quaternion.identity);
             var player = new GameObject("Player");
             player.transform.position = new Vector3(10f, WorldGenerator.instance.GetHeight(0f, 0f), 10f);
             player.AddComponent<ZNetView>();
@@ -173,6 +198,8 @@ namespace Example
             ("RaspberryBush", new[] { typeof(Pickable) }),
             ("sign", new[] { typeof(Piece), typeof(Sign) }),
             ("piece_workbench", new[] { typeof(Piece), typeof(WearNTear), typeof(CraftingStation) }),
+            ("offeraltar_deer", new[] { typeof(OfferingBowl) }),
+            ("Haldor", new[] { typeof(Trader) }),
         };
 
         // The parts of the game's models the jobs look for by name: prefab, path of the part, its renderer, shader and size.
@@ -197,8 +224,31 @@ namespace Example
             ("Boar", typeof(AnimalAI), Faction.AnimalsVeg, 10f), ("Eikthyr", typeof(MonsterAI), Faction.Boss, 500f), ("Fader", typeof(MonsterAI), Faction.Boss, 12000f),
         };
 
-        // The bosses among the creatures, with the world key their death sets.
-        static readonly (string, string)[] Bosses = { ("Eikthyr", "defeated_eikthyr"), ("Fader", "defeated_fader") };
+        // The bosses among the creatures, with the world key their death sets and what they drop.
+        static readonly (string, string, string[])[] Bosses =
+            { ("Eikthyr", "defeated_eikthyr", new[] { "TrophyEikthyr", "HardAntler" }), ("Fader", "defeated_fader", new[] { "TrophyFader" }) };
+
+        // The valuables' trade values (what a trader pays for one).
+        static readonly (string, int)[] Values = { ("Amber", 5), ("Ruby", 20) };
+
+        // The weapons' damage.
+        static readonly (string, HitData.DamageTypes)[] Damages =
+        {
+            ("SwordBronze", new HitData.DamageTypes { m_slash = 35f }), ("SwordBlackmetal", new HitData.DamageTypes { m_slash = 110f }),
+            ("AxeFlint", new HitData.DamageTypes { m_slash = 20f, m_chop = 25f }), ("KnifeFlint", new HitData.DamageTypes { m_pierce = 10f }),
+            ("Bow", new HitData.DamageTypes { m_pierce = 22f }), ("ArrowWood", new HitData.DamageTypes { m_pierce = 22f }),
+            ("StaffFireball", new HitData.DamageTypes { m_blunt = 10f, m_fire = 60f }),
+        };
+
+        // The worn gear's armour, and a shield's block power.
+        static readonly (string, float)[] Armour =
+        {
+            ("HelmetLeather", 2f), ("HelmetBronze", 8f), ("HelmetMage", 24f), ("HelmetMage_Ashlands", 28f), ("ArmorLeatherChest", 2f),
+            ("ArmorLeatherPants", 2f), ("CapeLinen", 1f), ("CapeFeather", 1f), ("ShieldWood", 10f),
+        };
+
+        // What Haldor sells: item, how many a lot, its price.
+        static readonly (string, int, int)[] HaldorSells = { ("Thunderstone", 1, 50), ("BeltStrength", 1, 950), ("ArrowWood", 50, 50) };
 
         // The world's locations: name, the floor's size, whether a DungeonGenerator lays its rooms (else one fixed room).
         // The start temple's floor holds the Sacrificial Stones; a dungeon's door leads 50 m up to its interior.

@@ -364,8 +364,7 @@ namespace BrareVia {
                 }
                 for (int i = _tracked.Count - 1; i >= 0; i--) {
                     var c = _tracked[i];
-                    if (c == null) { _tracked.RemoveAt(i); continue; }
-                    if (!c.IsDead()) continue;
+                    if (!c.IsDead()) { if (c == null) _tracked.RemoveAt(i); continue; }
                     _tracked.RemoveAt(i);
                     var b = ByKey(c.m_defeatSetGlobalKey);
                     var s = b != null ? Get(p, b) : null;

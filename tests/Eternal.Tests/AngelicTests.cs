@@ -38,8 +38,6 @@ namespace Eternal.Tests
         public void CelestialMightRaisesTheWeaponsDamageByItsPercent()
         {
             ItemDrop.ItemData sword = Spawned("SwordBronze");
-            float slash = sword.m_shared.m_damages.m_slash;
-            sword.m_shared.m_damages.m_slash = 40f;
             try
             {
                 // the same sword with one roll of 0 %, then 10 % (without its stone, whose powers other tests may have woken)
@@ -54,11 +52,7 @@ namespace Eternal.Tests
                 using (Inside.Setting("Angelic", "WeaponAffixesEnabled", false))
                     Assert.Equal(without, sword.GetDamage().m_slash, 3);
             }
-            finally
-            {
-                sword.m_shared.m_damages.m_slash = slash;
-                Player.m_localPlayer.GetInventory().RemoveItem(sword);
-            }
+            finally { Player.m_localPlayer.GetInventory().RemoveItem(sword); }
         }
 
         [Fact]
@@ -197,7 +191,7 @@ namespace Eternal.Tests
             ItemDrop.ItemData sword = bag.GetAllItems().Last(i => i.m_customData.ContainsKey("eternal_angelic_item"));
             string before = sword.m_customData["eternal_angelic_affix_value"];
             string Upgrade() => Mod.Printed(() => Inside.Call("BrareVia.AngelicForge", "Upgrade", me, sword, global::Console.instance));
-            GameObject blessing = Inside.WorldItem("Upgrader7Weapon");
+            GameObject blessing = ObjectDB.instance.GetItemPrefab("Upgrader7Weapon");
             bool queenFell = ZoneSystem.instance.GetGlobalKey("defeated_queen");
             ZoneSystem.instance.RemoveGlobalKey("defeated_queen");
             try
@@ -340,28 +334,6 @@ namespace Eternal.Tests
             ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_dropPrefab = go;
             return item;
-        }
-
-        /// <summary>A game item the mod names, made and registered as the game's own when the example's world lacks it.</summary>
-        public static GameObject WorldItem(string name)
-        {
-            GameObject go = ZNetScene.instance.GetPrefab(name);
-            if (go != null) return go;
-            GameObject templates = GameObject.Find("_Prefabs");
-            go = new GameObject(name);
-            if (templates != null) go.transform.SetParent(templates.transform, false);
-            go.AddComponent<ZNetView>();
-            var drop = go.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-            drop.m_itemData.m_shared.m_maxStackSize = 50;
-            drop.m_itemData.m_dropPrefab = go;
-            ObjectDB.instance.m_items.Add(go);
-            ObjectDB.instance.UpdateRegisters();
-            ZNetScene.instance.m_prefabs.Add(go);
-            var named = (System.Collections.Generic.Dictionary<int, GameObject>)typeof(ZNetScene)
-                .GetField("m_namedPrefabs", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZNetScene.instance);
-            named[name.GetStableHashCode()] = go;
-            return go;
         }
 
         sealed class Undo : IDisposable

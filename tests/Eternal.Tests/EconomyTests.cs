@@ -143,7 +143,6 @@ namespace Eternal.Tests
         [Fact]
         public void ThunderstonePickedUpGoesToItsPocketAndComesBack()
         {
-            Give.Item("Thunderstone");
             object pocket = Traverse.Create(Pouch).Method("OfPrefab", "Thunderstone").GetValue();
             var pk = Traverse.Create(pocket);
             int count = pk.Property("Count").GetValue<int>();
@@ -456,30 +455,28 @@ namespace Eternal.Tests
         {
             Mod.Start();
             var store = StoreGui.instance;
-            var trader = new GameObject("Haldor").AddComponent<Trader>();
-            trader.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>(), m_price = 20 });
-            var ruby = ObjectDB.instance.GetItemPrefab("Ruby").GetComponent<ItemDrop>().m_itemData.m_shared;
+            var trader = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor")).GetComponent<Trader>();
+            Trader.TradeItem lot = trader.m_items[0];
+            string sold = lot.m_prefab.m_itemData.m_shared.m_name;
             Me.Pickup(Dropped("Coins", 50));
-            int balance = Balance, bag = Bag("$item_coins"), amber = Bag("$item_amber");
+            int balance = Balance, bag = Bag("$item_coins"), had = Bag(sold);
             try
             {
                 store.Show(trader);
                 Traverse.Create(store).Method("SelectItem", 0, false).GetValue();
                 store.BuySelectedItem();
-                Assert.Equal(amber + 1, Bag("$item_amber"));
-                Assert.Equal(balance - 20, Balance);
+                Assert.Equal(had + lot.m_stack, Bag(sold));
+                Assert.Equal(balance - lot.m_price, Balance);
                 Assert.Equal(bag, Bag("$item_coins"));
-                // a ruby worth 15 sold: its coins go into the pouch, not the bag
-                ruby.m_value = 15;
+                // a ruby (worth 20) sold: its coins go into the pouch, not the bag
                 Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Ruby"), 1);
                 Traverse.Create(store).Method("SellItem").GetValue();
-                Assert.Equal(balance - 5, Balance);
+                Assert.Equal(balance - lot.m_price + 20, Balance);
                 Assert.Equal(bag, Bag("$item_coins"));
             }
             finally
             {
-                ruby.m_value = 0;
-                Me.GetInventory().RemoveItem("$item_amber", Bag("$item_amber") - amber);
+                Me.GetInventory().RemoveItem(sold, Bag(sold) - had);
                 store.Hide();
                 UnityEngine.Object.Destroy(trader.gameObject);
             }

@@ -23,7 +23,7 @@ namespace Eternal.Tests
             {
                 loot.Value = "Coins:4, Stone:2-2@100, Wood:1@never, Resin:5-2, NoSuchItem:1";
                 coinChance.Value = 0f;
-                CharacterDrop boss = Game4.Creature("Eikthyr", new Vector3(0f, 30f, 0f));
+                CharacterDrop boss = Rest.Spawn("Eikthyr", new Vector3(0f, 30f, 0f)).GetComponent<CharacterDrop>();
                 List<KeyValuePair<GameObject, int>> drops = null;
                 string log = Mod.Printed(() => drops = boss.GenerateDropList());
                 Assert.Equal(4, Amount(drops, "Coins"));
@@ -61,18 +61,17 @@ namespace Eternal.Tests
         [Fact]
         public void CategoryFilterRemovesSwitchedOffKinds()
         {
-            FeatureTests.GameItem("TrophyGreydwarf", ItemDrop.ItemData.ItemType.Trophy);
             var trophies = Game4.Setting<bool>("Loot", "Trophies");
             var coinChance = Game4.Setting<float>("Loot", "CreatureCoinChance");
             float oldChance = coinChance.Value;
             try
             {
                 coinChance.Value = 0f;
-                CharacterDrop c = Game4.Creature("Greyling", Vector3.zero, "TrophyGreydwarf", "Wood");
-                Assert.Equal(1, Amount(c.GenerateDropList(), "TrophyGreydwarf"));
+                CharacterDrop c = Game4.Creature("Greyling", Vector3.zero, "TrophyGreyling", "Wood");
+                Assert.Equal(1, Amount(c.GenerateDropList(), "TrophyGreyling"));
                 trophies.Value = false;
                 var drops = c.GenerateDropList();
-                Assert.Equal(0, Amount(drops, "TrophyGreydwarf"));
+                Assert.Equal(0, Amount(drops, "TrophyGreyling"));
                 Assert.Equal(1, Amount(drops, "Wood"));
             }
             finally { trophies.Value = true; coinChance.Value = oldChance; }
@@ -154,12 +153,8 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            var effect = ScriptableObject.CreateInstance<StatusEffect>();
-            effect.name = "Potion_t16";
-            effect.m_ttl = 600f;
-            ItemDrop.ItemData mead = Inside.Item("Raspberries");
-            mead.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_mead_t16", m_itemType = ItemDrop.ItemData.ItemType.Consumable, m_consumeStatusEffect = effect };
-            StatusEffect on = me.GetSEMan().AddStatusEffect(effect);
+            ItemDrop.ItemData mead = Inside.Item("MeadHealthMinor");
+            StatusEffect on = me.GetSEMan().AddStatusEffect(mead.m_shared.m_consumeStatusEffect);
             try
             {
                 Assert.True(me.CanConsumeItem(mead));

@@ -167,14 +167,10 @@ namespace Eternal.Tests
         {
             var on = Game4.Setting<bool>("Difficulty", "Enabled");
             bool was = on.Value;
-            const string key = "defeated_t6boss";
+            const string key = "defeated_eikthyr";
             Player me = Player.m_localPlayer;
             me.m_customData.TryGetValue("eternal_private_keys", out string keysBefore);
-            CharacterDrop boss = Game4.Creature("T6Boss", me.transform.position + new Vector3(5f, 0f, 0f));
-            var body = boss.GetComponent<Humanoid>();
-            body.m_defeatSetGlobalKey = key;
-            body.SetMaxHealth(10f);
-            body.SetHealth(10f);
+            Character body = Rest.Spawn("Eikthyr", me.transform.position + new Vector3(5f, 0f, 0f));
             try
             {
                 on.Value = true;
@@ -182,17 +178,14 @@ namespace Eternal.Tests
                 Assert.DoesNotContain(key, ZoneSystem.instance.GetGlobalKeys());
                 Assert.False(ZoneSystem.instance.GetGlobalKey(key));
                 // A boss the player never hit gives the player nothing.
-                var other = Game4.Creature("T6Boss", me.transform.position + new Vector3(-5f, 0f, 0f)).GetComponent<Humanoid>();
-                other.m_defeatSetGlobalKey = key;
-                other.SetMaxHealth(10f);
-                other.SetHealth(10f);
+                Character other = Rest.Spawn("Eikthyr", me.transform.position + new Vector3(-5f, 0f, 0f));
                 var stranger = new HitData();
-                stranger.m_damage.m_damage = 50f;
+                stranger.m_damage.m_damage = 1e6f;
                 other.Damage(stranger);
                 Assert.True(other.IsDead());
                 Assert.False(ZoneSystem.instance.GetGlobalKey(key));
                 var hit = new HitData();
-                hit.m_damage.m_damage = 50f;
+                hit.m_damage.m_damage = 1e6f;
                 hit.SetAttacker(me);
                 body.Damage(hit);
                 Assert.True(body.IsDead());
@@ -209,6 +202,8 @@ namespace Eternal.Tests
                 ZoneSystem.instance.RemoveGlobalKey(key);
                 Traverse.Create(T("BiomeLock")).Field("Mine").GetValue<HashSet<string>>().Remove(key);
                 if (keysBefore == null) me.m_customData.Remove("eternal_private_keys"); else me.m_customData["eternal_private_keys"] = keysBefore;
+                foreach (ItemDrop d in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+                    if (d.name.StartsWith("TrophyEikthyr") || d.name.StartsWith("HardAntler")) Object.Destroy(d.gameObject);
                 Example.Program.Run(2);
             }
         }
@@ -217,7 +212,7 @@ namespace Eternal.Tests
         public void GearPastTheNextBiomeIsLeftOutOfDropsUntilTheBossBeforeItFalls()
         {
             // A sword made of Plains metal: tier 4 of the default chain, while nothing is defeated the window is 0..1.
-            GameObject sword = FeatureTests.GameItem("T6SwordBlackMetal", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            GameObject sword = ObjectDB.instance.GetItemPrefab("SwordBlackmetal");
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.m_item = sword.GetComponent<ItemDrop>();
             recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("BlackMetal").GetComponent<ItemDrop>(), m_amount = 2 } };
@@ -231,12 +226,12 @@ namespace Eternal.Tests
             try
             {
                 coins.Value = 0f;
-                CharacterDrop c = Game4.Creature("Greyling", new Vector3(600f, 30f, 600f), "T6SwordBlackMetal", "BlackMetal");
+                CharacterDrop c = Game4.Creature("Greyling", new Vector3(600f, 30f, 600f), "SwordBlackmetal", "BlackMetal");
                 var drops = c.GenerateDropList();
-                Assert.Equal(0, Amount(drops, "T6SwordBlackMetal"));
+                Assert.Equal(0, Amount(drops, "SwordBlackmetal"));
                 Assert.Equal(1, Amount(drops, "BlackMetal"));   // materials always pass
                 ZoneSystem.instance.SetGlobalKey("defeated_dragon");   // Mountain done: window 3..4
-                Assert.Equal(1, Amount(c.GenerateDropList(), "T6SwordBlackMetal"));
+                Assert.Equal(1, Amount(c.GenerateDropList(), "SwordBlackmetal"));
                 Object.Destroy(c.gameObject);
             }
             finally
@@ -261,9 +256,6 @@ namespace Eternal.Tests
             var unlock = Game4.Setting<string>("Loot", "BlessingUnlockKey");
             float oldChance = chance.Value, oldBattle = battle.Value, oldGuard = guard.Value;
             int oldMin = min.Value, oldMax = max.Value;
-            FeatureTests.GameItem("Upgrader7Weapon", ItemDrop.ItemData.ItemType.Material);
-            FeatureTests.GameItem("Upgrader7Armor", ItemDrop.ItemData.ItemType.Material);
-            Mod.Printed(() => ZNetScene.instance.Awake());
             Assert.Equal("Bloodgold Battle Blessing", ObjectDB.instance.GetItemPrefab("Upgrader7Weapon").GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
             bool hadKey = ZoneSystem.instance.GetGlobalKey("defeated_bonemass");
             var made = new List<GameObject>();

@@ -121,14 +121,14 @@ namespace Eternal.Tests
 
             // Long food: the catalog's food lasts the multiplier times as long, once.
             var food = ObjectDB.instance.GetItemPrefab("Raspberries").GetComponent<ItemDrop>().m_itemData.m_shared;
-            food.m_foodBurnTime = 100f;
+            float burn = food.m_foodBurnTime;
             using (Rest.Setting("Hunger", "LongFood", true))
             using (Rest.Setting("Hunger", "FoodMultiplier", 6f))
             {
                 Mod.Printed(() => ObjectDB.instance.Awake());
-                Assert.Equal(600f, food.m_foodBurnTime);
+                Assert.Equal(burn * 6f, food.m_foodBurnTime);
                 Mod.Printed(() => ObjectDB.instance.Awake());
-                Assert.Equal(600f, food.m_foodBurnTime);
+                Assert.Equal(burn * 6f, food.m_foodBurnTime);
             }
         }
 
@@ -359,54 +359,93 @@ namespace Eternal.Tests
             return go;
         }
 
+        const string EchoState = "eternal_echo_defeated_eikthyr";
+
+        /// <summary>The world's Eikthyr come as an echo: its echo name on it as it wakes.</summary>
+        static Character Echo(Vector3 at)
+        {
+            Character c = Rest.Spawn("Eikthyr", at);
+            c.GetComponent<ZNetView>().GetZDO().Set("ed_echo", "Echo of Eikthyr");
+            return c;
+        }
+
+        /// <summary>Eikthyr beaten, with no days to wait: it begins at once to reform as an echo.</summary>
+        static void EikthyrReforms(Player me)
+        {
+            using (Rest.Setting("Factions", "DelayDays", 0))
+            {
+                ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+                me.m_customData.Remove(EchoState);
+                Rest.Run(70);
+                ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+                Rest.Run(70);
+            }
+        }
+
+        /// <summary>The echo, what it dropped, Eikthyr's world key and the player's echo state and count gone.</summary>
+        static void EchoGone(Player me, Character echo)
+        {
+            ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+            me.m_customData.Remove(EchoState);
+            me.m_customData.Remove("eternal_echo_n_defeated_eikthyr");
+            if (echo != null) UnityEngine.Object.Destroy(echo.gameObject);
+            foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+                if (d.name.StartsWith("TrophyEikthyr")) UnityEngine.Object.Destroy(d.gameObject);
+            Rest.Run(1);
+        }
+
         [Fact]
         public void BeatenBossReformsAsAnEchoThatIsFasterAndDropsNoKeys()
         {
             Player me = Me;
             ZoneSystem zs = ZoneSystem.instance;
-            const string state = "eternal_echo_defeated_eikthyr";
-            GameObject antler = new GameObject("HardAntler"), wood = ObjectDB.instance.GetItemPrefab("Wood");
-            GameObject boss = Made("Eikthyr", me.transform.position + new Vector3(8f, 0f, 0f), typeof(ZNetView), typeof(Humanoid), typeof(CharacterDrop));
+            Character c = null;
             try
             {
                 using (Rest.Setting("Factions", "DelayDays", 0))
                 {
                     zs.RemoveGlobalKey("defeated_eikthyr");
-                    me.m_customData.Remove(state);
+                    me.m_customData.Remove(EchoState);
                     Rest.Run(70);
                     Assert.True(me.m_customData.ContainsKey("eternal_echo_baseline"));
-                    Assert.False(me.m_customData.ContainsKey(state));
+                    Assert.False(me.m_customData.ContainsKey(EchoState));
                     // The boss falls: with no days to wait it begins to reform at once.
                     zs.SetGlobalKey("defeated_eikthyr");
                     Rest.Run(70);
-                    Assert.StartsWith("r", me.m_customData[state]);
+                    Assert.StartsWith("r", me.m_customData[EchoState]);
                 }
 
-                // An echo (its name on the boss): its name shows, it runs at echo speed, and drops no world key.
-                var c = boss.GetComponent<Humanoid>();
-                c.m_name = "$enemy_eikthyr";
-                c.m_defeatSetGlobalKey = "defeated_eikthyr";
-                var drops = boss.GetComponent<CharacterDrop>();
-                drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = antler });
-                drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = wood });
-                boss.SetActive(true);
-                boss.GetComponent<ZNetView>().GetZDO().Set("ed_echo", "Echo of Eikthyr");
+                // An echo (its name on the boss): its name shows, it runs at echo speed, and drops its trophy but no world key.
+                c = Echo(me.transform.position + new Vector3(8f, 0f, 0f));
                 float speed = c.m_runSpeed;
                 Assert.Equal("Echo of Eikthyr", c.GetHoverName());
-                var list = drops.GenerateDropList();
-                Assert.DoesNotContain(list, kv => kv.Key == antler);
-                Assert.Contains(list, kv => kv.Key == wood);
+                var list = c.GetComponent<CharacterDrop>().GenerateDropList();
+                Assert.DoesNotContain(list, kv => kv.Key.name == "HardAntler");
+                Assert.Contains(list, kv => kv.Key.name == "TrophyEikthyr");
                 using (Rest.Setting("Factions", "EchoSpeed", 3f)) Rest.Run(70);
                 Assert.Equal(speed * 3f, c.m_runSpeed, 3);
             }
-            finally
+            finally { EchoGone(me, c); }
+        }
+
+        [Fact]
+        public void AnEchoThatFallsIsCountedAndIsThenFreeToRaise()
+        {
+            Player me = Me;
+            Character echo = null;
+            try
             {
-                zs.RemoveGlobalKey("defeated_eikthyr");
-                me.m_customData.Remove(state);
-                UnityEngine.Object.Destroy(boss);
-                UnityEngine.Object.Destroy(antler);
-                Rest.Run(1);
+                EikthyrReforms(me);
+                echo = Echo(me.transform.position + new Vector3(8f, 0f, 0f));
+                Rest.Run(70);
+                // it falls just after a look: by the next, a second later, it is gone from the world
+                Traverse.Create(Rest.Type("EchoBosses")).Field("_acc").SetValue(0f);
+                echo.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1e6f } });
+                Rest.Run(70);
+                Assert.Equal("1", me.m_customData["eternal_echo_n_defeated_eikthyr"]);
+                Assert.Equal("e", me.m_customData[EchoState]);
             }
+            finally { EchoGone(me, echo); }
         }
 
         [Fact]
@@ -923,34 +962,13 @@ namespace Eternal.Tests
         public void OfferingAtTheAltarOfAReformingBossAsksAndRaisesItsEchoOnTheAnswer()
         {
             Player me = Me;
-            ZoneSystem zs = ZoneSystem.instance;
-            const string state = "eternal_echo_defeated_eikthyr";
-            // the boss's prefab, a template that does not wake
-            GameObject templates = new GameObject("t16_templates"), prefab = new GameObject("Eikthyr");
-            templates.SetActive(false);
-            prefab.transform.SetParent(templates.transform, false);
-            prefab.AddComponent<ZNetView>();
-            var eikthyr = prefab.AddComponent<Humanoid>();
-            eikthyr.m_name = "$enemy_eikthyr";
-            eikthyr.m_defeatSetGlobalKey = "defeated_eikthyr";
-            GameObject trophy = ObjectDB.instance.GetItemPrefab("TrophyDeer");
-            var altar = Made("offeraltar_deer", me.transform.position + new Vector3(5f, 0f, 0f), typeof(OfferingBowl)).GetComponent<OfferingBowl>();
-            altar.m_bossItem = trophy.GetComponent<ItemDrop>();
-            altar.m_bossItems = 2;
-            altar.m_bossPrefab = prefab;
+            OfferingBowl altar = UnityEngine.Object.FindObjectsByType<OfferingBowl>(FindObjectsSortMode.None).Single(a => a.name.StartsWith("offeraltar_deer"));
             int trophies = me.GetInventory().CountItems("$item_trophydeer");
-            ItemDrop.ItemData offered = me.GetInventory().AddItem(trophy, 2);
+            ItemDrop.ItemData offered = me.GetInventory().AddItem(altar.m_bossItem.gameObject, altar.m_bossItems);
             Character echo = null;
             try
             {
-                using (Rest.Setting("Factions", "DelayDays", 0))
-                {
-                    zs.RemoveGlobalKey("defeated_eikthyr");
-                    me.m_customData.Remove(state);
-                    Rest.Run(70);
-                    zs.SetGlobalKey("defeated_eikthyr");
-                    Rest.Run(70);
-                }
+                EikthyrReforms(me);
                 // The question comes first: nothing is taken yet.
                 Assert.False(altar.UseItem(me, offered));
                 Assert.Equal(trophies + 2, me.GetInventory().CountItems("$item_trophydeer"));
@@ -965,13 +983,8 @@ namespace Eternal.Tests
             }
             finally
             {
-                zs.RemoveGlobalKey("defeated_eikthyr");
-                me.m_customData.Remove(state);
-                if (echo != null) UnityEngine.Object.Destroy(echo.gameObject);
-                UnityEngine.Object.Destroy(altar.gameObject);
-                UnityEngine.Object.Destroy(templates);
+                EchoGone(me, echo);
                 me.GetInventory().RemoveItem("$item_trophydeer", me.GetInventory().CountItems("$item_trophydeer") - trophies);
-                Rest.Run(1);
             }
         }
     }

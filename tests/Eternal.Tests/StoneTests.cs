@@ -102,7 +102,6 @@ namespace Eternal.Tests
             var sword = Give.Worn("SwordBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
             try
             {
-                Give.Item("Thunderstone");
                 Give.Coins(1000);
                 Give.Bag("Thunderstone", 10);
                 int balance = Give.Balance;
@@ -121,7 +120,7 @@ namespace Eternal.Tests
                 Assert.Equal(before + bonus, sword.GetDamage().m_lightning, 2);
                 // A second weapon takes the power over; the first keeps its mark but no power.
                 Give.Me.UnequipItem(sword, false);
-                var axe = Give.Worn("AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+                var axe = Give.Worn("AxeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon);
                 Give.Coins(1000);
                 Give.Bag("Thunderstone", 10);
                 Enchant("ThrudrStone");
@@ -140,7 +139,6 @@ namespace Eternal.Tests
             var shield = Give.Worn("ShieldWood", ItemDrop.ItemData.ItemType.Shield);
             try
             {
-                Give.Item("Thunderstone");
                 // Too poor: refused, nothing taken.
                 Give.Key("defeated_fader");
                 Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000);
@@ -180,11 +178,10 @@ namespace Eternal.Tests
         [Fact]
         public void ValkyrieStoneGainsASoulForEachKill()
         {
-            var chest = Give.Worn("ArmorBronzeChest", ItemDrop.ItemData.ItemType.Chest);
+            var chest = Give.Worn("ArmorLeatherChest", ItemDrop.ItemData.ItemType.Chest);
             try
             {
                 string cost = Traverse.Create(T("ValkyrieStone")).Field("Cost").Property("Value").GetValue<string>();
-                Give.Item("Thunderstone");
                 Give.Coins(100000);
                 Give.Bag("Thunderstone", 200);
                 Give.Key(Traverse.Create(T("ValkyrieStone")).Field("Gate").Property("Value").GetValue<string>());
@@ -192,14 +189,12 @@ namespace Eternal.Tests
                 Assert.True(Enchanted("ValkyrieStone"), cost);
                 int per = Traverse.Create(T("ValkyrieStone")).Field("PerKill").Property("Value").GetValue<int>();
                 int souls = Traverse.Create(T("ValkyrieStone")).Method("Souls", Give.Me).GetValue<int>();
-                Character deer = Creature("Deer", new HitData.DamageModifiers());
-                deer.SetHealth(10f);
-                deer.Damage(Blow(50f, 0f));
-                Assert.True(deer.IsDead());
+                Character boar = Rest.Spawn("Boar", Give.Me.transform.position + Vector3.forward * 3f);
+                boar.Damage(Blow(50f, 0f));
+                Assert.True(boar.IsDead());
                 Assert.Equal(souls + per, Traverse.Create(T("ValkyrieStone")).Method("Souls", Give.Me).GetValue<int>());
                 // A creature that dies of something else gives none.
-                Character other = Creature("Neck", new HitData.DamageModifiers());
-                other.SetHealth(10f);
+                Character other = Rest.Spawn("Greyling", Give.Me.transform.position + Vector3.forward * 3f);
                 other.Damage(new HitData { m_damage = new HitData.DamageTypes { m_fire = 50f } });
                 Assert.Equal(souls + per, Traverse.Create(T("ValkyrieStone")).Method("Souls", Give.Me).GetValue<int>());
             }
@@ -209,7 +204,7 @@ namespace Eternal.Tests
         [Fact]
         public void BifrostStoneTravelsByAMapClickThenRestsItsCooldown()
         {
-            var legs = Give.Worn("ArmorBronzeLegs", ItemDrop.ItemData.ItemType.Legs);
+            var legs = Give.Worn("ArmorLeatherPants", ItemDrop.ItemData.ItemType.Legs);
             var cooldown = Traverse.Create(T("BifrostStone")).Field("Cooldown").GetValue<BepInEx.Configuration.ConfigEntry<float>>();
             // A portal's pin under the click would take it (map travel to portals): that is off here.
             var portals = Traverse.Create(T("PortalMap")).Field("Teleport").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
@@ -218,7 +213,6 @@ namespace Eternal.Tests
             Vector3 home = Give.Me.transform.position;
             try
             {
-                Give.Item("Thunderstone");
                 Give.Coins(100000);
                 Give.Bag("Thunderstone", 200);
                 Give.Key(Traverse.Create(T("BifrostStone")).Field("Gate").Property("Value").GetValue<string>());
@@ -258,7 +252,6 @@ namespace Eternal.Tests
             Player me = Give.Me;
             try
             {
-                Give.Item("Thunderstone");
                 Give.Coins(100000);
                 Give.Bag("Thunderstone", 200);
                 Give.Key(Traverse.Create(T("NornStone")).Field("Gate").Property("Value").GetValue<string>());
@@ -288,7 +281,6 @@ namespace Eternal.Tests
         static Traverse TakeOff(Vector3 at)
         {
             var flight = Traverse.Create(T("Flight"));
-            Give.Item("Thunderstone");
             Give.Coins(100000);
             Give.Bag("Thunderstone", 200);
             Give.Key(flight.Field("Gate").Property("Value").GetValue<string>());
@@ -324,7 +316,7 @@ namespace Eternal.Tests
         [Fact]
         public void RavenStoneFliesOnASecondJumpHeldInTheAir()
         {
-            var cape = Give.Worn("CapeDeerHide", ItemDrop.ItemData.ItemType.Shoulder);
+            var cape = Give.Worn("CapeLinen", ItemDrop.ItemData.ItemType.Shoulder);
             Player me = Give.Me;
             Vector3 home = me.transform.position;
             try
@@ -340,7 +332,7 @@ namespace Eternal.Tests
         [Fact]
         public void RavenStoneFlightEndsWhenThePlayerComesDownOnOpenGround()
         {
-            var cape = Give.Worn("CapeDeerHide", ItemDrop.ItemData.ItemType.Shoulder);
+            var cape = Give.Worn("CapeLinen", ItemDrop.ItemData.ItemType.Shoulder);
             Player me = Give.Me;
             Vector3 home = me.transform.position;
             try

@@ -86,23 +86,21 @@ namespace Eternal.Tests
                 Func<ItemDrop.ItemData, int, int> sell = (it, n) => Traverse.Create(T("ThorMarket")).Method("Sell", trader, it, n).GetValue<int>();
 
                 // A valuable sells at its value, piece by piece, into the pouch.
-                GameObject necklace = Give.Item("SilverNecklace");
-                necklace.GetComponent<ItemDrop>().m_itemData.m_shared.m_value = 30;
-                ItemDrop.ItemData pieces = me.GetInventory().AddItem(necklace, 3);
+                int rubies = me.GetInventory().CountItems("$item_ruby");
+                ItemDrop.ItemData pieces = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Ruby"), 3);
                 int balance = Give.Balance;
-                Assert.Equal(60, sell(pieces, 2));
-                Assert.Equal(balance + 60, Give.Balance);
-                Assert.Equal(1, me.GetInventory().CountItems("$item_silvernecklace"));
+                Assert.Equal(40, sell(pieces, 2));
+                Assert.Equal(balance + 40, Give.Balance);
+                Assert.Equal(rubies + 1, me.GetInventory().CountItems("$item_ruby"));
                 // Nothing for a thing without worth; nothing for what you wear.
                 ItemDrop.ItemData pebble = me.GetInventory().AddItem(Give.Item("Pebble"), 5);
                 Assert.Equal(0, sell(pebble, 5));
                 Assert.Equal(5, me.GetInventory().CountItems("$item_pebble"));
-                ItemDrop.ItemData worn = Give.Worn("SilverNecklace", ItemDrop.ItemData.ItemType.Utility);
-                me.EquipItem(worn, true);
+                ItemDrop.ItemData worn = Give.Worn("BeltStrength", ItemDrop.ItemData.ItemType.Utility);
                 Assert.Equal(0, sell(worn, 1));
                 Give.Remove(worn);
                 me.GetInventory().RemoveItem("$item_pebble", 5);
-                me.GetInventory().RemoveItem("$item_silvernecklace", 10);
+                me.GetInventory().RemoveItem("$item_ruby", 1);
             }
             finally { if (StoreGui.instance != null) StoreGui.instance.Hide(); UnityEngine.Object.Destroy(thor.gameObject); Example.Program.Run(1); }
         }
@@ -111,9 +109,8 @@ namespace Eternal.Tests
         public void ACurrencyIsWorthItsPriceWithTheMarkupAndChargesRoundUp()
         {
             Mod.Start();
-            Give.Item("Thunderstone");
             var cur = Traverse.Create(T("ThorCurrency"));
-            // Nobody sells Thunderstone here: a 50-coin guess plus the 300% markup.
+            // Haldor sells Thunderstone for 50 coins: plus the 300% markup.
             Assert.Equal(200f, cur.Method("Worth", "Thunderstone", false).GetValue<float>());
             // A fixed worth in the list is taken as it is, below a coin too.
             Give.Item("PT_AzuriteDust");
@@ -166,25 +163,24 @@ namespace Eternal.Tests
         [Fact]
         public void ThorAsABossIsStrongerAndHisFallIsRemembered()
         {
-            Mod.Start();
-            var go = new GameObject("Fader");
-            go.AddComponent<ZNetView>();
-            var c = go.AddComponent<Humanoid>();
-            c.SetMaxHealth(1000f);
-            Traverse.Create(T("ThorBoss")).Method("Prepare", go).GetValue();
+            Character c = Rest.Spawn("Fader", Give.Me.transform.position + Vector3.forward * 10f);
+            float health = c.GetMaxHealth();
+            Traverse.Create(T("ThorBoss")).Method("Prepare", c.gameObject).GetValue();
             Assert.Equal("Thor, the Thunder-God", c.m_name);
-            Assert.Equal(3000f, c.GetMaxHealth(), 1);
+            Assert.Equal(health * 3f, c.GetMaxHealth(), 1);
             Assert.Equal(6, c.GetLevel());
             Assert.False(Traverse.Create(T("ThorBoss")).Method("Defeated").GetValue<bool>());
             // Another creature's death is not his.
-            var other = new GameObject("Troll");
-            other.AddComponent<ZNetView>();
-            var t = other.AddComponent<Humanoid>();
+            Character t = Rest.Spawn("Troll", Give.Me.transform.position + Vector3.back * 10f);
             t.SetHealth(1f);
             t.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 10f } });
             Assert.False(Traverse.Create(T("ThorBoss")).Method("Defeated").GetValue<bool>());
-            c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 100000f } });
+            c.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = 1e6f } });
             Assert.True(Traverse.Create(T("ThorBoss")).Method("Defeated").GetValue<bool>());
+            // Fader's body, but Fader has not fallen: the world gets no key of his.
+            Assert.False(ZoneSystem.instance.GetGlobalKey("defeated_fader"));
+            foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
+                if (d.name.StartsWith("TrophyFader")) UnityEngine.Object.Destroy(d.gameObject);
         }
 
         [Fact]
@@ -192,12 +188,11 @@ namespace Eternal.Tests
         {
             Player me = Give.Me;
             var tabs = Traverse.Create(T("ThorStoreTabs"));
-            GameObject necklace = Give.Item("SilverNecklace");
-            necklace.GetComponent<ItemDrop>().m_itemData.m_shared.m_value = 30;
+            GameObject ruby = ObjectDB.instance.GetItemPrefab("Ruby");
             Func<int, int, ItemDrop.ItemData> at = (x, y) =>
             {
-                var it = necklace.GetComponent<ItemDrop>().m_itemData.Clone();
-                it.m_stack = 2; it.m_dropPrefab = necklace; it.m_gridPos = new Vector2i(x, y);
+                var it = ruby.GetComponent<ItemDrop>().m_itemData.Clone();
+                it.m_stack = 2; it.m_dropPrefab = ruby; it.m_gridPos = new Vector2i(x, y);
                 me.GetInventory().GetAllItems().Add(it);
                 return it;
             };
@@ -209,7 +204,7 @@ namespace Eternal.Tests
                 tabs.Field("Source").SetValue(0);
                 var rows = tabs.Method("Sellable").GetValue<System.Collections.Generic.List<ItemDrop.ItemData>>();
                 // The two piles in the bag make one row; the hotbar's pile and the worthless pebbles are not offered.
-                Assert.Single(rows, r => r.m_shared.m_name == "$item_silvernecklace");
+                Assert.Single(rows, r => r.m_shared.m_name == "$item_ruby");
                 Assert.DoesNotContain(rows, r => ReferenceEquals(r, hot) || r.m_shared.m_name == "$item_pebble");
                 // How many a click sells: all, half, ten, one; shift always one.
                 foreach (var (mode, total, shift, want) in new[] { (0, 7, false, 7), (1, 7, false, 3), (1, 1, false, 1), (2, 4, false, 4), (2, 40, false, 10), (3, 9, false, 1), (0, 9, true, 1) })

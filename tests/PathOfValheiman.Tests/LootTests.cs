@@ -76,7 +76,7 @@ namespace PathOfValheiman.Tests
             Mod.Start();
             if (StoreGui.instance == null) new GameObject("Store").AddComponent<StoreGui>();
             var thor = Mod.Eternal("ThorBody").Method("Make", Player.m_localPlayer.transform.position + Vector3.forward * 2f, true).GetValue<Component>();
-            var haldor = new GameObject("Haldor").AddComponent<Trader>();
+            var haldor = Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor")).GetComponent<Trader>();
             int rebuilds = PassiveTree.Encounters.MerchantsUi.Rebuilds;
             try
             {
@@ -210,7 +210,7 @@ namespace PathOfValheiman.Tests
         {
             Mod.Start();
             // a Plains sword, made of black metal, beyond the first two biomes; a bronze sword of no known tier
-            GameObject blackmetal = Item("SwordBlackmetal", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            GameObject blackmetal = ObjectDB.instance.GetItemPrefab("SwordBlackmetal");
             var recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.m_item = blackmetal.GetComponent<ItemDrop>();
             recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("BlackMetal").GetComponent<ItemDrop>(), m_amount = 20 } };
