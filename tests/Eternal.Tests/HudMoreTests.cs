@@ -204,7 +204,7 @@ namespace Eternal.Tests
             Mod.Start();
             StoreGui store = StoreGui.instance;
             var offset = Game4.Setting<Vector2>("Vault", "WindowOffset");
-            var trader = new GameObject("Haldor").AddComponent<Trader>();
+            var trader = Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor")).GetComponent<Trader>();
             try
             {
                 store.Show(trader);
