@@ -87,6 +87,7 @@ namespace Example
             portal.m_target_found = portal.transform.Find("_target_found").gameObject;
             prefabs["piece_workbench"].GetComponent<CraftingStation>().m_name = "$piece_workbench";
             prefabs["Hammer"].GetComponent<PieceTable>().m_pieces.Add(prefabs["piece_workbench"]);
+            Crafts(templates, prefabs);
 
             // As in a loaded scene, the lists are filled before the singletons wake up.
             var game = new GameObject("_GameMain");
@@ -94,6 +95,7 @@ namespace Example
             game.AddComponent<ZNet>();
             var db = game.AddComponent<ObjectDB>();
             db.m_items.AddRange(prefabs.Values.Where(p => p.GetComponent<ItemDrop>() != null));
+            db.m_recipes.AddRange(Recipes.Select(r => RecipeFor(prefabs, r.Item1, r.Item2, r.Item3)));
             game.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs.Values);
             game.AddComponent<Game>();
             game.AddComponent<ZoneSystem>();
@@ -122,6 +124,7 @@ namespace Example
             GameCamera.instance.gameObject.tag = "MainCamera";
             foreach (var (name, floor, generated) in Locations)
                 ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = name, m_prefab = Location(templates, name, floor, generated) });
+            Insides(prefabs);
             ZoneSystem.instance.SpawnLocation(ZoneSystem.instance.GetLocation("StartTemple"), 0, new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f),
                 Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
             var player = new GameObject("Player");
@@ -205,6 +208,33 @@ namespace Example
         static readonly (string, Vector3, bool)[] Locations =
         {
             ("StartTemple", new Vector3(64f, 1f, 64f), false), ("Crypt4", new Vector3(8f, 0.2f, 8f), true), ("TrollCave02", new Vector3(24f, 0.2f, 24f), false),
+        };
+
+        // The materials the recipes and the creatures' drops below take that no job names itself.
+        static readonly string[] Materials = { "Bronze", "LeatherScraps", "TrollHide", "Entrails" };
+
+        // The pieces the hammer builds besides the workbench: name, what makes it what it is, the station it is built by, its cost.
+        static readonly (string, System.Type, string, string)[] Pieces =
+        {
+            ("piece_chest_wood", typeof(Container), "piece_workbench", "Wood:10"), ("fire_pit", typeof(Fireplace), null, "Stone:5,Wood:2"),
+            ("forge", typeof(CraftingStation), "piece_workbench", "Stone:4,Wood:10,Bronze:6"),
+            ("forge_mountain", typeof(CraftingStation), "forge", "Stone:20,BlackMetal:10"),
+        };
+
+        // The game's recipes: the item, the station it is made at, what it takes (item:amount:more for each quality above the first).
+        static readonly (string, string, string)[] Recipes =
+        {
+            ("Hammer", "piece_workbench", "Wood:3,Stone:2"), ("HelmetLeather", "piece_workbench", "LeatherScraps:6:2"),
+            ("HelmetBronze", "forge", "Bronze:5:3,LeatherScraps:2:1"), ("SwordBronze", "forge", "Bronze:8:4,Wood:2:1"),
+            ("SwordBlackmetal", "forge", "BlackMetal:20:10,Wood:2:1"),
+        };
+
+        // What each creature drops when it dies.
+        static readonly (string, string[])[] Drops =
+        {
+            ("Greyling", new[] { "Resin", "TrophyGreyling" }), ("Skeleton", new[] { "BoneFragments" }), ("Troll", new[] { "TrollHide" }),
+            ("Draugr", new[] { "Entrails" }), ("Boar", new[] { "LeatherScraps" }), ("Eikthyr", new[] { "TrophyEikthyr", "HardAntler" }),
+            ("Fader", new[] { "TrophyFader" }),
         };
 
         // A dungeon door's trigger box: the doorway, 2 m wide and 3 m high, from 1 to 2 m behind the door's point.
@@ -312,8 +342,80 @@ namespace Example
             body.m_health = health;
             // the body a thrown thing meets, from its feet to its head
             go.AddComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
-            go.AddComponent(mind);
+            // the least pause between a monster's attacks
+            if (go.AddComponent(mind) is MonsterAI ai) ai.m_minAttackInterval = 2f;
             return go;
+        }
+
+        // What is crafted and built: the materials, the hammer's pieces, and the body each creature leaves with its drops.
+        static void Crafts(GameObject templates, Dictionary<string, GameObject> prefabs)
+        {
+            foreach (string name in Materials) prefabs[name] = Item(templates, name, ItemType.Material, 50);
+            foreach (var (name, kind, station, cost) in Pieces)
+            {
+                GameObject go = prefabs[name] = WorldObject(templates, name, new[] { typeof(Piece), typeof(WearNTear), kind });
+                var piece = go.GetComponent<Piece>();
+                piece.m_name = "$piece_" + name.Replace("piece_", "").Replace("_", "");
+                piece.m_resources = Costs(prefabs, cost);
+                if (station != null) piece.m_craftingStation = prefabs[station].GetComponent<CraftingStation>();
+                switch (go.GetComponent(kind))
+                {
+                    case Container chest: chest.m_name = piece.m_name; chest.m_width = 8; chest.m_height = 3; break;
+                    case Fireplace fire: fire.m_name = piece.m_name; fire.m_fuelItem = prefabs["Wood"].GetComponent<ItemDrop>(); fire.m_secPerFuel = 5000f; break;
+                    case CraftingStation made: made.m_name = piece.m_name; break;
+                }
+                prefabs["Hammer"].GetComponent<PieceTable>().m_pieces.Add(go);
+            }
+            // the body goes in a puff of smoke
+            var smoke = new GameObject("vfx_corpse_smoke");
+            smoke.transform.SetParent(templates.transform, false);
+            foreach (var (name, drops) in Drops)
+            {
+                var body = Template(templates, name + "_ragdoll").AddComponent<Ragdoll>();
+                body.m_removeEffect.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = smoke } };
+                prefabs[body.name] = body.gameObject;
+                prefabs[name].GetComponent<Character>().m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = body.gameObject } };
+                prefabs[name].AddComponent<CharacterDrop>().m_drops = drops.Select(d => new CharacterDrop.Drop { m_prefab = prefabs[d] }).ToList();
+            }
+        }
+
+        // A recipe as the game's database holds it.
+        static Recipe RecipeFor(Dictionary<string, GameObject> prefabs, string item, string station, string cost)
+        {
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.name = "Recipe_" + item;
+            recipe.m_item = prefabs[item].GetComponent<ItemDrop>();
+            recipe.m_craftingStation = prefabs[station].GetComponent<CraftingStation>();
+            recipe.m_resources = Costs(prefabs, cost);
+            return recipe;
+        }
+
+        // "Wood:3,Bronze:8:4": each item, its amount and the more it takes for each quality above the first.
+        static Piece.Requirement[] Costs(Dictionary<string, GameObject> prefabs, string cost) => cost.Split(',').Select(c => c.Split(':'))
+            .Select(c => new Piece.Requirement { m_resItem = prefabs[c[0]].GetComponent<ItemDrop>(), m_amount = int.Parse(c[1]), m_amountPerLevel = c.Length > 2 ? int.Parse(c[2]) : 0 })
+            .ToArray();
+
+        // Inside the dungeons: the troll cave's creature spawn points, deep in, and a treasure chest in the crypt's room.
+        static void Insides(Dictionary<string, GameObject> prefabs)
+        {
+            GameObject Inside(string location, string path, string name, Vector3 at)
+            {
+                var go = new GameObject(name);
+                go.transform.SetParent(ZoneSystem.instance.GetLocation(location).m_prefab.transform.Find(path), false);
+                go.transform.localPosition = at;
+                go.AddComponent<ZNetView>();
+                return go;
+            }
+            foreach (float x in new[] { -11f, 11f })
+                Inside("TrollCave02", "Interior", "Spawner_Troll", new Vector3(x, 0f, 11f)).AddComponent<CreatureSpawner>().m_creaturePrefab = prefabs["Troll"];
+            var chest = Inside("Crypt4", "Rooms/Room", "TreasureChest_forestcrypt", new Vector3(2f, 0f, 2f)).AddComponent<Container>();
+            chest.m_name = "$piece_chesttreasure";
+            chest.m_defaultItems = new DropTable { m_dropMin = 2, m_dropMax = 3, m_oneOfEach = true, m_drops = new List<DropTable.DropData>
+            {
+                new DropTable.DropData { m_item = prefabs["Coins"], m_stackMin = 10, m_stackMax = 30, m_weight = 1f },
+                new DropTable.DropData { m_item = prefabs["Amber"], m_stackMin = 1, m_stackMax = 2, m_weight = 1f },
+                new DropTable.DropData { m_item = prefabs["Ruby"], m_stackMin = 1, m_stackMax = 1, m_weight = 1f },
+            } };
         }
     }
 }

@@ -254,8 +254,11 @@ public class Character : MonoBehaviour
     public virtual void OnDeath()
     {
         m_dead = true;
-        m_deathEffects.Create(transform.position, transform.rotation);
+        GameObject[] made = m_deathEffects.Create(transform.position, transform.rotation);
         CharacterDrop drop = GetComponent<CharacterDrop>();
+        // a body among the death effects takes the drops
+        Ragdoll body = System.Array.Find(made, go => go.GetComponent<Ragdoll>() != null)?.GetComponent<Ragdoll>();
+        if (drop != null && body != null) body.Setup(drop);
         if (drop != null) drop.OnDeath();
         if (IsPlayer()) return;
         // like the engine's Destroy, the creature goes at the end of the frame: OnDeath's patches still see it

@@ -18,6 +18,8 @@ public class CharacterDrop : MonoBehaviour
 
     private Character m_character;
 
+    private bool m_dropsEnabled = true;
+
     public virtual void Awake()
     {
         m_character = GetComponent<Character>();
@@ -36,8 +38,15 @@ public class CharacterDrop : MonoBehaviour
         return list;
     }
 
+    public void SetDropsEnabled(bool enabled)
+    {
+        m_dropsEnabled = enabled;
+    }
+
+    // On the ground where the creature fell, unless its body took them.
     public void OnDeath()
     {
+        if (!m_dropsEnabled) return;
         foreach (KeyValuePair<GameObject, int> drop in GenerateDropList())
         {
             for (int i = 0; i < drop.Value; i++) Instantiate(drop.Key, transform.position + Vector3.up, Quaternion.identity);

@@ -1,4 +1,5 @@
-// Stand-in for the game's own assemblies: Ragdoll, the body a creature leaves; it spawns the creature's loot and goes away.
+// Stand-in for the game's own assemblies: Ragdoll, the body a creature leaves; it takes the creature's drops, spawns them
+// when it goes away, and plays its remove effect.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -6,7 +7,7 @@ public class Ragdoll : MonoBehaviour
 {
     public float m_ttl = 8f;
     public EffectList m_removeEffect = new EffectList();
-    public Rigidbody m_lootSpawnJoint;
+    public GameObject m_lootSpawnJoint;
 
     private ZNetView m_nview;
     private readonly List<KeyValuePair<GameObject, int>> m_drops = new List<KeyValuePair<GameObject, int>>();
@@ -27,6 +28,13 @@ public class Ragdoll : MonoBehaviour
     {
         m_timer += Time.deltaTime;
         if (m_timer >= m_ttl) DestroyNow();
+    }
+
+    // The dead creature's drops come with the body, not on the ground where it fell.
+    public void Setup(CharacterDrop characterDrop)
+    {
+        m_drops.AddRange(characterDrop.GenerateDropList());
+        characterDrop.SetDropsEnabled(false);
     }
 
     public Vector3 GetAverageBodyPosition()

@@ -234,7 +234,7 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            var forge = new GameObject("forge_mountain").AddComponent<CraftingStation>();
+            var forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge_mountain")).GetComponent<CraftingStation>();
             me.m_currentStation = forge;
             InventoryGui.instance.Show(null);
             try
@@ -272,7 +272,6 @@ namespace Eternal.Tests
                 using (Inside.Setting("Angelic", "BiomeCreatureDropChancePercent", percent))
                 {
                     GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Draugr"), at, Quaternion.identity);
-                    go.AddComponent<CharacterDrop>();
                     Example.Program.Run(1);
                     var hit = new HitData();
                     hit.m_damage.m_blunt = 1e6f;
@@ -294,6 +293,31 @@ namespace Eternal.Tests
                 UnityEngine.Object.Destroy(drop.gameObject);
             }
             finally { Example.Program.Run(1); }
+        }
+    }
+
+    public class AngelicChestTests
+    {
+        [Fact]
+        public void AnEndlessDungeonsChestHoldsItsCertainAngelicItem()
+        {
+            Mod.Start();
+            Vector3 site = new Vector3(-7000f, 2000f, 7000f);
+            Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
+            ZoneSystem.instance.SpawnLocation(ZoneSystem.instance.GetLocation("Crypt4"), 0, site, Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
+            Location crypt = UnityEngine.Object.FindObjectsByType<Location>(FindObjectsSortMode.None).Single(l => l.transform.position == site);
+            try
+            {
+                Container[] chests = crypt.GetComponentsInChildren<Container>();
+                Assert.NotEmpty(chests);
+                Assert.Contains(chests.SelectMany(c => c.GetInventory().GetAllItems()), i => i.m_customData.ContainsKey("eternal_angelic_item"));
+            }
+            finally
+            {
+                Inside.Call("BrareVia.EndlessReset", "FailSite", site, "test over");
+                UnityEngine.Object.Destroy(crypt.gameObject);
+                Example.Program.Run(1);
+            }
         }
     }
 

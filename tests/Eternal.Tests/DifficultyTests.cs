@@ -92,6 +92,20 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void ACreatureTheModSpawnedWaitsHalfAsLongBetweenAttacks()
+        {
+            Mod.Start();
+            Character ch = Wild(Player.m_localPlayer.transform.position + new Vector3(8f, 0f, 0f));
+            Zdo(ch).Set("dt_id", "t7");
+            try
+            {
+                Example.Program.Run(240);
+                Assert.Equal(1f, ch.GetComponent<MonsterAI>().m_minAttackInterval);   // the Draugr's 2 s at AttackDelayScale 0.5
+            }
+            finally { UnityEngine.Object.Destroy(ch.gameObject); }
+        }
+
+        [Fact]
         public void CreatureLevelFollowsPowerUpToTheMaximumAndTheScalingBudget()
         {
             Mod.Start();

@@ -159,6 +159,36 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void BossesOfATrollCaveTakeItsCreatureSpawnPointsDeepIn()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Vector3 site = new Vector3(-7000f, 2000f, -7000f);
+            Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
+            Inside.Call("BrareVia.DungeonTheme", "Remember", site, "TrollCave02", null);
+            ZoneSystem.instance.SpawnLocation(ZoneSystem.instance.GetLocation("TrollCave02"), 0, site, Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
+            var stone = new GameObject("t7_stone").AddComponent<ZNetView>();
+            try
+            {
+                // as a trip in ends: the way in is the cave's inner door, 50 m above its entrance
+                string said = Mod.Printed(() =>
+                {
+                    me.StartCoroutine((System.Collections.IEnumerator)Inside.Call("BrareVia.EndlessBosses", "Populate", me, site, site + Vector3.up * 50f, stone));
+                    Example.Program.Run(240);
+                });
+                Assert.Equal(2, Regex.Matches(said, "'Troll' lvl .* on a spawn point").Count);
+            }
+            finally
+            {
+                Inside.Call("BrareVia.EndlessReset", "FailSite", site, "test over");
+                foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
+                    if (t.parent == null && (t.position - site).magnitude < 100f) UnityEngine.Object.Destroy(t.gameObject);
+                UnityEngine.Object.Destroy(stone.gameObject);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
         public void WalkingIntoTheDoorwayInsideAnEndlessDungeonTakesThePlayerBackToTheStone()
         {
             Player me = Mortal();
@@ -274,9 +304,8 @@ namespace Eternal.Tests
             Player me = Mortal();
             Vector3 home = me.transform.position, site = new Vector3(6000f, 2000f, 6000f);
             Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
-            var chest = new GameObject("piece_chest_wood");
-            chest.transform.position = site + new Vector3(8f, 0f, 8f);
-            ZDO saved = chest.AddComponent<ZNetView>().GetZDO();
+            GameObject chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), site + new Vector3(8f, 0f, 8f), Quaternion.identity);
+            ZDO saved = chest.GetComponent<ZNetView>().GetZDO();
             try
             {
                 Assert.True((bool)Inside.Call("BrareVia.EndlessReset", "IsAtSite", site + Vector3.up, 10f));

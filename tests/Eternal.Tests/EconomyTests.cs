@@ -262,26 +262,11 @@ namespace Eternal.Tests
         public void TheVaultListsWhatYourChestsHoldTakesFromThemAndCraftsWithThem()
         {
             Player me = Me;
-            // A wooden chest as the game has it, and one the player built, holding wood.
-            GameObject prefab = ZNetScene.instance.GetPrefab("piece_chest_wood");
-            if (prefab == null)
-            {
-                var templates = new GameObject("_Chests");
-                templates.SetActive(false);
-                prefab = new GameObject("piece_chest_wood");
-                prefab.transform.SetParent(templates.transform, false);
-                prefab.AddComponent<ZNetView>();
-                prefab.AddComponent<Piece>().m_name = "$piece_chestwood";
-                var box = prefab.AddComponent<Container>();
-                box.m_width = 5; box.m_height = 2;
-                ZNetScene.instance.m_prefabs.Add(prefab);
-                Traverse.Create(ZNetScene.instance).Field("m_namedPrefabs").GetValue<Dictionary<int, GameObject>>()["piece_chest_wood".GetStableHashCode()] = prefab;
-                // As in a scene that had the chest from the start: the vault has not yet judged that kind of object.
-                Traverse.Create(AccessTools.TypeByName("BrareVia.Vault")).Field("_kinds").GetValue<IDictionary>().Clear();
-            }
-            GameObject chest = UnityEngine.Object.Instantiate(prefab, me.transform.position + Vector3.right * 5f, Quaternion.identity);
+            // A wooden chest the player built, holding wood and leather scraps.
+            GameObject chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), me.transform.position + Vector3.right * 5f, Quaternion.identity);
             chest.GetComponent<ZNetView>().GetZDO().Set("creator", me.GetPlayerID());
             chest.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
+            chest.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("LeatherScraps"), 8);
             Type vault = AccessTools.TypeByName("BrareVia.Vault");
             try
             {
@@ -300,21 +285,19 @@ namespace Eternal.Tests
                 Example.Program.Run(30);
                 Assert.Equal(bag + 12, Bag("$item_wood"));
                 Assert.Equal(18, chest.GetComponent<Container>().GetInventory().CountItems("$item_wood"));
-                // Crafting with five wood more than the bag holds: pressing Craft brings them from the far chest first.
+                // Crafting a leather helmet (six leather scraps) with none in the bag: pressing Craft brings them from the far chest first.
                 chest.transform.position = me.transform.position + Vector3.right * 60f;
-                var recipe = ScriptableObject.CreateInstance<Recipe>();
-                recipe.m_item = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>();
-                recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = Bag("$item_wood") + 5 } };
-                int amber = Bag("$item_amber");
+                Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_HelmetLeather");
+                int helmets = Bag("$item_helmetleather");
                 Example.Program.Run(40);
                 Assert.True(me.HaveRequirementItems(recipe, false, 1));
                 Traverse.Create(InventoryGui.instance).Field("m_craftRecipe").SetValue(recipe);
                 Traverse.Create(InventoryGui.instance).Method("DoCrafting", me).GetValue();
                 Example.Program.Run(60);
-                Assert.Equal(amber + 1, Bag("$item_amber"));
-                Assert.Equal(13, chest.GetComponent<Container>().GetInventory().CountItems("$item_wood"));
-                me.GetInventory().RemoveItem("$item_amber", 1);
-                me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), bag);
+                Assert.Equal(helmets + 1, Bag("$item_helmetleather"));
+                Assert.Equal(2, chest.GetComponent<Container>().GetInventory().CountItems("$item_leatherscraps"));
+                me.GetInventory().RemoveItem("$item_helmetleather", 1);
+                me.GetInventory().RemoveItem("$item_wood", 12);
                 // Someone else's chest is not in your vault.
                 chest.GetComponent<ZNetView>().GetZDO().Set("creator", me.GetPlayerID() + 1);
                 Traverse.Create(vault).Method("RequestList").GetValue();

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -113,11 +114,8 @@ namespace Eternal.Tests
         public void ShiftUseTakesOneFuelBackOutOfAFireplace()
         {
             Mod.Start();
-            GameObject wood = ObjectDB.instance.GetItemPrefab("Wood");
-            var go = new GameObject("fire_pit");
-            go.AddComponent<ZNetView>();
-            var fire = go.AddComponent<Fireplace>();
-            fire.m_fuelItem = wood.GetComponent<ItemDrop>();
+            var fire = Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit")).GetComponent<Fireplace>();
+            GameObject go = fire.gameObject;
             ZNetView nview = go.GetComponent<ZNetView>();
             nview.GetZDO().Set(ZDOVars.s_fuel, 2.5f);
             Player player = Player.m_localPlayer;
@@ -194,30 +192,27 @@ namespace Eternal.Tests
         public void CraftingCountsAndTakesWhatANearbyChestHolds()
         {
             Player me = Player.m_localPlayer;
-            var go = new GameObject("piece_chest_wood");
-            go.transform.position = me.transform.position + new Vector3(2f, 0f, 0f);
-            go.AddComponent<ZNetView>();
-            Container chest = go.AddComponent<Container>();
-            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Sap"), 10);
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = ObjectDB.instance.GetItemPrefab("Amber").GetComponent<ItemDrop>();
-            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Sap").GetComponent<ItemDrop>(), m_amount = 4 } };
-            int amber = me.GetInventory().CountItems("$item_amber"), sap = me.GetInventory().CountItems("$item_sap");
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), me.transform.position + new Vector3(2f, 0f, 0f), Quaternion.identity);
+            Container chest = go.GetComponent<Container>();
+            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("LeatherScraps"), 10);
+            // the leather helmet takes six leather scraps
+            Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_HelmetLeather");
+            int helmets = me.GetInventory().CountItems("$item_helmetleather"), scraps = me.GetInventory().CountItems("$item_leatherscraps");
             try
             {
                 Example.Program.Run(40);
-                me.GetInventory().RemoveItem("$item_sap", sap);
+                me.GetInventory().RemoveItem("$item_leatherscraps", scraps);
                 Assert.True(me.HaveRequirementItems(recipe, false, 1));
                 Traverse.Create(InventoryGui.instance).Field("m_craftRecipe").SetValue(recipe);
                 Traverse.Create(InventoryGui.instance).Method("DoCrafting", me).GetValue();
-                Assert.Equal(amber + 1, me.GetInventory().CountItems("$item_amber"));
-                Assert.Equal(6, chest.GetInventory().CountItems("$item_sap"));
-                Assert.Equal(0, me.GetInventory().CountItems("$item_sap"));
+                Assert.Equal(helmets + 1, me.GetInventory().CountItems("$item_helmetleather"));
+                Assert.Equal(4, chest.GetInventory().CountItems("$item_leatherscraps"));
+                Assert.Equal(0, me.GetInventory().CountItems("$item_leatherscraps"));
             }
             finally
             {
-                me.GetInventory().RemoveItem("$item_amber", me.GetInventory().CountItems("$item_amber") - amber);
-                if (sap > 0) me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Sap"), sap);
+                me.GetInventory().RemoveItem("$item_helmetleather", me.GetInventory().CountItems("$item_helmetleather") - helmets);
+                if (scraps > 0) me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("LeatherScraps"), scraps);
                 UnityEngine.Object.Destroy(go);
                 Example.Program.Run(1);
             }

@@ -109,9 +109,8 @@ namespace Eternal.Tests
             InventoryGui gui = InventoryGui.instance;
             var snap = Game4.Setting<bool>("Window", "ChestUnderInventory");
             var offset = Game4.Setting<Vector2>("Window", "ChestWindowOffset");
-            var chest = new GameObject("piece_chest_wood");
-            chest.AddComponent<ZNetView>();
-            Container box = chest.AddComponent<Container>();
+            GameObject chest = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"));
+            Container box = chest.GetComponent<Container>();
             gui.m_container = Panel("T6ChestWindow", new Vector2(960f, 300f), new Vector2(600f, 300f));
             try
             {

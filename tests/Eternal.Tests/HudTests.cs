@@ -8,18 +8,16 @@ namespace Eternal.Tests
     {
         private static int Stack(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
 
-        private static Container Chest(string prefab, Vector3 pos, int width = 3, int height = 2)
+        /// <summary>A chest of the game placed at pos; another mod's, which the game lacks, is a plain 3x2 one.</summary>
+        private static Container Chest(string prefab, Vector3 pos)
         {
             Mod.Start();
-            // As the game places a prefab: its sizes are set before it wakes up.
+            GameObject game = ZNetScene.instance.GetPrefab(prefab);
+            if (game != null) return Object.Instantiate(game, pos, Quaternion.identity).GetComponent<Container>();
             var go = new GameObject(prefab);
-            go.SetActive(false);
             go.transform.position = pos;
             go.AddComponent<ZNetView>();
-            var c = go.AddComponent<Container>();
-            c.m_width = width; c.m_height = height;
-            go.SetActive(true);
-            return c;
+            return go.AddComponent<Container>();
         }
 
         [Fact]
@@ -55,20 +53,24 @@ namespace Eternal.Tests
         public void ChestsOpenAtTheirConfiguredSize()
         {
             var custom = Game4.Setting<string>("Window", "Custom");
+            var size = Game4.Setting<string>("Window", "piece_chest_wood");
+            string old = size.Value;
             try
             {
                 custom.Value = "modchest_t4=20x50, badchest_t4=8x4x2";
-                Container wood = Chest("piece_chest_wood", new Vector3(900f, 0f, 900f), 5, 2);
-                Assert.Equal((8, 3), (wood.m_width, wood.m_height));
-                Container big = Chest("piece_chest_wood", new Vector3(900f, 0f, 900f), 10, 6);
-                Assert.Equal((10, 6), (big.m_width, big.m_height));   // never smaller than the game's
+                size.Value = "10x4";
+                Container wood = Chest("piece_chest_wood", new Vector3(900f, 0f, 900f));
+                Assert.Equal((10, 4), (wood.m_width, wood.m_height));
+                size.Value = "6x2";
+                Container big = Chest("piece_chest_wood", new Vector3(900f, 0f, 900f));
+                Assert.Equal((8, 3), (big.m_width, big.m_height));   // never smaller than the game's
                 Container mod = Chest("modchest_t4", new Vector3(900f, 0f, 900f));
                 Assert.Equal((12, 30), (mod.m_width, mod.m_height));  // clamped
                 Container bad = Chest("badchest_t4", new Vector3(900f, 0f, 900f));
                 Assert.Equal((3, 2), (bad.m_width, bad.m_height));
                 foreach (Container c in new[] { wood, big, mod, bad }) Object.Destroy(c.gameObject);
             }
-            finally { custom.Value = ""; }
+            finally { custom.Value = ""; size.Value = old; }
         }
 
         [Fact]
@@ -124,10 +126,8 @@ namespace Eternal.Tests
         public void FireHoverTellsHowLongTheFuelLasts()
         {
             Mod.Start();
-            var go = new GameObject("fire_pit");
-            go.AddComponent<ZNetView>();
-            var fire = go.AddComponent<Fireplace>();
-            fire.m_secPerFuel = 5000f;
+            var fire = Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit")).GetComponent<Fireplace>();
+            GameObject go = fire.gameObject;
             try
             {
                 Assert.Contains("Out of fuel", fire.GetHoverText());

@@ -1,13 +1,12 @@
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
 namespace Eternal.Tests
 {
     // Loot: the category filter, coin drops, world boss loot and instant loot, through the game's
-    // CharacterDrop.GenerateDropList and Ragdoll.
+    // CharacterDrop.GenerateDropList and the body a dead creature leaves.
     public class LootTests
     {
         private static int Amount(List<KeyValuePair<GameObject, int>> drops, string prefab)
@@ -79,22 +78,29 @@ namespace Eternal.Tests
         }
 
         [Fact]
-        public void BodyDropsLootAtOnceAndNotAgainWhenItFades()
+        public void ADeadCreaturesBodyDropsItsLootAtOnceNotAgainWhenItGoesAndPuffsOnlyWithDeathPoof()
         {
-            Mod.Start();
-            var go = new GameObject("Greyling_ragdoll");
-            go.transform.position = new Vector3(500f, 30f, 500f);
-            go.AddComponent<ZNetView>();
-            var body = go.AddComponent<Ragdoll>();
-            GameObject resin = ZNetScene.instance.GetPrefab("Resin");
-            Traverse.Create(body).Field("m_drops").GetValue<List<KeyValuePair<GameObject, int>>>()
-                .Add(new KeyValuePair<GameObject, int>(resin, 2));
-            int Dropped() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)
-                .Count(d => d.name.StartsWith("Resin") && d.transform.position == new Vector3(500f, 30f, 500f));
-            Example.Program.Run(1);
-            Assert.Equal(2, Dropped());
+            Vector3 at = new Vector3(500f, 30f, 500f);
+            int Near(string name) => Object.FindObjectsByType<Transform>(FindObjectsSortMode.None)
+                .Count(t => t.name == name + "(Clone)" && (t.position - at).magnitude < 3f);
+            Ragdoll Killed()
+            {
+                var hit = new HitData();
+                hit.m_damage.m_blunt = 1e6f;
+                Rest.Spawn("Greyling", at).Damage(hit);
+                Example.Program.Run(1);
+                return Object.FindObjectsByType<Ragdoll>(FindObjectsSortMode.None).Single(r => (r.transform.position - at).magnitude < 3f);
+            }
+            Ragdoll body = Killed();
+            Assert.Equal(1, Near("TrophyGreyling"));
             body.DestroyNow();
-            Assert.Equal(2, Dropped());
+            Assert.Equal(1, Near("TrophyGreyling"));
+            Assert.Equal(1, Near("vfx_corpse_smoke"));
+            using (Rest.Setting("General", "DeathPoof", false)) Killed().DestroyNow();
+            Assert.Equal(1, Near("vfx_corpse_smoke"));
+            foreach (Transform t in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
+                if (t.parent == null && (t.position - at).magnitude < 3f) Object.Destroy(t.gameObject);
+            Example.Program.Run(1);
         }
 
         [Fact]

@@ -217,11 +217,6 @@ namespace Eternal.Tests
         public void GearPastTheNextBiomeIsLeftOutOfDropsUntilTheBossBeforeItFalls()
         {
             // A sword made of Plains metal: tier 4 of the default chain, while nothing is defeated the window is 0..1.
-            GameObject sword = FeatureTests.GameItem("T6SwordBlackMetal", ItemDrop.ItemData.ItemType.OneHandedWeapon);
-            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = sword.GetComponent<ItemDrop>();
-            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("BlackMetal").GetComponent<ItemDrop>(), m_amount = 2 } };
-            ObjectDB.instance.m_recipes.Add(recipe);
             var tiers = Traverse.Create(T("CorruptedLoot")).Field("_itemTier");
             tiers.SetValue(null);
             var coins = Game4.Setting<float>("Loot", "CreatureCoinChance");
@@ -231,19 +226,18 @@ namespace Eternal.Tests
             try
             {
                 coins.Value = 0f;
-                CharacterDrop c = Game4.Creature("Greyling", new Vector3(600f, 30f, 600f), "T6SwordBlackMetal", "BlackMetal");
+                CharacterDrop c = Game4.Creature("Greyling", new Vector3(600f, 30f, 600f), "SwordBlackmetal", "BlackMetal");
                 var drops = c.GenerateDropList();
-                Assert.Equal(0, Amount(drops, "T6SwordBlackMetal"));
+                Assert.Equal(0, Amount(drops, "SwordBlackmetal"));
                 Assert.Equal(1, Amount(drops, "BlackMetal"));   // materials always pass
                 ZoneSystem.instance.SetGlobalKey("defeated_dragon");   // Mountain done: window 3..4
-                Assert.Equal(1, Amount(c.GenerateDropList(), "T6SwordBlackMetal"));
+                Assert.Equal(1, Amount(c.GenerateDropList(), "SwordBlackmetal"));
                 Object.Destroy(c.gameObject);
             }
             finally
             {
                 ZoneSystem.instance.RemoveGlobalKey("defeated_dragon");
                 foreach (string k in keys) ZoneSystem.instance.SetGlobalKey(k);
-                ObjectDB.instance.m_recipes.Remove(recipe);
                 tiers.SetValue(null);
                 coins.Value = oldCoins;
             }
