@@ -257,8 +257,11 @@ public class Character : MonoBehaviour
     public virtual void OnDeath()
     {
         m_dead = true;
-        m_deathEffects.Create(transform.position, transform.rotation);
+        GameObject[] made = m_deathEffects.Create(transform.position, transform.rotation);
         CharacterDrop drop = GetComponent<CharacterDrop>();
+        // a body among the death effects takes the drops
+        Ragdoll body = System.Array.Find(made, go => go.GetComponent<Ragdoll>() != null)?.GetComponent<Ragdoll>();
+        if (drop != null && body != null) body.Setup(drop);
         if (drop != null) drop.OnDeath();
         // a boss's fall is the world's: its key is set
         if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);

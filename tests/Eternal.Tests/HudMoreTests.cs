@@ -94,9 +94,8 @@ namespace Eternal.Tests
             InventoryGui gui = InventoryGui.instance;
             var snap = Game4.Setting<bool>("Window", "ChestUnderInventory");
             var offset = Game4.Setting<Vector2>("Window", "ChestWindowOffset");
-            var chest = new GameObject("piece_chest_wood");
-            chest.AddComponent<ZNetView>();
-            Container box = chest.AddComponent<Container>();
+            GameObject chest = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"));
+            Container box = chest.GetComponent<Container>();
             try
             {
                 snap.Value = false;

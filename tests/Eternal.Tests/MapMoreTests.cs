@@ -213,11 +213,6 @@ namespace Eternal.Tests
         public void GearPastTheNextBiomeIsLeftOutOfDropsUntilTheBossBeforeItFalls()
         {
             // A sword made of Plains metal: tier 4 of the default chain, while nothing is defeated the window is 0..1.
-            GameObject sword = ObjectDB.instance.GetItemPrefab("SwordBlackmetal");
-            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = sword.GetComponent<ItemDrop>();
-            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("BlackMetal").GetComponent<ItemDrop>(), m_amount = 2 } };
-            ObjectDB.instance.m_recipes.Add(recipe);
             var tiers = Traverse.Create(T("CorruptedLoot")).Field("_itemTier");
             tiers.SetValue(null);
             var coins = Game4.Setting<float>("Loot", "CreatureCoinChance");
@@ -239,7 +234,6 @@ namespace Eternal.Tests
             {
                 ZoneSystem.instance.RemoveGlobalKey("defeated_dragon");
                 foreach (string k in keys) ZoneSystem.instance.SetGlobalKey(k);
-                ObjectDB.instance.m_recipes.Remove(recipe);
                 tiers.SetValue(null);
                 coins.Value = oldCoins;
             }

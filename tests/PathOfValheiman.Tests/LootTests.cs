@@ -210,11 +210,6 @@ namespace PathOfValheiman.Tests
         {
             Mod.Start();
             // a Plains sword, made of black metal, beyond the first two biomes; a bronze sword of no known tier
-            GameObject blackmetal = ObjectDB.instance.GetItemPrefab("SwordBlackmetal");
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = blackmetal.GetComponent<ItemDrop>();
-            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("BlackMetal").GetComponent<ItemDrop>(), m_amount = 20 } };
-            ObjectDB.instance.m_recipes.Add(recipe);
             LootDrops.Items.AddRange(new[] { "SwordBlackmetal", "SwordBronze" });
             Vector3 stone = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 12f);
             List<ItemDrop> Dropped() => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => (d.transform.position - stone).magnitude < 3f).ToList();
@@ -228,7 +223,6 @@ namespace PathOfValheiman.Tests
             finally
             {
                 LootDrops.Items.Clear();
-                ObjectDB.instance.m_recipes.Remove(recipe);
                 foreach (ItemDrop d in Dropped()) Object.Destroy(d.gameObject);
                 Example.Program.Run(1);
             }
