@@ -103,6 +103,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             if (c is MonoBehaviour mb) mb.RefreshLive();
+            (c as Canvas)?.Drive();
             return c;
         }
 

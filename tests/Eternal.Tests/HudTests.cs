@@ -128,6 +128,23 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void ChestIconsSitJustAboveTheHoverText()
+        {
+            Container chest = Chest("piece_chest_wood", new Vector3(700f, 0f, 700f));
+            chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Flint"), 7);
+            try
+            {
+                Player.m_localPlayer.m_hovering = chest.gameObject;   // Icons, the default mode
+                Example.Program.Run(2);
+                Vector3[] text = new Vector3[4], icons = new Vector3[4];
+                Hud.instance.m_hoverName.rectTransform.GetWorldCorners(text);
+                ((RectTransform)GameObject.Find("EternalChestIcons").transform.Find("Panel")).GetWorldCorners(icons);
+                Assert.Equal(text[1] + new Vector3(0f, 6f, 0f), icons[0]);   // its bottom left on the screen, 6 px over the text's top left
+            }
+            finally { Player.m_localPlayer.m_hovering = null; Object.Destroy(chest.gameObject); }
+        }
+
+        [Fact]
         public void FireHoverTellsHowLongTheFuelLasts()
         {
             Mod.Start();

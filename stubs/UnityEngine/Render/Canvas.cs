@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: Canvas, CanvasGroup, CanvasRenderer, Font and the wrap and render-mode enums. They keep the values set on them;
-// nothing is laid out or drawn.
+// Stand-in for the Unity engine: Canvas, CanvasGroup, CanvasRenderer, Font and the wrap and render-mode enums. They keep the values set on them
+// (a root canvas on the screen sets its RectTransform to cover it); nothing is laid out or drawn.
 using System;
 
 namespace UnityEngine
@@ -22,11 +22,11 @@ namespace UnityEngine
         [SerializeField] private Camera m_worldCamera;
         [SerializeField] private float m_scaleFactor = 1f;
 
-        public RenderMode renderMode { get => m_renderMode; set => m_renderMode = value; }
+        public RenderMode renderMode { get => m_renderMode; set { m_renderMode = value; Drive(); } }
         public int sortingOrder { get => m_sortingOrder; set => m_sortingOrder = value; }
         public bool overrideSorting { get => m_overrideSorting; set => m_overrideSorting = value; }
         public Camera worldCamera { get => m_worldCamera; set => m_worldCamera = value; }
-        public float scaleFactor { get => m_scaleFactor; set => m_scaleFactor = value; }
+        public float scaleFactor { get => m_scaleFactor; set { m_scaleFactor = value; Drive(); } }
 
         // The topmost canvas at or above this one.
         public Canvas rootCanvas
@@ -44,6 +44,18 @@ namespace UnityEngine
         }
 
         public bool isRootCanvas => rootCanvas == this;
+
+        // A root canvas not in world space covers the screen, as the engine drives it when it is added or its mode or scale changes:
+        // the screen's size over the scale factor, scaled by it, centred on the screen (world space is screen pixels).
+        internal void Drive()
+        {
+            if (m_renderMode == RenderMode.WorldSpace || !isRootCanvas || !(transform is RectTransform rt)) return;
+            rt.anchorMin = rt.anchorMax = Vector2.zero;
+            rt.pivot = new Vector2(0.5f, 0.5f);
+            rt.sizeDelta = new Vector2(Screen.width, Screen.height) / m_scaleFactor;
+            rt.localScale = Vector3.one * m_scaleFactor;
+            rt.position = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
+        }
 
         // Raises willRenderCanvases, as the engine does once a frame before drawing the UI.
         internal static void SendWillRenderCanvases() => willRenderCanvases?.Invoke();
