@@ -41,8 +41,6 @@ public class StoreGui : MonoBehaviour
         {
             RectTransform canvas = (RectTransform)Part("Canvas", transform).transform;
             canvas.gameObject.AddComponent<Canvas>();
-            canvas.sizeDelta = new Vector2(Screen.width, Screen.height);
-            canvas.anchoredPosition = canvas.sizeDelta / 2f;
             m_rootPanel = Part("Store", canvas);
             ((RectTransform)m_rootPanel.transform).sizeDelta = new Vector2(600f, 600f);
             m_listRoot = (RectTransform)Part("ItemList", m_rootPanel.transform).transform;
