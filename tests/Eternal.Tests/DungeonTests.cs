@@ -362,13 +362,9 @@ namespace Eternal.Tests
         public void TimedDungeonTakesOverItsSpawnersRespawnAndOtherDungeonsKeepTheGames()
         {
             Mod.Start();
-            CreatureSpawner Spawner(Vector3 at)
-            {
-                var go = new GameObject("Spawner_Draugr");
-                go.transform.position = at;
-                go.AddComponent<ZNetView>();
-                return go.AddComponent<CreatureSpawner>();
-            }
+            // the troll cave's spawn point, placed at each site
+            GameObject point = ZoneSystem.instance.GetLocation("TrollCave02").m_prefab.transform.Find("Interior/Spawner_Troll").gameObject;
+            CreatureSpawner Spawner(Vector3 at) => UnityEngine.Object.Instantiate(point, at, Quaternion.identity).GetComponent<CreatureSpawner>();
             Vector3 troll = new Vector3(8000f, 2000f, 8000f), crypt = new Vector3(-8000f, 2000f, 8000f);
             foreach (Vector3 site in new[] { troll, crypt })
                 Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
@@ -443,11 +439,9 @@ namespace Eternal.Tests
             Player me = Mortal();
             Vector3 home = me.transform.position, site = new Vector3(7000f, 2000f, -7000f);
             Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
-            var go = new GameObject("Spawner_Draugr");
-            go.transform.position = site + new Vector3(10f, 0f, 0f);
-            go.AddComponent<ZNetView>();
-            var spawner = go.AddComponent<CreatureSpawner>();
-            spawner.m_creaturePrefab = ZNetScene.instance.GetPrefab("Draugr");
+            var go = UnityEngine.Object.Instantiate(ZoneSystem.instance.GetLocation("TrollCave02").m_prefab.transform.Find("Interior/Spawner_Troll").gameObject,
+                site + new Vector3(10f, 0f, 0f), Quaternion.identity);
+            var spawner = go.GetComponent<CreatureSpawner>();
             Character made = null;
             try
             {

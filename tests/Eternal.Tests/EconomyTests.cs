@@ -61,15 +61,7 @@ namespace Eternal.Tests
 
         /// <summary>A stack of an item lying on the ground, as a creature or chest drops it.</summary>
         static GameObject Dropped(string prefab, int stack)
-        {
-            GameObject template = ObjectDB.instance.GetItemPrefab(prefab);
-            var go = new GameObject(prefab);
-            var drop = go.AddComponent<ItemDrop>();
-            drop.m_itemData = template.GetComponent<ItemDrop>().m_itemData.Clone();
-            drop.m_itemData.m_stack = stack;
-            drop.m_itemData.m_dropPrefab = template;
-            return go;
-        }
+            => ItemDrop.DropItem(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData, stack, Me.transform.position, Quaternion.identity).gameObject;
 
         [Fact]
         public void PickedUpCoinsGoIntoTheSealedPouchAndTradersSeeThem()

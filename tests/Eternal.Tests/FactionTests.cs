@@ -23,16 +23,6 @@ namespace Eternal.Tests
         }
         static Vector3? s_home;
 
-        static Character Creature(string prefab)
-        {
-            var go = new GameObject(prefab);
-            go.AddComponent<ZNetView>();
-            var c = go.AddComponent<Humanoid>();
-            c.m_faction = Character.Faction.ForestMonsters;
-            go.transform.position = Give.Me.transform.position + Vector3.forward * 4f;
-            return c;
-        }
-
         [Fact]
         public void AnOfferingAtTheAltarBringsPeaceUntilABlowBreaksIt()
         {
@@ -40,12 +30,11 @@ namespace Eternal.Tests
             object clan = Side("blackforest_a");
             Put(clan, -5f);
             Biome(Heightmap.Biome.BlackForest);
-            var altar = new GameObject("Altar").AddComponent<OfferingBowl>();
-            altar.transform.position = me.transform.position + Vector3.right * 2f;
-            Character greydwarf = Creature("Greydwarf");
+            var altar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("offeraltar_deer"), me.transform.position + Vector3.right * 2f, Quaternion.identity).GetComponent<OfferingBowl>();
+            Character troll = Rest.Spawn("Troll", me.transform.position + Vector3.forward * 4f);
             try
             {
-                Assert.True(BaseAI.IsEnemy(greydwarf, me));
+                Assert.True(BaseAI.IsEnemy(troll, me));
                 ItemDrop.ItemData resin = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 3);
                 // The wrong item is the game's own business.
                 ItemDrop.ItemData wood = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 1);
@@ -54,7 +43,7 @@ namespace Eternal.Tests
                 Assert.True(altar.UseItem(me, resin));
                 Assert.Equal(10f, Standing(clan));
                 Assert.Equal(2, me.GetInventory().CountItems("$item_resin"));
-                Assert.False(BaseAI.IsEnemy(greydwarf, me));
+                Assert.False(BaseAI.IsEnemy(troll, me));
                 // A second offering the same day adds less; standing is kept on the character.
                 altar.UseItem(me, resin);
                 Assert.Equal(12.125f, Standing(clan), 3);
@@ -63,18 +52,16 @@ namespace Eternal.Tests
                 var passive = new HitData();
                 passive.m_damage.m_fire = 1f;
                 passive.SetAttacker(me);
-                greydwarf.SetMaxHealth(100f);
-                greydwarf.SetHealth(100f);
-                greydwarf.Damage(passive);
-                Assert.Equal(100f, greydwarf.GetHealth());
-                Assert.False(BaseAI.IsEnemy(greydwarf, me));
+                troll.Damage(passive);
+                Assert.Equal(troll.GetMaxHealth(), troll.GetHealth());
+                Assert.False(BaseAI.IsEnemy(troll, me));
                 // Struck by your sword: that one stays hostile, and the side's regard drops a little.
                 var hit = new HitData { m_skill = Skills.SkillType.Swords };
                 hit.m_damage.m_slash = 1f;
                 hit.SetAttacker(me);
-                greydwarf.Damage(hit);
-                Assert.True(greydwarf.GetHealth() < 100f);
-                Assert.True(BaseAI.IsEnemy(greydwarf, me));
+                troll.Damage(hit);
+                Assert.True(troll.GetHealth() < troll.GetMaxHealth());
+                Assert.True(BaseAI.IsEnemy(troll, me));
                 Assert.Equal(11.925f, Standing(clan), 3);
                 me.GetInventory().RemoveItem("$item_resin", 10);
                 me.GetInventory().RemoveItem("$item_wood", 1);
@@ -83,7 +70,7 @@ namespace Eternal.Tests
             {
                 Biome(Heightmap.Biome.Meadows);
                 UnityEngine.Object.Destroy(altar.gameObject);
-                UnityEngine.Object.Destroy(greydwarf.gameObject);
+                UnityEngine.Object.Destroy(troll.gameObject);
             }
         }
 
@@ -125,19 +112,10 @@ namespace Eternal.Tests
         {
             Player me = Give.Me;
             object clan = Side("swamp_a");
-            if (ZNetScene.instance.GetPrefab("Draugr_Elite") == null)
-            {
-                var templates = new GameObject("_Envoys");
-                templates.SetActive(false);
-                var draugr = new GameObject("Draugr_Elite");
-                draugr.transform.SetParent(templates.transform, false);
-                draugr.AddComponent<ZNetView>();
-                draugr.AddComponent<Humanoid>().m_faction = Character.Faction.Undead;
-                ZNetScene.instance.m_prefabs.Add(draugr);
-                Traverse.Create(ZNetScene.instance).Field("m_namedPrefabs").GetValue<System.Collections.Generic.Dictionary<int, GameObject>>()["Draugr_Elite".GetStableHashCode()] = draugr;
-            }
             var envoys = Traverse.Create(AccessTools.TypeByName("BrareVia.FactionEnvoys")).Field("_envoys").GetValue<System.Collections.IList>();
             Biome(Heightmap.Biome.Swamp);
+            // the world's Draugr comes as the envoy (the default, Draugr_Elite, is not in this world)
+            IDisposable draugr = Rest.Setting("Factions", "Envoy_swamp_a", "Draugr");
             try
             {
                 // Wary: nobody comes.
@@ -161,6 +139,7 @@ namespace Eternal.Tests
             {
                 Biome(Heightmap.Biome.Meadows);
                 Put(clan, -5f);
+                draugr.Dispose();
                 while (envoys.Count > 0)
                 {
                     UnityEngine.Object.Destroy((GameObject)envoys[0]);

@@ -142,8 +142,7 @@ namespace Eternal.Tests
         public void OwnBowArrowsFlyFlatterAndFaster()
         {
             Mod.Start();
-            var bow = new ItemDrop.ItemData();
-            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            ItemDrop.ItemData bow = Inside.Item("Bow");
             var arrow = new GameObject("arrow").AddComponent<Projectile>();
             arrow.m_gravity = 10f;
             arrow.Setup(Player.m_localPlayer, new Vector3(0f, 0f, 10f), 0f, new HitData(), bow, null);

@@ -59,12 +59,11 @@ namespace Eternal.Tests
             var chests = Traverse.Create(T("InventoryLook")).Field("Chests").GetValue<BepInEx.Configuration.ConfigEntry<bool>>();
             string oldSkin = skin.Value;
             Color Of(RectTransform rt) => rt.GetComponent<Image>().color;
-            var chest = new GameObject("piece_chest_wood");
-            chest.AddComponent<ZNetView>();
+            GameObject chest = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"));
             try
             {
                 skin.Value = "Plain";
-                gui.Show(chest.AddComponent<Container>());
+                gui.Show(chest.GetComponent<Container>());
                 Example.Program.Run(40);
                 ColorUtility.TryParseHtmlString(Game4.Setting<string>("Window", "PanelColour").Value, out Color brown);
                 float opacity = Game4.Setting<float>("Window", "WindowOpacity").Value;
@@ -165,12 +164,11 @@ namespace Eternal.Tests
         {
             Mod.Start();
             InventoryGui gui = InventoryGui.instance;
-            var chest = new GameObject("T6TallChest");
-            chest.SetActive(false);
-            chest.AddComponent<ZNetView>();
-            Container box = chest.AddComponent<Container>();
-            box.m_width = 8; box.m_height = 20;
-            chest.SetActive(true);
+            var size = Game4.Setting<string>("Window", "piece_chest_wood");
+            string old = size.Value;
+            size.Value = "8x20";   // the wood chest, made 20 rows tall
+            GameObject chest = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"));
+            Container box = chest.GetComponent<Container>();
             var grid = Traverse.Create(gui).Field("m_containerGrid").GetValue<InventoryGrid>();
             try
             {
@@ -191,6 +189,7 @@ namespace Eternal.Tests
             finally
             {
                 Input.SetMouseScrollDelta(Vector2.zero);
+                size.Value = old;
                 gui.Hide();
                 Object.Destroy(chest);
                 Example.Program.Run(2);
@@ -319,9 +318,7 @@ namespace Eternal.Tests
         public void TargetBarShowsTheCreatureLastHitButNeverABoss()
         {
             Player me = Give.Me;
-            var body = Game4.Creature("Greyling", me.transform.position + new Vector3(4f, 0f, 0f)).GetComponent<Humanoid>();
-            body.SetMaxHealth(100f);
-            body.SetHealth(100f);
+            Character body = Rest.Spawn("Greyling", me.transform.position + new Vector3(4f, 0f, 0f));
             body.SetLevel(3);
             try
             {
@@ -333,9 +330,9 @@ namespace Eternal.Tests
                 GameObject root = GameObject.Find("EDTargetBar");
                 Assert.Equal(1f, root.GetComponent<CanvasGroup>().alpha);
                 var texts = root.GetComponentsInChildren<Text>(true);
-                Assert.Contains(texts, t => t.text == "70 / 100");
+                Assert.Contains(texts, t => t.text == "10 / 40");
                 Assert.Contains(texts, t => t.text.EndsWith(" **"));   // three stars: two marks
-                Assert.Equal(0.7f, root.GetComponentsInChildren<Image>(true).Single(i => i.name == "Fill").rectTransform.anchorMax.x, 3);
+                Assert.Equal(0.25f, root.GetComponentsInChildren<Image>(true).Single(i => i.name == "Fill").rectTransform.anchorMax.x, 3);
                 body.m_boss = true;
                 Example.Program.Run(2);
                 Assert.Equal(0f, root.GetComponent<CanvasGroup>().alpha);

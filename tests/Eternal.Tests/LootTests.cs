@@ -31,9 +31,11 @@ namespace Eternal.Tests
                 Assert.Equal(5, Amount(drops, "Resin"));     // max below min is raised to min
                 Assert.Contains("NoSuchItem", log);
                 // An ordinary creature gets none of it.
-                var plain = Game4.Creature("Greyling", new Vector3(0f, 30f, 0f)).GenerateDropList();
+                Character greyling = Rest.Spawn("Greyling", new Vector3(0f, 30f, 0f));
+                var plain = greyling.GetComponent<CharacterDrop>().GenerateDropList();
                 Assert.Equal(0, Amount(plain, "Coins") + Amount(plain, "Stone"));
                 Object.Destroy(boss.gameObject);
+                Object.Destroy(greyling.gameObject);
             }
             finally { loot.Value = oldLoot; coinChance.Value = oldChance; }
         }
@@ -45,16 +47,17 @@ namespace Eternal.Tests
             var min = Game4.Setting<int>("Loot", "CreatureCoinMin");
             var max = Game4.Setting<int>("Loot", "CreatureCoinMax");
             float oldChance = chance.Value; int oldMin = min.Value, oldMax = max.Value;
+            CharacterDrop greyling = Rest.Spawn("Greyling", Vector3.zero).GetComponent<CharacterDrop>(), boar = Rest.Spawn("Boar", Vector3.zero).GetComponent<CharacterDrop>();
             try
             {
                 chance.Value = 100f; min.Value = 3; max.Value = 1;
-                Assert.Equal(3, Amount(Game4.Creature("Greyling", Vector3.zero, "Wood").GenerateDropList(), "Coins"));
-                Assert.Equal(0, Amount(Game4.Creature("Deer", Vector3.zero, "Wood").GenerateDropList(), "Coins"));
+                Assert.Equal(3, Amount(greyling.GenerateDropList(), "Coins"));
+                Assert.Equal(0, Amount(boar.GenerateDropList(), "Coins"));
                 Assert.Equal(0, Amount(Game4.Creature("Fish1", Vector3.zero).GenerateDropList(), "Coins"));
                 chance.Value = 0f;
-                Assert.Equal(0, Amount(Game4.Creature("Greyling", Vector3.zero).GenerateDropList(), "Coins"));
+                Assert.Equal(0, Amount(greyling.GenerateDropList(), "Coins"));
             }
-            finally { chance.Value = oldChance; min.Value = oldMin; max.Value = oldMax; }
+            finally { chance.Value = oldChance; min.Value = oldMin; max.Value = oldMax; Object.Destroy(greyling.gameObject); Object.Destroy(boar.gameObject); }
         }
 
         [Fact]
@@ -63,17 +66,17 @@ namespace Eternal.Tests
             var trophies = Game4.Setting<bool>("Loot", "Trophies");
             var coinChance = Game4.Setting<float>("Loot", "CreatureCoinChance");
             float oldChance = coinChance.Value;
+            CharacterDrop c = Rest.Spawn("Greyling", Vector3.zero).GetComponent<CharacterDrop>();
             try
             {
                 coinChance.Value = 0f;
-                CharacterDrop c = Game4.Creature("Greyling", Vector3.zero, "TrophyGreyling", "Wood");
                 Assert.Equal(1, Amount(c.GenerateDropList(), "TrophyGreyling"));
                 trophies.Value = false;
                 var drops = c.GenerateDropList();
                 Assert.Equal(0, Amount(drops, "TrophyGreyling"));
-                Assert.Equal(1, Amount(drops, "Wood"));
+                Assert.Equal(1, Amount(drops, "Resin"));
             }
-            finally { trophies.Value = true; coinChance.Value = oldChance; }
+            finally { trophies.Value = true; coinChance.Value = oldChance; Object.Destroy(c.gameObject); }
         }
 
         [Fact]
@@ -107,14 +110,14 @@ namespace Eternal.Tests
         {
             var coinChance = Game4.Setting<float>("Loot", "CreatureCoinChance");
             float oldChance = coinChance.Value;
-            CharacterDrop troll = Game4.Creature("Greyling", new Vector3(0f, 30f, 0f), "Wood");
+            CharacterDrop troll = Rest.Spawn("Greyling", new Vector3(0f, 30f, 0f)).GetComponent<CharacterDrop>();
             try
             {
                 coinChance.Value = 0f;
                 troll.GetComponent<Character>().m_level = 3;
-                Assert.Equal(1, Amount(troll.GenerateDropList(), "Wood"));
+                Assert.Equal(1, Amount(troll.GenerateDropList(), "Resin"));
                 Assert.Equal(3, troll.GetComponent<Character>().GetLevel());
-                using (Inside.Setting("Loot", "NormalAmounts", false)) Assert.Equal(3, Amount(troll.GenerateDropList(), "Wood"));
+                using (Inside.Setting("Loot", "NormalAmounts", false)) Assert.Equal(3, Amount(troll.GenerateDropList(), "Resin"));
             }
             finally { coinChance.Value = oldChance; Object.Destroy(troll.gameObject); }
         }
@@ -129,23 +132,18 @@ namespace Eternal.Tests
             float oldChance = chance.Value;
             int oldMin = min.Value, oldMax = max.Value;
             var made = new List<GameObject>();
-            Inventory Chest(int coins)
+            // the crypt's treasure chest, whose own loot holds 10 to 30 coins most times, and the empty wood chest
+            Inventory Chest(GameObject prefab)
             {
-                var go = new GameObject("TreasureChest_t16");
-                go.SetActive(false);
-                go.transform.position = new Vector3(900f, 30f, 900f);
-                go.AddComponent<ZNetView>();
-                var chest = go.AddComponent<Container>();
-                if (coins > 0) chest.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = ZNetScene.instance.GetPrefab("Coins"), m_stackMin = coins, m_stackMax = coins, m_weight = 1f });
-                go.SetActive(true);
-                made.Add(go);
-                return chest.GetInventory();
+                made.Add(Object.Instantiate(prefab, new Vector3(900f, 30f, 900f), Quaternion.identity));
+                return made.Last().GetComponent<Container>().GetInventory();
             }
+            GameObject treasure = ZoneSystem.instance.GetLocation("Crypt4").m_prefab.transform.Find("Rooms/Room/TreasureChest_forestcrypt").gameObject;
             try
             {
-                chance.Value = 100f; min.Value = 7; max.Value = 7;
-                Assert.Equal(5, Chest(5).CountItems("$item_coins"));
-                Assert.Equal(7, Chest(0).CountItems("$item_coins"));
+                chance.Value = 100f; min.Value = 50; max.Value = 50;
+                Assert.InRange(Enumerable.Range(0, 20).Select(_ => Chest(treasure).CountItems("$item_coins")).First(n => n != 50), 10, 30);
+                Assert.Equal(50, Chest(ZNetScene.instance.GetPrefab("piece_chest_wood")).CountItems("$item_coins"));
             }
             finally
             {

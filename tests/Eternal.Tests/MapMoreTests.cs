@@ -258,11 +258,8 @@ namespace Eternal.Tests
             Vector3 mountain = new Vector3(3000f, 40f, 3000f), forest = new Vector3(1500f, 40f, 0f), plains = new Vector3(4000f, 40f, 4000f);
             Inventory Chest(Vector3 at)
             {
-                var go = new GameObject("TreasureChest_t6");
-                go.transform.position = at;
-                go.AddComponent<ZNetView>();
-                made.Add(go);
-                return go.AddComponent<Container>().GetInventory();
+                made.Add(Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at, Quaternion.identity));
+                return made.Last().GetComponent<Container>().GetInventory();
             }
             int Count(Inventory inv, string name) => inv.CountItems(name);
             try
@@ -305,7 +302,7 @@ namespace Eternal.Tests
         public void AStarredCreatureDropsAsAnOrdinaryOneAndKeepsItsStars()
         {
             var normal = Game4.Setting<bool>("Loot", "NormalAmounts");
-            CharacterDrop c = Game4.Creature("Greyling", new Vector3(620f, 30f, 620f), "Wood");
+            CharacterDrop c = Rest.Spawn("Greyling", new Vector3(620f, 30f, 620f)).GetComponent<CharacterDrop>();
             Character body = c.GetComponent<Character>();
             body.SetLevel(3);
             var watch = new Harmony("t6.normal-drops");

@@ -60,9 +60,8 @@ namespace Eternal.Tests
         public void OverweightIsIgnoredOnlyForTheGraceAfterACharacterEntersTheWorld()
         {
             Player me = Me;
-            var go = new GameObject("PlayerT5");
-            go.AddComponent<ZNetView>();
-            Player fresh = go.AddComponent<Player>();
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"));
+            Player fresh = go.GetComponent<Player>();
             float carry = me.m_maxCarryWeight;
             try
             {
@@ -388,16 +387,6 @@ namespace Eternal.Tests
             try { Assert.Equal(Enum.GetValues(typeof(Heightmap.Biome)).Cast<int>().Aggregate(0, (a, b) => a | b), (int)plant.m_biome); }
             finally { UnityEngine.Object.Destroy(plant.gameObject); }
         }
-            /// <summary>An object as a prefab brings it into the world: its parts are in place before it wakes.</summary>
-        static GameObject Made(string name, Vector3 pos, params Type[] kinds)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            go.transform.position = pos;
-            foreach (Type kind in kinds) go.AddComponent(kind);
-            return go;
-        }
-
         const string EchoState = "eternal_echo_defeated_eikthyr";
 
         /// <summary>The world's Eikthyr come as an echo: its echo name on it as it wakes.</summary>
@@ -516,13 +505,12 @@ namespace Eternal.Tests
             Vector3 eye = GameCamera.instance.transform.position;
             Func<float, GameObject> fire = d =>
             {
-                GameObject go = Made("fire_pit", eye + new Vector3(d, 0f, 0f), typeof(Fireplace), typeof(ZNetView));
+                GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit"), eye + new Vector3(d, 0f, 0f), Quaternion.identity);
                 var light = new GameObject("light").AddComponent<Light>();
                 light.shadows = LightShadows.Soft;
                 light.transform.SetParent(go.transform, false);
                 new GameObject("smoke").AddComponent<ParticleSystem>().transform.SetParent(go.transform, false);
                 go.GetComponentInChildren<ParticleSystem>(true).Play();
-                go.SetActive(true);
                 return go;
             };
             GameObject far = fire(100f), near = fire(5f);
@@ -779,29 +767,19 @@ namespace Eternal.Tests
         public void BuiltPortalShowsNoFrameButKeepsItsSwirlWhileThePortalSystemIsOn()
         {
             Mod.Start();
-            Func<GameObject> portal = () =>
-            {
-                var go = new GameObject("portal_wood");
-                go.SetActive(false);
-                go.transform.position = Me.transform.position + new Vector3(0f, 0f, 12f);
-                go.AddComponent<ZNetView>();
-                go.AddComponent<TeleportWorld>();
-                foreach (string part in new[] { "model_frame", "swirl_effect" })
-                    new GameObject(part).AddComponent<MeshRenderer>().transform.SetParent(go.transform, false);
-                go.SetActive(true);
-                return go;
-            };
-            Func<GameObject, string, bool> shown = (go, part) => go.transform.Find(part).GetComponent<MeshRenderer>().enabled;
+            Func<GameObject> portal = () => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("portal_wood"), Me.transform.position + new Vector3(0f, 0f, 12f), Quaternion.identity);
+            // its frame, and its swirl
+            Func<GameObject, string, bool> shown = (go, part) => go.transform.Find(part).GetComponent<Renderer>().enabled;
             GameObject hidden = null, vanilla = null, off = null;
             try
             {
                 using (Rest.Setting("Portals", "HideFrame", true))
                 {
                     using (Rest.Setting("Portals", "Style", "Sheet")) hidden = portal();
-                    Assert.False(shown(hidden, "model_frame"));
-                    Assert.True(shown(hidden, "swirl_effect"));
+                    Assert.False(shown(hidden, "small_portal"));
+                    Assert.True(shown(hidden, "_target_found/blue flames"));
                     using (Rest.Setting("Portals", "Style", "Vanilla")) vanilla = portal();
-                    Assert.True(shown(vanilla, "model_frame"));
+                    Assert.True(shown(vanilla, "small_portal"));
                 }
                 // The portal system switch: on (Auto, no other portal mod here), Eternal's portals light up; off, they are the game's.
                 Assert.NotNull(hidden.GetComponent(Rest.Type("PortalLit")));

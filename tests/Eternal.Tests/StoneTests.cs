@@ -75,18 +75,6 @@ namespace Eternal.Tests
         static void Enchant(string stone) { Traverse.Create(T(stone)).Method("Enchant").GetValue(); }
         static bool Enchanted(string stone) { return Traverse.Create(T(stone)).Method("Enchanted", Give.Me).GetValue<bool>(); }
 
-        static Character Creature(string name, HitData.DamageModifiers mods)
-        {
-            var go = new GameObject(name);
-            go.AddComponent<ZNetView>();
-            var c = go.AddComponent<Humanoid>();
-            c.m_name = "$enemy_" + name.ToLowerInvariant();
-            c.m_damageModifiers = mods;
-            c.SetHealth(100000f);
-            go.transform.position = Give.Me.transform.position + Vector3.forward * 3f;
-            return c;
-        }
-
         static HitData Blow(float slash, float blunt)
         {
             var hit = new HitData();
@@ -151,15 +139,16 @@ namespace Eternal.Tests
                 Enchant("LokiStone");
                 Assert.True(Enchanted("LokiStone"));
 
-                var mods = new HitData.DamageModifiers { m_fire = HitData.DamageModifier.VeryWeak, m_frost = HitData.DamageModifier.Weak };
-                Character troll = Creature("Troll", mods);
+                // a troll weak to fire and frost
+                Character troll = Rest.Spawn("Troll", Give.Me.transform.position + Vector3.forward * 3f);
+                troll.m_damageModifiers = new HitData.DamageModifiers { m_fire = HitData.DamageModifier.VeryWeak, m_frost = HitData.DamageModifier.Weak };
                 HitData hit = Blow(40f, 10f);
                 troll.Damage(hit);
                 // All of it turned to the strongest weakness.
                 Assert.True(hit.m_damage.m_fire > 0f);
                 Assert.Equal(0f, hit.m_damage.m_slash + hit.m_damage.m_blunt + hit.m_damage.m_frost, 3);
                 // No weakness: the blow stays as it is.
-                Character rock = Creature("Golem", new HitData.DamageModifiers());
+                Character rock = Rest.Spawn("Draugr", Give.Me.transform.position + Vector3.forward * 3f);
                 HitData plain = Blow(40f, 10f);
                 rock.Damage(plain);
                 Assert.Equal(4f, plain.m_damage.m_slash / plain.m_damage.m_blunt, 3);

@@ -14,25 +14,9 @@ namespace Eternal.Tests
 
         static Type T(string name) { return AccessTools.TypeByName("BrareVia." + name); }
 
-        /// <summary>The game's player body, which Thor's body is copied from, as the scene holds it.</summary>
-        static void PlayerPrefab()
-        {
-            Mod.Start();
-            if (ZNetScene.instance.GetPrefab("Player") != null) return;
-            var templates = new GameObject("_PlayerPrefab");
-            templates.SetActive(false);
-            var go = new GameObject("Player");
-            go.transform.SetParent(templates.transform, false);
-            go.AddComponent<ZNetView>();
-            go.AddComponent<VisEquipment>();
-            go.AddComponent<Player>();
-            ZNetScene.instance.m_prefabs.Add(go);
-            Traverse.Create(ZNetScene.instance).Field("m_namedPrefabs").GetValue<System.Collections.Generic.Dictionary<int, GameObject>>()["Player".GetStableHashCode()] = go;
-        }
-
         static Component Thor(Vector3 at)
         {
-            PlayerPrefab();
+            Mod.Start();
             var body = Traverse.Create(T("ThorBody")).Method("Make", at, true).GetValue<Component>();
             Assert.NotNull(body);
             return body;

@@ -26,8 +26,6 @@ namespace PathOfValheiman.Tests
             me.m_customData.TryGetValue("eternal_skilltree_nodes", out string nodes);
             Character troll = Mod.Creature("Troll", me.transform.position + new Vector3(6f, 0f, 0f));
             troll.m_nview.GetZDO().Set("pt.mods", "Armored");
-            troll.SetMaxHealth(1000f);
-            troll.SetHealth(1000f);
             try
             {
                 me.m_customData.Remove("eternal_skilltree_nodes");

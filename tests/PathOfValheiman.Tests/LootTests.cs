@@ -32,7 +32,6 @@ namespace PathOfValheiman.Tests
             try
             {
                 Character troll = Mod.Creature("Troll", dungeon.transform.position + new Vector3(3f, 0f, 0f));
-                troll.gameObject.AddComponent<CharacterDrop>();
                 troll.m_nview.GetZDO().Set("pt.boss", true);
                 Assert.True(troll.m_nview.GetZDO().GetBool("pt.loot.event"));
                 int kills = PathOfValheimanPlugin.LootKills, grants = LootDrops.Grants;
@@ -74,7 +73,6 @@ namespace PathOfValheiman.Tests
         public void PovRebuildsAnotherTradersWindowAsItOpensButNotThors()
         {
             Mod.Start();
-            if (StoreGui.instance == null) new GameObject("Store").AddComponent<StoreGui>();
             var thor = Mod.Eternal("ThorBody").Method("Make", Player.m_localPlayer.transform.position + Vector3.forward * 2f, true).GetValue<Component>();
             var haldor = Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor")).GetComponent<Trader>();
             int rebuilds = PassiveTree.Encounters.MerchantsUi.Rebuilds;
@@ -187,24 +185,6 @@ namespace PathOfValheiman.Tests
             }
         }
 
-        /// <summary>An item prefab as the game registers one: a template under an inactive object, known to ObjectDB.</summary>
-        static GameObject Item(string name, ItemDrop.ItemData.ItemType type, int stack)
-        {
-            var templates = new GameObject("_PovPrefabs");
-            templates.SetActive(false);
-            var go = new GameObject(name);
-            go.transform.SetParent(templates.transform, false);
-            go.AddComponent<ZNetView>();
-            ItemDrop drop = go.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-            drop.m_itemData.m_shared.m_itemType = type;
-            drop.m_itemData.m_shared.m_maxStackSize = stack;
-            drop.m_itemData.m_dropPrefab = go;
-            ObjectDB.instance.m_items.Add(go);
-            ObjectDB.instance.UpdateRegisters();
-            return go;
-        }
-
         [Fact]
         public void PovGrantDropsAboveTheProgressionWindowAreRemovedAndOthersStay()
         {
@@ -228,6 +208,7 @@ namespace PathOfValheiman.Tests
             }
         }
 
+        /// <summary>A piece of the other mod's, which the world lacks.</summary>
         static Container Chest(string name, Vector3 pos)
         {
             var go = new GameObject(name);
@@ -246,7 +227,7 @@ namespace PathOfValheiman.Tests
             Player me = Player.m_localPlayer;
             GameObject dust = ObjectDB.instance.GetItemPrefab("PT_AzuriteDust");
             Container anvil = Chest("PT_RunicAnvil", me.transform.position + new Vector3(2f, 0f, 0f));
-            Container chest = Chest("piece_chest_wood", me.transform.position + new Vector3(4f, 0f, 0f));
+            Container chest = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), me.transform.position + new Vector3(4f, 0f, 0f), Quaternion.identity).GetComponent<Container>();
             chest.GetInventory().AddItem(dust, 7);
             me.GetInventory().AddItem(dust, 2);
             try

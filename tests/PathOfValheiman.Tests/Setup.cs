@@ -51,9 +51,7 @@ namespace PathOfValheiman.Tests
             Start();
             GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
             Example.Program.Run(2);
-            Character c = go.GetComponent<Character>();
-            c.m_faction = Character.Faction.ForestMonsters;
-            return c;
+            return go.GetComponent<Character>();
         }
     }
 
