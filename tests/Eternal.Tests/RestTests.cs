@@ -676,8 +676,7 @@ namespace Eternal.Tests
         public void RaisedShieldAlwaysTakesAShareOfPhysicalDamageMostFromTheFront()
         {
             Player me = Me;
-            var shield = new ItemDrop.ItemData();
-            shield.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Shield;
+            ItemDrop.ItemData shield = Inside.Item("ShieldWood");
             ItemDrop.ItemData left = me.m_leftItem;
             float perks = (float)AccessTools.Method(Rest.Type("BranchPerks"), "Total").Invoke(null, new[] { Enum.Parse(Rest.Type("PerkStat"), "Block") });
             Func<Vector3, HitData> blocked = from =>
