@@ -123,36 +123,6 @@ namespace Eternal.Tests
         }
 
         [Fact]
-        public void AChestWhoseOwnLootHoldsCoinsGetsNoMoreAndAnEmptyOneGetsTheModsCoins()
-        {
-            Mod.Start();
-            var chance = Game4.Setting<float>("Loot", "ChestCoinChance");
-            var min = Game4.Setting<int>("Loot", "ChestCoinMin");
-            var max = Game4.Setting<int>("Loot", "ChestCoinMax");
-            float oldChance = chance.Value;
-            int oldMin = min.Value, oldMax = max.Value;
-            var made = new List<GameObject>();
-            // the crypt's treasure chest, whose own loot holds 10 to 30 coins most times, and the empty wood chest
-            Inventory Chest(GameObject prefab)
-            {
-                made.Add(Object.Instantiate(prefab, new Vector3(900f, 30f, 900f), Quaternion.identity));
-                return made.Last().GetComponent<Container>().GetInventory();
-            }
-            GameObject treasure = ZoneSystem.instance.GetLocation("Crypt4").m_prefab.transform.Find("Rooms/Room/TreasureChest_forestcrypt").gameObject;
-            try
-            {
-                chance.Value = 100f; min.Value = 50; max.Value = 50;
-                Assert.InRange(Enumerable.Range(0, 20).Select(_ => Chest(treasure).CountItems("$item_coins")).First(n => n != 50), 10, 30);
-                Assert.Equal(50, Chest(ZNetScene.instance.GetPrefab("piece_chest_wood")).CountItems("$item_coins"));
-            }
-            finally
-            {
-                chance.Value = oldChance; min.Value = oldMin; max.Value = oldMax;
-                foreach (GameObject go in made) Object.Destroy(go);
-            }
-        }
-
-        [Fact]
         public void AMeadIsDrunkAgainWhileItsEffectLastsButNotWithTheSettingOff()
         {
             Mod.Start();

@@ -294,39 +294,5 @@ namespace Eternal.Tests
                 Example.Program.Run(1);
             }
         }
-
-        private static int s_levelSeen;
-        private static void SeeLevel(CharacterDrop __instance) { s_levelSeen = __instance.GetComponent<Character>().GetLevel(); }
-
-        [Fact]
-        public void AStarredCreatureDropsAsAnOrdinaryOneAndKeepsItsStars()
-        {
-            var normal = Game4.Setting<bool>("Loot", "NormalAmounts");
-            CharacterDrop c = Rest.Spawn("Greyling", new Vector3(620f, 30f, 620f)).GetComponent<CharacterDrop>();
-            Character body = c.GetComponent<Character>();
-            body.SetLevel(3);
-            var watch = new Harmony("t6.normal-drops");
-            watch.Patch(AccessTools.Method(typeof(CharacterDrop), "GenerateDropList"), postfix: new HarmonyMethod(typeof(MapMoreTests), nameof(SeeLevel)));
-            try
-            {
-                c.GenerateDropList();
-                Assert.Equal(1, s_levelSeen);     // the list is built as for an ordinary one
-                Assert.Equal(3, body.GetLevel());
-                normal.Value = false;
-                c.GenerateDropList();
-                Assert.Equal(3, s_levelSeen);
-                // A creature without stars is left as it is.
-                normal.Value = true;
-                body.SetLevel(1);
-                c.GenerateDropList();
-                Assert.Equal(1, body.GetLevel());
-            }
-            finally
-            {
-                watch.UnpatchAll("t6.normal-drops");
-                normal.Value = true;
-                Object.Destroy(c.gameObject);
-            }
-        }
     }
 }

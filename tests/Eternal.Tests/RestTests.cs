@@ -39,6 +39,14 @@ namespace Eternal.Tests
             return go.GetComponent<Character>();
         }
 
+        /// <summary>What deaths left around a spot: bodies, their smoke and the drops lying there.</summary>
+        internal static void ClearDeaths(Vector3 at, float radius = 6f)
+        {
+            foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
+                if (t.parent == null && (t.GetComponent<ItemDrop>() != null || t.GetComponent<Ragdoll>() != null || t.name.StartsWith("vfx_")) && (t.position - at).magnitude < radius)
+                    UnityEngine.Object.Destroy(t.gameObject);
+        }
+
         internal sealed class Undo : IDisposable
         {
             private Action _undo;
@@ -417,8 +425,7 @@ namespace Eternal.Tests
             me.m_customData.Remove(EchoState);
             me.m_customData.Remove("eternal_echo_n_defeated_eikthyr");
             if (echo != null) UnityEngine.Object.Destroy(echo.gameObject);
-            foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-                if (d.name.StartsWith("TrophyEikthyr")) UnityEngine.Object.Destroy(d.gameObject);
+            Rest.ClearDeaths(me.transform.position + new Vector3(8f, 0f, 0f));
             Rest.Run(1);
         }
 

@@ -163,8 +163,8 @@ namespace Eternal.Tests
             Assert.True(Traverse.Create(T("ThorBoss")).Method("Defeated").GetValue<bool>());
             // Fader's body, but Fader has not fallen: the world gets no key of his.
             Assert.False(ZoneSystem.instance.GetGlobalKey("defeated_fader"));
-            foreach (ItemDrop d in UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None))
-                if (d.name.StartsWith("TrophyFader")) UnityEngine.Object.Destroy(d.gameObject);
+            Rest.ClearDeaths(Give.Me.transform.position + Vector3.forward * 10f);
+            Rest.ClearDeaths(Give.Me.transform.position + Vector3.back * 10f);
         }
 
         [Fact]
