@@ -1,15 +1,15 @@
 // Stand-in for the game's own assemblies: how the stand-ins of the HUD, the inventory window and the map build the
-// parts their prefabs hold, as plain UI objects on a screen-size canvas (a screen pixel is a unit).
+// parts their prefabs hold, as plain UI objects on a root canvas, which covers the screen (a screen pixel is a unit).
 using System;
 using UnityEngine;
 
 internal static class UiParts
 {
-    // The object becomes a canvas covering the screen from its bottom left corner.
+    // The object becomes a root canvas, which the engine makes cover the screen.
     internal static RectTransform Canvas(GameObject go)
     {
         go.AddComponent<Canvas>();
-        return Whole((RectTransform)go.transform);
+        return (RectTransform)go.transform;
     }
 
     // A part whose anchor and pivot are the same point of its parent (0,0 bottom left .. 1,1 top right), at an offset from it.
@@ -28,12 +28,7 @@ internal static class UiParts
     // A part as big as its parent.
     internal static RectTransform Whole(string name, Transform parent, params Type[] components)
     {
-        return Whole(Part(name, parent, Vector2.zero, Vector2.zero, Vector2.zero, components));
-    }
-
-    private static RectTransform Whole(RectTransform rt)
-    {
-        rt.anchorMin = rt.pivot = rt.anchoredPosition = rt.sizeDelta = Vector2.zero;
+        RectTransform rt = Part(name, parent, Vector2.zero, Vector2.zero, Vector2.zero, components);
         rt.anchorMax = Vector2.one;
         return rt;
     }

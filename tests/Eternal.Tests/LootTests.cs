@@ -100,8 +100,7 @@ namespace Eternal.Tests
             Assert.Equal(1, Near("vfx_corpse_smoke"));
             using (Rest.Setting("General", "DeathPoof", false)) Killed().DestroyNow();
             Assert.Equal(1, Near("vfx_corpse_smoke"));
-            foreach (Transform t in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
-                if (t.parent == null && (t.position - at).magnitude < 3f) Object.Destroy(t.gameObject);
+            Rest.ClearDeaths(at, 3f);
             Example.Program.Run(1);
         }
 
