@@ -7,10 +7,10 @@ namespace BrareVia
     internal sealed class RuneGlow : MonoBehaviour
     {
         private const float Idle = 0.35f, FadeSeconds = 1.5f;
-        private Light _light;
-        private Material _mat;
-        private TextMesh _word;
-        private Color _colour;
+        [SerializeField] private Light _light;
+        [SerializeField] private Material _mat;
+        [SerializeField] private TextMesh _word;
+        [SerializeField] private Color _colour;
         private float _start = -100f, _end = -100f;
 
         internal void Init(Light light, Material mat, TextMesh word, Color colour)

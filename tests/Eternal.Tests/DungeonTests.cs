@@ -124,8 +124,8 @@ namespace Eternal.Tests
             return stone;
         }
 
-        /// <summary>The player walks up to the stone's door, turns to face it and presses E; what the trip logged.</summary>
-        static string TouchStone(Player me, Component stone)
+        /// <summary>The player walks up to the stone's door, turns to face it and presses E (half a second into the touch, touching runs); what the trip logged.</summary>
+        static string TouchStone(Player me, Component stone, System.Action touching = null)
         {
             Vector3 front = stone.transform.forward;
             me.transform.position = stone.transform.position + front * 2.5f;
@@ -137,6 +137,8 @@ namespace Eternal.Tests
                 UnityEngine.Input.SetKey(KeyCode.E, true);
                 Example.Program.Run(1);
                 UnityEngine.Input.SetKey(KeyCode.E, false);
+                Example.Program.Run(30);
+                touching?.Invoke();
                 for (int i = 0; i < 90 && me.transform.position.y < 1000f; i++) Example.Program.Run(60);
                 Example.Program.Run(60);
             });
@@ -148,9 +150,16 @@ namespace Eternal.Tests
             Player me = Mortal();
             Vector3 home = me.transform.position;
             Component stone = Stone();
+            // the runes round its doorway burn low, flare over the touch and die back after it
+            Light runes = stone.GetComponentsInChildren<Light>(true).First(l => l.name == "Runes");
+            Assert.Equal(1.05f, runes.intensity, 2);
             try
             {
-                string said = TouchStone(me, stone);
+                float flare = 0f;
+                string said = TouchStone(me, stone, () => flare = runes.intensity);
+                Assert.True(flare > 1.5f, "runes at " + flare);
+                Example.Program.Run(90);
+                Assert.InRange(runes.intensity, 1.04f, 1.1f);
                 Assert.Contains("Endless portal: standing inside the dungeon.", said);
                 Assert.True(me.transform.position.y >= 1000f, said);
                 Assert.True(Physics.Raycast(me.transform.position + Vector3.up * 0.5f, Vector3.down, 1f, -1, QueryTriggerInteraction.Ignore));
