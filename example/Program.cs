@@ -81,10 +81,14 @@ namespace Example
                 boss.m_boss = true;
                 boss.m_defeatSetGlobalKey = key;
             }
-            // what the jobs compute from: trade values, weapons' damage, worn gear's armour (a shield's block power), food
+            // the creatures' weaknesses and resistances
+            foreach (var (name, modifiers) in Weaknesses) prefabs[name].GetComponent<Character>().m_damageModifiers = modifiers;
+            // what the jobs compute from: trade values, weapons' damage and skill, gear's top quality, worn gear's armour (a shield's block power), food
             ItemDrop.ItemData.SharedData Shared(string name) => prefabs[name].GetComponent<ItemDrop>().m_itemData.m_shared;
             foreach (var (name, value) in Values) Shared(name).m_value = value;
             foreach (var (name, damage) in Damages) Shared(name).m_damages = damage;
+            foreach (var (name, skill) in WeaponSkills) Shared(name).m_skillType = skill;
+            foreach (var (name, quality) in TopQuality) Shared(name).m_maxQuality = quality;
             foreach (var (name, armour) in Armour)
                 if (Shared(name).m_itemType == ItemType.Shield) Shared(name).m_blockPower = armour; else Shared(name).m_armor = armour;
             var berries = Shared("Raspberries");
@@ -94,10 +98,12 @@ namespace Example
             (healing.name, healing.m_name, healing.m_ttl) = ("Potion_health_minor", "$se_potion_healthminor", 120f);
             Shared("MeadHealthMinor").m_consumeStatusEffect = healing;
             Shared("ArrowWood").m_ammoType = Shared("Bow").m_ammoType = "$ammo_arrows";
-            Shared("Bow").m_skillType = Skills.SkillType.Bows;
             // Eikthyr's altar takes two deer trophies; Haldor sells a few things
             var altar = prefabs["offeraltar_deer"].GetComponent<OfferingBowl>();
             (altar.m_bossItem, altar.m_bossItems, altar.m_bossPrefab) = (prefabs["TrophyDeer"].GetComponent<ItemDrop>(), 2, prefabs["Eikthyr"]);
+            // the Elder's altar takes three ancient seeds
+            var elder = prefabs["offeraltar_gdking"].GetComponent<OfferingBowl>();
+            (elder.m_bossItem, elder.m_bossItems) = (prefabs["AncientSeed"].GetComponent<ItemDrop>(), 3);
             var haldor = prefabs["Haldor"].GetComponent<Trader>();
             haldor.m_name = "$npc_haldor";
             foreach (var (name, stack, price) in HaldorSells)
@@ -109,6 +115,12 @@ namespace Example
             var portal = prefabs["portal_wood"].GetComponent<TeleportWorld>();
             portal.m_model = portal.transform.Find("small_portal").GetComponent<Renderer>();
             portal.m_target_found = portal.transform.Find("_target_found").gameObject;
+            // its flames burn orange and its swirl draws in purple; found, it glows orange
+            portal.m_colorTargetfound = new Color(1f, 0.55f, 0.15f);
+            var flames = portal.m_target_found.transform.Find("blue flames").GetComponent<ParticleSystem>().main;
+            flames.startColor = new Color(1f, 0.45f, 0.1f);
+            var suck = portal.m_target_found.transform.Find("black_suck").GetComponent<ParticleSystem>().main;
+            suck.startColor = new Color(0.45f, 0.15f, 0.7f);
             prefabs["piece_workbench"].GetComponent<CraftingStation>().m_name = "$piece_workbench";
             prefabs["Hammer"].GetComponent<PieceTable>().m_pieces.Add(prefabs["piece_workbench"]);
             Crafts(templates, prefabs);
@@ -146,7 +158,11 @@ namespace Example
             // the terrain square each zone loaded around the player has
             var zone = new GameObject("_Zone") { layer = LayerMask.NameToLayer("terrain") };
             zone.transform.SetParent(templates.transform, false);
-            zone.AddComponent<Heightmap>().m_width = 64;
+            var ground = zone.AddComponent<Heightmap>();
+            ground.m_width = 64;
+            // drawn with the game's terrain material, its ground layers in one (blank) texture array
+            ground.m_material = new Material(Shader.Find("Custom/Heightmap")) { name = "Terrain" };
+            ground.m_material.SetTexture("_DiffuseArrayTex", new Texture2DArray(256, 256, 16, TextureFormat.DXT5, true, false) { name = "DiffuseArray" });
             ZoneSystem.instance.m_zonePrefab = zone;
             GameCamera.instance.gameObject.AddComponent<Camera>();
             GameCamera.instance.gameObject.tag = "MainCamera";
@@ -157,6 +173,8 @@ namespace Example
                 Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
             // Eikthyr's altar, beside the start temple
             Object.Instantiate(prefabs["offeraltar_deer"], new Vector3(-40f, WorldGenerator.instance.GetHeight(-40f, 0f), 0f), Quaternion.identity);
+            // the Elder's, out in the Black Forest east of the spawn
+            Object.Instantiate(prefabs["offeraltar_gdking"], new Vector3(1300f, WorldGenerator.instance.GetHeight(1300f, 0f), 0f), Quaternion.identity);
             var player = new GameObject("Player");
             player.transform.position = new Vector3(10f, WorldGenerator.instance.GetHeight(0f, 0f), 10f);
             player.AddComponent<ZNetView>();
@@ -203,7 +221,8 @@ namespace Example
             ("RaspberryBush", new[] { typeof(Pickable) }),
             ("sign", new[] { typeof(Piece), typeof(Sign) }),
             ("piece_workbench", new[] { typeof(Piece), typeof(WearNTear), typeof(CraftingStation) }),
-            ("offeraltar_deer", new[] { typeof(OfferingBowl) }),
+            ("offeraltar_deer", new[] { typeof(OfferingBowl) }), ("offeraltar_gdking", new[] { typeof(OfferingBowl) }),
+            ("blackmarble_1x1", new[] { typeof(Piece), typeof(WearNTear) }),
             ("Haldor", new[] { typeof(Trader) }),
         };
 
@@ -219,6 +238,7 @@ namespace Example
             ("HelmetMage_Ashlands", "attach_skin/hood", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
             ("HelmetMage", "attach_skin/hood", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
             ("Rock_3", "rock", typeof(MeshRenderer), "Custom/Piece", new Vector3(6f, 4f, 6f)),
+            ("blackmarble_1x1", "blackmarble", typeof(MeshRenderer), "Custom/Piece", new Vector3(1f, 1f, 1f)),
         };
 
         // The game's creatures: name, mind, faction, health.
@@ -227,6 +247,13 @@ namespace Example
             ("Greyling", typeof(MonsterAI), Faction.ForestMonsters, 40f), ("Skeleton", typeof(MonsterAI), Faction.Undead, 40f),
             ("Troll", typeof(MonsterAI), Faction.ForestMonsters, 600f), ("Draugr", typeof(MonsterAI), Faction.Undead, 100f),
             ("Boar", typeof(AnimalAI), Faction.AnimalsVeg, 10f), ("Eikthyr", typeof(MonsterAI), Faction.Boss, 500f), ("Fader", typeof(MonsterAI), Faction.Boss, 12000f),
+        };
+
+        // The creatures' damage modifiers (the rest take every kind of damage as it comes).
+        static readonly (string, HitData.DamageModifiers)[] Weaknesses =
+        {
+            ("Greyling", new HitData.DamageModifiers { m_fire = HitData.DamageModifier.Weak }),
+            ("Skeleton", new HitData.DamageModifiers { m_blunt = HitData.DamageModifier.Weak, m_pierce = HitData.DamageModifier.Resistant, m_spirit = HitData.DamageModifier.Weak }),
         };
 
         // The bosses among the creatures, with the world key their death sets.
@@ -242,6 +269,19 @@ namespace Example
             ("AxeFlint", new HitData.DamageTypes { m_slash = 20f, m_chop = 25f }), ("KnifeFlint", new HitData.DamageTypes { m_pierce = 10f }),
             ("Bow", new HitData.DamageTypes { m_pierce = 22f }), ("ArrowWood", new HitData.DamageTypes { m_pierce = 22f }),
             ("StaffFireball", new HitData.DamageTypes { m_blunt = 10f, m_fire = 60f }),
+        };
+
+        // The weapons' skills.
+        static readonly (string, Skills.SkillType)[] WeaponSkills =
+        {
+            ("SwordBronze", Skills.SkillType.Swords), ("SwordBlackmetal", Skills.SkillType.Swords), ("KnifeFlint", Skills.SkillType.Knives),
+            ("AxeFlint", Skills.SkillType.Axes), ("Bow", Skills.SkillType.Bows),
+        };
+
+        // The top quality of the gear a workbench or forge upgrades (the rest stays at 1).
+        static readonly (string, int)[] TopQuality =
+        {
+            ("SwordBronze", 4), ("SwordBlackmetal", 4), ("HelmetBronze", 4), ("HelmetLeather", 4), ("ArmorLeatherChest", 4), ("Bow", 4), ("ShieldWood", 3),
         };
 
         // The worn gear's armour, and a shield's block power.
@@ -260,6 +300,9 @@ namespace Example
         {
             ("StartTemple", new Vector3(64f, 1f, 64f), false), ("Crypt4", new Vector3(8f, 0.2f, 8f), true), ("TrollCave02", new Vector3(24f, 0.2f, 24f), false),
         };
+
+        // A crypt's generator: the fewest and most rooms it lays, and the box they lie in.
+        static readonly (int, int, Vector3) CryptRooms = (15, 25, new Vector3(64f, 64f, 64f));
 
         // The materials the recipes and the creatures' drops below take that no job names itself.
         static readonly string[] Materials = { "Bronze", "LeatherScraps", "TrollHide", "Entrails" };
@@ -376,7 +419,8 @@ namespace Example
             door.m_targetPoint.m_targetPoint = door;
             if (!generated) { Floor(interior); return go; }
             interior.AddComponent<ZNetView>();
-            interior.AddComponent<DungeonGenerator>();
+            var generator = interior.AddComponent<DungeonGenerator>();
+            (generator.m_minRooms, generator.m_maxRooms, generator.m_zoneSize) = CryptRooms;
             GameObject rooms = Part("Rooms", go.transform, Vector3.zero);
             rooms.SetActive(false);
             Floor(Part("Room", rooms.transform, Vector3.zero));

@@ -1,6 +1,7 @@
 // Plain stand-in for the other mod Path of Valheiman: its plug-in, the settings Eternal reads by name, its routed
 // loot RPC PT_LootKill (counted and logged), the flags it sets on creature ZDOs, its three azurite dusts registered
-// with the game's ObjectDB and ZNetScene, a UGUI bar with its "Skill tree" button and its "Settings" button whose
+// with the game's ObjectDB and ZNetScene, its runic anvil PT_RunicAnvil (a piece with its container) registered with
+// ZNetScene and the hammer's pieces, a UGUI bar with its "Skill tree" button and its "Settings" button whose
 // click opens and closes a small popup of setting rows, and its merchants' rebuild of a trader's window as it opens.
 // No rule of that mod is rebuilt.
 using System.Collections.Generic;
@@ -76,7 +77,7 @@ namespace PathOfValheiman
             _store = StoreGui.IsVisible();
         }
 
-        // Its items as the game's: templates under an inactive object, known to ObjectDB and ZNetScene by name.
+        // Its items and its anvil as the game's: templates under an inactive object, known to ObjectDB and ZNetScene by name.
         private void RegisterItems()
         {
             var templates = new GameObject("PT_Items");
@@ -99,6 +100,16 @@ namespace PathOfValheiman
                 named[name.GetStableHashCode()] = go;
             }
             _db.UpdateRegisters();
+            // its runic anvil, a piece the hammer builds, whose container holds what is being worked
+            var anvil = new GameObject("PT_RunicAnvil");
+            anvil.transform.SetParent(templates.transform, false);
+            anvil.AddComponent<ZNetView>();
+            anvil.AddComponent<Piece>().m_name = "$piece_pt_runicanvil";
+            anvil.AddComponent<Container>().m_name = "$piece_pt_runicanvil";
+            ZNetScene.instance.m_prefabs.Add(anvil);
+            named[anvil.name.GetStableHashCode()] = anvil;
+            GameObject hammer = _db.GetItemPrefab("Hammer");
+            if (hammer != null) hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(anvil);
         }
 
         private void RPC_LootKill(long sender, ZPackage pkg)

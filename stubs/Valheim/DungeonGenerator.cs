@@ -1,5 +1,5 @@
 // Stand-in for the game's own assemblies: DungeonGenerator, the generator of a dungeon's rooms: its settings are kept,
-// and it lays copies of its location's room prefabs out in plain rows.
+// and it lays copies of its location's room prefabs out in plain lines running in from the entrance.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -42,8 +42,8 @@ public class DungeonGenerator : MonoBehaviour
     }
 
     // Not the game's layout: copies of the room prefabs the location holds (inactive rooms outside the generator), between
-    // m_minRooms and m_maxRooms of them, side by side in rows from the generator's place within its zone; rooms already under
-    // the generator count as placed.
+    // m_minRooms and m_maxRooms of them, one after another in lines running forward from the generator's place as far as
+    // half its zone, line beside line within it; rooms already under the generator count as placed.
     private void PlaceRooms(ZoneSystem.SpawnMode mode)
     {
         m_placedRooms.AddRange(GetComponentsInChildren<Room>(true));
@@ -53,11 +53,11 @@ public class DungeonGenerator : MonoBehaviour
         if (prefabs.Count == 0) return;
         int count = Random.Range(m_minRooms, m_maxRooms + 1);
         Vector3Int size = prefabs[0].m_size;
-        int perRow = Mathf.Max(1, Mathf.FloorToInt(m_zoneSize.x * 0.5f / size.x));
-        for (int i = 0; i < count && i / perRow * size.z <= m_zoneSize.z * 0.5f; i++)
+        int perLine = Mathf.FloorToInt(m_zoneSize.z * 0.5f / size.z) + 1;
+        for (int i = 0; i < count && i / perLine * size.x <= m_zoneSize.x * 0.5f; i++)
         {
             Room room = Instantiate(prefabs[i % prefabs.Count], transform);
-            room.transform.localPosition = new Vector3(i % perRow * size.x, 0f, i / perRow * size.z);
+            room.transform.localPosition = new Vector3(i / perLine * size.x, 0f, i % perLine * size.z);
             room.gameObject.SetActive(true);
             m_placedRooms.Add(room);
         }

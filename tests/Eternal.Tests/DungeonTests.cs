@@ -68,6 +68,15 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void CaveRoomsGetAFloorOfTheGamesStoneGroundLayer()
+        {
+            // the world's terrain material holds the game's ground layers; the stone floor is one of them
+            using (Inside.Setting("Cave", "RoomStoneFloor", true))
+                InCave(42, rooms => Assert.Contains(UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None),
+                    r => r.name.StartsWith("CaveGround_") && r.sharedMaterial.name == "EternalStoneFloor"));
+        }
+
+        [Fact]
         public void DeathInACaveEndsTheRunAndRespawnsTheGameAtTheEntrance()
         {
             InCave(7, (rooms, home) =>
@@ -189,6 +198,38 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void BossesOfACryptTakeItsRoomsPastTheEntranceChamber()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Vector3 site = new Vector3(7000f, 2000f, -7000f);
+            Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
+            Inside.Call("BrareVia.DungeonTheme", "Remember", site, "Crypt4", null);
+            ZoneSystem.instance.SpawnLocation(ZoneSystem.instance.GetLocation("Crypt4"), 0, site, Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
+            var stone = new GameObject("t8_stone").AddComponent<ZNetView>();
+            try
+            {
+                // as a trip in ends, once its rooms are laid: the way in is the crypt's inner door, 50 m above its entrance
+                string said = Mod.Printed(() =>
+                {
+                    me.StartCoroutine((System.Collections.IEnumerator)Inside.Call("BrareVia.EndlessBosses", "Populate", me, site, site + Vector3.up * 50f, stone));
+                    Example.Program.Run(360);
+                });
+                MatchCollection placed = Regex.Matches(said, @"placed (\d+) m from the entrance");
+                Assert.NotEmpty(placed);
+                Assert.All(placed, m => Assert.True(int.Parse(m.Groups[1].Value) >= 40, said));
+            }
+            finally
+            {
+                Inside.Call("BrareVia.EndlessReset", "FailSite", site, "test over");
+                foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
+                    if (t.parent == null && (t.position - site).magnitude < 100f) UnityEngine.Object.Destroy(t.gameObject);
+                UnityEngine.Object.Destroy(stone.gameObject);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
         public void WalkingIntoTheDoorwayInsideAnEndlessDungeonTakesThePlayerBackToTheStone()
         {
             Player me = Mortal();
@@ -257,22 +298,23 @@ namespace Eternal.Tests
         public void EndlessGeneratorIsSizedToTheSettingsWithinTheCapOfTheGamesOwnSize()
         {
             Mod.Start();
+            // the world's crypt: 15 to 25 rooms in a 64 m box
+            DungeonGenerator crypt = ZoneSystem.instance.GetLocation("Crypt4").m_prefab.GetComponentInChildren<DungeonGenerator>(true);
             using (Inside.Setting("Dungeon", "MostPercentOfVanilla", 150))
+            using (Inside.Setting("Dungeon", "MinRooms", 12))
             {
                 DungeonGenerator Generator(bool endless)
                 {
-                    var go = new GameObject("TestDungeon");
-                    go.AddComponent<ZNetView>().GetZDO().Set("ed_endless", endless);
-                    var g = go.AddComponent<DungeonGenerator>();
-                    g.m_minRooms = 3; g.m_maxRooms = 20; g.m_zoneSize = new Vector3(64f, 64f, 64f);
+                    var g = UnityEngine.Object.Instantiate(crypt.gameObject).GetComponent<DungeonGenerator>();
+                    g.GetComponent<ZNetView>().GetZDO().Set("ed_endless", endless);
                     g.Generate(ZoneSystem.SpawnMode.Full);
                     return g;
                 }
                 DungeonGenerator endlessOne = Generator(true), plain = Generator(false);
-                Assert.Equal(3, endlessOne.m_minRooms);
-                Assert.Equal(30, endlessOne.m_maxRooms);
+                Assert.Equal(12, endlessOne.m_minRooms);   // the MinRooms setting, below the crypt's own 15
+                Assert.Equal(38, endlessOne.m_maxRooms);
                 Assert.Equal(new Vector3(96f, 96f, 96f), endlessOne.m_zoneSize);
-                Assert.Equal(20, plain.m_maxRooms);
+                Assert.Equal(25, plain.m_maxRooms);
                 Assert.Equal(new Vector3(64f, 64f, 64f), plain.m_zoneSize);
                 UnityEngine.Object.Destroy(endlessOne.gameObject);
                 UnityEngine.Object.Destroy(plain.gameObject);

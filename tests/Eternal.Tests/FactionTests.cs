@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -30,7 +31,9 @@ namespace Eternal.Tests
             object clan = Side("blackforest_a");
             Put(clan, -5f);
             Biome(Heightmap.Biome.BlackForest);
-            var altar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("offeraltar_deer"), me.transform.position + Vector3.right * 2f, Quaternion.identity).GetComponent<OfferingBowl>();
+            // the Elder's altar, out in the Black Forest
+            OfferingBowl altar = UnityEngine.Object.FindObjectsByType<OfferingBowl>(FindObjectsSortMode.None).Single(a => a.name.StartsWith("offeraltar_gdking"));
+            me.transform.position = altar.transform.position + Vector3.left * 2f;
             Character troll = Rest.Spawn("Troll", me.transform.position + Vector3.forward * 4f);
             try
             {
@@ -69,7 +72,6 @@ namespace Eternal.Tests
             finally
             {
                 Biome(Heightmap.Biome.Meadows);
-                UnityEngine.Object.Destroy(altar.gameObject);
                 UnityEngine.Object.Destroy(troll.gameObject);
             }
         }

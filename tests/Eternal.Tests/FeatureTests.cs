@@ -39,40 +39,10 @@ namespace Eternal.Tests
     // extra quality, fireplace fuel, breathing and diving (eternal_give).
     public class FeatureTests
     {
-        private static GameObject s_templates;
-
-        /// <summary>A game item prefab as the game's database holds it, added once.</summary>
-        internal static GameObject GameItem(string name, ItemDrop.ItemData.ItemType type, int maxQuality = 1, Skills.SkillType skill = Skills.SkillType.None)
-        {
-            Mod.Start();
-            ObjectDB db = ObjectDB.instance;
-            GameObject go = db.GetItemPrefab(name);
-            if (go != null) return go;
-            if (s_templates == null) { s_templates = new GameObject("_T4Prefabs"); s_templates.SetActive(false); }
-            go = new GameObject(name);
-            go.transform.SetParent(s_templates.transform, false);
-            go.AddComponent<ZNetView>();
-            var drop = go.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-            drop.m_itemData.m_shared.m_itemType = type;
-            drop.m_itemData.m_shared.m_maxQuality = maxQuality;
-            drop.m_itemData.m_shared.m_skillType = skill;
-            drop.m_itemData.m_dropPrefab = go;
-            db.m_items.Add(go);
-            db.UpdateRegisters();
-            if (!ZNetScene.instance.m_prefabs.Contains(go)) ZNetScene.instance.m_prefabs.Add(go);
-            Traverse.Create(ZNetScene.instance).Field("m_namedPrefabs").GetValue<System.Collections.Generic.Dictionary<int, GameObject>>()[name.GetStableHashCode()] = go;
-            return go;
-        }
-
         /// <summary>The game loading its item database again, so every ObjectDB.Awake hook runs.</summary>
         internal static void LoadGameItems()
         {
-            GameItem("CapeLinen", ItemDrop.ItemData.ItemType.Shoulder, 4);
-            GameItem("HelmetBronze", ItemDrop.ItemData.ItemType.Helmet, 1);
-            GameItem("ShieldT4", ItemDrop.ItemData.ItemType.Shield, 3);
-            GameItem("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 4, Skills.SkillType.ElementalMagic);
-            GameItem("StaffSkeleton", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, Skills.SkillType.BloodMagic);
+            Mod.Start();
             Mod.Printed(() => { ZNetScene.instance.Awake(); ObjectDB.instance.Awake(); });
         }
 
@@ -86,7 +56,7 @@ namespace Eternal.Tests
             Assert.NotNull(db.GetItemPrefab("Eternal_SkullSummoner"));
             Assert.NotNull(db.GetItemPrefab("HelmetEternal"));
             // Extra quality: gear with a vanilla top above 1 goes to MaxQuality (10); its station level past the top stays at min + top - 1.
-            GameObject shield = db.GetItemPrefab("ShieldT4");
+            GameObject shield = db.GetItemPrefab("ShieldWood");
             Assert.Equal(10, shield.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxQuality);
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.m_item = shield.GetComponent<ItemDrop>();
@@ -194,8 +164,10 @@ namespace Eternal.Tests
             Vector3 home = player.transform.position;
             try
             {
-                // Five metres under the sea for a step of the world, with health to spare (a frame sets the maximum anew).
-                player.transform.position = new Vector3(home.x, ZoneSystem.instance.m_waterLevel - 5f, home.z);
+                // Five metres under in the lake south-east of the start for a step of the world, with health to spare (a frame sets the maximum anew).
+                Vector3 lake = new Vector3(50f, ZoneSystem.instance.m_waterLevel - 5f, -50f);
+                Assert.True(WorldGenerator.instance.GetHeight(lake.x, lake.z) < lake.y);
+                player.transform.position = lake;
                 Example.Program.Run(1);
                 player.SetMaxHealth(10000f);
                 player.SetHealth(10000f);

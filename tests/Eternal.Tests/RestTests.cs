@@ -803,7 +803,10 @@ namespace Eternal.Tests
             try
             {
                 Rest.Run(2);
-                Assert.Equal(prefab.GetComponent<TeleportWorld>().m_colorTargetfound, built.GetComponent<TeleportWorld>().m_colorTargetfound);
+                // the game's orange glow turned ice blue on the prefab, and the built portal keeps it
+                Color glow = prefab.GetComponent<TeleportWorld>().m_colorTargetfound;
+                Assert.True(glow.b > glow.r);
+                Assert.Equal(glow, built.GetComponent<TeleportWorld>().m_colorTargetfound);
             }
             finally { UnityEngine.Object.Destroy(built); Rest.Run(1); }
         }

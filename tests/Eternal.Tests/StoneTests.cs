@@ -139,26 +139,24 @@ namespace Eternal.Tests
                 Enchant("LokiStone");
                 Assert.True(Enchanted("LokiStone"));
 
-                // a troll weak to fire and frost
-                Character troll = Rest.Spawn("Troll", Give.Me.transform.position + Vector3.forward * 3f);
-                troll.m_damageModifiers = new HitData.DamageModifiers { m_fire = HitData.DamageModifier.VeryWeak, m_frost = HitData.DamageModifier.Weak };
+                // a skeleton, weak to blunt and spirit
+                Character skeleton = Rest.Spawn("Skeleton", Give.Me.transform.position + Vector3.forward * 3f);
                 HitData hit = Blow(40f, 10f);
-                troll.Damage(hit);
-                // All of it turned to the strongest weakness.
-                Assert.True(hit.m_damage.m_fire > 0f);
-                Assert.Equal(0f, hit.m_damage.m_slash + hit.m_damage.m_blunt + hit.m_damage.m_frost, 3);
+                skeleton.Damage(hit);
+                // All of it turned to the weakness the blow carries most of.
+                Assert.True(hit.m_damage.m_blunt > 0f);
+                Assert.Equal(0f, hit.m_damage.m_slash + hit.m_damage.m_spirit, 3);
                 // No weakness: the blow stays as it is.
-                Character rock = Rest.Spawn("Draugr", Give.Me.transform.position + Vector3.forward * 3f);
+                Character rock = Rest.Spawn("Boar", Give.Me.transform.position + Vector3.forward * 3f);
                 HitData plain = Blow(40f, 10f);
                 rock.Damage(plain);
                 Assert.Equal(4f, plain.m_damage.m_slash / plain.m_damage.m_blunt, 3);
                 // Without the shield in hand nothing is bent.
                 Give.Me.UnequipItem(shield, false);
                 HitData bare = Blow(40f, 10f);
-                troll.Damage(bare);
-                Assert.Equal(0f, bare.m_damage.m_fire, 3);
+                skeleton.Damage(bare);
                 Assert.Equal(4f, bare.m_damage.m_slash / bare.m_damage.m_blunt, 3);
-                UnityEngine.Object.Destroy(troll.gameObject);
+                UnityEngine.Object.Destroy(skeleton.gameObject);
                 UnityEngine.Object.Destroy(rock.gameObject);
             }
             finally { Give.Remove(shield); }
@@ -360,6 +358,11 @@ namespace Eternal.Tests
                 // The stone rises and its object is made as the player comes near.
                 for (int i = 0; i < 45 && !standing(); i++) Example.Program.Run(60);
                 Assert.True(standing());
+                // its look, from its first frame: a jagged stone of the game's black marble
+                Example.Program.Run(2);
+                Component risen = UnityEngine.Object.FindObjectsByType(T("CorruptedStone"), FindObjectsSortMode.None).Cast<Component>()
+                    .First(o => new Vector2(o.transform.position.x - at.x, o.transform.position.z - at.z).magnitude < 10f);
+                Assert.Contains(risen.GetComponentsInChildren<MeshRenderer>(), r => r.enabled && r.sharedMaterial.name == "blackmarble");
             }
             finally { me.transform.position = home; Example.Program.Run(2); }
         }

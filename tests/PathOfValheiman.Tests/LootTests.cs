@@ -208,25 +208,13 @@ namespace PathOfValheiman.Tests
             }
         }
 
-        /// <summary>A piece of the other mod's, which the world lacks.</summary>
-        static Container Chest(string name, Vector3 pos)
-        {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            go.transform.position = pos;
-            go.AddComponent<ZNetView>();
-            Container c = go.AddComponent<Container>();
-            go.SetActive(true);
-            return c;
-        }
-
         [Fact]
         public void PovAnvilCountsAndTakesDustFromNearbyChests()
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
             GameObject dust = ObjectDB.instance.GetItemPrefab("PT_AzuriteDust");
-            Container anvil = Chest("PT_RunicAnvil", me.transform.position + new Vector3(2f, 0f, 0f));
+            Container anvil = Object.Instantiate(ZNetScene.instance.GetPrefab("PT_RunicAnvil"), me.transform.position + new Vector3(2f, 0f, 0f), Quaternion.identity).GetComponent<Container>();
             Container chest = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), me.transform.position + new Vector3(4f, 0f, 0f), Quaternion.identity).GetComponent<Container>();
             chest.GetInventory().AddItem(dust, 7);
             me.GetInventory().AddItem(dust, 2);
