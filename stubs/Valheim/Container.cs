@@ -1,4 +1,5 @@
-// Stand-in for the game's own assemblies: Container, a chest and the inventory it holds.
+// Stand-in for the game's own assemblies: Container, a chest and the inventory it holds, saved into its ZDO's "items" on
+// each change.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -36,10 +37,22 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
+        m_inventory.m_onChanged += OnContainerChanged;
         if (m_nview != null && m_nview.IsValid() && !m_nview.GetZDO().GetBool(ZDOVars.s_addedDefaultItems))
         {
             AddDefaultItems();
             m_nview.GetZDO().Set(ZDOVars.s_addedDefaultItems, true);
+        }
+    }
+
+    // The chest's contents are kept in its ZDO as the inventory's saved bytes, in base64.
+    private void OnContainerChanged()
+    {
+        if (m_nview != null && m_nview.IsValid())
+        {
+            ZPackage pkg = new ZPackage();
+            m_inventory.Save(pkg);
+            m_nview.GetZDO().Set("items", pkg.GetBase64());
         }
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for the game's own assemblies: SkillsDialog, the window that lists a player's skills: a row for each, with the
-// skill's name and its tooltip.
+// Stand-in for the game's own assemblies: SkillsDialog, the window that lists a player's skills: its background box, and a
+// row for each skill, with the skill's name and its tooltip.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -7,6 +7,12 @@ using UnityEngine.UI;
 public class SkillsDialog : MonoBehaviour
 {
     private List<GameObject> m_elements = new List<GameObject>();
+
+    // The box the window is drawn on, in the middle of the dialog.
+    private void Awake()
+    {
+        UiParts.Part("Bkg", transform, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(600f, 700f), typeof(Image));
+    }
 
     public void Setup(Player player)
     {

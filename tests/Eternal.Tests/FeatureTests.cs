@@ -224,29 +224,36 @@ namespace Eternal.Tests
         [Fact]
         public void CraftingCountsAndTakesWhatANearbyChestHolds()
         {
+            Mod.Start();
             Player me = Player.m_localPlayer;
+            InventoryGui gui = InventoryGui.instance;
             GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), me.transform.position + new Vector3(2f, 0f, 0f), Quaternion.identity);
             Container chest = go.GetComponent<Container>();
             chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("LeatherScraps"), 10);
-            // the leather helmet takes six leather scraps
-            Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_HelmetLeather");
+            GameObject bench = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), me.transform.position + new Vector3(-2f, 0f, 0f), Quaternion.identity);
             int helmets = me.GetInventory().CountItems("$item_helmetleather"), scraps = me.GetInventory().CountItems("$item_leatherscraps");
             try
             {
                 Example.Program.Run(40);
                 me.GetInventory().RemoveItem("$item_leatherscraps", scraps);
-                Assert.True(me.HaveRequirementItems(recipe, false, 1));
-                Traverse.Create(InventoryGui.instance).Field("m_craftRecipe").SetValue(recipe);
-                Traverse.Create(InventoryGui.instance).Method("DoCrafting", me).GetValue();
+                // at the workbench the window lists its recipes: the leather helmet (six leather scraps) is picked and crafted
+                Assert.True(bench.GetComponent<CraftingStation>().Interact(me, false, false));
+                Example.Program.Run(2);
+                Transform row = gui.m_recipeListRoot.Cast<Transform>().Single(r => r.Find("name").GetComponent<UnityEngine.UI.Text>().text == Localization.instance.Localize("$item_helmetleather"));
+                row.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                gui.m_craftButton.onClick.Invoke();
+                Example.Program.Run(90);
                 Assert.Equal(helmets + 1, me.GetInventory().CountItems("$item_helmetleather"));
                 Assert.Equal(4, chest.GetInventory().CountItems("$item_leatherscraps"));
                 Assert.Equal(0, me.GetInventory().CountItems("$item_leatherscraps"));
             }
             finally
             {
+                gui.Hide();
                 me.GetInventory().RemoveItem("$item_helmetleather", me.GetInventory().CountItems("$item_helmetleather") - helmets);
                 if (scraps > 0) me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("LeatherScraps"), scraps);
-                UnityEngine.Object.Destroy(go);
+                Object.Destroy(go);
+                Object.Destroy(bench);
                 Example.Program.Run(1);
             }
         }
