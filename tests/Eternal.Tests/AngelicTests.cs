@@ -155,7 +155,7 @@ namespace Eternal.Tests
             void Trash(ItemDrop.ItemData item)
             {
                 Traverse.Create(InventoryGui.instance).Method("SetupDragItem", new[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) }).GetValue(item, me.GetInventory(), 1);
-                Traverse.Create(InventoryGui.instance).Method("OnTrashPressed").GetValue();
+                InventoryGui.instance.m_player.Find("Trash").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
             }
             try
             {
@@ -229,8 +229,7 @@ namespace Eternal.Tests
             Mod.Start();
             Player me = Player.m_localPlayer;
             var forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge_mountain")).GetComponent<CraftingStation>();
-            me.m_currentStation = forge;
-            InventoryGui.instance.Show(null);
+            Assert.True(forge.Interact(me, false, false));
             try
             {
                 Example.Program.Run(40);
@@ -242,7 +241,6 @@ namespace Eternal.Tests
             finally
             {
                 InventoryGui.instance.Hide();
-                me.m_currentStation = null;
                 UnityEngine.Object.Destroy(forge.gameObject);
                 Example.Program.Run(1);
             }

@@ -258,6 +258,7 @@ namespace Eternal.Tests
             chest.GetComponent<ZNetView>().GetZDO().Set("creator", me.GetPlayerID());
             chest.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
             chest.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("LeatherScraps"), 8);
+            GameObject bench = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), me.transform.position + Vector3.left * 2f, Quaternion.identity);
             Type vault = AccessTools.TypeByName("BrareVia.Vault");
             try
             {
@@ -276,26 +277,31 @@ namespace Eternal.Tests
                 Example.Program.Run(30);
                 Assert.Equal(bag + 12, Bag("$item_wood"));
                 Assert.Equal(18, chest.GetComponent<Container>().GetInventory().CountItems("$item_wood"));
+                // Stone put in the chest: at a workbench the vault lists it at its next refresh, within 15 s.
+                chest.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 20);
+                Assert.True(bench.GetComponent<CraftingStation>().Interact(me, false, false));
+                Example.Program.Run(16 * 60);
+                Assert.Equal(20, Traverse.Create(vault).Method("Count", "$item_stone").GetValue<int>());
                 // Crafting a leather helmet (six leather scraps) with none in the bag: pressing Craft brings them from the far chest first.
                 chest.transform.position = me.transform.position + Vector3.right * 60f;
-                Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_HelmetLeather");
                 int helmets = Bag("$item_helmetleather");
                 Example.Program.Run(40);
-                Assert.True(me.HaveRequirementItems(recipe, false, 1));
-                Traverse.Create(InventoryGui.instance).Field("m_craftRecipe").SetValue(recipe);
-                Traverse.Create(InventoryGui.instance).Method("DoCrafting", me).GetValue();
-                Example.Program.Run(60);
+                InventoryGui.instance.m_recipeListRoot.Cast<Transform>().Single(r => r.Find("name").GetComponent<UnityEngine.UI.Text>().text == Localization.instance.Localize("$item_helmetleather"))
+                    .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                InventoryGui.instance.m_craftButton.onClick.Invoke();
+                Example.Program.Run(120);
                 Assert.Equal(helmets + 1, Bag("$item_helmetleather"));
                 Assert.Equal(2, chest.GetComponent<Container>().GetInventory().CountItems("$item_leatherscraps"));
                 me.GetInventory().RemoveItem("$item_helmetleather", 1);
                 me.GetInventory().RemoveItem("$item_wood", 12);
+                InventoryGui.instance.Hide();
                 // Someone else's chest is not in your vault.
                 chest.GetComponent<ZNetView>().GetZDO().Set("creator", me.GetPlayerID() + 1);
                 Traverse.Create(vault).Method("RequestList").GetValue();
                 Example.Program.Run(30);
                 Assert.Equal(0, Traverse.Create(vault).Method("Count", "$item_wood").GetValue<int>());
             }
-            finally { UnityEngine.Object.Destroy(chest); Example.Program.Run(1); }
+            finally { InventoryGui.instance.Hide(); UnityEngine.Object.Destroy(chest); UnityEngine.Object.Destroy(bench); Example.Program.Run(1); }
         }
 
         sealed class Socket : ISocket { public string GetHostName() { return "steam_76561"; } }
@@ -437,7 +443,7 @@ namespace Eternal.Tests
             int balance = Balance, bag = Bag("$item_coins"), had = Bag(sold);
             try
             {
-                store.Show(trader);
+                Assert.True(trader.Interact(Me, false, false));
                 Traverse.Create(store).Method("SelectItem", 0, false).GetValue();
                 store.BuySelectedItem();
                 Assert.Equal(had + lot.m_stack, Bag(sold));

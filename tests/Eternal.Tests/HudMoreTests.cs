@@ -87,6 +87,67 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void TheCraftingPanelWearsTheWindowLookAndFadesBehindAnOpenDialog()
+        {
+            Player me = Give.Me;
+            InventoryGui gui = InventoryGui.instance;
+            var skin = Game4.Setting<string>("Window", "WindowSkin");
+            var fade = Game4.Setting<bool>("Window", "FadeBehindDialogsOn");
+            string oldSkin = skin.Value;
+            bool oldFade = fade.Value;
+            GameObject bench = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), me.transform.position + Vector3.left * 2f, Quaternion.identity);
+            try
+            {
+                skin.Value = "Plain";
+                fade.Value = true;
+                Assert.True(bench.GetComponent<CraftingStation>().Interact(me, false, false));
+                Example.Program.Run(40);
+                ColorUtility.TryParseHtmlString(Game4.Setting<string>("Window", "PanelColour").Value, out Color brown);
+                Color panel = new Color(brown.r, brown.g, brown.b, Game4.Setting<float>("Window", "WindowOpacity").Value);
+                Assert.Equal(panel, gui.m_crafting.GetComponent<Image>().color);
+                // the skills dialog opens over it: the panel fades behind it
+                gui.m_player.Find("Skills").GetComponent<Button>().onClick.Invoke();
+                Example.Program.Run(40);
+                Assert.Equal(Game4.Setting<float>("Window", "FadeBehindOpacity").Value, gui.m_crafting.GetComponent<CanvasGroup>().alpha);
+            }
+            finally
+            {
+                skin.Value = oldSkin;
+                fade.Value = oldFade;
+                gui.Hide();
+                Object.Destroy(bench);
+                Example.Program.Run(40);
+            }
+        }
+
+        [Fact]
+        public void TheSkillsDialogGetsARingAndTheWindowsBrownOnItsBox()
+        {
+            Mod.Start();
+            InventoryGui gui = InventoryGui.instance;
+            var skin = Game4.Setting<string>("Window", "WindowSkin");
+            string oldSkin = skin.Value;
+            try
+            {
+                skin.Value = "Plain";
+                gui.Show(null);
+                gui.m_player.Find("Skills").GetComponent<Button>().onClick.Invoke();
+                Example.Program.Run(40);
+                RectTransform box = (RectTransform)gui.m_skillsDialog.transform.Find("Bkg");
+                Assert.Contains(box, Traverse.Create(T("InventoryLook")).Field("_dialogRings").GetValue<System.Collections.Generic.HashSet<RectTransform>>());
+                ColorUtility.TryParseHtmlString(Game4.Setting<string>("Window", "PanelColour").Value, out Color brown);
+                Assert.Equal(new Color(brown.r, brown.g, brown.b, Game4.Setting<float>("Window", "WindowOpacity").Value), box.GetComponent<Image>().color);
+                Assert.True(gui.m_skillsDialog.GetComponent<Canvas>().overrideSorting);   // it stands above the other windows
+            }
+            finally
+            {
+                skin.Value = oldSkin;
+                gui.Hide();
+                Example.Program.Run(2);
+            }
+        }
+
+        [Fact]
         public void ChestWindowMovesWithCtrlDragAndRemembersWhere()
         {
             Mod.Start();
@@ -205,7 +266,7 @@ namespace Eternal.Tests
             var trader = Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor")).GetComponent<Trader>();
             try
             {
-                store.Show(trader);
+                trader.Interact(Give.Me, false, false);
                 Example.Program.Run(2);
                 RectTransform window = (RectTransform)store.m_rootPanel.transform;
                 Vector2 was = window.anchoredPosition;

@@ -282,7 +282,7 @@ namespace Eternal.Tests
                 using (Rest.Setting("SkillStrength", "Mastery", 0.5f))
                 using (Rest.Setting("SkillStrength", "DamageAt100", 0.2f))
                 {
-                    dialog.Setup(me);
+                    InventoryGui.instance.m_player.Find("Skills").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
                     string tip = dialog.GetComponentsInChildren<UITooltip>().Single(t => t.transform.Find("name").GetComponent<UnityEngine.UI.Text>().text == "$skill_polearms").m_text;
                     Assert.Contains(string.Format("Stronger skills: {0:P0} of its full effect (the game: {1:P0}); full effect at level 67.", 0.3f, 0.2f), tip);
                     Assert.Contains(string.Format("Hits {0:P0} harder (up to +{1:P0} at level 100).", 0.04f, 0.2f), tip);
