@@ -84,7 +84,7 @@ namespace PathOfValheiman.Tests
                 Assert.Equal(rebuilds, PassiveTree.Encounters.MerchantsUi.Rebuilds);
                 StoreGui.instance.Hide();
                 Example.Program.Run(2);
-                StoreGui.instance.Show(haldor);
+                haldor.Interact(Player.m_localPlayer, false, false);
                 Example.Program.Run(2);
                 Assert.Equal(rebuilds + 1, PassiveTree.Encounters.MerchantsUi.Rebuilds);
             }
