@@ -95,6 +95,13 @@ namespace Example
             Shared("MeadHealthMinor").m_consumeStatusEffect = healing;
             Shared("ArrowWood").m_ammoType = Shared("Bow").m_ammoType = "$ammo_arrows";
             Shared("Bow").m_skillType = Skills.SkillType.Bows;
+            // the arrow a shot leaves as, falling as it flies, and the draugr who shoots them from its bow
+            var arrow = new GameObject("arrow_wood_projectile");
+            arrow.transform.SetParent(templates.transform, false);
+            arrow.AddComponent<Projectile>().m_gravity = 5f;
+            Shared("ArrowWood").m_attack.m_attackProjectile = prefabs[arrow.name] = arrow;
+            prefabs["Draugr_Ranged"] = Creature(templates, "Draugr_Ranged", typeof(MonsterAI), Faction.Undead, 100f);
+            prefabs["Draugr_Ranged"].GetComponent<Humanoid>().m_defaultItems = new[] { prefabs["Bow"], prefabs["ArrowWood"] };
             // Eikthyr's altar takes two deer trophies; Haldor sells a few things
             var altar = prefabs["offeraltar_deer"].GetComponent<OfferingBowl>();
             (altar.m_bossItem, altar.m_bossItems, altar.m_bossPrefab) = (prefabs["TrophyDeer"].GetComponent<ItemDrop>(), 2, prefabs["Eikthyr"]);

@@ -81,9 +81,10 @@ public class Character : MonoBehaviour
         m_animator = GetComponentInChildren<Animator>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this, m_nview);
-        // the eye turns on its own, so a look never turns the body
+        // the eye turns on its own; a creature's body follows its look, which starts where the body faces
         if (m_eye == null) (m_eye = new GameObject("EyePos").transform).SetParent(transform, false);
         if (m_head == null) m_head = transform;
+        if (!IsPlayer()) m_lookYaw = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
     }
 
     public virtual void Start()
@@ -118,6 +119,8 @@ public class Character : MonoBehaviour
         }
         m_waterLevel = Floating.GetLiquidLevel(transform.position);
         if (InWater()) UpdateSwimming(dt);
+        // a creature's body turns toward its look at its turn speed
+        if (!IsPlayer()) transform.rotation = Quaternion.RotateTowards(transform.rotation, m_lookYaw, m_turnSpeed * dt);
         UpdateEyeRotation();
     }
 

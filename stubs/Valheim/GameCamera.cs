@@ -1,5 +1,5 @@
 // Stand-in for the game's own assemblies: GameCamera, the camera that follows the player. It keeps its distances
-// and last pose; nothing is rendered.
+// and last pose, and gives the camera its field of view; nothing is rendered.
 using UnityEngine;
 
 public class GameCamera : MonoBehaviour
@@ -17,6 +17,8 @@ public class GameCamera : MonoBehaviour
     public float m_minWaterDistance = 0.3f;
 
     public float m_zoomSens = 10f;
+
+    public float m_fov = 60f;
 
     private Vector3 m_tmpPos;
 
@@ -42,10 +44,12 @@ public class GameCamera : MonoBehaviour
         UpdateCamera(Time.unscaledDeltaTime);
     }
 
-    // Follows the local player's eye at the set distance, without collision or smoothing.
+    // Sets the camera's field of view and follows the local player's eye at the set distance, without collision or smoothing.
     private void UpdateCamera(float dt)
     {
         UpdateMouseCapture();
+        Camera camera = GetComponent<Camera>();
+        if (camera != null) camera.fieldOfView = m_fov;
         Player player = Player.m_localPlayer;
         if (player == null || player.m_eye == null)
         {

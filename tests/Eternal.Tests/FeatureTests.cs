@@ -142,28 +142,40 @@ namespace Eternal.Tests
         public void OwnBowArrowsFlyFlatterAndFaster()
         {
             Mod.Start();
-            ItemDrop.ItemData bow = Inside.Item("Bow");
-            var arrow = new GameObject("arrow").AddComponent<Projectile>();
-            arrow.m_gravity = 10f;
-            arrow.Setup(Player.m_localPlayer, new Vector3(0f, 0f, 10f), 0f, new HitData(), bow, null);
-            Assert.Equal(6f, arrow.m_gravity, 3);
-            Assert.Equal(11.5f, Traverse.Create(arrow).Field("m_vel").GetValue<Vector3>().z, 3);
-            // Someone else's arrow is left alone.
-            var other = new GameObject("arrow2").AddComponent<Projectile>();
-            other.m_gravity = 10f;
-            other.Setup(null, new Vector3(0f, 0f, 10f), 0f, new HitData(), bow, null);
-            Assert.Equal(10f, other.m_gravity, 3);
-            Object.Destroy(arrow.gameObject);
-            Object.Destroy(other.gameObject);
+            Player me = Player.m_localPlayer;
+            Inventory inv = me.GetInventory();
+            ItemDrop.ItemData bow = inv.AddItem(ObjectDB.instance.GetItemPrefab("Bow"), 1), arrows = inv.AddItem(ObjectDB.instance.GetItemPrefab("ArrowWood"), 20);
+            ItemDrop.ItemData held = me.GetCurrentWeapon();
+            var draugr = (Humanoid)Rest.Spawn("Draugr_Ranged", me.transform.position + new Vector3(0f, 0f, 20f));
+            try
+            {
+                me.EquipItem(bow);
+                me.EquipItem(arrows);
+                Projectile mine = Rest.Shoot(me);
+                Assert.Equal(5f * 0.6f, mine.m_gravity, 3);
+                Assert.Equal(10f * 1.15f, Rest.Velocity(mine).magnitude, 3);
+                // Someone else's arrow is left alone.
+                Assert.Equal(5f, Rest.Shoot(draugr).m_gravity, 3);
+            }
+            finally
+            {
+                Rest.ClearShots();
+                Object.Destroy(draugr.gameObject);
+                me.UnequipItem(bow);
+                me.UnequipItem(arrows);
+                inv.RemoveItem(bow);
+                inv.RemoveItem(arrows);
+                if (held != null) me.EquipItem(held);
+            }
         }
 
         [Fact]
-        public void HoldingTheZoomKeyWhileDrawingABowZoomsTheCameraIn()
+        public void HoldingTheZoomKeyWhileDrawingABowZoomsTheCameraInAndBackOut()
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
             Camera cam = Camera.main;
-            float fov = cam.fieldOfView;
+            float fov = GameCamera.instance.m_fov;
             ItemDrop.ItemData bow = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Bow"), 1), held = me.GetCurrentWeapon();
             try
             {
@@ -173,6 +185,9 @@ namespace Eternal.Tests
                 Example.Program.Run(30);   // half a second into the draw
                 Assert.InRange(me.GetAttackDrawPercentage(), 0.3f, 0.99f);
                 Assert.Equal(fov / 2.5f, cam.fieldOfView, 2);
+                Input.SetKey(KeyCode.Mouse1, false);
+                Example.Program.Run(30);   // the zoom eases back out over a quarter of a second
+                Assert.Equal(fov, cam.fieldOfView);
             }
             finally
             {
@@ -181,7 +196,6 @@ namespace Eternal.Tests
                 me.UnequipItem(bow);
                 me.GetInventory().RemoveItem(bow);
                 if (held != null) me.EquipItem(held);
-                cam.fieldOfView = fov;
             }
         }
 

@@ -39,6 +39,22 @@ namespace Eternal.Tests
             return go.GetComponent<Character>();
         }
 
+        /// <summary>The projectile a ranged attack lets go as it ends, as the game's attack ends it: the attacker draws, frame by frame.</summary>
+        internal static Projectile Shoot(Humanoid by)
+        {
+            Assert.True(by.StartAttack(null, false));
+            while (by.InAttack()) Run(1);
+            return UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Single(p => Traverse.Create(p).Field("m_owner").GetValue<Character>() == by);
+        }
+
+        /// <summary>The projectiles still flying, gone.</summary>
+        internal static void ClearShots()
+        {
+            foreach (Projectile p in UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None)) UnityEngine.Object.Destroy(p.gameObject);
+        }
+
+        internal static Vector3 Velocity(Projectile p) => Traverse.Create(p).Field("m_vel").GetValue<Vector3>();
+
         /// <summary>What deaths left around a spot: bodies, their smoke and the drops lying there.</summary>
         internal static void ClearDeaths(Vector3 at, float radius = 6f)
         {
@@ -718,11 +734,11 @@ namespace Eternal.Tests
         {
             Player me = Me;
             Character boar = Rest.Spawn("Boar", me.transform.position + new Vector3(3f, 0f, 0f));
-            // The boar turned toward the player or away, a step of the world, then the player's blow as it lands.
+            // The boar looks toward the player or away and its body turns that way, then the player's blow lands.
             Func<Vector3, float> blow = facing =>
             {
-                boar.transform.rotation = Quaternion.LookRotation(facing);
-                Rest.Run(1);
+                boar.SetLookDir(facing);
+                Rest.Run(40);
                 var hit = new HitData();
                 hit.m_damage.m_blunt = 1f;
                 hit.SetAttacker(me);
@@ -733,34 +749,53 @@ namespace Eternal.Tests
             try { Assert.Equal(blow(Vector3.left) * 1.25f, blow(Vector3.right), 3); }
             finally { UnityEngine.Object.Destroy(boar.gameObject); }
         }
-            [Fact]
-        public void EnemyArrowsAndBoltsSteerTowardThePlayerButRocksAndOwnShotsFlyStraight()
+
+        [Fact]
+        public void ADraugrsArrowSteersTowardThePlayer()
+        {
+            Player me = Me;
+            var archer = (Humanoid)Rest.Spawn("Draugr_Ranged", me.transform.position + new Vector3(20f, 0f, 0f));
+            try
+            {
+                // it takes up its bow, and aims 45 degrees wide of the player
+                Rest.Run(1);
+                archer.SetLookDir(new Vector3(-1f, 0f, 1f));
+                Projectile arrow = Rest.Shoot(archer);
+                Func<float> off = () => Vector3.Angle(Rest.Velocity(arrow), me.GetCenterPoint() - arrow.transform.position);
+                Assert.True(off() > 40f);
+                Rest.Run(10);
+                Assert.True(off() < 30f);
+            }
+            finally
+            {
+                Rest.ClearShots();
+                UnityEngine.Object.Destroy(archer.gameObject);
+            }
+        }
+
+        [Fact]
+        public void EnemyBoltsSteerTowardThePlayerButRocksFlyStraight()
         {
             Player me = Me;
             Character archer = Rest.Spawn("Skeleton", me.transform.position + new Vector3(20f, 0f, 0f));
             var shots = new System.Collections.Generic.List<Projectile>();
             Vector3 aim = new Vector3(-10f, 0f, 10f);
-            Func<string, Character, Projectile> shoot = (name, owner) =>
+            // the world's creatures throw no bolts or rocks: these are set off as the game's staffs and trolls would
+            Func<string, Projectile> shoot = name =>
             {
                 var p = new GameObject(name).AddComponent<Projectile>();
-                p.transform.position = owner.transform.position + Vector3.up;
-                p.Setup(owner, aim, 0f, new HitData(), null, null);
+                p.transform.position = archer.transform.position + Vector3.up;
+                p.Setup(archer, aim, 0f, new HitData(), null, null);
                 shots.Add(p);
                 return p;
             };
-            Func<Projectile, Vector3> vel = p => Traverse.Create(p).Field("m_vel").GetValue<Vector3>();
             try
             {
-                Projectile arrow = shoot("bow_projectile_arrow", archer), bolt = shoot("staff_fireball_projectile", archer);
-                Projectile rock = shoot("troll_throw_rock", archer), mine = shoot("arrow_wood_projectile", me);
+                Projectile bolt = shoot("staff_fireball_projectile"), rock = shoot("troll_throw_rock");
                 Rest.Run(10);
-                foreach (Projectile p in new[] { arrow, bolt })
-                {
-                    Assert.Equal(aim.magnitude, vel(p).magnitude, 3);
-                    Assert.True(Vector3.Angle(vel(p), me.GetCenterPoint() - p.transform.position) < 40f);
-                }
-                Assert.Equal(aim, vel(rock));
-                Assert.Equal(aim, vel(mine));
+                Assert.Equal(aim.magnitude, Rest.Velocity(bolt).magnitude, 3);
+                Assert.True(Vector3.Angle(Rest.Velocity(bolt), me.GetCenterPoint() - bolt.transform.position) < 40f);
+                Assert.Equal(aim, Rest.Velocity(rock));
             }
             finally
             {
