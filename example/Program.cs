@@ -95,7 +95,7 @@ namespace Example
             Shared("MeadHealthMinor").m_consumeStatusEffect = healing;
             Shared("ArrowWood").m_ammoType = Shared("Bow").m_ammoType = "$ammo_arrows";
             Shared("Bow").m_skillType = Skills.SkillType.Bows;
-            // the arrow a shot leaves as, falling as it flies, and the draugr who shoots them from its bow
+            // what a wooden arrow flies as once shot, falling as it goes, and the draugr archer whose default items are a bow and arrows
             var arrow = new GameObject("arrow_wood_projectile");
             arrow.transform.SetParent(templates.transform, false);
             arrow.AddComponent<Projectile>().m_gravity = 5f;

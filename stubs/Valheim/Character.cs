@@ -1,5 +1,5 @@
-// Stand-in for the game's own assemblies: Character, every living creature and the player. Holds its state in fields;
-// no movement, combat or animation rule of the game is rebuilt.
+// Stand-in for the game's own assemblies: Character, every living creature and the player. Holds its state in fields; a creature's
+// body turns toward where it looks, and no other movement, combat or animation rule of the game is rebuilt.
 using System.Collections.Generic;
 using UnityEngine;
 

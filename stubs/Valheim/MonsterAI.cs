@@ -1,4 +1,5 @@
-// Stand-in for the game's own assemblies: MonsterAI, the mind of a monster, which may sleep until woken.
+// Stand-in for the game's own assemblies: MonsterAI, the mind of a monster, which may sleep until woken and takes up the weapons
+// its body carries.
 using UnityEngine;
 
 public class MonsterAI : BaseAI
