@@ -98,6 +98,12 @@ namespace Example
             (healing.name, healing.m_name, healing.m_ttl) = ("Potion_health_minor", "$se_potion_healthminor", 120f);
             Shared("MeadHealthMinor").m_consumeStatusEffect = healing;
             Shared("ArrowWood").m_ammoType = Shared("Bow").m_ammoType = "$ammo_arrows";
+            // what a wooden arrow flies as once shot, falling as it goes, and the draugr archer whose default items are a bow and arrows
+            var arrow = new GameObject("arrow_wood_projectile");
+            arrow.transform.SetParent(templates.transform, false);
+            arrow.AddComponent<Projectile>().m_gravity = 5f;
+            Shared("ArrowWood").m_attack.m_attackProjectile = prefabs[arrow.name] = arrow;
+            prefabs["Draugr_Ranged"].GetComponent<Humanoid>().m_defaultItems = new[] { prefabs["Bow"], prefabs["ArrowWood"] };
             // Eikthyr's altar takes two deer trophies; Haldor sells a few things
             var altar = prefabs["offeraltar_deer"].GetComponent<OfferingBowl>();
             (altar.m_bossItem, altar.m_bossItems, altar.m_bossPrefab) = (prefabs["TrophyDeer"].GetComponent<ItemDrop>(), 2, prefabs["Eikthyr"]);
@@ -246,6 +252,7 @@ namespace Example
         {
             ("Greyling", typeof(MonsterAI), Faction.ForestMonsters, 40f), ("Skeleton", typeof(MonsterAI), Faction.Undead, 40f),
             ("Troll", typeof(MonsterAI), Faction.ForestMonsters, 600f), ("Draugr", typeof(MonsterAI), Faction.Undead, 100f),
+            ("Draugr_Ranged", typeof(MonsterAI), Faction.Undead, 100f),
             ("Boar", typeof(AnimalAI), Faction.AnimalsVeg, 10f), ("Eikthyr", typeof(MonsterAI), Faction.Boss, 500f), ("Fader", typeof(MonsterAI), Faction.Boss, 12000f),
         };
 
