@@ -136,9 +136,15 @@ public class ItemDrop : MonoBehaviour
             return GetTooltip(this, m_quality, false, stackOverride);
         }
 
+        // The description; a food's adds the health and stamina (and eitr) it gives and how long it lasts.
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, int stackOverride = -1)
         {
-            return Localization.instance.Localize(item.m_shared.m_description);
+            string text = Localization.instance.Localize(item.m_shared.m_description);
+            SharedData shared = item.m_shared;
+            if (shared.m_food <= 0f && shared.m_foodStamina <= 0f && shared.m_foodEitr <= 0f) return text;
+            text += (text.Length > 0 ? "\n" : "") + "Health: " + Mathf.RoundToInt(shared.m_food) + "\nStamina: " + Mathf.RoundToInt(shared.m_foodStamina);
+            if (shared.m_foodEitr > 0f) text += "\nEitr: " + Mathf.RoundToInt(shared.m_foodEitr);
+            return text + "\nDuration: " + Mathf.CeilToInt(shared.m_foodBurnTime / 60f) + "m";
         }
     }
 

@@ -5,4 +5,7 @@ using UnityEngine;
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
+
+    // the index of the piece the player has chosen from the build menu
+    public int m_selectedPiece;
 }

@@ -1,5 +1,5 @@
-// Stand-in for the game's own assemblies: Player, the player character: stamina, eitr, foods, known things, placement and
-// the custom data saved with the character. The first player made on this machine is the local one.
+// Stand-in for the game's own assemblies: Player, the player character: stamina, eitr, foods, known things, placement, what it
+// looks at, teleports and the custom data saved with the character. The first player made on this machine is the local one.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -28,6 +28,7 @@ public class Player : Humanoid
     public float m_eiterRegen = 5f;
     public float m_eitrRegen = 5f;
     public float m_maxPlaceDistance = 5f;
+    public float m_maxInteractDistance = 5f;
     public EffectList m_drownEffects = new EffectList();
     public EffectList m_waterEffects = new EffectList();
     public ParticleSystem m_breathParticles;
@@ -101,6 +102,8 @@ public class Player : Humanoid
         // the world loads around the living local player
         if (this == m_localPlayer && !IsDead() && ZNet.instance != null) ZNet.instance.SetReferencePosition(transform.position);
         if (this == m_localPlayer && TakeInput()) UpdatePlacement(false, Time.deltaTime);
+        if (this == m_localPlayer) UpdateHover();
+        UpdateTeleport(Time.deltaTime);
         UpdateFood();
         UpdateStats(Time.deltaTime);
     }
@@ -202,11 +205,16 @@ public class Player : Humanoid
         m_eitr = Mathf.Min(m_maxEitr, m_eitr + v);
     }
 
-    // The maximum health is the player's own plus what its foods give.
+    // Each meal's time runs down, and the meal is gone at 0; the maximum health is the player's own plus what its foods give.
     public void UpdateFood()
     {
         float health = m_baseHealth;
-        foreach (Food food in m_foods) health += food.m_health;
+        for (int i = m_foods.Count - 1; i >= 0; i--)
+        {
+            m_foods[i].m_time -= Time.deltaTime;
+            if (m_foods[i].m_time <= 0f) m_foods.RemoveAt(i);
+            else health += m_foods[i].m_health;
+        }
         SetMaxHealth(health);
     }
 
@@ -278,24 +286,77 @@ public class Player : Humanoid
         m_zanim.SetTrigger("dodge");
     }
 
+    // The player is moved at once; a distant teleport is under way until the wait is over (below).
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting()) return false;
         transform.position = pos;
         transform.rotation = rot;
+        m_teleporting = distantTeleport;
         return true;
     }
 
-    public void UpdatePlacement(bool takeInput, float dt)
+    // A distant teleport lasts the fixed wait of two seconds and until the zone the player came to is loaded; the wait then starts
+    // over from 0.
+    private void UpdateTeleport(float dt)
     {
-        if (!m_placeMode && m_placementGhost != null) m_placementGhost.SetActive(false);
+        if (!m_teleporting) return;
+        m_teleportTimer += dt;
+        if (m_teleportTimer < 2f || ZoneSystem.instance != null && !ZoneSystem.instance.IsZoneLoaded(ZoneSystem.GetZone(transform.position))) return;
+        m_teleporting = false;
+        m_teleportTimer = 0f;
     }
 
+    // What the player looks at: the nearest collider on the camera's ray, other than the player's own, within reach of its eye, and
+    // the creature it belongs to.
+    private void UpdateHover()
+    {
+        m_hovering = null;
+        m_hoveringCreature = null;
+        Camera camera = GameCamera.instance != null ? GameCamera.instance.GetComponent<Camera>() : null;
+        if (camera == null) return;
+        Transform view = camera.transform;
+        Vector3 eye = m_eye != null ? m_eye.position : transform.position;
+        RaycastHit nearest = default;
+        float range = Vector3.Distance(view.position, eye) + m_maxInteractDistance;
+        foreach (RaycastHit hit in Physics.RaycastAll(view.position, view.forward, range, -1, QueryTriggerInteraction.Ignore))
+        {
+            if (!hit.collider.transform.IsChildOf(transform) && (nearest.collider == null || hit.distance < nearest.distance)) nearest = hit;
+        }
+        if (nearest.collider == null || Vector3.Distance(nearest.point, eye) > m_maxInteractDistance) return;
+        m_hovering = nearest.collider.gameObject;
+        m_hoveringCreature = nearest.collider.GetComponentInParent<Character>();
+    }
+
+    // Holding a tool with build pieces the player is in place mode: the ghost of the piece chosen from its table stands where that
+    // piece would be built, and whether the bag can pay for it is asked each frame.
+    public void UpdatePlacement(bool takeInput, float dt)
+    {
+        PieceTable table = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+        m_placeMode = table != null;
+        GameObject selected = m_placeMode && table.m_pieces.Count > 0 ? table.m_pieces[Mathf.Clamp(table.m_selectedPiece, 0, table.m_pieces.Count - 1)] : null;
+        if (m_placementGhost != null && (selected == null || m_placementGhost.name != selected.name))
+        {
+            Destroy(m_placementGhost);
+            m_placementGhost = null;
+        }
+        if (selected == null) return;
+        if (m_placementGhost == null) m_placementGhost = new GameObject(selected.name);
+        m_placementGhost.transform.position = PlacePoint();
+        m_placementGhost.transform.rotation = PlaceRotation();
+        HaveRequirements(selected.GetComponent<Piece>(), RequirementMode.CanBuild);
+    }
+
+    private Vector3 PlacePoint() { return transform.position + m_lookDir * m_maxPlaceDistance; }
+    private Quaternion PlaceRotation() { return Quaternion.LookRotation(new Vector3(m_lookDir.x, 0f, m_lookDir.z)); }
+
+    // A piece the bag can pay for is built where the player looks, by this player, and its resources are taken from the bag.
     public bool PlacePiece(Piece piece)
     {
-        if (piece == null) return false;
-        Vector3 position = transform.position + m_lookDir * m_maxPlaceDistance;
-        Instantiate(piece.gameObject, position, Quaternion.LookRotation(new Vector3(m_lookDir.x, 0f, m_lookDir.z)));
+        if (piece == null || !HaveRequirements(piece, RequirementMode.CanBuild)) return false;
+        ZNetView built = Instantiate(piece.gameObject, PlacePoint(), PlaceRotation()).GetComponent<ZNetView>();
+        if (built != null && built.IsValid()) built.GetZDO().Set("creator", m_playerID);
+        ConsumeResources(piece.m_resources, 0);
         return true;
     }
 

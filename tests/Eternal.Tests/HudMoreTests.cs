@@ -384,23 +384,24 @@ namespace Eternal.Tests
             Mod.Start();
             var setting = Game4.Setting<bool>("Window", "RuneLoadingBar");
             Player me = Player.m_localPlayer;
+            Vector3 home = me.transform.position;
             Transform screen = Hud.instance.m_loadingScreen.transform;
             try
             {
-                // a teleport shows the loading screen: half a second, with the zones around the player loaded it fills in about one
-                me.m_teleporting = true;
-                Example.Program.Run(30);
+                // a long teleport shows the loading screen (the fast teleport leaves 0.4 s of it), and the bar fills while it shows
+                Assert.True(me.TeleportTo(home + Vector3.right * 2f, Quaternion.identity, true));
+                Example.Program.Run(8);
                 Transform bar = screen.Find("EDRuneBar");
                 Assert.NotNull(bar);
                 RectTransform fill = (RectTransform)bar.Find("Track/Fill");
                 float width = fill.sizeDelta.x;
                 Assert.InRange(width, 1f, 640f);
-                Example.Program.Run(30);
+                Example.Program.Run(8);
                 Assert.True(fill.sizeDelta.x > width);
-                me.m_teleporting = false;               // hidden: it starts over
-                Example.Program.Run(2);
+                Example.Program.Run(12);                // there: hidden, it starts over
+                Assert.False(me.IsTeleporting());
                 Assert.Equal(0f, fill.sizeDelta.x);
-                me.m_teleporting = true;
+                Assert.True(me.TeleportTo(home, Quaternion.identity, true));
                 setting.Value = false;
                 Example.Program.Run(2);
                 Assert.Equal(Vector3.zero, bar.localScale);
@@ -408,9 +409,9 @@ namespace Eternal.Tests
             }
             finally
             {
-                me.m_teleporting = false;
                 setting.Value = true;
-                Example.Program.Run(2);
+                Example.Program.Run(30);
+                me.transform.position = home;
             }
         }
     }

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Eternal.Tests
 {
-    // Window and HUD features: stack sizes, chest sizes, craft from chests, chest peek, timers.
+    // Window and HUD features: stack sizes, chest sizes, craft from chests, chest peek, the target bar, timers.
     public class HudTests
     {
         private static int Stack(string prefab) => ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize;
@@ -19,6 +19,16 @@ namespace Eternal.Tests
             go.transform.position = pos;
             go.AddComponent<ZNetView>();
             return go.AddComponent<Container>();
+        }
+
+        /// <summary>A wooden chest two metres before the player's eyes, with a body the player's look meets.</summary>
+        private static Container ChestAhead()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            Container chest = Chest("piece_chest_wood", me.m_eye.position + me.m_lookDir * 2f);
+            chest.gameObject.AddComponent<BoxCollider>();
+            return chest;
         }
 
         [Fact]
@@ -109,13 +119,11 @@ namespace Eternal.Tests
         {
             var mode = Game4.Raw("ChestPeek", "Mode");
             string old = mode.GetSerializedValue();
-            Container chest = Chest("piece_chest_wood", new Vector3(700f, 0f, 700f));
-            Player me = Player.m_localPlayer;
+            Container chest = ChestAhead();   // the player looks at the chest
             Text hover = Hud.instance.m_hoverName;
             try
             {
                 mode.SetSerializedValue("Text");
-                me.m_hovering = chest.gameObject;   // the player looks at the chest
                 Example.Program.Run(2);
                 Assert.StartsWith(chest.GetHoverName(), hover.text);
                 Assert.DoesNotContain("Flint", hover.text, System.StringComparison.OrdinalIgnoreCase);
@@ -124,24 +132,43 @@ namespace Eternal.Tests
                 Assert.Contains("flint", hover.text, System.StringComparison.OrdinalIgnoreCase);
                 Assert.Contains("7", hover.text);
             }
-            finally { me.m_hovering = null; mode.SetSerializedValue(old); Object.Destroy(chest.gameObject); }
+            finally { mode.SetSerializedValue(old); Object.Destroy(chest.gameObject); }
         }
 
         [Fact]
         public void ChestIconsSitJustAboveTheHoverText()
         {
-            Container chest = Chest("piece_chest_wood", new Vector3(700f, 0f, 700f));
+            Container chest = ChestAhead();
             chest.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Flint"), 7);
             try
             {
-                Player.m_localPlayer.m_hovering = chest.gameObject;   // Icons, the default mode
-                Example.Program.Run(2);
+                Example.Program.Run(2);   // Icons, the default mode
                 Vector3[] text = new Vector3[4], icons = new Vector3[4];
                 Hud.instance.m_hoverName.rectTransform.GetWorldCorners(text);
                 ((RectTransform)GameObject.Find("EternalChestIcons").transform.Find("Panel")).GetWorldCorners(icons);
                 Assert.Equal(text[1] + new Vector3(0f, 6f, 0f), icons[0]);   // its bottom left on the screen, 6 px over the text's top left
             }
-            finally { Player.m_localPlayer.m_hovering = null; Object.Destroy(chest.gameObject); }
+            finally { Object.Destroy(chest.gameObject); }
+        }
+
+        [Fact]
+        public void TheTargetBarShowsTheCreatureThePlayerLooksAt()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            // a boar three metres ahead, its body across the player's look
+            Character boar = Rest.Spawn("Boar", me.m_eye.position + me.m_lookDir * 3f - Vector3.up * 1.6f);
+            try
+            {
+                Example.Program.Run(2);
+                GameObject bar = GameObject.Find("EDTargetBar");
+                Assert.Equal(1f, bar.GetComponent<CanvasGroup>().alpha);
+                Assert.Contains(bar.GetComponentsInChildren<Text>(), t => t.text == "10 / 10");
+                Object.Destroy(boar.gameObject);
+                Example.Program.Run(2);
+                Assert.Equal(0f, bar.GetComponent<CanvasGroup>().alpha);
+            }
+            finally { if (boar != null) Object.Destroy(boar.gameObject); }
         }
 
         [Fact]
