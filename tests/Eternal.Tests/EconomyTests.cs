@@ -253,9 +253,17 @@ namespace Eternal.Tests
         public void TheVaultListsWhatYourChestsHoldTakesFromThemAndCraftsWithThem()
         {
             Player me = Me;
-            // A wooden chest the player built, holding wood and leather scraps.
-            GameObject chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), me.transform.position + Vector3.right * 5f, Quaternion.identity);
-            chest.GetComponent<ZNetView>().GetZDO().Set("creator", me.GetPlayerID());
+            // A wooden chest the player builds (for ten wood), then fills with wood and leather scraps.
+            Piece chestPiece = ZNetScene.instance.GetPrefab("piece_chest_wood").GetComponent<Piece>();
+            var before = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None);
+            int wood = Bag("$item_wood");
+            me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 10);
+            Assert.True(me.PlacePiece(chestPiece));
+            Assert.Equal(wood, Bag("$item_wood"));
+            GameObject chest = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => !before.Contains(c)).gameObject;
+            GameObject bench = null, second = null;
+            ItemDrop.ItemData hammer = null;
+            PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<PieceTable>();
             chest.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 30);
             chest.GetComponent<Container>().GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("LeatherScraps"), 8);
             Type vault = AccessTools.TypeByName("BrareVia.Vault");
@@ -289,13 +297,37 @@ namespace Eternal.Tests
                 Assert.Equal(2, chest.GetComponent<Container>().GetInventory().CountItems("$item_leatherscraps"));
                 me.GetInventory().RemoveItem("$item_helmetleather", 1);
                 me.GetInventory().RemoveItem("$item_wood", 12);
+                // Holding the hammer at a workbench, with no wood in the bag, the chest chosen to build brings its ten wood from the far chest.
+                before = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None);
+                var stations = UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None);
+                Assert.True(me.PlacePiece(ZNetScene.instance.GetPrefab("piece_workbench").GetComponent<Piece>()));
+                bench = UnityEngine.Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None).Single(c => !stations.Contains(c)).gameObject;
+                me.GetInventory().RemoveItem("$item_wood", wood);
+                hammer = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Hammer"), 1);
+                table.m_selectedPiece = table.m_pieces.IndexOf(chestPiece.gameObject);
+                me.EquipItem(hammer);
+                Example.Program.Run(60);
+                Assert.Equal(10, Bag("$item_wood"));
+                Assert.Equal(8, chest.GetComponent<Container>().GetInventory().CountItems("$item_wood"));
+                Assert.True(me.PlacePiece(chestPiece));
+                Assert.Equal(0, Bag("$item_wood"));
+                second = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => !before.Contains(c)).gameObject;
                 // Someone else's chest is not in your vault.
                 chest.GetComponent<ZNetView>().GetZDO().Set("creator", me.GetPlayerID() + 1);
                 Traverse.Create(vault).Method("RequestList").GetValue();
                 Example.Program.Run(30);
                 Assert.Equal(0, Traverse.Create(vault).Method("Count", "$item_wood").GetValue<int>());
             }
-            finally { UnityEngine.Object.Destroy(chest); Example.Program.Run(1); }
+            finally
+            {
+                if (hammer != null) { me.UnequipItem(hammer); me.GetInventory().RemoveItem(hammer); }
+                table.m_selectedPiece = 0;
+                if (Bag("$item_wood") < wood) me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), wood - Bag("$item_wood"));
+                UnityEngine.Object.Destroy(chest);
+                if (bench != null) UnityEngine.Object.Destroy(bench);
+                if (second != null) UnityEngine.Object.Destroy(second);
+                Example.Program.Run(1);
+            }
         }
 
         sealed class Socket : ISocket { public string GetHostName() { return "steam_76561"; } }

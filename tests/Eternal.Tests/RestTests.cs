@@ -112,11 +112,17 @@ namespace Eternal.Tests
                     Assert.Equal(walk * (1f - 0.1f * l), me.m_walkSpeed, 3);
                     Assert.Equal(run * (1f - 0.1f * l), me.m_runSpeed, 3);
                     Assert.Equal(1f - 0.15f * l, (float)AccessTools.Method(Rest.Type("Hunger"), "DamageFactor").Invoke(null, null), 3);
-                    // Fed, the meter goes down again.
-                    Eat(me);
-                    try { Rest.Run(60); }
-                    finally { me.m_foods.Clear(); }
-                    Assert.True(level() < l);
+                    // Fed, the meter goes down again; once the meal has run out, it rises.
+                    Player.Food meal = Eat(me);
+                    Rest.Run(60);
+                    float fed = level();
+                    Assert.True(fed < l);
+                    meal.m_time = 0.5f;   // its last half second
+                    Rest.Run(32);
+                    Assert.Empty(me.GetFoods());
+                    fed = level();
+                    Rest.Run(30);
+                    Assert.True(level() > fed);
                 }
                 // Switched off: the player's own stats come back.
                 Rest.Run(2);
@@ -132,8 +138,12 @@ namespace Eternal.Tests
                 Mod.Printed(() => ObjectDB.instance.Awake());
                 Mod.Printed(() => ObjectDB.instance.Awake());
                 Assert.True(burn > 0f);
-                try { Assert.Equal(burn * 6f, Eat(me).m_time); }
-                finally { me.m_foods.Clear(); }
+                Player.Food meal = Eat(me);
+                Assert.Equal(burn * 6f, meal.m_time);
+                // the tooltip shows the new time
+                Assert.Contains("Duration: " + Mathf.CeilToInt(burn * 6f / 60f) + "m", meal.m_item.GetTooltip());
+                meal.m_time = 0f;
+                Rest.Run(1);
             }
         }
 
@@ -356,20 +366,25 @@ namespace Eternal.Tests
             {
                 using (Rest.Setting("Teleport", "SkipSeconds", 1.6f))
                 {
-                    me.m_teleportTimer = 0f;
                     Assert.True(me.TeleportTo(home + Vector3.right, Quaternion.identity, true));
                     Assert.Equal(1.6f, me.m_teleportTimer);
+                    Rest.Run(30);   // there
+                    Assert.False(me.IsTeleporting());
                     me.m_teleportTimer = 1.8f;
-                    me.TeleportTo(home, Quaternion.identity, true);
+                    Assert.True(me.TeleportTo(home, Quaternion.identity, true));
                     Assert.Equal(1.8f, me.m_teleportTimer);
-                    // A refused teleport has no wait to shorten.
-                    me.m_teleportTimer = 0f;
-                    me.m_teleporting = true;
+                    Rest.Run(30);
+                    // One asked for while another is under way is refused: it has no wait to shorten.
+                    using (Rest.Setting("Teleport", "SkipSeconds", 1f)) Assert.True(me.TeleportTo(home + Vector3.right, Quaternion.identity, true));
                     Assert.False(me.TeleportTo(home, Quaternion.identity, true));
-                    Assert.Equal(0f, me.m_teleportTimer);
+                    Assert.Equal(1f, me.m_teleportTimer);
                 }
             }
-            finally { me.m_teleporting = false; me.m_teleportTimer = 0f; me.transform.position = home; }
+            finally
+            {
+                for (int i = 0; i < 130 && me.IsTeleporting(); i++) Rest.Run(1);
+                me.transform.position = home;
+            }
         }
 
         [Fact]
@@ -928,7 +943,7 @@ namespace Eternal.Tests
             me.m_customData.TryGetValue("eternal_skilltree_nodes", out string nodes);
             Character troll = Rest.Spawn("Troll", me.transform.position + new Vector3(10f, 0f, 0f));
             float health = me.GetHealth();
-            var feast = new Player.Food { m_name = "$item_feast", m_health = 100000f };
+            var feast = new Player.Food { m_name = "$item_feast", m_health = 100000f, m_time = 3600f };
             Func<float> through = () =>
             {
                 var hit = new HitData();
@@ -957,7 +972,7 @@ namespace Eternal.Tests
                 if (nodes != null) me.m_customData["eternal_skilltree_nodes"] = nodes;
                 else me.m_customData.Remove("eternal_skilltree_nodes");
                 UnityEngine.Object.Destroy(troll.gameObject);
-                me.m_foods.Remove(feast);
+                feast.m_time = 0f;   // it runs out
                 Rest.Run(1);
                 me.SetHealth(health);
                 Rest.Run(70);

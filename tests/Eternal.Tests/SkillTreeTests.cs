@@ -295,7 +295,7 @@ namespace Eternal.Tests
             Mod.Start();
             Player me = Player.m_localPlayer;
             float own = me.GetMaxHealth();
-            var meal = new Player.Food { m_name = "$item_t16_meal", m_health = 20f };
+            var meal = new Player.Food { m_name = "$item_t16_meal", m_health = 20f, m_time = 60f };
             me.m_foods.Add(meal);
             try
             {
@@ -304,7 +304,7 @@ namespace Eternal.Tests
                 Assert.Contains("HEALTH: game base " + (own + 20f).ToString("0.#", CultureInfo.InvariantCulture), said);
                 Assert.Contains("Matches.", said);
             }
-            finally { me.m_foods.Remove(meal); Example.Program.Run(2); }
+            finally { meal.m_time = 0f; Example.Program.Run(2); }
         }
     }
 }
