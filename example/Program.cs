@@ -128,6 +128,7 @@ namespace Example
             game.SetActive(true);
             new GameObject("Minimap").AddComponent<Minimap>();
             new GameObject("Hud").AddComponent<Hud>();
+            new GameObject("EnemyHud").AddComponent<EnemyHud>();
             new GameObject("MessageHud").AddComponent<MessageHud>();
             var menu = new GameObject("Menu").AddComponent<Menu>();
             (menu.m_root = new GameObject("Menu")).transform.SetParent(menu.transform, false);
@@ -147,6 +148,9 @@ namespace Example
             var zone = new GameObject("_Zone") { layer = LayerMask.NameToLayer("terrain") };
             zone.transform.SetParent(templates.transform, false);
             zone.AddComponent<Heightmap>().m_width = 64;
+            // and what spawns in it now and then: a boar in the meadows
+            zone.AddComponent<SpawnSystem>().m_spawnLists.Add(zone.AddComponent<SpawnSystemList>());
+            zone.GetComponent<SpawnSystemList>().m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = prefabs["Boar"], m_biome = Heightmap.Biome.Meadows, m_spawnInterval = 60f });
             ZoneSystem.instance.m_zonePrefab = zone;
             GameCamera.instance.gameObject.AddComponent<Camera>();
             GameCamera.instance.gameObject.tag = "MainCamera";

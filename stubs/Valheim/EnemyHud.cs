@@ -1,6 +1,9 @@
-// Stand-in for the game's own assemblies: EnemyHud, the name plates and health bars over creatures.
+// Stand-in for the game's own assemblies: EnemyHud, the name plates and health bars over creatures. Its canvas holds a
+// boss's plate (its bar at the top of the screen) while the boss is alive within show distance of the local player;
+// nothing is drawn.
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class EnemyHud : MonoBehaviour
 {
@@ -13,11 +16,16 @@ public class EnemyHud : MonoBehaviour
 
     public static EnemyHud instance;
 
+    public float m_maxShowDistance = 30f;
+
+    private RectTransform m_hudRoot;
+
     private Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
     private void Awake()
     {
         instance = this;
+        m_hudRoot = UiParts.Canvas(gameObject);
     }
 
     private void OnDestroy()
@@ -33,20 +41,37 @@ public class EnemyHud : MonoBehaviour
         UpdateHuds(Player.m_localPlayer, Time.deltaTime);
     }
 
-    // Plates of creatures that are gone are dropped; no plate is drawn.
+    // A boss near the player gets its plate; plates of creatures that are gone, dead or far are dropped.
     private void UpdateHuds(Player player, float dt)
     {
+        if (player != null)
+        {
+            foreach (Character character in Character.GetAllCharacters())
+            {
+                if (character != null && character.IsBoss() && !m_huds.ContainsKey(character) && Near(player, character))
+                {
+                    GameObject gui = UiParts.Part("BossHud", m_hudRoot, new Vector2(0.5f, 1f), new Vector2(0f, -60f), new Vector2(600f, 40f), typeof(Image)).gameObject;
+                    m_huds.Add(character, new HudData { m_character = character, m_gui = gui });
+                }
+            }
+        }
         List<Character> gone = new List<Character>();
         foreach (KeyValuePair<Character, HudData> hud in m_huds)
         {
-            if (hud.Key == null)
+            if (hud.Key == null || player == null || !Near(player, hud.Key))
             {
                 gone.Add(hud.Key);
             }
         }
         foreach (Character character in gone)
         {
+            Destroy(m_huds[character].m_gui);
             m_huds.Remove(character);
         }
+    }
+
+    private bool Near(Player player, Character character)
+    {
+        return !character.IsDead() && (character.transform.position - player.transform.position).sqrMagnitude <= m_maxShowDistance * m_maxShowDistance;
     }
 }

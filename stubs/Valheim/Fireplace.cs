@@ -1,7 +1,8 @@
-// Stand-in for the game's own assemblies: Fireplace, a fire that burns fuel kept in its networked state.
+// Stand-in for the game's own assemblies: Fireplace, a fire that burns fuel kept in its networked state. A new fire
+// starts with its start fuel, and using it adds one of its fuel items from the user's inventory.
 using UnityEngine;
 
-public class Fireplace : MonoBehaviour, Interactable
+public class Fireplace : MonoBehaviour, Interactable, Hoverable
 {
     public string m_name = "Fire";
 
@@ -20,6 +21,10 @@ public class Fireplace : MonoBehaviour, Interactable
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, -1f) < 0f)
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_fuel, m_startFuel);
+        }
     }
 
     private void Update()
@@ -57,7 +62,19 @@ public class Fireplace : MonoBehaviour, Interactable
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        return false;
+        if (hold || user == null || m_fuelItem == null || m_nview == null || !m_nview.IsValid())
+        {
+            return false;
+        }
+        string fuelName = m_fuelItem.m_itemData.m_shared.m_name;
+        float fuel = GetFuel();
+        if (fuel + 1f > m_maxFuel || user.GetInventory().CountItems(fuelName) < 1)
+        {
+            return false;
+        }
+        user.GetInventory().RemoveItem(fuelName, 1);
+        m_nview.GetZDO().Set(ZDOVars.s_fuel, fuel + 1f);
+        return true;
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class Plant : MonoBehaviour
+public class Plant : MonoBehaviour, Hoverable
 {
     public enum Status
     {

@@ -359,28 +359,48 @@ namespace Eternal.Tests
         }
 
         [Fact]
-        public void TimedDungeonTakesOverItsSpawnersRespawnAndOtherDungeonsKeepTheGames()
+        public void TimedDungeonBringsItsSlainCreaturesBackInAWaveAndOtherDungeonsKeepTheGamesRespawn()
         {
-            Mod.Start();
-            // the troll cave's spawn point, placed at each site
-            GameObject point = ZoneSystem.instance.GetLocation("TrollCave02").m_prefab.transform.Find("Interior/Spawner_Troll").gameObject;
-            CreatureSpawner Spawner(Vector3 at) => UnityEngine.Object.Instantiate(point, at, Quaternion.identity).GetComponent<CreatureSpawner>();
+            Player me = Mortal();
+            Vector3 home = me.transform.position;
             Vector3 troll = new Vector3(8000f, 2000f, 8000f), crypt = new Vector3(-8000f, 2000f, 8000f);
             foreach (Vector3 site in new[] { troll, crypt })
                 Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
             Inside.Call("BrareVia.DungeonTheme", "Remember", troll, "TrollCave02", null);
             Inside.Call("BrareVia.DungeonTheme", "Remember", crypt, "Crypt3", null);
-            CreatureSpawner inTroll = Spawner(troll + new Vector3(10f, 0f, 0f)), inCrypt = Spawner(crypt + new Vector3(10f, 0f, 0f));
+            // the troll cave as the game places it at its site, and the troll cave's spawn point placed at the crypt's
+            ZoneSystem.instance.SpawnLocation(ZoneSystem.instance.GetLocation("TrollCave02"), 0, troll, Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
+            GameObject point = ZoneSystem.instance.GetLocation("TrollCave02").m_prefab.transform.Find("Interior/Spawner_Troll").gameObject;
+            CreatureSpawner inCrypt = UnityEngine.Object.Instantiate(point, crypt + new Vector3(10f, 0f, 0f), Quaternion.identity).GetComponent<CreatureSpawner>();
+            Character[] Up() => Character.GetAllCharacters().Where(c => !(c is Player) && (c.transform.position - troll).magnitude < 100f).ToArray();
             try
             {
-                Assert.Equal(1000000f, inTroll.m_respawnTimeMinuts);
                 Assert.Equal(20f, inCrypt.m_respawnTimeMinuts);
+                using (Inside.Setting("Dungeon", "RespawnMinutes", 0.5f))
+                {
+                    // in through the cave's inner door: its two spawn points make their trolls
+                    me.TeleportTo(troll + Vector3.up * 50f, Quaternion.identity, true);
+                    Example.Program.Run(2);
+                    Assert.Equal(2, Up().Length);
+                    // all slain: the game's own respawn is put off, and the dungeon's wave comes half a minute later
+                    foreach (Character c in Up()) UnityEngine.Object.Destroy(c.gameObject);
+                    Assert.All(UnityEngine.Object.FindObjectsByType<CreatureSpawner>(FindObjectsSortMode.None).Where(sp => (sp.transform.position - troll).magnitude < 100f),
+                        sp => Assert.Equal(1000000f, sp.m_respawnTimeMinuts));
+                    Assert.Contains("all creatures defeated", Mod.Printed(() => Example.Program.Run(60 * 25)));
+                    Assert.Empty(Up());
+                    Assert.Contains("FixedDungeons: wave of 2 spawn point(s)", Mod.Printed(() => Example.Program.Run(60 * 10)));
+                    Assert.NotEmpty(Up());
+                }
             }
             finally
             {
-                UnityEngine.Object.Destroy(inTroll.gameObject);
+                me.TeleportTo(home, Quaternion.identity, true);
+                foreach (Character c in Up()) UnityEngine.Object.Destroy(c.gameObject);
+                foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
+                    if (t.parent == null && (t.position - troll).magnitude < 100f) UnityEngine.Object.Destroy(t.gameObject);
                 UnityEngine.Object.Destroy(inCrypt.gameObject);
                 foreach (Vector3 site in new[] { troll, crypt }) Inside.Call("BrareVia.EndlessReset", "FailSite", site, "test over");
+                Example.Program.Run(1);
             }
         }
 
@@ -445,10 +465,14 @@ namespace Eternal.Tests
             Character made = null;
             try
             {
-                me.TeleportTo(site + Vector3.up * 2f, Quaternion.identity, true);
+                // the player comes near: the spawner makes its creature
                 using (Inside.Setting("Difficulty", "PowerScalingOn", false))
                 using (Inside.Setting("Difficulty", "FallbackPower", 3f))
-                    made = HarmonyLib.Traverse.Create(spawner).Method("Spawn").GetValue<ZNetView>().GetComponent<Character>();
+                {
+                    me.TeleportTo(site + Vector3.up * 2f, Quaternion.identity, true);
+                    Example.Program.Run(2);
+                }
+                made = Character.GetAllCharacters().Single(c => c.transform.position == go.transform.position);
                 Assert.True(spawner.m_minLevel > 1, spawner.m_minLevel + "-" + spawner.m_maxLevel);
                 Assert.InRange(made.GetLevel(), spawner.m_minLevel, spawner.m_maxLevel);
             }

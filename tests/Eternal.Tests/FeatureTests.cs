@@ -116,26 +116,34 @@ namespace Eternal.Tests
             Mod.Start();
             var fire = Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit")).GetComponent<Fireplace>();
             GameObject go = fire.gameObject;
-            ZNetView nview = go.GetComponent<ZNetView>();
-            nview.GetZDO().Set(ZDOVars.s_fuel, 2.5f);
+            ZDO zdo = go.GetComponent<ZNetView>().GetZDO();
             Player player = Player.m_localPlayer;
             Inventory inv = player.GetInventory();
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 1);
             int woodBefore = inv.CountItems("$item_wood");
-
-            Assert.Contains("Shift+E", fire.GetHoverText());
-            Assert.False(fire.Interact(player, false, false));   // plain use stays the game's
-            Assert.Equal(2.5f, nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f), 3);
-            Assert.True(fire.Interact(player, false, true));
-            Assert.Equal(1.5f, nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f), 3);
-            Assert.Equal(woodBefore + 1, inv.CountItems("$item_wood"));
-            Assert.True(fire.Interact(player, false, true));
-            // Less than one unit left: nothing to take, no hover line.
-            Assert.False(fire.Interact(player, false, true));
-            Assert.Equal(0.5f, nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f), 3);
-            Assert.Equal(woodBefore + 2, inv.CountItems("$item_wood"));
-            Assert.DoesNotContain("Shift+E", fire.GetHoverText());
-            inv.RemoveItem("$item_wood", 2);
-            Object.Destroy(go);
+            try
+            {
+                // A new fire burns its start fuel; plain use stays the game's: it puts a wood in.
+                Assert.Equal(3f, zdo.GetFloat(ZDOVars.s_fuel, 0f), 3);
+                Assert.True(fire.Interact(player, false, false));
+                Assert.Equal(4f, zdo.GetFloat(ZDOVars.s_fuel, 0f), 3);
+                Assert.Equal(woodBefore - 1, inv.CountItems("$item_wood"));
+                Assert.Contains("Shift+E", fire.GetHoverText());
+                Assert.True(fire.Interact(player, false, true));
+                Assert.Equal(3f, zdo.GetFloat(ZDOVars.s_fuel, 0f), 3);
+                Assert.Equal(woodBefore, inv.CountItems("$item_wood"));
+                // Less than one unit left (the fire burned down): nothing to take, no hover line.
+                zdo.Set(ZDOVars.s_fuel, 0.5f);
+                Assert.False(fire.Interact(player, false, true));
+                Assert.Equal(0.5f, zdo.GetFloat(ZDOVars.s_fuel, 0f), 3);
+                Assert.Equal(woodBefore, inv.CountItems("$item_wood"));
+                Assert.DoesNotContain("Shift+E", fire.GetHoverText());
+            }
+            finally
+            {
+                inv.RemoveItem("$item_wood", inv.CountItems("$item_wood"));
+                Object.Destroy(go);
+            }
         }
 
         [Fact]

@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 namespace Eternal.Tests
 {
     // Window and HUD features: inventory rows, the inventory look, the chest window, the trader window, the HUD layout,
-    // the hotbar place, the target bar, the experience bar and the loading bar.
+    // the hotbar place, the boss bars, the target bar, the experience bar and the loading bar.
     public class HudMoreTests
     {
         private static Type T(string name) => AccessTools.TypeByName("BrareVia." + name);
@@ -342,6 +342,30 @@ namespace Eternal.Tests
                 Assert.Equal(0f, root.GetComponent<CanvasGroup>().alpha);
             }
             finally { Object.Destroy(body.gameObject); Example.Program.Run(2); }
+        }
+
+        [Fact]
+        public void BossBarsStackJustUnderTheHotbar()
+        {
+            Player me = Give.Me;
+            Character eikthyr = Rest.Spawn("Eikthyr", me.transform.position + new Vector3(6f, 0f, 0f));
+            Character fader = Rest.Spawn("Fader", me.transform.position + new Vector3(-6f, 0f, 0f));
+            var bar = (RectTransform)Hud.instance.m_rootObject.transform.Find("HotKeyBar");
+            try
+            {
+                Example.Program.Run(3);
+                // the game's plates of the two bosses near the player, in the order they came
+                RectTransform[] plates = EnemyHud.instance.GetComponentsInChildren<Image>().Select(i => i.rectTransform).ToArray();
+                Assert.Equal(2, plates.Length);
+                Corners(bar, out _, out float under, out float mid);
+                Corners(plates[0], out float top, out float bottom, out float centre);
+                Assert.Equal(under - 6f, top, 1);
+                Assert.Equal(mid, centre, 1);
+                Corners(plates[1], out float top2, out _, out float centre2);
+                Assert.Equal(bottom - 6f, top2, 1);
+                Assert.Equal(mid, centre2, 1);
+            }
+            finally { Object.Destroy(eikthyr.gameObject); Object.Destroy(fader.gameObject); Example.Program.Run(2); }
         }
 
         [Fact]

@@ -145,20 +145,29 @@ namespace Eternal.Tests
         }
 
         [Fact]
-        public void FireHoverTellsHowLongTheFuelLasts()
+        public void LookingAtAFireOrAPlantTellsHowLongItLastsOrGrows()
         {
             Mod.Start();
+            Player me = Player.m_localPlayer;
             var fire = Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit")).GetComponent<Fireplace>();
-            GameObject go = fire.gameObject;
+            var sapling = Object.Instantiate(ZNetScene.instance.GetPrefab("Beech_Sapling"));
+            Text hover = Hud.instance.m_hoverName;
             try
             {
-                Assert.Contains("Out of fuel", fire.GetHoverText());
-                go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 3f);
-                Assert.Contains("Fuel lasts 4h 10m", fire.GetHoverText());
+                me.m_hovering = fire.gameObject;   // the player looks at the new fire: its start fuel, 3 at 5000 s each
+                Example.Program.Run(2);
+                Assert.Contains("Fuel lasts 4h 10m", hover.text);
+                fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0f);   // burned down
+                Example.Program.Run(1);
+                Assert.Contains("Out of fuel", hover.text);
                 fire.m_infiniteFuel = true;
-                Assert.Contains("Burns forever", fire.GetHoverText());
+                Example.Program.Run(1);
+                Assert.Contains("Burns forever", hover.text);
+                me.m_hovering = sapling;
+                Example.Program.Run(1);
+                Assert.Contains("Grown in 10s", hover.text);
             }
-            finally { Object.Destroy(go); }
+            finally { me.m_hovering = null; Object.Destroy(fire.gameObject); Object.Destroy(sapling); }
         }
     }
 }

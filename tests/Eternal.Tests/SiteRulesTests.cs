@@ -132,7 +132,9 @@ namespace Eternal.Tests
                 home = me.transform.position;
                 Piece stationPiece = ZNetScene.instance.GetPrefab("piece_workbench").GetComponent<Piece>();
                 Piece portal = ZNetScene.instance.GetPrefab("portal_wood").GetComponent<Piece>();
-                var world = new GameObject("_ZoneSpawner").AddComponent<SpawnSystem>();
+                Vector2i under = ZoneSystem.GetZone(Site);
+                Func<Character[]> boars = () => Character.GetAllCharacters()
+                    .Where(c => Utils.GetPrefabName(c.gameObject) == "Boar" && ZoneSystem.GetZone(c.transform.position) == under).ToArray();
                 var ground = new List<TerrainModifier>();
                 Func<Vector3, bool> levelled = pos =>
                 {
@@ -159,17 +161,20 @@ namespace Eternal.Tests
                         Assert.True(me.PlacePiece(stationPiece));
                         Assert.False(me.PlacePiece(portal));
                     }
-                    // World spawning waits while someone is inside, and for 15 s after.
+                    // World spawning in the zone below waits while someone is inside, and for 15 s after.
                     using (Rest.Setting("Difficulty", "BlockOutsideSpawns", true))
                     {
-                        world.m_spawnLists.Add(null);
                         Rest.Run(5);
-                        Assert.Single(world.m_spawnLists);
-                        me.transform.position = home;
+                        SpawnSystem below = UnityEngine.Object.FindObjectsByType<SpawnSystem>(FindObjectsSortMode.None)
+                            .Single(s => ZoneSystem.GetZone(s.transform.position) == under);
+                        below.m_spawnLists.Single().m_spawners.Single().m_spawnInterval = 5f;   // a boar every 5 s there, for the test
                         Rest.Run(600);
-                        Assert.Single(world.m_spawnLists);
+                        Assert.Empty(boars());
+                        me.transform.position = new Vector3(Site.x, ZoneSystem.instance.GetGroundHeight(Site), Site.z);
+                        Rest.Run(600);
+                        Assert.Empty(boars());
                         Rest.Run(360);
-                        Assert.Empty(world.m_spawnLists);
+                        Assert.Single(boars());
                     }
                 }
                 finally
@@ -177,7 +182,7 @@ namespace Eternal.Tests
                     me.transform.position = home;
                     foreach (Piece p in UnityEngine.Object.FindObjectsByType<Piece>(FindObjectsSortMode.None))
                         if (p != null && p.name.StartsWith("piece_workbench(Clone)")) UnityEngine.Object.Destroy(p.gameObject);
-                    Gone(ground.Cast<Component>().Append(world).ToArray());
+                    Gone(ground.Cast<Component>().Concat(boars()).ToArray());
                 }
             });
         }
