@@ -150,7 +150,7 @@ namespace Example
             zone.AddComponent<Heightmap>().m_width = 64;
             // and what spawns in it now and then: a boar in the meadows
             zone.AddComponent<SpawnSystem>().m_spawnLists.Add(zone.AddComponent<SpawnSystemList>());
-            zone.GetComponent<SpawnSystemList>().m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = prefabs["Boar"], m_biome = Heightmap.Biome.Meadows, m_spawnInterval = 60f });
+            zone.GetComponent<SpawnSystemList>().m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = prefabs["Boar"], m_biome = Heightmap.Biome.Meadows, m_spawnInterval = 300f });
             ZoneSystem.instance.m_zonePrefab = zone;
             GameCamera.instance.gameObject.AddComponent<Camera>();
             GameCamera.instance.gameObject.tag = "MainCamera";
