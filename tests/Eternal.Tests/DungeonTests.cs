@@ -396,8 +396,8 @@ namespace Eternal.Tests
             {
                 me.TeleportTo(home, Quaternion.identity, true);
                 foreach (Character c in Up()) UnityEngine.Object.Destroy(c.gameObject);
-                foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
-                    if (t.parent == null && (t.position - troll).magnitude < 100f) UnityEngine.Object.Destroy(t.gameObject);
+                foreach (Location cave in UnityEngine.Object.FindObjectsByType<Location>(FindObjectsSortMode.None))
+                    if ((cave.transform.position - troll).magnitude < 1f) UnityEngine.Object.Destroy(cave.gameObject);
                 UnityEngine.Object.Destroy(inCrypt.gameObject);
                 foreach (Vector3 site in new[] { troll, crypt }) Inside.Call("BrareVia.EndlessReset", "FailSite", site, "test over");
                 Example.Program.Run(1);
