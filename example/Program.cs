@@ -146,6 +146,7 @@ namespace Example
             game.SetActive(true);
             new GameObject("Minimap").AddComponent<Minimap>();
             new GameObject("Hud").AddComponent<Hud>();
+            new GameObject("EnemyHud").AddComponent<EnemyHud>();
             new GameObject("MessageHud").AddComponent<MessageHud>();
             var menu = new GameObject("Menu").AddComponent<Menu>();
             (menu.m_root = new GameObject("Menu")).transform.SetParent(menu.transform, false);
@@ -169,6 +170,9 @@ namespace Example
             // drawn with the game's terrain material, its ground layers in one (blank) texture array
             ground.m_material = new Material(Shader.Find("Custom/Heightmap")) { name = "Terrain" };
             ground.m_material.SetTexture("_DiffuseArrayTex", new Texture2DArray(256, 256, 16, TextureFormat.DXT5, true, false) { name = "DiffuseArray" });
+            // and what spawns in it now and then: a boar in the meadows
+            zone.AddComponent<SpawnSystem>().m_spawnLists.Add(zone.AddComponent<SpawnSystemList>());
+            zone.GetComponent<SpawnSystemList>().m_spawners.Add(new SpawnSystem.SpawnData { m_prefab = prefabs["Boar"], m_biome = Heightmap.Biome.Meadows, m_spawnInterval = 300f });
             ZoneSystem.instance.m_zonePrefab = zone;
             GameCamera.instance.gameObject.AddComponent<Camera>();
             GameCamera.instance.gameObject.tag = "MainCamera";
