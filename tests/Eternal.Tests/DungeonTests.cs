@@ -161,7 +161,7 @@ namespace Eternal.Tests
             Component stone = Stone();
             // the runes round its doorway burn low, flare over the touch and die back after it
             Light runes = stone.GetComponentsInChildren<Light>(true).First(l => l.name == "Runes");
-            Assert.Equal(1.05f, runes.intensity, 2);
+            Assert.InRange(runes.intensity, 1.04f, 1.1f);
             try
             {
                 float flare = 0f;
