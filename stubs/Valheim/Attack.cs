@@ -16,6 +16,8 @@ public class Attack
     private ItemDrop.ItemData m_weapon;
     private float m_time;
 
+    internal Attack Clone() { return (Attack)MemberwiseClone(); }
+
     public bool Start(Humanoid character, ItemDrop.ItemData weapon)
     {
         m_character = character;

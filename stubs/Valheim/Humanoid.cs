@@ -7,7 +7,8 @@ public class Humanoid : Character
     public string m_beardItem = "";
     public string m_hairItem = "";
 
-    public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    // each body its own bag, not saved with its prefab
+    [System.NonSerialized] public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
     public ItemDrop.ItemData m_chestItem;
@@ -27,6 +28,19 @@ public class Humanoid : Character
     {
         base.Awake();
         m_visEquipment = GetComponent<VisEquipment>();
+    }
+
+    // A creature takes up what its body carries by default: each item goes to its inventory and is equipped, a bow in its hands
+    // and arrows as its ammo, so its attacks are the weapon's.
+    public override void Start()
+    {
+        base.Start();
+        if (IsPlayer()) return;
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            ItemDrop.ItemData item = m_inventory.AddItem(prefab, prefab.GetComponent<ItemDrop>().m_itemData.m_stack);
+            if (item != null) EquipItem(item, false);
+        }
     }
 
     // An attack lasts its duration.
@@ -164,7 +178,8 @@ public class Humanoid : Character
     {
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         if (weapon == null || InAttack()) return false;
-        m_currentAttack = secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
+        // each attack its own copy of the weapon's, so two bodies with one kind of weapon attack apart
+        m_currentAttack = (secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack).Clone();
         m_currentAttack.Start(this, weapon);
         return true;
     }
