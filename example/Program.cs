@@ -130,6 +130,12 @@ namespace Example
             prefabs["piece_workbench"].GetComponent<CraftingStation>().m_name = "$piece_workbench";
             prefabs["Hammer"].GetComponent<PieceTable>().m_pieces.Add(prefabs["piece_workbench"]);
             Crafts(templates, prefabs);
+            // what the player's look meets: a box of the thing's size standing on its point
+            foreach (var (name, size) in Bodies)
+            {
+                var box = prefabs[name].AddComponent<BoxCollider>();
+                (box.size, box.center) = (size, new Vector3(0f, size.y / 2f, 0f));
+            }
 
             // As in a loaded scene, the lists are filled before the singletons wake up.
             var game = new GameObject("_GameMain");
@@ -249,6 +255,12 @@ namespace Example
             ("HelmetMage", "attach_skin/hood", typeof(SkinnedMeshRenderer), "Custom/Creature", new Vector3(0.4f, 0.4f, 0.4f)),
             ("Rock_3", "rock", typeof(MeshRenderer), "Custom/Piece", new Vector3(6f, 4f, 6f)),
             ("blackmarble_1x1", "blackmarble", typeof(MeshRenderer), "Custom/Piece", new Vector3(1f, 1f, 1f)),
+        };
+
+        // The bodies of the pieces and wild things the player looks at for their hover text: prefab and size.
+        static readonly (string, Vector3)[] Bodies =
+        {
+            ("piece_chest_wood", new Vector3(1.6f, 1f, 0.9f)), ("fire_pit", new Vector3(1.6f, 0.5f, 1.6f)), ("Beech_Sapling", new Vector3(0.4f, 1f, 0.4f)),
         };
 
         // The game's creatures: name, mind, faction, health.

@@ -21,14 +21,12 @@ namespace Eternal.Tests
             return go.AddComponent<Container>();
         }
 
-        /// <summary>A wooden chest two metres before the player's eyes, with a body the player's look meets.</summary>
+        /// <summary>A wooden chest two metres before the player's eyes, its middle where the player looks.</summary>
         private static Container ChestAhead()
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            Container chest = Chest("piece_chest_wood", me.m_eye.position + me.m_lookDir * 2f);
-            chest.gameObject.AddComponent<BoxCollider>();
-            return chest;
+            return Chest("piece_chest_wood", me.m_eye.position + me.m_lookDir * 2f - Vector3.up * 0.5f);
         }
 
         [Fact]
@@ -176,13 +174,15 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            var fire = Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit")).GetComponent<Fireplace>();
-            var sapling = Object.Instantiate(ZNetScene.instance.GetPrefab("Beech_Sapling"));
+            // a fire on the ground before the player and a sapling to its right
+            Vector3 look = me.m_lookDir, ahead = new Vector3(look.x, 0f, look.z).normalized;
+            var fire = Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit"), me.transform.position + ahead * 2.5f, Quaternion.identity).GetComponent<Fireplace>();
+            var sapling = Object.Instantiate(ZNetScene.instance.GetPrefab("Beech_Sapling"), me.transform.position + Vector3.Cross(Vector3.up, ahead) * 2.5f, Quaternion.identity);
             Text hover = Hud.instance.m_hoverName;
             try
             {
-                me.m_hovering = fire.gameObject;   // the player looks at the new fire: its start fuel, 3 at 5000 s each
-                Example.Program.Run(2);
+                Rest.LookAt(me, fire.transform.position);   // the player looks at the new fire: its start fuel, 3 at 5000 s each
+                Example.Program.Run(3);
                 Assert.Contains("Fuel lasts 4h 10m", hover.text);
                 fire.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_fuel, 0f);   // burned down
                 Example.Program.Run(1);
@@ -190,11 +190,11 @@ namespace Eternal.Tests
                 fire.m_infiniteFuel = true;
                 Example.Program.Run(1);
                 Assert.Contains("Burns forever", hover.text);
-                me.m_hovering = sapling;
-                Example.Program.Run(1);
+                Rest.LookAt(me, sapling.transform.position + Vector3.up * 0.5f);
+                Example.Program.Run(3);
                 Assert.Contains("Grown in 10s", hover.text);
             }
-            finally { me.m_hovering = null; Object.Destroy(fire.gameObject); Object.Destroy(sapling); }
+            finally { Rest.LookAt(me, me.m_eye.position + look); Object.Destroy(fire.gameObject); Object.Destroy(sapling); }
         }
     }
 }

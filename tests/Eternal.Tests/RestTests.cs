@@ -31,6 +31,15 @@ namespace Eternal.Tests
 
         internal static void Run(int frames) => Example.Program.Run(frames);
 
+        /// <summary>The player turns its look from its eyes to a point, as the mouse turns it.</summary>
+        internal static void LookAt(Player me, Vector3 at)
+        {
+            Vector3 to = (at - me.m_eye.position).normalized, now = me.m_lookDir;
+            float yaw(Vector3 d) => Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
+            float pitch(Vector3 d) => -(float)Math.Asin(d.y) * Mathf.Rad2Deg;
+            me.SetMouseLook(new Vector2(yaw(to) - yaw(now), pitch(now) - pitch(to)));
+        }
+
         /// <summary>A creature of a known prefab placed in the world, as a spawn makes it.</summary>
         internal static Character Spawn(string prefab, Vector3 pos)
         {

@@ -191,17 +191,33 @@ namespace Eternal.Tests
         {
             AtTrollCave(() =>
             {
-                Character troll = Rest.Spawn("Troll", Player.m_localPlayer.transform.position + new Vector3(5f, 0f, 0f));
+                Player me = Player.m_localPlayer;
+                Vector3 home = me.transform.position, look = me.m_lookDir;
+                // a troll the player looks at, outside and then in the dungeon: the name on the plate over its head
+                Character troll = Rest.Spawn("Troll", home + new Vector3(3f, 0f, 0f));
+                string Plate()
+                {
+                    Rest.LookAt(me, troll.transform.position + Vector3.up);
+                    Rest.Run(3);
+                    return Traverse.Create(EnemyHud.instance).Field("m_huds").GetValue<Dictionary<Character, EnemyHud.HudData>>()[troll].m_name.text;
+                }
                 try
                 {
                     troll.SetLevel(3);
                     troll.GetComponent<ZNetView>().GetZDO().Set("ed_mods", "Juggernaut,Swift");
-                    string name = troll.GetHoverName();
+                    string name = Plate();
+                    Assert.DoesNotContain(" Lv ", name);
                     troll.transform.position = Up(4f);
-                    Assert.Equal(name + " Lv 3 [Juggernaut, Swift]", troll.GetHoverName());
-                    using (Rest.Setting("Dungeon", "ShowLevelInName", false)) Assert.Equal(name, troll.GetHoverName());
+                    me.transform.position = Up(0f);
+                    Assert.Equal(name + " Lv 3 [Juggernaut, Swift]", Plate());
+                    using (Rest.Setting("Dungeon", "ShowLevelInName", false)) Assert.Equal(name, Plate());
                 }
-                finally { Gone(troll); }
+                finally
+                {
+                    me.transform.position = home;
+                    Rest.LookAt(me, me.m_eye.position + look);
+                    Gone(troll);
+                }
             });
         }
     }
