@@ -1,8 +1,8 @@
 // Stand-in for the game's own assemblies: InventoryGui, the inventory, container and crafting window. It keeps what
 // is open, dragged and selected, shows the player's and the open chest's panels with their grids, redrawn each frame,
 // and its crafting panel (CRAFT and UPGRADE tabs) at the player's station, listing the recipes made there (or the bag's
-// items they upgrade), a row's click selecting it; the craft button crafts the selected recipe, the trash button
-// destroys the dragged item, the skills button opens the skills dialog.
+// items they upgrade), a row's click selecting it as the recipe to craft (and the item to upgrade); the craft button
+// crafts it, the trash button destroys the dragged item, the skills button opens the skills dialog.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -160,7 +160,7 @@ public class InventoryGui : MonoBehaviour
     }
 
     // The crafting panel shows while the player uses a station, its list made again when the station or tab changes or
-    // the window opens or a craft is done; a pressed craft is made once its time is up.
+    // the window opens or a craft is done; a pressed craft is made once its time is up, and is over whether made or not.
     private void Update()
     {
         if (!m_visible)
@@ -190,6 +190,7 @@ public class InventoryGui : MonoBehaviour
             m_craftTimer += Time.deltaTime;
             if (m_craftTimer >= m_craftDuration)
             {
+                m_craftTimer = -1f;
                 DoCrafting(player);
             }
         }
@@ -234,10 +235,8 @@ public class InventoryGui : MonoBehaviour
 
     private void OnCraftPressed()
     {
-        if (m_selectedRecipe != null)
+        if (m_craftRecipe != null)
         {
-            m_craftRecipe = m_selectedRecipe.Recipe;
-            m_craftUpgradeItem = m_selectedRecipe.ItemData;
             m_craftTimer = 0f;
         }
     }
@@ -257,9 +256,6 @@ public class InventoryGui : MonoBehaviour
     {
         Recipe recipe = m_craftRecipe;
         ItemDrop.ItemData upgrade = m_craftUpgradeItem;
-        m_craftTimer = -1f;
-        m_craftRecipe = null;
-        m_craftUpgradeItem = null;
         m_listDirty = true;
         if (recipe == null || recipe.m_item == null)
         {
@@ -309,10 +305,15 @@ public class InventoryGui : MonoBehaviour
             }
         }
         m_recipeListRoot.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, Mathf.Max(m_recipeListBaseSize, m_availableRecipes.Count * m_recipeListSpace));
-        if (selected != null)
-        {
-            m_selectedRecipe = m_availableRecipes.Find(pair => pair.Recipe == selected.Recipe && pair.ItemData == selected.ItemData);
-        }
+        SelectRecipe(selected != null ? m_availableRecipes.Find(pair => pair.Recipe == selected.Recipe && pair.ItemData == selected.ItemData) : null);
+    }
+
+    // The selected row is the recipe to craft and, on the UPGRADE tab, the item to upgrade.
+    private void SelectRecipe(RecipeDataPair pair)
+    {
+        m_selectedRecipe = pair;
+        m_craftRecipe = pair != null ? pair.Recipe : null;
+        m_craftUpgradeItem = pair != null ? pair.ItemData : null;
     }
 
     // A row under the list root: the item's icon and name; its click selects it.
@@ -326,7 +327,7 @@ public class InventoryGui : MonoBehaviour
         UiParts.Part("icon", row, new Vector2(0f, 0.5f), Vector2.zero, new Vector2(m_recipeListSpace, m_recipeListSpace), typeof(Image)).GetComponent<Image>().sprite = recipe.m_item.m_itemData.GetIcon();
         string name = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
         UiParts.Part("name", row, new Vector2(0f, 0.5f), new Vector2(m_recipeListSpace + 6f, 0f), new Vector2(250f, m_recipeListSpace), typeof(Text)).GetComponent<Text>().text = item != null ? name + " " + (item.m_quality + 1) : name;
-        row.GetComponent<Button>().onClick.AddListener(() => m_selectedRecipe = pair);
+        row.GetComponent<Button>().onClick.AddListener(() => SelectRecipe(pair));
         pair.InterfaceElement = row.gameObject;
         m_availableRecipes.Add(pair);
     }

@@ -120,16 +120,28 @@ namespace Eternal.Tests
         public void RefiningAnAngelicItemCannotTakeItOutOfTheInventory()
         {
             Mod.Start();
-            var gui = InventoryGui.instance;
-            const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
-            FieldInfo upgrade = typeof(InventoryGui).GetField("m_craftUpgradeItem", Own);
+            Player me = Player.m_localPlayer;
+            InventoryGui gui = InventoryGui.instance;
             ItemDrop.ItemData sword = Spawned("SwordBronze");
-            Inventory bag = Player.m_localPlayer.GetInventory();
+            Inventory bag = me.GetInventory();
+            int bronze = bag.CountItems("$item_bronze"), wood = bag.CountItems("$item_wood");
+            var forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge"), me.transform.position + Vector3.left * 2f, Quaternion.identity).GetComponent<CraftingStation>();
             try
             {
-                // the game's crafting step with the Angelic sword as the item being refined
-                upgrade.SetValue(gui, sword);
-                typeof(InventoryGui).GetMethod("DoCrafting", Own).Invoke(gui, new object[] { Player.m_localPlayer });
+                // at its vanilla top of 4, the extra quality takes it to 5 at the forge: 4 x 4 bronze and 4 x 1 wood
+                sword.m_quality = 4;
+                bag.AddItem(ObjectDB.instance.GetItemPrefab("Bronze"), 16);
+                bag.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 4);
+                Assert.True(forge.Interact(me, false, false));
+                gui.m_tabUpgrade.onClick.Invoke();
+                Example.Program.Run(2);
+                gui.m_recipeListRoot.Cast<Transform>().Single(r => r.Find("name").GetComponent<UnityEngine.UI.Text>().text == Localization.instance.Localize(sword.m_shared.m_name) + " 5")
+                    .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                gui.m_craftButton.onClick.Invoke();
+                Example.Program.Run(90);
+                Assert.Equal(5, sword.m_quality);
+                Assert.Equal(bronze, bag.CountItems("$item_bronze"));
+                Assert.Equal(wood, bag.CountItems("$item_wood"));
                 Assert.False(bag.RemoveItem(sword));
                 Assert.Contains(sword, bag.GetAllItems());
                 // a plain item is removed as usual
@@ -138,9 +150,50 @@ namespace Eternal.Tests
             }
             finally
             {
+                gui.m_tabCraft.onClick.Invoke();
+                gui.Hide();
+                UnityEngine.Object.Destroy(forge.gameObject);
                 // the guard lapses after four seconds
                 Example.Program.Run(300);
                 Assert.True(bag.RemoveItem(sword));
+            }
+        }
+
+        [Fact]
+        public void PlainsAngelicGearIsNotUpgradedAtAnOrdinaryForge()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            InventoryGui gui = InventoryGui.instance;
+            ItemDrop.ItemData sword = Spawned("SwordBlackmetal");
+            Inventory bag = me.GetInventory();
+            var forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge"), me.transform.position + Vector3.left * 2f, Quaternion.identity).GetComponent<CraftingStation>();
+            // quality 2 takes 10 black metal and a wood
+            bag.AddItem(ObjectDB.instance.GetItemPrefab("BlackMetal"), 10);
+            bag.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 1);
+            int metal = bag.CountItems("$item_blackmetal");
+            try
+            {
+                Assert.True(forge.Interact(me, false, false));
+                gui.m_tabUpgrade.onClick.Invoke();
+                Example.Program.Run(2);
+                gui.m_recipeListRoot.Cast<Transform>().Single(r => r.Find("name").GetComponent<UnityEngine.UI.Text>().text == Localization.instance.Localize(sword.m_shared.m_name) + " 2")
+                    .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                gui.m_craftButton.onClick.Invoke();
+                Example.Program.Run(90);
+                Assert.Equal(1, sword.m_quality);
+                Assert.Equal(metal, bag.CountItems("$item_blackmetal"));
+                Assert.Equal("Plains-tier and higher Angelic gear must be upgraded at a Black Forge.", MessageHud.instance.m_lastMessage);
+            }
+            finally
+            {
+                gui.m_tabCraft.onClick.Invoke();
+                gui.Hide();
+                UnityEngine.Object.Destroy(forge.gameObject);
+                bag.RemoveItem("$item_blackmetal", 10);
+                bag.RemoveItem("$item_wood", 1);
+                bag.RemoveItem(sword);
+                Example.Program.Run(1);
             }
         }
 
