@@ -53,6 +53,11 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // every collider made and not destroyed, in the order made: what the physics queries look through
+        internal static readonly List<Collider> s_made = new List<Collider>();
+
+        public Collider() { s_made.Add(this); }
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
@@ -170,8 +175,9 @@ namespace UnityEngine
         {
             bool withTriggers = triggers == QueryTriggerInteraction.Collide || triggers == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
             var list = new List<Collider>();
-            foreach (Collider c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-                if (c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && (withTriggers || !c.isTrigger)) list.Add(c);
+            Collider.s_made.RemoveAll(c => c.m_destroyed);
+            foreach (Collider c in Collider.s_made)
+                if (c.gameObject != null && c.gameObject.activeInHierarchy && c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && (withTriggers || !c.isTrigger)) list.Add(c);
             return list;
         }
 
