@@ -135,9 +135,7 @@ namespace Eternal.Tests
                 Assert.True(forge.Interact(me, false, false));
                 gui.m_tabUpgrade.onClick.Invoke();
                 Example.Program.Run(2);
-                gui.m_recipeListRoot.Cast<Transform>().Single(r => r.Find("name").GetComponent<UnityEngine.UI.Text>().text == Localization.instance.Localize(sword.m_shared.m_name) + " 5")
-                    .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-                gui.m_craftButton.onClick.Invoke();
+                Rest.Craft(Localization.instance.Localize(sword.m_shared.m_name) + " 5");
                 Example.Program.Run(90);
                 Assert.Equal(5, sword.m_quality);
                 Assert.Equal(bronze, bag.CountItems("$item_bronze"));
@@ -177,9 +175,7 @@ namespace Eternal.Tests
                 Assert.True(forge.Interact(me, false, false));
                 gui.m_tabUpgrade.onClick.Invoke();
                 Example.Program.Run(2);
-                gui.m_recipeListRoot.Cast<Transform>().Single(r => r.Find("name").GetComponent<UnityEngine.UI.Text>().text == Localization.instance.Localize(sword.m_shared.m_name) + " 2")
-                    .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-                gui.m_craftButton.onClick.Invoke();
+                Rest.Craft(Localization.instance.Localize(sword.m_shared.m_name) + " 2");
                 Example.Program.Run(90);
                 Assert.Equal(1, sword.m_quality);
                 Assert.Equal(metal, bag.CountItems("$item_blackmetal"));

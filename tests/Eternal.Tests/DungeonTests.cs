@@ -176,25 +176,22 @@ namespace Eternal.Tests
             finally { me.TeleportTo(home, Quaternion.identity, true); Example.Program.Run(240); }
         }
 
-        [Fact]
-        public void BossesOfATrollCaveTakeItsCreatureSpawnPointsDeepIn()
+        /// <summary>A trip's bosses placed in the location spawned at a far site, as a trip in ends (the way in is its inner door, 50 m above its entrance); what was logged.</summary>
+        static string Populate(string location, Vector3 site, int frames)
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            Vector3 site = new Vector3(-7000f, 2000f, -7000f);
             Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
-            Inside.Call("BrareVia.DungeonTheme", "Remember", site, "TrollCave02", null);
-            ZoneSystem.instance.SpawnLocation(ZoneSystem.instance.GetLocation("TrollCave02"), 0, site, Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
-            var stone = new GameObject("t7_stone").AddComponent<ZNetView>();
+            Inside.Call("BrareVia.DungeonTheme", "Remember", site, location, null);
+            ZoneSystem.instance.SpawnLocation(ZoneSystem.instance.GetLocation(location), 0, site, Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
+            var stone = new GameObject("trip_stone").AddComponent<ZNetView>();
             try
             {
-                // as a trip in ends: the way in is the cave's inner door, 50 m above its entrance
-                string said = Mod.Printed(() =>
+                return Mod.Printed(() =>
                 {
                     me.StartCoroutine((System.Collections.IEnumerator)Inside.Call("BrareVia.EndlessBosses", "Populate", me, site, site + Vector3.up * 50f, stone));
-                    Example.Program.Run(240);
+                    Example.Program.Run(frames);
                 });
-                Assert.Equal(2, Regex.Matches(said, "'Troll' lvl .* on a spawn point").Count);
             }
             finally
             {
@@ -207,35 +204,20 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void BossesOfATrollCaveTakeItsCreatureSpawnPointsDeepIn()
+        {
+            string said = Populate("TrollCave02", new Vector3(-7000f, 2000f, -7000f), 240);
+            Assert.Equal(2, Regex.Matches(said, "'Troll' lvl .* on a spawn point").Count);
+        }
+
+        [Fact]
         public void BossesOfACryptTakeItsRoomsPastTheEntranceChamber()
         {
-            Mod.Start();
-            Player me = Player.m_localPlayer;
-            Vector3 site = new Vector3(7000f, 2000f, -7000f);
-            Inside.Call("BrareVia.EndlessReset", "Register", site, (int)Inside.Call("BrareVia.EndlessReset", "Today"));
-            Inside.Call("BrareVia.DungeonTheme", "Remember", site, "Crypt4", null);
-            ZoneSystem.instance.SpawnLocation(ZoneSystem.instance.GetLocation("Crypt4"), 0, site, Quaternion.identity, ZoneSystem.SpawnMode.Full, null);
-            var stone = new GameObject("t8_stone").AddComponent<ZNetView>();
-            try
-            {
-                // as a trip in ends, once its rooms are laid: the way in is the crypt's inner door, 50 m above its entrance
-                string said = Mod.Printed(() =>
-                {
-                    me.StartCoroutine((System.Collections.IEnumerator)Inside.Call("BrareVia.EndlessBosses", "Populate", me, site, site + Vector3.up * 50f, stone));
-                    Example.Program.Run(360);
-                });
-                MatchCollection placed = Regex.Matches(said, @"placed (\d+) m from the entrance");
-                Assert.NotEmpty(placed);
-                Assert.All(placed, m => Assert.True(int.Parse(m.Groups[1].Value) >= 40, said));
-            }
-            finally
-            {
-                Inside.Call("BrareVia.EndlessReset", "FailSite", site, "test over");
-                foreach (Transform t in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
-                    if (t.parent == null && (t.position - site).magnitude < 100f) UnityEngine.Object.Destroy(t.gameObject);
-                UnityEngine.Object.Destroy(stone.gameObject);
-                Example.Program.Run(1);
-            }
+            // once its rooms are laid
+            string said = Populate("Crypt4", new Vector3(7000f, 2000f, -7000f), 360);
+            MatchCollection placed = Regex.Matches(said, @"placed (\d+) m from the entrance");
+            Assert.NotEmpty(placed);
+            Assert.All(placed, m => Assert.True(int.Parse(m.Groups[1].Value) >= 40, said));
         }
 
         [Fact]

@@ -293,9 +293,7 @@ namespace Eternal.Tests
                 chest.transform.position = me.transform.position + Vector3.right * 60f;
                 int helmets = Bag("$item_helmetleather");
                 Example.Program.Run(40);
-                InventoryGui.instance.m_recipeListRoot.Cast<Transform>().Single(r => r.Find("name").GetComponent<UnityEngine.UI.Text>().text == Localization.instance.Localize("$item_helmetleather"))
-                    .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-                InventoryGui.instance.m_craftButton.onClick.Invoke();
+                Rest.Craft(Localization.instance.Localize("$item_helmetleather"));
                 Example.Program.Run(120);
                 Assert.Equal(helmets + 1, Bag("$item_helmetleather"));
                 Assert.Equal(2, chest.GetComponent<Container>().GetInventory().CountItems("$item_leatherscraps"));

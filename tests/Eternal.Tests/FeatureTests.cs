@@ -233,9 +233,7 @@ namespace Eternal.Tests
                 // at the workbench the window lists its recipes: the leather helmet (six leather scraps) is picked and crafted
                 Assert.True(bench.GetComponent<CraftingStation>().Interact(me, false, false));
                 Example.Program.Run(2);
-                Transform row = gui.m_recipeListRoot.Cast<Transform>().Single(r => r.Find("name").GetComponent<UnityEngine.UI.Text>().text == Localization.instance.Localize("$item_helmetleather"));
-                row.GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-                gui.m_craftButton.onClick.Invoke();
+                Rest.Craft(Localization.instance.Localize("$item_helmetleather"));
                 Example.Program.Run(90);
                 Assert.Equal(helmets + 1, me.GetInventory().CountItems("$item_helmetleather"));
                 Assert.Equal(4, chest.GetInventory().CountItems("$item_leatherscraps"));

@@ -31,6 +31,14 @@ namespace Eternal.Tests
 
         internal static void Run(int frames) => Example.Program.Run(frames);
 
+        /// <summary>The player clicks the crafting panel's row of that name and presses Craft.</summary>
+        internal static void Craft(string row)
+        {
+            InventoryGui gui = InventoryGui.instance;
+            gui.m_recipeListRoot.Cast<Transform>().Single(r => r.Find("name").GetComponent<UnityEngine.UI.Text>().text == row).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            gui.m_craftButton.onClick.Invoke();
+        }
+
         /// <summary>The player turns its look from its eyes to a point, as the mouse turns it.</summary>
         internal static void LookAt(Player me, Vector3 at)
         {
