@@ -1,5 +1,6 @@
 // Stand-in for the game's own assemblies: InventoryGrid, the grid of slots that shows an inventory: a slot object
-// for each cell under its root; nothing is drawn in them.
+// for each cell under its root, whose click tells the window what lies there; nothing is drawn in them.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -21,6 +22,8 @@ public class InventoryGrid : MonoBehaviour
     }
 
     public RectTransform m_gridRoot;
+
+    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
 
     public float m_elementSpace = 70f;
 
@@ -64,11 +67,21 @@ public class InventoryGrid : MonoBehaviour
             {
                 Element element = new Element();
                 element.m_pos = new Vector2i(x, y);
-                element.m_go = UiParts.Part("Slot", m_gridRoot, Vector2.up, new Vector2(x, -y) * m_elementSpace, new Vector2(64f, 64f), typeof(Image)).gameObject;
+                element.m_go = UiParts.Part("Slot", m_gridRoot, Vector2.up, new Vector2(x, -y) * m_elementSpace, new Vector2(64f, 64f), typeof(Image), typeof(Button)).gameObject;
+                element.m_go.GetComponent<Button>().onClick.AddListener(() => OnLeftClick(element.m_pos));
                 m_elements.Add(element);
             }
         }
         m_gridRoot.sizeDelta = new Vector2(width, height) * m_elementSpace;
+    }
+
+    // A slot's click selects what lies in it.
+    private void OnLeftClick(Vector2i pos)
+    {
+        if (m_onSelected != null)
+        {
+            m_onSelected(this, m_inventory.GetItemAt(pos.x, pos.y), pos, Modifier.Select);
+        }
     }
 
     private void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)

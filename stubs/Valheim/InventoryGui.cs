@@ -107,9 +107,11 @@ public class InventoryGui : MonoBehaviour
     }
 
     // A panel's grid: its rows hang from the panel's top left, under the title.
-    private static InventoryGrid Grid(RectTransform panel)
+    private InventoryGrid Grid(RectTransform panel)
     {
-        return UiParts.Part("Grid", panel, Vector2.up, new Vector2(20f, -40f), new Vector2(560f, 280f), typeof(InventoryGrid)).GetComponent<InventoryGrid>();
+        InventoryGrid grid = UiParts.Part("Grid", panel, Vector2.up, new Vector2(20f, -40f), new Vector2(560f, 280f), typeof(InventoryGrid)).GetComponent<InventoryGrid>();
+        grid.m_onSelected = OnSelectedItem;
+        return grid;
     }
 
     // A button with its label, 120 x 40, its corner at the parent's same corner.

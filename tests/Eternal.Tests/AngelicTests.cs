@@ -201,10 +201,14 @@ namespace Eternal.Tests
             me.GetInventory().AddItem(plain);
             Vector3 at = me.transform.position + new Vector3(3f, 0f, 0f);
             ItemDrop kept = ItemDrop.DropItem(sword, 1, at, Quaternion.identity), gone = ItemDrop.DropItem(plain, 1, at, Quaternion.identity);
+            // in the window the item is picked up from its slot, the trash pressed, and the window closed
             void Trash(ItemDrop.ItemData item)
             {
-                Traverse.Create(InventoryGui.instance).Method("SetupDragItem", new[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) }).GetValue(item, me.GetInventory(), 1);
+                InventoryGui.instance.Show(null);
+                Example.Program.Run(1);
+                InventoryGui.instance.m_player.Find("Grid/Root").GetChild(item.m_gridPos.y * me.GetInventory().GetWidth() + item.m_gridPos.x).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
                 InventoryGui.instance.m_player.Find("Trash").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                InventoryGui.instance.Hide();
             }
             try
             {

@@ -249,6 +249,15 @@ namespace Eternal.Tests
             }
         }
 
+        /// <summary>The server's next look over the world for the player's chests (every four minutes, a few frames long), now.</summary>
+        static void VaultIndex()
+        {
+            var index = Traverse.Create(AccessTools.TypeByName("BrareVia.Vault"));
+            for (int i = 0; i < 600 && index.Field("_indexing").GetValue<bool>(); i++) Example.Program.Run(1);
+            index.Field("_indexAt").SetValue(-999f);
+            for (int i = 0; i < 600 && index.Field("_indexAt").GetValue<float>() < 0f; i++) Example.Program.Run(1);
+        }
+
         [Fact]
         public void TheVaultListsWhatYourChestsHoldTakesFromThemAndCraftsWithThem()
         {
@@ -269,11 +278,7 @@ namespace Eternal.Tests
             Type vault = AccessTools.TypeByName("BrareVia.Vault");
             try
             {
-                // The server finds the new chest at its next look over the world (every four minutes, a few frames long).
-                var index = Traverse.Create(vault);
-                for (int i = 0; i < 600 && index.Field("_indexing").GetValue<bool>(); i++) Example.Program.Run(1);
-                index.Field("_indexAt").SetValue(-999f);
-                for (int i = 0; i < 600 && index.Field("_indexAt").GetValue<float>() < 0f; i++) Example.Program.Run(1);
+                VaultIndex();
                 Traverse.Create(vault).Method("RequestList").GetValue();
                 Example.Program.Run(30);
                 Assert.Equal(30, Traverse.Create(vault).Method("Count", "$item_wood").GetValue<int>());
@@ -324,9 +329,45 @@ namespace Eternal.Tests
                 if (hammer != null) { me.UnequipItem(hammer); me.GetInventory().RemoveItem(hammer); }
                 table.m_selectedPiece = 0;
                 if (Bag("$item_wood") < wood) me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), wood - Bag("$item_wood"));
-                UnityEngine.Object.Destroy(chest);
+                // the chests are taken down with their data, so the vault's later looks do not find them
+                ZNetScene.instance.Destroy(chest);
                 UnityEngine.Object.Destroy(bench);
-                if (second != null) UnityEngine.Object.Destroy(second);
+                if (second != null) ZNetScene.instance.Destroy(second);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
+        public void CtrlClickingAnItemInTheBagWithTheVaultOpenStoresItInYourChest()
+        {
+            Player me = Me;
+            Piece chestPiece = ZNetScene.instance.GetPrefab("piece_chest_wood").GetComponent<Piece>();
+            var before = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None);
+            me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 10);
+            Assert.True(me.PlacePiece(chestPiece));
+            Container chest = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => !before.Contains(c));
+            ItemDrop.ItemData resin = me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 5);
+            try
+            {
+                VaultIndex();
+                // the inventory open, the Vault opened by its button, Ctrl held over the resin's slot
+                InventoryGui.instance.Show(null);
+                Example.Program.Run(2);
+                GameObject.Find("Btn_Vault").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Example.Program.Run(2);
+                Input.SetKey(KeyCode.LeftControl, true);
+                InventoryGui.instance.m_player.Find("Grid/Root").GetChild(resin.m_gridPos.y * me.GetInventory().GetWidth() + resin.m_gridPos.x).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Input.SetKey(KeyCode.LeftControl, false);
+                Example.Program.Run(30);
+                Assert.DoesNotContain(resin, me.GetInventory().GetAllItems());
+                Assert.Equal(5, chest.GetInventory().CountItems("$item_resin"));
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.LeftControl, false);
+                InventoryGui.instance.Hide();
+                me.GetInventory().RemoveItem(resin);
+                ZNetScene.instance.Destroy(chest.gameObject);
                 Example.Program.Run(1);
             }
         }
