@@ -117,7 +117,8 @@ namespace Example
             // the player's body, which Thor borrows at the start temple
             prefabs["Player"] = WorldObject(templates, "Player", new[] { typeof(Player), typeof(VisEquipment), typeof(Rigidbody), typeof(CapsuleCollider) });
             prefabs["Beech_Sapling"].GetComponent<Plant>().m_grownPrefabs = new[] { prefabs["Beech1"] };
-            prefabs["RaspberryBush"].GetComponent<Pickable>().m_itemPrefab = prefabs["Raspberries"];
+            // a raspberry bush gives a berry, and grows back five hours after it is picked
+            (prefabs["RaspberryBush"].GetComponent<Pickable>().m_itemPrefab, prefabs["RaspberryBush"].GetComponent<Pickable>().m_respawnTimeMinutes) = (prefabs["Raspberries"], 300f);
             var portal = prefabs["portal_wood"].GetComponent<TeleportWorld>();
             portal.m_model = portal.transform.Find("small_portal").GetComponent<Renderer>();
             portal.m_target_found = portal.transform.Find("_target_found").gameObject;
@@ -261,6 +262,7 @@ namespace Example
         static readonly (string, Vector3)[] Bodies =
         {
             ("piece_chest_wood", new Vector3(1.6f, 1f, 0.9f)), ("fire_pit", new Vector3(1.6f, 0.5f, 1.6f)), ("Beech_Sapling", new Vector3(0.4f, 1f, 0.4f)),
+            ("RaspberryBush", new Vector3(1.2f, 1f, 1.2f)),
         };
 
         // The game's creatures: name, mind, faction, health.

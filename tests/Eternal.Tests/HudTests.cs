@@ -170,14 +170,15 @@ namespace Eternal.Tests
         }
 
         [Fact]
-        public void LookingAtAFireOrAPlantTellsHowLongItLastsOrGrows()
+        public void LookingAtAFireAPlantOrAPickedBushTellsHowLongItLastsOrGrows()
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            // a fire on the ground before the player and a sapling to its right
+            // a fire on the ground before the player, a sapling to its right and a raspberry bush to its left
             Vector3 look = me.m_lookDir, ahead = new Vector3(look.x, 0f, look.z).normalized;
             var fire = Object.Instantiate(ZNetScene.instance.GetPrefab("fire_pit"), me.transform.position + ahead * 2.5f, Quaternion.identity).GetComponent<Fireplace>();
             var sapling = Object.Instantiate(ZNetScene.instance.GetPrefab("Beech_Sapling"), me.transform.position + Vector3.Cross(Vector3.up, ahead) * 2.5f, Quaternion.identity);
+            var bush = Object.Instantiate(ZNetScene.instance.GetPrefab("RaspberryBush"), me.transform.position - Vector3.Cross(Vector3.up, ahead) * 2.5f, Quaternion.identity).GetComponent<Pickable>();
             Text hover = Hud.instance.m_hoverName;
             try
             {
@@ -193,8 +194,20 @@ namespace Eternal.Tests
                 Rest.LookAt(me, sapling.transform.position + Vector3.up * 0.5f);
                 Example.Program.Run(3);
                 Assert.Contains("Grown in 10s", hover.text);
+                // picked, the bush grows back in its five hours
+                Assert.True(bush.Interact(me, false, false));
+                Rest.LookAt(me, bush.transform.position + Vector3.up * 0.5f);
+                Example.Program.Run(3);
+                Assert.Contains("Grows back in 5h 0m", hover.text);
             }
-            finally { Rest.LookAt(me, me.m_eye.position + look); Object.Destroy(fire.gameObject); Object.Destroy(sapling); }
+            finally
+            {
+                Rest.LookAt(me, me.m_eye.position + look);
+                Object.Destroy(fire.gameObject);
+                Object.Destroy(sapling);
+                Object.Destroy(bush.gameObject);
+                foreach (ItemDrop berry in Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None)) if (berry.name.StartsWith("Raspberries")) Object.Destroy(berry.gameObject);
+            }
         }
     }
 }
