@@ -206,7 +206,7 @@ namespace Eternal.Tests
             {
                 InventoryGui.instance.Show(null);
                 Example.Program.Run(1);
-                InventoryGui.instance.m_player.Find("Grid/Root").GetChild(item.m_gridPos.y * me.GetInventory().GetWidth() + item.m_gridPos.x).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Rest.ClickSlot(item);
                 InventoryGui.instance.m_player.Find("Trash").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
                 InventoryGui.instance.Hide();
             }

@@ -356,7 +356,7 @@ namespace Eternal.Tests
                 GameObject.Find("Btn_Vault").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
                 Example.Program.Run(2);
                 Input.SetKey(KeyCode.LeftControl, true);
-                InventoryGui.instance.m_player.Find("Grid/Root").GetChild(resin.m_gridPos.y * me.GetInventory().GetWidth() + resin.m_gridPos.x).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Rest.ClickSlot(resin);
                 Input.SetKey(KeyCode.LeftControl, false);
                 Example.Program.Run(30);
                 Assert.DoesNotContain(resin, me.GetInventory().GetAllItems());

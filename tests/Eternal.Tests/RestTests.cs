@@ -39,6 +39,13 @@ namespace Eternal.Tests
             gui.m_craftButton.onClick.Invoke();
         }
 
+        /// <summary>The player clicks the slot of the open inventory window that holds the bag's item.</summary>
+        internal static void ClickSlot(ItemDrop.ItemData item)
+        {
+            InventoryGui.instance.m_player.Find("Grid/Root").GetChild(item.m_gridPos.y * Player.m_localPlayer.GetInventory().GetWidth() + item.m_gridPos.x)
+                .GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        }
+
         /// <summary>The player turns its look from its eyes to a point, as the mouse turns it.</summary>
         internal static void LookAt(Player me, Vector3 at)
         {
