@@ -1,4 +1,5 @@
-// Stand-in for the game's own assemblies: Humanoid, a character that carries an inventory and equips items in its slots.
+// Stand-in for the game's own assemblies: Humanoid, a character that carries an inventory and equips items in its slots;
+// a worn item's equip effect is on the body while it is worn.
 using UnityEngine;
 
 public class Humanoid : Character
@@ -61,7 +62,7 @@ public class Humanoid : Character
             || item == m_helmetItem || item == m_shoulderItem || item == m_utilityItem || item == m_ammoItem);
     }
 
-    // The item goes to the slot its type names; whatever held that slot is taken off first.
+    // The item goes to the slot its type names; whatever held that slot is taken off first. Its equip effect goes on the body.
     public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || IsItemEquiped(item)) return false;
@@ -108,6 +109,7 @@ public class Humanoid : Character
                 return false;
         }
         item.m_equipped = true;
+        if (item.m_shared.m_equipStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect);
         return true;
     }
 
@@ -123,6 +125,7 @@ public class Humanoid : Character
         if (m_utilityItem == item) m_utilityItem = null;
         if (m_ammoItem == item) m_ammoItem = null;
         item.m_equipped = false;
+        if (item.m_shared.m_equipStatusEffect != null) m_seman.m_statusEffects.Remove(m_seman.GetStatusEffect(item.m_shared.m_equipStatusEffect.NameHash()));
     }
 
     public void UnequipAllItems()

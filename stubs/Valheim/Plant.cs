@@ -1,4 +1,4 @@
-// Stand-in for the game's own assemblies: Plant, a sapling or seedling and what it grows into.
+// Stand-in for the game's own assemblies: Plant, a sapling or seedling and what it grows into; it notes the network time it is planted at.
 using System;
 using UnityEngine;
 
@@ -29,6 +29,8 @@ public class Plant : MonoBehaviour, Hoverable
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid() && ZNet.instance != null && m_nview.GetZDO().GetLong("plantTime", 0L) == 0L)
+            m_nview.GetZDO().Set("plantTime", ZNet.instance.GetTime().Ticks);
     }
 
     private Status GetStatus()

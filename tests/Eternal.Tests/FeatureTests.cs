@@ -55,6 +55,17 @@ namespace Eternal.Tests
             Assert.NotNull(db.GetItemPrefab("Eternal_StaffFire"));
             Assert.NotNull(db.GetItemPrefab("Eternal_SkullSummoner"));
             Assert.NotNull(db.GetItemPrefab("HelmetEternal"));
+            // The cape, put on as the player uses it, gives its feather fall; taken off, the effect goes.
+            Player me = Player.m_localPlayer;
+            ItemDrop.ItemData cape = me.GetInventory().AddItem(db.GetItemPrefab("Eternal_WorldwalkerCape"), 1);
+            try
+            {
+                me.UseItem(null, cape, true);
+                Assert.Contains(me.GetSEMan().GetStatusEffects(), se => se is SE_Stats s && s.m_maxMaxFallSpeed == 5f && s.m_fallDamageModifier == -1f);
+                me.UseItem(null, cape, true);
+                Assert.DoesNotContain(me.GetSEMan().GetStatusEffects(), se => se is SE_Stats s && s.m_maxMaxFallSpeed > 0f);
+            }
+            finally { me.UnequipItem(cape, false); me.GetInventory().RemoveItem(cape); }
             // Extra quality: gear with a vanilla top above 1 goes to MaxQuality (10); its station level past the top stays at min + top - 1.
             GameObject shield = db.GetItemPrefab("ShieldWood");
             Assert.Equal(10, shield.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxQuality);

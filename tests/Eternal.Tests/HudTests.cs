@@ -194,6 +194,8 @@ namespace Eternal.Tests
                 Rest.LookAt(me, sapling.transform.position + Vector3.up * 0.5f);
                 Example.Program.Run(3);
                 Assert.Contains("Grown in 10s", hover.text);
+                Example.Program.Run(120);   // two seconds of the world's time pass
+                Assert.Contains("Grown in 8s", hover.text);
                 // picked, the bush grows back in its five hours
                 Assert.True(bush.Interact(me, false, false));
                 Rest.LookAt(me, bush.transform.position + Vector3.up * 0.5f);
