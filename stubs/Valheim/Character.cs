@@ -1,5 +1,6 @@
 // Stand-in for the game's own assemblies: Character, every living creature and the player. Holds its state in fields; a creature's
-// body turns toward where it looks, and no other movement, combat or animation rule of the game is rebuilt.
+// body turns toward where it looks, and a hit's damage of each type is scaled by the body's modifier for it (Weak 1.5, VeryWeak 2,
+// Resistant 0.5, VeryResistant 0.25, Immune and Ignore 0); no other movement, combat or animation rule of the game is rebuilt.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -240,8 +241,17 @@ public class Character : MonoBehaviour
     {
         if (IsDead()) return;
         m_lastHit = hit;
+        // after the patches that change the hit or the body's modifiers, each type is scaled by its modifier
+        HitData.DamageModifiers m = m_damageModifiers;
+        ref HitData.DamageTypes d = ref hit.m_damage;
+        d.m_blunt *= Factor(m.m_blunt); d.m_slash *= Factor(m.m_slash); d.m_pierce *= Factor(m.m_pierce); d.m_chop *= Factor(m.m_chop);
+        d.m_pickaxe *= Factor(m.m_pickaxe); d.m_fire *= Factor(m.m_fire); d.m_frost *= Factor(m.m_frost);
+        d.m_lightning *= Factor(m.m_lightning); d.m_poison *= Factor(m.m_poison); d.m_spirit *= Factor(m.m_spirit);
         ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
     }
+
+    // by the modifier's place: Normal 1, Resistant 0.5, Weak 1.5, VeryWeak 2, VeryResistant 0.25, Immune 0, Ignore 0
+    static float Factor(HitData.DamageModifier mod) { return new[] { 1f, 0.5f, 1.5f, 2f, 0.25f, 0f, 0f }[(int)mod]; }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod)
     {

@@ -25,7 +25,10 @@ public class HitData
         Normal,
         Resistant,
         Weak,
-        VeryWeak
+        VeryWeak,
+        VeryResistant,
+        Immune,
+        Ignore
     }
 
     public enum HitType

@@ -140,8 +140,9 @@ namespace Eternal.Tests
                 Assert.Equal(max * 1.6f, ch.GetMaxHealth(), 3);
                 Assert.Equal(ch.GetMaxHealth(), ch.GetHealth());
                 Assert.Equal(run * 1.25f, ch.m_runSpeed, 3);
-                Assert.Equal(HitData.DamageModifier.Resistant, ch.m_damageModifiers.m_slash);
-                Assert.Equal(HitData.DamageModifier.Resistant, ch.m_damageModifiers.m_fire);
+                // Hardened and Warded: a blow's slash and fire take half
+                ch.Damage(new HitData { m_damage = new HitData.DamageTypes { m_slash = 10f, m_fire = 10f } });
+                Assert.Equal(ch.GetMaxHealth() - 10f, ch.GetHealth(), 3);
                 Assert.Equal(4, Zdo(ch).GetString("ed_mods", "").Split(',').Length);
 
                 Character plain = Wild(ch.transform.position);

@@ -139,23 +139,23 @@ namespace Eternal.Tests
                 Enchant("LokiStone");
                 Assert.True(Enchanted("LokiStone"));
 
-                // a skeleton, weak to blunt and spirit
-                Character skeleton = Rest.Spawn("Skeleton", Give.Me.transform.position + Vector3.forward * 3f);
-                HitData hit = Blow(40f, 10f);
+                // a skeleton, weak to blunt and spirit, facing the player (no blow from behind)
+                Character skeleton = Rest.Spawn("Skeleton", Give.Me.transform.position + Vector3.back * 3f);
+                float health = skeleton.GetHealth();
+                HitData hit = Blow(8f, 2f);
                 skeleton.Damage(hit);
-                // All of it turned to the weakness the blow carries most of.
-                Assert.True(hit.m_damage.m_blunt > 0f);
+                // All of it turned to the weakness the blow carries most of, which takes it one and a half times.
                 Assert.Equal(0f, hit.m_damage.m_slash + hit.m_damage.m_spirit, 3);
+                Assert.Equal(health - 15f, skeleton.GetHealth(), 3);
                 // No weakness: the blow stays as it is.
                 Character rock = Rest.Spawn("Boar", Give.Me.transform.position + Vector3.forward * 3f);
                 HitData plain = Blow(40f, 10f);
                 rock.Damage(plain);
                 Assert.Equal(4f, plain.m_damage.m_slash / plain.m_damage.m_blunt, 3);
-                // Without the shield in hand nothing is bent.
+                // Without the shield in hand nothing is bent: only the blunt part takes the weakness.
                 Give.Me.UnequipItem(shield, false);
-                HitData bare = Blow(40f, 10f);
-                skeleton.Damage(bare);
-                Assert.Equal(4f, bare.m_damage.m_slash / bare.m_damage.m_blunt, 3);
+                skeleton.Damage(Blow(8f, 2f));
+                Assert.Equal(health - 15f - 11f, skeleton.GetHealth(), 3);
                 UnityEngine.Object.Destroy(skeleton.gameObject);
                 UnityEngine.Object.Destroy(rock.gameObject);
             }
@@ -180,9 +180,10 @@ namespace Eternal.Tests
                 boar.Damage(Blow(50f, 0f));
                 Assert.True(boar.IsDead());
                 Assert.Equal(souls + per, Traverse.Create(T("ValkyrieStone")).Method("Souls", Give.Me).GetValue<int>());
-                // A creature that dies of something else gives none.
+                // A creature that dies of something else gives none: fire 30 fells a greyling of 40, weak to fire.
                 Character other = Rest.Spawn("Greyling", Give.Me.transform.position + Vector3.forward * 3f);
-                other.Damage(new HitData { m_damage = new HitData.DamageTypes { m_fire = 50f } });
+                other.Damage(new HitData { m_damage = new HitData.DamageTypes { m_fire = 30f } });
+                Assert.True(other.IsDead());
                 Assert.Equal(souls + per, Traverse.Create(T("ValkyrieStone")).Method("Souls", Give.Me).GetValue<int>());
             }
             finally { Give.Remove(chest); Give.Me.GetInventory().RemoveItem("$item_thunderstone", 1000); }
