@@ -1,5 +1,6 @@
 // Stand-in for the game's own assemblies: Character, every living creature and the player. Holds its state in fields; a creature's
-// body turns toward where it looks, and no other movement, combat or animation rule of the game is rebuilt.
+// body turns toward where it looks, and a grounded body's flat velocity goes toward its move direction times its speed at its
+// acceleration (a push on it dies out); no other movement, combat or animation rule of the game is rebuilt.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -116,6 +117,14 @@ public class Character : MonoBehaviour
             m_body.linearVelocity = new Vector3(m_body.linearVelocity.x, 0f, m_body.linearVelocity.z);
             transform.position = new Vector3(transform.position.x, ground.point.y, transform.position.z);
             m_groundContact = true;
+        }
+        // a grounded body's flat velocity goes toward its move direction times its speed (its run speed when running), gaining or losing
+        // at most its speed times its acceleration each second: a push on it, such as a lunge, dies out
+        if (m_groundContact && m_body != null && !m_body.isKinematic)
+        {
+            float speed = m_run ? m_runSpeed : m_speed;
+            Vector3 v = m_body.linearVelocity, flat = Vector3.MoveTowards(new Vector3(v.x, 0f, v.z), m_moveDir * speed, speed * m_acceleration * dt);
+            m_body.linearVelocity = new Vector3(flat.x, v.y, flat.z);
         }
         m_waterLevel = Floating.GetLiquidLevel(transform.position);
         if (InWater()) UpdateSwimming(dt);

@@ -226,21 +226,22 @@ namespace Eternal.Tests
             Player me = Mortal();
             Vector3 home = me.transform.position;
             Component stone = Stone();
+            void Walk(Vector3 dir) => me.SetControls(dir, false, false, false, false, false, false, false, false, false, false, false);
             try
             {
                 Assert.Contains("Endless portal: standing inside the dungeon.", TouchStone(me, stone));
                 Teleport inner = UnityEngine.Object.FindObjectsByType<Teleport>(FindObjectsSortMode.None).OrderBy(t => Vector3.Distance(t.transform.position, me.transform.position)).First(), front = inner.m_targetPoint;
-                // The doorway is behind where the player came in: they walk back into it.
-                me.m_body.linearVelocity = -me.transform.forward * 2f;
+                // The doorway is behind where the player came in: they walk slowly back into it.
+                Walk(-me.transform.forward * 0.2f);
                 for (int i = 0; i < 120 && me.transform.position.y >= 1000f; i++) Example.Program.Run(1);
-                me.m_body.linearVelocity = Vector3.zero;
+                Walk(Vector3.zero);
                 Assert.True(Vector3.Distance(me.transform.position, stone.transform.position) < 5f, me.transform.position + " " + stone.transform.position);
                 // the run is over: the dungeon is gone, both its doors with it, so the next touch opens a new one
                 Assert.True(inner == null && front == null);
             }
             finally
             {
-                me.m_body.linearVelocity = Vector3.zero;
+                Walk(Vector3.zero);
                 me.TeleportTo(home, Quaternion.identity, true);
                 // the trip's last steps (its bosses) run on after the player is out: the stone takes no touch until they end
                 for (int i = 0; i < 60 && (bool)Inside.Call("BrareVia.EndlessPortal", "IsBusy"); i++) Example.Program.Run(60);

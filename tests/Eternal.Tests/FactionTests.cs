@@ -72,6 +72,7 @@ namespace Eternal.Tests
             finally
             {
                 Biome(Heightmap.Biome.Meadows);
+                Put(clan, -5f);
                 UnityEngine.Object.Destroy(troll.gameObject);
             }
         }

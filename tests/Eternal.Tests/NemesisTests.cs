@@ -187,9 +187,12 @@ namespace Eternal.Tests
             try
             {
                 int rebirth = int.Parse(me.m_customData[key]);
-                Example.Program.Run(2);
+                Example.Program.Run(60);
                 Assert.True(growth > 0f);
                 Assert.True(arch.GetMaxHealth() >= health * (1f + growth * rebirth) - 0.01f, arch.GetMaxHealth() + " " + health);
+                // it comes back on the ring around the player, who stands where it was
+                Vector3 off = arch.transform.position - me.transform.position;
+                Assert.Equal(((BepInEx.Configuration.ConfigEntry<float>)Inside.Get("BrareVia.ArchNemesis", "SpawnDistance")).Value, new Vector2(off.x, off.z).magnitude, 1);
             }
             finally
             {

@@ -735,6 +735,33 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void ASwordSwingLungesAShortStepForwardAndStops()
+        {
+            Player me = Me;
+            ItemDrop.ItemData sword = Inside.Item("SwordBronze"), held = me.GetCurrentWeapon();
+            me.GetInventory().AddItem(sword);
+            Vector3 from = me.transform.position;
+            Func<float> moved = () => Vector3.Dot(me.transform.position - from, me.transform.forward);
+            try
+            {
+                me.EquipItem(sword);
+                Assert.True(me.StartAttack(null, false));
+                Rest.Run(30);
+                float step = moved();
+                Assert.InRange(step, 0.1f, 0.5f);
+                Rest.Run(60);
+                Assert.Equal(step, moved(), 3);
+            }
+            finally
+            {
+                while (me.InAttack()) Rest.Run(1);
+                me.UnequipItem(sword);
+                me.GetInventory().RemoveItem(sword);
+                if (held != null) me.EquipItem(held);
+            }
+        }
+
+        [Fact]
         public void RaisedShieldAlwaysTakesAShareOfPhysicalDamageMostFromTheFront()
         {
             Player me = Me;

@@ -262,6 +262,45 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void SwingsAtATrollInReachCallTheStormEachTimeAndTheWarriorTurnsUnstoppable()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            string nodes = me.m_customData.TryGetValue("eternal_skilltree_nodes", out string n) ? n : null;
+            ItemDrop.ItemData sword = Inside.Item("SwordBronze"), held = me.GetCurrentWeapon();
+            me.GetInventory().AddItem(sword);
+            Character troll = Rest.Spawn("Troll", me.transform.position + me.transform.forward * 4f);
+            using var passive = Inside.Setting("EternalSkillTree.ActiveAbilities", "PassiveProcChance", 1f);
+            using var along = Inside.Setting("EternalSkillTree.ActiveAbilities", "MageAlongsideChance", 1f);
+            using var wait = Inside.Setting("EternalSkillTree.ActiveAbilities", "MageAlongsideCooldownSeconds", 0.5f);
+            using var element = Inside.Setting("NodeEffects", "ElementNeedsWeaponElement", false);
+            try
+            {
+                me.m_customData["eternal_skilltree_nodes"] = "0_b40,2_b70";
+                me.EquipItem(sword);
+                // each swing calls the storm on the troll; the swings' lunges are short steps, so it stays in reach
+                for (int swing = 0; swing < 4; swing++)
+                {
+                    float health = troll.GetHealth();
+                    Assert.True(me.StartAttack(null, false));
+                    Assert.True(troll.GetHealth() < health, "swing " + swing);
+                    Example.Program.Run(66);
+                }
+                Assert.True((bool)Inside.Call("BrareVia.EternalActiveAbilities", "HasUnstoppable", me));
+                Assert.InRange(Vector3.Distance(me.transform.position, troll.transform.position), 3f, 4f);
+            }
+            finally
+            {
+                if (nodes == null) me.m_customData.Remove("eternal_skilltree_nodes"); else me.m_customData["eternal_skilltree_nodes"] = nodes;
+                Object.Destroy(troll.gameObject);
+                while (me.InAttack()) Example.Program.Run(1);
+                me.UnequipItem(sword);
+                me.GetInventory().RemoveItem(sword);
+                if (held != null) me.EquipItem(held);
+            }
+        }
+
+        [Fact]
         public void TheQuickDrawNodeDrawsABowFaster()
         {
             Mod.Start();
