@@ -1,5 +1,6 @@
 // Stand-in for the game's own assemblies: Character, every living creature and the player. Holds its state in fields; a creature's
-// body turns toward where it looks, and no other movement, combat or animation rule of the game is rebuilt.
+// body turns toward where it looks, and its maximum health is its base health times its level (a whole creature stays whole);
+// no other movement, combat or animation rule of the game is rebuilt.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -172,8 +173,12 @@ public class Character : MonoBehaviour
     public float GetRadius() { return m_radius; }
     public long GetOwner() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L; }
 
+    // A creature's maximum health goes with its level, keeping what scaled it before; a whole creature stays whole.
     public virtual void SetLevel(int level)
     {
+        float max = GetMaxHealth();
+        if (!IsPlayer() && level != m_level) SetMaxHealth(max * level / m_level);
+        if (m_currentHealth >= max) m_currentHealth = GetMaxHealth();
         m_level = level;
     }
 

@@ -10,7 +10,7 @@ namespace Eternal.Tests
     // and budget formulas, elite modifiers and the density budget.
     public class DifficultyTests
     {
-        static IDisposable Settings(params (string key, object value)[] settings)
+        internal static IDisposable Settings(params (string key, object value)[] settings)
         {
             var scopes = new List<IDisposable>();
             foreach (var (key, value) in settings) scopes.Add(Inside.Setting("Difficulty", key, value));

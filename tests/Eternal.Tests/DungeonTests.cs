@@ -55,6 +55,7 @@ namespace Eternal.Tests
         public void CaveCommandsBuildTheSameCaveForASeedReportItAndClearIt()
         {
             int first = 0;
+            using IDisposable untuned = Untuned();
             InCave(42, rooms =>
             {
                 first = rooms;
@@ -62,6 +63,9 @@ namespace Eternal.Tests
                 Assert.True(Player.m_localPlayer.transform.position.y >= 1000f);
                 Assert.True((bool)Inside.Call("BrareVia.ScaryCaveSkyDungeon", "IsInCave", Player.m_localPlayer.transform.position));
                 Assert.Contains("Seed 42 | Rooms: " + rooms, Mod.Typed("caveinfo"));
+                // its creatures' health goes with their levels: the least of a kind at level 2 is twice the least at level 1 (a Nemesis has more)
+                var kinds = Character.GetAllCharacters().Where(c => (bool)Inside.Call("BrareVia.ScaryCaveSkyDungeon", "IsInCave", c.transform.position) && !(c is Player)).GroupBy(c => c.name);
+                Assert.All(kinds, kind => Assert.Single(kind.GroupBy(c => c.GetLevel()).Select(l => Mathf.Round(l.Min(c => c.GetMaxHealth()) / l.Key)).Distinct()));
             });
             Assert.Contains("No active test cave dungeons", Mod.Typed("caveinfo"));
             InCave(42, rooms => Assert.Equal(first, rooms));
@@ -177,7 +181,7 @@ namespace Eternal.Tests
         }
 
         /// <summary>A trip's bosses placed in the location spawned at a far site, as a trip in ends (the way in is its inner door, 50 m above its entrance); what was logged.</summary>
-        static string Populate(string location, Vector3 site, int frames)
+        static string Populate(string location, Vector3 site, int frames, Action placed = null)
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
@@ -191,6 +195,7 @@ namespace Eternal.Tests
                 {
                     me.StartCoroutine((System.Collections.IEnumerator)Inside.Call("BrareVia.EndlessBosses", "Populate", me, site, site + Vector3.up * 50f, stone));
                     Example.Program.Run(frames);
+                    placed?.Invoke();
                 });
             }
             finally
@@ -203,11 +208,21 @@ namespace Eternal.Tests
             }
         }
 
+        /// <summary>No health from the player's offense for the creatures made in the scope.</summary>
+        static IDisposable Untuned() => DifficultyTests.Settings(("HealthPerOffense", 0f), ("MeasuredHealth", false));
+
+        /// <summary>A troll's health is a troll's 600 times its level (and a Juggernaut's half as much again), and it is whole.</summary>
+        static void Levelled(Character c) => Assert.Equal(600f * c.GetLevel() * (c.GetComponent<ZNetView>().GetZDO().GetString("ed_mods", "").Contains("Juggernaut") ? 1.6f : 1f), c.GetHealth(), 1);
+
         [Fact]
         public void BossesOfATrollCaveTakeItsCreatureSpawnPointsDeepIn()
         {
-            string said = Populate("TrollCave02", new Vector3(-7000f, 2000f, -7000f), 240);
-            Assert.Equal(2, Regex.Matches(said, "'Troll' lvl .* on a spawn point").Count);
+            Vector3 site = new Vector3(-7000f, 2000f, -7000f);
+            using (Untuned())
+            {
+                string said = Populate("TrollCave02", site, 240, () => Assert.All(Character.GetAllCharacters().Where(c => !(c is Player) && (c.transform.position - site).magnitude < 100f), Levelled));
+                Assert.Equal(2, Regex.Matches(said, "'Troll' lvl .* on a spawn point").Count);
+            }
         }
 
         [Fact]
@@ -410,11 +425,14 @@ namespace Eternal.Tests
             {
                 Assert.Equal(20f, inCrypt.m_respawnTimeMinuts);
                 using (Inside.Setting("Dungeon", "RespawnMinutes", 0.5f))
+                using (Inside.Setting("Dungeon", "CreaturesPerSpawn", 2))
+                using (Untuned())
                 {
-                    // in through the cave's inner door: its two spawn points make their trolls
+                    // in through the cave's inner door: its two spawn points make their trolls, and each one more at its level
                     me.TeleportTo(troll + Vector3.up * 50f, Quaternion.identity, true);
                     Example.Program.Run(2);
-                    Assert.Equal(2, Up().Length);
+                    Assert.Equal(4, Up().Length);
+                    Assert.All(Up(), Levelled);
                     // all slain: the game's own respawn is put off, and the dungeon's wave comes half a minute later
                     foreach (Character c in Up()) UnityEngine.Object.Destroy(c.gameObject);
                     Assert.All(UnityEngine.Object.FindObjectsByType<CreatureSpawner>(FindObjectsSortMode.None).Where(sp => (sp.transform.position - troll).magnitude < 100f),
@@ -508,6 +526,9 @@ namespace Eternal.Tests
                 made = Character.GetAllCharacters().Single(c => c.transform.position == go.transform.position);
                 Assert.True(spawner.m_minLevel > 1, spawner.m_minLevel + "-" + spawner.m_maxLevel);
                 Assert.InRange(made.GetLevel(), spawner.m_minLevel, spawner.m_maxLevel);
+                // its health is its kind's times its level, and it starts whole
+                Assert.Equal(spawner.m_creaturePrefab.GetComponent<Character>().m_health * made.GetLevel(), made.GetMaxHealth());
+                Assert.Equal(made.GetMaxHealth(), made.GetHealth());
             }
             finally
             {

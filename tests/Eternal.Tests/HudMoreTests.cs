@@ -391,9 +391,9 @@ namespace Eternal.Tests
                 GameObject root = GameObject.Find("EDTargetBar");
                 Assert.Equal(1f, root.GetComponent<CanvasGroup>().alpha);
                 var texts = root.GetComponentsInChildren<Text>(true);
-                Assert.Contains(texts, t => t.text == "10 / 40");
+                Assert.Contains(texts, t => t.text == "90 / 120");   // three times a Greyling's 40
                 Assert.Contains(texts, t => t.text.EndsWith(" **"));   // three stars: two marks
-                Assert.Equal(0.25f, root.GetComponentsInChildren<Image>(true).Single(i => i.name == "Fill").rectTransform.anchorMax.x, 3);
+                Assert.Equal(0.75f, root.GetComponentsInChildren<Image>(true).Single(i => i.name == "Fill").rectTransform.anchorMax.x, 3);
                 body.m_boss = true;
                 Example.Program.Run(2);
                 Assert.Equal(0f, root.GetComponent<CanvasGroup>().alpha);

@@ -290,6 +290,38 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void SpiritSwarmRaisesSkeletonsAtTheMagesCompanionRankWithTheRanksHealth()
+        {
+            Mod.Start();
+            Player me = Player.m_localPlayer;
+            var saved = new System.Collections.Generic.Dictionary<string, string>(me.m_customData);
+            Character foe = Creature(me.transform.position + new Vector3(8f, 0f, 0f));
+            Character[] Spirits() => Character.GetAllCharacters().Where(c => c.IsTamed() && c.name.StartsWith("Skeleton")).ToArray();
+            using (Inside.Setting("EternalSkillTree.ActiveAbilities", "PassiveProcChance", 1f))
+            using (Inside.Setting("EternalSkillTree.ActiveAbilities", "MageEitrCostScale", 0f))
+            using (Inside.Setting("EternalSkillTree.ActiveAbilities", "PassiveAttackWindowSeconds", 0f))
+                try
+                {
+                    // Spirit Swarm, with the node that raises companions to rank 3, casts on the enemy near
+                    me.m_customData["eternal_skilltree_nodes"] = "0_b50,0_b53";
+                    Example.Program.Run(60);
+                    Assert.NotEmpty(Spirits());
+                    Assert.All(Spirits(), s => Assert.Equal((3, ZNetScene.instance.GetPrefab(Utils.GetPrefabName(s.gameObject)).GetComponent<Character>().m_health * 3f),
+                        (s.GetLevel(), s.GetMaxHealth())));
+                }
+                finally
+                {
+                    // the tree (read four times a second) lets the nodes go, and the character's saved data is as it was
+                    me.m_customData["eternal_skilltree_nodes"] = "";
+                    foreach (Character c in Spirits().Append(foe)) if (c != null) Object.Destroy(c.gameObject);
+                    Example.Program.Run(20);
+                    me.m_customData.Clear();
+                    foreach (var kv in saved) me.m_customData[kv.Key] = kv.Value;
+                    Example.Program.Run(20);
+                }
+        }
+
+        [Fact]
         public void FoodRaisesTheGamesHealthBaseAndThePerkReportStillMatches()
         {
             Mod.Start();

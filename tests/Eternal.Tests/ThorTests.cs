@@ -151,7 +151,7 @@ namespace Eternal.Tests
             float health = c.GetMaxHealth();
             Traverse.Create(T("ThorBoss")).Method("Prepare", c.gameObject).GetValue();
             Assert.Equal("Thor, the Thunder-God", c.m_name);
-            Assert.Equal(health * 3f, c.GetMaxHealth(), 1);
+            Assert.Equal(health * 6f * 3f, c.GetMaxHealth(), 1);   // six stars, then three times that
             Assert.Equal(6, c.GetLevel());
             Assert.False(Traverse.Create(T("ThorBoss")).Method("Defeated").GetValue<bool>());
             // Another creature's death is not his.
