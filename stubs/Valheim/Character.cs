@@ -1,7 +1,8 @@
 // Stand-in for the game's own assemblies: Character, every living creature and the player. Holds its state in fields; a creature's
 // body turns toward where it looks, a grounded body's flat velocity goes toward its move direction times its speed at its
-// acceleration (a push on it dies out), and a hit's damage of each type is scaled by the body's modifier for it (Weak 1.5,
-// VeryWeak 2, Resistant 0.5, VeryResistant 0.25, Immune and Ignore 0); no other movement, combat or animation rule of the game is rebuilt.
+// acceleration (a push on it dies out), a hit's damage of each type is scaled by the body's modifier for it (Weak 1.5,
+// VeryWeak 2, Resistant 0.5, VeryResistant 0.25, Immune and Ignore 0), and its maximum health is its base health times its
+// level (a whole creature stays whole); no other movement, combat or animation rule of the game is rebuilt.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -182,8 +183,12 @@ public class Character : MonoBehaviour
     public float GetRadius() { return m_radius; }
     public long GetOwner() { return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L; }
 
+    // A creature's maximum health goes with its level, keeping what scaled it before; a whole creature stays whole.
     public virtual void SetLevel(int level)
     {
+        float max = GetMaxHealth();
+        if (!IsPlayer() && level != m_level) SetMaxHealth(max * level / m_level);
+        if (m_currentHealth >= max) m_currentHealth = GetMaxHealth();
         m_level = level;
     }
 
