@@ -87,6 +87,21 @@ namespace Eternal.Tests
                     UnityEngine.Object.Destroy(t.gameObject);
         }
 
+        /// <summary>The player takes the item up and holds it until the returned scope ends; then, its swing over, it is put away and the hands hold what they held.</summary>
+        internal static IDisposable Wield(Player me, ItemDrop.ItemData item)
+        {
+            ItemDrop.ItemData held = me.GetCurrentWeapon();
+            me.GetInventory().AddItem(item);
+            me.EquipItem(item);
+            return new Undo(() =>
+            {
+                while (me.InAttack()) Run(1);
+                me.UnequipItem(item);
+                me.GetInventory().RemoveItem(item);
+                if (held != null) me.EquipItem(held);
+            });
+        }
+
         internal sealed class Undo : IDisposable
         {
             private Action _undo;
@@ -738,27 +753,15 @@ namespace Eternal.Tests
         public void ASwordSwingLungesAShortStepForwardAndStops()
         {
             Player me = Me;
-            ItemDrop.ItemData sword = Inside.Item("SwordBronze"), held = me.GetCurrentWeapon();
-            me.GetInventory().AddItem(sword);
+            using IDisposable sword = Rest.Wield(me, Inside.Item("SwordBronze"));
             Vector3 from = me.transform.position;
             Func<float> moved = () => Vector3.Dot(me.transform.position - from, me.transform.forward);
-            try
-            {
-                me.EquipItem(sword);
-                Assert.True(me.StartAttack(null, false));
-                Rest.Run(30);
-                float step = moved();
-                Assert.InRange(step, 0.1f, 0.5f);
-                Rest.Run(60);
-                Assert.Equal(step, moved(), 3);
-            }
-            finally
-            {
-                while (me.InAttack()) Rest.Run(1);
-                me.UnequipItem(sword);
-                me.GetInventory().RemoveItem(sword);
-                if (held != null) me.EquipItem(held);
-            }
+            Assert.True(me.StartAttack(null, false));
+            Rest.Run(30);
+            float step = moved();
+            Assert.InRange(step, 0.1f, 0.5f);
+            Rest.Run(60);
+            Assert.Equal(step, moved(), 3);
         }
 
         [Fact]

@@ -241,24 +241,11 @@ namespace Eternal.Tests
         {
             Mod.Start();
             Player me = Player.m_localPlayer;
-            ItemDrop.ItemData sword = Inside.Item("SwordBronze");
-            me.GetInventory().AddItem(sword);
-            ItemDrop.ItemData held = me.GetCurrentWeapon();
-            try
-            {
-                me.EquipItem(sword);
-                Assert.True(me.StartAttack(null, false));
-                Example.Program.Run(30);
-                Assert.True(me.InAttack());
-                Assert.True((float)Inside.Get("BrareVia.EternalActiveAbilities", "LastAttackAt") >= Time.time - 0.05f);
-            }
-            finally
-            {
-                Example.Program.Run(60);
-                me.UnequipItem(sword);
-                me.GetInventory().RemoveItem(sword);
-                if (held != null) me.EquipItem(held);
-            }
+            using var sword = Rest.Wield(me, Inside.Item("SwordBronze"));
+            Assert.True(me.StartAttack(null, false));
+            Example.Program.Run(30);
+            Assert.True(me.InAttack());
+            Assert.True((float)Inside.Get("BrareVia.EternalActiveAbilities", "LastAttackAt") >= Time.time - 0.05f);
         }
 
         [Fact]
@@ -267,8 +254,7 @@ namespace Eternal.Tests
             Mod.Start();
             Player me = Player.m_localPlayer;
             string nodes = me.m_customData.TryGetValue("eternal_skilltree_nodes", out string n) ? n : null;
-            ItemDrop.ItemData sword = Inside.Item("SwordBronze"), held = me.GetCurrentWeapon();
-            me.GetInventory().AddItem(sword);
+            using var sword = Rest.Wield(me, Inside.Item("SwordBronze"));
             Character troll = Rest.Spawn("Troll", me.transform.position + me.transform.forward * 4f);
             using var passive = Inside.Setting("EternalSkillTree.ActiveAbilities", "PassiveProcChance", 1f);
             using var along = Inside.Setting("EternalSkillTree.ActiveAbilities", "MageAlongsideChance", 1f);
@@ -277,7 +263,6 @@ namespace Eternal.Tests
             try
             {
                 me.m_customData["eternal_skilltree_nodes"] = "0_b40,2_b70";
-                me.EquipItem(sword);
                 // each swing calls the storm on the troll; the swings' lunges are short steps, so it stays in reach
                 for (int swing = 0; swing < 4; swing++)
                 {
@@ -293,10 +278,6 @@ namespace Eternal.Tests
             {
                 if (nodes == null) me.m_customData.Remove("eternal_skilltree_nodes"); else me.m_customData["eternal_skilltree_nodes"] = nodes;
                 Object.Destroy(troll.gameObject);
-                while (me.InAttack()) Example.Program.Run(1);
-                me.UnequipItem(sword);
-                me.GetInventory().RemoveItem(sword);
-                if (held != null) me.EquipItem(held);
             }
         }
 
