@@ -265,7 +265,8 @@ public class Character : MonoBehaviour
     }
 
     // by the modifier's place: Normal 1, Resistant 0.5, Weak 1.5, VeryWeak 2, VeryResistant 0.25, Immune 0, Ignore 0
-    static float Factor(HitData.DamageModifier mod) { return new[] { 1f, 0.5f, 1.5f, 2f, 0.25f, 0f, 0f }[(int)mod]; }
+    static readonly float[] s_factors = { 1f, 0.5f, 1.5f, 2f, 0.25f, 0f, 0f };
+    static float Factor(HitData.DamageModifier mod) { return s_factors[(int)mod]; }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod)
     {
