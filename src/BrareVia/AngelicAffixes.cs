@@ -161,7 +161,7 @@ namespace BrareVia
             string[] options;
             if (skill.Contains("magic") || skill.Contains("staff") || skill.Contains("scepter"))
                 options = new[] { "elemental_infusion_" + AngelicSkillSynergy.PreferredElement(player ?? Player.m_localPlayer, item) };
-            else if (skill.Contains("bow") || skill.Contains("crossbow") || skill.Contains("spear") || skill.Contains("polearm") || skill.Contains("knife"))
+            else if (skill.Contains("bow") || skill.Contains("crossbow") || skill.Contains("spear") || skill.Contains("polearm") || skill.Contains("knife") || skill.Contains("knives"))
                 options = new[] { "physical_infusion_pierce" };
             else if (skill.Contains("club") || skill.Contains("unarmed"))
                 options = new[] { "physical_infusion_blunt" };
