@@ -231,7 +231,7 @@ namespace BrareVia
             int count = 0; string priorCount;
             if (item.m_customData.TryGetValue("eternal_angelic_forge_reroll_count", out priorCount)) int.TryParse(priorCount, out count);
             item.m_customData["eternal_angelic_forge_reroll_count"] = (count + 1).ToString(CultureInfo.InvariantCulture);
-            message = "Reroll complete: " + label + " changed from " + currentValue.ToString("0.0", CultureInfo.InvariantCulture) + " to " + nextValue.ToString("0.0", CultureInfo.InvariantCulture) + (label == "Burdenless" ? " carry weight" : "%") + ". Consumed 3 Ashlands " + (currencyPrefab == "Upgrader7Weapon" ? "Bloodgold Battle Blessings" : "Bloodgold Protection Blessings") + ".";
+            message = "Reroll complete: " + label + " changed from " + currentValue.ToString("0.0", CultureInfo.InvariantCulture) + " to " + nextValue.ToString("0.0", CultureInfo.InvariantCulture) + (cap == CarryCap ? " carry weight" : "%") + ". Consumed 3 Ashlands " + (currencyPrefab == "Upgrader7Weapon" ? "Bloodgold Battle Blessings" : "Bloodgold Protection Blessings") + ".";
             return true;
         }
 
@@ -355,6 +355,11 @@ namespace BrareVia
         /// </summary>
         internal static bool TryRerollSlot(Player player, ItemDrop.ItemData item, bool keepFirst, out string message)
         {
+            if (!AngelicUpgradeGate.KeySet())
+            {
+                message = "Modifiers can only be changed after the Queen has fallen.";
+                return false;
+            }
             message = "Forge: select an Angelic item.";
             string idKey, valueKey, currencyPrefab, label;
             Func<ItemDrop.ItemData, float> roller;
@@ -416,7 +421,7 @@ namespace BrareVia
             // at 1 when missing.
             int count = 0; string priorCount; if (item.m_customData.TryGetValue("eternal_angelic_forge_reroll_count", out priorCount)) int.TryParse(priorCount, out count);
             item.m_customData["eternal_angelic_forge_reroll_count"] = (count + 1).ToString(CultureInfo.InvariantCulture);
-            string suffix = label == "Burdenless" ? " carry weight" : "%";
+            string suffix = cap == CarryCap ? " carry weight" : "%";
             string generatedLabel = weaponSecondary ? generatedId.StartsWith("physical_infusion_", StringComparison.Ordinal) ? "Physical Infusion (" + AngelicAffixes.PhysicalName(generatedId) + ")" : "Elemental Infusion (" + AngelicAffixes.ElementName(generatedId) + ")" : armorSecondary ? (generatedId == "vitality" ? "Vitality" : "Fortified Hide") : shieldSecondary ? (generatedId == "bulwark_plate" ? "Bulwark Plate" : "Aegis Ward") : utilitySecondary ? (generatedId == "eitr_reserve" ? "Eitr Reserve" : "Stamina Reserve") : label;
             string generatedSuffix = weaponSecondary ? " damage" : armorSecondary ? (generatedId == "vitality" ? " maximum health" : " flat armour") : shieldSecondary ? (generatedId == "bulwark_plate" ? " shield armour" : " flat block power") : utilitySecondary ? (generatedId == "eitr_reserve" ? " maximum Eitr" : " maximum stamina") : suffix;
             message = "Rerolled " + (keepFirst ? "slot 2" : "slot 1") + " (" + generatedLabel + "): " + currentValue.ToString("0.0", CultureInfo.InvariantCulture) + " → " + rolled.ToString("0.0", CultureInfo.InvariantCulture) + generatedSuffix + (keepFirst ? ". Slot 1 was kept." : ". Slot 2, if unlocked, was kept.") + " Consumed 3 matching Ashlands Bloodgold Blessings.";
@@ -535,7 +540,7 @@ namespace BrareVia
             if (!item.m_customData.TryGetValue(key, out current) || !float.TryParse(current, NumberStyles.Float, CultureInfo.InvariantCulture, out value) || !IsFinitePositive(value)) { message = "Forge: slot " + slot + " is locked. No currency was consumed."; return false; }
             // Utility slots step by 5 carry weight; all other slots step by 1 percent, using the
             // same cap as slot 1.
-            float step = label == "Burdenless" ? CarryStep : PercentStep;
+            float step = cap == CarryCap ? CarryStep : PercentStep;
             if (value >= cap - 0.0001f) { message = "Forge: slot " + slot + " is already at its cap."; return false; }
             float next = Math.Min(cap, value + step);
             Inventory inv; string name;
