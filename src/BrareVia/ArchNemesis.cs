@@ -625,7 +625,8 @@ namespace BrareVia
                     // Under Unity's comparison a destroyed Character reads as null, so a despawned
                     // boss lands here and is queued 60 s from now. The ContainsKey test keeps any
                     // slot DamagePost has already set.
-                    if (_cur == null && _curPrefab != null && !_due.ContainsKey(_curPrefab))
+                    if (_cur == null && _curPrefab != null && !_due.ContainsKey(_curPrefab)
+                        && Kills(p, _curPrefab) < KillsToEnd.Value)
                     {
                         _due[_curPrefab] = Now() + 60; // try again soon, for any boss
                         Save(p);
