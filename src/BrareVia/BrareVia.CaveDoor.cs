@@ -82,8 +82,9 @@ internal sealed class CaveDoor : MonoBehaviour, Interactable
             // 3.5 + 0.3 = 3.8 m.
             _slab.localPosition = new Vector3(p0.x, _baseY + _lift * Mathf.SmoothStep(0f, 1f, _t), p0.z);
             // Colliders switch off only once _t reaches 0.85. SmoothStep(0.85) is about 0.94, so
-            // the slab is about 94% raised before anyone can walk under it.
-            bool solid = _t < 0.85f;
+            // the slab is about 94% raised before anyone can walk under it. They come back once it
+            // is fully open and clear overhead, so the slab can still be used to close the door.
+            bool solid = _t < 0.85f || _t >= 1f;
             if (_cols != null)
                 foreach (Collider c in _cols)
                     if (c != null && c.enabled != solid) c.enabled = solid;
@@ -694,7 +695,7 @@ internal sealed class CaveDoor : MonoBehaviour, Interactable
                     float dist = to.magnitude;
                     // shown only within range, from the side the name faces, with nothing
                     // solid on the line from the eye to just short of the name
-                    bool facing = Vector3.Dot(transform.forward, -to) > 0f;
+                    bool facing = Vector3.Dot(transform.forward, to) > 0f;
                     if (dist < MaxDist && facing)
                         show = !Physics.Linecast(eye, at - to / Mathf.Max(dist, 0.01f) * 0.15f, _mask, QueryTriggerInteraction.Ignore);
                 }
