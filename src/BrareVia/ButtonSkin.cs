@@ -609,7 +609,7 @@ namespace BrareVia
                 if (sel == null) continue;
                 if (o.Added != null) UnityEngine.Object.Destroy(o.Added);
                 if (o.Frame != null) UnityEngine.Object.Destroy(o.Frame);
-                foreach (UnityEngine.Object x in o.Extra) if (x != null) UnityEngine.Object.Destroy(x);
+                foreach (UnityEngine.Object x in o.Extra) if (x != null) { SkinHover hv = x as SkinHover; if (hv != null) hv.enabled = false; UnityEngine.Object.Destroy(x); }
                 foreach (KeyValuePair<Graphic, Color> t in o.Texts) if (t.Key != null) t.Key.color = t.Value;
                 if (o.AddedMask != null) UnityEngine.Object.Destroy(o.AddedMask);
                 Image img = o.Img;
