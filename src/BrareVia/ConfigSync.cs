@@ -74,7 +74,14 @@ namespace BrareVia
             // they neither mark the config dirty nor count as locked edits.
             if (_applying) return;
             var entry = args?.ChangedSetting;
-            if (entry == null || !IsSynced(entry)) return;
+            if (entry == null) return;
+            if (!IsSynced(entry))
+            {
+                // A save of a local setting while connected writes the host's values too, so the
+                // file is rewritten with the player's own values on the next tick.
+                if (_clientActive && BrareViaPlugin.Instance.Config.SaveOnConfigSet) _undoFileEdit = true;
+                return;
+            }
             // While the host's values are in use, a local change to a synced setting is undone;
             // otherwise the change is sent to the clients again.
             if (_clientActive)
