@@ -45,7 +45,7 @@ internal static class DungeonCache
         Entry e;
         if (!_entries.TryGetValue(key, out e))
         {
-            e = new Entry { Key = key };
+            e = new Entry { Key = key, LastUsed = Time.time };
             _entries[key] = e;
             Trim();
         }
