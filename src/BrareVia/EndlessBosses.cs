@@ -527,9 +527,9 @@ namespace BrareVia
                 var nv = GetComponent<ZNetView>();
                 if (nv != null && nv.IsValid() && nv.GetZDO().GetBool("ed_odin_proxy"))
                 {
-                    _odinProxy = true;     // the flag survives afterwards: no extra ZDO reads
+                    return true;     // the flag is set by Update, which also hides the proxy
                 }
-                return _odinProxy;
+                return false;
             }
         }
 
