@@ -1386,7 +1386,6 @@ namespace BrareVia
                 ((MonoBehaviour)BrareViaPlugin.Instance).StartCoroutine(TravelCave(player, portal, anchor));
                 return;
             }
-            here += OdinSiteOffset(portal.transform.position);
             Vector3 site;
             if (!ChooseAnchor(here, zdo.GetInt("ed_resets", 0), out site))
             {
