@@ -481,7 +481,7 @@ namespace BrareVia
             bool all = BrareViaPlugin.ResetNow.Value;
 
             var due = recorded.Where(r => r.Key != null && all).ToList();
-            if (all && due.Count == 0)
+            if (all && due.Count == 0 && _legacyChecked)
             {
                 BrareViaPlugin.ResetNow.Value = false;
                 return;
@@ -508,7 +508,9 @@ namespace BrareVia
                         z.Set("ed_entered", entered);
                     }
                     Register(site, entered);
-                    recorded.Add(new Rec { Day = entered, Site = site, Key = null });
+                    var backfilled = new Rec { Day = entered, Site = site, Key = KeyPrefix + entered + "_" + Mathf.RoundToInt(site.x) + "_" + Mathf.RoundToInt(site.z) };
+                    recorded.Add(backfilled);
+                    if (all) { due.Add(backfilled); }
                 }
             }
 
@@ -524,6 +526,7 @@ namespace BrareVia
                     continue;
                 }
                 int wiped = WipeAround(rec.Site, zdos);
+                if (wiped == 0 && ForeignDungeonNear(rec.Site, DungeonRadius)) { continue; }
 
                 RemoveKey(rec.Key);
                 RemoveRoomKeys(rec.Site);
