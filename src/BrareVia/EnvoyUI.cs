@@ -30,6 +30,7 @@ namespace BrareVia
         internal static void Open(FactionSide s)
         {
             _side = s;
+            _enchantMode = false; _enchantGear = null;
             if (_go == null) Build();
             // Build leaves _go null when it fails, so nothing is shown and the next Open tries
             // again.
