@@ -1385,7 +1385,7 @@ namespace BrareVia
 
         private static bool CastWarriorBloodRage(Player player)
         {
-            float output = (1f + EternalSkillTree.MeleeDamageBonus(player) + BranchPerks.Total(PerkStat.Melee)) * _greaterOutputMultiplier;
+            float output = 1f + EternalSkillTree.MeleeDamageBonus(player) + BranchPerks.Total(PerkStat.Melee);
             int hits = 0;
             Character[] all = Character.GetAllCharacters().ToArray();
             foreach (Character enemy in all)
