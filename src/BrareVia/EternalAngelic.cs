@@ -133,7 +133,8 @@ namespace BrareVia
             return IsMountainForge(Player.m_localPlayer != null ? Player.m_localPlayer.GetCurrentCraftingStation() : null);
         }
 
-        // Plains-tier and higher Angelic gear is upgraded only at a Black Forge.
+        // Plains-tier and higher Angelic gear is upgraded only at a Black Forge; Ashlands-tier and
+        // higher needs UnlockKey and is upgraded only at the Mountain Forge.
         internal static bool CanUpgrade(ItemDrop.ItemData item, out string why)
         {
             why = null;
@@ -141,7 +142,14 @@ namespace BrareVia
             if (Enabled == null || !Enabled.Value || !AngelicItems.IsAngelic(item)) return true;
             // TierOf gives -1 for an item with no drop prefab, which is always below the Plains
             // index and is never restricted.
-            if (TierOf(item) >= PlainsIndex())
+            if (TierOf(item) >= AshlandsIndex())
+            {
+                if (!KeySet())
+                { why = "Ashlands-tier and higher Angelic gear cannot be upgraded yet."; return false; }
+                if (!AtMountainForge())
+                { why = "Ashlands-tier and higher Angelic gear must be upgraded at the Mountain Forge."; return false; }
+            }
+            else if (TierOf(item) >= PlainsIndex())
             {
                 CraftingStation cur = Player.m_localPlayer != null ? Player.m_localPlayer.GetCurrentCraftingStation() : null;
                 if (cur == null || !IsBlackForge(cur))
