@@ -126,14 +126,19 @@ namespace BrareVia
             if (string.IsNullOrWhiteSpace(language)) return "en";
             var normalized = language.Trim().ToLowerInvariant();
             if (normalized == "auto") return "auto";
-            if (normalized.StartsWith("de") || normalized.Contains("german")) return "de";
-            if (normalized.StartsWith("fr") || normalized.Contains("french")) return "fr";
-            if (normalized.StartsWith("es") || normalized.Contains("spanish")) return "es";
-            if (normalized.StartsWith("pt") || normalized.Contains("portuguese")) return "pt-br";
-            if (normalized.StartsWith("ru") || normalized.Contains("russian")) return "ru";
-            if (normalized.StartsWith("pl") || normalized.Contains("polish")) return "pl";
-            if (normalized.StartsWith("zh") || normalized.Contains("chinese")) return "zh-cn";
+            if (IsCode(normalized, "de") || normalized.Contains("german")) return "de";
+            if (IsCode(normalized, "fr") || normalized.Contains("french")) return "fr";
+            if (IsCode(normalized, "es") || normalized.Contains("spanish")) return "es";
+            if (IsCode(normalized, "pt") || normalized.Contains("portuguese")) return "pt-br";
+            if (IsCode(normalized, "ru") || normalized.Contains("russian")) return "ru";
+            if (IsCode(normalized, "pl") || normalized.Contains("polish")) return "pl";
+            if (IsCode(normalized, "zh") || normalized.Contains("chinese")) return "zh-cn";
             return "en";
+        }
+
+        private static bool IsCode(string normalized, string code)
+        {
+            return normalized == code || normalized.StartsWith(code + "-") || normalized.StartsWith(code + "_");
         }
 
         /// <summary>
