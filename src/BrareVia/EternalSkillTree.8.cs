@@ -367,11 +367,11 @@ namespace BrareVia
                 try
                 {
                     Canvas really = banner.AddComponent<Canvas>();
-                    Canvas hostCanvas = _window != null ? _window.GetComponentInParent<Canvas>() : null;
+                    Canvas hostCanvas = _root != null ? _root.GetComponent<Canvas>() : null;
                     really.overrideSorting = true;
                     // Its own sorting order, 2 above the root canvas, draws the banner above the
                     // rest of the window whatever its sibling position.
-                    really.sortingOrder = (hostCanvas != null ? hostCanvas.rootCanvas.sortingOrder : 0) + 2;
+                    really.sortingOrder = (hostCanvas != null ? hostCanvas.sortingOrder : 0) + 2;
                 }
                 catch { }
                 LayoutBanner();
