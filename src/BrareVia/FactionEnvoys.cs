@@ -260,7 +260,11 @@ namespace BrareVia
                 // The side id saved on the ZDO by MaybeSpawn reattaches EnvoyTalk after a reload,
                 // which brings back the name, the talk hint and the pins.
                 string sid = z.GetZDO().GetString(EnvoyKey);
-                if (sid.Length > 0) c.gameObject.AddComponent<EnvoyTalk>().SideId = sid;
+                if (sid.Length > 0)
+                {
+                    c.gameObject.AddComponent<EnvoyTalk>().SideId = sid;
+                    if (!_sideOf.Contains(sid)) { _envoys.Add(c.gameObject); _until.Add(Time.time + 600f); _pos.Add(c.transform.position); _sideOf.Add(sid); }
+                }
             }
             // Track our own envoys: find them again, and send them off when their time is up.
             for (int i = _envoys.Count - 1; i >= 0; i--)
