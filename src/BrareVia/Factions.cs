@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Collections;
+using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -390,7 +391,7 @@ namespace BrareVia
             }
 
             var delta = new Dictionary<string, float>();
-            foreach (var s in Sides)
+            foreach (var s in Sides.Concat(Wilds))
             {
                 float sum = 0;
                 foreach (var kv in kills) if (Matches(s, kv.Key)) sum += kv.Value;
@@ -399,7 +400,7 @@ namespace BrareVia
             foreach (var pair in Pairs)
             {
                 FactionSide a = null, b = null;
-                foreach (var s in Sides) if (s.Pair == pair[0]) { if (s.Index == 0) a = s; else b = s; }
+                foreach (var s in Sides.Concat(Wilds)) if (s.Pair == pair[0]) { if (s.Index == 0) a = s; else b = s; }
                 if (a == null || b == null) continue;
                 float margin = delta[a.Id] - delta[b.Id];
                 if (Mathf.Abs(margin) < 0.5f) continue; // dead even: peace
