@@ -93,6 +93,7 @@ namespace BrareVia
         private static float _snapGrass;
         private static float _snapShadowM;
         private static float _snapParticleM;
+        private static bool _kept;                // a test that helped left a setting lowered
 
         /// <summary>
         /// The index is the level, and level 0 has factor 1, so level 0 gives back exactly the base
@@ -123,8 +124,9 @@ namespace BrareVia
                 EternalLocalization.ConfigText("The governor may lower the game's level of detail, shadow distance and grass distance (put back exactly when it steps back up)."));
             UseBalrond = cfg.Bind("Performance", "FpsGovernorBalrond", true,
                 EternalLocalization.ConfigText("With BalrondCoreOptimizer installed, the governor may lower its smoke and far-light update rates (in memory only)."));
-            // Switching off puts back level-system values and undoes a test in progress.
-            Enabled.SettingChanged += (s, e) => { if (!Enabled.Value) { SetLevel(0, "governor switched off"); StopProbing("governor off"); } };
+            // Switching off puts back level-system values, undoes a test in progress and lets the
+            // player's own values apply again.
+            Enabled.SettingChanged += (s, e) => { if (!Enabled.Value) { SetLevel(0, "governor switched off"); StopProbing("governor off"); _kept = false; } };
             MaxLevel = cfg.Bind("Performance", "FpsGovernorMaxLevel", 3,
                 new ConfigDescription(EternalLocalization.ConfigText("How far the older level system may go (only used when IsolateSettings is off). Level 3: detail x0.7, shadows and grass x0.55."),
                     new AcceptableValueRange<int>(1, 5)));
@@ -194,6 +196,7 @@ namespace BrareVia
             // Dropping the base makes GameLevers capture the player's new values. At level 0
             // nothing is rewritten until the next step.
             _haveBase = false;
+            _kept = false;
             // Zero forces Display to run on the next Tick instead of waiting up to 2 s.
             _displayAt = 0;
             if (Level > 0) GameLevers();
@@ -213,7 +216,7 @@ namespace BrareVia
                 // In isolation mode the governor may choose to lower a setting
                 // even at full level -- don't fight it to put the player's
                 // values back in that case.
-                if (IsolateSettings != null && IsolateSettings.Value && _probing) { }
+                if (IsolateSettings != null && IsolateSettings.Value && (_probing || _kept)) { }
                 else
                 {
                     // The tolerances keep values that are already close from being written again
@@ -343,7 +346,7 @@ namespace BrareVia
             // Each 3 s spell under target adds one to the streak, and _below is cleared until the
             // streak reaches Confirmations. With the default 4, that is about 12 s of steady low
             // frames before a step.
-            if (_below > 3f && Level < top && ++_confirm < Mathf.Clamp(Confirmations != null ? Confirmations.Value : 1, 1, 8)) _below = 0f;   // one check alone must not lower settings
+            if (_below > 3f && Level < top && ++_confirm < Mathf.Clamp(Confirmations != null ? Confirmations.Value : 1, 1, 8)) { _below = 0f; _belowFrames = 0f; }   // one check alone must not lower settings
             if (_below > 3f && Level < top)
             {
                 _confirm = 0;
@@ -446,6 +449,7 @@ namespace BrareVia
                 BrareViaPlugin.Log.LogInfo(msg);
                 StutterLog.Note(msg);
                 // Leave it lowered.
+                _kept = true;
             }
             else
             {
