@@ -245,7 +245,7 @@ internal static class GuardianTotems
         // ignored.
         if (Player.m_localPlayer != null && who == Player.m_localPlayer.GetZDOID()) return;
         Remote r;
-        if (!_remote.TryGetValue(who, out r)) _remote[who] = r = new Remote();
+        if (!_remote.TryGetValue(who, out r)) _remote[who] = r = new Remote { Drawn = Time.time };
         // Only the mask is sent, so the ring is given 8 slots, the Count setting's maximum. Unused
         // bits are zero, so the extra slots stay hidden.
         r.Mask = mask; r.Mode = mode; r.Count = 8; r.Seen = Time.time;
@@ -339,6 +339,7 @@ internal static class GuardianTotems
                 rpc.Register<ZDOID, Vector3, Vector3>(RpcRock, OnRock);
                 _rpcFor = rpc;
             }
+            SweepRemote();
             // Skill nodes and the Enabled setting are read once a second, not every frame.
             if (Time.time >= _nextNode) { _nextNode = Time.time + 1f; _mode = Enabled.Value ? ModeOf(__instance) : 0; }
             if (_mode == 0 || __instance.IsDead())
@@ -386,14 +387,26 @@ internal static class GuardianTotems
 
     /// <summary>A remote player's totems, shown from the last masks their client sent.</summary>
     sealed class Remote { public int Mask; public int Mode; public int Count; public float Seen;
-        public Ring Ring = new Ring(); }
+        public float Drawn; public Ring Ring = new Ring(); }
     static readonly Dictionary<ZDOID, Remote> _remote = new Dictionary<ZDOID, Remote>();
+    static readonly List<ZDOID> _stale = new List<ZDOID>();
+
+    /// <summary>Destroys and forgets rings whose player has gone silent or is no longer updated.</summary>
+    static void SweepRemote()
+    {
+        if (_remote.Count == 0) return;
+        _stale.Clear();
+        foreach (var kv in _remote)
+            if (Time.time - kv.Value.Seen > 4f || Time.time - kv.Value.Drawn > 4f) _stale.Add(kv.Key);
+        foreach (var id in _stale) { _remote[id].Ring.Clear(); _remote.Remove(id); }
+    }
 
     static void ShowRemote(Player p)
     {
         if (p == null || _remote.Count == 0) return;
         Remote r;
         if (!_remote.TryGetValue(p.GetZDOID(), out r)) return;
+        r.Drawn = Time.time;
         // The owner resends at least every 1.5 s, so 4 s of silence, about two missed sends, hides
         // the ring.
         if (Time.time - r.Seen > 4f || r.Mask == 0 || r.Mode == 0) { r.Ring.Hide(); return; }
