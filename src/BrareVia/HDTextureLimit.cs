@@ -134,7 +134,7 @@ internal static class HDTextureLimit
             byte[] tail = new byte[bytes]; Buffer.BlockCopy(all, (int)stored, tail, 0, (int)bytes);
 
             bool isLin = (bool)_lin.GetValue(item);
-            Texture2D t = new Texture2D(bw, bh, TextureFormat.DXT5, true, !isLin);
+            Texture2D t = new Texture2D(bw, bh, TextureFormat.DXT5, true, isLin);
             t.LoadRawTextureData(tail);
             string name = (string)_name.GetValue(item);
             t.name = name; t.anisoLevel = 16; t.filterMode = FilterMode.Trilinear;
