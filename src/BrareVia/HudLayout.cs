@@ -138,7 +138,7 @@ internal static class HudLayout{
             Part existing=_parts.Values.FirstOrDefault(p=>p!=null&&p.Rt==candidate);
             // An already-tracked transform is relabelled so the name checks recognise it, and it
             // is locked like a new one.
-            if(existing!=null){if(!IsGuardianPowerPart(existing))existing.Label="Guardian Power";existing.ExternalOwned=true;continue;}
+            if(existing!=null){add(existing.Key,existing.Label,candidate,false);if(!IsGuardianPowerPart(existing))existing.Label="Guardian Power";existing.ExternalOwned=true;continue;}
             string key="hud/guardianpower/"+Path(candidate);add(key,"Guardian Power",candidate,false);
             // Add refuses a transform already claimed under another key, so the part may not exist
             // here.
