@@ -18,6 +18,7 @@ namespace BrareVia
         private static Inventory _inv;
         private static int _added;
         private static int _panelAdded;
+        private static RectTransform _panel;
         private static float _next;
         private static float _nextSurplusLog;
         private const string SaveKey = "ed_invrows";
@@ -254,7 +255,9 @@ namespace BrareVia
         private static void GrowPanel()
         {
             InventoryGui gui = InventoryGui.instance;
-            if (gui == null || gui.m_player == null || _panelAdded == _added) return;
+            if (gui == null || gui.m_player == null) return;
+            if (!ReferenceEquals(gui.m_player, _panel)) { _panel = gui.m_player; _panelAdded = 0; }
+            if (_panelAdded == _added) return;
             float rowH = 70f;
             try
             {
