@@ -15,6 +15,7 @@ namespace BrareVia
     {
         // material prefab -> index of its biome in the progression
         private static Dictionary<string, int> _raw;
+        private static List<Heightmap.Biome> _rawFor;     // the progression _raw was built from
 
         // the client-side verdict, cached briefly
         private static readonly Dictionary<string, (bool ok, string why)> _answers =
@@ -29,12 +30,13 @@ namespace BrareVia
             GameObject it = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
             int set = it != null ? CorruptedLoot.TierOf(it) : -1;
             if (set >= 0) return set;               // a set names its own biome
-            // Built once, on first use, and never rebuilt, so the biome indices keep the
-            // progression read at that moment.
-            if (_raw == null)
+            // Built on first use and rebuilt whenever the progression changes, so the biome
+            // indices follow the progression in use.
+            List<Heightmap.Biome> progression = LootGate.Progression(out _);
+            if (_raw == null || _rawFor == null || !_rawFor.SequenceEqual(progression))
             {
                 _raw = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                List<Heightmap.Biome> progression = LootGate.Progression(out _);
+                _rawFor = new List<Heightmap.Biome>(progression);
                 foreach (var (biome, items) in CorruptedLoot.MaterialBiomes)
                 {
                     int idx = progression.FindIndex(x =>
