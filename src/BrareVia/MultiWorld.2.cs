@@ -127,7 +127,7 @@ namespace BrareVia
       var h = row.GetComponent<HorizontalLayoutGroup>();
       // The world button takes the free width (flex 1), and the two side buttons keep fixed
       // widths.
-      h.spacing = 6f; h.childForceExpandWidth = true; h.childForceExpandHeight = true; h.childControlWidth = true; h.childControlHeight = true;
+      h.spacing = 6f; h.childForceExpandWidth = false; h.childForceExpandHeight = true; h.childControlWidth = true; h.childControlHeight = true;
       string star = world.Fav ? "<color=#ffd24a>Fav</color>  " : "";
       AddButton(star + "<color=#b07fff>" + world.Name + "</color>  <size=12>" + world.Address + (world.HasPassword ? " - password saved" : "") + "</size>" + ModStatus(world),
                 () => ConfirmWorld(world), 44f, row.transform, 1f);
