@@ -289,14 +289,16 @@ namespace BrareVia
                     ? Traverse.Create(prof).Field("m_playerStats").Field("m_stats").GetValue() as IDictionary
                     : null;
                 if (stats == null) return false;
-                // Added as numbers, because some of them are seconds or distances rather than counts.
+                // Added as numbers; the seconds and distances among them are left out, so only counts are summed.
                 double total = 0;
-                foreach (object v in stats.Values)
+                foreach (DictionaryEntry entry in stats)
                 {
+                    string key = Convert.ToString(entry.Key) ?? "";
+                    if (key.Contains("Time") || key.Contains("Distance")) continue;
                     // A value that cannot be turned into a number is skipped and adds nothing.
-                    try { total += Convert.ToDouble(v); } catch { }
+                    try { total += Convert.ToDouble(entry.Value); } catch { }
                 }
-                // Everything is summed, counts, seconds and distances alike, so a total over 50
+                // Only counts are summed, so a total over 50
                 // means play past the first minutes.
                 return total > 50;
             }
