@@ -153,8 +153,8 @@ namespace BrareVia
             {
                 return;
             }
-            // This is set before reading, so a failed read is not retried and the pocket counts
-            // from 0.
+            // This is set before reading. A failed read clears it again, so the read is retried
+            // later and nothing is written until it succeeds.
             _loaded = true;
             try
             {
@@ -172,11 +172,16 @@ namespace BrareVia
             catch (Exception e)
             {
                 BrareViaPlugin.Log.LogWarning("Purse pocket " + Prefab + ": could not read " + FilePath + ": " + e.Message);
+                _loaded = false;
             }
         }
 
         private bool Write(int value)
         {
+            if (!_loaded)
+            {
+                return false;
+            }
             try
             {
                 // The new content goes to a temp file first, so a failed write leaves the old file
