@@ -121,7 +121,8 @@ namespace BrareVia {
             Post(sb, SmallBlind);
             Post(bb, BigBlind);
             ToAct = sb;
-            // A blind that empties a stack leaves nothing to bet, so the board is run out at once.
+            // A blind that empties a stack leaves nothing to bet, so the board is run out once the
+            // blinds are matched.
             if (Stack[0] == 0 || Stack[1] == 0) {
                 // A blind that puts a player all in for less only plays for
                 // what it covers; the rest of the bigger blind goes back.
@@ -130,7 +131,8 @@ namespace BrareVia {
                     Stack[big] += Bet[big] - Bet[1 - big];
                     Bet[big] = Bet[1 - big];
                 }
-                EndRound();
+                if (Bet[0] == Bet[1])
+                    EndRound();
             }
         }
 
