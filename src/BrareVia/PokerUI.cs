@@ -185,7 +185,7 @@ namespace BrareVia
         {
             _inviteOn = false;
             Player p = Player.m_localPlayer;
-            if (p == null) { Reply(_inviteFrom, false); return; }
+            if (p == null || (_open && _table != null)) { Reply(_inviteFrom, false); return; }
             if (_inviteBuy > 0 && !TakeBuyIn(_inviteBuy))
             {
                 try
@@ -671,7 +671,8 @@ namespace BrareVia
 
             Player p = Player.m_localPlayer;
             int coins = 0;
-            try { coins = p != null ? p.GetInventory().CountItems("$item_coins", -1, true) : 0; } catch { }
+            try { coins = p != null ? CoinPurse.BagCoins(p) + (CoinPurse.PurseOn ? 0 : CoinPurse.Balance) + CoinPurse.Spendable(p) : 0; }
+            catch { try { coins = p != null ? p.GetInventory().CountItems("$item_coins", -1, true) : 0; } catch { } }
             int[] stakes = { 100, 500, 1000, 5000 };
             int y = 400;
             foreach (int s in stakes)
