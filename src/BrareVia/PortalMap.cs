@@ -183,6 +183,7 @@ internal static class PortalMap
         Register();
         long server = ServerPeer();
         if (server == 0 || id == ZDOID.None) return;
+        if (_portals.TryGetValue(id, out Portal at) && !PrivateArea.CheckAccess(at.Pos, 0f, true, false)) return;
         ZPackage pkg = new ZPackage();
         pkg.Write(id);
         pkg.Write(name ?? "");
