@@ -10,7 +10,7 @@ namespace BrareVia
 {
     /// <summary>
     /// Local movement-style profile for roaming world creatures. Each client only changes the creature
-    /// instances it owns and records in their ZDO that the style was applied so it survives chunk reloads.
+    /// instances it owns and remembers per instance that the style was applied, so a reloaded instance gets it again.
     /// </summary>
     internal static class RandomCreatureAI
     {
@@ -18,6 +18,7 @@ namespace BrareVia
         private const string CautiousAppliedKey = "eternal_rc_ai_cautious";
         private static Type _aiType;
         private static bool _aiTypeLooked;
+        private static readonly HashSet<string> AppliedStyles = new HashSet<string>();
 
         internal static void TryApplySavedStyles(Character character, ZDO zdo, bool isOwner)
         {
@@ -42,9 +43,10 @@ namespace BrareVia
                 case "Cautious": flag = CautiousAppliedKey; multiplier = 1.30f; break;
                 default: return;
             }
-            // Once the flag is set for this ZDO, later calls return here, so the multiplier is
+            // Once the style is recorded for this instance, later calls return here, so the multiplier is
             // never compounded.
-            if (zdo.GetBool(flag, false)) return;
+            string appliedKey = character.GetInstanceID() + flag;
+            if (AppliedStyles.Contains(appliedKey)) return;
             try
             {
                 bool changed = false;
@@ -86,7 +88,7 @@ namespace BrareVia
                 }
                 // The flag is written only if something was scaled. A creature whose AI or
                 // inventory had nothing to change is tried again on the next call.
-                if (changed) zdo.Set(flag, true);
+                if (changed) { zdo.Set(flag, true); AppliedStyles.Add(appliedKey); }
             }
             catch (Exception e) { BrareViaPlugin.Log.LogDebug("Random creature AI profile '" + style + "' skipped: " + e.Message); }
         }
@@ -477,7 +479,7 @@ namespace BrareVia
                         BrareViaPlugin.Log.LogInfo("Random creature traits: " + Utils.GetPrefabName(ch.gameObject) + " [" + traits + "]");
                     }
                     // The styles were usually applied by Apply just above; this call is a no-op
-                    // for them because of their ZDO flags.
+                    // for them because of their per-instance records.
                     RandomCreatureAI.TryApplySavedStyles(ch, zdo, owner);
                 }
                 catch (Exception e) { BrareViaPlugin.Log.LogWarning("Random creature modifier failed: " + e.Message); }
