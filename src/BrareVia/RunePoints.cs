@@ -33,7 +33,7 @@ internal static class RunePoints {
         if (_loaded) {
             return;
         }
-        // Set before reading, so a failed read is not retried and the wallet stays 0.
+        // Set before reading; cleared again if the read throws, so the read is retried.
         _loaded = true;
         try {
             if (!File.Exists(FilePath)) {
@@ -53,6 +53,7 @@ internal static class RunePoints {
         catch (Exception ex) {
             BrareViaPlugin.Log.LogWarning("RunePoints: load failed: " + ex.Message);
             _saved = 0;
+            _loaded = false;
         }
     }
 
@@ -102,6 +103,9 @@ internal static class RunePoints {
             return 0;
         }
         Load();
+        if (!_loaded) {
+            return 0;
+        }
         // The sum is done in long to avoid overflow. When capped, n is still returned, e.g.
         // MaxValue − 5 plus 10 stores MaxValue and returns 10.
         long num = (long)_saved + (long)n;
