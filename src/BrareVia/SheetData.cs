@@ -475,6 +475,8 @@ namespace BrareVia
                         case PerkStat.Melee: pKey = "DamagePct"; break;
                     }
                     float et = BranchPerks.Total(st);
+                    // The tree's reduction lowers damage taken, so it counts as negative here.
+                    if (st == PerkStat.Reduction) et = -et;
                     float pp = pKey != null ? DumpVal(pKey) : 0f;
                     float pf = pFlat != null ? DumpVal(pFlat) : 0f;
                     // A combined row needs both sides. A tree stat with no matching PoV key has pp
