@@ -626,9 +626,10 @@ namespace BrareVia
             }
             // The auto-parry window opens even when the bash hits nothing.
             _bashParryUntil = Time.time + BashParrySeconds.Value;
+            var struck = new System.Collections.Generic.HashSet<Character>();
             foreach (var col in Physics.OverlapSphere(centerR, 1.5f)) {
                 var c = col.GetComponentInParent<Character>();
-                if (c == null || c == p || c.IsDead() || !BaseAI.IsEnemy(p, c)) {
+                if (c == null || c == p || c.IsDead() || !BaseAI.IsEnemy(p, c) || !struck.Add(c)) {
                     continue;
                 }
                 // what they hit with is thrown up for a moment: no swing
