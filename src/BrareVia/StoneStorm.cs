@@ -113,7 +113,7 @@ namespace BrareVia
                 // Active is measured against the weather read before this tick's forcing, so when
                 // a storm is first claimed lightning starts one tick later. Another mod's
                 // different forced weather keeps it false, and no strikes fall.
-                Active = Awake && (current == name || _ours);
+                Active = Awake && (current == name || (_ours && current == _forcedName));
                 // Created once and kept across scene loads with DontDestroyOnLoad. It is never
                 // destroyed here and idles whenever Active is false.
                 if (near && Lightning.Value && _fx == null)
@@ -126,7 +126,7 @@ namespace BrareVia
                 {
                     // claim it only while it is free or already ours: a weather forced by
                     // anything else is left untouched
-                    if (current.Length == 0 || (_ours && current != name))
+                    if (current.Length == 0 || (_ours && current == _forcedName && current != name))
                     {
                         Force(env, name);
                         // Remembered so that leaving clears the weather only while it is still the
