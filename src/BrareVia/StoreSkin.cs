@@ -184,6 +184,7 @@ internal sealed class StoreSkin : MonoBehaviour {
                 }
             }
             _coinHidden.Clear();
+            BelowBuy(gui, win, null, false);
             return;
         }
         // what must stay whole: the buy line, the list of items, the tabs strip and the quest strip of the
@@ -516,7 +517,7 @@ internal sealed class StoreSkin : MonoBehaviour {
             // The sheet's top-right corner is mapped into the window's local space, and the frame
             // widens to reach it plus 12 units. With xMin -300 and a corner at 350, the width is
             // 662, or the window's own width if that is larger.
-            if (RectTransformUtility.ScreenPointToLocalPointInRectangle(win, wc[2], cam, out lp)) {
+            if (RectTransformUtility.ScreenPointToLocalPointInRectangle(win, RectTransformUtility.WorldToScreenPoint(cam, wc[2]), cam, out lp)) {
                 width = Mathf.Max(width, lp.x - win.rect.xMin + 12f);
             }
         }
