@@ -496,9 +496,9 @@ namespace BrareVia
         internal void DrawResults()
         {
             // Button handlers and public calls only set the pending fields. Those fields are
-            // applied here, on a Repaint event, so the results, selection and open state stay
+            // applied here, on a Layout event, so the results, selection and open state stay
             // fixed while an input event is still working through the same controls.
-            if (Event.current.type == EventType.Repaint) ApplyPending();
+            if (Event.current.type == EventType.Layout) ApplyPending();
             if (!_popupOpen)
             {
                 GUILayout.Label(string.Empty);
