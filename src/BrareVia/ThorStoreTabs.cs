@@ -723,9 +723,10 @@ namespace BrareVia
             if (_shown.Count > MaxSellRows) _shown.RemoveRange(MaxSellRows, _shown.Count - MaxSellRows);
             // Sellable builds new clone objects on every call, so the pick is found again by its
             // group key, not by reference.
-            if (_selKey != null)
+            if (_selKey != null && !_selKey.StartsWith("#", StringComparison.Ordinal))
                 _sel = _shown.FirstOrDefault(x => _groupOf.TryGetValue(x, out SellGroup g) && g.Key == _selKey);
-            // A pick held without a key is dropped once its object is no longer among the rows.
+            // A pick held without a lasting key (single piles are their own real object) is
+            // dropped once its object is no longer among the rows.
             if (_sel != null && !_shown.Contains(_sel)) _sel = null;
 
             // At least the base size. For example, 10 rows at 64 make 640.
