@@ -469,7 +469,8 @@ namespace BrareVia
                 }
                 else Log("RECOVERED take (finished) " + Describe(items));
                 // Every open move of this character is closed with "settled", whichever way it
-                // went, so it is never replayed.
+                // went, once any items recovered into the stash are saved, so it is never replayed.
+                if (stashChanged && !SaveStash()) continue;
                 Journal(tx.Id, "settled", tx.Op, pid, "", "");
             }
             if (stashChanged) SaveStash();
