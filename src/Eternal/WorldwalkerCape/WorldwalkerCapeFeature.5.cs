@@ -107,8 +107,9 @@ namespace Eternal.WorldwalkerCape
         if (dropViz != null)
         {
             dropViz.localScale = Vector3.one * 0.32f;
-            // The drop prefab points at a child of this prefab, not at a separate asset.
-            drop.m_itemData.m_dropPrefab = dropViz.gameObject;
+            // The drop prefab is this item prefab itself, so it carries the ItemDrop and the
+            // registered name; the drop visual child shows the custom model on the ground.
+            drop.m_itemData.m_dropPrefab = prefab;
             _log?.LogInfo("WorldwalkerCape: assigned custom ground-drop visual (cape + fur).");
         }
         else _log?.LogWarning("WorldwalkerCape: custom ground-drop visual was not found; inherited drop model remains assigned.");
