@@ -193,7 +193,9 @@ namespace Eternal.WorldwalkerCape
                         // Always cut from the stored original, never from the mesh now on the
                         // filter, so repeated runs do not cut an already cut copy and the restore
                         // can put the original back.
+                        Mesh oldCut = rec.F.sharedMesh;
                         rec.F.sharedMesh = CutMeshAbove(rec.Orig, r.transform, jointT, cutLocal, out _);
+                        if (oldCut != null && oldCut != rec.Orig && oldCut.name.EndsWith("_nohorn", StringComparison.Ordinal)) UnityEngine.Object.Destroy(oldCut);
                         rec.Cut = cutLocal;
                         cutHead++;
                     }
@@ -261,7 +263,12 @@ namespace Eternal.WorldwalkerCape
                 if (rec == null || rec.R == null) continue;
                 // Records for hidden pieces may have no filter or original; then only their
                 // enabled state is put back.
-                if (rec.F != null && rec.Orig != null) rec.F.sharedMesh = rec.Orig;
+                if (rec.F != null && rec.Orig != null)
+                {
+                    Mesh cutCopy = rec.F.sharedMesh;
+                    rec.F.sharedMesh = rec.Orig;
+                    if (cutCopy != null && cutCopy != rec.Orig && cutCopy.name.EndsWith("_nohorn", StringComparison.Ordinal)) UnityEngine.Object.Destroy(cutCopy);
+                }
                 rec.R.enabled = rec.WasOn;
             }
         }
