@@ -360,7 +360,10 @@ namespace EternalNemesisSystem
 
         internal void UpdateCombat()
         {
-            if (!NemesisFeature.EnableSignatureAttacks.Value) return;
+            if (!NemesisFeature.EnableSignatureAttacks.Value &&
+                (NemesisFeature.EnableRevengeHunting == null || !NemesisFeature.EnableRevengeHunting.Value) &&
+                (NemesisFeature.HuntRange == null || NemesisFeature.HuntRange.Value <= 0f) &&
+                (NemesisFeature.EnableWarbands == null || !NemesisFeature.EnableWarbands.Value)) return;
             // No mapped Nemesis means nothing to drive. This also skips all reflection and player
             // scans.
             if (_instanceToNemesis.Count == 0) return;
