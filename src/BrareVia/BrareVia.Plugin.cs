@@ -466,7 +466,7 @@ namespace BrareVia
                 AddPercent(lines, "Fire damage", b + BranchPerks.Total(PerkStat.Fire)); AddPercent(lines, "Frost damage", b + BranchPerks.Total(PerkStat.Frost)); AddPercent(lines, "Lightning damage", b + BranchPerks.Total(PerkStat.Lightning)); AddPercent(lines, "Poison damage", b + BranchPerks.Total(PerkStat.Poison)); AddPercent(lines, "Spirit damage", b + BranchPerks.Total(PerkStat.Spirit));
             }
             else if (melee && !shield)
-            { float b = EternalSkillTree.MeleeDamageBonus(p); AddPercent(lines, "Blunt / slash damage", b + BranchPerks.Total(PerkStat.Melee)); if (skill.Contains("spear") || skill.Contains("polearm") || skill.Contains("knife")) AddPercent(lines, "Pierce damage", EternalSkillTree.RangerBonus(p) + BranchPerks.Total(PerkStat.Pierce)); }
+            { float b = EternalSkillTree.MeleeDamageBonus(p); AddPercent(lines, "Blunt / slash damage", b + BranchPerks.Total(PerkStat.Melee)); if (skill.Contains("spear") || skill.Contains("polearm") || skill.Contains("knife") || skill.Contains("knives")) AddPercent(lines, "Pierce damage", EternalSkillTree.RangerBonus(p) + BranchPerks.Total(PerkStat.Pierce)); }
             if (shield || armour) { AddPercent(lines, "Body armour", BranchPerks.Total(PerkStat.Armor)); AddPercent(lines, "Damage reduction", BranchPerks.Total(PerkStat.Reduction)); AddPercent(lines, "Maximum health", BranchPerks.Total(PerkStat.Health)); if (shield) AddPercent(lines, "Shield block power", BranchPerks.Total(PerkStat.Block)); }
 
             // Allocated Eternal nodes relevant to this item, each with the perks it grants.
