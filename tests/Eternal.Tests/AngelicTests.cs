@@ -250,6 +250,14 @@ namespace Eternal.Tests
             try
             {
                 Assert.Contains("only be changed after the Queen has fallen", Upgrade());
+                // the forge window's reroll is held back too, and spends nothing
+                bag.AddItem(blessing, 3);
+                object[] reroll = { me, sword, 1, null };
+                Assert.False((bool)Inside.Call("BrareVia.AngelicForge", "TryRerollSlotN", reroll));
+                Assert.Contains("only be changed after the Queen has fallen", (string)reroll[3]);
+                Assert.Equal(before, sword.m_customData["eternal_angelic_affix_value"]);
+                Assert.Equal(3, bag.CountItems(blessing.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+                bag.RemoveItem(blessing.GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 3);
                 ZoneSystem.instance.SetGlobalKey("defeated_queen");
                 Assert.Contains("requires 1 Ashlands Bloodgold Battle Blessing. No item was changed", Upgrade());
                 Assert.Equal(before, sword.m_customData["eternal_angelic_affix_value"]);
