@@ -205,6 +205,46 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void ARowPickedOnTheSellTabStaysPickedWhenTheSearchIsCleared()
+        {
+            Player me = Give.Me;
+            Component thor = Thor(me.transform.position + Vector3.forward * 2f);
+            var tabs = Traverse.Create(T("ThorStoreTabs"));
+            Func<string, int, ItemDrop.ItemData> own = (prefab, y) =>
+            {
+                GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+                var it = go.GetComponent<ItemDrop>().m_itemData.Clone();
+                // custom data keeps each pile its own row
+                it.m_dropPrefab = go; it.m_gridPos = new Vector2i(0, y); it.m_customData["eternal_test"] = prefab;
+                me.GetInventory().GetAllItems().Add(it);
+                return it;
+            };
+            ItemDrop.ItemData amber = own("Amber", 2), ruby = own("Ruby", 3);
+            try
+            {
+                Traverse.Create(T("ThorMarket")).Method("OpenAtThor", thor).GetValue();
+                tabs.Field("Source").SetValue(0);
+                tabs.Method("SetTab", 1).GetValue();
+                tabs.Field("Query").SetValue("ruby");
+                Traverse.Create(T("ThorMarket")).Method("Refill").GetValue();
+                tabs.Method("Pick", 0).GetValue();
+                Assert.Same(ruby, tabs.Field("_sel").GetValue());
+                tabs.Field("Query").SetValue("");
+                Traverse.Create(T("ThorMarket")).Method("Refill").GetValue();
+                Assert.Same(ruby, tabs.Field("_sel").GetValue());
+            }
+            finally
+            {
+                tabs.Field("Query").SetValue("");
+                tabs.Method("SetTab", 0).GetValue();
+                if (StoreGui.instance != null) StoreGui.instance.Hide();
+                UnityEngine.Object.Destroy(thor.gameObject);
+                foreach (var it in new[] { amber, ruby }) me.GetInventory().GetAllItems().Remove(it);
+                Example.Program.Run(1);
+            }
+        }
+
+        [Fact]
         public void HisMarketSellsAGoodForItsPriceAndCountsTheLotSold()
         {
             Player me = Give.Me;
