@@ -202,5 +202,45 @@ namespace Eternal.Tests
                 Example.Program.Run(2);
             }
         }
+
+        [Fact]
+        public void AnArchNemesisKilledForTheLastTimeIsNotRebornAgain()
+        {
+            using var calm = Inside.Setting("Nemesis - Combat", "EnableSignatureAttacks", false);
+            using var mortal = Inside.Setting("Nemesis - Survival", "EscapeChance", 0f);
+            Player me = DungeonTests.Mortal();
+            string kills = "eternal_arch_k_Eikthyr", count = (string)Inside.Get("BrareVia.ArchNemesis", "CountKey") + "Eikthyr";
+            me.m_customData.TryGetValue(kills, out string hadKills);
+            me.m_customData.TryGetValue(count, out string hadCount);
+            bool fell = ZoneSystem.instance.GetGlobalKey("defeated_eikthyr");
+            var due = (IDictionary)Inside.Get("BrareVia.ArchNemesis", "_due");
+            var queued = new System.Collections.Generic.List<DictionaryEntry>();
+            foreach (DictionaryEntry e in due) queued.Add(e);
+            due.Clear();
+            int end = ((BepInEx.Configuration.ConfigEntry<int>)Inside.Get("BrareVia.ArchNemesis", "KillsToEnd")).Value;
+            me.m_customData[kills] = (end - 1).ToString();
+            Inside.Call("BrareVia.ArchNemesis", "Spawn", me, "Eikthyr");
+            Character arch = (Character)Inside.Get("BrareVia.ArchNemesis", "_cur");
+            try
+            {
+                arch.Damage(Blunt(arch.GetMaxHealth() * 10f, me));
+                Assert.True(arch.IsDead());
+                Assert.Equal(end.ToString(), me.m_customData[kills]);
+                // the queue is looked at every 5 s: it stays out of it
+                Example.Program.Run(400);
+                Assert.False(due.Contains("Eikthyr"));
+            }
+            finally
+            {
+                if (hadKills != null) me.m_customData[kills] = hadKills; else me.m_customData.Remove(kills);
+                if (hadCount != null) me.m_customData[count] = hadCount; else me.m_customData.Remove(count);
+                if (!fell) ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
+                due.Clear();
+                foreach (DictionaryEntry e in queued) due[e.Key] = e.Value;
+                Inside.Call("BrareVia.ArchNemesis", "Save", me);
+                if (arch != null) UnityEngine.Object.Destroy(arch.gameObject);
+                Example.Program.Run(2);
+            }
+        }
     }
 }
