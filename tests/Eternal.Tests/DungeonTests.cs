@@ -540,5 +540,28 @@ namespace Eternal.Tests
                 Example.Program.Run(1);
             }
         }
+
+        [Fact]
+        public void ACaveMapStoredWhileFourAreRememberedIsKept()
+        {
+            Mod.Start();
+            var rooms = Inside.Type("BrareVia.DungeonMapUI").GetNestedType("CachedRoom", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
+            object list = Activator.CreateInstance(typeof(System.Collections.Generic.List<>).MakeGenericType(rooms));
+            Vector3[] sites = Enumerable.Range(0, 5).Select(i => new Vector3(-9000f + i * 300f, 2000f, 9000f)).ToArray();
+            try
+            {
+                foreach (Vector3 site in sites)
+                {
+                    Inside.Call("BrareVia.DungeonCache", "Store", site, 0f, 0f, 100f, list);
+                    Example.Program.Run(1);
+                }
+                // the newest is the last one to go
+                Assert.True((bool)Inside.Type("BrareVia.DungeonCache").GetMethod("TryGet").Invoke(null, new object[] { sites[4], null }));
+            }
+            finally
+            {
+                foreach (Vector3 site in sites) Inside.Call("BrareVia.DungeonCache", "ClearSite", site);
+            }
+        }
     }
 }
