@@ -201,6 +201,11 @@ namespace Eternal.Tests
                 Assert.Equal("HOSTWORD", word.Value);
                 Assert.True(xp.Value);
                 Assert.Equal(file, File.ReadAllText(path));   // the host's values stay out of your file
+                // Changing a setting of your own saves the file: the host's values are kept out of it too.
+                xp.Value = false;
+                Example.Program.Run(70);
+                Assert.DoesNotContain("HOSTWORD", File.ReadAllText(path));
+                xp.Value = true;
                 // Changing a host-decided setting is undone.
                 log = Mod.Printed(() => word.Value = "MINE");
                 Assert.Equal("HOSTWORD", word.Value);
