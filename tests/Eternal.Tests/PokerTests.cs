@@ -135,6 +135,18 @@ namespace Eternal.Tests
             Assert.Equal(200, stack[0] + stack[1]);
             Assert.Equal(180, t.Field("Won").GetValue<int>());
 
+            // Hand 3: the computer's big blind empties its stack short of the full blind; the player still
+            // owes the rest of it and may call it before the board is run out.
+            stack[0] = 190; stack[1] = 7;
+            t.Method("NewHand").GetValue();
+            Assert.False(t.Field("HandOver").GetValue<bool>());
+            Assert.Equal(new[] { 5, 7 }, bet);
+            Assert.Equal(0, t.Field("ToAct").GetValue<int>());
+            act(Call, 0);
+            Assert.True(t.Field("Showdown").GetValue<bool>());
+            Assert.Equal(14, t.Field("Won").GetValue<int>());
+            Assert.Equal(197, stack[0] + stack[1]);
+
             // Blinds double from hand 7 on.
             var t2 = Traverse.Create(Activator.CreateInstance(Table, BindingFlags, null, new object[] { 1000, 5, 2 }, null));
             for (int hand = 1; hand <= 7; hand++)
