@@ -273,6 +273,23 @@ namespace Eternal.Tests
                 }
                 Assert.True((bool)Inside.Call("BrareVia.EternalActiveAbilities", "HasUnstoppable", me));
                 Assert.InRange(Vector3.Distance(me.transform.position, troll.transform.position), 3f, 4f);
+                // Blood Rage strikes the troll by itself; its greater node makes the blow half as strong again, once.
+                using (Inside.Setting("EternalSkillTree.ActiveAbilities", "PassiveAttackWindowSeconds", 0f))
+                using (Inside.Setting("EternalSkillTree.ActiveAbilities", "PassiveProcCooldownSeconds", 2f))
+                {
+                    float[] next = (float[])Inside.Get("BrareVia.EternalActiveAbilities", "_nextProc");
+                    float Rage(string owned)
+                    {
+                        while (next[6] > Time.time) Example.Program.Run(1);
+                        me.m_customData["eternal_skilltree_nodes"] = owned;
+                        float health = troll.GetHealth();
+                        for (int frame = 0; frame < 600 && next[6] <= Time.time; frame++) { health = troll.GetHealth(); Example.Program.Run(1); }
+                        return health - troll.GetHealth();
+                    }
+                    float plain = Rage("2_b40");
+                    Assert.True(plain > 0f);
+                    Assert.Equal(plain * 1.5f, Rage("2_b40,2_b40a"), 2);
+                }
             }
             finally
             {
