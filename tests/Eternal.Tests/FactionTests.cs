@@ -111,6 +111,35 @@ namespace Eternal.Tests
         }
 
         [Fact]
+        public void ACharactersFirstLoadSeedsEachPairFromItsKills()
+        {
+            Player me = Give.Me;
+            object clan = Side("blackforest_a"), wilds = Traverse.Create(clan).Field("Rival").GetValue();
+            var saved = me.m_customData.Where(kv => kv.Key.StartsWith("eternal_fac_")).ToList();
+            var kills = Traverse.Create(Game.instance.GetPlayerProfile()).Field("m_enemyStats").GetValue<System.Collections.Generic.Dictionary<string, float>>();
+            try
+            {
+                // A character new to factions that has killed 20 boars and 5 greydwarves: the wilds
+                // turn against it, the clan comes nearer (a margin of 15 is worth 12).
+                foreach (var kv in saved) me.m_customData.Remove(kv.Key);
+                kills["$enemy_boar"] = 20f;
+                kills["$enemy_greydwarf"] = 5f;
+                Traverse.Create(F).Field("_for").SetValue(null);
+                Assert.Equal(7f, Standing(clan));
+                Assert.Equal(-17f, Standing(wilds));
+                Assert.Equal("1", me.m_customData["eternal_fac_seeded"]);
+            }
+            finally
+            {
+                kills.Remove("$enemy_boar");
+                kills.Remove("$enemy_greydwarf");
+                foreach (var key in me.m_customData.Keys.Where(k => k.StartsWith("eternal_fac_")).ToList()) me.m_customData.Remove(key);
+                foreach (var kv in saved) me.m_customData[kv.Key] = kv.Value;
+                Traverse.Create(F).Field("_for").SetValue(null);
+            }
+        }
+
+        [Fact]
         public void ASideAtPeaceSendsAnEnvoyThatIsSpared()
         {
             Player me = Give.Me;
