@@ -15,7 +15,7 @@ namespace BrareVia
         {
             if (_content == null) { return; }
 
-            // RAGNAROK 1f: rebuilding here destroyed and recreated every node button on every change, and any
+            // Rebuilding here destroyed and recreated every node button on every change, and any
             // button the cursor is over at that moment reads as a fresh hover. Buttons are now rebuilt only where
             // their state changed; anything structural falls back to a full rebuild.
             if (_viewRt == null || _nodesRt == null || _linesRt == null
@@ -27,7 +27,7 @@ namespace BrareVia
                 // 11: it sits there as an empty banner until the cursor finds another node.
                 DestroyInfoTooltip();
                 int touched = 0;
-                // RAGNAROK 1f: repaint only what changed, and only where it changed. Paths first.
+                // Repaint only what changed, and only where it changed. Paths first.
                 for (int cls = 0; cls < 3; cls++)
                 {
                     foreach (TreeNode n in TreeDef.Nodes(cls))
@@ -150,7 +150,7 @@ namespace BrareVia
             for (int i = _content.childCount - 1; i >= 0; i--) { UnityEngine.Object.Destroy(_content.GetChild(i).gameObject); }
             DestroyInfoTooltip();
 
-            // The view is clipped (RAGNAROK 1h): the long head stem poking past the bottom of the window
+            // The view is clipped: the long head stem poking past the bottom of the window
             // cut it off, and the outer corridors ran past the sides.
             var viewObj = new GameObject("Tree", typeof(RectTransform), typeof(Image), typeof(RectMask2D));
             viewObj.transform.SetParent(_content, false);
@@ -174,7 +174,7 @@ namespace BrareVia
             dragEntry.callback.AddListener(delegate { });
             viewTrigger.triggers.Add(dragEntry);
 
-            // RAGNAROK 1i: a translucent backing over the page's own decoration, under the paths, nodes and head;
+            // A translucent backing over the page's own decoration, under the paths, nodes and head;
             // alpha lifted to 0.38 in 1n because 0.24
             // left two class colours on the corridor preview reading close together.
             var cover = new GameObject("TreeContrastBacking", typeof(RectTransform), typeof(Image));
@@ -200,7 +200,7 @@ namespace BrareVia
             // rebuild.
             ApplyZoom();
             // The clouds go straight onto the holder, before any connector or emblem, so every one of them sits
-            // beneath all connecting lines (RAGNAROK 1d). Each tint is centred on its own class's nodes, so a
+            // beneath all connecting lines. Each tint is centred on its own class's nodes, so a
             // second class can never be painted over the first.
             if (TreeClouds.Enabled != null && TreeClouds.Enabled.Value)
             {
@@ -234,7 +234,7 @@ namespace BrareVia
                     // The trunk counts as rooted when the class root is either unlocked or
                     // currently selected.
                     bool rooted = _selectedNode == Key(pc, r0.Id) || _unlocked.Contains(Key(pc, r0.Id));
-                    // Only a rooted class's trunk takes its colour (RAGNAROK 1i); the locked trunks stay neutral.
+                    // Only a rooted class's trunk takes its colour; the locked trunks stay neutral.
                     if (rooted) { ClassStripLine(holder, headPos, NodePos(r0), pc); }
                     else { StripLine(holder, headPos, NodePos(r0), Color.white, PickStrip(false, (pc * 7) + 3)); }
                 }
@@ -334,7 +334,7 @@ namespace BrareVia
         }
 
         /// <summary>
-        /// RAGNAROK 1c: the tooltip section listing where a node's damage perks come from, and the Path of Valheiman
+        /// The tooltip section listing where a node's damage perks come from, and the Path of Valheiman
         /// nodes that match them while that mod is loaded. Null when there is nothing to list.
         /// </summary>
         private static string PovListFor(TreeNode n)
@@ -418,10 +418,10 @@ namespace BrareVia
         }
 
         /// <summary>
-        /// Opens the window's confirm dialog over its wax backdrop (RAGNAROK 1h).
+        /// Opens the window's confirm dialog over its wax backdrop.
         /// <c>extra</c> is a second, per-dialog body rendered under the fixed prompt so the skill-reset
         /// confirmation can list the member nodes and the treasure byproduct without the shared dialog
-        /// knowing anything about a specific tree (RAGNAROK 1h, sample 9eo). Null or empty hides that part.
+        /// knowing anything about a specific tree. Null or empty hides that part.
         /// </summary>
         private void ShowConfirm(string text, Action accept, string extra = null)
         {
@@ -442,7 +442,7 @@ namespace BrareVia
             var boxObj = new GameObject("Box", typeof(RectTransform), typeof(Image), typeof(Outline));
             boxObj.transform.SetParent(confirmObj.transform, false);
             var box = (RectTransform)boxObj.transform;
-            // RAGNAROK 1h: the box has a fixed size, larger only when it carries the extra list.
+            // The box has a fixed size, larger only when it carries the extra list.
             bool hasExtra = !string.IsNullOrEmpty(extra);
             box.anchorMin = box.anchorMax = box.pivot = new Vector2(0.5f, 0.5f);
             box.anchoredPosition = Vector2.zero;
@@ -460,7 +460,7 @@ namespace BrareVia
 
             if (hasExtra)
             {
-                // RAGNAROK 1h: the per-dialog detail goes into its own scrolling pane: a mask, vertical scroll
+                // The per-dialog detail goes into its own scrolling pane: a mask, vertical scroll
                 // only, the long list anchored top-left, a draggable bar on the right that is hidden while the
                 // list already fits.
                 var listObj = new GameObject("List",
@@ -525,7 +525,7 @@ namespace BrareVia
                 scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
             }
 
-            // Accept first, Cancel second, so the affirmative button leads (RAGNAROK 1h).
+            // Accept first, Cancel second, so the affirmative button leads.
             RectTransform yes = TreeButton(box, "ACCEPT", new Vector2(190f, 38f), delegate { HideConfirm(); accept(); });
             yes.pivot = new Vector2(0.5f, 0f); yes.anchorMin = yes.anchorMax = new Vector2(0.5f, 0f);
             yes.anchoredPosition = new Vector2(-105f, 14f);
