@@ -670,11 +670,11 @@ namespace BrareVia
                 }
                 Apply(inv.m_container, Chests.Value, 61, true);
                 Apply(inv.m_crafting, Crafting.Value, 71, true);
-                bool trock = !TabLook.IsGame;
+                bool ownTabSkin = !TabLook.IsGame;
                 // a chest opening or closing: the tabs are looked at again
                 bool cont = inv.m_container != null && inv.m_container.gameObject.activeInHierarchy;
                 if (cont != _contWas) { _contWas = cont; _nextTabs = 0f; }
-                if (trock && Time.unscaledTime >= _nextTabs)
+                if (ownTabSkin && Time.unscaledTime >= _nextTabs)
                 {
                     _sw.Restart();
                     int cre = TintTabs(inv);
@@ -683,7 +683,7 @@ namespace BrareVia
                     // while none are found.
                     _nextTabs = Time.unscaledTime + (cre > 0 ? Band : 1f);
                 }
-                else if (!trock && _tabOrig.Count > 0)
+                else if (!ownTabSkin && _tabOrig.Count > 0)
                 {
                     // Game skin: the tabs get their own look back
                     foreach (var kv in _tabOrig)
@@ -1692,7 +1692,7 @@ namespace BrareVia
             {
                 if (!root.gameObject.activeInHierarchy) continue;
                 // the dialog's box: the biggest picture below it
-                Image brgest = null;
+                Image biggest = null;
                 float area = 0f;
                 Canvas rc = root.GetComponentInParent<Canvas>();
                 Vector2 sc = rc != null ? ((RectTransform)rc.rootCanvas.transform).rect.size : new Vector2(1920, 1080);
@@ -1703,23 +1703,23 @@ namespace BrareVia
                     if (q.width < 150f || q.height < 120f) continue;
                     if (q.width >= sc.x * 0.9f && q.height >= sc.y * 0.9f) continue; // a screen shade, not a window
                     float ar = q.width * q.height;
-                    if (ar > area) { area = ar; brgest = im; }
+                    if (ar > area) { area = ar; biggest = im; }
                 }
-                if (brgest != null)
+                if (biggest != null)
                 {
-                    if (_dialogRings.Add(brgest.rectTransform))
-                        BrareViaPlugin.Log.LogInfo("Inventory look: ring round '" + root.name + "' ('" + brgest.name + "').");
-                    Apply(brgest.rectTransform, true, 107, false);
+                    if (_dialogRings.Add(biggest.rectTransform))
+                        BrareViaPlugin.Log.LogInfo("Inventory look: ring round '" + root.name + "' ('" + biggest.name + "').");
+                    Apply(biggest.rectTransform, true, 107, false);
                     RingFollower rf;
                     // The dialog's ring moves under the dialog root and becomes JustBehind, so it
                     // draws just before the box and rises with the dialog when OnTop lifts it.
-                    if (_rings.TryGetValue(brgest.rectTransform, out rf) && rf != null && rf.Home != root)
+                    if (_rings.TryGetValue(biggest.rectTransform, out rf) && rf != null && rf.Home != root)
                     {
                         rf.Home = root;
                         rf.JustBehind = true;
                         rf.transform.SetParent(root, false);
                     }
-                    TintBackground(brgest.rectTransform, Brown.Value, a);
+                    TintBackground(biggest.rectTransform, Brown.Value, a);
                 }
                 OnTop(root);
                 anyOpen = true;
@@ -1838,7 +1838,7 @@ namespace BrareVia
                     && !(gui.m_container != null && t.IsChildOf(gui.m_container)) && t.GetComponentInParent<InventoryGrid>() == null)
                     inGroups.Add(t);
             HashSet<Image> hinges = new HashSet<Image>(); // the biggest pictures of each group
-            HashSet<Image> everpk = new HashSet<Image>(); // ... of these, all but the first of a group
+            HashSet<Image> hiddenInGroup = new HashSet<Image>(); // ... of these, all but the first of a group
             foreach (Transform g in inGroups)
             {
                 float ga = 0f;
@@ -1862,7 +1862,7 @@ namespace BrareVia
                     if (hinges.Contains(im)) continue;
                     Rect r = ScreenRect(im.rectTransform);
                     if (r.width > panel.width * 0.5f || r.height > panel.height * 0.5f) continue; // a whole window, not a tab
-                    hinges.Add(im); if (!first) everpk.Add(im); first = false;
+                    hinges.Add(im); if (!first) hiddenInGroup.Add(im); first = false;
                 }
             }
             List<Image> gold = new List<Image>(hinges);
@@ -1904,7 +1904,7 @@ namespace BrareVia
                     _tabOrig.Remove(im);
                     continue;
                 }
-                if (everpk.Contains(im)) // several pictures in one group: only the biggest shows
+                if (hiddenInGroup.Contains(im)) // several pictures in one group: only the biggest shows
                 {
                     Color u = im.color; u.a = 0f;
                     if (im.color != u) im.color = u;
