@@ -113,22 +113,22 @@ namespace BrareVia
                             : 1.25f;
             // The Max keeps a cap below 100% from shrinking the dungeon. For example, a game max
             // of 20 with cap 1.25 gives ceil(25) = 25.
-            int televantMaxRooms = Mathf.Max(vanilla.max, Mathf.CeilToInt(vanilla.max * cap));
+            int cappedMax = Mathf.Max(vanilla.max, Mathf.CeilToInt(vanilla.max * cap));
             // The minimum never exceeds the game's own minimum, MinRooms or the capped max. If the
             // game's minimum is 0 or below, MinRooms stands in. For example, MinRooms 30 and a
             // game minimum of 15 give 15.
-            int televantMinRooms = Math.Min(Math.Min(BrareViaPlugin.MinRooms.Value, vanilla.min > 0 ? vanilla.min : BrareViaPlugin.MinRooms.Value),
-                                            televantMaxRooms);
+            int minRooms = Math.Min(Math.Min(BrareViaPlugin.MinRooms.Value, vanilla.min > 0 ? vanilla.min : BrareViaPlugin.MinRooms.Value),
+                                    cappedMax);
             // The max is the largest of min, MaxRooms and twice min, clipped to the capped max.
             // For example, min 15, MaxRooms 80 and cap 25 give max(15, 80, 30) = 80, clipped to
             // 25.
-            int televantMaxRoomsVal = Math.Min(
-                Math.Min(Math.Max(Math.Max(televantMinRooms, BrareViaPlugin.MaxRooms.Value), televantMinRooms * 2), televantMaxRooms), televantMaxRooms);
+            int maxRooms = Math.Min(
+                Math.Min(Math.Max(Math.Max(minRooms, BrareViaPlugin.MaxRooms.Value), minRooms * 2), cappedMax), cappedMax);
             // Keeps the range ordered for the generator.
-            if (televantMaxRoomsVal < televantMinRooms)
-                televantMaxRoomsVal = televantMinRooms;
-            __instance.m_minRooms = televantMinRooms;
-            __instance.m_maxRooms = televantMaxRoomsVal;
+            if (maxRooms < minRooms)
+                maxRooms = minRooms;
+            __instance.m_minRooms = minRooms;
+            __instance.m_maxRooms = maxRooms;
 
             // Never require more rooms than the required-room list holds.
             try
@@ -176,7 +176,7 @@ namespace BrareVia
                 BrareViaPlugin.Log.LogInfo(string.Format(
                     "Endless dungeon '{0}' (location {1}): sizing applied, rooms {2}-{3} (the game's own {4}-{5}, cap {6}), bounds {7} (the game's own {8}).",
                     __instance.name, string.IsNullOrEmpty(DungeonRegistry.SpawningLocation) ? "unknown" : DungeonRegistry.SpawningLocation,
-                    televantMinRooms, televantMaxRoomsVal, vanilla.min, vanilla.max, televantMaxRooms,
+                    minRooms, maxRooms, vanilla.min, vanilla.max, cappedMax,
                     __instance.m_zoneSize, vanilla.zone));
         }
 
