@@ -160,7 +160,7 @@ namespace BrareVia
             if (Time.time < _nextScan) return;
             _nextScan = Time.time + 1f;
             float near = float.MaxValue;
-            int three = 0;
+            int within8 = 0;
             try
             {
                 foreach (Character c in Character.GetAllCharacters())
@@ -170,14 +170,14 @@ namespace BrareVia
                         continue;
                     float d = Vector3.Distance(me.transform.position, c.transform.position);
                     if (d < near) near = d;
-                    if (d <= 8f) three++;
+                    if (d <= 8f) within8++;
                 }
             }
             catch { }
             // With no hostile found, near stays at float.MaxValue, which reads as out of combat.
             // The values are stored even if the loop threw partway.
             _nearest = near;
-            _near8 = three;
+            _near8 = within8;
             // A gap of 12 s or less keeps the same fight. A hostile leaving at 100 s and back at
             // 110 s keeps _combatSince, so the ten-second node keeps counting.
             if (near <= 40f) { if (Time.time - _lastCombat > 12f) _combatSince = Time.time; _lastCombat = Time.time; }
