@@ -123,14 +123,14 @@ namespace BrareVia
                 if ((int)n.Perks[0].Stat == (int)PerkStat.Melee)
                 {
                     string glyphName = n.Glyph >= 0 && n.Glyph < TreeDef.GlyphNames.Length ? TreeDef.GlyphNames[n.Glyph] : "";
-                    int wart = 0;
-                    if (glyphName == "axe") wart = 51;
-                    else if (glyphName == "hammer") wart = 66;
-                    else if (glyphName == "fist") wart = 58;
+                    int weaponArtIndex = 0;
+                    if (glyphName == "axe") weaponArtIndex = 51;
+                    else if (glyphName == "hammer") weaponArtIndex = 66;
+                    else if (glyphName == "fist") weaponArtIndex = 58;
                     // A name containing "Spear" overrides any glyph choice. Damage nodes with
                     // other glyphs use picture 0.
-                    if (n.Name != null && n.Name.IndexOf("Spear", StringComparison.OrdinalIgnoreCase) >= 0) wart = 15;
-                    Sprite weaponArt = ArtPicture(wart);
+                    if (n.Name != null && n.Name.IndexOf("Spear", StringComparison.OrdinalIgnoreCase) >= 0) weaponArtIndex = 15;
+                    Sprite weaponArt = ArtPicture(weaponArtIndex);
                     if (weaponArt != null) return weaponArt;
                 }
                 else if (n.Perks[0].Stat == PerkStat.Pierce)
