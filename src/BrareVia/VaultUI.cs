@@ -778,12 +778,12 @@ namespace BrareVia
             _track.offsetMin = new Vector2(-Clear - Bar, Clear + 22f + FooterExtra);
             _track.offsetMax = new Vector2(-Clear, -Clear - 26f - SearchRow);
             track.GetComponent<Image>().color = new Color(0f, 0f, 0f, 0.35f);
-            GameObject bargo = new GameObject("Handle", typeof(RectTransform), typeof(Image));
-            bargo.transform.SetParent(track.transform, false);
-            _handle = (RectTransform)bargo.transform;
+            GameObject handleGo = new GameObject("Handle", typeof(RectTransform), typeof(Image));
+            handleGo.transform.SetParent(track.transform, false);
+            _handle = (RectTransform)handleGo.transform;
             _handle.anchorMin = new Vector2(0f, 1f); _handle.anchorMax = new Vector2(1f, 1f);
             _handle.pivot = new Vector2(0.5f, 1f);
-            Image handle = bargo.GetComponent<Image>();
+            Image handle = handleGo.GetComponent<Image>();
             handle.color = new Color(0.62f, 0.45f, 0.26f, 0.95f);
             handle.raycastTarget = false;
 
