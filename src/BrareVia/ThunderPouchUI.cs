@@ -463,11 +463,11 @@ internal sealed class ThunderPouchUI : MonoBehaviour {
         local -= RowH;
 
         foreach (Pocket v in pockets) {
-            GameObject iconGo = new GameObject("Row " + v.Prefab, typeof(RectTransform));
-            iconGo.transform.SetParent(_box, false);
-            RectTransform row = (RectTransform)iconGo.transform;
-            var icon = row.anchorMax = row.pivot = new Vector2(0f, 1f);
-            row.anchorMin = icon;
+            GameObject rowGo = new GameObject("Row " + v.Prefab, typeof(RectTransform));
+            rowGo.transform.SetParent(_box, false);
+            RectTransform row = (RectTransform)rowGo.transform;
+            var rowAnchor = row.anchorMax = row.pivot = new Vector2(0f, 1f);
+            row.anchorMin = rowAnchor;
             row.anchoredPosition = new Vector2(0f, local);
             row.sizeDelta = new Vector2(Width, RowH);
             Image image = new GameObject("Icon", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
@@ -478,17 +478,17 @@ internal sealed class ThunderPouchUI : MonoBehaviour {
             if (image.sprite == null) {
                 image.color = new Color(1f, 1f, 1f, 0f);
             }
-            RectTransform label = image.rectTransform;
-            var text = label.anchorMax = label.pivot = new Vector2(0f, 1f);
-            label.anchorMin = text;
-            label.anchoredPosition = new Vector2(8f, -3f);
-            label.sizeDelta = new Vector2(28f, 28f);
-            Text text2 = Label(row, v.Shown, 11, new Vector2(40f, -1f), new Vector2(104f, 15f), VikingStyle.Dim, TextAnchor.MiddleCenter);
-            text2.horizontalOverflow = HorizontalWrapMode.Wrap;
-            text2.verticalOverflow = VerticalWrapMode.Truncate;
-            text2.resizeTextForBestFit = true;
-            text2.resizeTextMinSize = 8;
-            text2.resizeTextMaxSize = 11;
+            RectTransform iconRt = image.rectTransform;
+            var iconAnchor = iconRt.anchorMax = iconRt.pivot = new Vector2(0f, 1f);
+            iconRt.anchorMin = iconAnchor;
+            iconRt.anchoredPosition = new Vector2(8f, -3f);
+            iconRt.sizeDelta = new Vector2(28f, 28f);
+            Text shownText = Label(row, v.Shown, 11, new Vector2(40f, -1f), new Vector2(104f, 15f), VikingStyle.Dim, TextAnchor.MiddleCenter);
+            shownText.horizontalOverflow = HorizontalWrapMode.Wrap;
+            shownText.verticalOverflow = VerticalWrapMode.Truncate;
+            shownText.resizeTextForBestFit = true;
+            shownText.resizeTextMinSize = 8;
+            shownText.resizeTextMaxSize = 11;
             Text count = Label(row, "", 13, new Vector2(40f, -15f), new Vector2(104f, 17f), new Color(0.6f, 0.85f, 1f), TextAnchor.MiddleCenter);
             _rows.Add((v, count));
             // Each button closes over its own pocket.
@@ -570,10 +570,10 @@ internal sealed class ThunderPouchUI : MonoBehaviour {
         Text text = Label(rectTransform, label, 12, Vector2.zero, new Vector2(w, 26f), VikingStyle.TextCol, TextAnchor.MiddleCenter);
 
         // The label is stretched to fill the whole button.
-        RectTransform rectTransform2 = text.rectTransform;
-        rectTransform2.anchorMin = Vector2.zero;
-        rectTransform2.anchorMax = Vector2.one;
-        rectTransform2.offsetMin = (rectTransform2.offsetMax = Vector2.zero);
+        RectTransform labelRt = text.rectTransform;
+        labelRt.anchorMin = Vector2.zero;
+        labelRt.anchorMax = Vector2.one;
+        labelRt.offsetMin = (labelRt.offsetMax = Vector2.zero);
         try {
             // If styling fails, the button keeps its plain colours.
             VikingStyle.StyleButton(button, text, VikingStyle.ButtonBg, VikingStyle.TextCol, 0, 0, true);
