@@ -90,7 +90,7 @@ namespace BrareVia
             }
             double timeSeconds = ZNet.instance.GetTimeSeconds();
             // Without an EnvMan, the day length falls back to 1800 s, the game's 30-minute day.
-            double num = ((EnvMan.instance != null) ? EnvMan.instance.m_dayLengthSec : 1800.0);
+            double dayLength = ((EnvMan.instance != null) ? EnvMan.instance.m_dayLengthSec : 1800.0);
             // Checks run seconds apart, so a game-clock jump of more than 120 s between two checks
             // holds all rebuilds for 60 s of real time. This keeps a dungeon from being rebuilt at
             // the same moment the clock leaps.
@@ -101,52 +101,52 @@ namespace BrareVia
             _lastNow = timeSeconds;
             // This counts the rebuilds done in this tick. The condition below allows at most one
             // per tick, and other due dungeons wait for later ticks.
-            int num2 = 0;
+            int rebuiltThisTick = 0;
             List<Player> allPlayers = Player.GetAllPlayers();
-            foreach (DungeonGenerator item in LiveObjects.Alive<DungeonGenerator>(LiveObjects.Dungeons))
+            foreach (DungeonGenerator dungeon in LiveObjects.Alive<DungeonGenerator>(LiveObjects.Dungeons))
             {
                 try
                 {
                     // Brarevia have their own reset and are never handled here.
-                    if (item == null || DungeonRegistry.IsEndlessGenerator(item) || Excluded(item))
+                    if (dungeon == null || DungeonRegistry.IsEndlessGenerator(dungeon) || Excluded(dungeon))
                     {
                         continue;
                     }
-                    ZNetView component = item.GetComponent<ZNetView>();
+                    ZNetView component = dungeon.GetComponent<ZNetView>();
                     // Only the ZDO owner records visits and rebuilds, so a dungeon is handled by a
                     // single client.
                     if (component == null || !component.IsValid() || !component.IsOwner())
                     {
                         continue;
                     }
-                    ZDO zDO = component.GetZDO();
-                    bool flag = false;
-                    foreach (Player item2 in allPlayers)
+                    ZDO zdo = component.GetZDO();
+                    bool occupied = false;
+                    foreach (Player player in allPlayers)
                     {
-                        if (!(item2 == null) && Inside(item, item2.transform.position))
+                        if (!(player == null) && Inside(dungeon, player.transform.position))
                         {
-                            flag = true;
+                            occupied = true;
                             break;
                         }
                     }
-                    if (flag)
+                    if (occupied)
                     {
                         // The time is stored in minutes, not seconds, to keep float precision on
                         // long-running worlds. For example, 1,000,000 s is stored as about 16,667.
-                        zDO.Set(SeenKey, (float)(timeSeconds / 60.0));
+                        zdo.Set(SeenKey, (float)(timeSeconds / 60.0));
                         continue;
                     }
-                    float @float = zDO.GetFloat(SeenKey, 0f);
-                    float float2 = zDO.GetFloat(ResetKey, 0f);
+                    float seen = zdo.GetFloat(SeenKey, 0f);
+                    float reset = zdo.GetFloat(ResetKey, 0f);
                     // A rebuild needs four things. The dungeon must have been visited at least
                     // once (seen > 0). It must have been visited since its last rebuild (seen >
                     // reset). It must have been empty for at least EmptyDays × day length. No
                     // time-jump hold may be active. With EmptyDays 1 and an 1800 s day, the wait
                     // is 30 minutes.
-                    if (!(@float <= 0f) && !(@float <= float2) && !(timeSeconds / 60.0 - (double)@float < (double)EmptyDays.Value * num / 60.0) && num2 < 1 && !(Time.unscaledTime < _holdUntil))
+                    if (!(seen <= 0f) && !(seen <= reset) && !(timeSeconds / 60.0 - (double)seen < (double)EmptyDays.Value * dayLength / 60.0) && rebuiltThisTick < 1 && !(Time.unscaledTime < _holdUntil))
                     {
-                        Rebuild(item, zDO, timeSeconds);
-                        num2++;
+                        Rebuild(dungeon, zdo, timeSeconds);
+                        rebuiltThisTick++;
                     }
                 }
                 catch (Exception ex)
@@ -166,13 +166,13 @@ namespace BrareVia
             string prefabName = Utils.GetPrefabName(g.gameObject);
             // The root's prefab name is matched too, so the Exclude list accepts either the
             // location name or the dungeon prefab name.
-            string prefabName2 = ((g.transform.root != null) ? Utils.GetPrefabName(g.transform.root.gameObject) : prefabName);
-            string[] array = value.Split(',');
-            foreach (string text in array)
+            string rootPrefabName = ((g.transform.root != null) ? Utils.GetPrefabName(g.transform.root.gameObject) : prefabName);
+            string[] entries = value.Split(',');
+            foreach (string entry in entries)
             {
-                string text2 = text.Trim();
+                string name = entry.Trim();
                 // Blank entries such as "a,,b" are skipped. Matching ignores case.
-                if (text2.Length > 0 && (text2.Equals(prefabName, StringComparison.OrdinalIgnoreCase) || text2.Equals(prefabName2, StringComparison.OrdinalIgnoreCase)))
+                if (name.Length > 0 && (name.Equals(prefabName, StringComparison.OrdinalIgnoreCase) || name.Equals(rootPrefabName, StringComparison.OrdinalIgnoreCase)))
                 {
                     return true;
                 }
@@ -186,15 +186,15 @@ namespace BrareVia
             Vector3 zoneSize = g.m_zoneSize;
             // The horizontal bound is half the larger of the zone's x and z sizes plus an 8 m
             // margin. For example, a 64 m zone gives ±40 m around the generator.
-            float num = Mathf.Max(zoneSize.x, zoneSize.z) * 0.5f + 8f;
+            float halfWidth = Mathf.Max(zoneSize.x, zoneSize.z) * 0.5f + 8f;
             // The vertical range runs from 20 m below the generator to at least 40 m above it.
             // Both bounds are exclusive.
-            float num2 = Mathf.Max(zoneSize.y, 40f);
-            if (Mathf.Abs(pos.x - position.x) > num || Mathf.Abs(pos.z - position.z) > num)
+            float height = Mathf.Max(zoneSize.y, 40f);
+            if (Mathf.Abs(pos.x - position.x) > halfWidth || Mathf.Abs(pos.z - position.z) > halfWidth)
             {
                 return false;
             }
-            if (pos.y <= position.y - 20f || pos.y >= position.y + num2)
+            if (pos.y <= position.y - 20f || pos.y >= position.y + height)
             {
                 return false;
             }
@@ -208,7 +208,7 @@ namespace BrareVia
         private static void Rebuild(DungeonGenerator g, ZDO genZdo, double now)
         {
             long sessionID = ZDOMan.GetSessionID();
-            int num = 0;
+            int removed = 0;
             foreach (ZDO item in EndlessReset.AllZdosPublic())
             {
                 if (item == null || item == genZdo || !Inside(g, item.GetPosition()))
@@ -222,10 +222,10 @@ namespace BrareVia
                 {
                     continue;
                 }
-                GameObject prefab2 = ZNetScene.instance.GetPrefab(prefab);
+                GameObject prefabGo = ZNetScene.instance.GetPrefab(prefab);
                 // A ZDO whose prefab is not known to the scene has no components to check, so it
                 // is destroyed.
-                if (prefab2 != null && (prefab2.GetComponent<ItemDrop>() != null || prefab2.GetComponent<TeleportWorld>() != null || prefab2.GetComponent<TombStone>() != null))
+                if (prefabGo != null && (prefabGo.GetComponent<ItemDrop>() != null || prefabGo.GetComponent<TeleportWorld>() != null || prefabGo.GetComponent<TombStone>() != null))
                 {
                     continue;
                 }
@@ -233,7 +233,7 @@ namespace BrareVia
                 // made as its owner.
                 item.SetOwner(sessionID);
                 _destroy.Invoke(ZDOMan.instance, new object[1] { item });
-                num++;
+                removed++;
             }
             // The interior is regenerated only after the old objects are gone, so the new content
             // does not get caught in the clear.
@@ -241,7 +241,7 @@ namespace BrareVia
             // The reset time uses the same minute units as SeenKey. A new visit must be stamped
             // later than this before the dungeon can rebuild again.
             genZdo.Set(ResetKey, (float)(now / 60.0));
-            BrareViaPlugin.Log.LogInfo($"DungeonRespawn: {Utils.GetPrefabName(g.transform.root.gameObject)} at ({g.transform.position.x:F0}, {g.transform.position.z:F0}) respawned ({num} old object(s) cleared).");
+            BrareViaPlugin.Log.LogInfo($"DungeonRespawn: {Utils.GetPrefabName(g.transform.root.gameObject)} at ({g.transform.position.x:F0}, {g.transform.position.z:F0}) respawned ({removed} old object(s) cleared).");
         }
     }
     /// <summary>
@@ -261,25 +261,25 @@ namespace BrareVia
 
         public static void Apply(Harmony h)
         {
-            MethodInfo methodInfo = AccessTools.Method(typeof(Character), "Awake", null, null);
-            if (methodInfo != null)
+            MethodInfo characterAwake = AccessTools.Method(typeof(Character), "Awake", null, null);
+            if (characterAwake != null)
             {
                 // Both Awake hooks are postfixes, so they see a fully initialised object.
-                h.SafePatch(methodInfo, null, new HarmonyMethod(typeof(DungeonRules).GetMethod("CharacterAwakePostfix")));
+                h.SafePatch(characterAwake, null, new HarmonyMethod(typeof(DungeonRules).GetMethod("CharacterAwakePostfix")));
             }
-            MethodInfo methodInfo2 = AccessTools.Method(typeof(SpawnArea), "SpawnOne", null, null);
-            if (methodInfo2 != null)
+            MethodInfo spawnOne = AccessTools.Method(typeof(SpawnArea), "SpawnOne", null, null);
+            if (spawnOne != null)
             {
-                h.SafePatch(methodInfo2, new HarmonyMethod(typeof(DungeonRules).GetMethod("SpawnAreaPrefix")));
+                h.SafePatch(spawnOne, new HarmonyMethod(typeof(DungeonRules).GetMethod("SpawnAreaPrefix")));
             }
             else
             {
                 BrareViaPlugin.Log.LogWarning("DungeonRules: SpawnArea.SpawnOne not found; spawner piles are not filtered (other creatures are still removed).");
             }
-            MethodInfo methodInfo3 = AccessTools.Method(typeof(InventoryGui), "DoCrafting", null, null);
-            if (methodInfo3 != null)
+            MethodInfo doCrafting = AccessTools.Method(typeof(InventoryGui), "DoCrafting", null, null);
+            if (doCrafting != null)
             {
-                h.SafePatch(methodInfo3, new HarmonyMethod(typeof(DungeonRules).GetMethod("DoCraftingPrefix")));
+                h.SafePatch(doCrafting, new HarmonyMethod(typeof(DungeonRules).GetMethod("DoCraftingPrefix")));
             }
             else
             {
@@ -289,21 +289,21 @@ namespace BrareVia
             Type[] array = new Type[2] { typeof(MineRock5), typeof(MineRock) };
             foreach (Type type in array)
             {
-                MethodInfo methodInfo4 = AccessTools.Method(type, "Awake", null, null);
-                if (methodInfo4 != null)
+                MethodInfo rockAwake = AccessTools.Method(type, "Awake", null, null);
+                if (rockAwake != null)
                 {
-                    h.SafePatch(methodInfo4, null, postfix);
+                    h.SafePatch(rockAwake, null, postfix);
                 }
             }
-            MethodInfo methodInfo5 = AccessTools.Method(typeof(Player), "PlacePiece", null, null);
-            if (methodInfo5 != null)
+            MethodInfo placePiece = AccessTools.Method(typeof(Player), "PlacePiece", null, null);
+            if (placePiece != null)
             {
                 // Priority.First makes this refusal run before other prefixes on PlacePiece.
                 HarmonyMethod prefix = new HarmonyMethod(typeof(DungeonRules).GetMethod("PlacePiecePrefix"))
                 {
                     priority = Priority.First
                 };
-                h.SafePatch(methodInfo5, prefix);
+                h.SafePatch(placePiece, prefix);
             }
         }
 
@@ -311,22 +311,22 @@ namespace BrareVia
         {
             // Searches for a generator within 300 m of the position.
             DungeonGenerator generator = DungeonRegistry.Find(pos, 300f);
-            string[] array = DungeonTheme.RuleFor(BrareViaPlugin.DungeonCreatures.Value, pos, generator);
-            string[] array2 = DungeonTheme.RuleFor(BrareViaPlugin.DungeonElites.Value, pos, generator);
+            string[] creatures = DungeonTheme.RuleFor(BrareViaPlugin.DungeonCreatures.Value, pos, generator);
+            string[] elites = DungeonTheme.RuleFor(BrareViaPlugin.DungeonElites.Value, pos, generator);
             // Null means neither rule set has an entry for this dungeon, and callers then leave
             // creatures and spawners alone.
-            if (array == null && array2 == null)
+            if (creatures == null && elites == null)
             {
                 return null;
             }
             HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            if (array != null)
+            if (creatures != null)
             {
-                hashSet.UnionWith(array);
+                hashSet.UnionWith(creatures);
             }
-            if (array2 != null)
+            if (elites != null)
             {
-                hashSet.UnionWith(array2);
+                hashSet.UnionWith(elites);
             }
             return hashSet;
         }
@@ -362,24 +362,24 @@ namespace BrareVia
                 return;
             }
             // The loop walks backwards so RemoveAt does not skip the next entry.
-            for (int num = _queue.Count - 1; num >= 0; num--)
+            for (int i = _queue.Count - 1; i >= 0; i--)
             {
-                var (val, num2) = _queue[num];
+                var (ch, dieAt) = _queue[i];
                 // Destroyed Unity objects compare equal to null, so their entries are just
                 // dropped.
-                if (val == null)
+                if (ch == null)
                 {
-                    _queue.RemoveAt(num);
+                    _queue.RemoveAt(i);
                     continue;
                 }
-                if (Time.time < num2)
+                if (Time.time < dieAt)
                 {
                     continue;
                 }
-                _queue.RemoveAt(num);
+                _queue.RemoveAt(i);
                 try
                 {
-                    Judge(val);
+                    Judge(ch);
                 }
                 catch (Exception arg)
                 {
@@ -456,41 +456,41 @@ namespace BrareVia
                 {
                     return;
                 }
-                List<object> list2 = new List<object>();
+                List<object> kept = new List<object>();
                 foreach (object item in list)
                 {
-                    GameObject val = ((item == null) ? null : Fast.Field<object>(item, "m_prefab") as GameObject);
-                    if (val != null && hashSet.Contains(Utils.GetPrefabName(val)))
+                    GameObject prefab = ((item == null) ? null : Fast.Field<object>(item, "m_prefab") as GameObject);
+                    if (prefab != null && hashSet.Contains(Utils.GetPrefabName(prefab)))
                     {
-                        list2.Add(item);
+                        kept.Add(item);
                     }
                 }
                 // When every entry is already allowed, the list is left untouched.
-                if (list2.Count == list.Count)
+                if (kept.Count == list.Count)
                 {
                     return;
                 }
-                if (list2.Count == 0)
+                if (kept.Count == 0)
                 {
                     DungeonGenerator generator = DungeonRegistry.Find(__instance.transform.position, 300f);
                     // The creature rule is preferred here. If only the elite rule applies, the
                     // union is used instead.
-                    string[] array = DungeonTheme.RuleFor(BrareViaPlugin.DungeonCreatures.Value, __instance.transform.position, generator) ?? hashSet.ToArray();
-                    GameObject val2 = ((!(ZNetScene.instance != null)) ? null : ZNetScene.instance.GetPrefab(array[UnityEngine.Random.Range(0, array.Length)]));
+                    string[] creatures = DungeonTheme.RuleFor(BrareViaPlugin.DungeonCreatures.Value, __instance.transform.position, generator) ?? hashSet.ToArray();
+                    GameObject replacement = ((!(ZNetScene.instance != null)) ? null : ZNetScene.instance.GetPrefab(creatures[UnityEngine.Random.Range(0, creatures.Length)]));
                     // If the chosen name has no prefab, the pile keeps its original list.
-                    if (val2 == null)
+                    if (replacement == null)
                     {
                         return;
                     }
                     // The first entry is reused with only its prefab swapped, so its other spawn
                     // settings carry over.
-                    object obj = list[0];
-                    Traverse.Create(obj).Field("m_prefab").SetValue(val2);
-                    list2.Add(obj);
+                    object first = list[0];
+                    Traverse.Create(first).Field("m_prefab").SetValue(replacement);
+                    kept.Add(first);
                 }
                 // The list is refilled in place because the spawner holds this same list object.
                 list.Clear();
-                foreach (object item2 in list2)
+                foreach (object item2 in kept)
                 {
                     list.Add(item2);
                 }
@@ -533,27 +533,27 @@ namespace BrareVia
 
         private static void TickOre()
         {
-            for (int num = _oreQueue.Count - 1; num >= 0; num--)
+            for (int i = _oreQueue.Count - 1; i >= 0; i--)
             {
-                var (val, num2) = _oreQueue[num];
-                if (val == null)
+                var (go, dieAt) = _oreQueue[i];
+                if (go == null)
                 {
-                    _oreQueue.RemoveAt(num);
+                    _oreQueue.RemoveAt(i);
                     continue;
                 }
-                if (Time.time < num2)
+                if (Time.time < dieAt)
                 {
                     continue;
                 }
-                _oreQueue.RemoveAt(num);
-                ZNetView component = val.GetComponent<ZNetView>();
+                _oreQueue.RemoveAt(i);
+                ZNetView component = go.GetComponent<ZNetView>();
                 // Non-owners drop the entry without destroying it, and it is not retried.
                 if (component == null || !component.IsValid() || !component.IsOwner() || ZNetScene.instance == null)
                 {
                     continue;
                 }
-                ZNetScene.instance.Destroy(val);
-                BrareViaPlugin.Log.LogInfo("DungeonRules: removed an old ore vein '" + Utils.GetPrefabName(val) + "' from a dungeon.");
+                ZNetScene.instance.Destroy(go);
+                BrareViaPlugin.Log.LogInfo("DungeonRules: removed an old ore vein '" + Utils.GetPrefabName(go) + "' from a dungeon.");
             }
         }
 
@@ -708,14 +708,14 @@ namespace BrareVia
             }
             if (string.IsNullOrEmpty(found))
             {
-                Vector2Int vector2Int = Cell((gen != null) ? gen.transform.position : pos);
-                int num = int.MaxValue;
+                Vector2Int cell = Cell((gen != null) ? gen.transform.position : pos);
+                int bestDistance = int.MaxValue;
                 foreach (KeyValuePair<Vector2Int, string> item in _siteLoc)
                 {
-                    int num2 = Mathf.Abs(item.Key.x - vector2Int.x) + Mathf.Abs(item.Key.y - vector2Int.y);
-                    if (num2 <= 40 && num2 < num)
+                    int distance = Mathf.Abs(item.Key.x - cell.x) + Mathf.Abs(item.Key.y - cell.y);
+                    if (distance <= 40 && distance < bestDistance)
                     {
-                        num = num2;
+                        bestDistance = distance;
                         found = item.Value;
                     }
                 }
@@ -738,29 +738,29 @@ namespace BrareVia
             }
             List<(string key, string[] list)> list = new List<(string, string[])>();
             // A setting looks like "Key:a,b;Key2:c". Each entry is split at its first ':' only.
-            string[] array = setting.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 0; i < array.Length; i++)
+            string[] rules = setting.Split(new char[1] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 0; i < rules.Length; i++)
             {
-                string[] array2 = array[i].Split(new char[1] { ':' }, 2);
-                if (array2.Length != 2 || array2[0].Trim().Length == 0)
+                string[] pair = rules[i].Split(new char[1] { ':' }, 2);
+                if (pair.Length != 2 || pair[0].Trim().Length == 0)
                 {
                     continue;
                 }
-                string[] array3 = array2[1].Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                List<string> list2 = new List<string>();
-                foreach (string text in array3)
+                string[] names = pair[1].Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                List<string> valid = new List<string>();
+                foreach (string raw in names)
                 {
-                    string text2 = text.Trim();
+                    string prefabName = raw.Trim();
                     // Names without a prefab are dropped once the scene exists. Before that, every
                     // name is kept. An entry left with no names is skipped.
-                    if (text2.Length > 0 && (ZNetScene.instance == null || ZNetScene.instance.GetPrefab(text2) != null))
+                    if (prefabName.Length > 0 && (ZNetScene.instance == null || ZNetScene.instance.GetPrefab(prefabName) != null))
                     {
-                        list2.Add(text2);
+                        valid.Add(prefabName);
                     }
                 }
-                if (list2.Count > 0)
+                if (valid.Count > 0)
                 {
-                    list.Add((array2[0].Trim(), list2.ToArray()));
+                    list.Add((pair[0].Trim(), valid.ToArray()));
                 }
             }
             if (list.Count == 0)
@@ -768,31 +768,31 @@ namespace BrareVia
                 return null;
             }
             string name;
-            string text3 = LocationOf(pos, gen);
-            if (text3 != null)
+            string location = LocationOf(pos, gen);
+            if (location != null)
             {
                 // When the location is known, the first matching key in setting order wins.
-                foreach (var (text4, array4) in list)
+                foreach (var (key, prefabs) in list)
                 {
-                    if (text3.StartsWith(text4, StringComparison.OrdinalIgnoreCase))
+                    if (location.StartsWith(key, StringComparison.OrdinalIgnoreCase))
                     {
-                        return array4;
+                        return prefabs;
                     }
                 }
             }
             name = ((gen != null) ? (gen.name ?? "") : "");
             // The generator name is only a fallback when no location is known. A known location
             // with no matching key gives null.
-            if (text3 == null && name.Length > 0)
+            if (location == null && name.Length > 0)
             {
                 // Longer keys are tried first, so a specific key wins over a shorter one that it
                 // contains, such as "SunkenCrypt" over "Crypt".
                 list.Sort(((string key, string[] list) a, (string key, string[] list) b) => b.key.Length.CompareTo(a.key.Length));
-                foreach (var (text5, array6) in list)
+                foreach (var (key, prefabs) in list)
                 {
-                    if (name.IndexOf(text5, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (name.IndexOf(key, StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        return array6;
+                        return prefabs;
                     }
                 }
             }
@@ -802,10 +802,10 @@ namespace BrareVia
         public static bool TryGet(Vector3 pos, DungeonGenerator gen, out Heightmap.Biome biome)
         {
             biome = Heightmap.Biome.None;
-            string text = LocationOf(pos, gen);
-            if (!string.IsNullOrEmpty(text))
+            string location = LocationOf(pos, gen);
+            if (!string.IsNullOrEmpty(location))
             {
-                if (LootGate.ThemeBiome(text, out biome))
+                if (LootGate.ThemeBiome(location, out biome))
                 {
                     return true;
                 }
@@ -814,10 +814,10 @@ namespace BrareVia
                 ValueTuple<string, Heightmap.Biome>[] known = Known;
                 for (int i = 0; i < known.Length; i++)
                 {
-                    var (text2, val) = known[i];
-                    if (text.StartsWith(text2, StringComparison.OrdinalIgnoreCase))
+                    var (prefix, knownBiome) = known[i];
+                    if (location.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                     {
-                        biome = val;
+                        biome = knownBiome;
                         return true;
                     }
                 }
