@@ -22,30 +22,30 @@ internal static class TrollGear {
             return null;
         }
 
-        Transform transform = null;
+        Transform best = null;
         // Starts at -1 so the first match is always taken. Later matches replace it only with
         // strictly more descendants.
-        int num = -1;
-        foreach (Transform transform2 in root.GetComponentsInChildren<Transform>(includeInactive: true)) {
-            string text = transform2.name.ToLowerInvariant();
+        int bestCount = -1;
+        foreach (Transform t in root.GetComponentsInChildren<Transform>(includeInactive: true)) {
+            string lower = t.name.ToLowerInvariant();
             // Forearm markers. An arm match must contain "arm" but not armour, hand or finger
             // names.
-            bool flag = text.Contains("fore") || text.Contains("lowerarm") || text.Contains("elbow");
-            bool flag2 = text.Contains("arm") && !text.Contains("armor") && !text.Contains("armour") && !text.Contains("hand") && !text.Contains("finger");
+            bool isForearm = lower.Contains("fore") || lower.Contains("lowerarm") || lower.Contains("elbow");
+            bool isArm = lower.Contains("arm") && !lower.Contains("armor") && !lower.Contains("armour") && !lower.Contains("hand") && !lower.Contains("finger");
             // An upper-arm match must also carry no forearm marker. The side comes from
             // "right"/"left" or an r_/r./_r/.r prefix or suffix, and likewise for l.
-            if ((fore ? (!flag) : (!flag2) || flag) || (right ? (!text.Contains("right") && !text.StartsWith("r_") && !text.StartsWith("r.") && !text.EndsWith("_r") && !text.EndsWith(".r")) : (!text.Contains("left") && !text.StartsWith("l_") && !text.StartsWith("l.") && !text.EndsWith("_l") && !text.EndsWith(".l")))) {
+            if ((fore ? (!isForearm) : (!isArm) || isForearm) || (right ? (!lower.Contains("right") && !lower.StartsWith("r_") && !lower.StartsWith("r.") && !lower.EndsWith("_r") && !lower.EndsWith(".r")) : (!lower.Contains("left") && !lower.StartsWith("l_") && !lower.StartsWith("l.") && !lower.EndsWith("_l") && !lower.EndsWith(".l")))) {
                 continue;
             }
 
             // The count includes the bone itself.
-            int num2 = transform2.GetComponentsInChildren<Transform>(includeInactive: true).Length;
-            if (num2 > num) {
-                transform = transform2;
-                num = num2;
+            int count = t.GetComponentsInChildren<Transform>(includeInactive: true).Length;
+            if (count > bestCount) {
+                best = t;
+                bestCount = count;
             }
         }
 
-        return transform;
+        return best;
     }
 }
