@@ -1300,8 +1300,8 @@ namespace BrareVia
                             try
                             {
                                 Character _bch = creature.GetComponent<Character>();
-                                var _nm1 = EternalNemesisSystem.NemesisFeature.Manager;
-                                if (_bch != null && _nm1 != null && _nm1.TryPromote(_bch))
+                                var nemesis = EternalNemesisSystem.NemesisFeature.Manager;
+                                if (_bch != null && nemesis != null && nemesis.TryPromote(_bch))
                                 {
                                     _final = true;
                                 }
@@ -1971,18 +1971,18 @@ namespace BrareVia
             try
             {
                 int _ms = LayerMask.GetMask("Default", "static_solid", "terrain", "Default_small");
-                var _shits = Physics.RaycastAll(_spot + Vector3.up * 3f, Vector3.down, 8f, _ms,
+                var floorHits = Physics.RaycastAll(_spot + Vector3.up * 3f, Vector3.down, 8f, _ms,
                     QueryTriggerInteraction.Ignore);
-                float _sbest = float.NegativeInfinity;
-                foreach (var _sh in _shits)
+                float floorY = float.NegativeInfinity;
+                foreach (var _sh in floorHits)
                 {
                     if (_sh.collider == null) continue;
                     if (_sh.collider.GetComponentInParent<Character>() != null) continue;
                     // Rays start 3 m above the spot and reach 5 m below it. The highest hit at
                     // most 2.5 m above the spot wins.
-                    if (_sh.point.y > _sbest && _sh.point.y <= _spot.y + 2.5f) _sbest = _sh.point.y;
+                    if (_sh.point.y > floorY && _sh.point.y <= _spot.y + 2.5f) floorY = _sh.point.y;
                 }
-                if (!float.IsNegativeInfinity(_sbest)) _spot.y = _sbest + 0.05f;
+                if (!float.IsNegativeInfinity(floorY)) _spot.y = floorY + 0.05f;
             }
             catch
             {
@@ -2418,19 +2418,19 @@ namespace BrareVia
                 }
                 else if (!boss && !branchEnd && r != fallback) continue;
                 // The exit sits at the far end of the way the room was entered.
-                float _xyaw = 0f;
+                float exitYaw = 0f;
                 // This is the heading of the link into the room. A room with no incoming link uses
                 // 0°.
                 foreach (CaveLink _l in links)
                 {
-                    if (_l.B == r) { _xyaw = _l.Yaw; break; }
+                    if (_l.B == r) { exitYaw = _l.Yaw; break; }
                 }
                 {
                     // The exit sits 1.8 m in from the far wall, at least 2 m from the centre,
                     // facing back the way in. A 10 m hall puts it 3.2 m out.
-                    float _xhalf = ExtentAlong(r.Size, _xyaw);
-                    CaveDoor.BuildExit(r.Center + YawForward(_xyaw) * Mathf.Max(2f, _xhalf - 1.8f),
-                        NormYaw(_xyaw + 180f), parent, inst);
+                    float exitHalf = ExtentAlong(r.Size, exitYaw);
+                    CaveDoor.BuildExit(r.Center + YawForward(exitYaw) * Mathf.Max(2f, exitHalf - 1.8f),
+                        NormYaw(exitYaw + 180f), parent, inst);
                     placed++;
                 }
             }
