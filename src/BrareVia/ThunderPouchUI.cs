@@ -546,9 +546,8 @@ internal sealed class ThunderPouchUI : MonoBehaviour {
         gameObject.transform.SetParent(parent, false);
         RectTransform rectTransform = (RectTransform)gameObject.transform;
 
-        RectTransform rectTransform4 = rectTransform;
         var anchor = new Vector2(0f, 1f);
-        rectTransform4.pivot = (rectTransform.anchorMax = (rectTransform.anchorMin = anchor));
+        rectTransform.pivot = (rectTransform.anchorMax = (rectTransform.anchorMin = anchor));
         rectTransform.anchoredPosition = pos;
         rectTransform.sizeDelta = new Vector2(w, 26f);
 
