@@ -120,7 +120,7 @@ namespace BrareVia
             if (n.Kind != 0 && n.Kind != 3 && !n.Portal && n.Perks != null && n.Perks.Length > 0)
             {
                 int stat = (int)n.Perks[0].Stat;
-                if ((int)n.Perks[0].Stat == (int)PerkStat.Melee)
+                if (n.Perks[0].Stat == PerkStat.Melee)
                 {
                     string glyphName = n.Glyph >= 0 && n.Glyph < TreeDef.GlyphNames.Length ? TreeDef.GlyphNames[n.Glyph] : "";
                     int weaponArtIndex = 0;
