@@ -865,7 +865,7 @@ namespace BrareVia
                 Character activator = null;
                 // 1.8 m squared is 3.24. The nearest valid enemy inside that radius is the one
                 // hit, so a trap strikes a single target.
-                float best = 1.8f * 1.8f;
+                float best = TrapTriggerRadius * TrapTriggerRadius;
                 Character[] all = Character.GetAllCharacters().ToArray();
                 foreach (Character enemy in all)
                 {
