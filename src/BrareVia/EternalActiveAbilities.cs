@@ -546,14 +546,14 @@ namespace BrareVia
             new Proc { Cls=2, Node="b60", Slot=33, Cast=CastWarriorImprovedParry, Range=8f },
             new Proc { Cls=2, Node="b00", Slot=35, Cast=CastWarriorSavageStrikes, Range=8f, StaminaPct=() => SavageStaminaPercent != null ? SavageStaminaPercent.Value : 0f },
             new Proc { Cls=1, Node="b00", Slot=3, Cast=CastRangerPiercingShot, Range=18f },
-            new Proc { Cls=1, Node="b70", Slot=4, Cast=CastRangerExplosiveShot, Range=WarriorActiveStaminaCost },
+            new Proc { Cls=1, Node="b70", Slot=4, Cast=CastRangerExplosiveShot, Range=20f },
             new Proc { Cls=1, Node="b20", Slot=9, Cast=CastRangerBearTrap, Range=12f },
             new Proc { Cls=1, Node="b10", Slot=15, Cast=CastRangerFrostTrap, Range=12f },
             new Proc { Cls=1, Node="b40", Slot=16, Cast=CastRangerPoisonTrap, Range=12f },
             new Proc { Cls=1, Node="b30", Slot=22, Cast=CastRangerExplosiveTrap, Range=12f },
             new Proc { Cls=1, Node="b50", Slot=20, Cast=CastRangerDeadeyeMark, Range=30f },
             new Proc { Cls=1, Node="b80", Slot=29, Cast=CastRangerInstinct, Range=35f },
-            new Proc { Cls=1, Node="b60", Slot=36, Cast=CastRangerSteadyStride, Range=WarriorActiveStaminaCost },
+            new Proc { Cls=1, Node="b60", Slot=36, Cast=CastRangerSteadyStride, Range=20f },
         });
 
         /// <summary>
@@ -1270,7 +1270,7 @@ namespace BrareVia
                     // Hits every valid enemy within 18 m and 16° of the facing. The cast reports
                     // success even with zero hits, so the cooldown still starts.
                     if (distance > 18f || distance < .1f || Vector3.Angle(forward, delta) > 16f) continue;
-                    Hit(enemy, origin, Mathf.Lerp(48f, WarriorActiveStaminaCost, distance / 18f) * output, DamageKind.Pierce); hits++;
+                    Hit(enemy, origin, Mathf.Lerp(48f, 20f, distance / 18f) * output, DamageKind.Pierce); hits++;
                 }
             }
             SpawnSkillProjectile(player, new Color(0.35f, 0.85f, 1f, 1f), 18f, 0.32f);
@@ -1696,7 +1696,7 @@ namespace BrareVia
                 {
                     if (!ValidEnemy(enemy, player)) continue; float d = Vector3.Distance(player.transform.position, enemy.transform.position);
                     if (d > 5f) continue;
-                    Hit(enemy, player.transform.position, Mathf.Lerp(48f, WarriorActiveStaminaCost, d / 5f) * output, DamageKind.Blunt); hits++;
+                    Hit(enemy, player.transform.position, Mathf.Lerp(48f, 20f, d / 5f) * output, DamageKind.Blunt); hits++;
                 }
             }
             Ability(player, EternalLocalization.F("ability.vengeance", "Vengeance! {0} nearby enemies struck.", hits));
