@@ -133,7 +133,7 @@ namespace BrareVia
 
         /// <summary>How many rows the current display height can hold without the window growing off screen.</summary>
         private static float MaxRows()
-            => Screen.height * 0.62f / Mathf.Max(1f, (Slot + 4f) * Mathf.Max(1f, Screen.height / 1080f));
+            => Screen.height * 0.62f / Mathf.Max(1f, (Slot + Gap) * Mathf.Max(1f, Screen.height / 1080f));
 
         // ── Filter by kind ────────────────────────────────────────────────────
 
@@ -611,16 +611,16 @@ namespace BrareVia
                 float fTop = bottom / sf - ring - 6f - _button.sizeDelta.y - 10f;
                 // Rows that fit in 62 % of the screen after the frame, title and footer are taken
                 // off, kept between 3 and 24.
-                int maxRows = Mathf.Clamp(Mathf.FloorToInt((Screen.height / sf * 0.62f - Clear * 2f - 52f) / (Slot + 4f)), 3, 24);
+                int maxRows = Mathf.Clamp(Mathf.FloorToInt((Screen.height / sf * 0.62f - Clear * 2f - 52f) / (Slot + Gap)), 3, 24);
                 // Counted from the raw stacks, before grouping, at ten per row.
-                int need = Mathf.Max(1, Mathf.CeilToInt(_all.Count / 10f));
+                int need = Mathf.Max(1, Mathf.CeilToInt(_all.Count / (float)Columns));
                 // At least six rows so a short list does not open as a sliver, and never more than
                 // fit on screen.
                 int rowsNow = Mathf.Min(maxRows, Mathf.Max(need, 6));
                 // Ten slots and their gaps, less the trailing gap, plus both frame clearances and
                 // 14 for the scroll bar. With 60-unit slots this is 650 + 2 × Clear.
-                float fW = 10f * (Slot + 4f) - 4f + Clear * 2f + 14f;
-                float fH = rowsNow * (Slot + 4f) - 4f + Clear * 2f + 52f + SearchRow + FooterExtra;
+                float fW = Columns * (Slot + Gap) - Gap + Clear * 2f + 14f;
+                float fH = rowsNow * (Slot + Gap) - Gap + Clear * 2f + 52f + SearchRow + FooterExtra;
                 Vector2 px;
                 if (ModWindowSize.On && ModWindowSize.InventoryPx(out px))
                 {
@@ -628,7 +628,7 @@ namespace BrareVia
                     fH = px.y / sf;
                     // This is the width formula above solved for the slot size, (fW − 2·Clear −
                     // 10) / 10 − 4, so ten columns fill the given width; kept between 30 and 80.
-                    float fit = Mathf.Clamp(Mathf.Floor((fW - Clear * 2f - 14f + 4f) / 10f - 4f), 30f, 80f);
+                    float fit = Mathf.Clamp(Mathf.Floor((fW - Clear * 2f - 14f + Gap) / Columns - Gap), 30f, 80f);
                     SetSlot(fit);
                 }
                 else SetSlot(60f);
@@ -1022,8 +1022,8 @@ namespace BrareVia
         {
             if (_content == null) return;
             // At least one row of height, so the scroll math never sees an empty content area.
-            int rows = Mathf.Max(1, Mathf.CeilToInt(_entries.Count / (float)10));
-            _content.sizeDelta = new Vector2(0f, rows * (Slot + 4f));
+            int rows = Mathf.Max(1, Mathf.CeilToInt(_entries.Count / (float)Columns));
+            _content.sizeDelta = new Vector2(0f, rows * (Slot + Gap));
             _drawnFirst = -1; // whatever the new list holds
             DrawVisible();
             // The empty-chests line replaces a "0 stack" status only when no request is waiting.
@@ -1036,7 +1036,7 @@ namespace BrareVia
         private void DrawVisible()
         {
             if (_content == null || _viewport == null) return;
-            float cell = Slot + 4f;
+            float cell = Slot + Gap;
             float vh = Mathf.Max(cell, _viewport.rect.height);
             // Starts one row above the first visible row, so a row sliding in from the top is
             // already drawn.
@@ -1066,7 +1066,7 @@ namespace BrareVia
                 Vault.Entry e = _entries[idx];
                 if (!p.Go.activeSelf) p.Go.SetActive(true);
                 ((RectTransform)p.Go.transform).anchoredPosition =
-                    new Vector2((idx % Columns) * (Slot + 4f), -(idx / Columns) * (Slot + 4f));
+                    new Vector2((idx % Columns) * (Slot + Gap), -(idx / Columns) * (Slot + Gap));
                 try { p.Icon.sprite = e.Item.GetIcon(); }
                 catch { p.Icon.sprite = null; }
                 // The count shows for anything stackable even at 1, and for a single non-stackable
@@ -1874,7 +1874,7 @@ namespace BrareVia
             Vector2 pos = _inst._content.anchoredPosition;
             // One notch scrolls one row; a positive wheel value moves toward the top, and the
             // position stays between 0 and the last row.
-            pos.y = Mathf.Clamp(pos.y - wheel * (Slot + 4f), 0f, max);
+            pos.y = Mathf.Clamp(pos.y - wheel * (Slot + Gap), 0f, max);
             _inst._content.anchoredPosition = pos;
         }
 
