@@ -275,7 +275,7 @@ namespace BrareVia
         {
             get
             {
-                string t = (object)TurnKeyName != null ? TurnKeyName.Value : null;
+                string t = TurnKeyName != null ? TurnKeyName.Value : null;
                 if (t != _turnKeyText)
                 {
                     _turnKeyText = t;
