@@ -156,7 +156,7 @@ namespace BrareVia
             // The player's own area scaling: extra rolls from keys defeated and loot power,
             // added after the other caps with a limit of its own.
             float power = 0f; int keys = 0;
-            bool areaScaling = !stoneBrood && (object)BrareViaPlugin.LootScaling != null && BrareViaPlugin.LootScaling.Value;
+            bool areaScaling = !stoneBrood && BrareViaPlugin.LootScaling != null && BrareViaPlugin.LootScaling.Value;
             if (areaScaling)
             {
                 power = Difficulty.LootPower(null); keys = LootGate.KeysDefeated();
