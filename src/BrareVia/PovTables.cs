@@ -191,7 +191,7 @@ namespace BrareVia
         private static bool PouchOn(Player p, string id)
         {
             // The reference null check guards the pouch config entry, which may not be bound.
-            return Ready && p != null && p == Player.m_localPlayer && (object)ThunderPouch.Crafting != null
+            return Ready && p != null && p == Player.m_localPlayer && ThunderPouch.Crafting != null
                 && ThunderPouch.Crafting.Value && ThunderPouch.Allowed && Call(_isDust, id);
         }
 
