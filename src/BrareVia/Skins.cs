@@ -326,7 +326,7 @@ namespace BrareVia
 
             // Torn sprites named by Torn, and plain ones without a given name, start with
             // "ED_skin_" and count too.
-            return (UnityEngine.Object)s != (UnityEngine.Object)null && (s.name.StartsWith("ED_skin_", StringComparison.Ordinal) || s.name == "ED_leather" || s.name == "ED_gunmetal");
+            return s != null && (s.name.StartsWith("ED_skin_", StringComparison.Ordinal) || s.name == "ED_leather" || s.name == "ED_gunmetal");
 
         }
 
@@ -337,13 +337,13 @@ namespace BrareVia
         {
 
             // A sprite with a border is sliced, so it is returned untouched.
-            if ((UnityEngine.Object)src == (UnityEngine.Object)null || level <= 0) return src;
+            if (src == null || level <= 0) return src;
 
             if (src.border != Vector4.zero) return src;
 
             // Hits only for the very same sprite object and level. Otherwise the cache key is the
             // sprite name, so two sources with one name share a bake.
-            if (_lastLevel == level && ReferenceEquals(_lastSrc, src) && (UnityEngine.Object)_lastOut != (UnityEngine.Object)null) return _lastOut;
+            if (_lastLevel == level && ReferenceEquals(_lastSrc, src) && _lastOut != null) return _lastOut;
 
             string key0 = src.name + "|" + level;
 
@@ -382,7 +382,7 @@ namespace BrareVia
 
             if (level <= 0) return null;
 
-            if (_lastPlainLevel == level && _lastPlainName == name && (UnityEngine.Object)_lastPlainOut != (UnityEngine.Object)null) return _lastPlainOut;
+            if (_lastPlainLevel == level && _lastPlainName == name && _lastPlainOut != null) return _lastPlainOut;
 
             string key0 = "plain|" + name + "|" + level;
 
@@ -421,11 +421,11 @@ namespace BrareVia
 
             {
 
-                if ((UnityEngine.Object)kv.Value != (UnityEngine.Object)null)
+                if (kv.Value != null)
 
                 {
 
-                    if ((UnityEngine.Object)kv.Value.texture != (UnityEngine.Object)null) UnityEngine.Object.Destroy(kv.Value.texture);
+                    if (kv.Value.texture != null) UnityEngine.Object.Destroy(kv.Value.texture);
 
                     UnityEngine.Object.Destroy(kv.Value);
 
@@ -459,7 +459,7 @@ namespace BrareVia
 
                 Color32[] px;
 
-                if ((UnityEngine.Object)from != (UnityEngine.Object)null)
+                if (from != null)
 
                 {
 
