@@ -317,7 +317,7 @@ internal sealed class ScaryCaveDungeonInstance:MonoBehaviour{public int Seed{get
   {
     // Free the meshes made at run time when the dungeon is removed.
     for (int i = 0; i < Meshes.Count; i++)
-      if ((UnityEngine.Object)Meshes[i] != (UnityEngine.Object)null) UnityEngine.Object.Destroy((UnityEngine.Object)Meshes[i]);
+      if (Meshes[i] != null) UnityEngine.Object.Destroy(Meshes[i]);
   }
 
 public bool HasReturn{get;set;}}
