@@ -69,7 +69,7 @@ namespace BrareVia
             if (t == ItemDrop.ItemData.ItemType.Trophy) return Cat.Trophies;
             if (t == ItemDrop.ItemData.ItemType.Ammo || t == ItemDrop.ItemData.ItemType.AmmoNonEquipable) return Cat.Ammo;
             // Tools before the weapon buckets: axes and pickaxes are tools.
-            if (t == ItemDrop.ItemData.ItemType.Tool || t == ItemDrop.ItemData.ItemType.Torch || (UnityEngine.Object)s.m_buildPieces != (UnityEngine.Object)null || s.m_skillType == Skills.SkillType.Axes || s.m_skillType == Skills.SkillType.Pickaxes) return Cat.Tools;
+            if (t == ItemDrop.ItemData.ItemType.Tool || t == ItemDrop.ItemData.ItemType.Torch || s.m_buildPieces != null || s.m_skillType == Skills.SkillType.Axes || s.m_skillType == Skills.SkillType.Pickaxes) return Cat.Tools;
             if (t == ItemDrop.ItemData.ItemType.OneHandedWeapon || t == ItemDrop.ItemData.ItemType.TwoHandedWeapon || t == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft || t == ItemDrop.ItemData.ItemType.Bow) return Cat.Weapons;
             if (t == ItemDrop.ItemData.ItemType.Helmet || t == ItemDrop.ItemData.ItemType.Chest || t == ItemDrop.ItemData.ItemType.Legs || t == ItemDrop.ItemData.ItemType.Shoulder || t == ItemDrop.ItemData.ItemType.Hands || t == ItemDrop.ItemData.ItemType.Utility || t == ItemDrop.ItemData.ItemType.Shield) return Cat.Armour;
             if (t == ItemDrop.ItemData.ItemType.Material) return Cat.Materials;
