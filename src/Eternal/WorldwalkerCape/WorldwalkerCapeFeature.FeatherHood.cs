@@ -18,7 +18,7 @@ namespace Eternal.WorldwalkerCape
             {
                 // Casting to UnityEngine.Object uses Unity's == overload, so a destroyed object
                 // also counts as null.
-                if ((UnityEngine.Object)__instance == (UnityEngine.Object)null)
+                if (__instance == null)
                     return;
                 // The prefab must exist before it can be registered.
                 EnsurePrefabBuilt(__instance);
@@ -36,14 +36,14 @@ namespace Eternal.WorldwalkerCape
         private static GameObject FindGamePrefab(ZNetScene scene, string name)
         {
             GameObject p = null;
-            try { if ((UnityEngine.Object)scene != (UnityEngine.Object)null) p = scene.GetPrefab(name); } catch { }
-            if ((UnityEngine.Object)p == (UnityEngine.Object)null)
+            try { if (scene != null) p = scene.GetPrefab(name); } catch { }
+            if (p == null)
             {
                 try
                 {
                     // Prefers the database captured in OnObjectDBAwake over ObjectDB.instance.
-                    ObjectDB db = (UnityEngine.Object)_buildDb != (UnityEngine.Object)null ? _buildDb : ObjectDB.instance;
-                    if ((UnityEngine.Object)db != (UnityEngine.Object)null) p = db.GetItemPrefab(name);
+                    ObjectDB db = _buildDb != null ? _buildDb : ObjectDB.instance;
+                    if (db != null) p = db.GetItemPrefab(name);
                 }
                 catch { }
             }
@@ -54,17 +54,17 @@ namespace Eternal.WorldwalkerCape
         {
             try
             {
-                if ((UnityEngine.Object)__instance == (UnityEngine.Object)null)
+                if (__instance == null)
                     return;
                 // Stored before the build below so that FindGamePrefab can fall back to this
                 // database while ZNetScene.instance is still null.
                 _buildDb = __instance;
                 // ObjectDB can initialize before ZNetScene.Awake; make sure the prefab exists
                 // before registering it.
-                if ((UnityEngine.Object)_registeredPrefab == (UnityEngine.Object)null)
+                if (_registeredPrefab == null)
                     EnsurePrefabBuilt(ZNetScene.instance);
                 // If the build failed, nothing is registered in ObjectDB.
-                if ((UnityEngine.Object)_registeredPrefab == (UnityEngine.Object)null)
+                if (_registeredPrefab == null)
                     return;
                 RegisterInObjectDB(__instance);
             }
@@ -81,7 +81,7 @@ namespace Eternal.WorldwalkerCape
                 DisplayName,
                 Description,
                 false);
-            if ((UnityEngine.Object)hooded == (UnityEngine.Object)null)
+            if (hooded == null)
                 return false;
             // The prefab and flag are set only on success. A failed build leaves them as they
             // were.
@@ -102,13 +102,13 @@ namespace Eternal.WorldwalkerCape
                 try
                 {
                     // Runs at most once per process, whichever variant is built first.
-                    if (!_hoodListLogged && (UnityEngine.Object)scene != (UnityEngine.Object)null && scene.m_prefabs != null)
+                    if (!_hoodListLogged && scene != null && scene.m_prefabs != null)
                     {
                         _hoodListLogged = true;
                         // The query is lazy and runs inside string.Join below. The flag is already
                         // set, so a throw during the scan is not retried.
                         IEnumerable<string> scan = scene.m_prefabs
-                            .Where(g => (UnityEngine.Object)g != (UnityEngine.Object)null && g.name.StartsWith("Helmet", StringComparison.Ordinal)
+                            .Where(g => g != null && g.name.StartsWith("Helmet", StringComparison.Ordinal)
                                 && (g.name.IndexOf("hood", StringComparison.OrdinalIgnoreCase) >= 0 || g.name.IndexOf("ashland", StringComparison.OrdinalIgnoreCase) >= 0
                                     || g.name.IndexOf("mage", StringComparison.OrdinalIgnoreCase) >= 0 || g.name.IndexOf("fenring", StringComparison.OrdinalIgnoreCase) >= 0
                                     || g.name.IndexOf("asksvin", StringComparison.OrdinalIgnoreCase) >= 0))
@@ -117,9 +117,9 @@ namespace Eternal.WorldwalkerCape
                     }
                 }
                 catch { }
-                if ((UnityEngine.Object)featherSrc == (UnityEngine.Object)null || (UnityEngine.Object)hoodSrc == (UnityEngine.Object)null)
+                if (featherSrc == null || hoodSrc == null)
                 {
-                    _log?.LogWarning("WorldwalkerCape: feather+hood build skipped (CapeFeather=" + ((UnityEngine.Object)featherSrc != (UnityEngine.Object)null) + ", HelmetMage_Ashlands=" + ((UnityEngine.Object)hoodSrc != (UnityEngine.Object)null) + "); using the old custom cape.");
+                    _log?.LogWarning("WorldwalkerCape: feather+hood build skipped (CapeFeather=" + (featherSrc != null) + ", HelmetMage_Ashlands=" + (hoodSrc != null) + "); using the old custom cape.");
                     return null;
                 }
                 // The holder is inactive, so the clone created under it is inactive in the
@@ -132,7 +132,7 @@ namespace Eternal.WorldwalkerCape
                 // name.
                 clone.name = prefabName;
                 ItemDrop cloneDrop = clone.GetComponent<ItemDrop>();
-                if ((UnityEngine.Object)cloneDrop != (UnityEngine.Object)null && cloneDrop.m_itemData != null && cloneDrop.m_itemData.m_shared != null)
+                if (cloneDrop != null && cloneDrop.m_itemData != null && cloneDrop.m_itemData.m_shared != null)
                 {
                     ItemDrop.ItemData.SharedData shared = cloneDrop.m_itemData.m_shared;
                     shared.m_name = nameKey;
@@ -146,16 +146,16 @@ namespace Eternal.WorldwalkerCape
                     Sprite icon = BuildFeatherHoodIcon(featherSrc.GetComponent<ItemDrop>(), hoodSrc.GetComponent<ItemDrop>()) ?? GetOrCreateIcon();
                     if (holy)
                         icon = WhitenSprite(icon);
-                    if ((UnityEngine.Object)icon != (UnityEngine.Object)null)
+                    if (icon != null)
                         shared.m_icons = new Sprite[] { icon };
                     // Helmet-face style: four variants (normal/white pairs); holy style: normal + white.
-                    if (!holy && HelmetFaceStyle && (UnityEngine.Object)icon != (UnityEngine.Object)null)
+                    if (!holy && HelmetFaceStyle && icon != null)
                     {
                         Sprite wh = WhitenSprite(icon);
                         shared.m_variants = 4;
                         shared.m_icons = new Sprite[] { icon, wh, icon, wh };
                     }
-                    else if (!holy && HolyCape && (UnityEngine.Object)icon != (UnityEngine.Object)null)
+                    else if (!holy && HolyCape && icon != null)
                     {
                         shared.m_variants = 2;
                         shared.m_icons = new Sprite[] { icon, WhitenSprite(icon) };
@@ -182,7 +182,7 @@ namespace Eternal.WorldwalkerCape
                         catch { }
                     }
                 }
-                if ((UnityEngine.Object)cloneDrop != (UnityEngine.Object)null)
+                if (cloneDrop != null)
                     EnsureFeatherFall(cloneDrop, featherSrc.GetComponent<ItemDrop>());
 
                 // Only this count decides whether the build succeeds. The alt and ground hoods
@@ -223,20 +223,20 @@ namespace Eternal.WorldwalkerCape
         {
             try
             {
-                if ((UnityEngine.Object)cloneDrop == (UnityEngine.Object)null || cloneDrop.m_itemData == null || cloneDrop.m_itemData.m_shared == null)
+                if (cloneDrop == null || cloneDrop.m_itemData == null || cloneDrop.m_itemData.m_shared == null)
                     return;
                 ItemDrop.ItemData.SharedData shared = cloneDrop.m_itemData.m_shared;
-                StatusEffect source = ((UnityEngine.Object)originalDrop != (UnityEngine.Object)null && originalDrop.m_itemData != null && originalDrop.m_itemData.m_shared != null)
+                StatusEffect source = (originalDrop != null && originalDrop.m_itemData != null && originalDrop.m_itemData.m_shared != null)
                     ? originalDrop.m_itemData.m_shared.m_equipStatusEffect : null;
                 // Takes the source's effect only when the clone has none. This assigns the same
                 // StatusEffect reference.
-                if ((UnityEngine.Object)shared.m_equipStatusEffect == (UnityEngine.Object)null && (UnityEngine.Object)source != (UnityEngine.Object)null)
+                if (shared.m_equipStatusEffect == null && source != null)
                     shared.m_equipStatusEffect = source;
                 SE_Stats featherFall = shared.m_equipStatusEffect as SE_Stats;
                 // A fall effect counts only if it caps fall speed or lowers fall damage. Otherwise
                 // the whole equip effect is replaced below, and any other stats it carried are not
                 // kept.
-                if (!((UnityEngine.Object)featherFall != (UnityEngine.Object)null && (featherFall.m_maxMaxFallSpeed > 0f || featherFall.m_fallDamageModifier < 0f)))
+                if (!(featherFall != null && (featherFall.m_maxMaxFallSpeed > 0f || featherFall.m_fallDamageModifier < 0f)))
                 {
                     // Built-in fallback: fall-speed cap 5, fall damage -100%.
                     SE_Stats built = ScriptableObject.CreateInstance<SE_Stats>();
@@ -247,10 +247,10 @@ namespace Eternal.WorldwalkerCape
                     // -1 is -100% fall damage.
                     built.m_fallDamageModifier = -1f;
                     // Keeps the feather effect's icon when there is one.
-                    if ((UnityEngine.Object)featherFall != (UnityEngine.Object)null && (UnityEngine.Object)featherFall.m_icon != (UnityEngine.Object)null)
+                    if (featherFall != null && featherFall.m_icon != null)
                         built.m_icon = featherFall.m_icon;
                     shared.m_equipStatusEffect = built;
-                    _log?.LogInfo("WorldwalkerCape: feather cape effect had no fall values (effect=" + ((UnityEngine.Object)source != (UnityEngine.Object)null ? source.name : "none") + "); added built-in feather fall.");
+                    _log?.LogInfo("WorldwalkerCape: feather cape effect had no fall values (effect=" + (source != null ? source.name : "none") + "); added built-in feather fall.");
                 }
                 else
                 {
@@ -267,15 +267,15 @@ namespace Eternal.WorldwalkerCape
 
         private static Sprite FirstIcon(ItemDrop d)
         {
-            Sprite[] icons = (UnityEngine.Object)d != (UnityEngine.Object)null && d.m_itemData != null && d.m_itemData.m_shared != null ? d.m_itemData.m_shared.m_icons : null;
+            Sprite[] icons = d != null && d.m_itemData != null && d.m_itemData.m_shared != null ? d.m_itemData.m_shared.m_icons : null;
             return icons != null && icons.Length > 0 ? icons[0] : null;
         }
 
         // GPU blit + ReadPixels: the icons are atlased Textures, not readable as Texture2D.
         private static Texture2D ReadSprite(Sprite sp)
         {
-            Texture tex = (UnityEngine.Object)sp != (UnityEngine.Object)null ? sp.texture : null;
-            if ((UnityEngine.Object)tex == (UnityEngine.Object)null)
+            Texture tex = sp != null ? sp.texture : null;
+            if (tex == null)
                 return null;
             Rect rect = sp.textureRect;
             RenderTexture rt = RenderTexture.GetTemporary(tex.width, tex.height, 0, RenderTextureFormat.ARGB32);
@@ -308,19 +308,19 @@ namespace Eternal.WorldwalkerCape
             bounds = default(Bounds);
             foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
             {
-                if ((UnityEngine.Object)renderer == (UnityEngine.Object)null || !include(renderer))
+                if (renderer == null || !include(renderer))
                     continue;
                 Mesh mesh = null;
                 SkinnedMeshRenderer smr = renderer as SkinnedMeshRenderer;
-                if ((UnityEngine.Object)smr != (UnityEngine.Object)null)
+                if (smr != null)
                     mesh = smr.sharedMesh;
                 else
                 {
                     MeshFilter mf = renderer.GetComponent<MeshFilter>();
-                    if ((UnityEngine.Object)mf != (UnityEngine.Object)null)
+                    if (mf != null)
                         mesh = mf.sharedMesh;
                 }
-                if ((UnityEngine.Object)mesh == (UnityEngine.Object)null)
+                if (mesh == null)
                     continue;
                 Bounds b = mesh.bounds;
                 // Visits the 8 box corners, one sign per bit: bit 0 is x, bit 1 is y, bit 2 is z.
@@ -351,7 +351,7 @@ namespace Eternal.WorldwalkerCape
             {
                 Texture2D feather = ReadSprite(FirstIcon(featherDrop));
                 Texture2D hood = ReadSprite(FirstIcon(hoodDrop));
-                if ((UnityEngine.Object)feather == (UnityEngine.Object)null || (UnityEngine.Object)hood == (UnityEngine.Object)null)
+                if (feather == null || hood == null)
                 {
                     _log?.LogWarning("WorldwalkerCape: feather/hood icons not available; keeping the old icon.");
                     return null;
@@ -404,7 +404,7 @@ namespace Eternal.WorldwalkerCape
         {
             // The stop transform itself is not checked. A transform outside stop is walked up to
             // its root.
-            while ((UnityEngine.Object)t != (UnityEngine.Object)null && (UnityEngine.Object)t != (UnityEngine.Object)stop)
+            while (t != null && t != stop)
             {
                 // The attach prefix is matched case-insensitively. The ground hood is matched by
                 // exact name, which must match the name given in AddDropHood.
@@ -430,7 +430,7 @@ namespace Eternal.WorldwalkerCape
                 // transform.
                 MeshFilter mf = hoodSrc.GetComponent<MeshFilter>();
                 MeshRenderer mr = hoodSrc.GetComponent<MeshRenderer>();
-                if ((UnityEngine.Object)mf != (UnityEngine.Object)null && (UnityEngine.Object)mr != (UnityEngine.Object)null && (UnityEngine.Object)mf.sharedMesh != (UnityEngine.Object)null)
+                if (mf != null && mr != null && mf.sharedMesh != null)
                 {
                     GameObject b = new GameObject("model");
                     b.transform.SetParent(dropHood.transform, false);
@@ -509,7 +509,7 @@ namespace Eternal.WorldwalkerCape
         {
             try
             {
-                if ((UnityEngine.Object)src == (UnityEngine.Object)null)
+                if (src == null)
                 {
                     _log?.LogInfo("WorldwalkerCape: Eitr-weave hood (HelmetMage) not found; the helmet-face styles use the built open hood.");
                     return;
@@ -517,12 +517,12 @@ namespace Eternal.WorldwalkerCape
                 // Find only matches a direct child. The fallback searches every depth and takes
                 // the first match.
                 Transform attach = clone.transform.Find("attach_skin");
-                if ((UnityEngine.Object)attach == (UnityEngine.Object)null)
+                if (attach == null)
                 {
                     foreach (Transform t in clone.GetComponentsInChildren<Transform>(true))
                         if (t.name == "attach_skin") { attach = t; break; }
                 }
-                if ((UnityEngine.Object)attach == (UnityEngine.Object)null)
+                if (attach == null)
                 {
                     _log?.LogInfo("WorldwalkerCape: no attach_skin on the cape; the Eitr-weave hood was not added.");
                     return;
@@ -530,7 +530,7 @@ namespace Eternal.WorldwalkerCape
                 int placed = 0;
                 foreach (SkinnedMeshRenderer smr in src.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 {
-                    if ((UnityEngine.Object)smr == (UnityEngine.Object)null || (UnityEngine.Object)smr.sharedMesh == (UnityEngine.Object)null)
+                    if (smr == null || smr.sharedMesh == null)
                         continue;
                     GameObject c = UnityEngine.Object.Instantiate(smr.gameObject, attach);
                     // The index keeps names unique per clone, for example "EitrHood0" and
@@ -566,7 +566,7 @@ namespace Eternal.WorldwalkerCape
             catch { }
             Texture tex = null;
             try { tex = m.mainTexture; } catch { }
-            if ((UnityEngine.Object)tex == (UnityEngine.Object)null)
+            if (tex == null)
                 return new Color(tint.r, tint.g, tint.b, 1f);
             RenderTexture rt = null;
             RenderTexture previous = RenderTexture.active;
@@ -608,7 +608,7 @@ namespace Eternal.WorldwalkerCape
             finally
             {
                 RenderTexture.active = previous;
-                if ((UnityEngine.Object)rt != (UnityEngine.Object)null)
+                if (rt != null)
                     RenderTexture.ReleaseTemporary(rt);
             }
         }
