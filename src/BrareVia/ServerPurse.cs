@@ -62,8 +62,8 @@ namespace BrareVia
 
         private static void Send(string rpc, int n)
         {
-            var rpc2 = ZRoutedRpc.instance;
-            if (rpc2 == null)
+            var routed = ZRoutedRpc.instance;
+            if (routed == null)
                 return;
             var pkg = new ZPackage();
             pkg.Write(++_seq);
@@ -82,7 +82,7 @@ namespace BrareVia
             if (host == 0)
                 return;
 
-            try { rpc2.InvokeRoutedRPC(host, rpc, pkg); }
+            try { routed.InvokeRoutedRPC(host, rpc, pkg); }
             catch (Exception e) { BrareViaPlugin.Log.LogWarning("Purse (server): could not send: " + e.Message); }
         }
 
