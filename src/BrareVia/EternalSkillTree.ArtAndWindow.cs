@@ -366,12 +366,12 @@ namespace BrareVia
                 _bannerImg.raycastTarget = false;
                 try
                 {
-                    Canvas really = banner.AddComponent<Canvas>();
+                    Canvas bannerCanvas = banner.AddComponent<Canvas>();
                     Canvas hostCanvas = _root != null ? _root.GetComponent<Canvas>() : null;
-                    really.overrideSorting = true;
+                    bannerCanvas.overrideSorting = true;
                     // Its own sorting order, 2 above the root canvas, draws the banner above the
                     // rest of the window whatever its sibling position.
-                    really.sortingOrder = (hostCanvas != null ? hostCanvas.sortingOrder : 0) + 2;
+                    bannerCanvas.sortingOrder = (hostCanvas != null ? hostCanvas.sortingOrder : 0) + 2;
                 }
                 catch { }
                 LayoutBanner();
