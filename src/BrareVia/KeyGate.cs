@@ -15,7 +15,7 @@ namespace BrareVia
     {
         // material prefab -> index of its biome in the progression
         private static Dictionary<string, int> _raw;
-        private static List<Heightmap.Biome> _rawFor;     // the progression _raw was built from
+        private static string _rawFor;     // the BiomeKeys text whose progression _raw was built from
 
         // the client-side verdict, cached briefly
         private static readonly Dictionary<string, (bool ok, string why)> _answers =
@@ -30,13 +30,14 @@ namespace BrareVia
             GameObject it = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefab) : null;
             int set = it != null ? CorruptedLoot.TierOf(it) : -1;
             if (set >= 0) return set;               // a set names its own biome
-            // Built on first use and rebuilt whenever the progression changes, so the biome
-            // indices follow the progression in use.
-            List<Heightmap.Biome> progression = LootGate.Progression(out _);
-            if (_raw == null || _rawFor == null || !_rawFor.SequenceEqual(progression))
+            // Built on first use and rebuilt whenever the BiomeKeys text, which alone gives the
+            // progression's order, changes, so the biome indices follow the progression in use.
+            string keys = BrareViaPlugin.LootGateKeys.Value;
+            if (_raw == null || keys != _rawFor)
             {
                 _raw = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                _rawFor = new List<Heightmap.Biome>(progression);
+                _rawFor = keys;
+                List<Heightmap.Biome> progression = LootGate.Progression(out _);
                 foreach (var (biome, items) in CorruptedLoot.MaterialBiomes)
                 {
                     int idx = progression.FindIndex(x =>
