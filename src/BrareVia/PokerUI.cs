@@ -449,15 +449,20 @@ namespace BrareVia
 
         // ---- Coins --------------------------------
 
+        /// <summary>The coins a buy-in can take: the bag, the pouch balance (counted once) and the purse.</summary>
+        static int BuyInCoins(Player p)
+        {
+            try { return CoinPurse.BagCoins(p) + (CoinPurse.PurseOn ? 0 : CoinPurse.Balance) + CoinPurse.Spendable(p); }
+            catch { return p.GetInventory().CountItems("$item_coins", -1, true); }
+        }
+
         /// <summary>Takes the buy-in from the pouch balance, then the purse, then the bag.</summary>
         static bool TakeBuyIn(int buyIn)
         {
             Player p = Player.m_localPlayer;
             if (p == null) return false;
             Inventory inv = p.GetInventory();
-            int coins = 0;
-            try { coins = CoinPurse.BagCoins(p) + (CoinPurse.PurseOn ? 0 : CoinPurse.Balance) + CoinPurse.Spendable(p); }
-            catch { coins = inv.CountItems("$item_coins", -1, true); }
+            int coins = BuyInCoins(p);
             if (coins < buyIn)
             {
                 _line = "You do not have " + buyIn + " coins (pouch and bag).";
@@ -671,8 +676,7 @@ namespace BrareVia
 
             Player p = Player.m_localPlayer;
             int coins = 0;
-            try { coins = p != null ? CoinPurse.BagCoins(p) + (CoinPurse.PurseOn ? 0 : CoinPurse.Balance) + CoinPurse.Spendable(p) : 0; }
-            catch { try { coins = p != null ? p.GetInventory().CountItems("$item_coins", -1, true) : 0; } catch { } }
+            try { coins = p != null ? BuyInCoins(p) : 0; } catch { }
             int[] stakes = { 100, 500, 1000, 5000 };
             int y = 400;
             foreach (int s in stakes)
