@@ -171,12 +171,12 @@ namespace BrareVia
             return inv.GetAllItems().Select(i => i.Clone()).ToList();
         }
 
-        private static void Journal(string tx, string state, string op, long pid, string counts, string items)
+        private static void Journal(string tx, string state, string op, long pid, string counts, string items, string stashed = "")
         {
-            // Each stage is one line: tx|state|op|pid|counts|items. Base64 holds no '|' or line
-            // break, so packed items never split a line. A failed write is only logged and the
+            // Each stage is one line: tx|state|op|pid|counts|items|stashed. Base64 holds no '|' or
+            // line break, so packed items never split a line. A failed write is only logged and the
             // move goes on.
-            try { File.AppendAllText(JournalFile, $"{tx}|{state}|{op}|{pid}|{counts}|{items}\n"); }
+            try { File.AppendAllText(JournalFile, $"{tx}|{state}|{op}|{pid}|{counts}|{items}|{stashed}\n"); }
             catch (Exception e) { BrareViaPlugin.Log.LogError("Travel stash: could not write its journal: " + e.Message); }
         }
 
@@ -201,13 +201,12 @@ namespace BrareVia
                 $"{i.m_stack} {Vault.Localize(i.m_shared.m_name)}" + (i.m_quality > 1 ? " Q" + i.m_quality : "")).ToArray());
         }
 
-        // The counts the character holds of what is to be moved, per name and
-        // quality.
-        private static string Counts(Player p, List<ItemDrop.ItemData> items)
+        // The counts an inventory (the character's or the stash) holds of what is to be moved,
+        // per name and quality.
+        private static string Counts(Inventory inv, List<ItemDrop.ItemData> items)
         {
-            var inv = p.GetInventory();
             // The format is name@quality=count joined by ';', e.g. "X@2=30;Y@1=4". Each count is
-            // what the character holds of that name and quality when the move begins.
+            // what the inventory holds of that name and quality when the move begins.
             return string.Join(";", items.Select(i => i.m_shared.m_name + "@" + i.m_quality)
                 .Distinct().Select(k =>
                 {
@@ -271,7 +270,7 @@ namespace BrareVia
             // Order matters for put: begin with counts and packed items, save the character, mark
             // "saved", then add to the stash and save it. The last stage tells recovery which side
             // holds the items.
-            Journal(tx, "begin", "put", p.GetPlayerID(), Counts(p, stored), Pack(stored));
+            Journal(tx, "begin", "put", p.GetPlayerID(), Counts(p.GetInventory(), stored), Pack(stored), Counts(Inv(), stored));
             // Save the character FIRST: after a crash the journal then knows
             // the items left the character and finishes the store.
             if (!SaveCharacter())
@@ -339,7 +338,7 @@ namespace BrareVia
             // Order for take: begin, remove from the stash, save the stash, mark "stash", add to
             // the character, save the character, mark "done". Counts are taken before the stack
             // reaches the character.
-            Journal(tx, "begin", "take", p.GetPlayerID(), Counts(p, moved), Pack(moved));
+            Journal(tx, "begin", "take", p.GetPlayerID(), Counts(p.GetInventory(), moved), Pack(moved));
             if (!Inv().RemoveItem(live, amount)) { Journal(tx, "undone", "take", p.GetPlayerID(), "", ""); return; }
             if (!SaveStash())
             {
@@ -433,9 +432,10 @@ namespace BrareVia
                 if (f.Length < 6) continue;
                 if (!txs.TryGetValue(f[0], out var tx)) txs[f[0]] = tx = new Tx { Id = f[0], Op = f[2] };
                 long.TryParse(f[3], out tx.Pid);
-                // Counts and packed items are only on the "begin" line. A move without one keeps
+                // Counts, packed items and the stash's counts are only on the "begin" line; one
+                // without the stash's counts counts the stash from 0. A move without one keeps
                 // Items null and is skipped below.
-                if (f[1] == "begin") { tx.Counts = f[4]; tx.Items = f[5]; }
+                if (f[1] == "begin") { tx.Counts = f[4]; tx.Items = f[5]; tx.Stashed = f.Length > 6 ? f[6] : ""; }
                 tx.Last = f[1];
             }
             bool stashChanged = false;
@@ -455,8 +455,9 @@ namespace BrareVia
                     {
                         // StashHas keeps the items from being added twice when the stash file was
                         // saved but "done" was never written. If the stash already holds at least
-                        // the moved amount per name and quality, nothing is added.
-                        if (!StashHas(items)) { foreach (var it in items) Inv().AddItem(it); stashChanged = true; }
+                        // its count from the start of the move plus the moved amount per name and
+                        // quality, nothing is added.
+                        if (!StashHas(items, tx.Stashed)) { foreach (var it in items) Inv().AddItem(it); stashChanged = true; }
                         Log("RECOVERED store (finished) " + Describe(items));
                     }
                     else Log("RECOVERED store (undone: the items are still in your character) " + Describe(items));
@@ -522,19 +523,21 @@ namespace BrareVia
             return d;
         }
 
-        private static bool StashHas(List<ItemDrop.ItemData> items)
+        private static bool StashHas(List<ItemDrop.ItemData> items, string counts)
         {
+            var before = ParseCounts(counts);
             foreach (var g in items.GroupBy(i => i.m_shared.m_name + "@" + i.m_quality))
             {
                 var parts = g.Key.Split('@');
-                if (Inv().CountItems(parts[0], int.Parse(parts[1]), true) < g.Sum(i => i.m_stack)) return false;
+                int was = before.TryGetValue(g.Key, out int c) ? c : 0;
+                if (Inv().CountItems(parts[0], int.Parse(parts[1]), true) < was + g.Sum(i => i.m_stack)) return false;
             }
             return true;
         }
 
         private sealed class Tx
         {
-            public string Id, Op, Counts, Items;
+            public string Id, Op, Counts, Items, Stashed;
             public long Pid;
             public string Last;
         }

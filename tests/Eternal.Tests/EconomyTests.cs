@@ -174,6 +174,18 @@ namespace Eternal.Tests
             string file = Path.Combine(Dir, "Eternal_travel_stash.dat");
             Assert.True(File.Exists(file));
             Assert.Contains("done", File.ReadAllText(Path.Combine(Dir, "Eternal_travel_stash_journal.txt")));
+            // A store cut off once the character saved, its stash file not written, is finished by the next
+            // check, though the stash held that stone already.
+            var stash = Traverse.Create(Stash);
+            var more = stone.Clone();
+            more.m_stack = 5;
+            int held = stash.Method("Inv").GetValue<Inventory>().CountItems("$item_stone");
+            stash.Field("_readFailed").SetValue(true);
+            stash.Method("Put", new List<ItemDrop.ItemData> { more }).GetValue();
+            stash.Field("_readFailed").SetValue(false);
+            stash.Field("_inv").SetValue(null);
+            stash.Method("Recover", Me, Me.GetPlayerID()).GetValue();
+            Assert.Equal(held + 5, stash.Method("Inv").GetValue<Inventory>().CountItems("$item_stone"));
             // Read back from its file in a new session.
             Traverse.Create(Stash).Field("_inv").SetValue(null);
             var entries = Traverse.Create(Stash).Method("Entries").GetValue<IList>();
