@@ -109,6 +109,9 @@ namespace BrareVia
                 }
             }
             if (!Active) return;
+            // Copies made with other settings, or before the prefabs were restored, are dropped so
+            // this recolour and the next RecolourLive build them afresh.
+            if (_appliedColour != CurColour || _appliedStrength != S || _appliedGlow != G || _appliedFront != CurFront) { _copies.Clear(); _glowCopies.Clear(); _iceTextures.Clear(); }
             _appliedColour = CurColour; _appliedStrength = S; _appliedGlow = G; _appliedFront = CurFront;
             Color c;
             // This fallback equals the default #8FD0FF: 0x8F/255 ≈ 0.56 and 0xD0/255 ≈ 0.82.
@@ -261,7 +264,7 @@ namespace BrareVia
             _prefabsRecoloured = false;
             foreach (GameObject pr in _prefabList) Restore(pr);
             // With _done empty, the next ZNetScene.Awake recolours the prefabs again. A null
-            // _appliedColour makes the next RecolourLive drop its caches.
+            // _appliedColour makes that recolour, or the next RecolourLive, drop its caches.
             _done.Clear();
             _appliedColour = null;
         }

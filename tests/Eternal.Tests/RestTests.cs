@@ -911,6 +911,21 @@ namespace Eternal.Tests
                 Color glow = prefab.GetComponent<TeleportWorld>().m_colorTargetfound;
                 Assert.True(glow.b > glow.r);
                 Assert.Equal(glow, built.GetComponent<TeleportWorld>().m_colorTargetfound);
+                // A stronger swirl, the effects off a moment (the prefabs back to the game's), then a world loaded
+                // again: the prefab's flames take a copy made afresh, not the one made at the old strength.
+                Func<Material> flames = () => prefab.transform.Find("_target_found/blue flames").GetComponent<Renderer>().sharedMaterial;
+                Action reload = () =>
+                {
+                    using (Rest.Setting("Portals", "IceBlueEffects", false)) Rest.Run(40);
+                    AccessTools.Method(Rest.Type("PortalLook"), "ZNetAwakePostfix").Invoke(null, new object[] { ZNetScene.instance });
+                };
+                Material old = flames();
+                using (Rest.Setting("Portals", "SwirlStrength", 3f))
+                {
+                    reload();
+                    Assert.NotSame(old, flames());
+                }
+                reload();
             }
             finally { UnityEngine.Object.Destroy(built); Rest.Run(1); }
         }
