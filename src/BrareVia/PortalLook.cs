@@ -109,10 +109,7 @@ namespace BrareVia
                 }
             }
             if (!Active) return;
-            // Copies made with other settings, or before the prefabs were restored, are dropped so
-            // this recolour and the next RecolourLive build them afresh.
-            if (_appliedColour != CurColour || _appliedStrength != S || _appliedGlow != G || _appliedFront != CurFront) { _copies.Clear(); _glowCopies.Clear(); _iceTextures.Clear(); }
-            _appliedColour = CurColour; _appliedStrength = S; _appliedGlow = G; _appliedFront = CurFront;
+            TakeSettings();
             Color c;
             // This fallback equals the default #8FD0FF: 0x8F/255 ≈ 0.56 and 0xD0/255 ≈ 0.82.
             if (!ColorUtility.TryParseHtmlString(CurColour ?? "", out c)) c = new Color(0.56f, 0.82f, 1f);
@@ -142,15 +139,7 @@ namespace BrareVia
             try
             {
                 if (portal == null || !Active || portal.GetComponent<TeleportWorld>() == null) return;
-                // Exact float compare is enough because S and G come from the same clamped getters
-                // each time.
-                if (_appliedColour != CurColour || _appliedStrength != S || _appliedGlow != G || _appliedFront != CurFront)
-                {
-                    _appliedColour = CurColour; _appliedStrength = S; _appliedGlow = G; _appliedFront = CurFront;
-                    // _icedFrom is not cleared here. An old copy still on a portal therefore leads
-                    // back to its original in Copies, and a new copy is built from that original.
-                    _copies.Clear(); _glowCopies.Clear(); _iceTextures.Clear();
-                }
+                TakeSettings();
                 Color c;
                 if (!ColorUtility.TryParseHtmlString(CurColour ?? "", out c)) c = new Color(0.56f, 0.82f, 1f);
                 float h, s, v; Color.RGBToHSV(c, out h, out s, out v);
@@ -161,6 +150,21 @@ namespace BrareVia
             catch (Exception e) { BrareViaPlugin.Log.LogWarning("Portals: live recolour failed: " + e.Message); }
         }
         private static bool _liveLogged;
+
+        // Notes the settings a recolour uses. When one changed since the cached copies were made,
+        // or the prefabs were restored since, the copies are dropped so they are built afresh.
+        private static void TakeSettings()
+        {
+            // Exact float compare is enough because S and G come from the same clamped getters
+            // each time.
+            if (_appliedColour != CurColour || _appliedStrength != S || _appliedGlow != G || _appliedFront != CurFront)
+            {
+                _appliedColour = CurColour; _appliedStrength = S; _appliedGlow = G; _appliedFront = CurFront;
+                // _icedFrom is not cleared here. An old copy still on a portal therefore leads
+                // back to its original in Copies, and a new copy is built from that original.
+                _copies.Clear(); _glowCopies.Clear(); _iceTextures.Clear();
+            }
+        }
 
         /// <summary>
         /// Dropping "(Clone)" lets a placed instance find the snapshot taken from its prefab.

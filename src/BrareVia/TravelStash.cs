@@ -453,16 +453,16 @@ namespace BrareVia
                     // character could have saved already with the stage lost.
                     if (tx.Last == "saved" || (tx.Last == "begin" && !StillHas(p, tx.Counts)))
                     {
-                        // StashHas keeps the items from being added twice when the stash file was
+                        // HoldsMore keeps the items from being added twice when the stash file was
                         // saved but "done" was never written. If the stash already holds at least
                         // its count from the start of the move plus the moved amount per name and
                         // quality, nothing is added.
-                        if (!StashHas(items, tx.Stashed)) { foreach (var it in items) Inv().AddItem(it); stashChanged = true; }
+                        if (!HoldsMore(Inv(), tx.Stashed, items)) { foreach (var it in items) Inv().AddItem(it); stashChanged = true; }
                         Log("RECOVERED store (finished) " + Describe(items));
                     }
                     else Log("RECOVERED store (undone: the items are still in your character) " + Describe(items));
                 }
-                else if (tx.Last == "stash" && !HoldsMore(p, tx.Counts, items))
+                else if (tx.Last == "stash" && !HoldsMore(p.GetInventory(), tx.Counts, items))
                 {
                     foreach (var it in items) Inv().AddItem(it);
                     stashChanged = true;
@@ -480,15 +480,14 @@ namespace BrareVia
             Compact(txs);
         }
 
-        private static bool HoldsMore(Player p, string counts, List<ItemDrop.ItemData> items)
+        private static bool HoldsMore(Inventory inv, string counts, List<ItemDrop.ItemData> items)
         {
             var before = ParseCounts(counts);
-            var inv = p.GetInventory();
             foreach (var g in items.GroupBy(i => i.m_shared.m_name + "@" + i.m_quality))
             {
                 var parts = g.Key.Split('@');
                 int was = before.TryGetValue(g.Key, out int c) ? c : 0;
-                // Example: 10 counted before and 5 moved means the take reached the character only
+                // Example: 10 counted before and 5 moved means the move reached the inventory only
                 // at 15 or more.
                 if (inv.CountItems(parts[0], int.Parse(parts[1]), true) < was + g.Sum(i => i.m_stack)) return false;
             }
@@ -521,18 +520,6 @@ namespace BrareVia
                 if (eq > 0 && int.TryParse(part.Substring(eq + 1), out int n)) d[part.Substring(0, eq)] = n;
             }
             return d;
-        }
-
-        private static bool StashHas(List<ItemDrop.ItemData> items, string counts)
-        {
-            var before = ParseCounts(counts);
-            foreach (var g in items.GroupBy(i => i.m_shared.m_name + "@" + i.m_quality))
-            {
-                var parts = g.Key.Split('@');
-                int was = before.TryGetValue(g.Key, out int c) ? c : 0;
-                if (Inv().CountItems(parts[0], int.Parse(parts[1]), true) < was + g.Sum(i => i.m_stack)) return false;
-            }
-            return true;
         }
 
         private sealed class Tx
